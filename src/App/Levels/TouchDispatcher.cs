@@ -1,0 +1,42 @@
+using System;
+using Contracts;
+
+namespace App.Levels
+{
+    /// <summary>
+    /// Fans a price touch out to every subscriber. Subscribing replaces the array, so a
+    /// notification in progress keeps the set it started with.
+    /// </summary>
+    public sealed class TouchDispatcher : O
+    {
+        public void Subscribe(O subscriber)
+        {
+            if (subscriber == null) return;
+
+            // Read once, so the duplicate check and the copy see the same array.
+            O[] current = subscribers;
+            foreach (var existing in current)
+                if (ReferenceEquals(existing, subscriber)) return;
+
+            var next = new O[current.Length + 1];
+            Array.Copy(current, next, current.Length);
+            next[current.Length] = subscriber;
+            // A new array is published and never mutated afterwards, so a running Notify is
+            // unaffected.
+            subscribers = next;
+        }
+
+        public void Notify(in PriceTouch touch)
+        {
+            // Iterates the array current at the start of the call.
+            foreach (var subscriber in subscribers) subscriber.A(in touch);
+        }
+
+        private O[] subscribers = new O[0];
+
+        /// <summary>
+        /// Lets a dispatcher be subscribed to another one and forward what it receives.
+        /// </summary>
+        void O.A(in PriceTouch touch) => Notify(in touch);
+    }
+}

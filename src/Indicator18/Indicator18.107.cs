@@ -1,0 +1,647 @@
+namespace Indicator18
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Drawing;
+
+    using TradingPlatform.BusinessLayer;
+
+    public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
+    {
+        private sealed class DomPanelLayout
+        {
+            public int Left;
+            public int Top;
+            public int Width;
+            public int Height;
+            public int RowHeight;
+            public int RowCount;
+            public int FirstRow;
+            public int LastRow;
+            public int CenterRow;
+            public int HeaderHeight;
+            public int FooterHeight;
+            public int ColumnGap;
+
+            public long FirstTick;
+
+            public long LastTick;
+
+            public double TickSize;
+
+            public string SymbolName;
+
+            public float FontHeight;
+
+            public float CharWidth;
+
+            public System.Drawing.Font Font;
+
+            public Indicator18.Palette Colors;
+
+            public string[] ColumnNames;
+
+            public float[] ColumnLefts;
+
+            public float[] ColumnWidths;
+
+            public bool IsValid;
+
+            public System.Drawing.Rectangle Bounds;
+        }
+
+        private sealed class PriceBucket
+        {
+            public sbyte Side;
+
+            public System.DateTime StartTime;
+
+            public double Open;
+
+            public double Close;
+
+            public System.DateTime EndTime;
+
+            public double High;
+
+            public double Low;
+
+            public sbyte Trend;
+
+            public string Label;
+
+            public bool IsClosed;
+        }
+
+        private sealed class BarSeries
+        {
+            public int Index;
+
+            /// <summary>
+            /// The list is created with the bar, so levels can be added straight away without a
+            /// null check.
+            /// </summary>
+            public System.Collections.Generic.List<Indicator18.FootprintLevel> Levels
+            = new System.Collections.Generic.List<Indicator18.FootprintLevel>();
+
+            public System.DateTime Time;
+
+            public double Open;
+
+            public double High;
+
+            public double Low;
+
+            public double Close;
+
+            public double Volume;
+
+            public double Delta;
+
+            public double BuyVolume;
+
+            public char Marker;
+
+            public double SellVolume;
+
+            public double PocPrice;
+
+            public TradingPlatform.BusinessLayer.HistoryItemBar Bar;
+        }
+
+        private sealed class FootprintLevel
+        {
+            public double Price;
+
+            public double BidVolume;
+
+            public double AskVolume;
+
+            public double Delta;
+
+            public double Total;
+
+            public double BidRatio;
+
+            public double AskRatio;
+
+            public bool IsPoc;
+
+            public bool IsBidImbalance;
+
+            public bool IsAskImbalance;
+
+            public int Row;
+
+            public int BidStack;
+
+            public int AskStack;
+
+            public int lastSwing = -2;
+        }
+
+        public sealed class FvgGap
+        {
+            /// <summary>
+            /// EndIndex and FillIndex start at -1, so an unset end or fill never looks like bar
+            /// index 0. StartIndex and CreatedIndex have no such marker and default to 0.
+            /// </summary>
+            public int EndIndex = -1;
+
+            public int FillIndex = -1;
+
+            public int StartIndex;
+
+            public int Direction;
+
+            public int CreatedIndex;
+
+            public System.DateTime StartTime;
+
+            public double Top;
+
+            public double Bottom;
+
+            public bool IsFilled;
+
+            public System.DateTime FillTime;
+
+            public System.DateTime EndTime;
+        }
+
+        internal sealed class LevelLifeState : App.Licensing.SearchState
+        {
+        }
+
+        private sealed class LvnLifeNode
+        {
+            public long Tick;
+
+            public double Price;
+
+            public double Strength;
+
+            public int TouchCount;
+
+            public long LastTick;
+
+            /// <summary>
+            /// Each node creates and owns its own state object. Being readonly, the reference
+            /// cannot be swapped, but the object's contents can still change.
+            /// </summary>
+            public readonly Indicator18.LevelLifeState Life = new Indicator18.LevelLifeState();
+        }
+
+        private sealed class RangeProfile
+        {
+            public long StartTick;
+
+            public long EndTick;
+
+            public double High;
+
+            public double Low;
+
+            public int BarCount;
+
+            public int RowCount;
+
+            public System.DateTime Time;
+
+            public long[] Ticks;
+
+            public double[] Volumes;
+
+            public double[] BuyVolumes;
+
+            public double[] SellVolumes;
+
+            public double[] Deltas;
+
+            public double[] Trades;
+
+            public double TotalVolume;
+
+            public double PocPrice;
+
+            public double ValueAreaHigh;
+
+            public double ValueAreaLow;
+
+            public int PocIndex;
+
+            /// <summary>
+            /// Peaks and Labels, like the arrays above, are null until assigned. Check them before
+            /// use.
+            /// </summary>
+            public System.Collections.Generic.List<System.ValueTuple<long, double>> Peaks;
+
+            public bool IsDirty;
+
+            public System.Collections.Generic.List<System.ValueTuple<float, float, string, int, bool>> Labels;
+
+            public double[] Smoothed;
+
+            public string Key;
+
+            /// <summary>
+            /// These three ticks start at long.MinValue, the same value LevelSnapshot.IsValid3
+            /// treats as unset. A tick of 0 therefore still counts as a real tick. Keep that value
+            /// if these fields feed a snapshot.
+            /// </summary>
+            public long PocTick = -9223372036854775808L;
+
+            public long VahTick = -9223372036854775808L;
+
+            public long ValTick = -9223372036854775808L;
+        }
+
+        private sealed class BoxConfig
+        {
+            public int X;
+
+            public int Y;
+
+            public int Width;
+
+            public int Height;
+
+            public bool ShowBorder;
+
+            public bool ShowLabel;
+
+            public bool ShowFill;
+
+            public int MinBars;
+
+            public int MaxBars;
+
+            public int Start;
+
+            public int End;
+
+            /// <summary>
+            /// MemberwiseClone makes a shallow copy. That is a full copy here only because every
+            /// field is an int or a bool. A reference-type field added later would be shared
+            /// between the original and the clone.
+            /// </summary>
+            public Indicator18.BoxConfig Clone()
+            {
+                return (Indicator18.BoxConfig)(MemberwiseClone());
+            }
+
+            public int Alpha = 68;
+
+            public int BorderWidth = 1;
+
+            public bool ShowPoc = true;
+
+            public bool ShowVah = true;
+
+            public bool ShowVal = true;
+
+            public int LineWidth = 1;
+
+            public int LabelSize = 25;
+
+            public int Mode = 1;
+        }
+
+        private sealed class DwellLayer
+        {
+            public System.DateTime StartTime;
+
+            public System.DateTime EndTime;
+
+            public Indicator18.RangeProfile Profile;
+
+            public System.DateTime UpdatedAt;
+
+            public bool IsActive;
+
+            public double[] Volumes;
+
+            public double MaxVolume;
+
+            public int RowCount;
+
+            public bool IsReady;
+
+            public bool IsStale;
+
+            public double[] Dwell;
+
+            public double MaxDwell;
+
+            public double TickSize;
+
+            public string Label;
+        }
+
+        private sealed class OrderFlowState : Contracts.SignalTracker
+        {
+            public double Cvd;
+
+            public double CvdHigh;
+
+            /// <summary>
+            /// Unlike LvnLifeNode.Life, this field is never initialised here and stays null until
+            /// assigned.
+            /// </summary>
+            public Indicator18.LevelLifeState Life;
+
+            public int BarIndex;
+
+            public int LastBarIndex;
+
+            public long LastTick;
+
+            public double CvdLow;
+
+            public double Delta;
+
+            public long BuyTicks;
+
+            public long SellTicks;
+
+            public double BuyVolume;
+
+            public double SellVolume;
+
+            public bool IsDivergent;
+
+            public long ResetTick;
+
+            public double Imbalance;
+
+            public double ImbalanceAverage;
+
+            public double Pressure;
+
+            public double PressureAverage;
+
+            public double Momentum;
+
+            public double MomentumAverage;
+
+            public double Score;
+        }
+
+        private sealed class ShelfJob
+        {
+            public string Symbol;
+
+            public int FirstIndex;
+
+            public int LastIndex;
+
+            public long FromTick;
+
+            public long ToTick;
+
+            public bool IsHistory;
+
+            public double TickSize;
+
+            public double MinVolume;
+
+            public bool IncludeLive;
+
+            public int MaxClusters;
+
+            public bool IsCancelled;
+
+            public long Version;
+
+            public int Period;
+
+            public bool IsDone;
+
+            public long[] Ticks;
+
+            public double[] Volumes;
+
+            public double[] BuyVolumes;
+
+            public double[] SellVolumes;
+
+            public double[] Deltas;
+
+            public int RowCount;
+
+            public int MinRows;
+
+            public bool Merge;
+
+            public System.Collections.Generic.List<Contracts.ShelfCluster> Clusters;
+
+            public double Threshold;
+
+            public int MinWidth;
+
+            public int MaxWidth;
+
+            public int MinTouches;
+
+            public int MaxGap;
+
+            public int Lookback;
+
+            public int Step;
+
+            public int Mode;
+
+            public long CreatedTick;
+        }
+
+        private sealed class SessionSettings
+        {
+            public bool Enabled { get; set; } = true;
+
+            public int ThresholdPercent { get; set; } = 70;
+
+            public int MinCount { get; set; } = 3;
+
+            public int MaxCount { get; set; } = 5;
+
+            public string AccountName { get; set; } = Resources.TextResources.DefaultSymbolName();
+
+            /// <summary>
+            /// The type is bool? and starts as true, so code reading it must handle null as well as
+            /// true and false.
+            /// </summary>
+            public bool? UseDefaultAccount { get; set; } = new bool?(true);
+
+            public string PrimaryName { get; set; } = Resources.TextResources.DefaultPrimaryName();
+
+            public string SecondaryName { get; set; } = Resources.TextResources.DefaultSecondaryName();
+
+            /// <summary>
+            /// The dictionary starts empty, not null. The public setter can still replace it,
+            /// including with null.
+            /// </summary>
+            public System.Collections.Generic.Dictionary<string, string> Values { get; set; }
+            = new System.Collections.Generic.Dictionary<string, string>();
+
+            public bool ShowLevels { get; set; } = true;
+
+            public bool ShowLabels { get; set; } = true;
+
+            public bool ShowAlerts { get; set; } = true;
+
+            public bool ShowSummary { get; set; } = true;
+
+            public bool ShowHistory { get; set; } = true;
+
+            public int Version { get; set; } = 1;
+        }
+
+        /// <summary>
+        /// All fields are readonly and set only in the constructor, so a snapshot cannot change
+        /// after it is built.
+        /// </summary>
+        internal sealed class LevelSnapshot
+        {
+            public readonly long StartTick;
+
+            public readonly long EndTick;
+
+            public readonly long PeakTick;
+
+            public readonly double ratio;
+
+            public readonly string Label;
+
+            public readonly string Note;
+
+            public LevelSnapshot
+            (
+                long startTick,
+                long endTick,
+                long peakTick,
+                double ratio,
+                string label,
+                string note
+            )
+            {
+                StartTick = startTick;
+                EndTick = endTick;
+                PeakTick = peakTick;
+                this.ratio = ratio;
+                Label = label;
+                Note = note;
+            }
+
+            public bool IsValid3
+            {
+                get
+                {
+                    // A snapshot is valid only when the ratio is above zero and both ends are set.
+                    // A NaN or zero ratio fails, and so does either end still at long.MinValue.
+                    // PeakTick is not checked, so it may still be long.MinValue on a valid
+                    // snapshot.
+                    return ratio > 0d && StartTick != long.MinValue && !(EndTick == long.MinValue);
+                }
+            }
+        }
+
+        internal sealed class ProfileBlock
+        {
+            public readonly long[] volumes;
+
+            public readonly double[] Values;
+
+            public readonly double[] Weights;
+
+            public readonly double Total;
+
+            public readonly double Maximum;
+
+            public readonly double High;
+
+            public readonly double Low;
+
+            public readonly long StartTick;
+
+            public readonly long EndTick;
+
+            public readonly long PocTick;
+
+            public readonly int RowCount;
+
+            public readonly int PocIndex;
+
+            public readonly string Key;
+
+            public ProfileBlock
+            (
+                long[] volumes,
+                double[] values,
+                double[] weights,
+                double total,
+                double maximum,
+                double high,
+                double low,
+                long startTick,
+                long endTick,
+                long pocTick,
+                int rowCount,
+                int pocIndex,
+                string key
+            )
+            {
+                // The constructor keeps the caller's arrays themselves, not copies. The fields are
+                // readonly, but later writes into those arrays still show through this block.
+                this.volumes = volumes;
+                Values = values;
+                Weights = weights;
+                Total = total;
+                Maximum = maximum;
+                High = high;
+                Low = low;
+                StartTick = startTick;
+                EndTick = endTick;
+                PocTick = pocTick;
+                RowCount = rowCount;
+                PocIndex = pocIndex;
+                Key = key;
+            }
+
+            public bool HasVolumes
+            {
+                get
+                {
+                    // This is false for a null array, an empty array, or a total of zero or less.
+                    // A NaN total also gives false, because NaN > 0 is false.
+                    return volumes != null && volumes.Length != 0 && Total > 0d;
+                }
+            }
+        }
+
+        private sealed class AlertState
+        {
+            public System.DateTime FirstTime;
+
+            public System.DateTime LastTime;
+
+            public double Price;
+
+            public int Count;
+
+            public bool IsSent;
+
+            public string Message;
+        }
+
+        internal sealed class DomVaResult
+        {
+            /// <summary>
+            /// Both arrays start empty, never null, so callers can read Length or loop over them
+            /// without a null check.
+            /// </summary>
+            public long[] Ticks = new long[0];
+
+            public string[] Labels = new string[0];
+        }
+    }
+}

@@ -1,0 +1,411 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+using TradingPlatform.BusinessLayer;
+namespace Indicator18
+{
+    public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
+    {
+        private DateTime _domSeedUtc;             // baseline seed time (UTC); MinValue until the next live snapshot
+        private DateTime _domSvpSinceUtc;
+        private int _domMarkLastN;                // line count of the last mark read (count-drop diag)
+        private readonly long[] _dtTicks = new long[DOM_TAPE_N]; private readonly long[] _tapeTradeKeys = new long[DOM_TAPE_N];
+        private readonly int[] _dtSide = new int[DOM_TAPE_N]; private readonly long[] _dtVolMilli = new long[DOM_TAPE_N]; private readonly int[] _dtCnt = new int[DOM_TAPE_N];
+        [InputParameter("DOM diagnostic log (support only)", 1329)] public bool DomDiagLog; // arms the file-backed diagnostic log; normal use leaves it off.
+        private readonly object _domLock = new object();
+        internal bool DomFlowSync(BufferSet m) // under the lock: copies _domFlow into m, incrementally where the ring still covers the gap
+        {
+            lock (_domLock) { DomFlow h = _domFlow;
+                // NO SNAPSHOT: clear exactly once
+                if (h == null || h.ciz == long.MinValue || h.cir[(h.ciu - 1 + h.a) % h.a] == long.MinValue) {
+                    // m is cleared and its revision bumped only once; further calls return false
+                    // until data appears.
+                    if (m.cjp != long.MinValue || m.A != 0) { m.A = 0; m.cjp = long.MinValue; m.cjj = -1L; m.cjs = 0L; m.cjt = -1L; m.cju++; return true; }
+                    return false; }
+                long zE = h.ciz - 1L;
+                // A full copy is needed when the generation stamp or the dimensions changed, m was
+                // never synced, zE moved backwards, or the gap reaches the ring length. For
+                // example, a=600, cjp=1000 and zE=1700 gives a gap of 700, so a full copy.
+                bool fl = m.cjj != h.civ || m.A != h.a || m.a != h.B || m.cjp == long.MinValue || zE < m.cjp || zE - m.cjp >= h.a;
+                if (fl) { if (m.A != h.a || m.a != h.B) { m.A = h.a; m.a = h.B; m.cjk = new float[h.cip.Length]; m.cjl = new float[h.ciq.Length]; m.cjm = new long[h.a]; m.cjn = new long[h.a]; m.B = new long[h.a]; m.b = new long[h.a]; }
+                    Array.Copy(h.cip, m.cjk, h.cip.Length); Array.Copy(h.ciq, m.cjl, h.ciq.Length); Array.Copy(h.cir, m.cjm, h.a); Array.Copy(h.cis, m.cjn, h.a); Array.Copy(h.cit, m.B, h.a); Array.Copy(h.b, m.b, h.a);
+                    m.cjj = h.civ; m.cjs = 0L; m.cjt = -1L; }
+                else { long sh = zE - m.cjp;
+                    // This copies the sh slots just before ciu. The double modulo keeps the index
+                    // non-negative: with a=600, ciu=5 and sh=3, slots 2, 3 and 4 are copied.
+                    for (long k = 0; k < sh; k++) { int idx = (int)(((h.ciu - sh + k) % h.a + h.a) % h.a);
+                        Array.Copy(h.cip, idx * h.B, m.cjk, idx * h.B, h.B); Array.Copy(h.ciq, idx * h.B, m.cjl, idx * h.B, h.B);
+                        m.cjm[idx] = h.cir[idx]; m.cjn[idx] = h.cis[idx]; m.B[idx] = h.cit[idx]; m.b[idx] = h.b[idx]; }
+                    if (sh > 0L) fl = true; }
+                if (h.cje != m.cjt)
+                {
+                    // Rows older than cjd-32768 are already overwritten in the tape ring. The copy
+                    // restarts one row before the last synced count, and a full copy above reset
+                    // cjs to 0, so the whole window is copied. For example, cjd=40000 and cjs=0
+                    // starts at 7232.
+                    int cap = 32768; long fr = Math.Max(Math.Max(0L, m.cjs - 1L), h.cjd - cap);
+                    for (long j = fr; j < h.cjd; j++) { int si = (int)(j % cap);
+                        m.C[si] = h.cja[si]; m.c[si] = h.c[si]; m.cjq[si] = h.cjb[si]; m.cjr[si] = h.cjc[si]; }
+                    m.cjs = h.cjd; m.cjt = h.cje; fl = true;
+                }
+                m.cjo = h.ciu; m.cjp = zE; if (fl) m.cju++; return fl; }
+        }
+        private void DomFlowReset() { lock (_domLock) { _domFlow = null; } } // owner dead: the next Calculate reallocates from zero
+        private static string DomFlowPath(string sym) // flow file: sanitized symbol under Documents
+        { char[] _l = Path.GetInvalidFileNameChars(); char[] _k = sym.ToCharArray();
+            for (int _j = 0; _j < _k.Length; _j++) if (Array.IndexOf(_l, _k[_j]) >= 0 || _k[_j] == ' ') _k[_j] = '_';
+            // Invalid file-name characters and spaces become '_': "ES 03-25" gives
+            // OVSVP_ES_03-25.gz.
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Trading Platform", "2347-21", "bcs", "OVSVP_" + new string(_k) + ".gz"); }
+        private void DomFlowRestoreBegin(DomFlow h) // arms the restore window and hands the file read to the pool
+        {
+            DomFlowReadJob job = new DomFlowReadJob(); job.Owner = this;
+            // cji=0 opens the restore window, and D is its start time.
+            h.cji = 0; h.D = DateTime.UtcNow.Ticks; _domFlowPending = null;
+            job.SymbolName = h.cjf; job.Step = h.cjg; job.Stamp = h.civ; job.Depth = h.a; job.Limit = h.B;
+            // Without a symbol or step there is nothing to read, so restore is skipped and saving
+            // starts at once.
+            if (string.IsNullOrEmpty(job.SymbolName) || job.Step <= 0d) { h.cji = 1; return; }
+            try { ThreadPool.QueueUserWorkItem(new WaitCallback(job.Run)); }
+            catch { h.cji = 1; } // pool refused work - never block on restore
+        }
+        private void DomFlowStoreTickLocked(long now) // under the lock: settle restore, then throttled snapshot-and-flush
+        {
+            DomFlowWriteJob job = new DomFlowWriteJob(); job.Owner = this;
+            DomFlow h = _domFlow; if (h == null) return;
+            if (h.cji == 0)
+            {
+                // Continuity window: the pending read must match this book generation before the wait expires.
+                DomFlowSnapshot f = _domFlowPending;
+                // A read tagged with another generation is ignored until the wait expires, then
+                // restore is abandoned. Setting the save time to now delays the first save by one
+                // full interval.
+                if (f == null || f.cjv != h.civ) { if (now - h.D > DomFlowRestoreWaitTicks) { h.cji = 1; _domFlowSaveTicks = now; DomFlowLog("restore window expired, saving fresh: " + h.cjf); } }
+                else
+                {
+                    // The merge bounds need both ciz and cjh; _domFlowPending stays set and is
+                    // retried on a later tick.
+                    if (h.ciz == long.MinValue || h.cjh == long.MinValue) return;   // no snapshot yet: the pending merge retries on the next tick
+                    // Restore is marked done before the merge, so a throwing merge still ends the
+                    // restore.
+                    _domFlowPending = null; h.cji = 1; _domFlowSaveTicks = now;
+                    try { DomFlowMergeLocked(h, f, now); }
+                    catch (Exception ex) { DomFlowLog("restore merge error: " + ex.GetType().Name + " " + ex.Message); }
+                }
+            }
+            else
+            {
+                if (now - _domFlowSaveTicks < DomFlowSaveEveryTicks) return;
+                if (Interlocked.CompareExchange(ref _domFlowSaving, 1, 0) != 0) return;   // a save is in flight: skip, never stack
+                _domFlowSaveTicks = now; job.Result = null;
+                // The shared buffer is refilled only after the in-flight flag is won.
+                try { job.Result = DomFlowSnapLocked(h, now, _domFlowSnapBuf ?? (_domFlowSnapBuf = new DomFlowSnapshot())); }
+                catch { }
+                // No job will run, so the flag is released here.
+                if (job.Result == null) { Volatile.Write(ref _domFlowSaving, 0); return; }
+                // Every 20th save is logged, starting with the first.
+                job.LogResult = (_domFlowSaveN++ % 20) == 0;
+                try { ThreadPool.QueueUserWorkItem(new WaitCallback(job.Run)); }
+                catch { Volatile.Write(ref _domFlowSaving, 0); }
+            }
+        }
+        // Unsaved state gets one final save attempt before Dispose.
+        internal void DomFlowSaveOnDispose()
+        {
+            DomFlowSnapshot s = null; string path = null; long now = DateTime.UtcNow.Ticks;
+            lock (_domLock) { DomFlow h = _domFlow; if (h == null) return; path = h.cjf;
+                // Saving now would overwrite the file with a book that has not absorbed it yet.
+                if (h.cji != 1) { DomFlowLog("dispose save skipped (restore still pending): " + path); return; }   // pending file kept intact for the next owner
+                // This uses a fresh snapshot rather than the shared buffer, which a pooled write
+                // may still hold. The file write below runs outside _domLock.
+                try { s = DomFlowSnapLocked(h, now, new DomFlowSnapshot()); } catch { } }
+            if (s == null) { return; }
+            try { DomFlowLog("dispose save: " + DomFlowWrite(s)); }
+            catch (Exception ex) { DomFlowLog("dispose save error: " + ex.GetType().Name + " " + ex.Message); }
+        }
+        private static DomFlowSnapshot DomFlowSnapLocked(DomFlow h, long now, DomFlowSnapshot s)
+        {
+            if (h.ciz == long.MinValue || string.IsNullOrEmpty(h.cjf)) return null;
+            int T = h.a, Rr = h.B;
+            long zE = h.ciz - 1L, z0 = zE - T + 1L;
+            // A slot counts only if cir holds that exact zone; slots left from an older lap of the
+            // ring are skipped. Zone ciz would sit at slot ciu, so zone k sits k-ciz slots from
+            // it: T=600, ciu=10, ciz=5000, k=4999 gives slot 9.
+            int claimed = 0; for (long k = z0; k <= zE; k++) { int idx = (int)(((h.ciu - h.ciz + k) % T + T) % T); if (h.cir[idx] == k) claimed++; }
+            if (claimed == 0) return null;
+            int cap = 32768; long rowZ0 = Math.Max(0L, h.cjd - cap); int inwin = 0;
+            // Tape rows are counted first so the snapshot can be sized; a row's key is compared
+            // with zone numbers.
+            for (long j = rowZ0; j < h.cjd; j++) { long ts = h.cja[(int)(j % cap)]; if (ts >= z0 && ts <= zE) inwin++; }
+            s.A(claimed, Rr); s.A(inwin);
+            int n = 0; for (long z = z0; z <= zE; z++)
+            { int idx = (int)(((h.ciu - h.ciz + z) % T + T) % T); if (h.cir[idx] != z) continue;
+                s.ckc[n] = z; s.ckd[n] = h.cis[idx]; s.cke[n] = h.cit[idx]; s.ckf[n] = h.b[idx];
+                Array.Copy(h.cip, idx * Rr, s.ckg, n * Rr, Rr); Array.Copy(h.ciq, idx * Rr, s.ckh, n * Rr, Rr); n++; }
+            int m = 0; for (long j = rowZ0; j < h.cjd; j++)
+            { int idx = (int)(j % cap); long ts = h.cja[idx]; if (ts < z0 || ts > zE) continue;
+                s.cki[m] = ts; s.c[m] = h.c[idx]; s.ckj[m] = h.cjb[idx]; s.ckk[m] = h.cjc[idx]; m++; }
+            // B=100 is checked on read; cka is the save time and ckb the last zone.
+            s.b = n; s.C = m; s.cjw = h.cjf; s.cjx = h.cjg; s.cjy = T; s.cjz = Rr; s.B = 100; s.cka = now; s.ckb = zE;
+            return s;
+        }
+        private void DomFlowMergeLocked(DomFlow h, DomFlowSnapshot f, long now)
+        {
+            if (f.b <= 0 && f.C <= 0) { DomFlowLog("restore skipped (" + (f.a ?? "empty") + "): " + h.cjf); return; }
+            // Only zones in [z0, cjh) whose slot is still empty are filled, so live data is never
+            // overwritten. mn collects the newest restored zone and mx the oldest; the sentinels
+            // start swapped on purpose.
+            int T = h.a, Rr = h.B; long zE = h.ciz - 1L, z0 = zE - T + 1L, R2z = h.cjh; int g = 0; long mn = long.MinValue, mx = long.MaxValue;
+            for (int q = 0; q < f.b; q++)
+            { long z = f.ckc[q]; if (z < z0 || z >= R2z) continue;
+                int idx = (int)(((h.ciu - h.ciz + z) % T + T) % T); if (h.cir[idx] != long.MinValue) continue;
+                Array.Copy(f.ckg, q * Rr, h.cip, idx * Rr, Rr); Array.Copy(f.ckh, q * Rr, h.ciq, idx * Rr, Rr);
+                h.cir[idx] = z; h.cis[idx] = f.ckd[q]; h.cit[idx] = f.cke[q]; h.b[idx] = f.ckf[q]; g++;
+                if (z > mn) mn = z; if (z < mx) mx = z; }
+            int capN = 32768; int h5 = 0; int pos = 0; int wnd = 0;
+            for (int i = 0; i < f.C; i++) { long ts = f.cki[i]; if (ts >= z0 && ts < R2z) wnd++; }
+            if (wnd > 0)
+            {
+                long cs = Math.Max(0L, h.cjd - capN); int oldCount = (int)(h.cjd - cs);
+                long[] oTs = new long[oldCount]; long[] oPx = new long[oldCount]; float[] oBq = new float[oldCount]; float[] oGq = new float[oldCount];
+                for (int io = 0; io < oldCount; io++) { int bi = (int)((cs + io) % capN); oTs[io] = h.cja[bi]; oPx[io] = h.c[bi]; oBq[io] = h.cjb[bi]; oGq[io] = h.cjc[bi]; }
+                // Restored rows go first, the live rows follow; the oldest restored rows are dropped when space runs out.
+                pos = Math.Min(wnd, capN - Math.Min(oldCount, capN)); h5 = wnd - pos;
+                int wi = 0, written = 0, pk = 0;
+                for (int i = 0; i < f.C && written < capN; i++)
+                { long ts = f.cki[i]; if (ts < z0 || ts >= R2z) continue;
+                  if (pk++ < h5) continue; h.cja[written] = ts; h.c[written] = f.c[i]; h.cjb[written] = f.ckj[i]; h.cjc[written] = f.ckk[i]; written++; wi = written; }
+            // This keeps the newest live rows when not everything fits. When pos is 0 because the
+            // live rows fill the ring, every live row is written back.
+            int oldStart = Math.Max(0, oldCount - (capN - wi));
+            for (int io = oldStart; io < oldCount && written < capN; io++)
+                { h.cja[written] = oTs[io]; h.c[written] = oPx[io]; h.cjb[written] = oBq[io]; h.cjc[written] = oGq[io]; written++; }
+                // The tape is now compacted from index 0; bumping cje makes readers copy it again.
+                h.cjd = written; h.cje++;
+            }
+            if (g == 0 && pos == 0) { DomFlowLog("restore: nothing kept from save (" + h.cjf + "), saved " + DomFlowAgo(f.cka, now)); return; }
+            // A new generation makes DomFlowSync take the full-copy path, and any read still
+            // tagged with the old stamp no longer matches.
+            h.civ = Interlocked.Increment(ref _domFlowGen);
+            var iv = System.Globalization.CultureInfo.InvariantCulture;
+            // This is the gap from the newest restored zone to cjh, scaled by
+            // GenotypeSwingSizeCvLow into the logged seconds.
+            string ws = mn != long.MinValue ? ((R2z - mn - 1L) * GenotypeSwingSizeCvLow).ToString("F0", iv) + " s" : "-";
+            string wm = mn != long.MinValue ? ((mn - mx + 1L) * GenotypeSwingSizeCvLow / 60d).ToString("F0", iv) + " min" : "-";
+            DomFlowLog("restored " + h.cjf + ": " + g + " / " + f.b + " snapshots (" + wm + ") + " + pos + " / " + f.C + " ticks (window " + ws + "), saved " + DomFlowAgo(f.cka, now));
+        }
+        private static string DomFlowAgo(long savedUtc, long now) => savedUtc > 0L ? ((now - savedUtc) / (double)TimeSpan.TicksPerSecond).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " s ago" : "never";
+        private static string DomFlowWrite(DomFlowSnapshot s)
+        {
+            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+            string path = DomFlowPath(s.cjw), tmp = path + ".tmp"; long outLen;
+            lock (_domFlowIoLock) // One-writer publish; the temporary file keeps readers from seeing a partial payload.
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
+                {
+                    // The magic number is written raw ahead of the gzip stream, so a foreign file
+                    // is rejected without decompressing. The footer magic inside the stream
+                    // catches a truncated payload.
+                    byte[] mg = BitConverter.GetBytes(DomFlowFileMagic); fs.Write(mg, 0, mg.Length);
+                    using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+                    using (BinaryWriter w = new BinaryWriter(gz))
+                    {
+                        // The field order must match DomFlowRead exactly: version 1, symbol, tick,
+                        // T, Rr, 100, saved time, last zone, then the counts.
+                        w.Write(1); w.Write(s.cjw); w.Write(s.cjx); w.Write(s.cjy); w.Write(s.cjz); w.Write(s.B); w.Write(s.cka); w.Write(s.ckb);
+                        w.Write(s.b);
+                        for (int i = 0; i < s.b; i++) { w.Write(s.ckc[i]); w.Write(s.ckd[i]); w.Write(s.cke[i]); w.Write(s.ckf[i]); }
+                        // Floats are written in machine byte order; the reader block-copies them
+                        // back the same way.
+                        w.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<float>(s.ckg, 0, s.b * s.cjz)));   // reinterpret, not encode - no intermediate buffer
+                        w.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<float>(s.ckh, 0, s.b * s.cjz)));
+                        w.Write(s.C); for (int i = 0; i < s.C; i++) { w.Write(s.cki[i]); w.Write(s.c[i]); w.Write(s.ckj[i]); w.Write(s.ckk[i]); }
+                        w.Write(DomFlowFileMagic);
+                    }
+                    // fs.Length is read after the gzip stream is disposed, so it includes the
+                    // final compressed bytes.
+                    outLen = fs.Length;
+                }
+                // File.Replace needs an existing target, so the first write moves the temporary
+                // file instead.
+                if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
+            }
+            var iv = System.Globalization.CultureInfo.InvariantCulture;
+            return s.cjw + ": " + s.b + " snapshots (" + (s.b * GenotypeSwingSizeCvLow / 60d).ToString("F0", iv) + " min) + " + s.C + " " + (outLen / 1024d).ToString("F0", iv) + " KB in " + sw.ElapsedMilliseconds + " ms";
+        }
+        private static DomFlowSnapshot DomFlowRead(string path, string sym, double tick, int T, int R2)
+        {
+            DomFlowSnapshot r = new DomFlowSnapshot();
+            if (!File.Exists(path)) { r.a = "no file"; return r; }   // first run: empty result, not a read failure
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
+            {
+                // Every rejection returns a reason in r.a with zero rows, which the merge logs as
+                // "restore skipped". A short stream throws instead.
+                byte[] mg = new byte[4]; if (fs.Read(mg, 0, 4) != 4 || BitConverter.ToInt32(mg, 0) != DomFlowFileMagic) { r.a = "bad magic"; return r; }
+                using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress, leaveOpen: true))
+                using (BinaryReader rd = new BinaryReader(gz))
+                {
+                    int ver = rd.ReadInt32(); if (ver != 1) { r.a = "flow version " + ver; return r; }
+                    string sym2 = rd.ReadString(); double tick2 = rd.ReadDouble(); int T2 = rd.ReadInt32(); int R22 = rd.ReadInt32(); int b2 = rd.ReadInt32();
+                    if (!string.Equals(sym2, sym, StringComparison.Ordinal)) { r.a = "different window " + sym2; return r; }
+                    // 100 is the format constant written by DomFlowSnapLocked. Tick sizes are
+                    // compared with a tolerance rather than exact equality.
+                    if (Math.Abs(tick2 - tick) > 1e-12 || T2 != T || R22 != R2 || b2 != 100) { r.a = "not comparable (tick/window/levels differ)"; return r; }
+                    long ts = rd.ReadInt64(), tt = rd.ReadInt64(); int n = rd.ReadInt32();
+                    // Counts are bounded before allocating: zones by T, tape rows by the 32768-row
+                    // ring.
+                    if (n < 0 || n > T) { r.a = "bad row count " + n; return r; }
+                    r.A(n, R22);
+                    for (int j = 0; j < n; j++) { r.ckc[j] = rd.ReadInt64(); r.ckd[j] = rd.ReadInt64(); r.cke[j] = rd.ReadInt64(); r.ckf[j] = rd.ReadInt64(); }
+                    DomFlowReadFloats(rd, r.ckg, n * R22);   // BlockCopy straight from the read bytes
+                    DomFlowReadFloats(rd, r.ckh, n * R22);
+                    int m = rd.ReadInt32();
+                    if (m < 0 || m > 32768) { r.a = "bad tick count " + m; return r; }
+                    r.A(m);
+                    for (int i = 0; i < m; i++) { r.cki[i] = rd.ReadInt64(); r.c[i] = rd.ReadInt64(); r.ckj[i] = rd.ReadSingle(); r.ckk[i] = rd.ReadSingle(); }
+                    if (rd.ReadInt32() != DomFlowFileMagic) { r.a = "torn write (footer)"; return r; }
+                    r.cjw = sym2; r.cjx = tick2; r.cjy = T2; r.cjz = R22; r.B = b2; r.cka = ts; r.ckb = tt; r.b = n; r.C = m;
+                }
+            }
+            return r;
+        }
+        private static void DomFlowReadFloats(BinaryReader br, float[] dst, int n)
+        { byte[] bs = br.ReadBytes(n * 4); if (bs.Length != n * 4) throw new EndOfStreamException(); Buffer.BlockCopy(bs, 0, dst, 0, n * 4); }
+        private static void DomFlowLog(string msg)
+        {
+            if (!s_domDiagSupport) return; // file logging stays off unless the support option is armed
+            try { string line = DateTime.Now.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + " " + msg;
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OrderVane_OVS");
+                lock (_domFlowLogLock) { Directory.CreateDirectory(dir); Model.LogFileWriter.AppendLine(Path.Combine(dir, "ovs_diag.log"), line + Environment.NewLine); } }
+            catch { }
+        }
+        // Parking: the live book is kept for a short time under the chart/symbol identity so a re-created owner can adopt it.
+        internal void DomStatePark()
+        {
+            try {
+                DomSnapshot2 p = new DomSnapshot2();
+                p.A = OvChartIdSafe() ?? ""; p.ckl = DateTime.UtcNow.Ticks;
+
+                lock (_domLock) { DomBook b = _domBook; if (b == null || b.cfb == long.MinValue || string.IsNullOrEmpty(_domSym)) return;
+                    // Ownership of the book moves to the park list; this instance drops its
+                    // references.
+                    p.ckm = b; p.a = _domSym; _domBook = null; _domSnap = null;
+                    // The tape arrays stay with this instance, so the parked copy is cloned.
+                    p.ckn = (long[])_dtTicks.Clone(); p.cko = (long[])_tapeTradeKeys.Clone(); p.B = (long[])_dtVolMilli.Clone(); p.ckp = (int[])_dtSide.Clone(); p.ckq = (int[])_dtCnt.Clone(); p.ckr = _dtHead; p.cks = _dtCount;
+                    p.ckt = _domSvpSinceUtc; p.cku = _domLastOpenTicks; }
+                long ttl = TimeSpan.TicksPerMinute; // 1 min
+                lock (s_domParkLock) {
+                    for (int i = s_domPark.Count - 1; i >= 0; i--) { DomSnapshot2 o = s_domPark[i];
+                        // Expired entries go, and an entry under the same chart and symbol is
+                        // replaced by this newer one.
+                        if (p.ckl - o.ckl > ttl || (string.Equals(o.A, p.A, StringComparison.Ordinal) && string.Equals(o.a, p.a, StringComparison.Ordinal))) s_domPark.RemoveAt(i); }
+                    // At most four entries are kept; entries are appended, so index 0 is the
+                    // oldest.
+                    if (s_domPark.Count >= 4) s_domPark.RemoveAt(0);
+                    s_domPark.Add(p); }
+            }
+            catch { }
+        }
+        private static DomSnapshot2 DomStateTakeParked(string chart, string sym, int half, int w, double tick)
+        {
+            long now = DateTime.UtcNow.Ticks; long ttl = TimeSpan.TicksPerMinute;
+            lock (s_domParkLock)
+                for (int i = s_domPark.Count - 1; i >= 0; i--) { DomSnapshot2 o = s_domPark[i];
+                    if (now - o.ckl > ttl) { s_domPark.RemoveAt(i); continue; }
+                    if (!string.Equals(o.A, chart ?? "", StringComparison.Ordinal) || !string.Equals(o.a, sym, StringComparison.Ordinal)) continue;
+                    // A matching entry is removed even when its geometry differs; that book is
+                    // then discarded.
+                    s_domPark.RemoveAt(i);
+                    DomBook b = o.ckm;
+                    if (b == null || b.B != half || b.b != w || Math.Abs(b.cfc - tick) > 1e-12) return null;
+                    return o;
+                }
+            return null;
+        }
+        private static void DomStateResyncLocked(DomBook b, long now)
+        {
+            Array.Clear(b.cfd, 0, b.a); Array.Clear(b.cfe, 0, b.a); Array.Clear(b.cff, 0, b.a); Array.Clear(b.cfh, 0, b.a);
+            b.chw = long.MinValue; b.chx = long.MaxValue; b.cgt.Clear(); Array.Clear(b.cgu, 0, b.a); Array.Clear(b.cgv, 0, b.a);
+            Array.Clear(b.cgw, 0, b.cgw.Length); Array.Clear(b.cgx, 0, b.cgx.Length); b.cgy = 0; b.cgz = 0;
+            Array.Clear(b.chi, 0, b.chi.Length); Array.Clear(b.chj, 0, b.chj.Length); Array.Clear(b.chl, 0, b.chl.Length); Array.Clear(b.chm, 0, b.chm.Length);
+            b.chn = 0; b.cho = 0; b.t = now + 2L * TimeSpan.TicksPerSecond; b.HasNewData = true;
+        }
+        private bool DomStateAdoptLocked(string chart, string name, int half, int w, double tick)   // false when no matching parked state exists
+        {
+            DomSnapshot2 p = null; try { p = DomStateTakeParked(chart, name, half, w, tick); } catch { } // corrupt store = book resets; never fail the Calculate
+            if (p == null || p.ckm == null) return false;
+            long now = DateTime.UtcNow.Ticks;
+            DomBook used = p.ckm;
+            DomStateResyncLocked(used, now);
+            _domBook = used; _domSym = name; _domSnap = null;
+            _domSeedNeeded = true; _domSeedUtc = DateTime.MinValue;   // next live snapshot becomes the baseline
+            // The tape is restored only when the lengths match. Masking the head assumes
+            // DOM_TAPE_N is a power of two, and the count is clamped to [0, DOM_TAPE_N].
+            if (p.ckn != null && p.ckn.Length == DOM_TAPE_N) { Array.Copy(p.ckn, _dtTicks, DOM_TAPE_N); Array.Copy(p.cko, _tapeTradeKeys, DOM_TAPE_N); Array.Copy(p.B, _dtVolMilli, DOM_TAPE_N); Array.Copy(p.ckp, _dtSide, DOM_TAPE_N); Array.Copy(p.ckq, _dtCnt, DOM_TAPE_N); _dtHead = p.ckr & (DOM_TAPE_N - 1); _dtCount = Math.Max(0, Math.Min(DOM_TAPE_N, p.cks)); _dtSnapCount = 0; _dtSnapTicks = 0L; }
+            _domSvpSinceUtc = p.ckt; _domLastOpenTicks = p.cku;
+            return true;
+        }
+        internal string DomMarkDiag() { MarkSnapshot k = _domMarkPub; return (_domUiCtx != null ? "ctx=UI" : "ctx=NONE(pre-UI)") + " path=" + _domMarkPath + " lines=" + (k?.A?.Length ?? 0); }
+        internal string DomMarkTakeFail() => Interlocked.Exchange(ref _domMarkFail, null);
+        internal static void DomMarkCaptureUiCtx()
+        {
+            // _domUiCtx is static, so only the first capture across instances sticks.
+            if (_domUiCtx != null) return; // first Calculate runs on the UI thread
+            try { var c = SynchronizationContext.Current; if (c != null) { _domUiCtx = c; DomMarkLog("uictx captured: " + c.GetType().Name); } } catch { }
+        }
+        internal static string DomMarkLastPath() => _domMarkPath; // last line-read path taken
+        internal void DomMarksTick()   // every Calculate: re-reads the user's horizontal and trend lines as price marks
+        {
+            s_domDiagSupport = DomDiagLog; // the input arms the diagnostic sink
+            long nowT = System.Diagnostics.Stopwatch.GetTimestamp();
+            // A forced read skips the throttle. With a 10 MHz Stopwatch, the next read is
+            // 3,000,000 ticks later.
+            if (!_domMarkForce && nowT < Interlocked.Read(ref _domMarkNextTicks)) return; _domMarkForce = false;
+            Interlocked.Exchange(ref _domMarkNextTicks, nowT + System.Diagnostics.Stopwatch.Frequency * 3 / 10); // ~300 ms
+            try {
+                var ch = CurrentChart; var sym = Symbol; double tick = 0; try { tick = sym?.TickSize ?? 0d; } catch { }
+                // Publishing null keeps marks from a previous chart or symbol from lingering.
+                if (ch == null || sym == null || tick <= 0) { _domMarkPub = null; return; }
+                System.Collections.Generic.List<TradingPlatform.BusinessLayer.Chart.IDrawing> dw = null; try { dw = ch.Drawings?.GetAll(sym); } catch { }
+                if (dw == null) { _domMarkPub = null; return; }
+                DomMarkHook(ch.Drawings);
+                var vals = new System.Collections.Generic.List<long>(8);
+                var cols = new System.Collections.Generic.List<System.Drawing.Color>(8);
+                foreach (TradingPlatform.BusinessLayer.Chart.IDrawing d in dw)
+                {
+                    if (d == null) continue;
+                    try
+                    {
+                        var dt = d.Type;
+                        if (!(dt == TradingPlatform.BusinessLayer.Chart.DrawingType.Hline || dt == TradingPlatform.BusinessLayer.Chart.DrawingType.TL)) continue;
+                        // Only the first point is used, so a sloped trend line marks that point's
+                        // price.
+                        double px = d.GetPoint(0).Item2; // price of the first point
+                        if (double.IsNaN(px) || double.IsInfinity(px) || px <= 0) continue;
+                        // The price becomes a tick index: tick 0.25 and px 4500.10 give 18000.4,
+                        // rounded to 18000.
+                        vals.Add((long)Math.Round(px / tick));
+                        cols.Add(DomMarkLineColor(d));
+                    }
+                    catch { }
+                }
+                string dsym = null; try { dsym = sym.Name; } catch { }
+                int remNow = Volatile.Read(ref _domMarkRemEvts);
+                // A drop is logged only on the same symbol when the Remove counter matches its
+                // value from two reads back.
+                if (dsym == _domMarkLastSym && vals.Count < _domMarkLastN && remNow == _domMarkEvPrev2) DomMarkLog("COUNT-DROP " + dsym + ": " + _domMarkLastN + " -> " + vals.Count + " line(s) with NO Remove event since the last read (MN4-evidence monitor #2; collection-reset !=0 skepsis gated on this)"); // count dropped without a Remove event
+                _domMarkEvPrev2 = _domMarkEvPrev1; _domMarkEvPrev1 = remNow;
+                _domMarkLastSym = dsym; _domMarkLastN = vals.Count;
+                var k = new MarkSnapshot { A = vals.ToArray(), ckv = cols.ToArray() };
+                // The revision changes only when the content differs, so readers can poll
+                // _domMarkRev.
+                if (!DomMarkSame(_domMarkPub, k)) Interlocked.Increment(ref _domMarkRev);
+                _domMarkPub = k;
+            }
+            catch { }
+        }
+    }
+}
