@@ -97,4 +97,11 @@ namespace Contracts
             }
         }
     }
+
+    /// <summary>Trade side: A long, a short.</summary>
+    public enum N
+    {
+        A,
+        a
+    }
 }

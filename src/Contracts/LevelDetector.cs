@@ -25,10 +25,10 @@ public static class LevelDetector
     /// </summary>
     public static List<ProfileMark> DetectLevels(IReadOnlyList<DateTime> times, IReadOnlyList<double> highs, IReadOnlyList<double> lows, IReadOnlyList<double> volumes, double barSeconds, double tickSize, List<ProfileBar> bars, DateTime now, out string status, double spreadTicks = DefaultSpread)
     {
-        status = Resources.TextResources.DetectionStarted;
+        status = Resources.TextResources.DetectionStarted();
         if (barSeconds <= 0 || barSeconds > MaxSpanSeconds)
         {
-            status = Resources.TextResources.InvalidBarSeconds;
+            status = Resources.TextResources.InvalidBarSeconds();
             return new List<ProfileMark>();
         }
 
@@ -38,7 +38,7 @@ public static class LevelDetector
         var marks = new List<ProfileMark>();
         if (bars == null || bars.Count == 0)
         {
-            status = Resources.TextResources.NoProfileBars;
+            status = Resources.TextResources.NoProfileBars();
             return marks;
         }
 
@@ -65,9 +65,9 @@ public static class LevelDetector
 
             var levels = new (string Label, long Tick)[]
             {
-                (Resources.TextResources.PointOfControlLabel, sorted[b].PointOfControl),
-                (Resources.TextResources.ValueAreaHighLabel, sorted[b].ValueAreaHigh),
-                (Resources.TextResources.ValueAreaLowLabel, sorted[b].ValueAreaLow),
+                (Resources.TextResources.PointOfControlLabel(), sorted[b].PointOfControl),
+                (Resources.TextResources.ValueAreaHighLabel(), sorted[b].ValueAreaHigh),
+                (Resources.TextResources.ValueAreaLowLabel(), sorted[b].ValueAreaLow),
             };
 
             foreach (var (label, tick) in levels)
@@ -151,6 +151,7 @@ public static class LevelDetector
                                         Price = level,
                                         Direction = approach,
                                         IsStrong = score >= StrongBounceScore,
+                                        Score = score,
                                         Label = label,
                                     });
                                 }
@@ -164,7 +165,7 @@ public static class LevelDetector
             }
         }
 
-        status = marks.Count.ToString() + Resources.TextResources.LevelsFoundSuffix;
+        status = marks.Count.ToString() + Resources.TextResources.LevelsFoundSuffix();
         return marks;
     }
 }

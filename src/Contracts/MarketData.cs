@@ -85,3 +85,10 @@ public readonly struct PriceTouch
         Label = label;
     }
 }
+
+public enum LevelKind
+{
+    PointOfControl,
+    ValueAreaHigh,
+    ValueAreaLow
+}

@@ -35,12 +35,12 @@ public static class ProfileBuilder2
         var profile = new VolumeProfile();
         if (!(tickSize > 0))
         {
-            profile.Error = Resources.TextResources.InvalidTickSize;
+            profile.Error = Resources.TextResources.InvalidTickSize();
             return profile;
         }
         if (candles == null || candles.Count == 0)
         {
-            profile.Error = Resources.TextResources.NoCandles;
+            profile.Error = Resources.TextResources.NoCandles();
             return profile;
         }
         if (ticksPerBin < 1) ticksPerBin = 1;
@@ -63,7 +63,7 @@ public static class ProfileBuilder2
         }
         if (usable == 0)
         {
-            profile.Error = Resources.TextResources.NoValidCandles;
+            profile.Error = Resources.TextResources.NoValidCandles();
             return profile;
         }
 
@@ -71,7 +71,7 @@ public static class ProfileBuilder2
         // Bounds the arrays allocated below.
         if (span > MaxBins)
         {
-            profile.Error = Resources.TextResources.TooManyBinsPrefix + MaxBins.ToString();
+            profile.Error = Resources.TextResources.TooManyBinsPrefix() + MaxBins.ToString();
             return profile;
         }
 
@@ -118,7 +118,7 @@ public static class ProfileBuilder2
         for (int i = 0; i < binCount; i++)
         {
             total += counts[i];
-            bins[i] = new PriceBin(minBin + i, (minBin + i) * binSize, counts[i], letters[i] == null ? Resources.TextResources.DefaultSymbolName : letters[i].ToString());
+            bins[i] = new PriceBin(minBin + i, (minBin + i) * binSize, counts[i], letters[i] == null ? Resources.TextResources.DefaultSymbolName() : letters[i].ToString());
         }
         profile.Bins = bins;
         profile.TotalBinCount = total;

@@ -41,6 +41,6 @@ public sealed class VolumeProfile
 
     public PriceBin[] Bins = Array.Empty<PriceBin>();
     public double[] SingleTouchPrices = Array.Empty<double>();
-    public string Profile = Resources.TextResources.DefaultSymbolName;
-    public string Error = Resources.TextResources.DefaultSymbolName;
+    public string Profile = Resources.TextResources.DefaultSymbolName();
+    public string Error = Resources.TextResources.DefaultSymbolName();
 }

@@ -13,6 +13,25 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
+        internal const int SpringMaxRecoverySec = 180, TAPE_ROLL_CAP = 120, TG_TRAIL_N = 18, RP_VK_SHIFT = 16;
+        internal const double ModeInactiveThreshold = 0.6;
+        [InputParameter("Current bar highlight", 2631)] public bool ShowCurrentBarHighlight = true;
+        [InputParameter("Current bar highlight alpha", 2632, 10, 200, 1, 0)] public int CurrentBarHighlightAlpha = 60;
+        [InputParameter("Chart side panel", 2633)] public bool ShowChartSidePanel;
+        [InputParameter("Chart side panel offset px", 2634, 0, 200, 1, 0)] public int ChartSidePanelOffsetPx = 10;
+        [InputParameter("Chart side panel box ticks", 2635, 5, 100, 1, 0)] public int ChartSidePanelVirtualBoxTicks = 20;
+        [InputParameter("Box absorption min aggressor volume", 2636, 1, 100000, 1, 0)] public int BoxAbsorptionMinAggressorVol = 50;
+        [InputParameter("Box absorption max range ticks", 2637, 1, 100, 1, 0)] public int BoxAbsorptionMaxRangeTicks = 3;
+        [InputParameter("Box absorption window sec", 2638, 1, 3600, 1, 0)] public int BoxAbsorptionWindowSec = 60;
+        [InputParameter("Box iceberg min refill count", 2639, 1, 100, 1, 0)] public int BoxIcebergMinRefillCount = 3;
+        [InputParameter("Box iceberg min trade size", 2640, 1, 100000, 1, 0)] public int BoxIcebergMinTradeSize = 30;
+        [InputParameter("Box iceberg max span sec", 2641, 1, 3600, 1, 0)] public int BoxIcebergMaxSpanSec = 60;
+        [InputParameter("Box force measure interval ms", 2642, 100, 60000, 100, 0)] public int BoxForceMeasureIntervalMs = 1000;
+        [InputParameter("Server mode", 2643)] public bool ServerModeEnabled;
+        [InputParameter("Show arrows", 2644)] public bool ShowArrows = true;
+        [InputParameter("Show failure X", 2645)] public bool ShowFailureX = true;
+        [InputParameter("Show only executed trades", 2646)] public bool ShowOnlyExecutedTrades;
+
         // ============================================================
         //  DrawCurrentBarHighlight — paint a fill over each bar body: green for up
         //  bars, red for down bars, a neutral blue otherwise. Alpha is configurable;
@@ -302,7 +321,7 @@ namespace Indicator18
                             r3Hdr = TextResources.BuildBoxModeIdleLabel();
                             modeColor = Color.FromArgb(220, SpringMaxRecoverySec, SpringMaxRecoverySec, SpringMaxRecoverySec);
                         }
-                        else if (box.IsRecent || box.DataAgeSeconds < this.ModeInactiveThreshold)
+                        else if (box.IsRecent || box.DataAgeSeconds < ModeInactiveThreshold)
                         {
                             r3Hdr = TextResources.BuildBoxModeActivePrefix();
                             modeColor = Color.FromArgb(255, 100, 230, 240);

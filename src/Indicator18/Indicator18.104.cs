@@ -803,10 +803,7 @@ namespace Indicator18
             public double MinDistance;
             public bool Inverted;
 
-			public string Name()
-			{
-				return "[TL] TICK";
-            }
+			public string Name => "[TL] TICK";
 
 			public FluxResult GetProfile(FluxContext context, FluxDirection direction)
 			{
@@ -850,10 +847,7 @@ namespace Indicator18
         {
             public double Threshold;
 
-            public string Name()
-            {
-                return TextResources.Rf();
-            }
+            public string Name => TextResources.Rf();
 
             public FluxResult GetProfile(FluxContext context, FluxDirection direction)
             {
@@ -874,10 +868,7 @@ namespace Indicator18
 		{
             public bool Inverted;
 
-			public string Name()
-			{
-				return "[TL] DELTA";
-            }
+			public string Name => "[TL] DELTA";
 
             public FluxResult GetProfile(FluxContext context, FluxDirection direction)
             {
@@ -902,10 +893,7 @@ namespace Indicator18
 		{
             public double MinLevel;
 
-			public string Name()
-			{
-				return "[TL] OI";
-            }
+			public string Name => "[TL] OI";
 
             public FluxResult GetProfile(FluxContext context, FluxDirection direction)
             {
@@ -930,10 +918,7 @@ namespace Indicator18
         {
             public bool Inverted;
 
-			public string Name()
-			{
-				return "[TL] RERUN";
-            }
+			public string Name => "[TL] RERUN";
 
             public FluxResult GetProfile(FluxContext context, FluxDirection direction)
             {
@@ -955,10 +940,7 @@ namespace Indicator18
         {
             public bool Inverted;
 
-			public string Name()
-			{
-				return "[TL] ICEBERG";
-            }
+			public string Name => "[TL] ICEBERG";
 
             public FluxResult GetProfile(FluxContext context, FluxDirection direction)
             {
@@ -1013,10 +995,7 @@ namespace Indicator18
             public double MinLevelStrength;
             public bool Inverted;
 
-			public string Name()
-			{
-				return "[TL] BOOK";
-            }
+			public string Name => "[TL] BOOK";
         }
 	}
 }

@@ -16,11 +16,6 @@ namespace Indicator18
         private sealed partial class BtwForm : Form
         {
             #region Win32 / DWM (title bar activation + border colour)
-            [DllImport("dwmapi.dll", PreserveSig = true)] private static extern int DwmSetWindowAttribute (IntPtr hwnd, int attribute, ref int value, int size);
-            [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
-            [DllImport("user32.dll")] private static extern IntPtr SendMessage (IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam);
-            [DllImport("user32.dll")] private static extern bool RedrawWindow (IntPtr hwnd, IntPtr updateRect, IntPtr updateRegion, uint flags);
-            [DllImport("user32.dll")] private static extern bool IsZoomed (IntPtr hwnd);
 
             /// <summary>
             /// Client rectangle passed with WM_NCCALCSIZE.
@@ -384,8 +379,9 @@ namespace Indicator18
                 try
                 {
                     // The fields are read by position in the order SaveSettings writes them, split
-                    // on commas.
-                    string[] parts = File.Exists (GetSettingsPath ()) ? File.ReadAllText (GetSettingsPath ()).Trim ().Split (',') : new string[0];
+                    // on the separator it writes.
+                    string[] parts = File.Exists (GetSettingsPath ()) ? File.ReadAllText (GetSettingsPath ()).Trim ().Split (new[] { Resources.TextResources.aT () }, StringSplitOptions.None) : new string[0];
+
                     // With fewer than six fields the defaults stay. A parse error stops reading,
                     // keeping fields already applied and the default bounds.
                     if (parts.Length >= 6)

@@ -8,6 +8,7 @@ using Model;
 using Trading;
 using TradingPlatform.BusinessLayer;
 using TradingPlatform.BusinessLayer.Chart;
+using PriceBin = Model.PriceBin;
 
 namespace Indicator18;
 

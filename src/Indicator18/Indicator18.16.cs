@@ -19,9 +19,6 @@ namespace Indicator18
         private long _klObservedIntervalTicks;
         #region ===== Confluence zones (gap clustering + scoring) =====
 
-        [InputParameter("LVN strength ranking", 1003, -2147483648, 2147483647, 0.01, 2)]
-        public bool LvnRankingEnabled = false;
-
         [InputParameter("VWAP+SD bands enabled (session-anchored)", 883, -2147483648, 2147483647, 0.01, 2)]
         public bool VwapBandsEnabled = false;
 

@@ -26,8 +26,51 @@ using Trading;
 // ReSharper disable ForCanBeConvertedToForeach
 namespace Indicator18
 {
-    public sealed class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
+    public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        internal const int DOM_TAPE_N = 256;
+        private string _startupError;
+        private DateTime _lastAnchorMonitorUtc, _lastRecolorPaintUtc, primaryLastKnownClosedBarTime;
+        private double _lastHmmPNormal, _lastHmmPStress, _lastHmmPCrisis;
+        private Rectangle _tmRect, _dlRect, _dtRect;
+        private bool _fpAxisFast, _domReplayLoaded, autoTradeEnabled;
+        private int _fpClusterPaintExcCount, _ovQuickBtnDrawn;
+        private string _fpClusterPaintExcLast;
+        private Dictionary<long, DomReplayRecord> _domReplayCache;
+        private RuleEvaluation _pendingRule;
+
+        [InputParameter("Footprint: cover native candles", 2600)] public bool FootprintCoverChartCandles = true;
+        [InputParameter("Footprint: cover mode", 2601, 0, 5, 1, 0)] public int FootprintCoverMode = 1;
+        [InputParameter("Footprint: cover color", 2602)] public Color FootprintCoverColor = Color.FromArgb(255, 19, 23, 34);
+        [InputParameter("Footprint: cover samples background", 2603)] public bool FootprintCoverSampleBackground = true;
+        [InputParameter("Footprint: extend stacked imbalance zones", 2604)] public bool FootprintStackedZoneExtendEnabled;
+        [InputParameter("Footprint: unfinished auction lines", 2605)] public bool FootprintUnfinishedAuctionEnabled;
+        [InputParameter("Footprint: show unfinished auction", 2606)] public bool FootprintUnfinishedAuctionShow;
+        [InputParameter("Footprint: extend naked POC", 2607)] public bool FootprintPocExtendEnabled;
+        [InputParameter("Bar POC line", 2608)] public bool BarPocEnabled;
+        [InputParameter("Drawing anchor fix", 2609)] public bool DrawingAnchorFixEnabled = true;
+        [InputParameter("Calibration advisor", 2610)] public bool CalibrationAdvisorEnabled;
+        [InputParameter("Surge z-score", 2611)] public bool SurgeZScoreEnabled = true;
+        [InputParameter("Surge speed axis", 2612)] public bool SurgeSpeedAxisEnabled = true;
+        [InputParameter("Delta participation", 2613)] public bool DeltaParticipationEnabled = true;
+        [InputParameter("Delta participation sub-signals", 2614)] public bool DeltaParticipationSubSignalsEnabled = true;
+        [InputParameter("Flux patterns", 2615)] public bool FluxEngineEnabled;
+        [InputParameter("Paint benchmark", 2616)] public bool LightFlowBenchmarkEnabled;
+        [InputParameter("Price nodes", 2617)] public bool PriceNodeEnabled;
+        [InputParameter("PyS2 signals CSV path", 2618)] public string PyS2SignalsCsvPath = "";
+        [InputParameter("PyS2 summary compact", 2619)] public bool PyS2SummaryCompactMode;
+        [InputParameter("PyS2 summary position", 2620, 0, 3, 1, 0)] public int PyS2SummaryPosition;
+        [InputParameter("PyS2 summary transparency %", 2621, 0, 100, 1, 0)] public int PyS2SummaryTransparencyPct = 20;
+        [InputParameter("PyS2 signal markers", 2622)] public bool ShowPyS2SignalMarkers = true;
+        [InputParameter("Show composite profile", 2623)] public bool ShowCompositeProfileArea = true;
+        [InputParameter("Show directional signals", 2624)] public bool ShowDirectionalSignals = true;
+        [InputParameter("Show trade history", 2625)] public bool ShowTradeHistory = true;
+        [InputParameter("Show backtest trade exits", 2626)] public bool ShowBacktestTradeExits;
+        [InputParameter("Show judgment lines", 2627)] public bool ShowJudgmentLines;
+        [InputParameter("Show LVN structure labels", 2628)] public bool ShowLvnStructureLabels;
+        [InputParameter("Show signal decision tags", 2629)] public bool ShowSignalDecisionTags;
+        [InputParameter("Show swing value area", 2630)] public bool ShowSwingVaOverlay;
+
         public override void OnPaintChart(PaintChartEventArgs args)
         {
             // While a startup error is set, only the banner is painted and every other overlay is
@@ -454,7 +497,7 @@ namespace Indicator18
                 try { DrawChartSidePanel(paintGraphics, paintWindow); } catch { }
                 try { DrawFvgIfEnabled(paintGraphics, paintWindow); } catch { }
                 try { SyncLicenseStatusDisplay(); } catch { }
-                StrategyContext renderSnapshot;
+                global::Model.StrategyContext renderSnapshot;
                 try
                 {
                     // If the engine snapshot cannot be built, the rest of the frame is skipped.

@@ -97,6 +97,25 @@ namespace Indicator18
             return result;
         }
 
+        [InputParameter("Symbol preset (apply once, 0=none)", 2200, 0, 6, 1, 0)] public int SymbolPreset = 0;
+        [InputParameter("Footprint style preset (apply once, 0=none)", 2201, 0, 3, 1, 0)] public int FootprintStylePreset = 0;
+        [InputParameter("Footprint color scheme", 2202, 0, 9, 1, 0)] public int FootprintColorScheme = 0;
+        [InputParameter("Footprint cell volume bars", 2203)] public bool FootprintCellVolumeBars = false;
+        [InputParameter("Footprint column mode", 2204, 0, 2, 1, 0)] public int FootprintColumnMode = 0;
+        [InputParameter("Footprint cell intensity mode", 2205, 0, 1, 1, 0)] public int FootprintCellIntensityMode = 0;
+        [InputParameter("Wide candle overlay", 2206)] public bool WideCandleOverlayEnabled = true;
+        [InputParameter("Wide candle overlay style", 2207, 0, 7, 1, 0)] public int WideCandleOverlayStyle = 1;
+        [InputParameter("Footprint POC highlight", 2208)] public bool ShowPocHighlight = true;
+        [InputParameter("Footprint value area", 2209)] public bool FootprintShowValueArea = true;
+        [InputParameter("Footprint dynamic row height", 2216)] public bool FootprintRowHeightDynamic = true;
+        [InputParameter("Footprint price step (ticks)", 2217, 1, 50, 1, 0)] public int FootprintPriceStepTicks = 1;
+        [InputParameter("Footprint grid background", 2218)] public bool FootprintGridBackgroundEnabled = false;
+        [InputParameter("Footprint delta shadow", 2219)] public bool FootprintDeltaShadowEnabled = true;
+        [InputParameter("Footprint imbalance style", 2220, 0, 1, 1, 0)] public int FootprintImbalanceStyle = 0;
+        [InputParameter("Absorption min volume", 2221, 1, 50000, 1, 0)] public int AbsorptionMinVolume = 100;
+        private bool _drawSettingsDumped, _ovRedrawPending;
+        internal const int ET_0600 = 360, SwingLegLookback = 40, OvQuickBtnSize = 26;
+
         private void HandleSymbolPresetRequest()
         {
             int req = SymbolPreset;
@@ -701,7 +720,7 @@ namespace Indicator18
         {
             // A null owner or snapshot returns null instead of throwing.
             return owner != null && snapshot != null
-                ? owner.BuildTradeFeatureSnapshot(snapshot, symbol, tickSize, newsBlocked, null)
+                ? owner.BuildTradeFeatureSnapshot(snapshot, symbol, tickSize, newsBlocked, (BacktestDiagnostics)null)
                 : null;
         }
 
@@ -754,6 +773,9 @@ namespace Indicator18
                 ? owner.SerializeRuleEvaluationsToCsv(results)
                 : string.Empty;
         }
+
+        private static long _confluenceConflictCount;
+        private static ConfluenceResult _lastConfluenceResult;
 
         public static long ConfluenceConflictCount
         {

@@ -35,9 +35,6 @@ namespace Indicator18
         public bool DomChartCrosshairLink = false;
         // All writes (event thread) and all reads (render) take this one small lock.
         private readonly object _domLock = new object();
-        // Chart grid bounds (read on render). INT_MIN means no bound.
-        private int _bsgTopGridBottomY = int.MinValue;
-        internal int _bsgBottomGridTopY = int.MinValue;
         internal void DomIngestL2(Symbol symbol, Level2Quote q)
         {
             if (q == null) return;

@@ -9,6 +9,7 @@ namespace Indicator18
     using Trading;
     using TradingPlatform.BusinessLayer;
     using TextResources = global::Resources.TextResources;
+    using StrategyContext = Trading.StrategyContext;
 
     /// <summary>
     /// Order Vane - 체결과 호가 불균형 신호 지표

@@ -15,12 +15,6 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
         /// <summary>
-        /// Its OrdersById dictionary is the snapshot store, keyed by absolute bar index, used by
-        /// both trimming and history building.
-        /// </summary>
-        private readonly global::Trading.StrategyContext signalEngine;
-
-        /// <summary>
         /// Builds the three channels A, a and B, plus their sum b, from acceptance, rejection and
         /// absorption scores.
         /// </summary>

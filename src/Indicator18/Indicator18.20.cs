@@ -9,12 +9,8 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
         private DateTime _domSeedUtc;             // baseline seed time (UTC); MinValue until the next live snapshot
-        private DateTime _domSvpSinceUtc;
         private int _domMarkLastN;                // line count of the last mark read (count-drop diag)
-        private readonly long[] _dtTicks = new long[DOM_TAPE_N]; private readonly long[] _tapeTradeKeys = new long[DOM_TAPE_N];
-        private readonly int[] _dtSide = new int[DOM_TAPE_N]; private readonly long[] _dtVolMilli = new long[DOM_TAPE_N]; private readonly int[] _dtCnt = new int[DOM_TAPE_N];
         [InputParameter("DOM diagnostic log (support only)", 1329)] public bool DomDiagLog; // arms the file-backed diagnostic log; normal use leaves it off.
-        private readonly object _domLock = new object();
         internal bool DomFlowSync(BufferSet m) // under the lock: copies _domFlow into m, incrementally where the ring still covers the gap
         {
             lock (_domLock) { DomFlow h = _domFlow;

@@ -21,10 +21,6 @@ namespace Indicator18
         [InputParameter("DOM my orders queue estimate", 1233)]
         public bool DomMyOrdersQueueEst = false;
 
-        [InputParameter("DOM profile 2 (min, 0=off)", 1282, 0, 1440, 5, 0)]
-        public int DomProfile2Minutes = 0;
-
-        private readonly object _domLock = new object();
         /// <summary>
         /// Keyed by order id. It holds the placement baseline for each tracked order.
         /// </summary>

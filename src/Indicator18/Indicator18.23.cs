@@ -11,9 +11,6 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
-        [InputParameter("DOM tape group window (ms)", 1236, 0, 500, 10, 0)]
-        public int DomTapeGroupMs;
-
         [InputParameter("DOM ±s column: since attach", 1304)]
         public bool DomDelCumulative;
 
@@ -22,9 +19,6 @@ namespace Indicator18
 
         [InputParameter("Session levels: value area (%)", 1193, 1, 100, 1, 0)]
         public int SessionLevelsVaPct;
-
-        private readonly object _domLock = new object();
-        private readonly object _domSvaLock = new object();
 
         // takes over the parked history pass when it matches the requested window
         private static DomSvaState DomSvaTakeParked(string sym, double tick, long openTk, long needFromTk, Indicator18 taker)

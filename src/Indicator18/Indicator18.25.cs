@@ -245,6 +245,27 @@ namespace Indicator18
         // ── Aggression bucket state ──
         //
         // _aggressionBucketEvents is written and read under _aggressionBucketLock.
+        [InputParameter("Aggression buckets enabled", 2222)] public bool AggressionBucketEnabled = true;
+        [InputParameter("Aggression bucket min volume", 2223, 1, 5000, 1, 0)] public int AggressionBucketMinVolume = 50;
+        [InputParameter("Aggression bucket side", 2224, variants: new object[] { "Both", 0, "Buy only", 1, "Sell only", 2 })] public int AggressionBucketSideFilter = 0;
+        [InputParameter("Aggression bucket idle timeout (ms, 0=off)", 2225, 0, 5000, 50, 0)] public int AggressionBucketIdleTimeoutMs = 1000;
+        [InputParameter("Aggression bucket cooldown (ms, 0=off)", 2226, 0, 60000, 100, 0)] public int AggressionBucketCooldownMs = 0;
+        [InputParameter("Aggression bucket ends on quote change", 2227)] public bool AggressionBucketFinalizeOnPriceChange = true;
+        [InputParameter("Bar POC lookback bars", 2228, 20, 2000, 10, 0)] public int BarPocLookbackBars = 500;
+        [InputParameter("Delta flip events", 2229)] public bool DeltaFlipEnabled = true;
+        [InputParameter("Delta flip min delta per bar", 2230, 1, 100000, 10, 0)] public int DeltaFlipMinMagnitude = 100;
+        [InputParameter("Delta participation swing (ticks)", 2231, 5, 500, 1, 0)] public int DeltaParticipationDeviationTicks = 20;
+        [InputParameter("Delta participation hidden divergence", 2232)] public bool DeltaParticipationHiddenEnabled = true;
+        [InputParameter("Delta participation imbalance min delta", 2233, 1, 100000, 10, 0)] public double DeltaParticipationImbalanceMinDelta = 300;
+        [InputParameter("Delta participation min strength (0=off)", 2234, 0, 100, 1, 0)] public int DeltaParticipationMinStrength = 0;
+        private bool _abHasBucket, _abBucketIsBuy, _abHasLastAccepted;
+        private DateTime _abBucketStartTime, _abBucketLastTime, _abLastAcceptedEventTime;
+        private double _abBucketVolume, _abBucketLastPrice, _abBucketHighPrice, _abBucketLowPrice, _abBucketBid, _abBucketAsk, _aggressorLastTradePrice;
+        private int _abBucketPrintCount, _aggressorLastSide;
+        private readonly List<App.Planning.Checkpoint> _barPocHistory = new();
+        private readonly object _barPocLock = new();
+        private bool _dpInitialized, _dpIsAdvance, _dpHasPrevHigh, _dpHasPrevLow;
+        private double _dpSwingDeltaAccum, _dpSwingHigh, _dpSwingLow, _dpSwingStartPrice, _dpPrevPivotHigh, _dpPrevPivotLow, _dpPrevAdvanceDelta, _dpPrevPullbackDelta;
 
         // Completed-bucket event count (thread-safe snapshot). Accepted countable prints
         // remain on _ab* until the bucket finalizes, then they materialize here.

@@ -436,7 +436,8 @@ namespace Indicator18
             {
                 string path = FpGapTryPath(symbol, intervalTicks);
                 if (!File.Exists(path)) return;
-                string[] parts = File.ReadAllText(path).Split(',');
+                string[] parts = File.ReadAllText(path).Split(new[] { Resources.TextResources.aT() }, StringSplitOptions.None);
+
                 if (parts.Length < 2) return;
                 var inv = CultureInfo.InvariantCulture;
                 // The file holds "gapKey,tries". It is accepted only with a nonzero key and at

@@ -33,12 +33,6 @@ namespace Indicator18
         })]
         public int AggressorMode = 2;
 
-        [InputParameter("Live tick + book capture (BoxForceMeter ticks)", 581)]
-        public bool LiveTickCaptureEnabled = false;
-
-        [InputParameter("Ticks-only mode (skip book/quotes/depth)", 840)]
-        public bool LiveTickCaptureTicksOnly = false;
-
         // ═══════════════════════════════════════════════════════════
         // Microstructure Signal — VPIN / BOCPD / entropy
         // Values flow into EnsureVpinRuntime / EnsureBocpdRuntime /
@@ -84,7 +78,6 @@ namespace Indicator18
         private long _lastTrimBookTicks;
 
         private readonly object _microLogLock = new object();
-        private readonly object _msBufLock = new object();
 
         private void MicroLogClose()
         {

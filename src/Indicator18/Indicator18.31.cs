@@ -7,9 +7,6 @@ namespace Indicator18
 
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
 	{
-        [InputParameter("Single-print big trade min volume", 750, 1, 1000, 1)]
-        public double MicroBigTradeThreshold = 500;
-
             /// <summary>
             /// Compares the volume at the level nearest currentPrice with the single levels five
             /// steps below and above it, fewer near the array ends. With 400 and 600 around a
@@ -970,7 +967,6 @@ namespace Indicator18
         }
 
         readonly List<int> _hurstSignBuffer = new List<int>();
-        readonly object _msBufLock = new object();
 
         void HurstIngestSign(int aggressor)
         {
@@ -1113,6 +1109,10 @@ namespace Indicator18
             return System.Math.Max(0.1, System.Math.Min(1.5, gamma));
         }
 
+        /// <summary>
+        /// Guarded by _msBufLock like the other shared buffers. Readers copy it before doing any
+        /// math.
+        /// </summary>
         readonly List<double> _propagatorReturns = new List<double>();
         readonly List<int> _propagatorSigns = new List<int>();
         double _propagatorSigma = 0.01;

@@ -9,15 +9,6 @@ namespace Indicator18
     {
         // ==================== Multi-lag imbalance state ====================
         private readonly List<int> _midPriceSigns;
-
-        // Shared thread-safe buffers for multi-lag state
-        private readonly object _msBufLock;
-
-        /// <summary>
-        /// Guarded by _msBufLock like the other shared buffers. Readers copy it before doing any
-        /// math.
-        /// </summary>
-        private readonly List<double> _propagatorReturns;
         private readonly List<MultiImbalanceTrade> _multiImbalanceTrades; // 60s ring of (t, vol, aggressor)
 
         #region — Spring-Adjusted Propagator Confidence —

@@ -129,9 +129,7 @@ namespace Indicator18
                             while ((line = sr.ReadLine()) != null)
                             {
                                 if (string.IsNullOrEmpty(line)) continue;
-                                // Rows are split on a comma, so FieldSeparator() has to produce a
-                                // comma for written rows to parse back.
-                                string[] p = line.Split(',');
+                                string[] p = line.Split(new[] { Strings.FieldSeparator() }, StringSplitOptions.None);
                                 // Fields up to p[11] are read below, so this minimum must never
                                 // drop under 12.
                                 if (p.Length < DomSvaDiskCap) continue;
@@ -230,7 +228,8 @@ namespace Indicator18
                                 + Strings.FieldSeparator() + evt.Multiplier.ToString(inv)
                                 + Strings.FieldSeparator() + evt.Mode.ToString(inv)
                                 + Strings.FieldSeparator() + evt.Scale.ToString(inv)
-                                + Strings.VadRowSuffix());
+                                + Strings.FieldSeparator() + Strings.TrueFlag());
+
                         }
                     }
                     if (File.Exists(file)) File.Delete(file);
@@ -323,7 +322,7 @@ namespace Indicator18
                     while ((line = sr.ReadLine()) != null)
                     {
                         if (string.IsNullOrEmpty(line)) continue;
-                        string[] p = line.Split(',');
+                        string[] p = line.Split(new[] { Strings.FieldSeparator() }, StringSplitOptions.None);
                         if (p.Length < DomSvaDiskCap) continue;
                         if (!long.TryParse(p[0], System.Globalization.NumberStyles.Integer, inv, out long evtUtcTicks))
                             continue;

@@ -52,7 +52,6 @@ namespace Indicator18
         }
 
         [InputParameter("Tick backfill hours", 1151, 24, 336, 12, 0)] public int TickBackfillHours = 48;
-        [InputParameter("Footprint tick engine (level source)", 1008)] public bool FootprintTickEngineEnabled = false;
 
         [InputParameter("Time interval (sec)", 742, 0.05, 60, 0.1, 2)]
         public double PowerTradeTimeIntervalSec = 0.8;

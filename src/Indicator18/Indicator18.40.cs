@@ -10,6 +10,17 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        // Pieces of the MTF, 15m-layer and operational-hold summary texts.
+        private const string FMT_F2 = "F2", FMT_F3 = "F3", LIT_SPACE = " ", LIT_COLON = " : ", LIT_SLASH = "/", LIT_EQUAL = " = ", LIT_EQ = "=",
+            LIT_CONF_SUFFIX = ")", LIT_ABSORPTION_SUFFIX = "", LIT_CONSENSUS_SUFFIX = "", LIT_SLASH_CONF = " /conf(", LIT_SLASH_DEVELOPING = " /developing",
+            LIT_SLASH_RESCUE_OPEN = " /rescue open", LIT_SLASH_RESCUE_CLOSED = "", UI_UNKNOWN = "unknown", UI_UNKNOWN_FRAME = "?",
+            LIT_CONFIRMED_15M_TAG = "15m confirmed", LIT_CONFIRMED_SUMMARY_PREFIX = "15m confirmed ", LIT_SEP_DIR_STRENGTH = " / ", LIT_EMPTY_15M_LAYER_SUMMARY = "15m -",
+            LIT_EFFECTIVE_15M_LABEL = "15m effective", LIT_EFFECTIVE = "effective", LIT_EFF_SUFFIX = "+effective", LIT_RESCUE_DIAG_PREFIX = "rescue ", LIT_RESCUE_COMMA = ", ",
+            LIT_EQ_COUNT = " promoted=", LIT_CONF_WEIGHT = " conf=", LIT_CONF_COUNT = " promoted=", UI_15M_CONFIRMED = "15m promoted", UI_15M_DEVELOPING = "15m developing", UI_15M_LAYER = "15m",
+            LIT_PROMOTED_15M_CONTEXT = "15m promoted context", LIT_PROMOTED_SUMMARY_HELD = "promotion held", LIT_PROMOTED_SUMMARY_HELD_NO_CANDIDATE = "promotion held (no candidate)",
+            LIT_PROMOTED_SUMMARY_ACTIVE_PREFIX = "promoted ", LIT_PROMOTED_CONF_WEIGHT = " conf=", LIT_PROMOTED_CONF_COUNT = " promoted=",
+            OP_HOLD = "HOLD", OP_HOLD_COLON = "HOLD: ", OP_PREFIX = OP_HOLD_COLON, OP_BOTH = "MTF + composite storm", OP_MTF = "MTF storm", OP_COMPOSITE = "composite storm";
+
         #region [1-6] Analysis & Filter
         private bool TryTailRewindMtfFrame(IndicatorInstance frame, List<Timing> bars, PlanState config, bool allowTimeRightMismatch, string resyncType)
         {
@@ -735,12 +746,12 @@ namespace Indicator18
 
         private Profile BuildCurrentOperationalHealthState(PlanState config, DateTime referenceTime, MtfDecision mtf)
         {
-            return operationalHealthEngine.Build(config, referenceTime, mtf);
+            return operationalHealthEngine.BuildProfile(config, referenceTime, mtf);
         }
 
         private void ApplyOperationalHealthSnapshotMetadata(IndicatorState snapshot, PlanState config)
         {
-            operationalHealthEngine.Finalize(snapshot, config);
+            operationalHealthEngine.ApplyToState(snapshot, config);
         }
 
         private static string BuildOperationalPreviewHoldText(Profile health)

@@ -10,8 +10,6 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
-        private readonly StrategyState compositeEngine;
-
         private Model.PositionState BuildCompositeProfile(List<SessionSnapshot> sessions, PlanState rt, string horizonTag, int requestedDays)
         {
             // Null or empty input yields no profile.

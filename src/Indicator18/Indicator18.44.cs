@@ -16,8 +16,6 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
-        private readonly StrategyState compositeEngine;
-
         private CompositeLvn BuildCompositeLvnContext(
             Session context,
             PlanState runtime)
@@ -142,7 +140,7 @@ namespace Indicator18
         }
 
         private LvnSelectionCandidate BuildCompositeLvnSelectionCandidate(
-            PositionState profile,
+            Model.PositionState profile,
             double closePrice,
             PlanState runtime,
             string sourceTag)
@@ -360,7 +358,7 @@ namespace Indicator18
         /// Atomic nodes are copied as they are. Micro corridors become Nested pockets, with
         /// BaseScore set to their Score.
         /// </summary>
-        private List<LvnPocket> BuildCompositePocketCandidates(PositionState profile)
+        private List<LvnPocket> BuildCompositePocketCandidates(Model.PositionState profile)
         {
             List<LvnPocket> candidates = new List<LvnPocket>();
             if (profile == null)

@@ -15,6 +15,23 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        [InputParameter("Absorption buy color", 2647)] public Color AbsorptionBuyColor = Color.FromArgb(255, 80, 210, 130);
+        [InputParameter("Absorption sell color", 2648)] public Color AbsorptionSellColor = Color.FromArgb(255, 235, 95, 95);
+        [InputParameter("Absorption side filter", 2649, variants: new object[] { "Both", 0, "Buy", 1, "Sell", 2 })] public int AbsorptionSideFilter;
+        [InputParameter("Absorption min prints", 2650, 1, 100, 1, 0)] public int AbsorptionMinPrints = 3;
+        [InputParameter("Absorption stack zones", 2651)] public bool AbsorptionStackZoneEnabled;
+        [InputParameter("Absorption stack min count", 2652, 2, 6, 1, 0)] public int AbsorptionStackMinCount = 3;
+        private Color _absBuyColorCached, _absSellColorCached;
+        private Pen _absBuyPen, _absBuyPenConfirm, _absSellPen, _absSellPenConfirm;
+        private SolidBrush _absBuyFill, _absBuyFillConfirm, _absSellFill, _absSellFillConfirm;
+        private long _absFromTicks, _absToTicks, _ptLkInterval, _ptLkNewestTk;
+        private int _absPtsLen, _absSettingsKey;
+        private AbsorptionMark[] _absMarksCache;
+        private DateTime _absStackBuiltUtc;
+        private readonly List<AbsorptionStackZone> _absStackZones = new List<AbsorptionStackZone>();
+        private long[] levelTickTimes;
+        private double[] levelLowPrices, levelHighPrices, levelCloses, levelVolumes;
+
         #region Session derived series
 
         private static void BuildLegacyBandMetricsFromPriceBinProfile(

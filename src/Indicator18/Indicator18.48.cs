@@ -20,8 +20,6 @@ namespace Indicator18
         [InputParameter("Bar stats: tape meter 2nd series", 1171, 0, 8, 1, 0)]
         public int BarStatsTapeLineData;
         [InputParameter("Bar stats: show POC price row", 1119)] public bool BarStatsShowPocPrice = true;
-        [InputParameter("Footprint tick engine (level source)", 1008)]
-        public bool FootprintTickEngineEnabled = true;
         [InputParameter("Bar stats: clearance below grid (%)", 1168, 0, 20, 1, 0)] public int BarStatsTopClearancePct = 4;
 
         private double _bsgDeltaCoverPct = 100;
@@ -32,7 +30,20 @@ namespace Indicator18
         private int _bsgMtOriginal = -1;
         private int _bsgMbOriginal = -1;
 
-        private readonly Dictionary<long, BarSeries> _fpBarCache;
+        private readonly Dictionary<long, BarSeries> _fpBarCache = new Dictionary<long, BarSeries>();
+        private bool _fpNonUniformAgg;
+        private DateTime[] _bsgTimes;
+        private double[] _bsgRsec, _bsgVolume, _bsgDelta, _bsgMaxDelta, _bsgMinDelta, _bsgVolPerSec, _bsgDurationSec, _bsgDeltaPct, _bsgCumDelta,
+            _bsgTrades, _bsgBuyTrd, _bsgSellTrd, _bsgSellVol, _bsgPocPrice, _bsgDeltaChg, _bsgTapeSpeed, _bsgTapeCtl, _bsgTapeLine, _bsgBufTps, _bsgBufAlt, barBuyVolumes;
+        private bool[] _bsgHasDelta, _bsgBufTrdEst, barCrossDayOk, barVadFlags;
+        private long[] footprintBarKeys;
+        private long footprintInterval;
+        private Dictionary<long, double[]> _bsgFpTotals;
+        private double _bsgTapeP95, _bsgTapeMax, _bsgTapeAvg, _bsgTapeFloor, _bsgTapeLineP95, _bsgTapeLineMax, volumeP95;
+        private int _bsgNoDeltaBars;
+        private bool _bsgMbApplied, _bsgMbOrphanDone, _bsgMtApplied, _bsgMtOrphanDone;
+        private PropertyInfo _bsgMbProp, _bsgMtProp;
+        private IChartWindow _bsgMbWin, _bsgMtWin;
 
         // Rebuilds the per-bar Bar Stats arrays (index 0 = oldest bar). A full rebuild runs when the bar
         // count changes or the cache is at least 1 s old; otherwise only the live last bar is refreshed,

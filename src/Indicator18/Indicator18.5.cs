@@ -19,8 +19,10 @@ namespace Indicator18
         public bool EnableTelegramAlerts;
         [InputParameter("Execution Mode (0=Signal, 1=IG, 2=Quantower, 3=Both)", 448, minimum: 0.0, maximum: 3.0, increment: 1.0, decimalPlaces: 0)]
         public int ExecutionMode;
-        private readonly global::Trading.StrategyContext signalEngine;
-        private readonly global::Trading.OrderState previewEngine;
+        /// <summary>
+        /// Supplies the live preview snapshot along with its open time and comment.
+        /// </summary>
+        private readonly global::Trading.OrderState previewEngine = new global::Trading.OrderState();
         private DateTime lastLiveIntentBarTime;
         private DateTime lastLiveIntentEvalTime;
         private DateTime _lastStalkCheckUtc;

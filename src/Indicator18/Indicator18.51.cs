@@ -1,19 +1,8 @@
 namespace Indicator18 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost {
-        private readonly System.Collections.Generic.List<NakedPocEntry> _nakedPocEntries;
-        private double previousDayHigh;
-        private double previousDayLow;
-        private double _sessionOpen;
-        [TradingPlatform.BusinessLayer.InputParameterAttribute("Profile delta-only mode (hide TPO + VOL)", 732, -2.147483648e+09, 2.147483647e+09, 0.01, 2, (object[])null)]
-        public bool ShowProfileDeltaOnly;
-        [TradingPlatform.BusinessLayer.InputParameterAttribute("Buy color", 955, -2.147483648e+09, 2.147483647e+09, 0.01, 2, (object[])null)]
-        public System.Drawing.Color BigTradeBuyColor;
-        [TradingPlatform.BusinessLayer.InputParameterAttribute("Sell color", 956, -2.147483648e+09, 2.147483647e+09, 0.01, 2, (object[])null)]
-        public System.Drawing.Color BigTradeSellColor;
         private System.DateTime _btlFocusUntil;
         private string _btwPubKey;
         private double _renderOmegaAlphaScale;
-        internal System.DateTime volumeBandsUpdatedUtc;
 
         private void BtwChartTick() {
             if (!BtwOpen && s_btwThread == null) return;

@@ -18,6 +18,10 @@ namespace Indicator18
     {
         [InputParameter("Show composite MAP header badge (MAP LIVE q/k)", 730)]
         public bool ShowCompositeMapHeader = false;
+        /// <summary>
+        /// Its Orders feed the date-range label and the start line. When it is null, neither is
+        /// drawn.
+        /// </summary>
         private readonly Trading.StrategyState compositeEngine = new Trading.StrategyState();
 
         private void DrawCompositeMapHeader(Graphics g, Rectangle priceMapRect, Model.InstrumentState operatingModel, string modeSummary)

@@ -152,21 +152,21 @@ namespace Indicator18
                 int selfSlot = OvTierSlot();
                 var ic = CultureInfo.InvariantCulture;
                 // The claim is written before the scan, so a higher tier scanning afterwards sees
-                // it. Readers cut at the first U+001F, so FieldSeparator must produce that
-                // character or every claim is skipped.
+                // it.
                 dom.SetData(TextResources.HudClaimKeyPrefix() + selfSlot + TextResources.ChartKeySeparator() + cid,
                     now.ToString(ic) + TextResources.FieldSeparator() + text);
                 var seen = new List<string>();
                 for (int s = 0; s < selfSlot; s++)
                 {
                     if (!(dom.GetData(TextResources.HudClaimKeyPrefix() + s + TextResources.ChartKeySeparator() + cid) is string raw)) continue;
-                    int cut = raw.IndexOf('\u001F');
+                    int cut = raw.IndexOf(TextResources.FieldSeparator(), StringComparison.Ordinal);
                     // Skips entries with no separator or an empty timestamp.
                     if (cut <= 0) continue;
                     if (!long.TryParse(raw.Substring(0, cut), NumberStyles.Integer, ic, out long at)) continue;
                     // Claims at least OvLayoutTtlTicks old are ignored.
                     if (now - at >= ttl) continue;
-                    string peer = raw.Substring(cut + 1);
+                    string peer = raw.Substring(cut + TextResources.FieldSeparator().Length);
+
                     if (peer == text) { row = 0; return false; }
                     // Distinct texts only, so two lower tiers showing the same text take one row
                     // between them.
@@ -324,7 +324,7 @@ namespace Indicator18
         {
             gridBottom = int.MinValue; stackBottom = int.MinValue; legendBottom = int.MinValue; rightReserve = 0;
             if (!(dom.GetData(TextResources.LayoutKeyPrefix() + s + TextResources.ChartKeySeparator() + cid) is string raw)) return false;
-            var parts = raw.Split('\u001F');
+            var parts = raw.Split(new[] { TextResources.FieldSeparator() }, StringSplitOptions.None);
             if (parts.Length < 5) return false;
             var ic = CultureInfo.InvariantCulture;
             if (!long.TryParse(parts[0], NumberStyles.Integer, ic, out long at)) return false;
@@ -415,7 +415,8 @@ namespace Indicator18
                     if (g != int.MinValue) topGridBottom = Math.Max(topGridBottom, g);
                     // The sixth field is read from the raw entry because OvLayoutRead returns only
                     // five. The smallest live bottom-grid top wins.
-                    if ((dom.GetData(TextResources.LayoutKeyPrefix() + s + TextResources.ChartKeySeparator() + cid) as string)?.Split('\u001F') is { Length: >= 6 } p
+                    if ((dom.GetData(TextResources.LayoutKeyPrefix() + s + TextResources.ChartKeySeparator() + cid) as string)?.Split(new[] { TextResources.FieldSeparator() }, StringSplitOptions.None) is
+ { Length: >= 6 } p
                         && int.TryParse(p[5], NumberStyles.Integer, ic, out int yt) && yt != int.MinValue)
                         bottomGridTop = bottomGridTop == int.MinValue ? yt : Math.Min(bottomGridTop, yt);
                 }

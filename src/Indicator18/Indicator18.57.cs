@@ -21,9 +21,6 @@ namespace Indicator18
     public int DomLevelsIbMinutes;
     [InputParameter("DOM profile 2 (min, 0=off)", 1282, 0, 1440, 5, 0)]
     public int DomProfile2Minutes;
-    [InputParameter("DOM segment highlight (0=off)", 1288, 0, 10000, 1, 0)]
-    public int DomMboHighlightSize;
-
     private DateTime _domSvpSinceUtc;
     internal volatile string _dlSessSrc;
     private DateTime sessionVolumeUtc;

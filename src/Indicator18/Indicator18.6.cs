@@ -14,14 +14,6 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
         /// <summary>
-        /// Signal history keyed by id, one of the two snapshot sources for backtests.
-        /// </summary>
-        private readonly StrategyContext signalEngine;
-        /// <summary>
-        /// Supplies the live preview snapshot along with its open time and comment.
-        /// </summary>
-        private readonly OrderState previewEngine;
-        /// <summary>
         /// Read only for the runtime state written into diagnostics.
         /// </summary>
         private readonly OrderMarker runtimeEngine;

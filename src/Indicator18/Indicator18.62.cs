@@ -12,9 +12,6 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
-        [InputParameter("Big trade min volume", 743, minimum: 1, maximum: 5000, increment: 1, decimalPlaces: 0)]
-        public int PowerTradeMinTotalVolume;
-
         #region Footprint cluster geometry / colors
 
         /// <summary>Cluster column width as percent of bar slot (under spacing).</summary>

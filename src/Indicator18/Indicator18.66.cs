@@ -16,8 +16,6 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, C
     public bool ExecStrengthEnabled = false;
     [InputParameter("Level lifecycle (naked levels end on touch)", 1018, -2147483648.0, 2147483647.0, 0.01, 2)]
     public bool LevelLifecycleEnabled = false;
-    [InputParameter("Overlay legend (level types)", 1041, -2147483648.0, 2147483647.0, 0.01, 2)]
-    public bool OverlayLegendEnabled = false;
     [InputParameter("LVN strength ranking", 1003, -2147483648.0, 2147483647.0, 0.01, 2)]
     public bool LvnRankingEnabled = false;
     [InputParameter("LVN max lines", 1004, -2147483648.0, 2147483647.0, 0.01, 2)]
@@ -243,7 +241,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, C
 		List<App.Licensing.LvnCluster> raw = App.Licensing.PeakFinder.FindPeaks(vb, pv, num, tick, LvnLeanVolPctMax, LvnLeanMinValleyDepth, LvnRankWindowTicks, mxp);
 		if (raw.Count == 0) return;
 		var sel = new List<(double Price, double Score)>(raw.Count);
-		foreach (var r in raw) sel.Add((r.A, r.a));
+		foreach (var r in raw) sel.Add((r.Price, r.Strength));
 		// Without lifecycle, no history is kept and nodes are never marked broken.
 		if (!LevelLifecycleEnabled) { foreach (var n in sel) _lvnRankNodes.Add((n.Price, n.Score, false)); return; }
 		UpdateLvnLifecycle(sel, merge, mxp);

@@ -19,27 +19,25 @@ namespace Indicator18
         private readonly Dictionary<(string Symbol, DateTime TradingDay), OpeningRangeWindow> _ivbWindows = new();
         private int _ivbLastTriggerAbsIdx = -1;
         // IVB / Opening Range Break input parameters.
-        [InputParameter("Max stop distance cap (all rules, ticks)", order: 582, minimum: 0, maximum: 120, increment: 1, decimalPlaces: 0)]
+        [InputParameter("Max stop distance cap (all rules, ticks)", sortIndex: 582, minimum: 0, maximum: 120, increment: 1, decimalPlaces: 0)]
         public int MaxStopDistanceTicks = 120;
-        [InputParameter("IVB / Opening Range Break rule enabled", order: 589)]
+        [InputParameter("IVB / Opening Range Break rule enabled", sortIndex: 589)]
         public bool IvbEnabled = false;
-        [InputParameter("IVB minimum score for trigger", order: 591, minimum: 0, maximum: 10, increment: 0.1, decimalPlaces: 1)]
+        [InputParameter("IVB minimum score for trigger", sortIndex: 591, minimum: 0, maximum: 10, increment: 0.1, decimalPlaces: 1)]
         public double IvbMinScore = 4.0;
-        [InputParameter("IVB session start UTC hour (14 = RTH 9:00 ET)", order: 592, minimum: 0, maximum: 23, increment: 1, decimalPlaces: 0)]
+        [InputParameter("IVB session start UTC hour (14 = RTH 9:00 ET)", sortIndex: 592, minimum: 0, maximum: 23, increment: 1, decimalPlaces: 0)]
         public int IvbSessionStartUtcHour = 14;
-        [InputParameter("IVB window minutes (30 = first 2 × 15min bars)", order: 593, minimum: 15, maximum: 120, increment: 15, decimalPlaces: 0)]
+        [InputParameter("IVB window minutes (30 = first 2 × 15min bars)", sortIndex: 593, minimum: 15, maximum: 120, increment: 15, decimalPlaces: 0)]
         public int IvbWindowMinutes = 30;
-        [InputParameter("IVB stop buffer ticks beyond opposite IVB boundary", order: 595, minimum: 0, maximum: 30, increment: 1, decimalPlaces: 0)]
+        [InputParameter("IVB stop buffer ticks beyond opposite IVB boundary", sortIndex: 595, minimum: 0, maximum: 30, increment: 1, decimalPlaces: 0)]
         public int IvbStopBufferTicks = 2;
-        [InputParameter("IVB cooldown bars (same-session duplicate fire prevention)", order: 596, minimum: 0, maximum: 20, increment: 1, decimalPlaces: 0)]
+        [InputParameter("IVB cooldown bars (same-session duplicate fire prevention)", sortIndex: 596, minimum: 0, maximum: 20, increment: 1, decimalPlaces: 0)]
         public int IvbCooldownBars = 5;
-        [InputParameter("IVB exclude Friday (Validation E2: -18.16t mean Friday)", order: 597)]
+        [InputParameter("IVB exclude Friday (Validation E2: -18.16t mean Friday)", sortIndex: 597)]
         public bool IvbExcludeFriday = false;
-        [InputParameter("IVB RTH duration hours (default 5 = 14~19 UTC, was 7)", order: 598, minimum: 1, maximum: 12, increment: 1, decimalPlaces: 0)]
+        [InputParameter("IVB RTH duration hours (default 5 = 14~19 UTC, was 7)", sortIndex: 598, minimum: 1, maximum: 12, increment: 1, decimalPlaces: 0)]
         public int IvbRthDurationHours = 5;
-        [InputParameter("Backtest: same-bar mode (0=Optimistic 1=Conservative 2=Drop)", order: 551, minimum: 0, maximum: 2, increment: 1, decimalPlaces: 0)]
-        public int BacktestSameBarMode;
-        [InputParameter("Micro metrics logging: enable Zone 14/19/27 measurement columns", order: 509)]
+        [InputParameter("Micro metrics logging: enable Zone 14/19/27 measurement columns", sortIndex: 509)]
         public bool MicroMetricsLoggingEnabled = false;
         private double ResolveBacktestTickSize()
         {

@@ -396,15 +396,13 @@ namespace Indicator18
         private static string RpBoxCfgPath() => Path.Combine(BigTradeCacheDir(), Strs.agW());
         private static string RpBoxCfgSerialize(string id, BoxConfig o)
         {
-            // The field order must match the indices parsed in RpReloadBoxCfgFromDisk. The reader
-            // splits on '|' and RpWriteBoxCfgLine matches the id before the first '|', so Strs.v()
-            // must produce that character. The reader compares bools against Strs.bu(), which must
-            // equal the text written for true.
+            // The field order must match the indices parsed in RpReloadBoxCfgFromDisk, which splits
+            // on Strs.v() and compares bools against Strs.bu().
             return id + Strs.v() + o.dxb + Strs.v() + o.a + Strs.v() + o.B + Strs.v() + o.b + Strs.v()
-                 + (o.dxc ? 1 : 0) + Strs.v() + o.C + Strs.v() + (o.dxd ? 1 : 0) + Strs.v() + o.D + Strs.v()
-                 + (o.dxe ? 1 : 0) + Strs.v() + o.d + Strs.v() + o.c + Strs.v() + o.E + Strs.v()
-                 + (o.dxf ? 1 : 0) + Strs.v() + o.e + Strs.v() + o.F + Strs.v() + o.f + Strs.v()
-                 + (o.dxg ? 1 : 0) + Strs.v() + o.G + Strs.v() + (o.dxh ? 1 : 0);
+                 + (o.dxc ? Strs.bu() : Strs.aF()) + Strs.v() + o.C + Strs.v() + (o.dxd ? Strs.bu() : Strs.aF()) + Strs.v() + o.D + Strs.v()
+                 + (o.dxe ? Strs.bu() : Strs.aF()) + Strs.v() + o.d + Strs.v() + o.c + Strs.v() + o.E + Strs.v()
+                 + (o.dxf ? Strs.bu() : Strs.aF()) + Strs.v() + o.e + Strs.v() + o.F + Strs.v() + o.f + Strs.v()
+                 + (o.dxg ? Strs.bu() : Strs.aF()) + Strs.v() + o.G + Strs.v() + (o.dxh ? Strs.bu() : Strs.aF());
         }
         private void RpLoadBoxCfg()
         {
@@ -489,7 +487,7 @@ namespace Indicator18
                         {
                             // Lines need at least 12 fields. Older lines with fewer trailing
                             // fields take 0 or the current globals for the missing ones.
-                            var f = line?.Trim().Split('|');
+                            var f = line?.Trim().Split(new[] { Strs.v() }, StringSplitOptions.None);
                             if (f == null || f.Length < 12 || string.IsNullOrEmpty(f[0])) continue;
                             // A duplicate id keeps its last line. A field that fails to parse
                             // drops only its own line.
@@ -528,9 +526,9 @@ namespace Indicator18
                     foreach (var l in File.ReadAllLines(path))
                     {
                         string t = l?.Trim(); if (string.IsNullOrEmpty(t)) continue;
-                        // Only an exact id before the first '|' is dropped. Lines without a bar
+                        // Only an exact id before the first Strs.v() is dropped. Lines without a bar
                         // are kept as they are.
-                        int bar = t.IndexOf('|'); if (bar > 0 && t.Substring(0, bar) == boxId) continue;
+                        int bar = t.IndexOf(Strs.v(), StringComparison.Ordinal); if (bar > 0 && t.Substring(0, bar) == boxId) continue;
                         keep.Add(t);
                     }
                 // A null config removes the box's line without writing a new one.

@@ -27,14 +27,6 @@ namespace Indicator18
         [InputParameter("Bar stats: show Tape speed row", 1138)]
         public bool BarStatsShowTapeSpeed = false;
 
-        #region Bar stats grid — per-bar metrics (Vol/Delta/MaxD/MinD/V-s/Dur) drawn in a fixed-size bottom grid
-        [InputParameter("Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)", 989)]
-        public bool BarStatsGridEnabled = false;
-
-        [InputParameter("Bar stats grid position", 996, variants: new object[] { "Bottom", 0, "Top", 1 })]
-        public int BarStatsPosition = 0;
-        #endregion
-
         [InputParameter("Range profile on rectangles", 1056)]
         public bool RangeProfileEnabled = false;
 
@@ -57,10 +49,6 @@ namespace Indicator18
 #endregion
 
 #region Range profile — drag a rectangle on the chart (like the drawing tools) to define the box
-        // Bar-stats grid edges: keep edit / drag / magnet prices off the grids.
-        private int _bsgTopGridBottomY = int.MinValue;
-        internal int _bsgBottomGridTopY = int.MinValue;
-
         /// <summary>
         /// Cursor codes map onto five cached cursor slots, and some pairs of codes share a slot.
         /// Any other code returns early and leaves the current cursor as it is.

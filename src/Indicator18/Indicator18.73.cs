@@ -226,7 +226,7 @@ namespace Indicator18
 						string line = raw?.Trim();
 						if (string.IsNullOrEmpty(line))
 							continue;
-						var p = line.Split('|');
+						var p = line.Split(new[] { Res.FieldSeparator() }, StringSplitOptions.None);
 						if (string.IsNullOrEmpty(p[0]))
 							continue;
 						if (p.Length < 5)
@@ -309,10 +309,11 @@ namespace Indicator18
 						string line = raw?.Trim();
 						if (string.IsNullOrEmpty(line))
 							continue;
-						int bar = line.IndexOf('|');
+						int bar = line.IndexOf(Res.FieldSeparator(), StringComparison.Ordinal);
 						var ex = bar > 0 ? line.Substring(0, bar) : line;
 						// Any existing row for this id is dropped, so each id has at most one row.
-						// The id is the text before the first '|', or the whole line if there is
+						// The id is the text before the first FieldSeparator, or the whole line if there is
+
 						// none.
 						if (ex == id)
 							continue;

@@ -17,12 +17,7 @@ namespace Indicator18
         [InputParameter("Range profile: tape source", 1164, -2147483648, 2147483647, 0.01, 2, new object[] { "Volume", 0, "Delta", 1, "Buy", 2, "Sell", 3 })]
         public int RangeProfileTapeSource;
 
-        [InputParameter("Range profile auto-style box (no fill, points border)", 1068, -2147483648, 2147483647, 0.01, 2)]
-        public bool RangeProfileStyleBoxes;
-
         private readonly HashSet<string> _rpStyledIds = new HashSet<string>();
-        private volatile sbyte _rpPopupAction = -1;
-        private string _rpPopupBoxId;
 
         /// <summary>
         /// Paints the popup picked by _rpPopupAction into clip and rebuilds _rpPopupItems, the hit

@@ -20,7 +20,6 @@ namespace Indicator18
         public bool RangeProfileStyleBoxes = false;
         internal string _rpHoldNote;
 
-        private readonly Dictionary<string, DateTime> _rpOwnedDirty;
         private readonly Dictionary<string, float> _rpHoldW;
         private readonly Dictionary<string, float> _rpHoldSeedW;
         private readonly Dictionary<string, DateTime> _rpHoldSeedUtc;

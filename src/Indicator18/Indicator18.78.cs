@@ -25,9 +25,6 @@ namespace Indicator18
         [InputParameter("Sell color", 956, int.MinValue, int.MaxValue, 0.01, 2)]
         public Color BigTradeSellColor = Color.FromArgb(255, 129, 129, 129);
 
-        [InputParameter("Range profile magnet (snap to bars)", 1076, int.MinValue, int.MaxValue, 0.01, 2)]
-        public bool RangeProfileMagnet;
-
         [InputParameter("VelnoLia Suite enabled", 9998, int.MinValue, int.MaxValue, 0.01, 2)]
         public bool VelnoLiaSuiteEnabled;
 
@@ -361,7 +358,7 @@ namespace Indicator18
             // Only events from the last 8 hours are passed, with the window and minimum count from
             // the inputs.
             foreach (var z in App.Licensing.ClusterBuilder2.BuildClusters(t, p, s, v, n, tick, ReloadWindowSec, ReloadMinCount, nowUtc.AddHours(-8), 200))
-                _rlZones.Add((z.Price, z.BuyTime.Ticks, z.SellTime.Ticks, z.Side, z.Count, z.TotalVolume));
+                _rlZones.Add((z.Price, z.StartTime.Ticks, z.EndTime.Ticks, z.Direction, z.Count, z.TotalWeight));
         }
 
         private void DrawReloadMarkersIfEnabled(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)

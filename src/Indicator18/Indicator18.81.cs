@@ -15,13 +15,10 @@ namespace Indicator18
         /// <summary>
         /// Entries marked IsFilled are skipped when colouring and labelling.
         /// </summary>
-        private readonly List<NakedPocEntry> _nakedPocEntries;
+        private readonly List<NakedPocEntry> _nakedPocEntries = new List<NakedPocEntry>();
         private double previousDayHigh;
         private double previousDayLow;
         private double _sessionOpen;
-        [InputParameter("L2/S2 swing target (extend T2 to SlowProfile VA)", 294)]
-        public bool UseSwingTargetsForL2S2 = false;
-        private readonly global::Trading.OrderState previewEngine;
 
         private void DrawCurrentStateBadge(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow, global::Model.StrategyContext renderSnapshot)
         {

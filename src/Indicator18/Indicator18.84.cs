@@ -33,8 +33,12 @@ namespace Indicator18
         [InputParameter("Show active band score/age", 706)]
         public bool ShowActiveBandScoreAge = false;
 
+        /// <summary>
+        /// Signal history keyed by id, one of the two snapshot sources for backtests. Its OrdersById
+        /// dictionary is the snapshot store, keyed by absolute bar index, used by both trimming and
+        /// history building.
+        /// </summary>
         private readonly Trading.StrategyContext signalEngine = new Trading.StrategyContext();
-        internal List<Model.TradeLog> _renderTradeLogs = null;
 
         private int ResolveStrongFailureLabelYWithCollisionAvoidance(
             Graphics g,

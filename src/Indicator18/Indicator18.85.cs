@@ -29,8 +29,6 @@ namespace Indicator18
 [InputParameter("Stop cooldown bars (block same-direction re-entry after SL hit)", 336, 0, 12, 1, 0)]
 		public int StopCooldownBars = 3;
 
-		private readonly Trading.StrategyContext signalEngine;
-		private readonly Trading.OrderState previewEngine;
 
         // ══════════════════════════════════════════════════════════
         // TRADE PRICE DISPLAY — Entry / SL / T1 / T2 per signal

@@ -376,5 +376,21 @@ namespace Indicator18
             if (footprintActive && _vsLkCount > 1) AdvanceLevelLifeOn(footprintTimes, footprintLows, footprintHighs, _vsLkCount, price, fromTk, true, tol, st);
             else AdvanceLevelLife(price, fromTk, true, tol, st);
         }
+
+        // SignalTracker callbacks for a shelf's verdict walk. A touch stamps the hit time, so the life
+        // window drifts to the latest post-hit bar; a held test restarts the life scan from there,
+        // while a break keeps the life ending at its last interaction.
+        void global::Contracts.IIndicatorHost.OnTouch(global::Contracts.SignalTracker tracker, int index)
+        {
+            if (tracker is OrderFlowState lf) lf.LastHitTicks = tracker.LastTime;
+        }
+
+        void global::Contracts.IIndicatorHost.OnClose(global::Contracts.SignalTracker tracker, int index, bool held)
+        {
+            if (held && tracker is OrderFlowState lf) lf.LastTouch = new LevelLifeState();
+        }
+
+        // Reset already clears the per-test stats; the shelf's hit time and life carry over to the next test.
+        void global::Contracts.IIndicatorHost.OnReset(global::Contracts.SignalTracker tracker) { }
     }
 }

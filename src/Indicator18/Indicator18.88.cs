@@ -74,7 +74,8 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, g
         if (sCloseSeed < TimeSpan.Zero) sCloseSeed += day;
         if (sCloseSeed >= day) sCloseSeed -= day;
 
-        SessionLevelsHours = seed.ToString(TextResources.aIc()) + TextResources.t() + sCloseSeed.ToString(TextResources.aIc());
+        SessionLevelsHours = seed.ToString(TextResources.aIc()) + "-" + sCloseSeed.ToString(TextResources.aIc());
+
         // Both session writers reset the poll stamp and the settings cache after writing the new
         // hours. A failing invalidation is swallowed so the written value stands.
         _vtCfgPollUtc = DateTime.MinValue;
@@ -110,7 +111,8 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, g
             { var s = VtQpSessionSeed(true); so_ = s ?? new TimeSpan(8, 0, 0); var c = VtQpSessionSeed(false); sc_ = c ?? new TimeSpan(13, LifecycleLookback, 0); }
             // The snapshot is written in the same open-separator-close form as VtQpStepSession
             // produces, so the shown times stay where they were.
-            SessionLevelsHours = so_.ToString(TextResources.aIc()) + TextResources.t() + sc_.ToString(TextResources.aIc());
+            SessionLevelsHours = so_.ToString(TextResources.aIc()) + "-" + sc_.ToString(TextResources.aIc());
+
         }
         else
         {
@@ -167,7 +169,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, g
 
     private global::Model.RuntimeUpdatePlan BuildRuntimeUpdatePlan(global::Model.BarCursor cursor)
     {
-        return runtimeCoordinator.A(cursor);
+        return runtimeCoordinator.Evaluate(cursor);
     }
 
 

@@ -13,6 +13,10 @@ namespace Indicator18
 {
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
 	{
+		// Looks up one of the indicator's own hidden strings by key; like Resources.TextResources it
+		// gives the neutral value, the key itself.
+		private static string E(string key) => key;
+
 		// === Static helpers: per-direction cooldown anchors ===
 
 		private static bool IsAllowedByCooldownAnchor(int absIndex, int anchorAbsIndex, int cooldownBars, int signalDirection)

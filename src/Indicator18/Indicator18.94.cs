@@ -928,8 +928,9 @@ namespace Indicator18
                 {
                     if (!string.IsNullOrEmpty(text))
                     {
-                        string[] parts = text.Split(',', StringSplitOptions.None);
+                        string[] parts = text.Split(new[] { global::Resources.TextResources.aT() }, StringSplitOptions.None);
                         int x, y, width, height;
+
                         if (parts.Length == 4 && int.TryParse(parts[0], out x) && int.TryParse(parts[1], out y) && int.TryParse(parts[2], out width) && int.TryParse(parts[3], out height) && width >= 260 && height >= 240 && width <= 4000 && height <= 4000)
                         {
                             Rectangle bounds = new Rectangle(x, y, width, height);
@@ -1236,6 +1237,9 @@ namespace Indicator18
     
             internal float scaleUnit;
     
+            /// <summary>
+            /// Each entry pairs a button rectangle with the command id handled in OnMouseClick.
+            /// </summary>
             internal readonly List<ValueTuple<Rectangle, int>> rowHitAreas;
     
             internal long centerTick;
@@ -1384,6 +1388,10 @@ namespace Indicator18
 
             private string lastFilterText;
 
+            /// <summary>
+            /// Each entry pairs a ladder row rectangle with the long value passed to ShowTextEditor
+            /// on double-click.
+            /// </summary>
             internal readonly List<ValueTuple<Rectangle, long>> ladderHitAreas;
 
             private long lastCommandKey;
@@ -1454,6 +1462,9 @@ namespace Indicator18
 
             internal int rowHighlight;
 
+            /// <summary>
+            /// Case 9 of OnMouseClick copies this into rowHighlight.
+            /// </summary>
             internal int savedRowHighlight;
     
             internal readonly Dictionary<int, string> levelTexts;
@@ -1489,6 +1500,10 @@ namespace Indicator18
 
             private ContextMenuStrip orderMenu;
 
+            /// <summary>
+            /// Keyed by first character and colour, as RenderLabelBitmap builds the key. Entries
+            /// are only added in the shown code.
+            /// </summary>
             private readonly Dictionary<long, Bitmap> bitmapCache;
 
             private Palette palette;
@@ -1513,6 +1528,9 @@ namespace Indicator18
             /// </summary>
             private int windowPosDepth;
 
+            /// <summary>
+            /// Cleared each time the context menu is rebuilt.
+            /// </summary>
             private readonly Dictionary<ToolStripItem, string> iconByItem;
 
             private ContextMenuStrip dropDownMenu;

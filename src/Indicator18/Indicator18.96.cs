@@ -4,59 +4,6 @@ namespace Indicator18
     {
         private sealed partial class DomWindowForm : System.Windows.Forms.Form
         {
-            private Indicator18 owner;
-            private System.Windows.Forms.ContextMenuStrip contextMenu;
-            internal int rowHighlight;
-            /// <summary>
-            /// Case 9 of OnMouseClick copies this into rowHighlight.
-            /// </summary>
-            internal int savedRowHighlight;
-            private const int MenuGap = 9;
-            private Indicator18.Palette palette;
-            private bool paletteReady;
-            [System.Runtime.InteropServices.DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-            private static extern int DwmSetWindowAttribute(nint p0, int p1, ref int p2, int p3);
-            private const int TitleBarAttribute = 20307;
-            [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowPos")]
-            private static extern bool SetWindowPos(nint p0, nint p1, int p2, int p3, int p4, int p5, uint p6);
-            [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "IsZoomed")]
-            private static extern bool IsZoomed(nint p0);
-            private int pendingValue;
-            [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "RegisterHotKey")]
-            private static extern bool RegisterHotKey(nint p0, int p1, uint p2, uint p3);
-            [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "UnregisterHotKey")]
-            private static extern bool UnregisterHotKey(nint p0, int p1);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "BitBlt")]
-            private static extern bool BitBlt(nint p0, int p1, int p2, int p3, int p4, nint p5, int p6, int p7, int p8);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "CreateCompatibleDC")]
-            private static extern nint CreateCompatibleDC(nint p0);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "CreateCompatibleBitmap")]
-            private static extern nint CreateCompatibleBitmap(nint p0, int p1, int p2);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "SelectObject")]
-            private static extern nint SelectObject(nint p0, nint p1);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
-            private static extern bool DeleteObject(nint p0);
-            [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "DeleteDC")]
-            private static extern bool DeleteDC(nint p0);
-            /// <summary>
-            /// Each entry pairs a button rectangle with the command id handled in OnMouseClick.
-            /// </summary>
-            internal readonly System.Collections.Generic.List<System.ValueTuple<System.Drawing.Rectangle, int>> rowHitAreas;
-            /// <summary>
-            /// Each entry pairs a ladder row rectangle with the long value passed to ShowTextEditor
-            /// on double-click.
-            /// </summary>
-            internal readonly System.Collections.Generic.List<System.ValueTuple<System.Drawing.Rectangle, long>> ladderHitAreas;
-            private int dragIndex;
-            /// <summary>
-            /// Keyed by first character and colour, as RenderLabelBitmap builds the key. Entries
-            /// are only added in the shown code.
-            /// </summary>
-            private readonly System.Collections.Generic.Dictionary<long, System.Drawing.Bitmap> bitmapCache;
-            /// <summary>
-            /// Cleared each time the context menu is rebuilt.
-            /// </summary>
-            private readonly System.Collections.Generic.Dictionary<System.Windows.Forms.ToolStripItem, string> iconByItem;
             protected override void OnMouseDoubleClick(System.Windows.Forms.MouseEventArgs da)
             {
                 base.OnMouseDoubleClick(da);

@@ -16,17 +16,6 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
         private sealed partial class DomWindowForm : Form{
-            [DllImport("dwmapi.dll")]private static extern int DwmSetWindowAttribute(nint hwnd,int attribute,ref int value,int size);
-            [DllImport("user32.dll")]private static extern bool SetWindowPos(nint hwnd,nint insertAfter,int x,int y,int cx,int cy,uint flags);
-            [DllImport("user32.dll")]private static extern bool IsZoomed(nint hwnd);
-            [DllImport("user32.dll")]private static extern bool RegisterHotKey(nint hwnd,int id,uint modifiers,uint key);
-            [DllImport("user32.dll")]private static extern bool UnregisterHotKey(nint hwnd,int id);
-            [DllImport("gdi32.dll")]private static extern bool BitBlt(nint hdc,int x,int y,int cx,int cy,nint source,int sourceX,int sourceY,int rop);
-            [DllImport("gdi32.dll")]private static extern nint CreateCompatibleDC(nint hdc);
-            [DllImport("gdi32.dll")]private static extern nint CreateCompatibleBitmap(nint hdc,int cx,int cy);
-            [DllImport("gdi32.dll")]private static extern nint SelectObject(nint hdc,nint handle);
-            [DllImport("gdi32.dll")]private static extern bool DeleteObject(nint handle);
-            [DllImport("gdi32.dll")]private static extern bool DeleteDC(nint hdc);
 
             private Color GetBackgroundColor()=>Indicator18.DomWinPalette(owner.DomWindowTheme).D;
             void OnPollTick(object s,EventArgs da){

@@ -7,11 +7,21 @@ using Model;
 using Trading;
 using App.Planning;
 using TextResources = Resources.TextResources;
+using StrategyContext = Trading.StrategyContext;
 
 namespace Indicator18;
 
 public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, IIndicatorHost
 {
+    // Engines of the update pipeline and the panel renderer; the constructor builds them.
+    private readonly IDomSource runtimeCoordinator;
+    private readonly IDomLogger renderEngine;
+    private readonly CaptionUpdater previewController;
+    private readonly CompositeController compositeController;
+    private readonly BarCache mtfController;
+    private readonly OperationalHealthEngine operationalHealthEngine;
+    private readonly IDomFormatter signalEvaluationEngine;
+
     // ===================== NESTED HELPER CLASSES =====================
 
     private sealed partial class CompositeController

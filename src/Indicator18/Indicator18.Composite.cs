@@ -11,13 +11,6 @@ namespace Indicator18;
 
 public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
 {
-    // ── Input parameters ──
-    [InputParameter("Use volume analysis when available", 39)]
-    public bool UseVolumeAnalysisIfAvailable = false;
-
-    // ── Services and runtime state ──
-    private readonly StrategyState compositeEngine;
-
     private string BuildCompositeCacheSignature(PlanState rt, string family, SessionBoundaryInfo boundaryInfo)
     {
         // The signature covers every setting and boundary time that shapes the cached sessions, so
@@ -312,9 +305,9 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         }
     }
 
-    private PositionState BuildUnifiedCompositeProfile(PositionState fast, PositionState slow, PositionState anchored, PlanState rt)
+    private Model.PositionState BuildUnifiedCompositeProfile(Model.PositionState fast, Model.PositionState slow, Model.PositionState anchored, PlanState rt)
     {
-        var unified = new PositionState
+        var unified = new Model.PositionState
         {
             ProfileId = "composite_unified",
             ProfileMode = fast?.ProfileMode ?? CompositeSessionMode.Full,
@@ -417,7 +410,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         return unified;
     }
 
-    private static double MaxHistogramValue(PositionState p)
+    private static double MaxHistogramValue(Model.PositionState p)
     {
         // Returns 0 for a null or empty profile, and also when every value is zero or negative.
         if (p == null || p.VolumeByPrice.Count <= 0)
@@ -430,7 +423,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         return maxVal;
     }
 
-    private static void CollectKeys(SortedSet<double> target, PositionState p)
+    private static void CollectKeys(SortedSet<double> target, Model.PositionState p)
     {
         if (p == null) return;
         // Keys come from VolumeByPrice only.
@@ -438,7 +431,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             target.Add(k);
     }
 
-    private static void ApplyUnifiedLvnToHorizonProfiles(PositionState unified, PositionState fast, PositionState slow, PositionState anchored)
+    private static void ApplyUnifiedLvnToHorizonProfiles(Model.PositionState unified, Model.PositionState fast, Model.PositionState slow, Model.PositionState anchored)
     {
         if (unified == null) return;
         // Null horizons are skipped, and a null unified profile leaves all horizons as they are.

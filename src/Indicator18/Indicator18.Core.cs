@@ -8,9 +8,6 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator
     {
-        internal int[] ParticipantSessionCounts;
-        internal Dictionary<double, int[]> ParticipantBinCounts;
-
         internal AbsorptionEvent DetectAbsorption(DateTime signalTimeUtc, int windowSec, int priceDirection)
         {
             AbsorptionEvent result = new AbsorptionEvent();

@@ -9,14 +9,9 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
         private const int DomSvaDiskCap = 12;
-        private const int MicroLogHeartbeatIntervalSec = 60;
-        private const double ModeTransitionDelta = 10;
         private const long FlushThreshold = 10000;
         private const int DomFlowEqHeadH = 23;
         private const int FpLadderFillMaxRows = 600;
-
-        [InputParameter("DOM chart crosshair link", sortIndex: 1334)]
-        public bool DomChartCrosshairLink = false;
 
         [InputParameter("Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)", sortIndex: 989)]
         public bool BarStatsGridEnabled = false;

@@ -19,12 +19,6 @@ namespace Indicator18
         [InputParameter("Profile delta-only mode (hide TPO + VOL)", 732)]
         public bool ShowProfileDeltaOnly = false;
 
-        /// <summary>
-        /// Its Orders feed the date-range label and the start line. When it is null, neither is
-        /// drawn.
-        /// </summary>
-        private readonly StrategyState compositeEngine;
-
         private void DrawCompositeLaneBands(Graphics g, IChartWindow chartWindow,
                                             Rectangle[] laneRects, List<InstrumentState> models,
                                             InstrumentState primaryModel)

@@ -47,11 +47,8 @@ namespace Indicator18
         public int RuleConsecLossPauseThreshold;
         [InputParameter("Per-rule bars to pause after consecutive stops", 467, 0, 20, 1, 0)]
         public int RuleConsecLossPauseBars;
-        [InputParameter("Stop cooldown bars (block same-direction re-entry after SL hit)", 336, 0, 12, 1, 0)]
-        public int StopCooldownBars;
         [InputParameter("Enable T1 partial close simulation (50% T1 + 50% T2/BE)", 353)]
         public bool EnablePartialCloseAtT1;
-        private readonly StrategyContext signalEngine;
         /// <summary>
         /// Walks each entry forward at most maxHoldBars bars and returns one log for each entry
         /// that passes the filters. An empty list is returned when there are no entries or no bars.

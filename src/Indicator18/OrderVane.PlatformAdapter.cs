@@ -7,6 +7,7 @@ using Contracts;
 using Model;
 using TradingPlatform.BusinessLayer;
 using Trading;
+using StrategyContext = Model.StrategyContext;
 
 namespace Indicator18
 {

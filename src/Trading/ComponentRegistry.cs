@@ -127,6 +127,7 @@ namespace Trading
             Level15 = 15,
             Level16 = 16,
             Level17 = 17,
+            ReloadMarkersModule = Level1,
         }
     }
 }

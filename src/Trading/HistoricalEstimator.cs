@@ -316,9 +316,8 @@ namespace Trading
 
                     foreach (string line in File.ReadAllLines(filePath))
                     {
-                        // Lines are key, date and value separated by tabs. FieldSeparator in
-                        // WriteStoredValue must produce the same tab, or no line will ever match.
-                        string[] parts = line.Split('\t', StringSplitOptions.None);
+                        // Lines are key, date and value separated by FieldSeparator, as WriteStoredValue writes them.
+                        string[] parts = line.Split(new[] { Resources.TextResources.FieldSeparator() }, StringSplitOptions.None);
                         if (parts.Length < 3 || parts[0] != key)
                             continue;
 
@@ -384,7 +383,8 @@ namespace Trading
                     bool replaced = false;
                     for (int i = 0; i < lines.Count; i++)
                     {
-                        string[] parts = lines[i].Split('\t', StringSplitOptions.None);
+                        string[] parts = lines[i].Split(new[] { Resources.TextResources.FieldSeparator() }, StringSplitOptions.None);
+
                         // Only the first line with the key is replaced, so the file keeps one line
                         // per key as long as it is written only here.
                         if (parts.Length >= 1 && parts[0] == key)

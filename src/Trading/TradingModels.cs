@@ -97,7 +97,7 @@ namespace Trading
         /// existing entry.
         /// </summary>
         public readonly SortedDictionary<DateTime, SessionTracker> TimeLine = new SortedDictionary<DateTime, SessionTracker>();
-        public readonly List<SnapshotRecord> Snapshots = new List<SnapshotRecord>();
+        public readonly List<W> Snapshots = new List<W>();
         public DateTime LastUpdate = DateTime.MinValue;
         /// <summary>
         /// -1 means no index recorded yet, since 0 is a valid first index.

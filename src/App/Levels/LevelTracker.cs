@@ -43,7 +43,7 @@ public sealed class LevelTracker : ITouchSink
     bool pocActive;
     bool vahActive;
     bool valActive;
-    string symbol = Resources.TextResources.DefaultSymbolName;
+    string symbol = Resources.TextResources.DefaultSymbolName();
     bool autoPublish = true;
     readonly List<LevelState> states = new(16);
     /// <summary>
@@ -99,7 +99,7 @@ public sealed class LevelTracker : ITouchSink
 
     public void SetSymbol(string name)
     {
-        string resolved = name ?? Resources.TextResources.DefaultSymbolName;
+        string resolved = name ?? Resources.TextResources.DefaultSymbolName();
         // Same name (ordinal): keep all state. A new name drops every touch, open ones included,
         // without closing them; the eviction count is kept.
         if (string.Equals(symbol, resolved, StringComparison.Ordinal)) return;

@@ -7,18 +7,18 @@ namespace App.Levels
     /// Fans a price touch out to every subscriber. Subscribing replaces the array, so a
     /// notification in progress keeps the set it started with.
     /// </summary>
-    public sealed class TouchDispatcher : O
+    public sealed class TouchDispatcher : ITouchSink
     {
-        public void Subscribe(O subscriber)
+        public void Subscribe(ITouchSink subscriber)
         {
             if (subscriber == null) return;
 
             // Read once, so the duplicate check and the copy see the same array.
-            O[] current = subscribers;
+            ITouchSink[] current = subscribers;
             foreach (var existing in current)
                 if (ReferenceEquals(existing, subscriber)) return;
 
-            var next = new O[current.Length + 1];
+            var next = new ITouchSink[current.Length + 1];
             Array.Copy(current, next, current.Length);
             next[current.Length] = subscriber;
             // A new array is published and never mutated afterwards, so a running Notify is
@@ -29,14 +29,14 @@ namespace App.Levels
         public void Notify(in PriceTouch touch)
         {
             // Iterates the array current at the start of the call.
-            foreach (var subscriber in subscribers) subscriber.A(in touch);
+            foreach (var subscriber in subscribers) subscriber.OnTouch(in touch);
         }
 
-        private O[] subscribers = new O[0];
+        private ITouchSink[] subscribers = new ITouchSink[0];
 
         /// <summary>
         /// Lets a dispatcher be subscribed to another one and forward what it receives.
         /// </summary>
-        void O.A(in PriceTouch touch) => Notify(in touch);
+        void ITouchSink.OnTouch(in PriceTouch touch) => Notify(in touch);
     }
 }

@@ -80,11 +80,11 @@ namespace App.Licensing
 
         public bool IsCountBased => Kind == WindowKind.Blocks || Kind == WindowKind.WeightedBlocks;
 
-        public bool HasLimits => IsCountBased && (MaxEntries != 100 || MaxItems != 100);
+        public bool HasLimits() => IsCountBased && (MaxEntries != 100 || MaxItems != 100);
 
         public bool IsTimeBased => Kind == WindowKind.Time;
 
-        public bool IsWholeDays => Kind == WindowKind.Time && Amount % MillisPerDay == 0L;
+        public bool IsWholeDays() => Kind == WindowKind.Time && Amount % MillisPerDay == 0L;
 
         /// <summary>
         /// Fractional milliseconds are truncated, and anything under one second becomes 1000 ms.

@@ -46,7 +46,7 @@ namespace App.Licensing
 
         private readonly object refreshLock = new();
 
-        private string lastRequestedLicenseKey = Resources.TextResources.DefaultSymbolName;
+        private string lastRequestedLicenseKey = Resources.TextResources.DefaultSymbolName();
 
 
         /// <summary>
@@ -67,21 +67,15 @@ namespace App.Licensing
 
 
 
-        public TelvaVia.LicenseValidationResult CachedResult
+        public TelvaVia.LicenseValidationResult CachedResult()
 
         {
 
-            get
+            lock (refreshLock)
 
             {
 
-                lock (refreshLock)
-
-                {
-
-                    return cachedResult;
-
-                }
+                return cachedResult;
 
             }
 
@@ -226,7 +220,7 @@ namespace App.Licensing
 
             if (!string.IsNullOrEmpty(localProductCode))
             {
-                string productCodeCopy = (productCode ?? Resources.TextResources.DefaultSymbolName).Trim();
+                string productCodeCopy = (productCode ?? Resources.TextResources.DefaultSymbolName()).Trim();
                 string localProductCodeCopy = localProductCode;
                 // Stored in startupRefreshTask so the next server refresh awaits this release
                 // before it validates or activates again.
@@ -305,7 +299,7 @@ namespace App.Licensing
 
             // A null key falls back to the default name. Surrounding whitespace is ignored when
             // keys are compared.
-            var requestedLicenseKey = (productCode ?? Resources.TextResources.DefaultSymbolName).Trim();
+            var requestedLicenseKey = (productCode ?? Resources.TextResources.DefaultSymbolName()).Trim();
 
 
 
@@ -361,7 +355,7 @@ namespace App.Licensing
 
                         cachedResult = stored;
 
-                        cachedResult.Source = stored.Source ?? Resources.TextResources.CacheSourceName;
+                        cachedResult.Source = stored.Source ?? Resources.TextResources.CacheSourceName();
 
                     }
 
@@ -422,7 +416,7 @@ namespace App.Licensing
 
 
 
-                    var requestedLicenseKey = (productCode ?? Resources.TextResources.DefaultSymbolName).Trim();
+                    var requestedLicenseKey = (productCode ?? Resources.TextResources.DefaultSymbolName()).Trim();
 
                     var machineId = LicenseStorage.GetMachineFingerprint();
 
@@ -451,7 +445,7 @@ namespace App.Licensing
 
                     // The in-process semaphore is taken before the storage lock, which waits up to
                     // 60 s. The finally releases both in reverse order.
-                    var fileLock = FileLocks.GetOrAdd(options.StorageKey ?? Resources.TextResources.DefaultSymbolName, _ => new SemaphoreSlim(1, 1));
+                    var fileLock = FileLocks.GetOrAdd(options.StorageKey ?? Resources.TextResources.DefaultSymbolName(), _ => new SemaphoreSlim(1, 1));
 
                     await fileLock.WaitAsync().ConfigureAwait(false);
 
@@ -499,7 +493,7 @@ namespace App.Licensing
 
                                     result.IsActive = false;
 
-                                    result.Message = Resources.TextResources.InstanceMismatchMessage;
+                                    result.Message = Resources.TextResources.InstanceMismatchMessage();
 
                                 }
 
@@ -666,7 +660,7 @@ namespace App.Licensing
         {
             string displayProduct = productCode;
             // A separator at index 0 or absent keeps the full code for display.
-            int separatorIndex = displayProduct.IndexOf(Resources.TextResources.ProductCodeSeparator, StringComparison.Ordinal);
+            int separatorIndex = displayProduct.IndexOf(Resources.TextResources.ProductCodeSeparator(), StringComparison.Ordinal);
             if (separatorIndex > 0)
                 displayProduct = displayProduct.Substring(0, separatorIndex);
 
@@ -677,8 +671,8 @@ namespace App.Licensing
                 IsActive = false,
                 Type = Resources.TextResources.FallbackLicenseType
             };
-            result.Message = $"{Resources.TextResources.ProductNotLicensedPrefix}{displayProduct}{Resources.TextResources.ProductNotLicensedMiddle}{options.ServerUrl}{Resources.TextResources.ProductNotLicensedSuffix}";
-            result.Source = Resources.TextResources.LocalFallbackSource;
+            result.Message = $"{Resources.TextResources.ProductNotLicensedPrefix()}{displayProduct}{Resources.TextResources.ProductNotLicensedMiddle()}{options.ServerUrl}{Resources.TextResources.ProductNotLicensedSuffix()}";
+            result.Source = Resources.TextResources.LocalFallbackSource();
             result.MachineId = machineId;
             return result;
         }

@@ -10,17 +10,17 @@ namespace App.Licensing
 
     {
 
-        public string ServerUrl { get; set; } = Resources.TextResources.DefaultServerUrl;
+        public string ServerUrl { get; set; } = Resources.TextResources.DefaultServerUrl();
 
-        public string ProductName { get; set; } = Resources.TextResources.DefaultSymbolName;
+        public string ProductName { get; set; } = Resources.TextResources.DefaultSymbolName();
 
-        public string ApiToken { get; set; } = Resources.TextResources.DefaultApiToken;
+        public string ApiToken { get; set; } = Resources.TextResources.DefaultApiToken();
 
         public string ClientSecret { get; set; }
 
-        public string ClientName { get; set; } = Resources.TextResources.DefaultSymbolName;
+        public string ClientName { get; set; } = Resources.TextResources.DefaultSymbolName();
 
-        public string StorageKey { get; set; } = Resources.TextResources.DefaultStorageKey;
+        public string StorageKey { get; set; } = Resources.TextResources.DefaultStorageKey();
 
 
 

@@ -417,7 +417,7 @@ namespace App.Licensing
 
     internal sealed class TrackedLevel
     {
-        public PriceSource Key;
+        public LevelKind Key;
         public double Level;
         public long LevelIndex;
         public bool IsArmed;
@@ -436,20 +436,20 @@ namespace App.Licensing
 
     public sealed class LevelTracker
     {
-        private readonly ITouchListener listener;
+        private readonly App.Levels.ITouchSink listener;
         private double tickSize;
         private int toleranceTicks;
         private int hysteresisTicks;
         public const int DefaultHysteresis = 5;
 
-        public LevelTracker(ITouchListener listener, double tickSize, int toleranceTicks) : this(listener, tickSize, toleranceTicks, DefaultHysteresis)
+        public LevelTracker(App.Levels.ITouchSink listener, double tickSize, int toleranceTicks) : this(listener, tickSize, toleranceTicks, DefaultHysteresis)
         {
         }
 
         private readonly List<TrackedLevel> levels = new List<TrackedLevel>(4);
         private string symbol = Resources.TextResources.DefaultSymbolName();
 
-        public LevelTracker(ITouchListener listener, double tickSize, int toleranceTicks, int hysteresisTicks)
+        public LevelTracker(App.Levels.ITouchSink listener, double tickSize, int toleranceTicks, int hysteresisTicks)
         {
             this.listener = listener;
             this.tickSize = tickSize;
@@ -469,7 +469,7 @@ namespace App.Licensing
                 levels[i].LevelIndex = this.ToIndex(levels[i].Level);
         }
 
-        public void UpdateLevels(string symbolName, IReadOnlyList<KeyValuePair<PriceSource, double>> sources)
+        public void UpdateLevels(string symbolName, IReadOnlyList<KeyValuePair<LevelKind, double>> sources)
         {
             bool symbolChanged = !string.Equals(symbol, symbolName, StringComparison.Ordinal);
             // A different symbol drops every tracked level along with its counters.
@@ -482,7 +482,7 @@ namespace App.Licensing
                 return;
             for (int i = 0; i < sources.Count; i++)
             {
-                PriceSource key = sources[i].Key;
+                LevelKind key = sources[i].Key;
                 double price = sources[i].Value;
                 // Non-positive and NaN prices are skipped; the negated comparison is what catches
                 // NaN.
@@ -591,12 +591,12 @@ namespace App.Licensing
 
         public int LevelCount => levels.Count;
 
-        public bool TryGetState(PriceSource key, out long minDistance, out long hitCount, out int armCount, out int updateCount, out bool isArmed)
+        public bool TryGetState(LevelKind key, out long minDistance, out long hitCount, out int armCount, out int updateCount, out bool isArmed)
         {
             return this.TryGetStateDetailed(key, out minDistance, out hitCount, out armCount, out updateCount, out isArmed, out _);
         }
 
-        public bool TryGetStateDetailed(PriceSource key, out long minDistance, out long hitCount, out int armCount, out int updateCount, out bool isArmed, out int resetCount)
+        public bool TryGetStateDetailed(LevelKind key, out long minDistance, out long hitCount, out int armCount, out int updateCount, out bool isArmed, out int resetCount)
         {
             // For a key that is not tracked, the outputs keep these defaults and the method
             // returns false.
@@ -622,7 +622,7 @@ namespace App.Licensing
             return false;
         }
 
-        public int GetCrossCount(PriceSource key)
+        public int GetCrossCount(LevelKind key)
         {
             for (int i = 0; i < levels.Count; i++)
                 if (levels[i].Key == key)
@@ -630,7 +630,7 @@ namespace App.Licensing
             return 0;
         }
 
-        public double GetLevel(PriceSource key)
+        public double GetLevel(LevelKind key)
         {
             for (int i = 0; i < levels.Count; i++)
                 if (levels[i].Key == key)

@@ -100,7 +100,7 @@ namespace App.Licensing
         {
             List<string> result = new List<string>(known.Length);
             // Null falls back to the default name. Unknown and repeated keys are dropped.
-            foreach (string part in (saved ?? Resources.TextResources.DefaultSymbolName()).Split(',', StringSplitOptions.None))
+            foreach (string part in (saved ?? Resources.TextResources.DefaultSymbolName()).Split(new[] { Resources.TextResources.aT() }, StringSplitOptions.None))
             {
                 string key = part.Trim();
                 if (key.Length > 0 && Array.IndexOf(known, key) >= 0 && !result.Contains(key)) result.Add(key);
@@ -126,20 +126,21 @@ namespace App.Licensing
             return result.ToArray();
         }
 
-        /// <summary>Parses "key:value" pairs separated by commas; values are clamped to 0.25..5.</summary>
+        /// <summary>Parses key/value pairs (aS between key and value, aT between pairs); values are clamped to 0.25..5.</summary>
         public static Dictionary<string, double> ParseWeights(string text)
         {
             Dictionary<string, double> weights = new Dictionary<string, double>(8);
             if (string.IsNullOrEmpty(text)) return weights;
-            foreach (string part in text.Split(',', StringSplitOptions.None))
+            foreach (string part in text.Split(new[] { Resources.TextResources.aT() }, StringSplitOptions.None))
             {
-                int colon = part.IndexOf(':');
-                // Parts with no colon or an empty key are skipped.
+                int colon = part.IndexOf(Resources.TextResources.aS(), StringComparison.Ordinal);
+                // Parts with no separator or an empty key are skipped.
                 if (!(colon > 0)) continue;
                 string key = part.Substring(0, colon).Trim();
                 if (key.Length == 0) continue;
                 double value;
-                if (double.TryParse(part.Substring(colon + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                if (double.TryParse(part.Substring(colon + Resources.TextResources.aS().Length).Trim(),
+ NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     weights[key] = Math.Max(0.25, Math.Min(5.0, value));
             }
             return weights;
@@ -154,9 +155,10 @@ namespace App.Licensing
                 double value;
                 // Values within 1e-6 of 1 are left out.
                 if (weights.TryGetValue(key, out value) && Math.Abs(value - 1.0) > 1e-6)
-                    parts.Add(key + Resources.TextResources.KeyValueSeparator() + Math.Round(Math.Max(0.25, Math.Min(5.0, value)), 3).ToString(Resources.TextResources.WeightFormat(), CultureInfo.InvariantCulture));
+                    parts.Add(key + Resources.TextResources.aS() + Math.Round(Math.Max(0.25, Math.Min(5.0, value)), 3).ToString(Resources.TextResources.WeightFormat(), CultureInfo.InvariantCulture));
             }
-            return string.Join(Resources.TextResources.ListSeparator(), parts);
+            return string.Join(Resources.TextResources.aT(), parts);
+
         }
 
         public static string FormatCompact(double value, IFormatProvider provider)

@@ -1,0 +1,7 @@
+namespace TelvaVia
+{
+    public static class LicenseValidationReasons
+    {
+        public const string Unreachable = "License server unreachable";
+    }
+}
