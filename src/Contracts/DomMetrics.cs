@@ -33,6 +33,8 @@ namespace Contracts
         /// <summary>Number of distinct sample ids that contributed.</summary>
         public int SourceCount { get; private set; }
 
+        public int SampleCount => SourceCount;
+
         private readonly double[] medians = new double[BucketCount];
 
         /// <summary>

@@ -175,7 +175,7 @@ Failed,
 Expired
 }
 /// <summary>
-/// Hidden is 0, so a zeroed RowLabelInfo.Mode reads Hidden.
+/// Hidden is 0, so a zeroed RowLabelInfo.Grade reads Hidden.
 /// </summary>
 internal enum DisplayMode
 {
@@ -186,14 +186,14 @@ Detailed
 }
 internal struct BarStatistics
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public double Value6;
-public double Value7;
-public string Description;
+public double Total;
+public double AbsorptionPoints;
+public double AbsorptionSidePoints;
+public double PriceActionPoints;
+public double MtfPoints;
+public double CounterPoints;
+public double ActiveLevelPoints;
+public string cScoreExplanation;
 }
 internal struct DualModeResult
 {
@@ -226,10 +226,10 @@ public string Description;
 }
 internal struct MarkerInfo2
 {
-public double Value;
-public string Label;
-public bool IsActive;
-public string Text;
+public double Quality;
+public string Session;
+public bool IsBlocked;
+public string Summary;
 }
 /// <summary>
 /// Calm is 0 and is the default value.
@@ -312,13 +312,13 @@ Broken
 }
 internal struct SwingLeg
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public int Count;
-public double Value4;
-public double Value5;
-public bool Flag;
+public double StartPrice;
+public double EndPrice;
+public double PriceChange;
+public int TickCount;
+public double Volume;
+public double Gap;
+public bool IsImpulse;
 }
 /// <summary>
 /// Members are numbered explicitly, so the integer values are 0, 3, 4 and 5 rather than 0 to 3.
@@ -336,7 +336,7 @@ Ask = 4,
 Both = 5
 }
 /// <summary>
-/// Off is 0, so a zeroed ModeInput.Fill reads Off.
+/// Off is 0, so a zeroed ModeInput.PriceActionLevel reads Off.
 /// </summary>
 internal enum FillMode
 {
@@ -348,16 +348,16 @@ Hatched
 }
 internal struct ProfileRowInfo
 {
-public double Value1;
-public int Count;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public double Value6;
+public double CpProb;
+public int RunLengthMapIndex;
+public double ChangePointProb;
+public double RunLengthEstimate;
+public double SegmentMeanVpin;
+public double CpProbPrimary;
+public double CpProbFast;
 public double Value7;
-public bool Flag1;
-public bool Flag2;
+public bool FastScaleReady;
+public bool HighRisk;
 public string Description;
 }
 internal enum LabelMode
@@ -370,45 +370,45 @@ Custom
 }
 internal struct RowStatistics
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public double Value6;
-public double Value7;
-public double Value8;
-public string Description;
+public double Total;
+public double MtfPoints;
+public double StructurePoints;
+public double SidePoints;
+public double MomentumPoints;
+public double LevelPricePoints;
+public double LevelWeightPoints;
+public double ActivePenalty;
+public string tScoreExplanation;
 }
 internal struct RowLabelInfo
 {
-public Indicator18.DisplayMode Mode;
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public bool Flag;
-public string Description;
+public Indicator18.DisplayMode Grade;
+public double score;
+public double MtfPoints;
+public double AbsorptionPoints;
+public double AbsorptionSidePoints;
+public double PriceActionPoints;
+public bool cannotConfirm;
+public string tfExplanation;
 }
 internal struct ModeInput
 {
-public int Count;
-public bool Flag1;
+public int MtfBias;
+public bool HasStructure;
 public Indicator18.PriceSide Side;
-public bool Flag2;
+public bool HasMomentum;
 public Indicator18.PriceLevelState Level;
 public Indicator18.AbsorptionSide Absorption;
-public Indicator18.FillMode Fill;
-public bool Flag3;
-public bool Flag4;
-public bool Flag5;
-public bool Flag6;
-public bool Flag7;
-public bool Flag8;
-public double Value1;
-public double Value2;
-public double Value3;
+public Indicator18.FillMode PriceActionLevel;
+public bool HasPriceActionConfirm;
+public bool HasAbsorptionConfirm;
+public bool HasCounterSignal;
+public bool HasStrongAbsorption;
+public bool HasModerateAbsorption;
+public bool HasWeakAbsorption;
+public double maxT;
+public double maxC;
+public double activeThreshold;
 }
 internal struct EntropyResult
 {
@@ -462,18 +462,18 @@ public string Description;
 }
 internal struct LifecycleResult
 {
-public Indicator18.LifecycleAction Action;
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public int Count1;
-public bool Flag1;
-public bool Flag2;
-public bool Flag3;
-public bool Flag4;
-public int Count2;
-public double Value5;
+public Indicator18.LifecycleAction StrategicState;
+public double RecentWinRate;
+public double RecentAvgProfit;
+public double RecentAvgLoss;
+public double RecentProfitFactor;
+public int DegradeScore;
+public bool WinRateDeclining;
+public bool AvgProfitDeclining;
+public bool AvgLossIncreasing;
+public bool ProfitFactorDecaying;
+public int ConsecutiveStopCount;
+public double SizeMultiplier;
 public string Description;
 }
 internal struct ProfileTextInfo
@@ -483,7 +483,7 @@ public double Value2;
 public string Text;
 }
 /// <summary>
-/// The values run from Default = 0 to Custom = 6 in declaration order. A zeroed ColorInfo.Mode
+/// The values run from Default = 0 to Custom = 6 in declaration order. A zeroed ColorInfo.Genotype
 /// reads Default.
 /// </summary>
 internal enum ColorMode
@@ -515,14 +515,14 @@ Contracting
 }
 internal struct ColorInfo
 {
-public Indicator18.ColorMode Mode;
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public double Value6;
-public string Description;
+public Indicator18.ColorMode Genotype;
+public double SwingSizeCv;
+public double SizeTrend;
+public double RetestTrend;
+public double ImpulseTickRatio;
+public double ReversalRate;
+public double Confidence;
+public string Summary;
 }
 private struct AbsorptionStackZone
 {
@@ -548,13 +548,13 @@ public double Value3;
 }
 internal struct FloatBounds
 {
-public float Value1;
-public float Value2;
-public float Value3;
-public float Value4;
-public float Value5;
-public float Value6;
-public int Count;
+public float qtyR;
+public float pxR;
+public float pxTickRel;
+public float arrTickRel;
+public float cntR;
+public float arrR;
+public int dur;
 }
 private enum ChartPartMode
 {
@@ -584,23 +584,29 @@ public bool Flag2;
 private struct RangeProfileSettings
 {
 public int SourceFlags;
-public int Setting1;
+public int a;
 public int OverlayFlags;
-public int Setting2;
-public int Setting3;
-public int Setting4;
-public bool Flag1;
-public bool Flag2;
-public bool Flag3;
-public Color PrimaryColor;
-public Color SecondaryColor;
-public bool Flag4;
-public bool Flag5;
-public bool Flag6;
-public int Setting5;
-public int Setting6;
-public int Setting7;
-public int Setting8;
+public int b;
+public int C;
+public int c;
+public bool dxi;
+public bool dxj;
+public bool dxk;
+public Color dxl;
+public Color dxm;
+public bool dxn;
+public bool dxo;
+public bool dxp;
+public int D;
+public int d;
+public int E;
+public int e;
+// Other names the callers use: right source/overlays, value area %, price step, value area/POC/VWAP shown, POC/VWAP colour, tape step.
+public int SecondarySource => a; public int SecondaryFlags => b;
+public int VaPercent { get => C; set => C = value; } public int ValueAreaPct => C; public int VaPct => C; public int KeyWidth => C;
+public int RowTicks => c; public int PriceStepTicks => c; public int Step => c; public int SwingLegReach => c;
+public bool KeyPathMode => dxi; public bool BorderMulti => dxj; public bool ShowVwap => dxk; public bool ModeFlag => dxk; public bool DeltaMulti => dxk;
+public Color BorderColor => dxl; public Color DeltaColor => dxm; public int SwingLegLength => d; public int BuyTh => d;
 }
 private struct BoolPair
 {
@@ -609,22 +615,22 @@ public bool Second;
 }
 private struct BarVolumeEntry
 {
-public double Volume;
-public int Index;
+public double A;
+public int cdd;
 }
 /// <summary>
 /// Both rectangles default to RectangleF.Empty, which has zero size at the origin.
 /// </summary>
 private struct CoverPatch
 {
-public RectangleF Bounds;
-public RectangleF InnerBounds;
-public int Count1;
-public int Count2;
-public int Count3;
-public bool Flag;
-public float Value1;
-public float Value2;
+public RectangleF BodyRect;
+public RectangleF Wick;
+public int WickColX;
+public int WickTop;
+public int WickBot;
+public bool HasWickCol;
+public float ChartX;
+public float BaseH;
 }
 internal struct TimeVolumeState
 {
@@ -636,34 +642,40 @@ public long End;
 }
 internal struct TapeEntry
 {
-public long Ticks1;
-public long Ticks2;
-public int Count1;
-public double Volume;
-public int Count2;
+public long A;
+public long a;
+public int cqc;
+public double cqd;
+public int cqe;
 }
 /// <summary>
-/// A default Palette holds fifteen Color.Empty values and Flag false. Color.Empty is not the same
+/// A default Palette holds fifteen Color.Empty values and dac false. Color.Empty is not the same
 /// value as Color.Transparent.
 /// </summary>
 private struct Palette
 {
-public Color Color1;
-public Color Color2;
-public Color Color3;
-public Color Color4;
-public Color Color5;
-public Color Color6;
-public Color Color7;
-public Color Color8;
-public Color Color9;
-public Color Color10;
-public Color Color11;
-public Color Color12;
-public Color Color13;
-public Color Color14;
-public Color Color15;
-public bool Flag;
+public Color A;
+public Color a;
+public Color B;
+public Color b;
+public Color C;
+public Color c;
+public Color D;
+public Color d;
+public Color E;
+public Color e;
+public Color F;
+public Color f;
+public Color G;
+public Color g;
+public Color H;
+public bool dac;
+// The names the DOM window painters read, over the theme slots above.
+public Color Background => A; public Color Ground => A; public Color Panel => a; public Color Surface => a;
+public Color Border => B; public Color Text => b; public Color TextPrimary => b; public Color TextBright => b; public Color labelColor => b;
+public Color TextSecondary => C; public Color Label => C; public Color TextMuted => c; public Color Soft => c;
+public Color Accent => D; public Color Highlight => d; public Color highlightColor => d; public Color chipColor => E;
+public Color sliceColor => e.IsEmpty ? c : e; public Color dwellColor => H;
 }
 internal struct LevelSnapshot2
 {

@@ -27,6 +27,22 @@ namespace Indicator18
         /// </summary>
         private long _lastBookCaptureTicks;
         private readonly object _msBufLock = new object();
+        internal global::App.Planning.SeriesCache MicroRuntime;
+        internal bool MicroSubscriptionAttempted, MicroSubscriptionsReady, MicroLevel2AttachSucceeded, MicroLastAttachSucceeded;
+        internal int MicroTapeCaptureCount, MicroBookCaptureCount;
+        private double _avgBookDepth20, _lastBookDepthNear, _lastBookDepthFar, _prevBookBidTop5, _prevBookAskTop5, _orderCreateRate, _orderCancelRate;
+
+        /// <summary>Size of one book level; an MBO level with no size of its own sums its order rows at its price.</summary>
+        private static double OvLevelSize(global::TradingPlatform.BusinessLayer.Level2Item it, double tick)
+        {
+            if (it == null) return 0.0;
+            double s = it.Size;
+            if (s > 0 || it.DetailedLevels == null) return s;
+            double half = tick > 0 ? tick * 0.5 : AbQuoteEqualityEpsilon;
+            foreach (var o in it.DetailedLevels)
+                if (o != null && !DomMboIsAggr(o) && global::System.Math.Abs(o.Price - it.Price) <= half) s += o.Size;
+            return s;
+        }
 
         /// <summary>
         /// Builds one book sample from the event quote or the symbol's DOM, appends it to

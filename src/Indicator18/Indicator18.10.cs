@@ -260,6 +260,19 @@ namespace Indicator18
             return row.IsHardBlock ? "hard_veto" : string.Empty;
         }
 
+        // Per-bar context state behind the feature snapshot. Bar-index guards start at -1 so bar 0
+        // is taken; the running session extremes start at their sentinels.
+        private readonly Dictionary<RuleId, int> _ruleConsecLossCount = new Dictionary<RuleId, int>();
+        private readonly Dictionary<RuleId, int> _ruleConsecLossPauseUntilAbsIndex = new Dictionary<RuleId, int>();
+        private readonly Queue<double> _hurstBarCloseHistory = new Queue<double>();
+        private readonly Queue<int> _barDirHistory = new Queue<int>();
+        private int _hurstBarLastAbsIndex = -1, _nakedPocLastUpdatedAbsIndex = -1, _pdhPdlLastUpdatedAbsIndex = -1,
+            _pdcLastUpdatedAbsIndex = -1, _sessionOpenLastUpdatedAbsIndex = -1, _vwapLastUpdatedAbsIndex = -1;
+        private double _barHurstH = 0.5, _barEntropy = 0.5, _sessionHigh = double.MinValue, _sessionLow = double.MaxValue,
+            _sessionLastClose, _pdc, _vwapCumTpv, _vwapCumVolume;
+        private DateTime _nakedPocLastSessionDate, _pdhPdlSessionDate, _pdcSessionDate, _sessionOpenDate, _sessionPocVaLastDate, _vwapSessionDate;
+        private readonly List<SessionPocVaEntry> _sessionPocVaHistory = new List<SessionPocVaEntry>();
+
         // Per-rule consecutive loss pause
         internal void UpdateRuleConsecLoss(RuleId ruleId, bool isLoss, int exitAbsIndex)
         {

@@ -89,7 +89,7 @@ namespace Indicator18
                 // refresh that shifts rows.
                 lastUpdateTicks = row.Time.Ticks;
                 pendingValue = row.Price;
-                int visibleRows = ChartThemes.CalculateVisibleRows (BodyBounds ().Height);
+                int visibleRows = ChartThemes.CalculateVisibleRows (BodyBounds.Height);
                 // Scrolls just far enough to show the row. Example: 10 visible rows, offset 0 and
                 // index 14 give offset 5, which puts the row on the last visible line.
                 if (index < scrollOffset) scrollOffset = index;
@@ -226,8 +226,8 @@ namespace Indicator18
                     case Keys.Up: SelectBar (Math.Max (0, selected < 0 ? scrollOffset : selected - 1)); return true;
                     case Keys.Home: scrollOffset = 0; SelectBar (0); return true;                                  // the latest row
                     case Keys.Enter: if (selected >= 0) SelectBar (selected); return true;
-                    case Keys.PageDown: scrollOffset += ChartThemes.CalculateVisibleRows (BodyBounds ().Height); Invalidate (); return true;
-                    case Keys.PageUp: scrollOffset = Math.Max (0, scrollOffset - ChartThemes.CalculateVisibleRows (BodyBounds ().Height)); Invalidate (); return true;
+                    case Keys.PageDown: scrollOffset += ChartThemes.CalculateVisibleRows (BodyBounds.Height); Invalidate (); return true;
+                    case Keys.PageUp: scrollOffset = Math.Max (0, scrollOffset - ChartThemes.CalculateVisibleRows (BodyBounds.Height)); Invalidate (); return true;
                 }
                 return base.ProcessCmdKey (ref msg, keyData);
             }

@@ -10,67 +10,69 @@ namespace Indicator18
     {
         private sealed class DomPanelLayout
         {
-            public int Left;
-            public int Top;
-            public int Width;
-            public int Height;
-            public int RowHeight;
-            public int RowCount;
-            public int FirstRow;
-            public int LastRow;
-            public int CenterRow;
-            public int HeaderHeight;
-            public int FooterHeight;
-            public int ColumnGap;
+            // A/B body left/right, a time-label x, b/C body top/bottom, c rows, D row height,
+            // d/E gap row and gap height, e crosshair x, F/f status top/height.
+            public int A;
+            public int a;
+            public int B;
+            public int b;
+            public int C;
+            public int c;
+            public int D;
+            public int d;
+            public int E;
+            public int e;
+            public int F;
+            public int f;
 
-            public long FirstTick;
+            public long dus;
 
-            public long LastTick;
+            public long dut;
 
-            public double TickSize;
+            public double duu;
 
-            public string SymbolName;
+            public string duv;
 
-            public float FontHeight;
+            public float duw;
 
-            public float CharWidth;
+            public float dux;
 
-            public System.Drawing.Font Font;
+            public System.Drawing.Font duy;
 
-            public Indicator18.Palette Colors;
+            public Indicator18.Palette duz;
 
-            public string[] ColumnNames;
+            public string[] dva;
 
-            public float[] ColumnLefts;
+            public float[] dvb;
 
-            public float[] ColumnWidths;
+            public float[] dvc;
 
-            public bool IsValid;
+            public bool dvd;
 
-            public System.Drawing.Rectangle Bounds;
+            public System.Drawing.Rectangle dve;
         }
 
         private sealed class PriceBucket
         {
-            public sbyte Side;
+            public sbyte Direction;
 
-            public System.DateTime StartTime;
+            public System.DateTime StartUtc;
 
-            public double Open;
+            public double Price;
 
-            public double Close;
+            public double Ratio;
 
-            public System.DateTime EndTime;
+            public System.DateTime EndUtc;
 
-            public double High;
+            public double HighPrice;
 
-            public double Low;
+            public double LowPrice;
 
-            public sbyte Trend;
+            public sbyte Kind;
 
-            public string Label;
+            public string SymbolName;
 
-            public bool IsClosed;
+            public bool IsFaded;
         }
 
         private sealed class BarSeries
@@ -143,30 +145,30 @@ namespace Indicator18
         public sealed class FvgGap
         {
             /// <summary>
-            /// EndIndex and FillIndex start at -1, so an unset end or fill never looks like bar
-            /// index 0. StartIndex and CreatedIndex have no such marker and default to 0.
+            /// ClosedBar and IfvgBar start at -1, so an unset close or inversion never looks like
+            /// bar index 0. Prev and Next have no such marker and default to 0.
             /// </summary>
-            public int EndIndex = -1;
+            public int ClosedBar = -1;
 
-            public int FillIndex = -1;
+            public int IfvgBar = -1;
 
-            public int StartIndex;
+            public int Prev;
 
-            public int Direction;
+            public int Mid;
 
-            public int CreatedIndex;
+            public int Next;
 
-            public System.DateTime StartTime;
+            public System.DateTime BarTimeUtc;
 
-            public double Top;
+            public double Lo;
 
-            public double Bottom;
+            public double Hi;
 
-            public bool IsFilled;
+            public bool IsBullish;
 
-            public System.DateTime FillTime;
+            public System.DateTime IfvgTimeUtc;
 
-            public System.DateTime EndTime;
+            public System.DateTime ClosedTimeUtc;
         }
 
         internal sealed class LevelLifeState : App.Licensing.SearchState
@@ -258,27 +260,27 @@ namespace Indicator18
 
         private sealed class BoxConfig
         {
-            public int X;
+            public int dxb;
 
-            public int Y;
+            public int a;
 
-            public int Width;
+            public int B;
 
-            public int Height;
+            public int b;
 
-            public bool ShowBorder;
+            public bool dxc;
 
-            public bool ShowLabel;
+            public bool dxd;
 
-            public bool ShowFill;
+            public bool dxe;
 
-            public int MinBars;
+            public int C;
 
-            public int MaxBars;
+            public int D;
 
-            public int Start;
+            public int d;
 
-            public int End;
+            public int c;
 
             /// <summary>
             /// MemberwiseClone makes a shallow copy. That is a full copy here only because every
@@ -290,52 +292,56 @@ namespace Indicator18
                 return (Indicator18.BoxConfig)(MemberwiseClone());
             }
 
-            public int Alpha = 68;
+            public int E = 68;
 
-            public int BorderWidth = 1;
+            public int e = 1;
 
-            public bool ShowPoc = true;
+            public bool dxf = true;
 
-            public bool ShowVah = true;
+            public bool dxg = true;
 
-            public bool ShowVal = true;
+            public bool dxh = true;
 
-            public int LineWidth = 1;
+            public int F = 1;
 
-            public int LabelSize = 25;
+            public int f = 25;
 
-            public int Mode = 1;
+            public int G = 1;
         }
 
         private sealed class DwellLayer
         {
-            public System.DateTime StartTime;
+            public System.DateTime Open;
 
-            public System.DateTime EndTime;
+            public System.DateTime Close;
 
             public Indicator18.RangeProfile Profile;
 
-            public System.DateTime UpdatedAt;
+            public System.DateTime Built;
 
-            public bool IsActive;
+            public bool Final;
 
-            public double[] Volumes;
+            public double[] DwellDelta;
 
-            public double MaxVolume;
+            public double DwellMax;
 
-            public int RowCount;
+            public int DwellBars;
 
-            public bool IsReady;
+            public bool SpringAvailable;
 
-            public bool IsStale;
+            public bool SpringTouch;
+
+            public bool IsEstimated;
 
             public double[] Dwell;
 
-            public double MaxDwell;
+            public double DeltaScale;
 
-            public double TickSize;
+            public double LastOpen;
 
-            public string Label;
+            public string Status;
+
+            public System.TimeSpan Duration => Close - Open;
         }
 
         private sealed class OrderFlowState : Contracts.SignalTracker
@@ -348,7 +354,15 @@ namespace Indicator18
             /// Unlike LvnLifeNode.Life, this field is never initialised here and stays null until
             /// assigned.
             /// </summary>
-            public Indicator18.LevelLifeState Life;
+            public Indicator18.LevelLifeState LastTouch;
+
+            public double Price;
+
+            public int ScaleCount;
+
+            public int Age;
+
+            public long LastHitTicks;
 
             public int BarIndex;
 
@@ -641,7 +655,7 @@ namespace Indicator18
             /// </summary>
             public long[] Ticks = new long[0];
 
-            public string[] Labels = new string[0];
+            public string[] Tags = new string[0];
         }
     }
 }

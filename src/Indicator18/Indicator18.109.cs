@@ -25,15 +25,15 @@ namespace Indicator18
 
             internal bool RowLogIsClosed(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().IsClosed();
 
-            internal double RowLogPnl(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl();
+            internal double RowLogPnl(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl;
 
-            internal double RowLogPnlTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().PnlTicks();
+            internal double RowLogPnlTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().PnlTicks;
 
-            internal double RowLogPnl2(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl();
+            internal double RowLogPnl2(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl;
 
-            internal double RowLogPnl3(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl();
+            internal double RowLogPnl3(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Pnl;
 
-            internal double RowLogPnlTicks2(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().PnlTicks();
+            internal double RowLogPnlTicks2(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().PnlTicks;
 
             /// <summary>
             /// Truncates to the calendar day in whatever clock Time() carries. Example: 23:59 and
@@ -41,9 +41,9 @@ namespace Indicator18
             /// </summary>
             internal DateTime RowLogDate(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Time().Date;
 
-            internal double RowLogEntryPrice(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().EntryPrice();
+            internal double RowLogEntryPrice(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().EntryPrice;
 
-            internal double RowLogExitPrice(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().ExitPrice();
+            internal double RowLogExitPrice(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().ExitPrice;
 
             internal double RowLogStopPrice(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().StopPrice();
 
@@ -59,9 +59,9 @@ namespace Indicator18
 
             internal int RowLogLots(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Lots();
 
-            internal double RowLogMfeTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().MfeTicks();
+            internal double RowLogMfeTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().MfeTicks;
 
-            internal double RowLogMaeTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().MaeTicks();
+            internal double RowLogMaeTicks(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().MaeTicks;
 
             internal double RowLogCommission(global::App.Licensing.LogRowPair<global::Model.TradeLog, global::Contracts.RuleEvaluation> item) => item.Log().Commission();
 
@@ -122,7 +122,7 @@ namespace Indicator18
 
             internal bool IsNotNull(global::Model.TradeLog item) => item != null;
 
-            internal string Symbol(global::Model.TradeLog item) => item.Symbol();
+            internal string Symbol(global::Model.TradeLog item) => item.Symbol;
 
             internal bool IsNotNull2(global::Model.TradeLog item) => item != null;
 
@@ -142,19 +142,19 @@ namespace Indicator18
             /// Pnl of exactly 0 is neither profit nor loss, and NaN is neither as well. Win and
             /// loss counts therefore need not add up to the total.
             /// </summary>
-            internal bool IsProfit(global::Model.TradeLog item) => item.Pnl() > 0d;
+            internal bool IsProfit(global::Model.TradeLog item) => item.Pnl > 0d;
 
-            internal bool IsLoss(global::Model.TradeLog item) => item.Pnl() < 0d;
+            internal bool IsLoss(global::Model.TradeLog item) => item.Pnl < 0d;
 
-            internal double Pnl(global::Model.TradeLog item) => item.Pnl();
+            internal double Pnl(global::Model.TradeLog item) => item.Pnl;
 
-            internal double PnlTicks(global::Model.TradeLog item) => item.PnlTicks();
+            internal double PnlTicks(global::Model.TradeLog item) => item.PnlTicks;
 
-            internal double Pnl2(global::Model.TradeLog item) => item.Pnl();
+            internal double Pnl2(global::Model.TradeLog item) => item.Pnl;
 
-            internal double Pnl3(global::Model.TradeLog item) => item.Pnl();
+            internal double Pnl3(global::Model.TradeLog item) => item.Pnl;
 
-            internal double PnlTicks2(global::Model.TradeLog item) => item.PnlTicks();
+            internal double PnlTicks2(global::Model.TradeLog item) => item.PnlTicks;
 
             /// <summary>
             /// Uses ordinal, case-sensitive string equality against the expected outcome text.
@@ -914,9 +914,9 @@ namespace Indicator18
             /// </summary>
             internal int CompareByStartDescending(ValueTuple<DateTime, DateTime> left, ValueTuple<DateTime, DateTime> right) => right.Item1.CompareTo(left.Item1);
 
-            internal int Bar(global::App.Planning.PivotLevel item) => item.Bar;
+            internal int Bar(global::App.Planning.PivotLevel item) => item.BarAbsIndex;
 
-            internal int Bar2(global::App.Planning.PivotLevel item) => item.Bar;
+            internal int Bar2(global::App.Planning.PivotLevel item) => item.BarAbsIndex;
 
             /// <summary>
             /// Returns a fresh state on every call, so callers never share one instance.

@@ -15,6 +15,15 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("PyS2 trade overlay", 2304)] public bool PyS2OverlayEnabled = false;
+        /// <summary>Set once the indicator is removed from the chart; background jobs check it and stop.</summary>
+        internal volatile bool _removed;
+        private DomFlow _domFlow;
+        private DomFlowSnapshot _domFlowPending;
+        private int _domFlowSaving;
+        // Pause between tick-history chunk requests of the deep footprint backfill.
+        private const int ServerSendIntervalMs = 1500;
+
         private sealed partial class ClosureContext
         {
             internal async Task NotifyDiscordAsync()
@@ -115,7 +124,7 @@ namespace Indicator18
                 var flow = Owner._domFlow;
                 // Published only if the current flow still carries this job's stamp. A result for
                 // an older request is discarded.
-                if (flow != null && flow.civ == Stamp)
+                if (flow != null && flow.gen == Stamp)
                     Owner._domFlowPending = result;
             }
         }

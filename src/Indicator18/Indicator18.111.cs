@@ -765,7 +765,7 @@ namespace Indicator18
 
             internal void DrawTab(Rectangle rect, string compactText, string fullText, bool active, int hitId, int style, string tooltip, ref FontMetricsState metrics)
             {
-                bool hovered = Canvas.cwr == hitId;
+                bool hovered = Canvas.hoveredKind == hitId;
                 // Corners are square when Palette.dac is set, otherwise 4 px round.
                 using (GraphicsPath path = Indicator18.OvRoundedPath(new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), Palette.dac ? 0f : 4f))
                 {
@@ -894,18 +894,18 @@ namespace Indicator18
             }
 
             /// <summary>
-            /// Price is (BarData.A + index) × scaleFactor; with A 4200, index 3 and scale 0.25 that
+            /// Price is (BarData.wLo + index) × scaleFactor; with wLo 4200, index 3 and scale 0.25 that
             /// is 1050.75.
             /// </summary>
             internal string FormatLevelEntry(int index, ref IntArrayHolder holder) =>
-                ((BarData.A + index) * scaleFactor).ToString(numberFormat) + TextResources.WV() + holder.A[index].ToString();
+                ((BarData.wLo + index) * scaleFactor).ToString(numberFormat) + TextResources.WV() + holder.A[index].ToString();
 
             internal void DrawArrow2(bool pointsRight, int hitId, float x, ref FontMetricsState metrics)
             {
                 // The rect is inset 3 px top and bottom and narrowed by 2 px. The chevron spans
                 // about 4.5 px each way from the centre.
                 var rect = new Rectangle((int)x, (int)metrics.B + 3, (int)metrics.b - 2, (int)metrics.C - 6);
-                bool hovered = Canvas.cwr == hitId;
+                bool hovered = Canvas.hoveredKind == hitId;
                 if (hovered)
                 {
                     using (GraphicsPath path = Indicator18.OvRoundedPath(new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), Palette.dac ? 0f : 4f))

@@ -148,7 +148,7 @@ namespace Indicator18
             /// Uses df.ezj as the second part, with the fixed hit slot 21.
             /// </summary>
             internal void DrawAlignedLabel(string da, float db, float dc, char dd, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string de, ref LabelState df) =>
-                DrawTwoPartLabel(da, db, dc, dd, df.ezj, 21, Canvas.ctl, de, null, ref df);
+                DrawTwoPartLabel(da, db, dc, dd, df.ezj, 21, Canvas.priceScale, de, null, ref df);
             /// <summary>
             /// Alpha 255 makes an opaque copy of Palette.a.
             /// </summary>
@@ -196,20 +196,20 @@ namespace Indicator18
                     if (dg > 0) DrawValueText(dg, SumALeft, SumARight, Palette.C, ref da);
                     if (dh > 0) DrawValueText(dh, SumBLeft, SumBRight, Palette.C, ref da);
                 }
-                // The profile totals need more than 4 px of width, and neither C nor c may hold
+                // The profile totals need more than 4 px of width, and neither afterRange nor closeRange may hold
                 // its long sentinel value.
-                if (ProfileWidth > 4f && BarData.C != long.MinValue && !(BarData.c == long.MaxValue))
+                if (ProfileWidth > 4f && BarData.afterRange != long.MinValue && !(BarData.closeRange == long.MaxValue))
                 {
                     double dn = 0, @do = 0, dp = 0, dq = 0;
                     for (int dr = 0; dr < BarData.levelCount; dr++)
                     {
-                        long ds = BarData.A + dr;
+                        long ds = BarData.wLo + dr;
                         // Under ViewOptions.s, the values come from the alternative arrays, and du
                         // and dw become differences.
-                        double dt = ViewOptions.s ? BarData.askPrices[dr] : BarData.coi[dr];
-                        double du = ViewOptions.s ? BarData.bidPrices[dr] - BarData.L[dr] : BarData.coj[dr];
-                        double dv = ViewOptions.s ? BarData.k[dr] : BarData.cok[dr];
-                        double dw = ViewOptions.s ? BarData.j[dr] - BarData.l[dr] : BarData.com[dr];
+                        double dt = ViewOptions.s ? BarData.askPrices[dr] : BarData.cumCovDN[dr];
+                        double du = ViewOptions.s ? BarData.bidPrices[dr] - BarData.bidPricesBase[dr] : BarData.cumCovPC[dr];
+                        double dv = ViewOptions.s ? BarData.askLive[dr] : BarData.cumMassPC[dr];
+                        double dw = ViewOptions.s ? BarData.bidMass[dr] - BarData.bidMassBase[dr] : BarData.cumMassDN[dr];
                         if (ViewOptions.z)
                         {
                             // Positive differences add to dn and dp, and negative ones add their
@@ -220,12 +220,12 @@ namespace Indicator18
                         }
                         else
                         {
-                            // A level at or below BarData.C counts only its first side, a level at
-                            // or above BarData.c counts only its second side, and a level in
-                            // between counts both together. If C is at or above c, a level can
+                            // A level at or below BarData.afterRange counts only its first side, a level at
+                            // or above BarData.closeRange counts only its second side, and a level in
+                            // between counts both together. If afterRange is at or above closeRange, a level can
                             // meet both tests, and ec takes precedence. For example, with dt 10
                             // and du 4 and only ec true, ee is 6 and goes into dn.
-                            bool ec = ds <= BarData.C, ed = ds >= BarData.c;
+                            bool ec = ds <= BarData.afterRange, ed = ds >= BarData.closeRange;
                             double ee = ec ? dt - du : ed ? dv - dw : dt + dv - (du + dw);
                             if (ee > 0) dn += ee; else @do -= ee;
                         }

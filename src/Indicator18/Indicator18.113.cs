@@ -18,6 +18,19 @@ namespace Indicator18
 
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [AsyncStateMachine(typeof(TelegramMessageSender))]
+        [DebuggerStepThrough]
+        internal System.Threading.Tasks.Task SendTelegramMessageAsync(string message)
+        {
+            TelegramMessageSender stateMachine = new TelegramMessageSender();
+            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.Owner = this;
+            stateMachine.Message = message;
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
         private sealed partial class SltpAlertContext
         {
             private sealed partial class PendingKeyState : IAsyncStateMachine
@@ -1064,6 +1077,9 @@ namespace Indicator18
             public double Bottom;
 
             public DateTime Time;
+
+            /// <summary>The bucket's own VPIN, |buy − sell| over the total.</summary>
+            public double VpinValue => Math.Abs(Bottom);
         }
 
         /// <summary>

@@ -10,6 +10,18 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        // History carried from bar to bar by the snapshot builder; bar-index guards start at -1.
+        private readonly Queue<double> _rangeHist20 = new Queue<double>(), _rangeHist100 = new Queue<double>(), _volumeHistory = new Queue<double>(),
+            _recentBarHighs = new Queue<double>(), _recentBarLows = new Queue<double>(), _bbWidthHistory = new Queue<double>();
+        private readonly Queue<BarVolumeEntry> _recentBarVolDir = new Queue<BarVolumeEntry>();
+        private int _rangeHistLastUpdatedAbsIndex = -1, _volumeLastUpdatedAbsIndex = -1, _prevBarStateAbsIndex = -1;
+        private double _prevBarClose, _prevBarHigh, _prevBarLow, _bbPrevWidth;
+        private bool _prevBarNearVal, _prevBarNearVah;
+        private int _consecLossCount, _consecLossPauseUntilAbsIndex = -1;
+        // Absorption build diagnostics: -1 / NaN until a build has run.
+        private int _diagAbsTapeWindowCount = -1, _diagAbsConditionsMet, _diagAbsLastGrade = -1, _diagAbsBuildEntries;
+        private double _diagAbsBarToTapeGapSec = double.NaN;
+
         /// <summary>
         /// Builds one snapshot per call. It also advances per-bar history: ranges, volume, tails,
         /// Bollinger width, highs and lows, and the previous-bar values. Most of those updates are

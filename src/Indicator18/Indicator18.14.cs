@@ -17,7 +17,7 @@ namespace Indicator18
             // The gate records its reject reason on r through ref, and that reason is passed on
             // unchanged.
             if (!PassShortCounterContextGate(f, ref r))
-                return FinalizeRuleResult(r, isEligible: false, triggered: false, source: TextResources.LL(), rejectReason: r.RejectReason);
+                return FinalizeRuleResult(r, false, false, TextResources.LL(), r.RejectReason);
 
             r.IsEligible = true;
             // Returns eligible but untriggered before any scoring, so all category scores and the
@@ -25,7 +25,7 @@ namespace Indicator18
             if (f.AutionFailed || f.AuctionNotDiscovered)
             {
                 r.RejectReason = TextResources.Ll();
-                return FinalizeRuleResult(r, isEligible: true, triggered: false, source: TextResources.LL(), rejectReason: r.RejectReason);
+                return FinalizeRuleResult(r, true, false, TextResources.LL(), r.RejectReason);
             }
 
             if (f.AfarPoc)
@@ -294,9 +294,9 @@ namespace Indicator18
             // Order matters. Base levels come first, then the ATR override, then the stop cap so a
             // scaled stop cannot exceed it, then the target adjustments, and the dynamic stop last
             // on the final levels.
-            ApplyDefaultShortLevels(f, r, StopDistanceTicks, useNearestLvnTarget: true, useH4Targets: true);
-            ApplyAtrScaledOverride(f, r, expectedDirection: -1);
-            ApplyMaxStopCap(f, r, expectedDirection: -1);
+            ApplyDefaultShortLevels(f, r, StopDistanceTicks, true, true);
+            ApplyAtrScaledOverride(f, r, -1);
+            ApplyMaxStopCap(f, r, -1);
             // Replaced only when the naked POC lies beyond Target1 and below the previous session
             // low. The T1 floor and T2 cap that follow can still move it.
             if (NakedPocTargetEnabled && f.UseNakedPoc30Day && f.Price_NakedValue30Days < r.Target1 && f.Price_NakedValue30Days < f.PreviousSessionLow)
@@ -306,10 +306,10 @@ namespace Indicator18
 
             return FinalizeRuleResult(
                 r,
-                isEligible: true,
-                triggered: isTriggered,
-                source: TextResources.LL(),
-                rejectReason: regimeBlock ? TextResources.Lm() : TextResources.LM());
+                true,
+                isTriggered,
+                TextResources.LL(),
+                regimeBlock ? TextResources.Lm() : TextResources.LM());
         }
 
         internal RuleEvaluation EvaluateS2(TradeFeatureSnapshot f)
@@ -319,7 +319,7 @@ namespace Indicator18
             r.TriggerScoreThreshold = L2S2TriggerThreshold;
 
             if (!PassShortTrendContextGate(f, ref r))
-                return FinalizeRuleResult(r, isEligible: false, triggered: false, source: TextResources.LN(), rejectReason: r.RejectReason);
+                return FinalizeRuleResult(r, false, false, TextResources.LN(), r.RejectReason);
 
             r.IsEligible = true;
             if (f.Is_TrendLongAccepting)
@@ -561,13 +561,13 @@ namespace Indicator18
             if (UseSwingTargetsForL2S2)
                 ApplySwingShortLevels(f, r, StopDistanceTicks);
             else
-                ApplyDefaultShortLevels(f, r, StopDistanceTicks, useNearestLvnTarget: true, useH4Targets: true);
+                ApplyDefaultShortLevels(f, r, StopDistanceTicks, true, true);
 
-            ApplyAtrScaledOverride(f, r, expectedDirection: -1);
+            ApplyAtrScaledOverride(f, r, -1);
             // Rule-specific stop scaling sits between the ATR override and the cap, so the cap
             // bounds the scaled stop.
-            ApplyRuleStopScale(f, r, expectedDirection: -1, S2StopScale);
-            ApplyMaxStopCap(f, r, expectedDirection: -1);
+            ApplyRuleStopScale(f, r, -1, S2StopScale);
+            ApplyMaxStopCap(f, r, -1);
             // For S2 the naked POC only needs to lie below the current Target2. S1 also requires
             // it below Target1 and the previous session low.
             if (NakedPocTargetEnabled && f.UseNakedPoc30Day && f.Price_NakedValue30Days < r.Target2)
@@ -595,10 +595,10 @@ namespace Indicator18
 
             return FinalizeRuleResult(
                 r,
-                isEligible: true,
-                triggered: isTriggered,
-                source: TextResources.LN(),
-                rejectReason: TextResources.Lo());
+                true,
+                isTriggered,
+                TextResources.LN(),
+                TextResources.Lo());
         }
 
         /// <summary>

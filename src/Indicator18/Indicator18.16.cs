@@ -21,6 +21,10 @@ namespace Indicator18
 
         [InputParameter("VWAP+SD bands enabled (session-anchored)", 883, -2147483648, 2147483647, 0.01, 2)]
         public bool VwapBandsEnabled = false;
+        [InputParameter("VWAP bands price source", 2588, variants: new object[] { "Close", 0, "Typical (HLC/3)", 1, "OHLC/4", 2 })] public int VwapBandsPriceSource = 1;
+        [InputParameter("VWAP band 1 SD multiplier", 2588, 0.1, 10, 0.1, 1)] public double VwapBandsSd1Mult = 1;
+        [InputParameter("VWAP band 2 SD multiplier", 2589, 0.1, 10, 0.1, 1)] public double VwapBandsSd2Mult = 2;
+        [InputParameter("VWAP band 3 SD multiplier", 2589, 0.1, 10, 0.1, 1)] public double VwapBandsSd3Mult = 3;
 
         [InputParameter("Confluence zones enabled", 890, -2147483648, 2147483647, 0.01, 2)]
         public bool ConfluenceZonesEnabled = false;
@@ -284,6 +288,18 @@ namespace Indicator18
         #endregion
 
         #region DOM-SVA – Ledger + Backed-Paint Cover Resolution
+
+        // Candle-cover patches of the current frame; a failed pixel read latches sampling off.
+        private List<CoverPatch> _coverPatches;
+        private bool _coverSampleFailed;
+        private static bool _gfxBackingProbed;
+        private static FieldInfo _gfxBackingField;
+        private const uint CLR_INVALID = 0xFFFFFFFF;
+        // Bars replayed / clip margin (px), and the cap on overlay rectangles, column rows and cached lists.
+        internal const int VS_MAX_CAND = 40, OvOccCap = 4096;
+
+        [DllImport("gdi32.dll")]
+        private static extern uint GetPixel(IntPtr hdc, int x, int y);
 
         /// <summary>
         /// Samples the chart pixels beside each cover patch and resolves one left and one
@@ -688,7 +704,7 @@ namespace Indicator18
                 int x = cp.WickColX - 4;
                 if (x <= clip.Left + 1 || x >= clip.Right - 2) x = cp.WickColX + 4;
                 if (x <= clip.Left + 1 || x >= clip.Right - 2) return false;
-                float openY = cp.PatchRect.Y, closeY = cp.PatchRect.Y + cp.PatchRect.Height;
+                float openY = cp.BodyRect.Y, closeY = cp.BodyRect.Y + cp.BodyRect.Height;
                 if (closeY - openY < 2f) return false;
                 var pts = new PointF[] { new PointF(x, openY), new PointF(x, closeY) };
                 try { g.TransformPoints(CoordinateSpace.Device, CoordinateSpace.World, pts); }
@@ -741,7 +757,7 @@ namespace Indicator18
                         float y0 = openY + (topIdx + s - dTop) / range * barH;
                         float y1 = openY + (topIdx + i - dTop) / range * barH;
                         br.Color = Color.FromArgb(raw[s]);
-                        g.FillRectangle(br, cp.PatchRect.X, y0, cp.PatchRect.Width, Math.Max(1f, y1 - y0));
+                        g.FillRectangle(br, cp.BodyRect.X, y0, cp.BodyRect.Width, Math.Max(1f, y1 - y0));
                         s = i;
                     }
                 }

@@ -13,7 +13,6 @@ using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Runtime.Loader;
 using System.Text.Json;
 using System.Windows.Forms;
 using TradingPlatform.BusinessLayer;
@@ -70,6 +69,31 @@ namespace Indicator18
         [InputParameter("Show LVN structure labels", 2628)] public bool ShowLvnStructureLabels;
         [InputParameter("Show signal decision tags", 2629)] public bool ShowSignalDecisionTags;
         [InputParameter("Show swing value area", 2630)] public bool ShowSwingVaOverlay;
+
+        private int _mainHiddenBars;
+
+        /// <summary>
+        /// Cover modes 2 to 5 hide the native candles by colouring the bars with the cover colour
+        /// instead of painting patches over them; new bars are coloured as they arrive, and leaving
+        /// those modes clears the colour again.
+        /// </summary>
+        private void MaintainMainPriceRendererHide()
+        {
+            bool hide = FootprintCoverChartCandles && FootprintCoverMode >= 2 && FootprintCoverMode <= 5
+                && IsModuleActive(FootprintClusterEnabled, ComponentRegistry.ComponentRule.Level1);
+            int count = HistoricalData?.Count ?? 0;
+            if (hide)
+            {
+                var c = Color.FromArgb(255, FootprintCoverColor.R, FootprintCoverColor.G, FootprintCoverColor.B);
+                for (int off = 0; off <= Math.Max(0, count - _mainHiddenBars) && off < count; off++) SetBarColor(c, off);
+                _mainHiddenBars = count;
+            }
+            else if (_mainHiddenBars > 0)
+            {
+                for (int off = 0; off < count; off++) SetBarColor(_clearBarColor, off);
+                _mainHiddenBars = 0;
+            }
+        }
 
         public override void OnPaintChart(PaintChartEventArgs args)
         {
@@ -251,14 +275,14 @@ namespace Indicator18
                                             Math.Max(2, lowY - highY + 3));
                                         _coverPatches.Add(new CoverPatch
                                         {
-                                            Rect = bodyRect,
+                                            BodyRect = bodyRect,
                                             Wick = wickRect,
-                                            Center = (int)Math.Round(center),
-                                            HighY = highY,
-                                            LowY = lowY,
-                                            ValidWidth = coverW >= 4f,
+                                            WickColX = (int)Math.Round(center),
+                                            WickTop = highY,
+                                            WickBot = lowY,
+                                            HasWickCol = coverW >= 4f,
                                             ChartX = left,
-                                            ChartW = coverW
+                                            BaseH = coverW
                                         });
                                     }
                                     Color[]? leftColors = null;
@@ -279,8 +303,8 @@ namespace Indicator18
                                         // clip rect are skipped.
                                         bool usedMinimal = scanAllVisible
                                             && coverBacking != null
-                                            && patch.ValidWidth
-                                            && patch.ChartW >= 10f
+                                            && patch.HasWickCol
+                                            && patch.BaseH >= 10f
                                             && CoverCopyWickStrip(paintGraphics, coverBacking,
                                                                   patch, coverClient);
                                         // A split fill is used only when both sides were sampled,
@@ -288,19 +312,19 @@ namespace Indicator18
                                         // px inside the body. Then the left half gets the left
                                         // sample and the right half gets the right sample.
                                         if (fillDny.A != 0 && fillDnz.A != 0 && fillDnz.ToArgb() != fillDny.ToArgb()
-                                            && patch.Center > patch.Rect.X + 1f
-                                            && patch.Center < patch.Rect.X + patch.Rect.Width - 1f)
+                                            && patch.WickColX > patch.BodyRect.X + 1f
+                                            && patch.WickColX < patch.BodyRect.X + patch.BodyRect.Width - 1f)
                                         {
-                                            float cutX = patch.Center;
+                                            float cutX = patch.WickColX;
                                             coverBrush.Color = fillDny;
                                             paintGraphics.FillRectangle(coverBrush,
-                                                patch.Rect.X, patch.Rect.Y,
-                                                cutX - patch.Rect.X, patch.Rect.Height);
+                                                patch.BodyRect.X, patch.BodyRect.Y,
+                                                cutX - patch.BodyRect.X, patch.BodyRect.Height);
                                             coverBrush.Color = fillDnz;
                                             paintGraphics.FillRectangle(coverBrush,
-                                                cutX, patch.Rect.Y,
-                                                patch.Rect.X + patch.Rect.Width - cutX,
-                                                patch.Rect.Height);
+                                                cutX, patch.BodyRect.Y,
+                                                patch.BodyRect.X + patch.BodyRect.Width - cutX,
+                                                patch.BodyRect.Height);
                                             if (scanAllVisible && !usedMinimal)
                                             {
                                                 coverBrush.Color = fillDny;
@@ -322,14 +346,14 @@ namespace Indicator18
                                             var sampledCoverColor = fillDny.A != 0 ? fillDny : coverOpaqueColor;
                                             coverBrush.Color = sampledCoverColor;
                                             paintGraphics.FillRectangle(coverBrush,
-                                                patch.Rect.X, patch.Rect.Y,
-                                                patch.Rect.Width, patch.Rect.Height);
+                                                patch.BodyRect.X, patch.BodyRect.Y,
+                                                patch.BodyRect.Width, patch.BodyRect.Height);
                                             if (scanAllVisible && !usedMinimal)
                                                 paintGraphics.FillRectangle(coverBrush,
                                                     patch.Wick.X, patch.Wick.Y,
                                                     patch.Wick.Width, patch.Wick.Height);
                                         }
-                                        clipPath?.AddRectangle(patch.Rect);
+                                        clipPath?.AddRectangle(patch.BodyRect);
                                         if (scanAllVisible && !usedMinimal)
                                             clipPath?.AddRectangle(patch.Wick);
                                     }
@@ -502,7 +526,7 @@ namespace Indicator18
                 {
                     // If the engine snapshot cannot be built, the rest of the frame is skipped.
                     // The finally block still restores the clip and ends the timer.
-                    renderSnapshot = renderEngine.A(paintWindow.IsMainWindow);
+                    renderSnapshot = renderEngine.BuildPanel(paintWindow.IsMainWindow);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
@@ -587,6 +611,7 @@ namespace Indicator18
                 if (footprintRenderAllowed)
                 {
                     try { DrawTapeMeterBase(paintGraphics, paintWindow); } catch { }
+                    try { DrawTapeSpeedGaugeIfEnabled(paintGraphics, paintWindow); } catch { }
                 }
                 if (footprintRenderAllowed)
                 {
@@ -610,7 +635,7 @@ namespace Indicator18
                 // paints over the boxes.
                 if (footprintRenderAllowed)
                 {
-                    try { DrawRangeProfilesIfEnabled(paintGraphics, paintWindow, layer: 0); } catch { }
+                    try { DrawRangeProfilesIfEnabled(paintGraphics, paintWindow, phase: 0); } catch { }
                 }
                 // The caller's smoothing mode is restored before the footprint cluster; only the
                 // base panels and layer 0 are drawn aliased.
@@ -684,7 +709,7 @@ namespace Indicator18
                 }
                 if (footprintRenderAllowed)
                 {
-                    try { DrawRangeProfilesIfEnabled(paintGraphics, paintWindow, layer: 1); } catch { }
+                    try { DrawRangeProfilesIfEnabled(paintGraphics, paintWindow, phase: 1); } catch { }
                 }
                 BsgBandClipEnd(paintGraphics, detailOverlayBandClip);
                 if (_tmRect.Width > 0)
@@ -799,7 +824,7 @@ namespace Indicator18
         /// </summary>
         void ResetState()
         {
-            runtimeCoordinator.A();
+            runtimeCoordinator.ClearState();
             ResetSignalEngineState();
             previewController.ResetHold();
             compositeController.ResetAll();
@@ -862,19 +887,19 @@ namespace Indicator18
 
         private void ExecuteUpdatePlan(RuntimeUpdatePlan plan)
         {
-            if (plan.UpdateComposite && IsModuleActive(ShowCompositeProfileArea, ComponentRegistry.ComponentRule.Level5))
-                compositeController.Update(plan.BackgroundPlan);
-            if (plan.UpdateMtf)
-                mtfController.Synchronize(plan.BackgroundPlan);
+            if (plan.RefreshComposite && IsModuleActive(ShowCompositeProfileArea, ComponentRegistry.ComponentRule.Level5))
+                compositeController.Update(plan.State);
+            if (plan.RefreshMtf)
+                mtfController.Synchronize(plan.State);
 
-            if (plan.ProcessClosedBars)
-                ProcessPendingClosedBars(plan.TickContext.PendingClosedBarAbsoluteIndex);
+            if (plan.BarAdvanced)
+                ProcessPendingClosedBars(plan.Cursor.PendingClosedBarAbsoluteIndex);
 
             // When the live preview is not refreshed, its hold is cleared so a stale preview is
             // not kept.
-            if (plan.RefreshLivePreview)
+            if (plan.LiveBarActive)
             {
-                previewController.Update(plan.TickContext.FutureFloorAbsoluteIndex);
+                previewController.Update(plan.Cursor.FutureFloorAbsoluteIndex);
                 ProcessTelegramPreviewForLiveBar();
             }
             else
@@ -882,12 +907,12 @@ namespace Indicator18
                 previewController.ClearHold();
             }
 
-            if (plan.UpdateOperationalHealth)
+            if (plan.NeedsUpdate)
             {
-                operationalHealthEngine.UpdateHold(plan.BackgroundPlan,
-                    plan.TickContext.PendingClosedBarAbsoluteIndex,
-                    plan.TickContext.FutureFloorAbsoluteIndex,
-                    plan.RefreshLivePreview);
+                operationalHealthEngine.UpdateHold(plan.State,
+                    plan.Cursor.PendingClosedBarAbsoluteIndex,
+                    plan.Cursor.FutureFloorAbsoluteIndex,
+                    plan.LiveBarActive);
             }
 
             if (_pendingRule != null)

@@ -809,7 +809,7 @@ namespace Indicator18
                 // 2 and 3.5 gives 4. Negative confidences are clamped to a weight of 0.
                 int w = (int)Math.Round(res.Confidence());
                 if (w < 0) w = 0;
-                if (IsRuleBullish(res.RuleId()))
+                if (IsRuleBullish(res.RuleId))
                 { bullScore += w; bullCount++; }
                 else
                 { bearScore += w; bearCount++; }

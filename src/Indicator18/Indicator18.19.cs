@@ -35,6 +35,12 @@ namespace Indicator18
         public bool DomChartCrosshairLink = false;
         // All writes (event thread) and all reads (render) take this one small lock.
         private readonly object _domLock = new object();
+        private DomBook _domBook;
+        private string _domSym;
+        private long _xhPacked;                   // crosshair link word: (tick << 2) | source
+        private const int OvPadL = 8;
+        // One flow sub-tick is 50 ms; five of them make a 0.25 s flow interval.
+        private const long DomFlowSubTicks = 500000L;
         internal void DomIngestL2(Symbol symbol, Level2Quote q)
         {
             if (q == null) return;

@@ -681,30 +681,30 @@ namespace Indicator18
                         bool isLowerPocket = pocket == PocketKind.Lower;
                         ModeInput modeInput = new ModeInput
                         {
-                            A = segment.hcp,
-                            ddb = isDynamicExit,
-                            ddc = workspace.hcw.cdv.dgx.A,
-                            a = workspace.hcw.cdp != null &&
+                            MtfBias = segment.hcp,
+                            HasStructure = isDynamicExit,
+                            Side = workspace.hcw.cdv.dgx.A,
+                            HasMomentum = workspace.hcw.cdp != null &&
                                 workspace.hcw.cdp.A >= AbsorptionSide.fusion,
-                            ddd = workspace.hcw.cdv.dgw,
-                            dde = workspace.hcw.cdp != null
+                            Level = workspace.hcw.cdv.dgw,
+                            Absorption = workspace.hcw.cdp != null
                                 ? workspace.hcw.cdp.A
                                 : AbsorptionSide.None2,
-                            ddf = workspace.hcw.cdq != null
+                            PriceActionLevel = workspace.hcw.cdq != null
                                 ? workspace.hcw.cdq.A
                                 : FillMode.none,
-                            B = workspace.hcw.cdq != null &&
+                            HasPriceActionConfirm = workspace.hcw.cdq != null &&
                                 workspace.hcw.cdq.A >= FillMode.fusion,
-                            b = workspace.hcw.cdw != null &&
-                                workspace.hcw.cdw.A,
-                            C = workspace.hcw.cdx != null &&
+                            HasAbsorptionConfirm = workspace.hcw.cdw != null &&
+                                workspace.hcw.cdw.IsLong,
+                            HasCounterSignal = workspace.hcw.cdx != null &&
                                 workspace.hcw.cdx.A,
-                            c = isCorePocket,
-                            D = isUpperPocket,
-                            d = isLowerPocket,
-                            ddg = 0.0,
-                            ddh = 0.0,
-                            ddi = plan.Ba
+                            HasStrongAbsorption = isCorePocket,
+                            HasModerateAbsorption = isUpperPocket,
+                            HasWeakAbsorption = isLowerPocket,
+                            maxT = 0.0,
+                            maxC = 0.0,
+                            activeThreshold = plan.Ba
                         };
                         workspace.hcw.cea = EvaluateDualMode(modeInput);
                     }

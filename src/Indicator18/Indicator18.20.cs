@@ -10,43 +10,58 @@ namespace Indicator18
     {
         private DateTime _domSeedUtc;             // baseline seed time (UTC); MinValue until the next live snapshot
         private int _domMarkLastN;                // line count of the last mark read (count-drop diag)
+        private string _domMarkLastSym;
+        private int _domMarkEvPrev1, _domMarkEvPrev2, _domMarkRemEvts, _domMarkRev;
+        private bool _domMarkForce;
+        private long _domMarkNextTicks;
+        private string _domMarkFail;
+        private MarkSnapshot _domMarkPub;
+        private static SynchronizationContext _domUiCtx;
+        private static bool s_domDiagSupport;
+        private static int _domFlowGen;
+        private int _domFlowSaveN;
+        private long _domFlowSaveTicks;
+        private DomFlowSnapshot _domFlowSnapBuf;
+        private long _domLastOpenTicks;
+        private bool _domSeedNeeded;
+        private const int DomFlowFileMagic = 0x5F0D1A03;
         [InputParameter("DOM diagnostic log (support only)", 1329)] public bool DomDiagLog; // arms the file-backed diagnostic log; normal use leaves it off.
         internal bool DomFlowSync(BufferSet m) // under the lock: copies _domFlow into m, incrementally where the ring still covers the gap
         {
             lock (_domLock) { DomFlow h = _domFlow;
                 // NO SNAPSHOT: clear exactly once
-                if (h == null || h.ciz == long.MinValue || h.cir[(h.ciu - 1 + h.a) % h.a] == long.MinValue) {
+                if (h == null || h.ivs == long.MinValue || h.time[(h.slot - 1 + h.slots) % h.slots] == long.MinValue) {
                     // m is cleared and its revision bumped only once; further calls return false
                     // until data appears.
                     if (m.cjp != long.MinValue || m.A != 0) { m.A = 0; m.cjp = long.MinValue; m.cjj = -1L; m.cjs = 0L; m.cjt = -1L; m.cju++; return true; }
                     return false; }
-                long zE = h.ciz - 1L;
+                long zE = h.ivs - 1L;
                 // A full copy is needed when the generation stamp or the dimensions changed, m was
                 // never synced, zE moved backwards, or the gap reaches the ring length. For
                 // example, a=600, cjp=1000 and zE=1700 gives a gap of 700, so a full copy.
-                bool fl = m.cjj != h.civ || m.A != h.a || m.a != h.B || m.cjp == long.MinValue || zE < m.cjp || zE - m.cjp >= h.a;
-                if (fl) { if (m.A != h.a || m.a != h.B) { m.A = h.a; m.a = h.B; m.cjk = new float[h.cip.Length]; m.cjl = new float[h.ciq.Length]; m.cjm = new long[h.a]; m.cjn = new long[h.a]; m.B = new long[h.a]; m.b = new long[h.a]; }
-                    Array.Copy(h.cip, m.cjk, h.cip.Length); Array.Copy(h.ciq, m.cjl, h.ciq.Length); Array.Copy(h.cir, m.cjm, h.a); Array.Copy(h.cis, m.cjn, h.a); Array.Copy(h.cit, m.B, h.a); Array.Copy(h.b, m.b, h.a);
-                    m.cjj = h.civ; m.cjs = 0L; m.cjt = -1L; }
+                bool fl = m.cjj != h.gen || m.A != h.slots || m.a != h.B || m.cjp == long.MinValue || zE < m.cjp || zE - m.cjp >= h.slots;
+                if (fl) { if (m.A != h.slots || m.a != h.B) { m.A = h.slots; m.a = h.B; m.cjk = new float[h.bidRow.Length]; m.cjl = new float[h.askRow.Length]; m.cjm = new long[h.slots]; m.cjn = new long[h.slots]; m.B = new long[h.slots]; m.b = new long[h.slots]; }
+                    Array.Copy(h.bidRow, m.cjk, h.bidRow.Length); Array.Copy(h.askRow, m.cjl, h.askRow.Length); Array.Copy(h.time, m.cjm, h.slots); Array.Copy(h.left, m.cjn, h.slots); Array.Copy(h.bestBid, m.B, h.slots); Array.Copy(h.bestAsk, m.b, h.slots);
+                    m.cjj = h.gen; m.cjs = 0L; m.cjt = -1L; }
                 else { long sh = zE - m.cjp;
-                    // This copies the sh slots just before ciu. The double modulo keeps the index
-                    // non-negative: with a=600, ciu=5 and sh=3, slots 2, 3 and 4 are copied.
-                    for (long k = 0; k < sh; k++) { int idx = (int)(((h.ciu - sh + k) % h.a + h.a) % h.a);
-                        Array.Copy(h.cip, idx * h.B, m.cjk, idx * h.B, h.B); Array.Copy(h.ciq, idx * h.B, m.cjl, idx * h.B, h.B);
-                        m.cjm[idx] = h.cir[idx]; m.cjn[idx] = h.cis[idx]; m.B[idx] = h.cit[idx]; m.b[idx] = h.b[idx]; }
+                    // This copies the sh slots just before slot. The double modulo keeps the index
+                    // non-negative: with slots=600, slot=5 and sh=3, slots 2, 3 and 4 are copied.
+                    for (long k = 0; k < sh; k++) { int idx = (int)(((h.slot - sh + k) % h.slots + h.slots) % h.slots);
+                        Array.Copy(h.bidRow, idx * h.B, m.cjk, idx * h.B, h.B); Array.Copy(h.askRow, idx * h.B, m.cjl, idx * h.B, h.B);
+                        m.cjm[idx] = h.time[idx]; m.cjn[idx] = h.left[idx]; m.B[idx] = h.bestBid[idx]; m.b[idx] = h.bestAsk[idx]; }
                     if (sh > 0L) fl = true; }
-                if (h.cje != m.cjt)
+                if (h.dotCommits != m.cjt)
                 {
-                    // Rows older than cjd-32768 are already overwritten in the tape ring. The copy
+                    // Rows older than dotsCount-32768 are already overwritten in the tape ring. The copy
                     // restarts one row before the last synced count, and a full copy above reset
-                    // cjs to 0, so the whole window is copied. For example, cjd=40000 and cjs=0
+                    // cjs to 0, so the whole window is copied. For example, dotsCount=40000 and cjs=0
                     // starts at 7232.
-                    int cap = 32768; long fr = Math.Max(Math.Max(0L, m.cjs - 1L), h.cjd - cap);
-                    for (long j = fr; j < h.cjd; j++) { int si = (int)(j % cap);
-                        m.C[si] = h.cja[si]; m.c[si] = h.c[si]; m.cjq[si] = h.cjb[si]; m.cjr[si] = h.cjc[si]; }
-                    m.cjs = h.cjd; m.cjt = h.cje; fl = true;
+                    int cap = 32768; long fr = Math.Max(Math.Max(0L, m.cjs - 1L), h.dotsCount - cap);
+                    for (long j = fr; j < h.dotsCount; j++) { int si = (int)(j % cap);
+                        m.C[si] = h.dotT[si]; m.c[si] = h.dotTick[si]; m.cjq[si] = h.dotUp[si]; m.cjr[si] = h.dotDown[si]; }
+                    m.cjs = h.dotsCount; m.cjt = h.dotCommits; fl = true;
                 }
-                m.cjo = h.ciu; m.cjp = zE; if (fl) m.cju++; return fl; }
+                m.cjo = h.slot; m.cjp = zE; if (fl) m.cju++; return fl; }
         }
         private void DomFlowReset() { lock (_domLock) { _domFlow = null; } } // owner dead: the next Calculate reallocates from zero
         private static string DomFlowPath(string sym) // flow file: sanitized symbol under Documents
@@ -60,7 +75,7 @@ namespace Indicator18
             DomFlowReadJob job = new DomFlowReadJob(); job.Owner = this;
             // cji=0 opens the restore window, and D is its start time.
             h.cji = 0; h.D = DateTime.UtcNow.Ticks; _domFlowPending = null;
-            job.SymbolName = h.cjf; job.Step = h.cjg; job.Stamp = h.civ; job.Depth = h.a; job.Limit = h.B;
+            job.SymbolName = h.sym; job.Step = h.tickSize; job.Stamp = h.gen; job.Depth = h.slots; job.Limit = h.B;
             // Without a symbol or step there is nothing to read, so restore is skipped and saving
             // starts at once.
             if (string.IsNullOrEmpty(job.SymbolName) || job.Step <= 0d) { h.cji = 1; return; }
@@ -78,12 +93,12 @@ namespace Indicator18
                 // A read tagged with another generation is ignored until the wait expires, then
                 // restore is abandoned. Setting the save time to now delays the first save by one
                 // full interval.
-                if (f == null || f.cjv != h.civ) { if (now - h.D > DomFlowRestoreWaitTicks) { h.cji = 1; _domFlowSaveTicks = now; DomFlowLog("restore window expired, saving fresh: " + h.cjf); } }
+                if (f == null || f.cjv != h.gen) { if (now - h.D > DomFlowRestoreWaitTicks) { h.cji = 1; _domFlowSaveTicks = now; DomFlowLog("restore window expired, saving fresh: " + h.sym); } }
                 else
                 {
-                    // The merge bounds need both ciz and cjh; _domFlowPending stays set and is
+                    // The merge bounds need both ivs and lastIvs; _domFlowPending stays set and is
                     // retried on a later tick.
-                    if (h.ciz == long.MinValue || h.cjh == long.MinValue) return;   // no snapshot yet: the pending merge retries on the next tick
+                    if (h.ivs == long.MinValue || h.lastIvs == long.MinValue) return;   // no snapshot yet: the pending merge retries on the next tick
                     // Restore is marked done before the merge, so a throwing merge still ends the
                     // restore.
                     _domFlowPending = null; h.cji = 1; _domFlowSaveTicks = now;
@@ -111,7 +126,7 @@ namespace Indicator18
         internal void DomFlowSaveOnDispose()
         {
             DomFlowSnapshot s = null; string path = null; long now = DateTime.UtcNow.Ticks;
-            lock (_domLock) { DomFlow h = _domFlow; if (h == null) return; path = h.cjf;
+            lock (_domLock) { DomFlow h = _domFlow; if (h == null) return; path = h.sym;
                 // Saving now would overwrite the file with a book that has not absorbed it yet.
                 if (h.cji != 1) { DomFlowLog("dispose save skipped (restore still pending): " + path); return; }   // pending file kept intact for the next owner
                 // This uses a fresh snapshot rather than the shared buffer, which a pooled write
@@ -123,74 +138,74 @@ namespace Indicator18
         }
         private static DomFlowSnapshot DomFlowSnapLocked(DomFlow h, long now, DomFlowSnapshot s)
         {
-            if (h.ciz == long.MinValue || string.IsNullOrEmpty(h.cjf)) return null;
-            int T = h.a, Rr = h.B;
-            long zE = h.ciz - 1L, z0 = zE - T + 1L;
-            // A slot counts only if cir holds that exact zone; slots left from an older lap of the
-            // ring are skipped. Zone ciz would sit at slot ciu, so zone k sits k-ciz slots from
-            // it: T=600, ciu=10, ciz=5000, k=4999 gives slot 9.
-            int claimed = 0; for (long k = z0; k <= zE; k++) { int idx = (int)(((h.ciu - h.ciz + k) % T + T) % T); if (h.cir[idx] == k) claimed++; }
+            if (h.ivs == long.MinValue || string.IsNullOrEmpty(h.sym)) return null;
+            int T = h.slots, Rr = h.B;
+            long zE = h.ivs - 1L, z0 = zE - T + 1L;
+            // A slot counts only if time holds that exact zone; slots left from an older lap of the
+            // ring are skipped. Zone ivs would sit at slot slot, so zone k sits k-ivs slots from
+            // it: T=600, slot=10, ivs=5000, k=4999 gives slot 9.
+            int claimed = 0; for (long k = z0; k <= zE; k++) { int idx = (int)(((h.slot - h.ivs + k) % T + T) % T); if (h.time[idx] == k) claimed++; }
             if (claimed == 0) return null;
-            int cap = 32768; long rowZ0 = Math.Max(0L, h.cjd - cap); int inwin = 0;
+            int cap = 32768; long rowZ0 = Math.Max(0L, h.dotsCount - cap); int inwin = 0;
             // Tape rows are counted first so the snapshot can be sized; a row's key is compared
             // with zone numbers.
-            for (long j = rowZ0; j < h.cjd; j++) { long ts = h.cja[(int)(j % cap)]; if (ts >= z0 && ts <= zE) inwin++; }
+            for (long j = rowZ0; j < h.dotsCount; j++) { long ts = h.dotT[(int)(j % cap)]; if (ts >= z0 && ts <= zE) inwin++; }
             s.A(claimed, Rr); s.A(inwin);
             int n = 0; for (long z = z0; z <= zE; z++)
-            { int idx = (int)(((h.ciu - h.ciz + z) % T + T) % T); if (h.cir[idx] != z) continue;
-                s.ckc[n] = z; s.ckd[n] = h.cis[idx]; s.cke[n] = h.cit[idx]; s.ckf[n] = h.b[idx];
-                Array.Copy(h.cip, idx * Rr, s.ckg, n * Rr, Rr); Array.Copy(h.ciq, idx * Rr, s.ckh, n * Rr, Rr); n++; }
-            int m = 0; for (long j = rowZ0; j < h.cjd; j++)
-            { int idx = (int)(j % cap); long ts = h.cja[idx]; if (ts < z0 || ts > zE) continue;
-                s.cki[m] = ts; s.c[m] = h.c[idx]; s.ckj[m] = h.cjb[idx]; s.ckk[m] = h.cjc[idx]; m++; }
+            { int idx = (int)(((h.slot - h.ivs + z) % T + T) % T); if (h.time[idx] != z) continue;
+                s.ckc[n] = z; s.ckd[n] = h.left[idx]; s.cke[n] = h.bestBid[idx]; s.ckf[n] = h.bestAsk[idx];
+                Array.Copy(h.bidRow, idx * Rr, s.ckg, n * Rr, Rr); Array.Copy(h.askRow, idx * Rr, s.ckh, n * Rr, Rr); n++; }
+            int m = 0; for (long j = rowZ0; j < h.dotsCount; j++)
+            { int idx = (int)(j % cap); long ts = h.dotT[idx]; if (ts < z0 || ts > zE) continue;
+                s.cki[m] = ts; s.c[m] = h.dotTick[idx]; s.ckj[m] = h.dotUp[idx]; s.ckk[m] = h.dotDown[idx]; m++; }
             // B=100 is checked on read; cka is the save time and ckb the last zone.
-            s.b = n; s.C = m; s.cjw = h.cjf; s.cjx = h.cjg; s.cjy = T; s.cjz = Rr; s.B = 100; s.cka = now; s.ckb = zE;
+            s.b = n; s.C = m; s.cjw = h.sym; s.cjx = h.tickSize; s.cjy = T; s.cjz = Rr; s.B = 100; s.cka = now; s.ckb = zE;
             return s;
         }
         private void DomFlowMergeLocked(DomFlow h, DomFlowSnapshot f, long now)
         {
-            if (f.b <= 0 && f.C <= 0) { DomFlowLog("restore skipped (" + (f.a ?? "empty") + "): " + h.cjf); return; }
-            // Only zones in [z0, cjh) whose slot is still empty are filled, so live data is never
+            if (f.b <= 0 && f.C <= 0) { DomFlowLog("restore skipped (" + (f.a ?? "empty") + "): " + h.sym); return; }
+            // Only zones in [z0, lastIvs) whose slot is still empty are filled, so live data is never
             // overwritten. mn collects the newest restored zone and mx the oldest; the sentinels
             // start swapped on purpose.
-            int T = h.a, Rr = h.B; long zE = h.ciz - 1L, z0 = zE - T + 1L, R2z = h.cjh; int g = 0; long mn = long.MinValue, mx = long.MaxValue;
+            int T = h.slots, Rr = h.B; long zE = h.ivs - 1L, z0 = zE - T + 1L, R2z = h.lastIvs; int g = 0; long mn = long.MinValue, mx = long.MaxValue;
             for (int q = 0; q < f.b; q++)
             { long z = f.ckc[q]; if (z < z0 || z >= R2z) continue;
-                int idx = (int)(((h.ciu - h.ciz + z) % T + T) % T); if (h.cir[idx] != long.MinValue) continue;
-                Array.Copy(f.ckg, q * Rr, h.cip, idx * Rr, Rr); Array.Copy(f.ckh, q * Rr, h.ciq, idx * Rr, Rr);
-                h.cir[idx] = z; h.cis[idx] = f.ckd[q]; h.cit[idx] = f.cke[q]; h.b[idx] = f.ckf[q]; g++;
+                int idx = (int)(((h.slot - h.ivs + z) % T + T) % T); if (h.time[idx] != long.MinValue) continue;
+                Array.Copy(f.ckg, q * Rr, h.bidRow, idx * Rr, Rr); Array.Copy(f.ckh, q * Rr, h.askRow, idx * Rr, Rr);
+                h.time[idx] = z; h.left[idx] = f.ckd[q]; h.bestBid[idx] = f.cke[q]; h.bestAsk[idx] = f.ckf[q]; g++;
                 if (z > mn) mn = z; if (z < mx) mx = z; }
             int capN = 32768; int h5 = 0; int pos = 0; int wnd = 0;
             for (int i = 0; i < f.C; i++) { long ts = f.cki[i]; if (ts >= z0 && ts < R2z) wnd++; }
             if (wnd > 0)
             {
-                long cs = Math.Max(0L, h.cjd - capN); int oldCount = (int)(h.cjd - cs);
+                long cs = Math.Max(0L, h.dotsCount - capN); int oldCount = (int)(h.dotsCount - cs);
                 long[] oTs = new long[oldCount]; long[] oPx = new long[oldCount]; float[] oBq = new float[oldCount]; float[] oGq = new float[oldCount];
-                for (int io = 0; io < oldCount; io++) { int bi = (int)((cs + io) % capN); oTs[io] = h.cja[bi]; oPx[io] = h.c[bi]; oBq[io] = h.cjb[bi]; oGq[io] = h.cjc[bi]; }
+                for (int io = 0; io < oldCount; io++) { int bi = (int)((cs + io) % capN); oTs[io] = h.dotT[bi]; oPx[io] = h.dotTick[bi]; oBq[io] = h.dotUp[bi]; oGq[io] = h.dotDown[bi]; }
                 // Restored rows go first, the live rows follow; the oldest restored rows are dropped when space runs out.
                 pos = Math.Min(wnd, capN - Math.Min(oldCount, capN)); h5 = wnd - pos;
                 int wi = 0, written = 0, pk = 0;
                 for (int i = 0; i < f.C && written < capN; i++)
                 { long ts = f.cki[i]; if (ts < z0 || ts >= R2z) continue;
-                  if (pk++ < h5) continue; h.cja[written] = ts; h.c[written] = f.c[i]; h.cjb[written] = f.ckj[i]; h.cjc[written] = f.ckk[i]; written++; wi = written; }
+                  if (pk++ < h5) continue; h.dotT[written] = ts; h.dotTick[written] = f.c[i]; h.dotUp[written] = f.ckj[i]; h.dotDown[written] = f.ckk[i]; written++; wi = written; }
             // This keeps the newest live rows when not everything fits. When pos is 0 because the
             // live rows fill the ring, every live row is written back.
             int oldStart = Math.Max(0, oldCount - (capN - wi));
             for (int io = oldStart; io < oldCount && written < capN; io++)
-                { h.cja[written] = oTs[io]; h.c[written] = oPx[io]; h.cjb[written] = oBq[io]; h.cjc[written] = oGq[io]; written++; }
-                // The tape is now compacted from index 0; bumping cje makes readers copy it again.
-                h.cjd = written; h.cje++;
+                { h.dotT[written] = oTs[io]; h.dotTick[written] = oPx[io]; h.dotUp[written] = oBq[io]; h.dotDown[written] = oGq[io]; written++; }
+                // The tape is now compacted from index 0; bumping dotCommits makes readers copy it again.
+                h.dotsCount = written; h.dotCommits++;
             }
-            if (g == 0 && pos == 0) { DomFlowLog("restore: nothing kept from save (" + h.cjf + "), saved " + DomFlowAgo(f.cka, now)); return; }
+            if (g == 0 && pos == 0) { DomFlowLog("restore: nothing kept from save (" + h.sym + "), saved " + DomFlowAgo(f.cka, now)); return; }
             // A new generation makes DomFlowSync take the full-copy path, and any read still
             // tagged with the old stamp no longer matches.
-            h.civ = Interlocked.Increment(ref _domFlowGen);
+            h.gen = Interlocked.Increment(ref _domFlowGen);
             var iv = System.Globalization.CultureInfo.InvariantCulture;
-            // This is the gap from the newest restored zone to cjh, scaled by
+            // This is the gap from the newest restored zone to lastIvs, scaled by
             // GenotypeSwingSizeCvLow into the logged seconds.
             string ws = mn != long.MinValue ? ((R2z - mn - 1L) * GenotypeSwingSizeCvLow).ToString("F0", iv) + " s" : "-";
             string wm = mn != long.MinValue ? ((mn - mx + 1L) * GenotypeSwingSizeCvLow / 60d).ToString("F0", iv) + " min" : "-";
-            DomFlowLog("restored " + h.cjf + ": " + g + " / " + f.b + " snapshots (" + wm + ") + " + pos + " / " + f.C + " ticks (window " + ws + "), saved " + DomFlowAgo(f.cka, now));
+            DomFlowLog("restored " + h.sym + ": " + g + " / " + f.b + " snapshots (" + wm + ") + " + pos + " / " + f.C + " ticks (window " + ws + "), saved " + DomFlowAgo(f.cka, now));
         }
         private static string DomFlowAgo(long savedUtc, long now) => savedUtc > 0L ? ((now - savedUtc) / (double)TimeSpan.TicksPerSecond).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " s ago" : "never";
         private static string DomFlowWrite(DomFlowSnapshot s)
@@ -216,8 +231,8 @@ namespace Indicator18
                         for (int i = 0; i < s.b; i++) { w.Write(s.ckc[i]); w.Write(s.ckd[i]); w.Write(s.cke[i]); w.Write(s.ckf[i]); }
                         // Floats are written in machine byte order; the reader block-copies them
                         // back the same way.
-                        w.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<float>(s.ckg, 0, s.b * s.cjz)));   // reinterpret, not encode - no intermediate buffer
-                        w.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<float>(s.ckh, 0, s.b * s.cjz)));
+                        w.Write(DomFlowFloatBytes(s.ckg, s.b * s.cjz));
+                        w.Write(DomFlowFloatBytes(s.ckh, s.b * s.cjz));
                         w.Write(s.C); for (int i = 0; i < s.C; i++) { w.Write(s.cki[i]); w.Write(s.c[i]); w.Write(s.ckj[i]); w.Write(s.ckk[i]); }
                         w.Write(DomFlowFileMagic);
                     }
@@ -268,6 +283,8 @@ namespace Indicator18
             }
             return r;
         }
+        private static byte[] DomFlowFloatBytes(float[] src, int n)
+        { byte[] bs = new byte[n * 4]; Buffer.BlockCopy(src, 0, bs, 0, n * 4); return bs; }
         private static void DomFlowReadFloats(BinaryReader br, float[] dst, int n)
         { byte[] bs = br.ReadBytes(n * 4); if (bs.Length != n * 4) throw new EndOfStreamException(); Buffer.BlockCopy(bs, 0, dst, 0, n * 4); }
         private static void DomFlowLog(string msg)
@@ -285,7 +302,7 @@ namespace Indicator18
                 DomSnapshot2 p = new DomSnapshot2();
                 p.A = OvChartIdSafe() ?? ""; p.ckl = DateTime.UtcNow.Ticks;
 
-                lock (_domLock) { DomBook b = _domBook; if (b == null || b.cfb == long.MinValue || string.IsNullOrEmpty(_domSym)) return;
+                lock (_domLock) { DomBook b = _domBook; if (b == null || b.originTick == long.MinValue || string.IsNullOrEmpty(_domSym)) return;
                     // Ownership of the book moves to the park list; this instance drops its
                     // references.
                     p.ckm = b; p.a = _domSym; _domBook = null; _domSnap = null;
@@ -316,18 +333,18 @@ namespace Indicator18
                     // then discarded.
                     s_domPark.RemoveAt(i);
                     DomBook b = o.ckm;
-                    if (b == null || b.B != half || b.b != w || Math.Abs(b.cfc - tick) > 1e-12) return null;
+                    if (b == null || b.half != half || b.ringWin != w || Math.Abs(b.tickSize - tick) > 1e-12) return null;
                     return o;
                 }
             return null;
         }
         private static void DomStateResyncLocked(DomBook b, long now)
         {
-            Array.Clear(b.cfd, 0, b.a); Array.Clear(b.cfe, 0, b.a); Array.Clear(b.cff, 0, b.a); Array.Clear(b.cfh, 0, b.a);
-            b.chw = long.MinValue; b.chx = long.MaxValue; b.cgt.Clear(); Array.Clear(b.cgu, 0, b.a); Array.Clear(b.cgv, 0, b.a);
-            Array.Clear(b.cgw, 0, b.cgw.Length); Array.Clear(b.cgx, 0, b.cgx.Length); b.cgy = 0; b.cgz = 0;
-            Array.Clear(b.chi, 0, b.chi.Length); Array.Clear(b.chj, 0, b.chj.Length); Array.Clear(b.chl, 0, b.chl.Length); Array.Clear(b.chm, 0, b.chm.Length);
-            b.chn = 0; b.cho = 0; b.t = now + 2L * TimeSpan.TicksPerSecond; b.HasNewData = true;
+            Array.Clear(b.yRemB, 0, b.bins); Array.Clear(b.yRemA, 0, b.bins); Array.Clear(b.lvlBB, 0, b.bins); Array.Clear(b.lvlBA, 0, b.bins);
+            b.topBid = long.MinValue; b.topAsk = long.MaxValue; b.orders.Clear(); Array.Clear(b.ordB, 0, b.bins); Array.Clear(b.ordA, 0, b.bins);
+            Array.Clear(b.tapeId, 0, b.tapeId.Length); Array.Clear(b.tapeT, 0, b.tapeT.Length); b.tapeHead = 0; b.tapeCount = 0;
+            Array.Clear(b.tcRem, 0, b.tcRem.Length); Array.Clear(b.tcLine, 0, b.tcLine.Length); Array.Clear(b.tcSide, 0, b.tcSide.Length); Array.Clear(b.tcBookTk, 0, b.tcBookTk.Length);
+            b.tcHead = 0; b.tcN = 0; b.aggressorReplayUntilTicks = now + 2L * TimeSpan.TicksPerSecond; b.HasNewData = true;
         }
         private bool DomStateAdoptLocked(string chart, string name, int half, int w, double tick)   // false when no matching parked state exists
         {

@@ -18,7 +18,17 @@ namespace Indicator18
         public int DomMboLevels;
 
         private DateTime _domMboUtc;
-        private float[] _domAgeScratch;                  // reusable sort buffer for the median age
+        private float[] _domAgeScratch = new float[512]; // reusable sort buffer for the median age
+        private double _domAgeMed;
+        private int _domMboGate, _domMboPubW, _domMboPubC;
+        private MboSnapshot _domMboPub;
+        private bool _domMarkOurRemove;
+        private TradingPlatform.BusinessLayer.Chart.IChartDrawingsCollection _domMarkSubCol;
+        private static System.Type _domHLineType;
+        private static bool _domHLineSearched;
+        private static object _qtDisp;
+        private static MethodInfo _qtDispBI;
+        private static long _qtDispSearchTicks;
 
         // Finds the first marked tick in [lo,hi) and returns its colour.
         internal static bool DomMarkAt(MarkSnapshot mk, long lo, long hi, out Color c)
@@ -457,24 +467,24 @@ namespace Indicator18
                 DepthOfMarketAggregatedCollections col = dom.GetDepthOfMarketAggregatedCollections(gp);
                 if (col == null) return;
                 Level2Item[] bids = col.Bids, asks = col.Asks;
-                MboSnapshot k = new MboSnapshot { BaseTick = baseTk, Count = n, StampTicks = utc.Ticks, BidOffsets = new int[n], BidCounts = new int[n], AskOffsets = new int[n], AskCounts = new int[n] };
+                MboSnapshot k = new MboSnapshot { firstT = baseTk, n = n, StampTicks = utc.Ticks, bsIdx = new int[n], bsCnt = new int[n], asIdx = new int[n], asCnt = new int[n] };
                 // One top quote time spans both sides, so bid and ask ages share a reference. It
                 // stays at double.MinValue when no order carries a quote time, and then every age
                 // is 0.
                 double topQt = DomMboMaxQuote(bids, DomMboMaxQuote(asks, double.MinValue));
-                k.BidSizes = DomMboFill(bids, baseTk, n, tick, topQt, k.BidOffsets, k.BidCounts, out k.BidAges, out levels, out orders, out aggr);
-                k.AskSizes = DomMboFill(asks, baseTk, n, tick, topQt, k.AskOffsets, k.AskCounts, out k.AskAges, out int lb, out int ob, out int ab);
+                k.bSize = DomMboFill(bids, baseTk, n, tick, topQt, k.bsIdx, k.bsCnt, out k.bAgeH, out levels, out orders, out aggr);
+                k.aSize = DomMboFill(asks, baseTk, n, tick, topQt, k.asIdx, k.asCnt, out k.aAgeH, out int lb, out int ob, out int ab);
                 // The bid pass writes into levels/orders/aggr and the ask pass into lb/ob/ab, so
                 // the totals are the sums of the two.
                 k.LevelCount = levels + lb; k.OrderCount = orders + ob; k.AggregateCount = aggr + ab; k.BidLevels = levels; k.AskLevels = lb;
                 // slowly-smoothed median age = the age scale for the age->liquidity colour ramp
-                double ageMed = DomMboMedianAge(k.BidAges, k.AskAges);
+                double ageMed = DomMboMedianAge(k.bAgeH, k.aAgeH);
                 // This is an exponential average with weight 0.01, and the first valid median
                 // seeds it. For example, a scale of 10 s and a new median of 20 s give 10.1 s.
                 if (ageMed > 0) _domAgeMed = _domAgeMed <= 0 ? ageMed : _domAgeMed * 0.99 + ageMed * 0.01;
-                // When this poll has fewer than 20 ages, AgeMedian is published as 0 even though
+                // When this poll has fewer than 20 ages, dwellMed is published as 0 even though
                 // the smoothed scale is kept.
-                k.AgeMedian = ageMed > 0 ? (float)_domAgeMed : 0f;
+                k.dwellMed = ageMed > 0 ? (float)_domAgeMed : 0f;
                 _domMboPub = k;
                 if (fromWin) _domMboPubW++; else _domMboPubC++;
             }

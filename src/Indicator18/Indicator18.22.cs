@@ -28,6 +28,10 @@ namespace Indicator18
         private DateTime _domMyUtc = DateTime.MinValue;
         private readonly List<LevelState> _domMyList = new List<LevelState>();
         private readonly object _domSvaLock = new object();
+        private DomSvaState _domSva;
+        private static int _domSvaSerial;
+        private static DomSvaState s_svaPark;
+        private static System.Threading.Timer s_svaParkTimer;
 
         /// <summary>
         /// Walks up at most six directories from the assembly. A settings file is accepted only
@@ -288,7 +292,7 @@ namespace Indicator18
         /// <summary>
         /// Folds one trade print into the book statistics under _domLock. Prints with a
         /// non-positive price or volume are ignored, as are all prints until the book has a tick
-        /// size and a lastBidTk.
+        /// size and an originTick.
         /// </summary>
         internal void DomIngestPrint(DateTime nowUtc, double price, double volume, int aggressor)
         {
@@ -297,19 +301,19 @@ namespace Indicator18
             lock (_domLock)
             {
                 DomBook b = _domBook;
-                if (b == null || b.tick <= 0 || b.lastBidTk == long.MinValue) return;
+                if (b == null || b.tickSize <= 0 || b.originTick == long.MinValue) return;
                 DomFlow rec = _domFlow;
                 // The flow recorder is advanced to the print's time before the trade is added, so
                 // the trade lands in the current interval.
                 if (rec != null) DomFlowAdvanceLocked(rec, b, nowTk);
                 b.nPrints++;
-                long lineTk = (long)Math.Round(price / b.tick);
+                long lineTk = (long)Math.Round(price / b.tickSize);
                 if (rec != null) DomFlowTradeLocked(rec, lineTk, volume, aggressor);
                 DomTapePushLocked(nowTk, lineTk, volume, aggressor);
-                // The line index is relative to lastBidTk. Prints outside 0..nLines-1 still reach
+                // The line index is relative to originTick. Prints outside 0..bins-1 still reach
                 // flow, tape, range tracking and matching, but update no per-line counters.
-                int i = (int)(lineTk - b.lastBidTk);
-                if (i >= 0 && i < b.nLines)
+                int i = (int)(lineTk - b.originTick);
+                if (i >= 0 && i < b.bins)
                 {
                     if (aggressor > 0) { b.buyTr[i]++; b.buyQ[i] += volume; }
                     else if (aggressor < 0) { b.sellTr[i]++; b.sellQ[i] += volume; }
@@ -329,16 +333,16 @@ namespace Indicator18
                     {
                         if (b.shPcRingVol)
                         {
-                            Array.Clear(b.buyQ, 0, b.nLines); Array.Clear(b.sellQ, 0, b.nLines);
-                            Array.Clear(b.buyTr, 0, b.nLines); Array.Clear(b.sellTr, 0, b.nLines);
+                            Array.Clear(b.buyQ, 0, b.bins); Array.Clear(b.sellQ, 0, b.bins);
+                            Array.Clear(b.buyTr, 0, b.bins); Array.Clear(b.sellTr, 0, b.bins);
                             b.shVolClears++; b.lastShVolClearTk = nowTk;
                         }
                         if (b.shPcRingFrac)
                         {
-                            Array.Clear(b.lBuys, 0, b.nLines); Array.Clear(b.lSells, 0, b.nLines);
-                            Array.Clear(b.lBuysTk, 0, b.nLines); Array.Clear(b.lSellsTk, 0, b.nLines);
-                            Array.Clear(b.lsBuy, 0, b.nLines); Array.Clear(b.lsSell, 0, b.nLines);
-                            Array.Clear(b.lsBuyTk, 0, b.nLines); Array.Clear(b.lsSellTk, 0, b.nLines);
+                            Array.Clear(b.lBuys, 0, b.bins); Array.Clear(b.lSells, 0, b.bins);
+                            Array.Clear(b.lBuysTk, 0, b.bins); Array.Clear(b.lSellsTk, 0, b.bins);
+                            Array.Clear(b.lsBuy, 0, b.bins); Array.Clear(b.lsSell, 0, b.bins);
+                            Array.Clear(b.lsBuyTk, 0, b.bins); Array.Clear(b.lsSellTk, 0, b.bins);
                             DomRecSegClearAll(b); b.shPcClears++;
                         }
                         b.shPcRingHi = lineTk; b.shPcRingLo = lineTk; b.shPcRingCount++;
@@ -364,7 +368,7 @@ namespace Indicator18
                             b.tcRem[ti] -= take;
                             remMilli -= take;
                             b.tcMatches++;
-                            if (i >= 0 && i < b.nLines)
+                            if (i >= 0 && i < b.bins)
                             {
                                 if (aggrSign > 0)
                                 {

@@ -30,12 +30,12 @@ namespace Indicator18
             lock (s_svaParkLock)
             {
                 s = s_svaPark;
-                if (s == null || s.Status == 3 || (s.Status == 2 && s.History == null) ||
-                    !DomSvaSame(s, sym, tick) || s.OpenTicks != openTk || s.FloorTicks > needFromTk)
+                if (s == null || s.state == 3 || (s.state == 2 && s.hd == null) ||
+                    !DomSvaSame(s, sym, tick) || s.openTk != openTk || s.fromTk > needFromTk)
                     return null;
                 // Ownership moves, the parked slot is cleared and the park timer is disposed
                 // inside one lock. A second caller then finds nothing and gets null.
-                s.Owner = taker;
+                s.owner = taker;
                 s_svaPark = null;
                 try { s_svaParkTimer?.Dispose(); } catch { }
                 s_svaParkTimer = null;
@@ -48,7 +48,7 @@ namespace Indicator18
             lock (_domSvaLock)
             {
                 var s = _domSva;
-                return DomSvaSame(s, sym, tick) && s.Status == 3;
+                return DomSvaSame(s, sym, tick) && s.state == 3;
             }
         }
 
@@ -60,16 +60,16 @@ namespace Indicator18
             lock (_domSvaLock)
             {
                 var s = _domSva;
-                return DomSvaSame(s, sym, tick) && s.Status == 2 ? s.Generation : -1;
+                return DomSvaSame(s, sym, tick) && s.state == 2 ? s.epoch : -1;
             }
         }
 
         // aggregate over [fromTk,toTk); bucket map only when wantVol; null if the history is unavailable or changed
         private static PriceRange DomSvaRead(DomSvaState s, long fromTk, long toTk, long ibEndTk, bool wantVol)
         {
-            var src = s?.History;
+            var src = s?.hd;
             if (src == null) return null;
-            double tk = s.TickSize;
+            double tk = s.tick;
             var r = new PriceRange { Buckets = wantVol ? new Dictionary<long, double[]>(256) : null };
             try
             {
@@ -312,13 +312,13 @@ namespace Indicator18
             try
             {
                 var bx = new DiskWriteWorker();
-                if (s == null || s.History == null || agg == null || agg.Buckets == null || !(agg.Volume > 0)) return;
+                if (s == null || s.hd == null || agg == null || agg.Buckets == null || !(agg.Volume > 0)) return;
                 // History loaded from after the window start would give a partial profile.
-                if (s.FloorTicks > openTk) return;       // floor above window start: incomplete
+                if (s.fromTk > openTk) return;       // floor above window start: incomplete
                 // Only windows that closed at least two minutes ago are saved. An open-ended close
                 // is never saved.
                 if (closeTk == long.MaxValue || closeTk > DateTime.UtcNow.AddMinutes(-2).Ticks) return; // not closed yet
-                bx.Path = DomSvaDiskKey(s.Symbol, s.TickSize);
+                bx.Path = DomSvaDiskKey(s.sym, s.tick);
                 var id = bx.Path + TextResources.IdSeparator() + openTk.ToString(CultureInfo.InvariantCulture) + TextResources.IdSeparator() + closeTk.ToString(CultureInfo.InvariantCulture);
                 lock (s_svaDiskLock)
                 {
@@ -330,7 +330,7 @@ namespace Indicator18
                     if (s_svaDisk.TryGetValue(bx.Path, out var set) && set.IsLoaded && !set.IsComplete) return;
                     s_svaDiskWrote.Add(id);
                 }
-                var src = s.History;
+                var src = s.hd;
                 var bkc = new List<long>(1500);
                 var bkh = new List<double>(1500);
                 var bkl = new List<double>(1500);
@@ -446,121 +446,77 @@ namespace Indicator18
                     // cumulative pulls since attach, with an optional periodic reset (0 = off)
                     int delReset = Math.Max(0, Math.Min(3600, DomDelCumResetSec));
                     // Pulls are zeroed once, 3 seconds after attach, if no reset has happened yet.
-                    if (b.PullResetTicks == 0 && b.AttachTicks > 0 && now - b.AttachTicks >= 3 * TimeSpan.TicksPerSecond)
+                    if (b.addPullMinTicks == 0 && b.s > 0 && now - b.s >= 3 * TimeSpan.TicksPerSecond)
                         DomResetAddPullLocked(b, now);
                     // The reset interval counts from the last reset, otherwise from the session
                     // start, otherwise from attach. With 60 s, a reset happens once 60 s have
                     // passed since the anchor.
-                    long anchor = b.PullResetTicks > 0 ? b.PullResetTicks : (b.SessionStartTicks > 0 ? b.SessionStartTicks : b.AttachTicks);
+                    long anchor = b.addPullMinTicks > 0 ? b.addPullMinTicks : (b.S > 0 ? b.S : b.s);
                     if (delReset > 0 && anchor > 0 && now - anchor >= delReset * TimeSpan.TicksPerSecond)
                         DomResetAddPullLocked(b, now);
                 }
                 var snap = _domSnap;
-                bool sz = snap != null && snap.levelCount == b.LevelCount && snap.rateSlots == b.RateSlots;
+                bool sz = snap != null && snap.levelCount == b.bins && snap.rateSlots == b.ringWin;
                 // At most one publish per 33 ms, and only with new data. The same snapshot object
                 // is returned and later refilled in place.
                 if (sz && (!b.HasNewData || now - _domSnapTicks < 33L * TimeSpan.TicksPerMillisecond))
                     return snap; // unchanged, or published less than 33 ms ago
                 // A snapshot is reused only while the level count and rate-slot count match.
                 // Otherwise a new one is allocated.
-                if (!sz) { snap = new DomSnapshot(b.LevelCount, b.RateSlots); _domSnap = snap; }
+                if (!sz) { snap = new DomSnapshot(b.bins, b.ringWin); _domSnap = snap; }
                 DomDrainPendingLocked(b, now);
-                snap.firstPrice = b.FirstPrice;
-                snap.tickSize = b.TickSize;
-                snap.publishTicks = now;
-                snap.attachTicks = b.AttachTicks;
-                snap.lastUpdateTicks = b.LastUpdateTicks;
-                snap.bestBid = b.BestBid;
-                snap.bestAsk = b.BestAsk;
-                snap.lastPrice = b.LastPrice;
-                snap.sessionVolume = b.SessionVolume;
-                int cn = b.LevelCount;
-                Array.Copy(b.Sums, snap.sums, cn); Array.Copy(b.BidSizes, snap.bidSizes, cn); Array.Copy(b.AskSizes, snap.askSizes, cn);
-                Array.Copy(b.LevelVolumes, snap.levelVolumes, cn); Array.Copy(b.BuyVolumes, snap.buyVolumes, cn); Array.Copy(b.SellVolumes, snap.sellVolumes, cn);
-                Array.Copy(b.BidAdds, snap.bidAdds, cn); Array.Copy(b.AskAdds, snap.askAdds, cn); Array.Copy(b.BidPulls, snap.bidPulls, cn);
-                Array.Copy(b.AskPulls, snap.askPulls, cn); Array.Copy(b.BidCumDelta, snap.bidCumDelta, cn); Array.Copy(b.AskCumDelta, snap.askCumDelta, cn);
-                Array.Copy(b.BidOrders, snap.bidOrders, cn); Array.Copy(b.AskOrders, snap.askOrders, cn); Array.Copy(b.TradeCounts, snap.tradeCounts, cn);
-                Array.Copy(b.LevelFlags, snap.levelFlags, cn); snap.maxBidSize = b.MaxBidSize; snap.maxAskSize = b.MaxAskSize;
-                Array.Copy(b.BidPrices, snap.bidPrices, cn); Array.Copy(b.BidLevelTicks, snap.bidLevelTicks, cn); Array.Copy(b.AskPrices, snap.askPrices, cn);
-                Array.Copy(b.AskLevelTicks, snap.askLevelTicks, cn); Array.Copy(b.BidImbalance, snap.bidImbalance, cn); Array.Copy(b.AskImbalance, snap.askImbalance, cn);
-                Array.Copy(b.BidFlash, snap.bidFlash, cn); Array.Copy(b.AskFlash, snap.askFlash, cn);
-                Array.Copy(b.BidFlashTicks, snap.bidFlashTicks, cn); Array.Copy(b.AskFlashTicks, snap.askFlashTicks, cn);
-                Array.Copy(b.BidRecent, snap.bidRecent, cn); Array.Copy(b.AskRecent, snap.askRecent, cn);
-                Array.Copy(b.BidOutTicks, snap.bidOutTicks, cn); Array.Copy(b.AskOutTicks, snap.askOutTicks, cn);
-                Array.Copy(b.Walls, snap.walls, cn); Array.Copy(b.Icebergs, snap.icebergs, cn);
-                // held sizes show only within the hold window after the last out at that price
-                if (b.HoldTicks > 0 && !b.HoldDisabled)
-                    for (int ik = 0; ik < cn; ik++)
-                    {
-                        // A held size shows only if the last out at that level was within
-                        // HoldTicks. With a 2 s hold and the last out 3 s ago, it shows 0.
-                        snap.bidSustain[ik] = !(b.BidOutTicks[ik] == 0 || now - b.BidOutTicks[ik] > b.HoldTicks) ? b.BidSustain[ik] : 0;
-                        snap.askSustain[ik] = !(b.AskOutTicks[ik] == 0 || now - b.AskOutTicks[ik] > b.HoldTicks) ? b.AskSustain[ik] : 0;
-                    }
-                else
-                {
-                    Array.Copy(b.BidSustain, snap.bidSustain, cn); Array.Copy(b.AskSustain, snap.askSustain, cn);
-                }
-                Array.Copy(b.BidQueue, snap.bidQueue, cn); Array.Copy(b.AskQueue, snap.askQueue, cn);
-                Array.Copy(b.BidMyOrders, snap.bidMyOrders, cn); Array.Copy(b.AskMyOrders, snap.askMyOrders, cn);
-                // Each level carries 8 history entries, hence cn * 8.
-                Array.Copy(b.BidHistory, snap.bidHistory, cn * 8); Array.Copy(b.AskHistory, snap.askHistory, cn * 8);
-                Array.Copy(b.BidAbsorption, snap.bidAbsorption, cn); Array.Copy(b.AskAbsorption, snap.askAbsorption, cn);
+                snap.wLo = b.originTick; snap.tick = b.tickSize; snap.publishTicks = now;
+                snap.afterRange = b.topBid; snap.closeRange = b.topAsk;
+                snap.cpo = b.quotes; snap.d = b.skippedNonDepth; snap.E = b.qOrder; snap.e = b.qAggregate; snap.coc = b.firstQuote;
+                int cn = b.bins;
+                Array.Copy(b.yRemB, snap.sums, cn); Array.Copy(b.yRemA, snap.cumBid, cn);
+                Array.Copy(b.hitB, snap.bidPrices, cn); Array.Copy(b.k, snap.bidPricesBase, cn); Array.Copy(b.bidF, snap.askPrices, cn);
+                Array.Copy(b.hitA, snap.bidMass, cn); Array.Copy(b.K, snap.bidMassBase, cn); Array.Copy(b.askF, snap.askLive, cn);
+                Array.Copy(b.ordA, snap.cumCovCntAsk, cn); Array.Copy(b.ordB, snap.cumCovCntBid, cn);
+                Array.Copy(b.lvlRefBurstsA, snap.domAsk, cn); Array.Copy(b.lvlRefBurstsB, snap.domBid, cn);
+                Array.Copy(b.lBuys, snap.decayAsks, cn); Array.Copy(b.lSells, snap.decayBids, cn); Array.Copy(b.lBuys, snap.n, cn); Array.Copy(b.lSells, snap.O, cn);
+                Array.Copy(b.buyQ, snap.M, cn); Array.Copy(b.sellQ, snap.m, cn); Array.Copy(b.buyTr, snap.buyTr, cn); Array.Copy(b.sellTr, snap.sellTr, cn);
+                Array.Copy(b.shEatBid, snap.askShare, cn); Array.Copy(b.shEat, snap.bidShare, cn); Array.Copy(b.shEatSellRun, snap.askShareRun, cn); Array.Copy(b.shEatBuyRun, snap.bidShareRun, cn);
+                Array.Copy(b.shRunLoBid, snap.askProm, cn); Array.Copy(b.shRunLoAsk, snap.bidProm, cn); Array.Copy(b.shRunHiAsk, snap.askInner, cn); Array.Copy(b.shRunHiBid, snap.bidInner, cn);
+                Array.Copy(b.chgCntA, snap.askHits, cn); Array.Copy(b.chgCntB, snap.bidHits, cn);
+                Array.Copy(b.yhFlowA, snap.askDepthCum, cn); Array.Copy(b.yhFlowB, snap.bidDepthCum, cn); Array.Copy(b.yhAddA, snap.askAttr, cn); Array.Copy(b.yhAddB, snap.bidAttr, cn);
+                Array.Copy(b.lvlFlowA, snap.liveAskW, cn); Array.Copy(b.lvlFlowB, snap.liveBidW, cn);
+                Array.Copy(b.lBuysTk, snap.lastAskTk, cn); Array.Copy(b.lSellsTk, snap.lastBidTk, cn); Array.Copy(b.shEatBuyTk, snap.shRingTk, cn); Array.Copy(b.shEatSellTk, snap.shRingTk2, cn);
+                Array.Copy(b.lcBuy, snap.topAskN, cn); Array.Copy(b.lcSell, snap.topBidN, cn); Array.Copy(b.liBuy8, snap.othBookAge, cn); Array.Copy(b.liSell8, snap.othBookMass, cn);
+                Array.Copy(b.lvlBB, snap.bidCap, cn); Array.Copy(b.lvlBA, snap.askCap, cn);
+                // Each level carries 8 slices, hence cn * 8.
+                Array.Copy(b.liBuy, snap.bookAge, cn * 8); Array.Copy(b.liSell, snap.bookMassBid, cn * 8);
                 for (int i = 0; i < cn; i++)
                 {
-                    // Marks are cleared wherever the held size is hidden.
-                    snap.bidMarks[i] = snap.bidSustain[i] > 0 ? b.BidMarks[i] : 0;
-                    snap.askMarks[i] = snap.askSustain[i] > 0 ? b.AskMarks[i] : 0;
+                    // The previous recent total shown is the side that closed most recently.
+                    bool buyNewer = b.lsBuyTk[i] >= b.lsSellTk[i];
+                    snap.peakTk[i] = buyNewer ? b.lsBuyTk[i] : b.lsSellTk[i];
+                    snap.peakValue[i] = buyNewer ? b.lsBuy[i] : b.lsSell[i];
                 }
-                snap.holdTicks = b.HoldTicks;
-                snap.tradeCount = b.TradeCount;
-                snap.buyTrades = b.BuyTrades;
-                snap.sellTrades = b.SellTrades;
-                snap.lastTradeTicks = b.LastTradeTicks;
-                snap.sessionStartTicks = b.SessionStartTicks;
-                snap.pullResetTicks = b.PullResetTicks;
-                snap.pendingOrderCount = b.PendingOrders.Count;
-                snap.positionQty = b.PositionQty;
-                snap.positionPrice = b.PositionPrice;
-                snap.positionSide = b.PositionSide;
-                snap.positionPnl = b.PositionPnl;
-                snap.status = b.Status;
                 // Rate stamps are whole seconds. Level i owns slots i*db through i*db+db-1.
                 long tkDom = now / TimeSpan.TicksPerSecond;
-                int db = b.RateSlots;
+                int db = b.ringWin;
                 for (int i = 0; i < cn; i++)
-                {                                 // windowed per-price pull rate
+                {                                 // windowed per-price add and pull volume
                     long spBid = 0, spAsk = 0, spAbid = 0, spAask = 0;
                     int ob = i * db;
                     for (int j = 0; j < db; j++)
                     {
                         int k = ob + j;
-                        long tk = b.RateStamps[k];
+                        long tk = b.ringBU[k];
                         // A slot counts only if its stamp falls within the last db seconds.
                         if (tk == 0 || tkDom - tk >= db) continue;
-                        spBid += b.BidPullSlots[k];
-                        spAsk += b.AskPullSlots[k];
-                        spAbid += b.BidAddSlots[k];
-                        spAask += b.AskAddSlots[k];
+                        spBid += b.ringWashB[k];
+                        spAsk += b.ringWashA[k];
+                        spAbid += b.ringB[k];
+                        spAask += b.ringA[k];
                     }
                     // The slots hold thousandths, so 2500 becomes 2.5.
-                    snap.bidPullRate[i] = spBid * 0.001;
-                    snap.askPullRate[i] = spAsk * 0.001;
-                    snap.bidAddRate[i] = spAbid * 0.001;
-                    snap.askAddRate[i] = spAask * 0.001;
+                    snap.cumCovPC[i] = spBid * 0.001;
+                    snap.cumMassDN[i] = spAsk * 0.001;
+                    snap.cumCovDN[i] = spAbid * 0.001;
+                    snap.cumMassPC[i] = spAask * 0.001;
                 }
-                snap.buyPower = b.BuyPower;
-                snap.sellPower = b.SellPower;
-                snap.buyPowerAvg = b.BuyPowerAvg;
-                snap.sellPowerAvg = b.SellPowerAvg;
-                snap.highPrice = b.HighPrice;
-                snap.lowPrice = b.LowPrice;
-                snap.openPrice = b.OpenPrice;
-                snap.prevClose = b.PrevClose;
-                snap.theoPrice = b.TheoPrice;
-                snap.vwapPrice = b.VwapPrice;
-                snap.centerPrice = b.CenterPrice;
-                snap.alert = b.Alert;
                 // The version advances only on a real publish.
                 b.Version++;
                 snap.version = b.Version;
@@ -576,6 +532,10 @@ namespace Indicator18
         private readonly long[] _dtVolMilli = new long[DOM_TAPE_N];
         private readonly int[] _dtCnt = new int[DOM_TAPE_N];
         private TapeEntry[] _dtSnap = Array.Empty<TapeEntry>();
+        private int _dtHead, _dtCount, _dtSnapCount;
+        private long _dtSnapTicks;
+        private DomSnapshot _domSnap;
+        private long _domSnapTicks;
 
         private void DomTapePushLocked(long now, long tk, double volume, int aggressor)
         {
@@ -621,11 +581,11 @@ namespace Indicator18
                 {
                     // Rows are filled newest first.
                     int p = ((_dtHead - 1 - i) & (DOM_TAPE_N - 1));
-                    rows[i].Ticks = _dtTicks[p];
-                    rows[i].TradeKey = _tapeTradeKeys[p];
-                    rows[i].Side = _dtSide[p];
-                    rows[i].Volume = _dtVolMilli[p] * 0.001;
-                    rows[i].Count = _dtCnt[p];
+                    rows[i].A = _dtTicks[p];
+                    rows[i].a = _tapeTradeKeys[p];
+                    rows[i].cqc = _dtSide[p];
+                    rows[i].cqd = _dtVolMilli[p] * 0.001;
+                    rows[i].cqe = _dtCnt[p];
                 }
                 _dtSnapCount = n;
             }

@@ -26,6 +26,117 @@ namespace Indicator18
 
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        [InputParameter("Bid/ask walls", 2010)] public bool BidAskWallsEnabled = false;
+        [InputParameter("DOM ladder width (px)", 2011, 160, 520, 20, 0)] public int DomLadderWidthPx = 260;
+        [InputParameter("DOM ladder window (ticks)", 2012, 50, 1000, 50, 0)] public int DomLadderWindowTicks = 200;
+        [InputParameter("DOM ticks per row", 2013, 1, 50, 1, 0)] public int DomLadderRowsPerTick = 1;
+        [InputParameter("DOM add/pull window (sec)", 2014, 1, 30, 1, 0)] public int DomAddPullWindowSec = 10;
+        [InputParameter("DOM large lot multiple", 2015, 1.5, 20, 0.5, 1)] public double DomLargeLotMult = 3.0;
+        [InputParameter("DOM power meter", 2016)] public bool DomPowerMeter = false;
+        [InputParameter("DOM power meter window (sec)", 2017, 5, 200, 5, 0)] public int DomPowerMeterSec = 30;
+        [InputParameter("DOM column: cumulative depth", 2018)] public bool DomColCumulative = false;
+        [InputParameter("DOM column: trades", 2019)] public bool DomColTrades = false;
+        [InputParameter("DOM column: imbalance", 2020)] public bool DomColImbalance = false;
+        [InputParameter("DOM column: orders", 2021)] public bool DomColOrders = false;
+        [InputParameter("DOM column: recent volume", 2022)] public bool DomColRecent = false;
+        [InputParameter("DOM column: last traded quantity", 2023)] public bool DomColLtq = false;
+        [InputParameter("DOM column: volume profile sides", 2024)] public bool DomColVpSides = false;
+        [InputParameter("DOM column: volume profile delta", 2025)] public bool DomColVpDelta = false;
+        [InputParameter("DOM column: volume profile total", 2026)] public bool DomColVpTotal = false;
+        [InputParameter("DOM column: notes", 2027)] public bool DomColNotes = false;
+        [InputParameter("DOM column: changes", 2028)] public bool DomColChanges = false;
+        [InputParameter("DOM column: P/L ticks", 2029)] public bool DomColPnlTicks = false;
+        [InputParameter("DOM column: add/pull split", 2030)] public bool DomColAddPullSplit = false;
+        [InputParameter("DOM column order", 2031)] public string DomColumnOrder = "";
+        [InputParameter("DOM column widths", 2032)] public string DomColumnWidths = "";
+        [InputParameter("DOM absorption chips", 2033)] public bool DomAbsorptionChips = false;
+        [InputParameter("DOM absorption chip min fill", 2034, 0, 100000, 1, 0)] public int DomAbsChipMinFill = 0;
+        [InputParameter("DOM iceberg min refills", 2035, 1, 100, 1, 0)] public int DomIcebergMinRefills = 3;
+        [InputParameter("DOM iceberg row", 2036)] public bool DomIceRow = false;
+        [InputParameter("DOM imbalance formula", 2037, int.MinValue, int.MaxValue, 0.01, 2, new object[] { "Ratio", 0, "Difference", 1 })] public int DomImbalanceFormula = 0;
+        [InputParameter("DOM imbalance levels", 2038, 1, 50, 1, 0)] public int DomImbalanceTopN = 10;
+        [InputParameter("DOM depth as percent", 2039)] public bool DomDepthAsPercent = false;
+        [InputParameter("DOM queue boxes", 2040)] public bool DomQueueBoxes = false;
+        [InputParameter("DOM recent reset (ms, 0=off)", 2041, 0, 600000, 1000, 0)] public int DomRecentResetMs = 0;
+        [InputParameter("DOM recent: keep until retraded", 2042)] public bool DomRecentKeepUntilRetrade = false;
+        [InputParameter("DOM recent: show previous", 2043)] public bool DomRecentShowPrev = false;
+        [InputParameter("DOM recent fill segments", 2044)] public bool DomRecentFillSegments = false;
+        [InputParameter("DOM reset recent on position change", 2045)] public bool DomResetRecentOnPosition = false;
+        [InputParameter("DOM reset recent on recenter", 2046)] public bool DomResetRecentOnRecenter = false;
+        [InputParameter("DOM volatility fade (ms)", 2047, 0, 60000, 100, 0)] public int DomVolatilityFadeMs = 0;
+        [InputParameter("DOM pulls: split sides", 2048)] public bool DomDelSides = false;
+        [InputParameter("DOM pulls: apart", 2049)] public bool DomDelApart = false;
+        [InputParameter("DOM pulls: reset on move", 2050)] public bool DomDelResetOnMove = false;
+        [InputParameter("DOM pull flash (ms)", 2051, 0, 5000, 100, 0)] public int DomDelFlashMs = 1000;
+        [InputParameter("DOM book +/- levels", 2052, 0, 1000, 1, 0)] public int DomBookPmLevels = 0;
+        [InputParameter("DOM +/- split", 2053)] public bool DomPmSplit = false;
+        [InputParameter("DOM bar full width (lots, 0=auto)", 2054, 0, 100000, 1, 0)] public int DomBarFullWidthLots = 0;
+        [InputParameter("DOM cost (lots)", 2055, 0, 100000, 1, 0)] public int DomCostLots = 0;
+        [InputParameter("DOM judgment line", 2056)] public bool DomJudgmentLine = false;
+        [InputParameter("DOM session OHL row", 2057)] public bool DomSessionOhlRow = false;
+        [InputParameter("DOM session VWAP line", 2058)] public bool DomSessionVwapLine = false;
+        [InputParameter("DOM position average line", 2059)] public bool DomPosAvgLine = false;
+        [InputParameter("DOM position SL/TP lines", 2060)] public bool DomPosSlTpLines = false;
+        [InputParameter("DOM position P/L ticks", 2061)] public bool DomPosPnlTicks = false;
+        [InputParameter("DOM tape alert size (0=off)", 2062, 0, 100000, 1, 0)] public int DomTapeAlertSize = 0;
+        [InputParameter("DOM tape alert sound", 2063)] public bool DomTapeAlertSound = false;
+        [InputParameter("DOM tape sweep levels (0=off)", 2064, 0, 100, 1, 0)] public int DomTapeSweepLevels = 0;
+        [InputParameter("DOM tape sweep window (ms)", 2065, 50, 5000, 50, 0)] public int DomTapeSweepMs = 250;
+        [InputParameter("DOM tape dial", 2066)] public bool DomTapeDial = false;
+        [InputParameter("DOM tape dial window (sec)", 2067, 1, 30, 1, 0)] public int DomTapeDialSec = 10;
+        [InputParameter("DOM window row height (px)", 2068, 10, 40, 1, 0)] public int DomWindowRowHeightPx = 16;
+        [InputParameter("DOM window font size (pt)", 2069, 6, 16, 1, 0)] public int DomWindowFontPt = 9;
+        [InputParameter("DOM window recenter distance (ticks)", 2070, 1, 200, 1, 0)] public int DomWindowRecenterTicks = 20;
+        [InputParameter("DOM window scroll step (ticks)", 2071, 1, 50, 1, 0)] public int DomWindowScrollTicks = 5;
+        [InputParameter("DOM window min depth highlight", 2072, 0, 1000000, 1, 0)] public int DomWindowMinDepthHighlight = 0;
+        [InputParameter("DOM window auto recenter", 2073)] public bool DomWindowAutoRecenter = true;
+        [InputParameter("DOM window recenter hold", 2074)] public bool DomWindowRecenterHold = false;
+        [InputParameter("DOM window always on top", 2075)] public bool DomWindowAlwaysOnTop = false;
+        [InputParameter("DOM window previous center line", 2076)] public bool DomWindowPrevCenterLine = false;
+        [InputParameter("DOM window theoretical price line", 2077)] public bool DomWindowTheoLine = false;
+        [InputParameter("DOM window net position", 2078)] public bool DomWindowNetPosition = false;
+        [InputParameter("DOM window cell notes", 2079)] public bool DomWindowCellNotes = false;
+        [InputParameter("DOM window custom title", 2080)] public bool DomWindowCustomTitle = false;
+        [InputParameter("DOM window title shows change", 2081)] public bool DomWindowTitleChange = false;
+        [InputParameter("DOM window snap targets", 2082, 0, 2, 1, 0)] public int DomWindowSnapTargets = 0;
+        [InputParameter("DOM window last price color", 2083)] public Color DomWindowLastPriceColor = Color.FromArgb(255, 255, 200, 80);
+        [InputParameter("DOM window bounds", 2084)] public string DomWindowBounds = "";
+        [InputParameter("DOM window tape width (px, 0=auto)", 2085, 0, 2000, 10, 0)] public int DomWindowTapeWidthPx = 0;
+        [InputParameter("DOM window flow width (px, 0=auto)", 2086, 0, 2000, 10, 0)] public int DomWindowFlowWidthPx = 0;
+        [InputParameter("DOM window flow minutes", 2087, 1, 10, 1, 0)] public int DomWindowFlowMinutes = 3;
+        [InputParameter("DOM flow trade markers", 2088)] public bool DomFlowTradeMarkers = true;
+        [InputParameter("DOM flow last price line", 2089)] public bool DomFlowLastLine = true;
+        [InputParameter("DOM flow best bid/ask lines", 2090)] public bool DomFlowBboLines = true;
+        [InputParameter("DOM flow volume bars", 2091)] public bool DomFlowVolumeBars = false;
+        [InputParameter("DOM flow split trade dots", 2092)] public bool DomFlowDotSplit = false;
+        [InputParameter("DOM flow group trade dots", 2093)] public bool DomFlowDotGroup = false;
+        [InputParameter("DOM flow marker max size (px)", 2094, 6, 28, 1, 0)] public int DomFlowMarkerMaxPx = 14;
+        [InputParameter("DOM flow marker scale", 2095, 0, 100000, 1, 0)] public int DomFlowMarkerScale = 0;
+        [InputParameter("DOM flow min trade size", 2096, 0, 50, 1, 0)] public int DomFlowMinTradeSize = 0;
+        [InputParameter("DOM flow heat style", 2097, 0, 1, 1, 0)] public int DomFlowHeatStyle = 0;
+        [InputParameter("DOM flow heat log scale", 2098, 0, 1, 1, 0)] public int DomFlowHeatScale = 0;
+        [InputParameter("DOM flow heat bichrome", 2099)] public bool DomFlowHeatBichrome = false;
+        [InputParameter("DOM flow heat fixed range", 2100, 0, 1, 1, 0)] public int DomFlowHeatColorMode = 0;
+        [InputParameter("DOM flow heat fixed min", 2101, 0, 10000, 1, 0)] public int DomFlowHeatFixedMin = 0;
+        [InputParameter("DOM flow heat fixed max", 2102, 1, 100000, 10, 0)] public int DomFlowHeatFixedMax = 100;
+        [InputParameter("DOM flow heat lower percentile", 2103, 0, 80, 5, 0)] public int DomFlowHeatLowerPct = 0;
+        [InputParameter("DOM flow heat upper percentile", 2104, 80, 100, 5, 0)] public int DomFlowHeatUpperPct = 95;
+        [InputParameter("DOM flow look kept", 2105)] public bool DomFlowLookKept = false;
+        [InputParameter("DOM flow equalizer open", 2106)] public bool DomFlowEqOpen = false;
+        internal const int LifecycleLookback = 30;
+        internal const int ServerBufMaxTicks = 5000;
+        private DomWindowConfig _domWinCfg;
+        private volatile DomWindowForm _domWinForm;
+        private Thread _domWinThread;
+        private bool _domWinFailed, _domWinKill, _domWinStartMin;
+        private string _domWinFailReason = "";
+        private DateTime _domWinRetryUtc;
+        private static long s_domWinHandoverTk;
+        private StreamWriter _domRecordingWriter;
+        private string _domRecordingFilePath;
+        private bool _domRecordingInitialized;
+        private int _domRecordedCount;
+
         /// <summary>
         /// Preset 1 turns every listed column on. Preset 2 leaves Trades, VpSides, VpDelta, Changes
         /// and PnlTicks off. Any other value turns all of them off.
@@ -161,6 +272,21 @@ namespace Indicator18
         }
 
         private static event Action DomWinGlobalRecenter;
+
+        [DllImport("user32.dll", EntryPoint = "IsIconic")]
+        internal static extern bool DomWinIsIconic(IntPtr hWnd);
+
+        // Window-thread helpers of the park and show paths: the note and value editors are
+        // committed and the bounds saved before parking; on show the tape alert baseline is
+        // checked, a kept client size is restored and the ladder is recentred.
+        private Size _ctSize;
+        private TextBox DqName => _domWinForm?.commandBox;
+        private bool DqNameCommit(string text) { var f = _domWinForm; if (f == null || text == null) return false; f.CommitTextEditor(true); return true; }
+        private void DQMValidSave() => _domWinForm?.CommitNumericEditor(true);
+        private void DqSave() { var f = _domWinForm; if (f == null) return; _ctSize = f.ClientSize; f.SaveBoundsIfMoved(); }
+        private Size DqCtSize { get => _domWinForm?.ClientSize ?? Size.Empty; set { var f = _domWinForm; if (f != null && value.Width > 0 && value.Height > 0) f.ClientSize = value; } }
+        private void ScpCheckAlertNow() { var f = _domWinForm; var cfg = _domWinCfg; if (f != null && cfg != null && cfg.TapeAlertSize > 0) DomWinTapeAlert(f, cfg); }
+        private void DomWinCenterOnChartPrice() => _domWinForm?.RecenterWindow();
 
         /// <summary>True when the owned window is the DOM surface AND it has not failed.</summary>
         private bool DomWinSurface() => DomSurface == 0 && !_domWinFailed;
@@ -318,31 +444,31 @@ namespace Indicator18
                 w = DomQueueBoxes && DomMboSegments,
                 X = DomWindowFlowPanel,
                 WindowFlowMinutes = Math.Max(1, Math.Min(10, DomWindowFlowMinutes)),
-                x = DomFlowTradeMarkers,
+                FlowMarkersOn = DomFlowTradeMarkers,
                 FlowMarkerMaxPx = Math.Max(6, Math.Min(28, DomFlowMarkerMaxPx)),
                 FlowMinTradeSize = Math.Max(0, DomFlowMinTradeSize),
-                Y = DomFlowLastLine,
-                y = DomFlowBboLines,
+                FlowMarkerAccent = DomFlowLastLine,
+                TrailVelocityValue = DomFlowBboLines,
                 FlowMarkerScale = Math.Max(0, DomFlowMarkerScale),
                 Z = DomDiagLog,
                 z = DomColAddPullSplit,
                 aA = DomSessionVwapLine,
-                aa = DomFlowHeatScale == 1,
-                aB = DomFlowHeatBichrome,
+                FlowHeatLogScale = DomFlowHeatScale == 1,
+                FlowHeatRankBlend = DomFlowHeatBichrome,
                 FlowHeatStyleIndex = DomFlowHeatStyle == 1 ? 1 : 0,
-                ab = DomFlowHeatColorMode == 1,
+                FlowHeatFixedRange = DomFlowHeatColorMode == 1,
                 FlowHeatFixedMin = Math.Max(0, Math.Min(10000, DomFlowHeatFixedMin)),
                 FlowHeatFixedMax = Math.Max(Math.Max(0, Math.Min(10000, DomFlowHeatFixedMin)) + 1, Math.Min(100000, DomFlowHeatFixedMax)),
-                aC = DomFlowVolumeBars,
-                ac = DomFlowDotSplit,
-                aD = DomFlowDotGroup,
+                FlowShowTotals = DomFlowVolumeBars,
+                FlowSplitSides = DomFlowDotSplit,
+                FlowShowLabels = DomFlowDotGroup,
                 ad = DomWindowCellNotes,
                 aE = DomWindowRecenterHold,
                 FlowWidthPx = Math.Max(0, Math.Min(2000, DomWindowFlowWidthPx)),
                 TapeWidthPx = Math.Max(0, Math.Min(2000, DomWindowTapeWidthPx)),
                 FlowHeatLowerPct = Math.Max(0, Math.Min(80, DomFlowHeatLowerPct)),
                 FlowHeatUpperPct = Math.Max(80, Math.Min(100, DomFlowHeatUpperPct)),
-                ae = DomFlowEqOpen
+                Overlays = DomFlowEqOpen
             };
         }
 
@@ -497,7 +623,7 @@ namespace Indicator18
             DomWinLeftNote(f);
             if (f != null && DomWinParkForm(f, t))
             { _domWinForm = null; _domWinThread = null; return; }
-            if (f != null) { try { f.BeginInvoke(new Action(delegate { f.CloseForShutdown(); })); } catch { } }
+            if (f != null) { try { f.BeginInvoke(new Action(delegate { f.CloseOverlay(); })); } catch { } }
             // The join is capped at 2 s; a thread still running after that is a background thread
             // and does not hold up process exit.
             if (t != null) { try { t.Join(2000); } catch { } }
@@ -746,18 +872,18 @@ namespace Indicator18
                         var rec = new DomReplayRecord
                         {
                             Tick = int.Parse(parts[2], CultureInfo.InvariantCulture),
-                            a = int.Parse(parts[3], CultureInfo.InvariantCulture),
-                            B = int.Parse(parts[4], CultureInfo.InvariantCulture),
+                            Metric1 = int.Parse(parts[3], CultureInfo.InvariantCulture),
+                            Metric2 = int.Parse(parts[4], CultureInfo.InvariantCulture),
                             Price = double.Parse(parts[5], CultureInfo.InvariantCulture),
                             Volume = double.Parse(parts[6], CultureInfo.InvariantCulture),
-                            b = int.Parse(parts[7], CultureInfo.InvariantCulture),
-                            C = int.Parse(parts[8], CultureInfo.InvariantCulture),
+                            Metric3 = int.Parse(parts[7], CultureInfo.InvariantCulture),
+                            Metric4 = int.Parse(parts[8], CultureInfo.InvariantCulture),
                             IsBuy = parts[9] == global::Resources.TextResources.bu(),
                             IsSell = parts[10] == global::Resources.TextResources.bu(),
                             Bid = double.Parse(parts[11], CultureInfo.InvariantCulture),
                             Ask = double.Parse(parts[12], CultureInfo.InvariantCulture),
                             Last2 = double.Parse(parts[13], CultureInfo.InvariantCulture),
-                            c = double.Parse(parts[14], CultureInfo.InvariantCulture),
+                            Metric5 = double.Parse(parts[14], CultureInfo.InvariantCulture),
                         };
                         _domReplayCache[key] = rec; // last write wins for a given minute
                     }

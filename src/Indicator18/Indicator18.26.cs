@@ -40,6 +40,78 @@ namespace Indicator18
         private int _fpVadBfMissAcc;
         private bool _fpVadBfTrunc;
         internal string _fpGapRepairStatus;
+        private bool _fpGapRepairRunning, _fpDeepBfRunning;
+        private DateTime _fpDeepBfNextKickUtc;
+        internal string _fpDeepBfStatus, _fpSymbol;
+        private readonly HashSet<long> _fpDeepSweepDone = new(), _fpDiskLoaded = new(), _fpDiskHit = new(), _fpDiskLoadInFlight = new();
+        private readonly Dictionary<long, int> _fpDiskBarCount = new();
+        private readonly Dictionary<long, DateTime> _fpLastSaveUtcByIv = new(), _fpShrinkReloadUtc = new();
+        private HashSet<long> _fpNoDataBars, _fpNoDataSeed;
+        private long _fpGapRepairKey, _fpSaveDiagStartTicks, _fpAnchorOff;
+        private int _fpGapRepairTries, _fpSymResetCount, _fpSaveDiagRows, _fpSaveIoInFlight;
+        private double _fpSaveDiagSnapMs, _fpSaveDiagWriteMs;
+        // Whole-tape totals shared with a panel reader (any instance); the reader stamps FpPanelLastReadTk.
+        internal static long FpPanelLastReadTk, FpPanelInterval;
+        internal static string FpPanelSymbol;
+        internal static Dictionary<long, double[]> FpPanelTotals;
+        private static FieldInfo s_fpSetField;
+        private static int s_fpSetState;
+
+        // Bars kept per interval: the 14-day tick backfill horizon, within 1000..20000.
+        internal static int FpCapBars(long intervalTicks)
+            => (int)Math.Max(1000, Math.Min(20000, TimeSpan.TicksPerDay * 14 / Math.Max(1, intervalTicks)));
+
+        internal static double FpBucketVolumeTotal(double[] v) => v[0] + v[1] + (v.Length > 2 ? v[2] : 0);
+
+        // Bar keys follow the offset of the chart's bar starts from the interval grid (e.g. hourly bars
+        // opening at :30), so footprint bars line up with chart bars.
+        private void FpUpdateAnchorOff(long intervalTicks)
+        {
+            if (intervalTicks <= 0) return;
+            try { if (HistoricalData?[0, SeekOriginHistory.End] is HistoryItemBar b) _fpAnchorOff = b.TimeLeft.Ticks % intervalTicks; } catch { }
+        }
+
+        internal long FpBarKeyOf(long ticks, long intervalTicks)
+        {
+            if (intervalTicks <= 0) return ticks;
+            long r = (ticks - _fpAnchorOff) % intervalTicks;
+            return ticks - (r < 0 ? r + intervalTicks : r);
+        }
+
+        // Adds one print to the tape of its interval and to the five-minute base tape: level volume by
+        // side, trade counts (highPrice/lowPrice/openPrice = buy/sell/other trades) and the bar's
+        // running delta (closePrice) and its extremes (volumeTotal/volumeDelta = max/min), as the readers expect.
+        internal void FpIngestTick(DateTime time, double price, double vol, int agg, long intervalTicks, double tickSize)
+        {
+            if (intervalTicks <= 0 || tickSize <= 0 || price <= 0 || vol <= 0) return;
+            long pt = (long)Math.Round(price / tickSize);
+            lock (_fpLock)
+            {
+                FpIngestLocked(intervalTicks, time.Ticks, pt, vol, agg);
+                if (intervalTicks != 3000000000L) FpIngestLocked(3000000000L, time.Ticks, pt, vol, agg);
+            }
+        }
+
+        private void FpIngestLocked(long iv, long tk, long pt, double vol, int agg)
+        {
+            if (!_fpByInterval.TryGetValue(iv, out SortedDictionary<long, FootprintBar> tape))
+            { tape = new SortedDictionary<long, FootprintBar>(); _fpByInterval[iv] = tape; }
+            long key = FpBarKeyOf(tk, iv);
+            if (!tape.TryGetValue(key, out FootprintBar bar))
+            {
+                bar = new FootprintBar();
+                tape[key] = bar;
+                while (tape.Count > FpCapBars(iv)) { long oldest = 0; foreach (long k in tape.Keys) { oldest = k; break; } tape.Remove(oldest); }
+            }
+            bar.lastBarTime = pt;
+            if (!bar.barValues.TryGetValue(pt, out double[] cell)) { cell = new double[3]; bar.barValues[pt] = cell; }
+            if (agg > 0) { cell[0] += vol; bar.highPrice++; }
+            else if (agg < 0) { cell[1] += vol; bar.lowPrice++; }
+            else { cell[2] += vol; bar.openPrice++; }
+            bar.closePrice += agg > 0 ? vol : agg < 0 ? -vol : 0;
+            if (bar.closePrice > bar.volumeTotal) bar.volumeTotal = bar.closePrice;
+            if (bar.closePrice < bar.volumeDelta) bar.volumeDelta = bar.closePrice;
+        }
 
         internal DateTime FpCoverEndUtc(long intervalTicks)
         {

@@ -279,7 +279,7 @@ namespace Indicator18
                 if (string.IsNullOrEmpty(sym)) return 0;
                 var inv = CultureInfo.InvariantCulture;
                 string fpDir = BigTradeCacheDir();
-                string path = Path.Combine(fpDir, sym + FpBarsExt(intervalTicks.ToString(inv)));
+                string path = Path.Combine(fpDir, sym + Resources.TextResources.OQ() + intervalTicks.ToString(inv) + Resources.TextResources.jI());
                 if (!File.Exists(path)) return 0;
                 // A file holds several rows per bar, so distinct first-field keys are counted; any
                 // read error counts as no file.
@@ -411,11 +411,19 @@ namespace Indicator18
         }
 
         /// <summary>
-        /// Numbers are formatted into the caller's buffer to avoid a string per value; if the
-        /// buffer is too short, ToString is used.
+        /// Numbers are written in the given culture; doubles in round-trip form. The buffer is
+        /// not used (net48 has no span formatting).
         /// </summary>
-        private static void FpWNum(TextWriter w, long v, Span<char> b, IFormatProvider inv)  { if (v.TryFormat(b,out int n,provider:inv)) w.Write(b.Slice(0,n)); else w.Write(v.ToString(inv)); }
-        private static void FpWNum(TextWriter w, double v, Span<char> b, IFormatProvider inv) { if (v.TryFormat(b,out int n,provider:inv)) w.Write(b.Slice(0,n)); else w.Write(v.ToString(inv)); }
+        private static void FpWNum(TextWriter w, long v, Span<char> b, IFormatProvider inv)  { w.Write(v.ToString(inv)); }
+        private static void FpWNum(TextWriter w, double v, Span<char> b, IFormatProvider inv) { w.Write(v.ToString("R", inv)); }
+        // Side files next to the bar cache: the gap-retry note and the no-data bar list.
+        private static string FpGapTryExt(string iv) => "_fpgap_" + iv + ".txt";
+        private static string FpNoDataExt(string iv) => "_fpnodata_" + iv + ".txt";
+        private static string FpDeepBfLiveStatus() => "Live";
+        private static string FpDeepBfFullStatus() => "Full";
+        private static string FpGapStatusTag() => "Reload: memory ";
+        private static string FpGapStatusCapPivot() => " < disk ";
+        private static string FpGapStatusSuffix() => " bars";
         private string FpGapTryPath(string symbol, long intervalTicks)
         {
             var inv = CultureInfo.InvariantCulture;
@@ -503,6 +511,16 @@ namespace Indicator18
             var job = new DiskLoadJob { Interval = intervalTicks, Owner = this, Symbol = sym };
             _ = Task.Run(new Action(job.LoadFromDisk));
         }
+
+        [InputParameter("Liquidity run: min trades", 2245, 2, 100, 1, 0)] public int LiquidityRunMinTrades = 4;
+        [InputParameter("Liquidity run: min price levels", 2246, 1, 50, 1, 0)] public int LiquidityRunMinLevels = 3;
+        [InputParameter("Liquidity run: max window (sec)", 2247, 5, 600, 1, 0)] public double LiquidityRunMaxWindowSec = 30;
+        [InputParameter("Liquidity run: max gap between trades (sec)", 2248, 1, 120, 1, 0)] public double LiquidityRunMaxGapSec = 5;
+        [InputParameter("Liquidity run: lookback big trades", 2249, 100, 50000, 100, 0)] public int LiquidityRunLookbackEvents = 2000;
+        [InputParameter("Liquidity run: require swing sweep", 2250)] public bool LiquidityRunRequireSweep = false;
+        [InputParameter("Liquidity run: swing lookback bars", 2251, 3, 500, 1, 0)] public int LiquidityRunSwingLookbackBars = 20;
+        [InputParameter("Liquidity run: max sweep overshoot (ticks, 0=off)", 2252, 0, 100, 1, 0)] public int LiquidityRunMaxOvershootTicks = 0;
+        private static string LrCalibrationKey() => "LiquidityRun";
 
         public static int LiquidityRunEventCount
         {

@@ -78,6 +78,12 @@ namespace Indicator18
         private long _lastTrimBookTicks;
 
         private readonly object _microLogLock = new object();
+        private System.IO.StreamWriter _microLogWriter;
+        private bool _domActive, _bigTradeTracking;
+        private double _bigTradePrice, _bigTradeImpactTotal, _bigTradeImpactPerm, _lastSigma15min, _lastVolume15min;
+        private int _bigTradeBarCount;
+        internal int ParticipantRetailCount, ParticipantProfessionalCount, ParticipantInstitutionalCount;
+        internal static byte _ptCurrentDiagSource;
 
         private void MicroLogClose()
         {

@@ -16,6 +16,10 @@ namespace Indicator18
         [TradingPlatform.BusinessLayer.InputParameterAttribute("Regime: enable regime×strategy filter (HMM-based counter suppression)", 503, int.MinValue, int.MaxValue, 0.01, 2, (Object[])null)]
         public bool RegimeStrategyFilterEnabled;
 
+        // Square-root impact law defaults: daily sigma in bps and daily volume (as EstimateImpact's fallbacks).
+        private const double SqrtLawDefaultSigma = 150.0, SqrtLawDefaultDailyVol = 300000.0;
+        private double _prevBarHmmPNormal;
+
         // ========================================================================
         // Signal Context Integration — microstructure context build
         // ========================================================================
@@ -296,7 +300,7 @@ namespace Indicator18
                 // Without a positive B, the lot size is scaled from A. For example, A = 0.2 gives
                 // 1000.
                 double largeLotSize = ctx.cds.B > 0.0 ? ctx.cds.B : ctx.cds.A * 5000.0;
-                ctx.cec = EstimateImpact(largeLotSize, SqrtLawDefaultSigma, SqrtLawDefaultDailyVol);
+                ctx.cec = EstimateImpact(SqrtLawDefaultSigma, largeLotSize, SqrtLawDefaultDailyVol);
             }
 
             // Dynamic target/stop from liquidity levels
@@ -864,9 +868,9 @@ namespace Indicator18
                     {
                         legs.Add(new SwingLeg
                         {
-                            A = legStart, a = legEnd, B = legEnd - legStart,
-                            dgb = legTicks, b = legMass, C = 0.0,
-                            dgc = true
+                            StartPrice = legStart, EndPrice = legEnd, PriceChange = legEnd - legStart,
+                            TickCount = legTicks, Volume = legMass, Gap = 0.0,
+                            IsImpulse = true
                         });
                         isRising = false;
                         legStart = legEnd;
@@ -883,9 +887,9 @@ namespace Indicator18
                     {
                         legs.Add(new SwingLeg
                         {
-                            A = legStart, a = legEnd, B = legStart - legEnd,
-                            dgb = legTicks, b = legMass, C = 0.0,
-                            dgc = false
+                            StartPrice = legStart, EndPrice = legEnd, PriceChange = legStart - legEnd,
+                            TickCount = legTicks, Volume = legMass, Gap = 0.0,
+                            IsImpulse = false
                         });
                         isRising = true;
                         legStart = legEnd;
@@ -910,9 +914,9 @@ namespace Indicator18
             {
                 legs.Add(new SwingLeg
                 {
-                    A = legStart, a = legEnd, B = finalSwingSize,
-                    dgb = legTicks, b = legMass, C = 0.0,
-                    dgc = isRising
+                    StartPrice = legStart, EndPrice = legEnd, PriceChange = finalSwingSize,
+                    TickCount = legTicks, Volume = legMass, Gap = 0.0,
+                    IsImpulse = isRising
                 });
             }
 
@@ -995,13 +999,13 @@ namespace Indicator18
             snapshot.A(GetMicroLastTapeAgeSec(signalTimeUtc));
             snapshot.a(GetMicroLastBookAgeSec(signalTimeUtc));
             snapshot.a(GetMicroSubscriptionDiagnostic());
-            snapshot.A(snapshot.ShowWicks() && snapshot.LeftPadding() > 0);
+            snapshot.A(snapshot.ShowWicks && snapshot.LeftPadding > 0);
 
-            if (snapshot.UseLogScale())
+            if (snapshot.UseLogScale)
                 snapshot.A(BuildTapeFeatures(signalTimeUtc, 3));
 
-            snapshot.a(snapshot.ShowLastPriceLine() && snapshot.RightPadding() > 0);
-            if (snapshot.ShowGrid())
+            snapshot.a(snapshot.ShowLastPriceLine && snapshot.RightPadding > 0);
+            if (snapshot.ShowGrid)
                 snapshot.A(BuildBookFeatures(signalTimeUtc, 3));
 
             // The invariant culture keeps numeric formatting independent of the machine locale.
@@ -1009,13 +1013,13 @@ namespace Indicator18
             snapshot.A(string.Format(
                 CultureInfo.InvariantCulture,
                 Resources.TextResources.ou(),
-                snapshot.UseLogScale() ? Resources.TextResources.KI() : Resources.TextResources.Kh(),
-                snapshot.LeftPadding(),
-                snapshot.Statistics().Minimum(),
-                snapshot.Statistics().Maximum(),
-                snapshot.Statistics().Count(),
-                snapshot.ShowGrid() ? Resources.TextResources.KI() : Resources.TextResources.Kh(),
-                snapshot.Parameters().Gamma()));
+                snapshot.UseLogScale ? Resources.TextResources.KI() : Resources.TextResources.Kh(),
+                snapshot.LeftPadding,
+                snapshot.Statistics.Minimum,
+                snapshot.Statistics.Maximum,
+                snapshot.Statistics.Count,
+                snapshot.ShowGrid ? Resources.TextResources.KI() : Resources.TextResources.Kh(),
+                snapshot.Parameters.Gamma));
 
             return snapshot;
         }

@@ -149,9 +149,9 @@ namespace Indicator18
             double prevCluster2a = res.Cluster;
             // A ratio below 2 damps the Cluster. Values between 2 and ModeTransitionDelta leave it
             // unchanged. A null absorption or a ratio of 0 or less skips this step.
-            if (ctx.Absorption != null && ctx.Absorption.Ratio > 0)
+            if (ctx.Absorption != null && ctx.Absorption.Variance > 0)
             {
-                double m = ctx.Absorption.Ratio;
+                double m = ctx.Absorption.Variance;
                 if (m < 2.0) res.Cluster *= 0.7;
                 else if (m > ModeTransitionDelta) res.Cluster *= PullbackB_VolumeRatio;
             }
@@ -561,6 +561,36 @@ namespace Indicator18
         }
 
         // Backtest export and triggered trade simulation.
+        // Backtest CSV export (J26).
+        [InputParameter("Backtest CSV auto export", 2575)] public bool EnableBacktestCsvAutoExport = false;
+        [InputParameter("Backtest export scope", 2575, variants: new object[] { "All rules", 0, "Main rules", 1 })] public int BacktestExportScopeMode = 0;
+        [InputParameter("Backtest export records", 2576, variants: new object[] { "Untriggered", 0, "Triggered", 1, "All", 2 })] public int BacktestExportRecordMode = 1;
+        [InputParameter("Backtest companion CSV", 2576)] public bool BacktestExportCompanionModeCsv = false;
+        [InputParameter("Backtest triggered trade log", 2577)] public bool BacktestExportTriggeredTradeLog = true;
+        [InputParameter("Backtest export prefers live preview", 2577)] public bool BacktestExportPreferLivePreview = false;
+        [InputParameter("Backtest export flush every N bars", 2578, 0, 1000, 1, 0)] public int BacktestExportFlushBars = 5;
+        [InputParameter("Backtest export history bars on start", 2578, 0, 100000, 10, 0)] public int BacktestExportHistoryBarsOnInit = 500;
+        [InputParameter("Backtest file names carry a session stamp", 2579)] public bool BacktestExportAppendSessionStamp = false;
+        [InputParameter("Backtest trade max hold bars", 2579, 1, 2000, 1, 0)] public int BacktestTradeMaxHoldBars = 60;
+        [InputParameter("Backtest slippage (ticks)", 2580, 0, 20, 0.5, 1)] public double BacktestSlippageTicks = 1;
+        [InputParameter("Out-of-sample: recent months (0=off)", 2580, 0, 120, 1, 0)] public int BacktestOosRecentMonths = 0;
+        [InputParameter("Out-of-sample split year (0=off)", 2581, 0, 2100, 1, 0)] public int BacktestOosSplitYear = 0;
+        [InputParameter("Out-of-sample split month", 2581, 1, 12, 1, 0)] public int BacktestOosSplitMonth = 1;
+        [InputParameter("Deterministic replay proof", 2582)] public bool DeterministicReplayMode = false;
+
+
+        // Export state: rows pending the next flush, triggered and veto rows plus simulated trades
+        // accumulated by trade id, and file paths resolved once per session.
+        private bool backtestHistorySeedAttempted;
+        private int backtestLastAutoExportedAbsIndex = -1, backtestPendingAutoExportCount, backtestPendingCompanionCount;
+        private readonly List<RuleEvaluation> backtestPendingAutoExportRows = new List<RuleEvaluation>(), backtestPendingCompanionRows = new List<RuleEvaluation>();
+        private readonly Dictionary<string, RuleEvaluation> backtestAccumulatedTriggeredRows = new Dictionary<string, RuleEvaluation>(StringComparer.Ordinal),
+            backtestAccumulatedProfitabilityVetoRows = new Dictionary<string, RuleEvaluation>(StringComparer.Ordinal);
+        private readonly Dictionary<string, TradeLog> _tradeLogCache = new Dictionary<string, TradeLog>(StringComparer.Ordinal);
+        private string backtestResolvedExportPath = string.Empty, backtestResolvedCompanionPath = string.Empty, backtestResolvedTriggeredTradesPath = string.Empty,
+            backtestResolvedTriggeredSummaryPath = string.Empty, backtestResolvedTriggeredDailySummaryPath = string.Empty, backtestResolvedProfitabilityVetoAuditPath = string.Empty,
+            backtestResolvedProfitabilityVetoSummaryPath = string.Empty, backtestResolvedProfitabilityVetoTagSummaryPath = string.Empty,
+            backtestResolvedProfitabilityDecisionMatrixPath = string.Empty, backtestSessionStamp = string.Empty;
 
         private void ResetBacktestAutoExportState()
         {

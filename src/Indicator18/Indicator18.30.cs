@@ -414,7 +414,7 @@ namespace Indicator18
 			return Math.Min(raw, 1.25);
 		}
 
-		internal void EnsureEntropyRuntime(int windowSize, double medianTickSize)
+		internal void EnsureEntropyRuntime(int windowSize, double medianTickSize = 0)
 		{
 			// An existing engine is kept, so window and tick arguments passed here are ignored
 			// after the first call. Use ResetEntropyRuntime to apply new ones.
@@ -879,6 +879,10 @@ namespace Indicator18
 			});
 			return result;
 		}
+
+		internal Indicator18.HmmModel HmmState_;
+		internal Indicator18.OmegaModel OmegaState;
+		internal Indicator18.EntropyEngine EntropyState;
 
 		internal void EnsureHmmRuntime()
 		{

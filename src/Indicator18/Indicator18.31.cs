@@ -897,6 +897,9 @@ namespace Indicator18
             return 0.5 * sigma * Math.Sqrt(q / volume);
         }
 
+        internal PriceState ResilienceState;
+        private const double AbsorptionTooLongSec = 300.0, AtrHighVolRatio = 1.3, CascadePenaltyWarning = -0.1, CascadePenaltyElevated = -0.03;
+
         internal void EnsureResilienceRuntime()
         {
             if (ResilienceState == null) ResilienceState = new PriceState();

@@ -240,6 +240,8 @@ namespace Indicator18
 
         #region — D.14 Spring Omega Pre/Post Recovery —
 
+        private double _omegaPreSpring, _prevArrivalCount;
+
         internal double ComputeSpringOmegaRecovery()
         {
             if (_omegaPreSpring < 0.01) return 1.0;
@@ -1045,7 +1047,7 @@ namespace Indicator18
             // is 8 + 3 + 3 + 1 + 2 = 17.
             return System.Math.Max(0, b);
         }
-        internal void EnsureVolumeClockRuntime(int barSize)
+        internal void EnsureVolumeClockRuntime(int barSize = 0)
         {
             // The state is created once. Later calls with another barSize leave it unchanged.
             if (VolClockState == null) VolClockState = new VolumeClockState(barSize);

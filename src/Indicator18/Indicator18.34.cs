@@ -65,6 +65,25 @@ namespace Indicator18
         [InputParameter("Historical tick lookback (h)", 762, 1, 24, 1, 0)]
         public int PowerTradeHistoricalTickHours = 6;
 
+        [InputParameter("Big trade min single trade volume", 2235, 1, 5000, 1, 0)] public int PowerTradeMinTradeVolume = 1;
+        [InputParameter("Big trade max single trade volume", 2236, 1, 100000, 1, 0)] public int PowerTradeMaxTradeVolume = 100000;
+        [InputParameter("Big trade min span (ticks)", 2237, 0, 50, 1, 0)] public int PowerTradeMinZoneHeightTicks = 0;
+        [InputParameter("Big trade basis volume interval (sec, 0=off)", 2238, 0, 3600, 1, 0)] public int PowerTradeBasisVolumeIntervalSec = 0;
+        [InputParameter("Big trade history (hours)", 2239, 1, 720, 1, 0)] public int PowerTradeHistoryHours = 24;
+        [InputParameter("Big trades from historical ticks", 2240)] public bool PowerTradeHistoricalTickEnabled = true;
+        [InputParameter("Big trade disk cache and CSV fallback", 2241)] public bool PowerTradeCsvFallbackEnabled = true;
+        [InputParameter("Big trade cache retention (days)", 2242, 1, 365, 1, 0)] public int PowerTradeCacheRetentionDays = 7;
+        [InputParameter("Big trade markers: bars shown (0=all)", 2243, 0, 100000, 10, 0)] public int PowerTradeDisplayWindowBars = 0;
+        [InputParameter("Footprint deep tick backfill", 2244)] public bool FootprintDeepTickBackfillEnabled = true;
+        private const double AbsorptionOptimalMaxSec = 3600.0;
+        private DateTime _ptLastSubscribeAttemptUtc, _ptLastIncrementalFetchUtc, _fpGapRepairLastUtc;
+        private static bool _ptNativeDeniedProcess;
+        private static string[] _ptLicKeys;
+        private Action<string, string> _ptLicHandler;
+        private int _fpGapCount, _fpGapScanned;
+        private long _fpVisT0Ticks, _fpVisT1Ticks;
+        private bool _fpHtickIngestActive;
+
         private long _fpBackfilledInterval = 0;
 
         /// <summary>

@@ -15,6 +15,20 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Surge: window bars", 2253, 20, 500, 1, 0)] public int SurgeWindowBars = 100;
+        [InputParameter("Surge: z-score threshold", 2254, 0.5, 10, 0.1, 1)] public double SurgeZScoreThreshold = 2.5;
+        [InputParameter("Surge: speed ratio threshold", 2255, 1, 10, 0.1, 1)] public double SurgeSpeedRatioThreshold = 1.5;
+        [InputParameter("Trapped traders events", 2256)] public bool TrappedTradersEnabled = true;
+        [InputParameter("Unfinished business events", 2257)] public bool UnfinishedBusinessEnabled = true;
+        [InputParameter("Unfinished business: max volume at bar extreme", 2258, 1, 10000, 1, 0)] public int UnfinishedBusinessMaxLevelVolume = 5;
+        private double _surgeBarDurationSec, _surgeDeltaSum, _surgeDeltaSumSq, _surgeVolSum, _surgeVolSumSq, _surgeEarlyDelta;
+        private static StreamWriter _tickWriter, _bookWriter, _quoteWriter, _depthWriter;
+        private static string _tickLogSymbol, _sessionMetaWrittenKey;
+        private static int _pendingWrites, _queueDropped;
+        private static long _queueCount, _depthEventSeq;
+        private static Thread _logThread;
+        private static volatile bool _logThreadRun;
+
         internal void FeedSurgeBar(DateTime barTime, double barDelta, double barVolume )
         {
             if (!IsModuleActive(SurgeZScoreEnabled, ComponentRegistry.ComponentRule.Level8)) return;
@@ -728,6 +742,9 @@ namespace Indicator18
             return SignalBand.Middle;
         }
 
+        // Outcome a closed-bar evaluation starts with; notes are appended as it is evaluated.
+        private const string SignalOutcomeEntryMissed = "EntryMissed";
+
         private static Document CreateClosedBarEvaluationState(
             int absIndex,
             Transform committedState)
@@ -827,18 +844,18 @@ namespace Indicator18
 
         private static void InitializeClosedBarDecision(PlanState rt, ref Document state)
         {
-            state.Decision.RegimeState = MarketRegime.Balanced;
-            state.Decision.MarketConditionTag = SignalStrength.Undefined;
-            state.Decision.ConfidenceOnChosenSide = 0;
-            state.Decision.Direction = 0;
+            state.hdm.RegimeState = MarketRegime.Balanced;
+            state.hdm.MarketConditionTag = SignalStrength.Undefined;
+            state.hdm.ConfidenceOnChosenSide = 0;
+            state.hdm.Direction = 0;
             // The revision is the bar index plus the runtime modulation delay.
-            state.Decision.ModulationRevision = state.Evaluation.AbsoluteIndex + rt.ModulationDelay;
-            state.Structure.OpposingImpulseKilledAcceptance = false;
-            state.Structure.SetupFamilyOverride = false;
-            state.Structure.LegacyBlockingCohort = false;
-            state.Structure.StructuralContradictionOverride = false;
-            state.Structure.FailedBreakoutDirection = string.Empty;
-            state.Structure.FailedAuctionDirection = string.Empty;
+            state.hdm.ModulationRevision = state.Evaluation.AbsoluteIndex + rt.ModulationDelay;
+            state.hdq.OpposingImpulseKilledAcceptance = false;
+            state.hdq.SetupFamilyOverride = false;
+            state.hdq.LegacyBlockingCohort = false;
+            state.hdq.StructuralContradictionOverride = false;
+            state.hdq.FailedBreakoutDirection = string.Empty;
+            state.hdq.FailedAuctionDirection = string.Empty;
         }
 
         private static bool TryResolveClosedBarFailureRegime(
@@ -847,7 +864,7 @@ namespace Indicator18
             double bearishCounterImpulse,
             ref Document state)
         {
-            ref Segment evaluation = ref state.Decision;
+            ref Segment evaluation = ref state.hdm;
             bool isBullFamily = IsBullFamily(evaluation.PriceOnlyDominantSide);
             bool isBearFamily = IsBearFamily(evaluation.PriceOnlyDominantSide);
             // The failure floor is the larger of the two runtime floors.
@@ -858,7 +875,7 @@ namespace Indicator18
             if (isBullFamily && bearishCounterImpulse > 0.0 && evaluation.Strength >= evaluation.BullPressure * rt.ContinuationConflictCeiling && evaluation.Strength >= failureFloor)
             {
                 evaluation.RegimeState = MarketRegime.ContinuationFailure;
-                state.Structure.OpposingImpulseKilledAcceptance = true;
+                state.hdq.OpposingImpulseKilledAcceptance = true;
                 evaluation.Direction = -1;
                 evaluation.ConfidenceOnChosenSide = Math.Max(evaluation.BullPressure, evaluation.Strength);
                 return true;
@@ -867,7 +884,7 @@ namespace Indicator18
             if (isBearFamily && bullishCounterImpulse > 0.0 && evaluation.BullPressure >= evaluation.Strength * rt.ContinuationConflictCeiling && evaluation.BullPressure >= failureFloor)
             {
                 evaluation.RegimeState = MarketRegime.BearContinuationFailure;
-                state.Structure.OpposingImpulseKilledAcceptance = true;
+                state.hdq.OpposingImpulseKilledAcceptance = true;
                 evaluation.Direction = 1;
                 evaluation.ConfidenceOnChosenSide = Math.Max(evaluation.BullPressure, evaluation.Strength);
                 return true;
@@ -878,7 +895,7 @@ namespace Indicator18
 
         private static bool TryResolveClosedBarPrimaryRegime(PlanState rt, ref Document state)
         {
-            ref Segment evaluation = ref state.Decision;
+            ref Segment evaluation = ref state.hdm;
             // The checks run in priority order and the first match wins. On ties, failed breakout
             // down beats up and failed auction up beats down, because each is tested first.
             if (evaluation.Scores.AcceptanceScore >= rt.ImmediateAcceptanceFloor && evaluation.Scores.AcceptanceScore >= evaluation.Strength)
@@ -890,7 +907,7 @@ namespace Indicator18
                     ? MarketRegime.MixedAcceptance
                     : state.Impulses.Bull > 0.0 ? MarketRegime.WeakMixedAcceptance : MarketRegime.Acceptance;
                 evaluation.Direction = 1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.AcceptanceScore;
                 return true;
             }
@@ -901,7 +918,7 @@ namespace Indicator18
                     ? MarketRegime.MixedRejection
                     : state.Impulses.Bear > 0.0 ? MarketRegime.WeakMixedRejection : MarketRegime.Rejection;
                 evaluation.Direction = -1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.RejectionScore;
                 return true;
             }
@@ -910,7 +927,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.BreakoutFailDown;
                 evaluation.Direction = -1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedBreakoutDownRev;
                 return true;
             }
@@ -919,7 +936,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.BreakoutFailUp;
                 evaluation.Direction = 1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedBreakoutUpRev;
                 return true;
             }
@@ -928,7 +945,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.AuctionFailUp;
                 evaluation.Direction = 1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedAuctionUpRev;
                 return true;
             }
@@ -937,7 +954,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.AuctionFailDown;
                 evaluation.Direction = -1;
-                state.Structure.SetupFamilyOverride = true;
+                state.hdq.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedAuctionDownRev;
                 return true;
             }
@@ -948,8 +965,8 @@ namespace Indicator18
         private static void ApplyClosedBarDecisionThresholds(PlanState rt, ref Document state)
         {
             // The band is derived from RegimeState, so this must run after the regime is resolved.
-            state.Decision.SignalBand = ResolveSignalBand(state.Decision.RegimeState);
-            state.Decision.ThresholdUsed = GetActiveThresholdForBand(rt, state.Decision.SignalBand); state.Decision.StrongThresholdUsed = GetStrongThresholdForBand(rt, state.Decision.SignalBand);
+            state.hdm.SignalBand = ResolveSignalBand(state.Decision.RegimeState);
+            state.hdm.ThresholdUsed = GetActiveThresholdForBand(rt, state.Decision.SignalBand); state.hdm.StrongThresholdUsed = GetStrongThresholdForBand(rt, state.Decision.SignalBand);
         }
     }
 }

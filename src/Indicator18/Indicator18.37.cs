@@ -191,7 +191,7 @@ namespace Indicator18 {
       if ( higherTimeframeConflict ||
         ( refinementConflict &&
           state.hdm.hco == global::Model.SignalStrength.a ) ) {
-        state.hdo.hcz.gmo = true;
+        state.hdo.Mtf.gmo = true;
         state.hdm.hcp = 0;
         state.hdm.hco = global::Model.SignalStrength.A;
         state.hdq.a = false;
@@ -800,6 +800,10 @@ namespace Indicator18 {
         return 0;
       }
     }
+
+    // Price nodes kept by RebuildPriceNodes and the wall snapshot the bid/ask wall rebuild publishes.
+    private readonly List<global::App.Planning.Measurement> _priceNodes = new List<global::App.Planning.Measurement>( );
+    private FluxWallSnapshot[] _fluxWallsSnap;
 
     private FluxContext BuildFluxContext( HistoryItemBar closedBar ) {
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Net.Mail;
 using System.Text;
 using System.Text.Json;
@@ -20,6 +19,18 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        // Flux presets and key-level pivots.
+        [InputParameter("Flux JSON custom patterns", 2583)] public bool FluxJsonConfigEnabled = false;
+        [InputParameter("Flux preset 1", 2583)] public bool FluxPreset1Enabled = true;
+        [InputParameter("Flux preset 2", 2584)] public bool FluxPreset2Enabled = true;
+        [InputParameter("Flux preset 3", 2584)] public bool FluxPreset3Enabled = true;
+        [InputParameter("Flux footprint imbalance ratio", 2585, 1.5, 20, 0.1, 1)] public double FootprintImbalanceRatio = 3;
+        [InputParameter("Flux footprint stacked levels", 2585, 2, 20, 1, 0)] public int FootprintStackedThreshold = 3;
+        [InputParameter("Absorption max range (ticks)", 2586, 0, 100, 1, 0)] public int AbsorptionMaxRangeTicks = 3;
+        [InputParameter("Key levels: pivots", 2586)] public bool KeyLevelPivotEnabled = false;
+        [InputParameter("Key levels: pivot period", 2587, variants: new object[] { "Day", 0, "Week", 1, "Month", 2 })] public int KeyLevelPivotTimeframe = 0;
+        [InputParameter("Key levels: pivot style", 2587, variants: new object[] { "Floor", 0, "Woodie", 1, "Range fractions", 2, "DeMark", 3, "Fibonacci", 4 })] public int KeyLevelPivotStyle = 0;
+
         // ============================================================
         // FLUX SIGNAL DRAW (ON-CHART)
         // Paints an arrow at each recent fire with the signal label.
@@ -233,7 +244,7 @@ namespace Indicator18
             JsonCursor cursor;
             // The struct is passed by ref below, which requires it to be definitely assigned
             // first.
-            cursor.A = el;
+            cursor.Element = el;
             // A null name falls back to a default and surrounding spaces are trimmed; the key
             // comparisons below are ordinal and case-sensitive.
             string key = (name ?? TextResources.DefaultSymbolName()).Trim();
@@ -535,6 +546,14 @@ namespace Indicator18
         }
 
         // ---------------- prior-period H/L -----------------------
+        // Running OHLC of the current day, ISO week and month, and the last completed one of each.
+        private DateTime _kpCurDayKey;
+        private int _kpCurWeekKey = -1, _kpCurMonthKey = -1;
+        private bool _kpHasPrevDay, _kpHasPrevWeek, _kpHasPrevMonth;
+        private double _kpCurDayO, _kpCurDayH, _kpCurDayL, _kpCurDayC, _kpPrevDayO, _kpPrevDayH, _kpPrevDayL, _kpPrevDayC,
+            _kpCurWeekO, _kpCurWeekH, _kpCurWeekL, _kpCurWeekC, _kpPrevWeekO, _kpPrevWeekH, _kpPrevWeekL, _kpPrevWeekC,
+            _kpCurMonthO, _kpCurMonthH, _kpCurMonthL, _kpCurMonthC, _kpPrevMonthO, _kpPrevMonthH, _kpPrevMonthL, _kpPrevMonthC;
+
         internal void FeedKeyLevelsPreviousPeriod(HistoryItemBar bar)
         {
             if (bar == null) return;
@@ -566,8 +585,9 @@ namespace Indicator18
             int weekKey;
             // The key uses the ISO year, not the calendar year, so a week spanning the year end
             // keeps one key.
-            try { weekKey = System.Globalization.ISOWeek.GetYear(t) * 100 + System.Globalization.ISOWeek.GetWeekOfYear(t); }
-            catch { weekKey = t.Year * 100 + (t.DayOfYear / 7); }
+            // The ISO week is the one holding the Thursday of this Monday-based week.
+            DateTime isoThursday = t.Date.AddDays(3 - ((int)t.DayOfWeek + 6) % 7);
+            weekKey = isoThursday.Year * 100 + (isoThursday.DayOfYear - 1) / 7 + 1;
             if (weekKey != _kpCurWeekKey)
             {
                 // -1 means no week has been seen yet; the month block uses the same marker.

@@ -16,6 +16,28 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Key levels: previous day", 2259)] public bool KeyLevelPrevDayEnabled = true;
+        [InputParameter("Key levels: previous week", 2260)] public bool KeyLevelPrevWeekEnabled = true;
+        [InputParameter("Key levels: previous month", 2261)] public bool KeyLevelPrevMonthEnabled = true;
+        [InputParameter("Key levels: opening range", 2262)] public bool KeyLevelOpeningRangeEnabled = true;
+        [InputParameter("Key levels: opening range minutes", 2263, 5, 240, 5, 0)] public int KeyLevelOpeningRangeMinutes = 30;
+        [InputParameter("Key levels: initial balance", 2264)] public bool KeyLevelInitialBalanceEnabled = true;
+        [InputParameter("Key levels: Asia and London sessions", 2265)] public bool KeyLevelGlobexEnabled = true;
+        [InputParameter("License key", 2266)] public string LicenseKey = string.Empty;
+        [InputParameter("Deactivate this machine", 2267)] public bool DeactivateThisMachine = false;
+        [InputParameter("Confirm license release", 2268)] public bool ConfirmReleaseLicense = false;
+        private const string LicenseProductCode = "";
+        /// <summary>This build's version (major.minor.build), compared with the server's latest release.</summary>
+        internal string Version => typeof(Indicator18).Assembly.GetName().Version?.ToString(3);
+        private LicenseManager _licenseGate;
+        private DateTime _licSuspectSince = DateTime.MinValue;
+        private bool _lastLicenseValid, _ovLicKeyPrefillTried;
+        internal static volatile bool _ovTgBusy, _ovTgClaimOk, _ovTrialBlocked;
+        private string _ovTgLastKey, _ovUpdLatestVersion, _ovUpdDownloadLink, _ovUpdNotes;
+        private DateTime _klRangeDate, _klGlobexDate, _klDayFirstBarTime;
+        private double _klOrHigh, _klOrLow, _klIbHigh, _klIbLow, _klAsiaHigh = double.NaN, _klAsiaLow = double.NaN, _klLondonHigh = double.NaN, _klLondonLow = double.NaN;
+        private bool _klRangeHasData;
+
         private void AddPreviousPeriodKeyLevels(List<AlertSettings> list)
         {
             // Each period's four levels are added only when the period is enabled and its data
@@ -430,7 +452,7 @@ namespace Indicator18
         {
             if (!LicenseValidationActive) return false;
             var gate = _licenseGate;
-            return gate != null && gate.IsCachedAndOfflineExpired();
+            return gate != null && gate.IsCachedAndOfflineExpired;
         }
 
         internal void SyncLicenseStatusDisplay()

@@ -8,7 +8,7 @@ namespace Indicator18
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
         private const double AbQuoteEqualityEpsilon = 1e-07;
-        private const double BocpdDefaultHazardRateFast = 0.04;
+        private const double BocpdDefaultHazardRateFast = 0.04, BocpdDefaultHazardRate = 0.03;
         private const double BocpdPruneThreshold = 0.0001;
         private const double BocpdDualScaleBoost = 0.06;
         private const int MicroLogHeartbeatIntervalSec = 60;
@@ -16,6 +16,11 @@ namespace Indicator18
         private const double PhaseTransitionBigTradeBiasThreshold = 0.75;
         private const double IcebergIntervalCvThreshold = 0.4;
         private const double DomFlowTFloor = 0.08;
+        internal const double AbsorptionCMaintainRatio = 0.85, PullbackB_VolumeRatio = 1.1, GenotypeSwingSizeCvLow = 0.25, FuelBurstCollapseRatio = 2.5,
+            CascadePenaltyCritical = -0.15, AbsorptionMinAttackVolume = 50, VS_SHOW_PCT = 0.96;
+        // Session minutes of day (RTH 09:00-14:30, equity close 16:00, 6.5 h default span) and the metaorder span.
+        internal const int RthStartMinutes = 540, RthEndMinutes = 870, MicroMaxRetentionSeconds = 960, DefaultSessionSpanMinutes = 390,
+            MetaorderDefaultMaxDurSec = 300;
         /// <summary>
         /// Reads a time of day from an untyped metadata value as minutes after midnight (0 to
         /// 1439). The checks run in a fixed order and the first match wins: TimeSpan, DateTime,

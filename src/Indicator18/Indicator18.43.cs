@@ -599,12 +599,12 @@ namespace Indicator18
                 if (rt.LvnParticipantFilterEnabled)
                 {
                     ParticipantQuality pq = GetParticipantQualityForPriceRange(node.PriceLow, node.PriceHigh, rt.LvnParticipantMinCount);
-                    if (pq.BlockCount >= rt.LvnParticipantMinCount)
+                    if (pq.TotalBandSamples >= rt.LvnParticipantMinCount)
                     {
                         double weight = rt.LvnParticipantWeight;
                         // Blends only when enough participant blocks fall inside the node's range.
                         // A weight of 0 leaves the volume score unchanged.
-                        node.Score = Clamp01((1d - weight) * node.Score + weight * pq.Score);
+                        node.Score = Clamp01((1d - weight) * node.Score + weight * pq.LiquidityRatio);
                     }
                 }
                 // The strong tier needs 0.8 here, against 0.7 for composite nodes.

@@ -1024,25 +1024,25 @@ namespace Indicator18
             if (session == null)
                 return;
 
-            session.SharedAcceptance = Clamp01(assessment.SharedAcceptance);
-            session.OverlapContinuity = Clamp01(assessment.OverlapContinuity);
-            session.BalanceCongestion = Clamp01(assessment.BalanceCongestion);
-            session.SessionFriction = Clamp01(assessment.SessionFriction);
-            session.WidthPenalty = Clamp01(assessment.WidthPenalty);
-            session.ReferenceBracketSummary = assessment.ReferenceBracketSummary ?? string.Empty;
-            session.HigherFriction = Clamp01(assessment.HigherFriction);
-            session.ReferenceSessionSummary = assessment.ReferenceSessionSummary ?? string.Empty;
-            session.LowerFriction = Clamp01(assessment.LowerFriction);
-            session.IntersessionRetention = Clamp01(assessment.IntersessionRetention);
-            session.OverlumpingFriction = Clamp01(assessment.OverlumpingFriction);
-            session.OverlumpingSummary = assessment.OverlumpingSummary ?? string.Empty;
-            session.PracticeConfidence = Clamp01(assessment.PracticeConfidence);
-            session.ContinuityHealth = Clamp01(assessment.ContinuityHealth);
-            session.ContinuitySummary = assessment.ContinuitySummary ?? string.Empty;
-            session.SmoothingAcceptance = Clamp01(assessment.SmoothingAcceptance);
-            session.TransitionSummary = assessment.TransitionSummary ?? string.Empty;
-            session.StairstepAcceptance = Clamp01(assessment.StairstepAcceptance);
-            session.StairstepSummary = assessment.StairstepSummary ?? string.Empty;
+            session.ShapeTag = assessment.ShapeTag ?? string.Empty;
+            session.ShapeScore = Clamp01(assessment.ShapeScore);
+            session.EventDistortion = Clamp01(assessment.EventDistortion);
+            session.MigrationScore = Clamp01(assessment.MigrationScore);
+            session.StructuralLvnScore = Clamp01(assessment.StructuralLvnScore);
+            session.LvnPrimaryScore = Clamp01(assessment.LvnPrimaryScore);
+            session.LvnSecondaryScore = Clamp01(assessment.LvnSecondaryScore);
+            session.LvnClass = assessment.LvnClass ?? string.Empty;
+            session.OvernightDistortion = Clamp01(assessment.OvernightDistortion);
+            session.QualityScore = Clamp01(assessment.QualityScore);
+            session.EdgeScore = Clamp01(assessment.EdgeScore);
+            session.NarrativeTag = assessment.NarrativeTag ?? string.Empty;
+            session.NarrativeConfidence = Clamp01(assessment.NarrativeConfidence);
+            session.RegimeChainTag = assessment.RegimeChainTag ?? string.Empty;
+            session.RegimeGraphScore = Clamp01(assessment.RegimeGraphScore);
+            session.PreferredSource = assessment.PreferredSource ?? string.Empty;
+            session.SourceScore = Clamp01(assessment.SourceScore);
+            session.CompositeScore = Clamp01(assessment.CompositeScore);
+            session.Summary = assessment.Summary ?? string.Empty;
         }
     }
 }

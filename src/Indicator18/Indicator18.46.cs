@@ -279,6 +279,10 @@ namespace Indicator18
             return BuildSyntheticPriceBinProfile(rt, low, high, open, close, volume);
         }
 
+        // Volume analysis of the bar at offset (0 = newest); null until the platform has calculated it.
+        private TradingPlatform.BusinessLayer.VolumeAnalysisData GetVolumeAnalysisData(int offset)
+            => (HistoricalData?[offset, TradingPlatform.BusinessLayer.SeekOriginHistory.End] as TradingPlatform.BusinessLayer.HistoryItemBar)?.VolumeAnalysisData;
+
         /// <summary>
         /// Returns false when the option is off or offset is outside 0..Count−1. An exception from
         /// GetVolumeAnalysisData, or a result without price levels, counts as no data.

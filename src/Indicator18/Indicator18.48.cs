@@ -32,6 +32,8 @@ namespace Indicator18
 
         private readonly Dictionary<long, BarSeries> _fpBarCache = new Dictionary<long, BarSeries>();
         private bool _fpNonUniformAgg;
+        // Chart layout probes go to the diagnostic log, which writes only while the support option is on.
+        private static void ChartProbeWrite(string msg) => DomFlowLog(msg);
         private DateTime[] _bsgTimes;
         private double[] _bsgRsec, _bsgVolume, _bsgDelta, _bsgMaxDelta, _bsgMinDelta, _bsgVolPerSec, _bsgDurationSec, _bsgDeltaPct, _bsgCumDelta,
             _bsgTrades, _bsgBuyTrd, _bsgSellTrd, _bsgSellVol, _bsgPocPrice, _bsgDeltaChg, _bsgTapeSpeed, _bsgTapeCtl, _bsgTapeLine, _bsgBufTps, _bsgBufAlt, barBuyVolumes;

@@ -11,6 +11,36 @@ namespace Indicator18
 
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        [InputParameter("Bar stats: bottom offset px", 2653, 0, 240, 1, 0)] public int BarStatsBottomOffsetPx;
+        [InputParameter("Bar stats: font scale", 2654, 0.8, 2.0, 0.1, 1)] public double BarStatsFontScale = 1.0;
+        [InputParameter("Bar stats: heat coloring", 2655)] public bool BarStatsHeatColoring = true;
+        [InputParameter("Bar stats: positive color", 2656)] public Color BarStatsPositiveColor = Color.FromArgb(255, 80, 210, 130);
+        [InputParameter("Bar stats: negative color", 2657)] public Color BarStatsNegativeColor = Color.FromArgb(255, 235, 95, 95);
+        [InputParameter("Bar stats: row labels", 2658, variants: new object[] { "Left", 0, "Price scale", 1 })] public int BarStatsRowLabelsInScale;
+        [InputParameter("Bar stats: show trades row", 2659)] public bool BarStatsShowTrades;
+        [InputParameter("Bar stats: show buy volume row", 2660)] public bool BarStatsShowBuyVol;
+        [InputParameter("Bar stats: show sell volume row", 2661)] public bool BarStatsShowSellVol;
+        [InputParameter("Bar stats: show delta change row", 2662)] public bool BarStatsShowDeltaChange;
+        [InputParameter("Bar stats: tape height map", 2663, 0, 2, 1, 0)] public int BarStatsTapeHeightMap;
+        [InputParameter("Bar stats: tape hot multiple", 2664, 1, 10, 0.1, 1)] public double BarStatsTapeHotMult = 2.0;
+        [InputParameter("Bar stats: tape meter height px", 2665, 16, 160, 1, 0)] public int BarStatsTapeMeterHeightPx = 48;
+        [InputParameter("Bar stats: tape speed style", 2666, 0, 2, 1, 0)] public int BarStatsTapeSpeedStyle;
+        [InputParameter("Bar stats: tape volume backdrop", 2667)] public bool BarStatsTapeVolBackdrop = true;
+        [InputParameter("Bar stats: tape volume style", 2668, 0, 3, 1, 0)] public int BarStatsTapeVolStyle;
+        [InputParameter("Tape hot alert", 2669, 0, 2, 1, 0)] public int TapeHotAlertMode;
+        [InputParameter("Bar stats: tape pair defaults applied", 2670)] public bool BarStatsTapePairDefaultApplied;
+        [InputParameter("Bar stats: tape width defaults applied", 2671)] public bool BarStatsTapeWidthDefaultApplied;
+        private long _bsgHintIv;
+        private string _bsgHintSym;
+        private DateTime _bsgHintUtc, _bsgTapeAlertUtc, _bsgVaMoveUtc;
+        private bool _bsgLegendCollapsed, _bsgLoadingBoxShown, _bsgMeterDragging, _bsgMeterEdgeTopSide;
+        private RectangleF _bsgMeterEdgeRect;
+        private Rectangle _bsgToggleRect;
+        private double _bsgVaPctSeen, _fpAxisA, _fpAxisP;
+        private int _bsgWinLeft, _bsgWinTop, _ovVaStage, _tmHeaderBottomY = int.MinValue;
+        private float _fpHintBottomY = float.MinValue;
+        private const int OvPillH = 22;
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBeep")] private static extern bool BsgMessageBeep(uint uType);
 		private void DrawBarStatsGridIfEnabled(System.Drawing.Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)
 		{
 			ChartRenderState render = default;

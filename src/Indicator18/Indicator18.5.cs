@@ -26,6 +26,13 @@ namespace Indicator18
         private DateTime lastLiveIntentBarTime;
         private DateTime lastLiveIntentEvalTime;
         private DateTime _lastStalkCheckUtc;
+        // The armed entry waiting for its micro trigger, and the Telegram send windows.
+        private global::App.Planning.IndicatorState _pendingSnapshot;
+        private string _pendingSymbol;
+        private double _pendingTickSize, _pendingCumAlignedScore, _pendingPullbackBasePrice;
+        private int _pendingDirection;
+        private bool _pendingPullbackArmed;
+        private DateTime _pendingSignalTimeUtc, _telegramConfirmedSentUtc, _telegramPreviewSentUtc;
         /// <summary>
         /// Summarises the tape window around the signal time. Minimum holds total volume, Maximum
         /// the signed delta, Count the valid prints, Mean the largest print, and Deviation and
@@ -117,43 +124,43 @@ namespace Indicator18
             if (target == null || source == null)
                 return;
         
-            if (source.Statistics() != null)
+            if (source.Statistics != null)
             {
-                target.SetTapeMinimum(source.Statistics().Minimum());
-                target.SetTapeMaximum(source.Statistics().Maximum());
-                target.SetTapeCount(source.Statistics().Count());
-                target.SetTapeMean(source.Statistics().Mean());
+                target.SetTapeMinimum(source.Statistics.Minimum);
+                target.SetTapeMaximum(source.Statistics.Maximum);
+                target.SetTapeCount(source.Statistics.Count);
+                target.SetTapeMean(source.Statistics.Mean);
                 // The shares are clamped to 0..1 so the target always holds a valid fraction.
-                target.SetTapeDeviation(MicroClamp01(source.Statistics().Deviation()));
-                target.SetTapeVariance(MicroClamp01(source.Statistics().Variance()));
+                target.SetTapeDeviation(MicroClamp01(source.Statistics.Deviation));
+                target.SetTapeVariance(MicroClamp01(source.Statistics.Variance));
             }
         
-            if (source.Parameters() != null)
+            if (source.Parameters != null)
             {
-                target.SetBookAlpha(source.Parameters().Alpha());
-                target.SetBookBeta(source.Parameters().Beta());
-                target.SetBookGamma(source.Parameters().Gamma());
-                target.SetBookDelta(source.Parameters().Delta());
-                target.SetBookEpsilon(source.Parameters().Epsilon());
-                target.SetBookZeta(source.Parameters().Zeta());
-                target.SetBookEta(source.Parameters().Eta());
+                target.SetBookAlpha(source.Parameters.Alpha);
+                target.SetBookBeta(source.Parameters.Beta);
+                target.SetBookGamma(source.Parameters.Gamma);
+                target.SetBookDelta(source.Parameters.Delta);
+                target.SetBookEpsilon(source.Parameters.Epsilon);
+                target.SetBookZeta(source.Parameters.Zeta);
+                target.SetBookEta(source.Parameters.Eta);
             }
         
-            target.SetShowLabels(source.ShowLabels());
-            target.SetShowLegend(source.ShowLegend());
-            target.SetShowAxis(source.ShowAxis());
-            target.SetShowVolume(source.ShowVolume());
-            target.SetLeftPadding(source.LeftPadding());
-            target.SetRightPadding(source.RightPadding());
-            target.SetTopPadding(source.TopPadding());
-            target.SetBottomPadding(source.BottomPadding());
-            target.SetShowWicks(source.ShowWicks());
-            target.SetShowLastPriceLine(source.ShowLastPriceLine());
-            target.SetThreshold(source.Threshold());
-            target.SetMultiplier(source.Multiplier());
-            target.SetSubtitle(source.Subtitle() ?? string.Empty);
-            if (!string.IsNullOrWhiteSpace(source.Title()))
-                target.SetTitle(source.Title());
+            target.SetShowLabels(source.ShowLabels);
+            target.SetShowLegend(source.ShowLegend);
+            target.SetShowAxis(source.ShowAxis);
+            target.SetShowVolume(source.ShowVolume);
+            target.SetLeftPadding(source.LeftPadding);
+            target.SetRightPadding(source.RightPadding);
+            target.SetTopPadding(source.TopPadding);
+            target.SetBottomPadding(source.BottomPadding);
+            target.SetShowWicks(source.ShowWicks);
+            target.SetShowLastPriceLine(source.ShowLastPriceLine);
+            target.SetThreshold(source.Threshold);
+            target.SetMultiplier(source.Multiplier);
+            target.SetSubtitle(source.Subtitle ?? string.Empty);
+            if (!string.IsNullOrWhiteSpace(source.Title))
+                target.SetTitle(source.Title);
         }
         
         /// <summary>
@@ -177,12 +184,12 @@ namespace Indicator18
                 target.SetMicroSecondaryFlag(false);
                 // An existing title is kept.
                 if (string.IsNullOrWhiteSpace(target.Title()))
-                    target.SetTitle(source?.Title() ?? Strings.MicroReasonNoData());
+                    target.SetTitle(source?.Title ?? Strings.MicroReasonNoData());
                 return;
             }
         
-            double tapeScore = ComputeRawTapeMicroScore(source.Statistics());
-            double bookScore = ComputeRawBookMicroScore(source.Parameters());
+            double tapeScore = ComputeRawTapeMicroScore(source.Statistics);
+            double bookScore = ComputeRawBookMicroScore(source.Parameters);
             double surfaceScore = ComputeMicroSurfaceScore(source);
             double penalty = ComputeMicroExecutionPenalty(source);
             double rawTotal = tapeScore + bookScore + surfaceScore - penalty;
@@ -208,12 +215,12 @@ namespace Indicator18
                 return 0;
         
             // The floor of 1 keeps tiny volumes from inflating the delta ratio.
-            double totalVolume = Math.Max(1, Math.Max(tape.Minimum(), Math.Abs(tape.Maximum())));
-            double deltaRatio = MicroClamp(MicroSafeDivide(tape.Maximum(), totalVolume), -1, 1);
-            double aggressionBalance = MicroClamp(tape.Deviation() - tape.Variance(), -1, 1);
+            double totalVolume = Math.Max(1, Math.Max(tape.Minimum, Math.Abs(tape.Maximum)));
+            double deltaRatio = MicroClamp(MicroSafeDivide(tape.Maximum, totalVolume), -1, 1);
+            double aggressionBalance = MicroClamp(tape.Deviation - tape.Variance, -1, 1);
             // Math.Sign(0) is 0, so a zero delta drops this term whatever the print count.
-            double aggregationSignal = Math.Sign(tape.Maximum()) * Math.Min(1, tape.Count() / 3d);
-            double attackBoost = 0.4 + 0.6 * MicroClamp01(MicroSafeDivide(tape.Minimum(), AbsorptionMinAttackVolume));
+            double aggregationSignal = Math.Sign(tape.Maximum) * Math.Min(1, tape.Count / 3d);
+            double attackBoost = 0.4 + 0.6 * MicroClamp01(MicroSafeDivide(tape.Minimum, AbsorptionMinAttackVolume));
         
             return ((deltaRatio * PhaseTransitionBigTradeBiasThreshold) + (aggressionBalance * 0.45) + (aggregationSignal * GenotypeSwingSizeCvLow)) * attackBoost;
         }
@@ -228,10 +235,10 @@ namespace Indicator18
             if (book == null)
                 return 0;
         
-            double normalizedImbalance = MicroClamp((book.Gamma() * 0.6) + (book.Delta() * 0.4), -1, 1);
+            double normalizedImbalance = MicroClamp((book.Gamma * 0.6) + (book.Delta * 0.4), -1, 1);
             // The floor of 1 makes an empty top level yield 0 instead of dividing by zero.
-            double topLevelImbalance = MicroClamp(MicroSafeDivide(book.Epsilon() - book.Zeta(), Math.Max(1d, book.Epsilon() + book.Zeta())), -1, 1);
-            double depthConfidence = 0.55 + (0.45 * MicroClamp01(MicroSafeDivide(book.Alpha() + book.Beta(), 100d)));
+            double topLevelImbalance = MicroClamp(MicroSafeDivide(book.Epsilon - book.Zeta, Math.Max(1d, book.Epsilon + book.Zeta)), -1, 1);
+            double depthConfidence = 0.55 + (0.45 * MicroClamp01(MicroSafeDivide(book.Alpha + book.Beta, 100d)));
         
             return ((normalizedImbalance * 0.9) + (topLevelImbalance * 0.4)) * depthConfidence;
         }
@@ -246,12 +253,12 @@ namespace Indicator18
                 return 0;
         
             double bias = 0;
-            if (source.ShowWicks() && source.ShowLastPriceLine())
+            if (source.ShowWicks && source.ShowLastPriceLine)
                 bias += 0.2;
-            else if (source.ShowWicks() || source.ShowLastPriceLine())
+            else if (source.ShowWicks || source.ShowLastPriceLine)
                 bias += 0.08;
         
-            double queueAgeSec = source.Parameters()?.Eta() ?? 0;
+            double queueAgeSec = source.Parameters?.Eta ?? 0;
             if (queueAgeSec > 0)
             {
                 if (queueAgeSec <= 1) bias += 0.2;
@@ -259,7 +266,7 @@ namespace Indicator18
                 else if (queueAgeSec <= 3) bias += 0.04;
             }
         
-            if ((source.Statistics()?.Count() ?? 0) > 0 || Math.Abs(source.Parameters()?.Gamma() ?? 0) >= 0.2)
+            if ((source.Statistics?.Count ?? 0) > 0 || Math.Abs(source.Parameters?.Gamma ?? 0) >= 0.2)
                 bias += 0.1;
         
             return Math.Max(0, Math.Min(0.45, bias));
@@ -276,23 +283,23 @@ namespace Indicator18
                 return 0;
         
             double penalty = 0;
-            if (source.ShowLabels() && !source.ShowLegend())
+            if (source.ShowLabels && !source.ShowLegend)
                 penalty += 0.2;
-            if (source.ShowLabels() && !source.ShowAxis())
+            if (source.ShowLabels && !source.ShowAxis)
                 penalty += 0.1;
-            if (source.ShowLabels() && !source.ShowVolume())
+            if (source.ShowLabels && !source.ShowVolume)
                 penalty += 0.1;
-            if (!source.ShowWicks() && source.TopPadding() > 0)
+            if (!source.ShowWicks && source.TopPadding > 0)
                 penalty += 0.15;
-            if (!source.ShowLastPriceLine() && source.BottomPadding() > 0)
+            if (!source.ShowLastPriceLine && source.BottomPadding > 0)
                 penalty += 0.15;
         
-            double queueAgeSec = source.Parameters()?.Eta() ?? 0;
+            double queueAgeSec = source.Parameters?.Eta ?? 0;
             if (queueAgeSec >= 3)
                 penalty += Math.Min(0.35, (queueAgeSec - 2) * 0.1);
         
             // This stacks on top of the separate 0.15 padding penalties.
-            if (!source.ShowWicks() && !source.ShowLastPriceLine() && (source.TopPadding() > 0 || source.BottomPadding() > 0))
+            if (!source.ShowWicks && !source.ShowLastPriceLine && (source.TopPadding > 0 || source.BottomPadding > 0))
                 penalty += 0.2;
         
             return Math.Max(0, Math.Min(0.9, penalty));
@@ -307,8 +314,8 @@ namespace Indicator18
             if (source == null)
                 return false;
         
-            bool hasTapeData = source.ShowWicks() || source.ShowLastPriceLine() || (source.Statistics() != null && (source.Statistics().Minimum() > 0d || Math.Abs(source.Statistics().Maximum()) > 0d || source.Statistics().Count() > 0));
-            bool hasBookData = source.Parameters() != null && (source.Parameters().Epsilon() > 0d || source.Parameters().Zeta() > 0d || source.Parameters().Alpha() > 0d || source.Parameters().Beta() > 0d || Math.Abs(source.Parameters().Gamma()) > 0d || Math.Abs(source.Parameters().Delta()) > 0d);
+            bool hasTapeData = source.ShowWicks || source.ShowLastPriceLine || (source.Statistics != null && (source.Statistics.Minimum > 0d || Math.Abs(source.Statistics.Maximum) > 0d || source.Statistics.Count > 0));
+            bool hasBookData = source.Parameters != null && (source.Parameters.Epsilon > 0d || source.Parameters.Zeta > 0d || source.Parameters.Alpha > 0d || source.Parameters.Beta > 0d || Math.Abs(source.Parameters.Gamma) > 0d || Math.Abs(source.Parameters.Delta) > 0d);
             return hasTapeData || hasBookData;
         }
         
@@ -320,7 +327,7 @@ namespace Indicator18
         internal static string ResolveRawMicroBiasReason(double tapeScore, double bookScore, double rawTotal, global::Contracts.IndicatorSettings source)
         {
             if (!HasUsableMicrostructureSnapshot(source))
-                return source?.Title() ?? Strings.MicroReasonNoData();
+                return source?.Title ?? Strings.MicroReasonNoData();
         
             if (Math.Abs(rawTotal) < GenotypeSwingSizeCvLow)
                 return Strings.MicroReasonNeutral();
@@ -485,7 +492,7 @@ namespace Indicator18
                 global::Contracts.TradeFeatureSnapshot featureSnapshot = BuildTradeFeatureSnapshot(snapshot, symbolName, tickSize, false, Strings.LiveIntentSource());
                 global::Contracts.RuleEvaluation best = EvaluateBestBacktestRule(featureSnapshot);
                 // Store trade levels on snapshot for backtest replay (production: same gate as preview)
-                if (best != null && best.Fired() && best.EntryPrice() > 0)
+                if (best != null && best.Fired() && best.EntryPrice > 0)
                     StoreTradePricesOnSnapshot(snapshot, best);
                 if (best != null && best.Fired())
                 {
@@ -520,7 +527,7 @@ namespace Indicator18
                 global::Contracts.TradeFeatureSnapshot featureSnapshot = BuildTradeFeatureSnapshot(snapshot, symbolName, tickSize, false, diagnostics);
                 global::Contracts.RuleEvaluation best = EvaluateBestBacktestRule(featureSnapshot);
                 // Store trade levels for backtest analysis (PR/FF replay)
-                if (best != null && best.Fired() && best.EntryPrice() > 0)
+                if (best != null && best.Fired() && best.EntryPrice > 0)
                     StoreTradePricesOnSnapshot(snapshot, best);
                 // Always store decision for CSV export (even if rule didn't fire)
                 if (best != null)
@@ -550,14 +557,14 @@ namespace Indicator18
                     // Multi-channel failures are swallowed here so they cannot skip the arming
                     // step below through the outer catch.
                     try { SendMultiChannelAlert(best, symbolName); } catch { }
-                    if (isRecentBar && IsAutoTradeEnabledForRule(best.Rule()))
+                    if (isRecentBar && IsAutoTradeEnabledForRule(best.Rule))
                     {
                         // Only one entry can be pending at a time, so a newer fired rule replaces
                         // it.
                         if (_pendingRule != null)
                             ClearPendingSignal(Strings.PendingReplaced());
                         
-                        bool isLong = (best.Rule() == global::Contracts.RuleId.L1 || best.Rule() == global::Contracts.RuleId.L2);
+                        bool isLong = (best.Rule == global::Contracts.RuleId.L1 || best.Rule == global::Contracts.RuleId.L2);
                         _pendingRule = best;
                         _pendingSnapshot = snapshot;
                         _pendingSymbol = symbolName;
@@ -720,27 +727,27 @@ namespace Indicator18
         /// </summary>
         private void RegisterActivePosition(global::Contracts.RuleEvaluation rule, global::App.Planning.IndicatorState snapshot)
         {
-            bool isLong = (rule.Rule() == global::Contracts.RuleId.L1 || rule.Rule() == global::Contracts.RuleId.L2);
+            bool isLong = (rule.Rule == global::Contracts.RuleId.L1 || rule.Rule == global::Contracts.RuleId.L2);
             string ruleName;
-            switch (rule.Rule())
+            switch (rule.Rule)
             {
                 case global::Contracts.RuleId.L1: ruleName = Strings.RuleNameL1(); break;
                 case global::Contracts.RuleId.S1: ruleName = Strings.RuleNameS1(); break;
                 case global::Contracts.RuleId.L2: ruleName = Strings.RuleNameL2(); break;
                 case global::Contracts.RuleId.S2: ruleName = Strings.RuleNameS2(); break;
-                default: ruleName = rule.Rule().ToString(); break;
+                default: ruleName = rule.Rule.ToString(); break;
             }
         
             previewEngine.IsMarket = true;
             previewEngine.Side = isLong ? 1 : -1;
             previewEngine.Route = ruleName;
-            previewEngine.Slippage = rule.EntryPrice();
+            previewEngine.Slippage = rule.EntryPrice;
             previewEngine.ExpiresAt = snapshot.BarTime;
             previewEngine.Revision = snapshot.BarIndex;
             previewEngine.IsConfirmed = false;
             previewEngine.Reason = snapshot.BarTime.ToLocalTime().ToString(Strings.EntryTimeFormat());
-            previewEngine.Fee = rule.TargetPrice();
-            previewEngine.Commission = rule.StopPrice();
+            previewEngine.Fee = rule.TargetPrice;
+            previewEngine.Commission = rule.StopPrice;
         }
         
         /// <summary>
@@ -753,9 +760,9 @@ namespace Indicator18
                 return false;
         
             int activeDir = previewEngine.Side;
-            if (activeDir > 0 && (best.Rule() == global::Contracts.RuleId.S1 || best.Rule() == global::Contracts.RuleId.S2))
+            if (activeDir > 0 && (best.Rule == global::Contracts.RuleId.S1 || best.Rule == global::Contracts.RuleId.S2))
                 return true; // Exit Long with a Short Signal
-            if (activeDir < 0 && (best.Rule() == global::Contracts.RuleId.L1 || best.Rule() == global::Contracts.RuleId.L2))
+            if (activeDir < 0 && (best.Rule == global::Contracts.RuleId.L1 || best.Rule == global::Contracts.RuleId.L2))
                 return true; // Exit Short with a Long Signal
             return false;
         }
@@ -832,9 +839,9 @@ namespace Indicator18
         
         private static void StoreTradePricesOnSnapshot(global::App.Planning.IndicatorState snapshot, global::Contracts.RuleEvaluation rule)
         {
-            snapshot.EntryPrice = rule.EntryPrice();
-            snapshot.TargetPrice = rule.TargetPrice();
-            snapshot.StopPrice = rule.StopPrice();
+            snapshot.EntryPrice = rule.EntryPrice;
+            snapshot.TargetPrice = rule.TargetPrice;
+            snapshot.StopPrice = rule.StopPrice;
             snapshot.SecondTargetPrice = rule.SecondTargetPrice();
         }
         
@@ -844,18 +851,18 @@ namespace Indicator18
                 return;
 
             string ruleName;
-            switch (rule.Rule())
+            switch (rule.Rule)
             {
                 case global::Contracts.RuleId.L1: ruleName = Strings.RuleNameL1(); break;
                 case global::Contracts.RuleId.S1: ruleName = Strings.RuleNameS1(); break;
                 case global::Contracts.RuleId.L2: ruleName = Strings.RuleNameL2(); break;
                 case global::Contracts.RuleId.S2: ruleName = Strings.RuleNameS2(); break;
-                default: ruleName = rule.Rule().ToString(); break;
+                default: ruleName = rule.Rule.ToString(); break;
             }
             snapshot.DecisionRuleName = ruleName;
             snapshot.DecisionScore = rule.Score();
             snapshot.DecisionFired = rule.Fired();
-            snapshot.DecisionReason = rule.Reason() ?? Strings.DefaultSymbolName();
+            snapshot.DecisionReason = rule.Reason ?? Strings.DefaultSymbolName();
             
             if (rule.Fired())
                 snapshot.DecisionText = ruleName + Strings.DecisionFiredSeparator() + rule.Score().ToString(Strings.ScoreFormat());
@@ -876,7 +883,7 @@ namespace Indicator18
                     return;
                 global::Contracts.TradeFeatureSnapshot featureSnapshot = BuildTradeFeatureSnapshot(snapshot, symbolName, tickSize, false, diagnostics);
                 global::Contracts.RuleEvaluation best = EvaluateBestBacktestRule(featureSnapshot);
-                if (best != null && best.Fired() && best.EntryPrice() > 0)
+                if (best != null && best.Fired() && best.EntryPrice > 0)
                     StoreTradePricesOnSnapshot(snapshot, best);
                 if (best != null)
                     StoreDecisionOnSnapshot(snapshot, best);
@@ -901,7 +908,7 @@ namespace Indicator18
             for (int i = 0; i < evaluations.Count; i++)
             {
                 var ev = evaluations[i];
-                if (ev != null && ev.Fired() && ev.EntryPrice() > 0)
+                if (ev != null && ev.Fired() && ev.EntryPrice > 0)
                 {
                     if (best == null || ev.Score() > best.Score())
                         best = ev;
@@ -926,7 +933,7 @@ namespace Indicator18
             string symbolName = ResolveBacktestSymbolName();
             double tickSize = ResolveBacktestTickSize();
             List<global::Contracts.RuleEvaluation> evaluations = new List<global::Contracts.RuleEvaluation>(Math.Min(maxBars, signalEngine.OrdersById.Count));
-            foreach (global::App.Planning.IndicatorState snapshot in System.Linq.Enumerable.TakeLast(signalEngine.OrdersById.Values.OrderBy(value => value.BarIndex), maxBars))
+            foreach (global::App.Planning.IndicatorState snapshot in signalEngine.OrdersById.Values.OrderBy(value => value.BarIndex).Skip(Math.Max(0, signalEngine.OrdersById.Count - maxBars)))
             {
                 if (snapshot == null)
                     continue;
@@ -949,7 +956,7 @@ namespace Indicator18
             double tickSize = ResolveBacktestTickSize();
             // Sized for the four rule ids per bar.
             List<global::Contracts.RuleEvaluation> evaluations = new List<global::Contracts.RuleEvaluation>(Math.Min(maxBars, signalEngine.OrdersById.Count) * 4);
-            foreach (global::App.Planning.IndicatorState snapshot in System.Linq.Enumerable.TakeLast(signalEngine.OrdersById.Values.OrderBy(value => value.BarIndex), maxBars))
+            foreach (global::App.Planning.IndicatorState snapshot in signalEngine.OrdersById.Values.OrderBy(value => value.BarIndex).Skip(Math.Max(0, signalEngine.OrdersById.Count - maxBars)))
             {
                 if (snapshot == null)
                     continue;
@@ -984,7 +991,7 @@ namespace Indicator18
             double tickSize = ResolveBacktestTickSize();
             return signalEngine.OrdersById.Values
                 .OrderBy(value => value.BarIndex)
-                .TakeLast(maxBars)
+                .Skip(Math.Max(0, signalEngine.OrdersById.Count - maxBars))
                 .Where(value => value != null)
                 .Select(snapshot => BuildTradeFeatureSnapshot(snapshot, symbolName, tickSize, newsBlocked, Strings.HistorySource()))
                 .ToArray();
@@ -993,6 +1000,75 @@ namespace Indicator18
         internal string SerializeRuleEvaluationsToCsv(IEnumerable<global::Contracts.RuleEvaluation> results)
         {
             return SerializeRuleEvaluationsToCsvCore(results, true);
+        }
+
+        /// <summary>
+        /// Telegram goes out only with the alerts switch on and a filled config file. Confirmed
+        /// messages (signals, exits) and previews keep separate windows of 30 s and 5 s; a message
+        /// inside its window is dropped. The send itself runs on a worker task.
+        /// </summary>
+        private bool TryOpenTelegramWindow(bool preview)
+        {
+            if (!EnableTelegramAlerts || !LoadTelegramConfig()) return false;
+            DateTime now = DateTime.UtcNow;
+            if (preview ? now - _telegramPreviewSentUtc < TelegramPreviewMinInterval : now - _telegramConfirmedSentUtc < TelegramConfirmedMinInterval) return false;
+            if (preview) _telegramPreviewSentUtc = now; else _telegramConfirmedSentUtc = now;
+            return true;
+        }
+
+        private void SendTelegramSignalAlert(global::Contracts.RuleEvaluation rule, string symbol)
+        {
+            if (rule == null || !TryOpenTelegramWindow(false)) return;
+            System.Threading.Tasks.Task.Run(new TelegramSignalSender { Owner = this, Message = FormatTelegramMessage(rule, symbol) }.Send);
+        }
+
+        private void SendTelegramPreviewAlert(global::Contracts.RuleEvaluation rule, string symbol)
+        {
+            if (rule == null || !TryOpenTelegramWindow(true)) return;
+            System.Threading.Tasks.Task.Run(new TelegramMessageSender2 { Owner = this, Message = FormatTelegramPreviewMessage(rule, symbol) }.Send);
+        }
+
+        // Exit messages: the exit reason, the symbol line of the signal message and the exit price;
+        // the preview variant ends with the preview line.
+        private System.Text.StringBuilder BuildTelegramExitText(string symbol, double exitPrice)
+            => new System.Text.StringBuilder().AppendLine(Strings.OppositeSignalExitReason())
+                .AppendLine($"{Strings.IZ()}{symbol}{Strings.Iz()}").AppendLine(exitPrice.ToString(Strings.bQ()));
+
+        private void SendTelegramExitAlert(string symbol, double exitPrice)
+        {
+            if (!TryOpenTelegramWindow(false)) return;
+            System.Threading.Tasks.Task.Run(new TelegramExitSender { Owner = this, Builder = BuildTelegramExitText(symbol, exitPrice) }.Send);
+        }
+
+        private void SendTelegramExitPreviewAlert(string symbol, double price)
+        {
+            if (!TryOpenTelegramWindow(true)) return;
+            System.Threading.Tasks.Task.Run(new TelegramBuilderSender { Owner = this, Builder = BuildTelegramExitText(symbol, price).AppendLine(Strings.IV()) }.Send);
+        }
+
+        /// <summary>
+        /// Sends a fired rule, in the confirmed-signal format, to every Alert Hub channel that is
+        /// configured (Discord, Slack, e-mail, SMS). Each channel runs on its own task and swallows
+        /// its own errors; the channel senders keep their own intervals and backoff.
+        /// </summary>
+        private void SendMultiChannelAlert(global::Contracts.RuleEvaluation rule, string symbol)
+        {
+            if (rule != null) SendAlertHubText(FormatTelegramMessage(rule, symbol), symbol);
+        }
+
+        // Returns whether the Alert Hub is on and at least one channel took the message.
+        private bool SendAlertHubText(string message, string subject)
+        {
+            if (!IsModuleActive(AlertHubEnabled, Trading.ComponentRegistry.ComponentRule.Level14) || !LoadAlertHubConfig()) return false;
+            var sender = new AlertSender { owner = this, message = message, subject = subject };
+            bool discord = IsValid(alertHubDiscordWebhookUrl), slack = IsValid(alertHubSlackWebhookUrl);
+            bool mail = IsValid(alertHubEmailSmtpServer) && IsValid(alertHubEmailUsername) && IsValid(alertHubEmailToAddress);
+            bool sms = IsValid(alertHubTwilioSid) && IsValid(alertHubTwilioAuthToken) && IsValid(alertHubTwilioToNumber);
+            if (discord) System.Threading.Tasks.Task.Run(sender.SendDiscordAlertAsync);
+            if (slack) System.Threading.Tasks.Task.Run(sender.SendSlackAlertAsync);
+            if (mail) System.Threading.Tasks.Task.Run(sender.SendEmailAlert);
+            if (sms) System.Threading.Tasks.Task.Run(sender.SendSmsAlertAsync);
+            return discord || slack || mail || sms;
         }
     }
 }

@@ -12,6 +12,123 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Big trade list", 2672)] public bool BigTradeListEnabled;
+        [InputParameter("Big trade markers", 2673)] public bool PowerTradeShowMarkers = true;
+        [InputParameter("Big trade highlight color", 2674)] public Color BigTradeHighlightColor = Color.FromArgb(255, 255, 200, 80);
+        [InputParameter("Big trade min basis %", 2675, 0, 100, 1, 0)] public int BigTradeMinBasisPct;
+        [InputParameter("Big trade min delta share", 2676, 0, 1, 0.05, 2)] public double PowerTradeMinDeltaPct;
+        [InputParameter("Walls: bid color", 2677)] public Color WallBidColor = Color.FromArgb(255, 80, 200, 255);
+        [InputParameter("Walls: ask color", 2678)] public Color WallAskColor = Color.FromArgb(255, 255, 120, 150);
+        [InputParameter("Walls: depth levels", 2679, 3, 50, 1, 0)] public int WallDepthLevels = 20;
+        [InputParameter("Walls: min multiple of average", 2680, 1.2, 20, 0.1, 1)] public double WallMinMultiple = 3.0;
+        [InputParameter("Walls: min size", 2681, 1, 100000, 1, 0)] public int WallMinSize = 20;
+        [InputParameter("Walls: combine ticks", 2682, 1, 20, 1, 0)] public int WallCombineTicks = 1;
+        [InputParameter("Walls: auto floor", 2683)] public bool WallAutoFloor = true;
+        [InputParameter("Walls: threshold mode", 2684, variants: new object[] { "Multiple of mean", 0, "Percentile", 1 })] public int WallThresholdMode;
+        [InputParameter("Walls: percentile", 2685, 0.5, 0.99, 0.01, 2)] public double WallPercentile = 0.95;
+        [InputParameter("Walls: min age sec", 2686, 0, 60, 1, 0)] public int WallMinAgeSec = 3;
+        [InputParameter("Walls: size label", 2687)] public bool WallShowSizeLabel = true;
+        private const double TfAlignGradeA = 100.0;
+        private bool _btlBtnHover, _btlSyrotorLogged, _olSeenWall;
+        private Rectangle _btlBtnRect;
+        private BigTradeRow _btlFocus;
+        private IChart _btlHookedChart;
+        private long _btwPubAtTk;
+        private static long s_btwOrphanTk;
+        private DateTime _domWallsBuiltUtc;
+        private double _wallEmaMean;
+        private int _wallLifeCombine;
+        private string _wallLifeSymbol;
+        private PulledWallSnapshot[] _wallPulledSnap;
+        private readonly Dictionary<long, SignalStateBase> _wallLife = new Dictionary<long, SignalStateBase>();
+        private readonly List<long> _wallScratchKeys = new List<long>();
+        private static BtwForm s_btwForm;
+        private static Indicator18 s_btwOwner;
+        private static BubbleTapeSnapshot s_btwPub;
+        private static BubbleTapeSyrotor s_btwSyrotor;
+        private static Thread s_btwThread;
+
+        private static double[] OvLevelSizes(Level2Item[] levels, double tick)
+        {
+            if (levels == null) return null;
+            var sz = new double[levels.Length];
+            for (int i = 0; i < levels.Length; i++) sz[i] = OvLevelSize(levels[i], tick);
+            return sz;
+        }
+
+        /// <summary>
+        /// DOM ladder on the chart (DomSurface 1): a panel DomLadderWidthPx wide at the right edge whose
+        /// rows follow the chart's price scale. Each row shows the resting bid size left of the centre
+        /// and the resting ask size right of it, as bars scaled to the largest size in view with the
+        /// size written in where the row is tall enough; the best bid and ask rows are outlined.
+        /// </summary>
+        private void DrawDomLadderBaseIfEnabled(Graphics g, IChartWindow chartWindow)
+        {
+            _dlRect = Rectangle.Empty;
+            _dlReservedRightW = 0;
+            if (g == null || chartWindow?.CoordinatesConverter == null || !chartWindow.IsMainWindow) return;
+            DomEnsure();
+            if (!_domRenderActive || DomSurface != 1) return;
+            DomSnapshot s = DomPublishIfDirty();
+            if (s == null || s.tick <= 0 || s.levelCount <= 0 || s.sums == null || s.cumBid == null) return;
+            var conv = chartWindow.CoordinatesConverter;
+            Rectangle cr = chartWindow.ClientRectangle;
+            int w = Math.Max(160, Math.Min(520, DomLadderWidthPx));
+            int top = cr.Top + OvQuickBtnSize, bottom = cr.Bottom - 6;
+            if (_bsgTopGridBottomY != int.MinValue) top = Math.Max(top, _bsgTopGridBottomY + 8);
+            if (_bsgBottomGridTopY != int.MinValue) bottom = Math.Min(bottom, _bsgBottomGridTopY - 6);
+            if (bottom - top < 60 || cr.Width < w + 120) return;
+            var rc = new Rectangle(cr.Right - 8 - w, top, w, bottom - top);
+            _dlRect = rc;
+            _dlReservedRightW = cr.Right - rc.Left;
+            OvSurface(g, new RectangleF(rc.X, rc.Y, rc.Width, rc.Height), false, false, 220);
+            int step = Math.Max(1, Math.Min(50, DomLadderRowsPerTick));
+            double tick = s.tick;
+            double p0 = conv.GetPrice(rc.Bottom), p1 = conv.GetPrice(rc.Top);
+            long rLo = (long)Math.Floor(Math.Min(p0, p1) / tick) / step * step, rHi = (long)Math.Ceiling(Math.Max(p0, p1) / tick);
+            if (rHi - rLo > 4000L * step) return;
+            var rows = new List<(long Tk, double Bid, double Ask)>();
+            double max = 0;
+            for (long r = rLo; r <= rHi; r += step)
+            {
+                double bid = 0, ask = 0;
+                for (long t = r; t < r + step; t++)
+                {
+                    long i = t - s.wLo;
+                    if (i < 0 || i >= s.levelCount) continue;
+                    bid += s.sums[i]; ask += s.cumBid[i];
+                }
+                if (bid <= 0 && ask <= 0) continue;
+                rows.Add((r, bid, ask));
+                max = Math.Max(max, Math.Max(bid, ask));
+            }
+            if (max <= 0) return;
+            float mid = rc.Left + w / 2f, half = w / 2f - 4f;
+            Font f = OvFontNumSm;
+            float fh = f.GetHeight(g);
+            foreach (var row in rows)
+            {
+                float yA = (float)conv.GetChartY((row.Tk + step) * tick - tick / 2), yB = (float)conv.GetChartY(row.Tk * tick - tick / 2);
+                float y = Math.Min(yA, yB), h = Math.Max(1f, Math.Abs(yB - yA) - 1f);
+                if (y + h < rc.Top || y > rc.Bottom) continue;
+                if (row.Bid > 0)
+                {
+                    float len = (float)(row.Bid / max) * half;
+                    g.FillRectangle(FpBrush(GetDeltaPosColor(150)), mid - len, y, len, h);
+                    if (h >= fh - 2f) g.DrawString(DlFmt(row.Bid), f, FpBrush(OvTextPri), mid - 2f - g.MeasureString(DlFmt(row.Bid), f).Width, y + (h - fh) / 2f);
+                }
+                if (row.Ask > 0)
+                {
+                    float len = (float)(row.Ask / max) * half;
+                    g.FillRectangle(FpBrush(GetDeltaNegColor(150)), mid, y, len, h);
+                    if (h >= fh - 2f) g.DrawString(DlFmt(row.Ask), f, FpBrush(OvTextPri), mid + 2f, y + (h - fh) / 2f);
+                }
+                if (s.afterRange >= row.Tk && s.afterRange < row.Tk + step) g.DrawRectangle(FpPen(GetDeltaPosColor(255), 1f), rc.Left + 2, y, w - 4, h);
+                if (s.closeRange >= row.Tk && s.closeRange < row.Tk + step) g.DrawRectangle(FpPen(GetDeltaNegColor(255), 1f), rc.Left + 2, y, w - 4, h);
+            }
+            g.DrawLine(FpPen(Color.FromArgb(120, OvBorderDim), 1f), mid, rc.Top + 2, mid, rc.Bottom - 2);
+        }
+
         private static long WallKey(long priceTk, bool isBid) => LevelMath.EncodeKey(priceTk, isBid);
 
         // Wall fade window: three observed refresh intervals (one minute each until observed).

@@ -1,5 +1,7 @@
 namespace Indicator18 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost {
+        private static int s_btwVer;
+        private (double, double)[] _tvLvnBands;
         private System.DateTime _btlFocusUntil;
         private string _btwPubKey;
         private double _renderOmegaAlphaScale;

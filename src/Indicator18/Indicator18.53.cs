@@ -9,6 +9,24 @@ namespace Indicator18
 
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        internal const double AbDerivedGapSeconds = 20.0;
+        [InputParameter("Confluence zone labels", 2688)] public bool ConfluenceZoneLabelEnabled = true;
+        [InputParameter("CVD line", 2689)] public bool CvdLineEnabled;
+        [InputParameter("CVD display", 2690, variants: new object[] { "Line", 0, "Candles", 1 })] public int CvdDisplayMode;
+        [InputParameter("CVD reset daily", 2691)] public bool CvdResetDaily = true;
+        [InputParameter("CVD strip height %", 2692, 10, 40, 1, 0)] public int CvdStripHeightPct = 20;
+        [InputParameter("CVD positive color", 2693)] public Color CvdPositiveLineColor = Color.FromArgb(255, 80, 210, 130);
+        [InputParameter("CVD positive width", 2694, 1, 5, 1, 0)] public int CvdPositiveLineWidth = 1;
+        [InputParameter("CVD positive style", 2695)] public LineStyle CvdPositiveLineStyle = LineStyle.Solid;
+        [InputParameter("CVD negative color", 2696)] public Color CvdNegativeLineColor = Color.FromArgb(255, 235, 95, 95);
+        [InputParameter("CVD negative width", 2697, 1, 5, 1, 0)] public int CvdNegativeLineWidth = 1;
+        [InputParameter("CVD negative style", 2698)] public LineStyle CvdNegativeLineStyle = LineStyle.Solid;
+        private int _cvdCacheBarCount = -1;
+        private DateTime _cvdCacheBuiltUtc;
+        private bool _cvdCacheResetDaily;
+        private double[] _cvdValues, _cvdDelta, _cvdMaxD, _cvdMinD;
+        private DateTime[] _cvdTimes;
+        private Dictionary<int, Font> _ovFontCache;
         /// <summary>
         /// Composite trajectory lines over the most recent snapshots, drawn inside the price map.
         /// </summary>

@@ -13,6 +13,12 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        internal const float BARWIDTH_LERP_SPEED = 0.35f;
+        internal const long OvLayoutTtlTicks = 30000000L;
+        internal static int s_rowGapGi, s_rowGapH;
+        private double _dlReservedRightW;
+        private int _tmReservedRightW;
+        private Rectangle _olToggleRect;
         /// <summary>
         /// int.MinValue means not drawn, here and in every published layout field.
         /// </summary>

@@ -10,6 +10,7 @@ namespace Indicator18
 {
 	public sealed partial class Indicator18 : Indicator
 	{
+		private DomVaResult _domVaPub;
 		/// <summary>
 		/// The DOM flow pane: a header band with the threshold badge and a colour key, the cached flow bitmap, a hover chip for the print under the cursor
 		/// (or for the hovered cell), the time ticks along the bottom edge and dashed lines at the published value-area levels.
@@ -37,16 +38,16 @@ namespace Indicator18
 			if (badgeW <= rect.Width - 10f) g.DrawString(badgeBase, fSmall, f.GetSolidBrush(pal.Text), rect.X + 6f, hTtY);
 			// Cache stamp for the tooltip text: anything that changes its content.
 			long flowMode = (long)Math.Round(dlgQ * 10d) * 1000003L + (long)Math.Round(v.deltaSum * 1000d) + cfg.FlowMinTradeSize * 7919L
-			              + (long)Math.Round(v.minPrice) * 65537L + cfg.FlowHeatLowerPct * 131L + (cfg.VelocityDecorate ? 3L : 0L) + (cfg.StarEnds ? 5L : 0L);
+			              + (long)Math.Round(v.minPrice) * 65537L + cfg.FlowHeatLowerPct * 131L + (cfg.FlowHeatLogScale ? 3L : 0L) + (cfg.FlowHeatRankBlend ? 5L : 0L);
 			flowMode = flowMode * 31L + (long)Math.Round(v.volumeSum * 1000d);
-			flowMode = flowMode * 31L + (cfg.TrailMotion ? 17L : 0L);
+			flowMode = flowMode * 31L + (cfg.FlowHeatFixedRange ? 17L : 0L);
 			// Rec.601 luma of the background; below 128 counts as dark. It changes the tooltip
 			// text, so it is part of the stamp.
 			bool flipPanel = (pal.Ground.R * 299 + pal.Ground.G * 587 + pal.Ground.B * 114) / 1000 < 128;
 			flowMode = flowMode * 31L + cfg.FlowHeatStyleIndex * 2L + cfg.FlowHeatUpperPct * 7L
-			         + (cfg.BarSync ? 0x100000L : 0L) + (cfg.FlowMarkerScale > 0 ? 0x200000L : 0L)
-			         + (cfg.CursorXDisplay ? 0x400000L : 0L) + (cfg.Quiet ? 0x800000L : 0L)
-			         + (cfg.PrintReversalSnapshot ? 0x1000000L : 0L) + (flipPanel ? 0x2000000L : 0L);
+			         + (cfg.FlowShowTotals ? 0x100000L : 0L) + (cfg.FlowMarkerScale > 0 ? 0x200000L : 0L)
+			         + (cfg.FlowMarkerAccent ? 0x400000L : 0L) + (cfg.FlowSplitSides ? 0x800000L : 0L)
+			         + (cfg.FlowShowLabels ? 0x1000000L : 0L) + (flipPanel ? 0x2000000L : 0L);
 			// sessionStartTicks holds the tooltip stamp. The text is rebuilt only when the stamp
 			// differs.
 			if (v.sessionStartTicks != flowMode) { v.sessionStartTicks = flowMode; v.statusText = DomFlowTipText(cfg, v.deltaSum, v.volumeSum, v.minPrice, qTxt, flipPanel); }
@@ -75,14 +76,14 @@ namespace Indicator18
 				}
 				// Bits 0-1 hold the flags, the marker max px starts at bit 2, and the min trade
 				// size, capped at 100000, starts at bit 8.
-				int wxFl = (cfg.XDisplay ? 1 : 0) | (cfg.Quiet ? 2 : 0) | (cfg.FlowMarkerMaxPx << 2) | (Math.Min(100000, cfg.FlowMinTradeSize) << 8);
+				int wxFl = (cfg.FlowMarkersOn ? 1 : 0) | (cfg.FlowSplitSides ? 2 : 0) | (cfg.FlowMarkerMaxPx << 2) | (Math.Min(100000, cfg.FlowMinTradeSize) << 8);
 				wxFl = wxFl * 31 + Math.Min(100000, cfg.FlowMarkerScale);
 				// ringT sits from bit 44 and the snapshot flag at bit 40. The lower pct starts at
 				// bit 2, the upper pct at bit 10, and the style parity at bit 18.
-				long bhFl = ((long)ringT << 44) | (cfg.PrintReversalSnapshot ? 1L << 40 : 0L) | (cfg.VelocityDecorate ? 1L : 0L) | (cfg.StarEnds ? 2L : 0L)
+				long bhFl = ((long)ringT << 44) | (cfg.FlowShowLabels ? 1L << 40 : 0L) | (cfg.FlowHeatLogScale ? 1L : 0L) | (cfg.FlowHeatRankBlend ? 2L : 0L)
 				          | ((long)cfg.FlowHeatLowerPct << 2) | ((long)cfg.FlowHeatUpperPct << 10) | ((long)(cfg.FlowHeatStyleIndex & 1) << 18)
-				          | (cfg.CursorXDisplay ? 1L << 19 : 0L) | (cfg.TrailVelocityValue ? 1L << 20 : 0L);
-				bhFl = bhFl * 31L + (cfg.TrailMotion ? 1000003L : 0L) + cfg.FlowHeatFixedMin * 7919L + cfg.FlowHeatFixedMax * 131071L + (cfg.BarSync ? 524287L : 0L);
+				          | (cfg.FlowMarkerAccent ? 1L << 19 : 0L) | (cfg.TrailVelocityValue ? 1L << 20 : 0L);
+				bhFl = bhFl * 31L + (cfg.FlowHeatFixedRange ? 1000003L : 0L) + cfg.FlowHeatFixedMin * 7919L + cfg.FlowHeatFixedMax * 131071L + (cfg.FlowShowTotals ? 524287L : 0L);
 				// Every input of DomFlowCompose is compared here, including the buffer stamp,
 				// geometry, background colour, both packed config keys and the static row gaps. A
 				// new compose parameter must also be added here and to the stores below, or the
@@ -91,9 +92,9 @@ namespace Indicator18
 				    || v.pivotIndex != flowH || v.pivotLevel != bgA || Math.Abs(v.priceStep - scale) > 1e-9 || v.minIndexSeen != wxFl || v.lastBarTicks != bhFl
 				    || v.maxIndexSeen != s_rowGapGi || v.lastBarIndex != s_rowGapH)
 				{
-					DomFlowCompose(v, pal, flowW, flowH, gLo, step, nG, rowH, scale, bull, bear, cfg.XDisplay, cfg.FlowMarkerMaxPx, cfg.FlowMinTradeSize, cfg.FlowMarkerScale,
-					               cfg.Quiet, cfg.PrintReversalSnapshot, cfg.VelocityDecorate, cfg.FlowHeatLowerPct, cfg.FlowHeatUpperPct, cfg.StarEnds, ringT, cfg.FlowHeatStyleIndex == 0,
-					               cfg.CursorXDisplay, cfg.TrailVelocityValue, cfg.TrailMotion, cfg.FlowHeatFixedMin, cfg.FlowHeatFixedMax, cfg.BarSync);
+					DomFlowCompose(v, pal, flowW, flowH, gLo, step, nG, rowH, scale, bull, bear, cfg.FlowMarkersOn, cfg.FlowMarkerMaxPx, cfg.FlowMinTradeSize, cfg.FlowMarkerScale,
+					               cfg.FlowSplitSides, cfg.FlowShowLabels, cfg.FlowHeatLogScale, cfg.FlowHeatLowerPct, cfg.FlowHeatUpperPct, cfg.FlowHeatRankBlend, ringT, cfg.FlowHeatStyleIndex == 0,
+					               cfg.FlowMarkerAccent, cfg.TrailVelocityValue, cfg.FlowHeatFixedRange, cfg.FlowHeatFixedMin, cfg.FlowHeatFixedMax, cfg.FlowShowTotals);
 					v.renderKey = buf.Stamp; v.cachedBarTicks = gLo; v.firstVisibleBar = step; v.visibleBarCount = nG; v.highIndex = rowH; v.lowIndex = flowW; v.pivotIndex = flowH;
 					v.pivotLevel = bgA; v.priceStep = scale; v.minIndexSeen = wxFl; v.lastBarTicks = bhFl; v.maxIndexSeen = s_rowGapGi; v.lastBarIndex = s_rowGapH;
 				}
@@ -190,7 +191,7 @@ namespace Indicator18
 							// Style 0 uses the floored curve; any other style steps linearly at
 							// 0.25, 0.5, 0.75 and 1.
 							double w = cfg.FlowHeatStyleIndex == 0 ? DomFlowTFloor + (1 - DomFlowTFloor) * DomFlowCurve((i + 1) / 4d, true) : (i + 1) / 4d;
-							if (cfg.StarEnds)
+							if (cfg.FlowHeatRankBlend)
 							{
 								using var ub = new SolidBrush(DomFlowSwatchOf(v.redBuckets, w));
 								g.FillRectangle(ub, sx + i * cw, sy, cw, 4f);
@@ -209,7 +210,7 @@ namespace Indicator18
 						g.DrawString(show, fSmall, f.GetSolidBrush(pal.Soft), rx, hTtY);
 
 						// minimum-price tag with a dot, left of the colorkey.
-						if (cfg.XDisplay && v.minPrice > 0)
+						if (cfg.FlowMarkersOn && v.minPrice > 0)
 						{
 							string tag   = TextResources.PeakPrefix() + DlFmt(v.minPrice);
 							float  tw    = g.MeasureString(tag, fSmall).Width;
@@ -230,17 +231,17 @@ namespace Indicator18
 					}
 				}
 				var depthMap = _domVaPub;
-				if (depthMap != null && depthMap.Prices != null)
+				if (depthMap != null && depthMap.Ticks != null)
 				{
 					// Dashed horizontals at the published levels.
 					var dash = f.GetPen(Color.FromArgb(150, pal.Label.R, pal.Label.G, pal.Label.B), 1f, DashStyle.Dash);
-					for (int k = 0; k < depthMap.Prices.Length; k++)
+					for (int k = 0; k < depthMap.Ticks.Length; k++)
 					{
-						string useCaseText = depthMap.Usecases != null && k < depthMap.Usecases.Length ? depthMap.Usecases[k] ?? TextResources.DefaultSymbolName() : TextResources.DefaultSymbolName();
+						string useCaseText = depthMap.Tags != null && k < depthMap.Tags.Length ? depthMap.Tags[k] ?? TextResources.DefaultSymbolName() : TextResources.DefaultSymbolName();
 						// Entries whose use-case text contains '-' get no line.
 						if (useCaseText.IndexOf('-') >= 0) continue;
 						// Levels whose row falls outside [0, nG) are skipped.
-						double dk = Math.Floor((depthMap.Prices[k] - gLo) / (double)step);
+						double dk = Math.Floor((depthMap.Ticks[k] - gLo) / (double)step);
 						if (dk < 0 || dk >= nG) continue;
 						float yk = bodyTop + (float)DomGeoMid(dk, nG, rowH);
 						g.DrawLine(dash, rect.X, yk, rect.X + flowW - 1, yk);

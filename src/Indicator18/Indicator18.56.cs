@@ -133,7 +133,7 @@ namespace Indicator18
 			var btn=new System.Drawing.Rectangle(r.Right-22,r.Y+4,eqB,15);
 			// Hit ids: 116 is the close button, 210+ec is a slider row and 220+ec is a value box.
 			// The five rows keep these ranges apart.
-			bool bhEq=f.hoverHitId==116;
+			bool bhEq=f.hoveredKind==116;
 			if(bhEq) using(var errs=new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(40,pal.Accent)))
 				g.FillRectangle(errs,btn);
 			var errs2=f.GetPen(bhEq?pal.Accent:pal.TextMuted,1.3f,System.Drawing.Drawing2D.DashStyle.Solid);
@@ -186,7 +186,7 @@ namespace Indicator18
 				// 135 px.
 				int ry=r.Y+DomFlowEqHeadH+5+ec*27;
 				var line=new System.Drawing.Rectangle(r.X+1,ry,r.Width-2,27);
-				bool bhEq2=f.hoverHitId==210+ec||f.hoverHitId==220+ec;
+				bool bhEq2=f.hoveredKind==210+ec||f.hoveredKind==220+ec;
 				if(bhEq2) using(var errs=new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(OvQuickBtnSize,pal.Accent)))
 					g.FillRectangle(errs,line);
 				if(ec>0) g.DrawLine(f.GetPen(System.Drawing.Color.FromArgb(48,pal.Border.R,pal.Border.G,pal.Border.B),1,System.Drawing.Drawing2D.DashStyle.Solid),
@@ -198,7 +198,7 @@ namespace Indicator18
 				var bar=new System.Drawing.Rectangle(chartX,cy-3,chartW,6);
 				// The slider hit area reaches 4 px past each end of the track. The same rectangle
 				// is registered for dragging (keyed by row) and for hover (id 210+ec).
-				f.sliderHitAreas.Add((new System.Drawing.Rectangle(chartX-4,ry+2,chartW+8,DomFlowEqHeadH),ec));
+				f.sliderRects.Add((new System.Drawing.Rectangle(chartX-4,ry+2,chartW+8,DomFlowEqHeadH),ec));
 				f.rowHitAreas.Add((new System.Drawing.Rectangle(chartX-4,ry+2,chartW+8,DomFlowEqHeadH),210+ec));
 				f.levelTexts[210+ec]=stateTxt[ec];
 				using(var errs=new System.Drawing.SolidBrush(
@@ -224,7 +224,7 @@ namespace Indicator18
 				using(var errs=new System.Drawing.SolidBrush(bhEq2?pal.Accent:System.Drawing.Color.FromArgb(225,pal.Accent)))
 					g.FillRectangle(errs,hx-1.5f,cy-7,3,14);
 				// Value and unit (unit uses separate minor font)
-				bool bhRow=f.hoverHitId==220+ec;
+				bool bhRow=f.hoveredKind==220+ec;
 				// An empty unit measures as zero width, so the value then ends right at rt.
 				var unW=unitTxt[ec].Length>0? g.MeasureString(Resources.TextResources.UnitSeparator()+unitTxt[ec],fSm):System.Drawing.SizeF.Empty;
 				var vsz=g.MeasureString(valTxt[ec],fBig);
@@ -235,7 +235,7 @@ namespace Indicator18
 				float bt=qt-vsz.Width;
 				// The value box is padded 6 px left and 2 px right of the text.
 				var vrect=new System.Drawing.Rectangle((int)(bt-6),ry+4,(int)(rt-bt+8),19);
-				f.valueHitAreas.Add((vrect,ec));
+				f.sliderValueRects.Add((vrect,ec));
 				f.rowHitAreas.Add((vrect,220+ec));
 				f.levelTexts[220+ec]=Resources.TextResources.FlowEqValueEditTip();
 				if(bhRow){

@@ -25,6 +25,10 @@ namespace Indicator18
     internal volatile string _dlSessSrc;
     private DateTime sessionVolumeUtc;
     private int _domLevelGen;
+    private BarBuffers _domLevelPub;
+    private DateTime _domLevelUtc, rangeProfileUtc;
+    private int _dlVol2Min;
+    private PositionState rangeVolumeProfile, sessionVolumeProfile;
     internal volatile string _dlSessTag;
 
     /// <summary>
@@ -39,9 +43,9 @@ namespace Indicator18
       shortDepth = false;
       if (s == null || s.levelCount <= 0 || lots <= 0)
         return false;
-      // A buy walks up from s.c through s.cof and a sell walks down from s.C through s.sums. Both
-      // are absolute ticks, offset by s.A into the arrays.
-      long bestTick = buy ? s.c : s.C;
+      // A buy walks up from s.closeRange through s.cumBid and a sell walks down from s.afterRange through s.sums. Both
+      // are absolute ticks, offset by s.wLo into the arrays.
+      long bestTick = buy ? s.closeRange : s.afterRange;
       // These sentinels mean that side has no best price.
       if (bestTick == long.MaxValue || bestTick == long.MinValue)
         return false;
@@ -52,12 +56,12 @@ namespace Indicator18
         // Levels are walked one tick at a time from the best price, so an empty level still adds a
         // tick of distance to anything filled beyond it.
         long levelTick = buy ? bestTick + depth : bestTick - depth;
-        int index = (int)(levelTick - s.A);
+        int index = (int)(levelTick - s.wLo);
         // The walk stops at the edge of the snapshot, and anything past it counts as missing
         // depth.
         if (index < 0 || index >= s.levelCount)
           break;
-        double available = buy ? s.cof[index] : s.sums[index];
+        double available = buy ? s.cumBid[index] : s.sums[index];
         if (available <= 0d)
           continue;
         double taken = Math.Min(available, remaining);
@@ -99,8 +103,8 @@ namespace Indicator18
       try
       {
         // The price span covers the snapshot's levels plus half a tick on each side.
-        double lowPrice = (s.A - 0.5) * tick;
-        double highPrice = (s.A + s.levelCount + 0.5) * tick;
+        double lowPrice = (s.wLo - 0.5) * tick;
+        double highPrice = (s.wLo + s.levelCount + 0.5) * tick;
         DateTime fromUtc = now.AddMinutes(-minutes);
         string symbolName = Symbol?.Name;
         // Floors the window start to a whole minute (600,000,000 ticks of 100 ns), so 10:07:45
@@ -139,8 +143,8 @@ namespace Indicator18
       for (int i = 0; i < c.dwm.Length; i++)
         indexByTick[c.dwm[i]] = i;
       PositionState published = new PositionState();
-      published.A = c;
-      published.cll = indexByTick;
+      published.profile = c;
+      published.barIdx = indexByTick;
       published.clm = vwap;
       return published;
     }
@@ -366,11 +370,11 @@ namespace Indicator18
         DomVaResult va = _domVaPub;
         if (va != null)
         {
-          for (int i = 0; i < va.A.Length; i++)
+          for (int i = 0; i < va.Ticks.Length; i++)
           {
-            levels.A.Add(va.A[i]);
+            levels.A.Add(va.Ticks[i]);
             // A null value-area label falls back to the default name.
-            levels.ewk.Add(va.eaj[i] ?? Resources.TextResources.DefaultSymbolName());
+            levels.ewk.Add(va.Tags[i] ?? Resources.TextResources.DefaultSymbolName());
             levels.ewl.Add(4);
           }
         }
@@ -445,8 +449,8 @@ namespace Indicator18
         if (toUtc <= fromUtc)
           return sessionVolumeProfile;
         _dlSessTag = tag;
-        double lowPrice = (s.A - 0.5) * tick;
-        double highPrice = (s.A + s.levelCount + 0.5) * tick;
+        double lowPrice = (s.wLo - 0.5) * tick;
+        double highPrice = (s.wLo + s.levelCount + 0.5) * tick;
         string symbolName = Symbol?.Name;
         bool clipped = fromUtc.Ticks != sessionOpen.Ticks;
         // A clipped start moves up to the next whole minute even when it is already on one:
@@ -462,7 +466,7 @@ namespace Indicator18
           published.cln = true;
           published.a = diskRange.d;
           published.B = diskRange.E;
-          published.b = diskRange.e;
+          published.scale = diskRange.e;
           published.clo = readFrom;
           published.clp = clipped;
           sessionVolumeProfile = published;
@@ -483,7 +487,7 @@ namespace Indicator18
             published.cln = true;
             published.a = range.d;
             published.B = range.E;
-            published.b = range.e;
+            published.scale = range.e;
             published.clo = readFrom;
             published.clp = clipped;
             sessionVolumeProfile = published;
@@ -528,21 +532,21 @@ namespace Indicator18
       double maxSize = 0d;
       double sumSize = 0d;
       int count = 0;
-      if (p.cky != null)
+      if (p.bSize != null)
       {
-        for (int i = 0; i < p.cky.Length; i++)
+        for (int i = 0; i < p.bSize.Length; i++)
         {
-          double size = p.cky[i];
+          double size = p.bSize[i];
           if (size > maxSize) maxSize = size;
           sumSize += size;
           count++;
         }
       }
-      if (p.ckz != null)
+      if (p.aSize != null)
       {
-        for (int i = 0; i < p.ckz.Length; i++)
+        for (int i = 0; i < p.aSize.Length; i++)
         {
-          double size = p.ckz[i];
+          double size = p.aSize[i];
           if (size > maxSize) maxSize = size;
           sumSize += size;
           count++;
@@ -574,10 +578,10 @@ namespace Indicator18
       MboSnapshot mbo = DomMboPublished;
       if (mbo == null || boxW <= 0f || h < 8f || colW < boxW * 2f || string.IsNullOrEmpty(totTxt))
         return false;
-      int[] starts = isBid ? mbo.ckx : mbo.B;
-      int[] counts = isBid ? mbo.a : mbo.b;
-      double[] sizes = isBid ? mbo.cky : mbo.ckz;
-      float[] ages = isBid ? mbo.cla : mbo.clb;
+      int[] starts = isBid ? mbo.bsIdx : mbo.asIdx;
+      int[] counts = isBid ? mbo.bsCnt : mbo.asCnt;
+      double[] sizes = isBid ? mbo.bSize : mbo.aSize;
+      float[] ages = isBid ? mbo.bAgeH : mbo.aAgeH;
       if (starts == null || counts == null || sizes == null)
         return false;
       // One row can span several ticks, and their order counts are summed.
@@ -585,8 +589,8 @@ namespace Indicator18
       int total = 0;
       for (int r = 0; r < rows; r++)
       {
-        int index = (int)(gBase + r - mbo.A);
-        if (index >= 0 && index < mbo.ckw && index < counts.Length)
+        int index = (int)(gBase + r - mbo.firstT);
+        if (index >= 0 && index < mbo.n && index < counts.Length)
           total += counts[index];
       }
       if (total <= 0)
@@ -619,8 +623,8 @@ namespace Indicator18
       int drawn = 0;
       for (int r = 0; r < rows && drawn < shown; r++)
       {
-        int index = (int)(gBase + r - mbo.A);
-        if (index < 0 || index >= mbo.ckw || index >= counts.Length)
+        int index = (int)(gBase + r - mbo.firstT);
+        if (index < 0 || index >= mbo.n || index >= counts.Length)
           continue;
         int start = starts[index];
         int count = counts[index];
@@ -639,7 +643,7 @@ namespace Indicator18
           else
           {
             // A missing age counts as 0, which gives the faintest outline.
-            int alpha = DomQueueAgeAlpha(ages != null && start + j < ages.Length ? ages[start + j] : 0f, mbo.clg);
+            int alpha = DomQueueAgeAlpha(ages != null && start + j < ages.Length ? ages[start + j] : 0f, mbo.dwellMed);
             g.FillRectangle(f.GetSolidBrush(Color.FromArgb(70, side.R, side.G, side.B)), x, boxY, boxW, boxH);
             g.DrawRectangle(f.GetPen(Color.FromArgb(alpha, side.R, side.G, side.B), 1f, DashStyle.Solid), x, boxY, boxW, boxH);
           }

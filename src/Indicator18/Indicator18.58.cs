@@ -24,6 +24,12 @@ namespace Indicator18
 	/// </summary>
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
 	{
+		private Rectangle _dqBtnRect, _dlPopRect;
+		private bool _dqBtnHover, _dqOpen, _qhDom;
+		private List<(Rectangle R, int Act)> _dqItems;
+		private List<(Rectangle R, int Mode)> _dqWheelZones;
+		private readonly Dictionary<int, (string, string)> _fpqTypeCur = new Dictionary<int, (string, string)>();
+
 		internal void DrawDomQuickPanelIfEnabled(System.Drawing.Graphics g, IChartWindow chartWindow, Rectangle? topBtn = null)
 		{
 			FpqDrainTyped();

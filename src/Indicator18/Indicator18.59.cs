@@ -100,15 +100,15 @@ namespace Indicator18
                     var s = vis[i];
                     // Filtered trades take no row. Because cnt is counted before filtering, fewer
                     // rows than requested may show.
-                    if (s.zSize < minSz) continue;  // size filter = visual slice of the same table
-                    Color hue = s.zSide > 0 ? GetBullishColor(235) : s.zSide < 0 ? GetBearishColor(235) : OvTextSec;
-                    string cL = s.zCount > 1 ? Resources.TextResources.WV() + s.zCount.ToString() : null; string sText = DlFmt(s.zSize); string pxText = (s.zPx * tick).ToString(Resources.TextResources.Db());
+                    if (s.cqd < minSz) continue;  // size filter = visual slice of the same table
+                    Color hue = s.cqc > 0 ? GetBullishColor(235) : s.cqc < 0 ? GetBearishColor(235) : OvTextSec;
+                    string cL = s.cqe > 1 ? Resources.TextResources.WV() + s.cqe.ToString() : null; string sText = DlFmt(s.cqd); string pxText = (s.a * tick).ToString(Resources.TextResources.Db());
                     DomTapeRowX(in cols, adv, resCap, cL != null ? cL.Length : 0, sText.Length, pxText.Length, false, out var xCnt, out var xQty, out bool qtyOk, out var xPx, out bool pxOk, out _, out _, out var xTime, out int timeDur);
                     if (cL != null) g.DrawString(cL, OvFontNumSm, FpBrush(hue), xCnt, y);
                     if (qtyOk) g.DrawString(sText, OvFontNumSm, FpBrush(hue), xQty, y);
                     if (pxOk) g.DrawString(pxText, OvFontNumSm, FpBrush(hue), xPx, y);
-                    // zAt holds UTC ticks and is shown in local time.
-                    if (timeDur > 0) g.DrawString(new DateTime(s.zAt, DateTimeKind.Utc).ToLocalTime().ToString(timeDur == 8 ? Resources.TextResources.cv() : Resources.TextResources.Xb()), OvFontNumSm, FpBrush(OvTextMuted), xTime, y);
+                    // A holds UTC ticks and is shown in local time.
+                    if (timeDur > 0) g.DrawString(new DateTime(s.A, DateTimeKind.Utc).ToLocalTime().ToString(timeDur == 8 ? Resources.TextResources.cv() : Resources.TextResources.Xb()), OvFontNumSm, FpBrush(OvTextMuted), xTime, y);
                     y += pitch; drawn++;
                 }
                 // An empty tape and a tape where every trade is below the minimum size get
@@ -131,6 +131,7 @@ namespace Indicator18
             return digits + 3;
         }
 
+        private const float DT_GAP_ARR = 0.35f, DT_GAP_TIME = 1.2f;
         private static float DomTapeNeedW(float adv, float padL, int pxChars, bool arrow) => 13f + 2f * padL + adv * (8.5f + pxChars + (arrow ? 1.35f : 0f) + DT_GAP_TIME + 8f);
         private static FloatBounds DomTapeLayout(float glyphLeft, float glyphRight, float adv, int pxChars, bool arrow)
         {
@@ -184,7 +185,7 @@ namespace Indicator18
             var cap = isBid ? s.bidCap : s.askCap; if (cap == null) return;
             // A drawn row covers step levels starting at gBase. The newest cap stamp across them
             // is used, and indexes outside the snapshot are skipped.
-            long maxCap = 0; for (int st = 0; st < Math.Max(1, step); st++) { int idx = (int)(gBase + st - s.firstT); if (idx < 0 || idx >= s.levelCount) continue; if (cap[idx] > maxCap) maxCap = cap[idx]; }
+            long maxCap = 0; for (int st = 0; st < Math.Max(1, step); st++) { int idx = (int)(gBase + st - s.wLo); if (idx < 0 || idx >= s.levelCount) continue; if (cap[idx] > maxCap) maxCap = cap[idx]; }
             // With no stamp, or a stamp not older than now, no marker is drawn.
             if (maxCap <= 0 || nowTk <= maxCap) return;
             // Timestamps are 100 ns ticks, so 1e7 ticks make one second.
@@ -247,10 +248,10 @@ namespace Indicator18
         private bool DomWinRecSeg(Graphics g, DomWindowForm f, Palette pal, float x, float y, float w, float h,
             DomLadderRows R, int gi, bool bidSide, Font fLbl, float lblAdv, float lblH, float reserve)
         {
-            int ln = bidSide ? R.bN[gi] : R.aN[gi];
-            double sc = bidSide ? R.bSum[gi] : R.aSum[gi];
+            int ln = bidSide ? R.bookBidN[gi] : R.bookAskN[gi];
+            double sc = bidSide ? R.decayBids[gi] : R.decayAsks[gi];
             if (ln <= 0 || sc <= 0.0) return false;
-            double[] aSl = bidSide ? R.bSl : R.aSl;
+            double[] aSl = bidSide ? R.bookMass : R.bookAge;
             // Each ladder row owns 8 consecutive slots in the flat slice array.
             int o = gi * 8;
             double hlSz = Math.Max(0, DomMboHighlightSize);

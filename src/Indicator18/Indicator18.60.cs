@@ -23,6 +23,24 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        [InputParameter("Execution strength lookback bars", 2699, 1, 500, 1, 0)] public int ExecStrengthLookbackBars = 20;
+        [InputParameter("Tape verdict marks", 2700)] public bool TapeVerdictMarksEnabled;
+        [InputParameter("Tape compression zones", 2701)] public bool TapeCompressionZonesEnabled;
+        [InputParameter("Tape verdict volume floor %", 2702, 0, 200, 5, 0)] public int TapeVerdictFloorPct = 50;
+        private readonly Dictionary<int, List<RectangleF>> _fpBatchRects = new Dictionary<int, List<RectangleF>>();
+        private readonly List<(RectangleF, Color, float)> _fpBatchPocOutline = new List<(RectangleF, Color, float)>();
+        private readonly List<(float, float, Color)> _fpBatchPocStar = new List<(float, float, Color)>();
+        private readonly Dictionary<string, Font> _fpFontCache = new Dictionary<string, Font>();
+        private readonly Dictionary<string, SizeF> _fpMeasureCache = new Dictionary<string, SizeF>();
+        private readonly Dictionary<long, Pen> _fpPenCache = new Dictionary<long, Pen>();
+        private readonly Dictionary<int, Font> _markerFontCache = new Dictionary<int, Font>();
+        private readonly Dictionary<long, List<(float, float, float, float)>> _wcLineBatch = new Dictionary<long, List<(float, float, float, float)>>();
+        private readonly Dictionary<long, List<RectangleF>> _wcBorderBatch = new Dictionary<long, List<RectangleF>>();
+        private readonly Dictionary<int, List<RectangleF>> _wcBodyBatch = new Dictionary<int, List<RectangleF>>();
+        private Color _mBuyColorCached, _mSellColorCached;
+        private Pen _mPenBuyDyn, _mPenSellDyn;
+        private SolidBrush _mFillBuyDyn, _mFillSellDyn;
+        private string _tvLoadedSym;
         private void DrawExecutionStrengthIfEnabled(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)
         {
             if (g == null || chartWindow == null || chartWindow.CoordinatesConverter == null) return;
@@ -158,14 +176,14 @@ namespace Indicator18
         // centred on the POC). No timeframes involved.
         private static void ComputeFootprintValueArea(BarSeries data, double percent)
         {
-            if (data.Cells.Count == 0 || data.Poc <= 0) return;
-            // Sorting a copy leaves data.Cells in its order, while the flags set below land on the
+            if (data.Levels.Count == 0 || data.Volume <= 0) return;
+            // Sorting a copy leaves data.Levels in its order, while the flags set below land on the
             // shared level objects.
-            var cells = new List<FootprintLevel>(data.Cells);
+            var cells = new List<FootprintLevel>(data.Levels);
             cells.Sort((a, b) => a.Price.CompareTo(b.Price));
             double[] vol = new double[cells.Count];
-            for (int j = 0; j < vol.Length; j++) vol[j] = cells[j].Volume;
-            if (!global::App.Licensing.PeakCoverage.FindPeakCoverage(vol, data.Poc, percent,
+            for (int j = 0; j < vol.Length; j++) vol[j] = cells[j].TotalVolume;
+            if (!global::App.Licensing.PeakCoverage.FindPeakCoverage(vol, data.Volume, percent,
                 out int pocIdx, out int loIdx, out int hiIdx)) return;
             // Cells are ascending by price, so loIdx..hiIdx is a contiguous run and Vlo <= Vhi.
             for (int k = loIdx; k <= hiIdx; k++) cells[k].InValueArea = true;
@@ -254,7 +272,7 @@ namespace Indicator18
         {
             // The size is keyed by its exact bit pattern, so sizes that differ only in the last
             // bit get separate fonts.
-            string key = family + "|" + BitConverter.SingleToInt32Bits(size).ToString(CultureInfo.InvariantCulture) + "|" + ((int)style);
+            string key = family + "|" + BitConverter.ToInt32(BitConverter.GetBytes(size), 0).ToString(CultureInfo.InvariantCulture) + "|" + ((int)style);
             if (!_fpFontCache.TryGetValue(key, out var f) || f == null)
             {
                 f = new Font(family, size, style);
@@ -399,10 +417,10 @@ namespace Indicator18
                     if (p.Length >= 9) { double.TryParse(p[7], System.Globalization.NumberStyles.Float, ci, out mp); double.TryParse(p[8], System.Globalization.NumberStyles.Float, ci, out xp); }
                     // Ticks are read back as UTC. Loaded events are appended with no check against
                     // those already in tapeEvents.
-                    tapeEvents.Add(new PriceBucket { Label = lab, T0 = new DateTime(t0, DateTimeKind.Utc), T2 = new DateTime(t2, DateTimeKind.Utc),
-                        Price = pr, Score = sc, GateType = gt, IsGradient = grad, Sym = sym, MinP = mp, MaxP = xp });
+                    tapeEvents.Add(new PriceBucket { Kind = lab, StartUtc = new DateTime(t0, DateTimeKind.Utc), EndUtc = new DateTime(t2, DateTimeKind.Utc),
+                        Price = pr, Ratio = sc, Direction = gt, IsFaded = grad, SymbolName = sym, LowPrice = mp, HighPrice = xp });
                 }
-                tapeEvents.Sort((a, b) => a.T0.CompareTo(b.T0));
+                tapeEvents.Sort((a, b) => a.StartUtc.CompareTo(b.StartUtc));
             }
             catch { }
         }
@@ -418,11 +436,11 @@ namespace Indicator18
                 {
                     // Only this symbol's events are written. Scores keep four decimals, and prices
                     // round-trip through "R".
-                    if (e.Sym != sym) continue;
-                    sb.Append(e.Label).Append(',').Append(e.T0.Ticks).Append(',').Append(e.T2.Ticks).Append(',')
-                      .Append(e.Price.ToString("R", ci)).Append(',').Append(e.Score.ToString("F4", ci)).Append(',')
-                      .Append(e.GateType).Append(',').Append(e.IsGradient ? '1' : '0').Append(',')
-                      .Append(e.MinP.ToString("R", ci)).Append(',').Append(e.MaxP.ToString("R", ci)).Append('\n');
+                    if (e.SymbolName != sym) continue;
+                    sb.Append(e.Kind).Append(',').Append(e.StartUtc.Ticks).Append(',').Append(e.EndUtc.Ticks).Append(',')
+                      .Append(e.Price.ToString("R", ci)).Append(',').Append(e.Ratio.ToString("F4", ci)).Append(',')
+                      .Append(e.Direction).Append(',').Append(e.IsFaded ? '1' : '0').Append(',')
+                      .Append(e.LowPrice.ToString("R", ci)).Append(',').Append(e.HighPrice.ToString("R", ci)).Append('\n');
                 }
                 string dest = TvMarksFile(sym);
                 // The text goes to a side file first and is then moved over the old file, so a
@@ -514,31 +532,31 @@ namespace Indicator18
                     // The episode grows only when the label matches and this chunk starts within
                     // 20 s of the previous chunk's end. Any unlabelled chunk clears ep, so an
                     // episode spans consecutive labelled chunks only.
-                    if (ep != null && ep.Label == label && times[k].AddSeconds(-dtc) <= gapStart.AddSeconds(20))
+                    if (ep != null && ep.Kind == label && times[k].AddSeconds(-dtc) <= gapStart.AddSeconds(20))
                     {
-                        ep.T2 = times[k]; ep.Score = gradR; gapStart = times[k];
-                        if (maxP[k] > ep.MaxP) ep.MaxP = maxP[k];
-                        // A MinP of zero or less counts as unset.
-                        if (ep.MinP <= 0 || minP[k] < ep.MinP) ep.MinP = minP[k];
+                        ep.EndUtc = times[k]; ep.Ratio = gradR; gapStart = times[k];
+                        if (maxP[k] > ep.HighPrice) ep.HighPrice = maxP[k];
+                        // A LowPrice of zero or less counts as unset.
+                        if (ep.LowPrice <= 0 || minP[k] < ep.LowPrice) ep.LowPrice = minP[k];
                     }
                     else
                     {
-                        // GateType carries the sign of the move only for labels 1 and 3; other
+                        // Direction carries the sign of the move only for labels 1 and 3; other
                         // labels get 0.
-                        ep = new PriceBucket { Label = label, T0 = times[k].AddSeconds(-dtc), T2 = times[k], Price = prices[k], Score = gradR, 
-                                             MinP = minP[k], MaxP = maxP[k], GateType = (label == 1 || label == 3) ? (sbyte)(d > 0 ? 1 : d < 0 ? -1 : 0) : (sbyte)0, Sym = sym, IsGradient = true };
+                        ep = new PriceBucket { Kind = label, StartUtc = times[k].AddSeconds(-dtc), EndUtc = times[k], Price = prices[k], Ratio = gradR, 
+                                             LowPrice = minP[k], HighPrice = maxP[k], Direction = (label == 1 || label == 3) ? (sbyte)(d > 0 ? 1 : d < 0 ? -1 : 0) : (sbyte)0, SymbolName = sym, IsFaded = true };
                         gapStart = times[k];
-                        bool dup = false; double eDur = Math.Max(1d, (ep.T2 - ep.T0).TotalSeconds);
+                        bool dup = false; double eDur = Math.Max(1d, (ep.EndUtc - ep.StartUtc).TotalSeconds);
                         foreach (var pre in tapeEvents)
                         {
-                            if (pre.Sym != sym) continue;
-                            if (pre.T0 > ep.T2 || pre.T2 < ep.T0) continue;
+                            if (pre.SymbolName != sym) continue;
+                            if (pre.StartUtc > ep.EndUtc || pre.EndUtc < ep.StartUtc) continue;
                             // A stored episode of the same symbol is a duplicate if it shares the
                             // label and overlaps at all. With another label it must overlap at
                             // least half of the new duration, which is at least 1 s.
-                            if (pre.Label == label) { dup = true; break; }
-                            var ovMin = (pre.T0 > ep.T0 ? pre.T0 : ep.T0);
-                            var ovMax = (pre.T2 < ep.T2 ? pre.T2 : ep.T2);
+                            if (pre.Kind == label) { dup = true; break; }
+                            var ovMin = (pre.StartUtc > ep.StartUtc ? pre.StartUtc : ep.StartUtc);
+                            var ovMax = (pre.EndUtc < ep.EndUtc ? pre.EndUtc : ep.EndUtc);
                             if ((ovMax - ovMin).TotalSeconds >= eDur * 0.5) { dup = true; break; }
                         }
                         // The episode is stored before it stops growing, and later chunks extend
@@ -549,7 +567,7 @@ namespace Indicator18
                 }
                 else ep = null;
             }
-            tapeEvents.Sort((a, b) => a.T0.CompareTo(b.T0));
+            tapeEvents.Sort((a, b) => a.StartUtc.CompareTo(b.StartUtc));
         }
     }
 }

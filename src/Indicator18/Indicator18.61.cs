@@ -12,6 +12,9 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        private long _ovLegendAtTicks;
+        private int _ovLegendBusy, _ovLegendCount;
+        private double[] keyLevelPrices;
         public int TapeCompressionMinSec;                        // COMPRESS marker floor (seconds)
         private readonly List<PriceBucket> tapeEvents = new List<PriceBucket>();   // wave/verdict log — painted from the chart paint only; bounded at 1200
         private DateTime keyLevelsUpdatedUtc;                    // key-level price cache timestamp (2s cache)

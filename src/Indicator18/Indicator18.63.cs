@@ -51,6 +51,21 @@ namespace Indicator18
     public sealed partial class Indicator18: Indicator, IVolumeAnalysisIndicator, IIndicatorHost
 
     {
+        [InputParameter("Footprint: cell data", 2703, variants: new object[] { "Volume", 0, "Trades", 1, "Percent", 2, "Average size", 3 })] public int FootprintCellDataType;
+        [InputParameter("Footprint: hide zero cells", 2704)] public bool FootprintHideZeroRows;
+        [InputParameter("Footprint: number format", 2705, variants: new object[] { "Default", 0, "Whole", 1, "Short", 2 })] public int FootprintNumberFormat;
+        [InputParameter("Footprint: auto price step", 2706)] public bool FootprintPriceStepAuto;
+        [InputParameter("Footprint: auto step ATR length", 2707, 2, 200, 1, 0)] public int FootprintPriceStepAtrLength = 14;
+        [InputParameter("Footprint: auto step ATR multiple", 2708, 0.01, 2, 0.01, 2)] public double FootprintPriceStepAtrMult = 0.1;
+        [InputParameter("Footprint: POC color", 2709)] public System.Drawing.Color FootprintPocColor = System.Drawing.Color.FromArgb(255, 255, 200, 80);
+        [InputParameter("Zero prints", 2710)] public bool ZeroPrintEnabled;
+        private const int VS_MAX_REGISTRY = 2400;
+        private int _fpAutoStepTicks = 1;
+        private DateTime _fpAutoStepUtc;
+        private bool _olSeenStackedZone, _olSeenUa;
+        private readonly System.Collections.Generic.Dictionary<long, (double, LevelLifeState)> _fpPocLife = new System.Collections.Generic.Dictionary<long, (double, LevelLifeState)>();
+        private readonly System.Collections.Generic.Dictionary<long, (double, LevelLifeState)> _fpUaLife = new System.Collections.Generic.Dictionary<long, (double, LevelLifeState)>();
+        private readonly System.Collections.Generic.Dictionary<(long, long), (double, sbyte, LevelLifeState)> _fpZpLife = new System.Collections.Generic.Dictionary<(long, long), (double, sbyte, LevelLifeState)>();
 
         private static string FormatVolume(double v)
 

@@ -12,6 +12,34 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Footprint quick panel", 2711)] public bool FootprintQuickPanelEnabled = true;
+        [InputParameter("Footprint: bar style", 2712, 0, 6, 1, 0)] public int FootprintBarStyle;
+        [InputParameter("Footprint: volume on bar", 2713)] public bool FootprintShowVolumeOnBar = true;
+        [InputParameter("Footprint: delta on bar", 2714)] public bool FootprintShowDeltaOnBar = true;
+        [InputParameter("Footprint: value area %", 2715, 1, 100, 1, 0)] public int FootprintValueAreaPercent = 70;
+        [InputParameter("Footprint: value area style", 2716, 0, 2, 1, 0)] public int FootprintValueAreaStyle;
+        [InputParameter("Zero print min volume", 2717, 1, 500, 1, 0)] public int ZeroPrintMinVol = 1;
+        [InputParameter("Absorption on chart", 2718)] public bool AbsorptionShowOnChart = true;
+        [InputParameter("Aggression buckets on chart", 2719)] public bool AggressionBucketShowOnChart = true;
+        [InputParameter("Big trades: lane stacking", 2720)] public bool BTLaneStackingEnabled;
+        [InputParameter("Big trades: importance level of detail", 2721)] public bool BigTradeImportanceLodEnabled = true;
+        [InputParameter("Big trades: split bubbles", 2722)] public bool BigTradeBubbleSplit;
+        [InputParameter("Range profile LVN bands", 2723)] public bool RangeProfileLvnBands;
+        [InputParameter("Volume shelves", 2724)] public bool VolumeShelfEnabled;
+        [InputParameter("Volume shelves: strength", 2725, 1.5, 10, 0.1, 1)] public double VolumeShelfStrength = 2.5;
+        [InputParameter("Volume shelves: max active", 2726, 1, 40, 1, 0)] public int VolumeShelfMaxActive = 12;
+        [InputParameter("Volume shelves: label mode", 2727, 0, 2, 1, 0)] public int VolumeShelfLabelMode = 1;
+        [InputParameter("Volume shelves: min volume", 2728, 0, 50000, 1, 0)] public int VolumeShelfMinVolume;
+        [InputParameter("Volume shelves: max labels", 2729, 0, 200, 1, 0)] public int VolumeShelfLabelMax = 20;
+        [InputParameter("Volume shelves: min scales", 2730, 1, 3, 1, 0)] public int VolumeShelfMinScales = 2;
+        [InputParameter("Volume shelves: show min volume", 2731, 0, 100000, 1, 0)] public int VolumeShelfShowMin;
+        [InputParameter("Quick panel collapsed mask", 2732)] public int QuickPanelCollapsedMask;
+        private bool _fpqOpen, _fpqBtnHover;
+        private Rectangle _fpqBtnRect;
+        private int _fpqStyleOpen, _fpqTapeOpen;
+        private long _fpqActFlashTk;
+        private List<(Rectangle r, int id, int sub)> _fpqItems;
+        private List<(Rectangle r, int id)> _fpqWheelZones;
         #region FpQuickPanel
 
         /// <summary>

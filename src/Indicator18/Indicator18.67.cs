@@ -13,6 +13,12 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        private const float OvPillW = 112f;
+        [InputParameter("Range profile value area color", 2733)] public Color RangeProfileVaColor = Color.FromArgb(255, 100, 160, 220);
+        [InputParameter("Volume shelves: verdict counter", 2734)] public bool VolumeShelfVerdictCounter = true;
+        private float _olContentW;
+        private bool _olSeenDeltaShadow;
+        private Rectangle _rpBtnRect;
         private void DrawOverlayLegendIfEnabled(Graphics g, IChartWindow chartWindow)
         {
             // The toggle rect is cleared so mouse handling finds no clickable legend while it is

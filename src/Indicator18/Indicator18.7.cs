@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
-using VelnoLia_GPT.Infra;
 using TradingPlatform.BusinessLayer;
 using Contracts;
 using Model;

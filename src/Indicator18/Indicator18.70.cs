@@ -16,6 +16,29 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
+        [InputParameter("Range profile: left source", 2735, 0, 5, 1, 0)] public int RangeProfileLeftSource;
+        [InputParameter("Range profile: right source", 2736, 0, 5, 1, 0)] public int RangeProfileRightSource = 1;
+        [InputParameter("Range profile: left overlays", 2737, 0, 31, 1, 0)] public int RangeProfileLeftOverlays;
+        [InputParameter("Range profile: right overlays", 2738, 0, 31, 1, 0)] public int RangeProfileRightOverlays;
+        [InputParameter("Range profile: price step ticks", 2739, 1, 50, 1, 0)] public int RangeProfilePriceStepTicks = 1;
+        [InputParameter("Range profile: show value area", 2740)] public bool RangeProfileShowValueArea = true;
+        [InputParameter("Range profile: value area %", 2741, 1, 100, 1, 0)] public int RangeProfileValueAreaPct = 70;
+        [InputParameter("Range profile: show POC", 2742)] public bool RangeProfileShowPoc = true;
+        [InputParameter("Range profile: POC color", 2743)] public Color RangeProfilePocColor = Color.FromArgb(255, 255, 200, 80);
+        [InputParameter("Range profile: show VWAP", 2744)] public bool RangeProfileShowVwap;
+        [InputParameter("Range profile: VWAP color", 2745)] public Color RangeProfileVwapColor = Color.FromArgb(255, 186, 132, 232);
+        [InputParameter("Range profile: fast LVN highlight", 2746)] public bool RangeProfileFastLvnHighlight;
+        [InputParameter("Range profile: LVN %", 2747, 1, 100, 1, 0)] public int RangeProfileLvnPct = 30;
+        [InputParameter("Range profile: tape step ticks", 2748, 1, 50, 1, 0)] public int RangeProfileTapeStepTicks = 1;
+        [InputParameter("Range profile: tape contrast", 2749, 0, 1, 1, 0)] public int RangeProfileTapeContrast;
+        [InputParameter("Range profile: tape defaults applied", 2750)] public bool RangeProfileTapeDefaultApplied;
+        [InputParameter("Range profile: origin key", 2751)] public string RangeProfileOriginKey = "";
+        private List<(Measurement price, bool fading, DateTime touchTime)> _pnLifeDisplay;
+        private double _priceNodeBand;
+        private int _qhAct, _qhX, _qhY;
+        private bool _rpBoxCfgLoaded;
+        private static bool _rpSelProbed;
+        private static PropertyInfo _rpSelProp;
         /// <summary>
         /// States are checked from global through primary to context scope. Any state not listed,
         /// including the unrestricted one, gets the last text.

@@ -10,6 +10,23 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        private const int RpTypedCode = -99;
+        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vKey);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern IntPtr LoadCursor(IntPtr hInstance, int lpCursorName);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern IntPtr SetCursor(IntPtr hCursor);
+        private bool _rpArmed, _rpEditSwallowClick;
+        private List<(RectangleF R, string Id)> _rpBoxHitRects;
+        private List<(Rectangle R, byte Side, string Src)> _rpChips;
+        private List<(Rectangle, int)> _rpPopupItems;
+        private Rectangle _rpPopupAnchor;
+        private RangeProfile _rpDragCache;
+        private int _rpDragCurX, _rpDragCurY, _rpDragX0, _rpDragY0, _rpWDrag, _rpWDragPct0;
+        private double _rpDragP0, _rpEditPHi, _rpEditPLo;
+        private float _rpWDragLen0;
+        private long _rpDragT0, _rpEditT0, _rpEditT1;
+        private TradingPlatform.BusinessLayer.Chart.IDrawing _rpEditDrawing;
+        private TradingPlatform.BusinessLayer.Chart.IChart _rpHookedChart;
+        private float _rpWActualLenT, _rpWDragXL, _rpWDragXR;
 #region Range profile on rectangles (on-chart draw) and the zero-overhead gate
         private volatile string _rpChipsForBoxId;     // boxId whose chips are rendered (fade-to-box cue); null = nothing active
         private string _rpPopupBoxId;                 // boxId bound to the open popup

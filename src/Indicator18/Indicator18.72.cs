@@ -11,6 +11,13 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
+        private string _rpAutoHoverId;
+        private bool _rpBtnHover, _rpEditMoved, _rpWHovL, _rpWHovT;
+        private DateTime _rpDragRefreshUtc;
+        private int _rpEditX0, _rpEditY0;
+        private static Type _rpRectType;
+        private static bool _rpRectTypeSearched;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(int, string, int)> _rpTyped = new System.Collections.Concurrent.ConcurrentQueue<(int, string, int)>();
     // mode bits: 1 = move, 2 = left, 4 = right, 8 = top, 16 = bottom; corners combine them
     private bool RpEditZoneHitTest(ChartMouseNativeEventArgs e, bool diag, out int mode, out RectangleF r)
     {

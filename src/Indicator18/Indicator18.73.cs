@@ -21,6 +21,7 @@ namespace Indicator18
 {
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
 	{
+		private bool _rpCacheDiskLoaded, _rpOwnedLoaded;
 		[InputParameter("Range profile volume color", 1065)]
 		public Color RangeProfileVolumeColor = Color.FromArgb(204, 109, 38);
 		private readonly Dictionary<string, RangeProfile> _rpCache = new Dictionary<string, RangeProfile>(StringComparer.Ordinal);
@@ -468,7 +469,7 @@ namespace Indicator18
 				// Restored so later drawing is not anti-aliased.
 				g.SmoothingMode = oldSm;
 				if (!_rpDragging) {
-					var fH = OvFont(false, 8f);
+					var fH = OvFont(false, 8f, false);
 					using (var b2 = new SolidBrush(Color.FromArgb(235, 150, 210, 200)))
 						g.DrawString(Res.RangeProfileArmedHint(), fH, b2, x + OvQuickBtnSize + 6, y + 6);
 				}
@@ -477,7 +478,7 @@ namespace Indicator18
 			// nothing shows at first. It is drawn after the armed hint at the same spot, so it
 			// covers it.
 			if ((DateTime.UtcNow - _rpBtnFailUtc).TotalSeconds < 4) {
-				var fF = OvFont(false, 8f);
+				var fF = OvFont(false, 8f, false);
 				using (var b3 = new SolidBrush(Color.FromArgb(235, 235, 180, 90)))
 					g.DrawString(Res.RangeProfileFailedHint(), fF, b3, x + OvQuickBtnSize + 6, y + 6);
 			}

@@ -12,6 +12,8 @@ namespace Indicator18
 
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        private bool _rpFyOk;
+        private double rpFySlope, rpFyIntercept;
         [InputParameter("Range profile: tape histogram", 1161, -2147483648, 2147483647, 0.01, 2)]
         public bool RangeProfileTapeHistogram;
         [InputParameter("Range profile: tape source", 1164, -2147483648, 2147483647, 0.01, 2, new object[] { "Volume", 0, "Delta", 1, "Buy", 2, "Sell", 3 })]

@@ -23,6 +23,13 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        [InputParameter("Range profile: global scale", 2752)] public bool RangeProfileGlobalScale;
+        [InputParameter("Range profile: max boxes", 2753, 1, 32, 1, 0)] public int RangeProfileMaxBoxes = 8;
+        [InputParameter("Footprint status badge", 2754)] public bool ShowFootprintStatusBadge;
+        private DateTime _rpBoxCfgMtime, _rpDragCacheUtc, _rpFilesPollUtc, _rpLastGoodGetAllUtc, _rpOwnedMtime;
+        private int _rpDiagBuildEmpty, _rpDiagCapped, _rpDiagGetAllEmpty, _rpDiagOwned, _rpDiagRebuild, _rpDiagRendered, _rpDiagRetain, _rpDragCacheY;
+        private double _rpGMaxL, _rpGMaxR;
+        private readonly Dictionary<string, bool> _rpOutlineOwned = new Dictionary<string, bool>();
         #region ═══ ZONE 27 — RANGE PROFILE RENDER + HOOKS ═══
 
         /// <summary>

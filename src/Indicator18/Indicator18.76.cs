@@ -11,6 +11,9 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Range profile: overlay width %", 2755, 10, 100, 1, 0)] public int RangeProfileOverlayWidthPct = 50;
+        [InputParameter("Range profile: TPO matched to volume", 2756)] public bool RangeProfileTpoVolumeMatched;
+        private double _rpGMaxVol;
         #region Range Profile
 
         // Build one profile over an arbitrary traded-time window [t0..t1].
@@ -241,7 +244,7 @@ namespace Indicator18
             if (cnt == 0) return;
             var acc = new Histogram(keys, tickSize, step);
             // The scan stops once the histogram reports itself full.
-            for (int seek = 0; seek < cnt && !acc.IsFull(); seek++)
+            for (int seek = 0; seek < cnt && !acc.IsFull; seek++)
             {
                 HistoryItemBar hi = null;
                 try { hi = hd[seek, SeekOriginHistory.End] as HistoryItemBar; } catch { }
@@ -254,7 +257,7 @@ namespace Indicator18
             double[] buyArr, sellArr;
             acc.Finish(out buyArr, out sellArr);
             c.b = buyArr; c.C = sellArr;
-            c.dwv = acc.AddedCount();
+            c.dwv = acc.AddedCount;
         }
 
         // Maps t to a rainbow color

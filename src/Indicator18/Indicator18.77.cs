@@ -20,9 +20,9 @@ namespace Indicator18
         public bool RangeProfileStyleBoxes = false;
         internal string _rpHoldNote;
 
-        private readonly Dictionary<string, float> _rpHoldW;
-        private readonly Dictionary<string, float> _rpHoldSeedW;
-        private readonly Dictionary<string, DateTime> _rpHoldSeedUtc;
+        private readonly Dictionary<string, float> _rpHoldW = new Dictionary<string, float>();
+        private readonly Dictionary<string, float> _rpHoldSeedW = new Dictionary<string, float>();
+        private readonly Dictionary<string, DateTime> _rpHoldSeedUtc = new Dictionary<string, DateTime>();
 
         private void RpDrawOneOverlay(Graphics g, int s, float x0, int dir, int gn, List<long> gKeys,
             List<double> gBuy, List<double> gSell, double[] gOrd, int mergeTicks, int outlineMerge,
@@ -208,6 +208,129 @@ namespace Indicator18
                                         RangeProfileSettings eff)
         {
             RenderRangeProfileCore(g, conv, clip, c, boxId, chipSink, phase, eff);
+        }
+
+        /// <summary>
+        /// Paints one range profile inside its box. Phase 0, under the footprint, fills the value-area
+        /// and LVN bands and the histograms of the left and right sources; phase 1 adds the overlay
+        /// outlines, the POC and VWAP lines and the tape strip, and for the active box the resize
+        /// grips and the quick chips.
+        /// </summary>
+        private void RenderRangeProfileCore(Graphics g, IChartWindowCoordinatesConverter conv, Rectangle clip, RangeProfile c,
+            string boxId, List<ValueTuple<Rectangle, byte, string>> chipSink, int phase, RangeProfileSettings eff)
+        {
+            long[] keys = c.dwm;
+            int n = keys?.Length ?? 0;
+            double tick = c.dwp;
+            if (n == 0 || c.dwn == null || c.dwo == null || tick <= 0) return;
+            long t0 = Math.Min(c.A, c.a), t1 = Math.Max(c.A, c.a);
+            float xL = (float)conv.GetChartX(new DateTime(t0, DateTimeKind.Utc));
+            float xR = RpBoxRightX(conv, boxId, t0, t1, xL, (float)conv.GetChartX(new DateTime(t1, DateTimeKind.Utc)));
+            float yTop = (float)RpPriceToChartY(conv, c.dwi), yBot = (float)RpPriceToChartY(conv, c.dwh);
+            if (xR < xL) { float t = xL; xL = xR; xR = t; }
+            if (yBot < yTop) { float t = yTop; yTop = yBot; yBot = t; }
+            if (xR - xL < 16f || xR < clip.Left || xL > clip.Right || yBot < clip.Top || yTop > clip.Bottom) return;
+
+            // Rows are grouped in whole steps until each drawn row is at least 1 px tall, as RpGroupedMax does.
+            int step = Math.Max(1, c.dwj);
+            float pxPerTick = (yBot - yTop) / Math.Max(1L, keys[n - 1] - keys[0] + step);
+            int grp = pxPerTick * step < 1f ? (int)Math.Ceiling(1f / Math.Max(0.02f, pxPerTick)) : step;
+            grp = (grp + step - 1) / step * step;
+            var gKeys = new List<long>(n); var gBuy = new List<double>(n); var gSell = new List<double>(n); var gTpo = new List<double>(n); var gUnk = new List<double>(n);
+            for (int i = 0; i < n; i++)
+            {
+                long k = keys[0] + (keys[i] - keys[0]) / grp * grp;
+                if (gKeys.Count == 0 || gKeys[gKeys.Count - 1] != k) { gKeys.Add(k); gBuy.Add(0); gSell.Add(0); gTpo.Add(0); gUnk.Add(0); }
+                int j = gKeys.Count - 1;
+                gBuy[j] += c.dwn[i]; gSell[j] += c.dwo[i];
+                if (c.B != null && i < c.B.Length) gUnk[j] += c.B[i];
+                if (c.b != null && i < c.b.Length && c.b[i] > gTpo[j]) gTpo[j] = c.b[i];
+            }
+            int gn = gKeys.Count;
+            float[] y1s = new float[gn], y2s = new float[gn];
+            double[] gOrd = new double[gn];
+            double tpoMax = 0, volMax = 0, maxL = 0, maxR = 0;
+            for (int k = 0; k < gn; k++) { tpoMax = Math.Max(tpoMax, gTpo[k]); RpAccMax(ref maxL, ref maxR, ref volMax, eff.SourceFlags, eff.a, gBuy[k], gSell[k], gTpo[k], gUnk[k]); }
+            if (RangeProfileGlobalScale) { maxL = Math.Max(maxL, _rpGMaxL); maxR = Math.Max(maxR, _rpGMaxR); }
+            for (int k = 0; k < gn; k++)
+            {
+                y1s[k] = (float)RpPriceToChartY(conv, (gKeys[k] + grp) * tick);
+                y2s[k] = (float)RpPriceToChartY(conv, gKeys[k] * tick);
+                if (y1s[k] > y2s[k]) { float t = y1s[k]; y1s[k] = y2s[k]; y2s[k] = t; }
+                gOrd[k] = tpoMax > 0 ? gTpo[k] / tpoMax : 0;
+            }
+            float lenMax = (xR - xL) * 0.3f * Math.Max(20, Math.Min(300, RangeProfileWidthPct)) / 100f;
+            Color volC = Color.FromArgb(150, 140, 160, 185), upC = GetDeltaPosColor(200), dnC = GetDeltaNegColor(200), upF = GetBullishColor(150), dnF = GetBearishColor(150);
+            bool active = chipSink != null || _rpGripForce;
+
+            if (phase == 0)
+            {
+                if (eff.dxi && c.dwr != c.dws)
+                {
+                    float va1 = (float)RpPriceToChartY(conv, (Math.Max(c.dwr, c.dws) + step) * tick), va2 = (float)RpPriceToChartY(conv, Math.Min(c.dwr, c.dws) * tick);
+                    g.FillRectangle(FpBrush(Color.FromArgb(28, RangeProfileVaColor)), xL, Math.Min(va1, va2), xR - xL, Math.Abs(va2 - va1));
+                }
+                if (eff.dxp)
+                    foreach (var run in RpDetectLvnRuns(gn, gBuy, gSell, gUnk))
+                        g.FillRectangle(FpBrush(Color.FromArgb(34, TAPE_ROLL_CAP, 175, 255)), xL, y1s[Math.Min(gn - 1, run.end)], xR - xL, y2s[Math.Max(0, run.start)] - y1s[Math.Min(gn - 1, run.end)]);
+                // The left source grows rightward from the left edge, the right source leftward from
+                // the right edge unless the tape strip holds that edge.
+                for (int side = 0; side < 2; side++)
+                {
+                    int src = side == 0 ? eff.SourceFlags : eff.a;
+                    double max = side == 0 ? maxL : maxR;
+                    if (src == 0 || max <= 0 || (side == 1 && eff.dxn)) continue;
+                    float x0 = side == 0 ? xL : xR;
+                    int dir = side == 0 ? 1 : -1;
+                    float[] lens = new float[gn];
+                    for (int k = 0; k < gn; k++) lens[k] = (float)(Math.Abs(RpSourceValue(src, gBuy[k], gSell[k], gTpo[k], gUnk[k])) / max) * lenMax;
+                    for (int k = 0; k < gn; k++)
+                    {
+                        if (lens[k] < 0.5f) continue;
+                        bool poc = eff.dxj && c.dwq >= gKeys[k] && c.dwq < gKeys[k] + grp;
+                        double v = RpSourceValue(src, gBuy[k], gSell[k], gTpo[k], gUnk[k]);
+                        Color bar = poc ? eff.dxl : src == 5 ? Color.FromArgb(150, RpRainbow(gOrd[k])) : src == 2 ? (v >= 0 ? upF : dnF) : src == 3 ? upF : src == 4 ? dnF : volC;
+                        RpFillSide(Color.FromArgb(Math.Min(bar.A, (byte)170), bar), RpSaturate(bar, 1.3f), x0, dir, k, gn, gKeys, grp, y1s[k], y2s[k] - y1s[k], lens, false, 1, 1f, 2f);
+                    }
+                    if (side == 0 && active) { _rpWActualLenL = 0; foreach (float l in lens) _rpWActualLenL = Math.Max(_rpWActualLenL, l); }
+                }
+                RpBatchFlushOne(g, _rpBatchBars);
+                RpBatchFlushOne(g, _rpBatchTips);
+                return;
+            }
+
+            _rpWTracking = active;
+            try
+            {
+                RpDrawSideOverlays(g, eff.OverlayFlags, eff.SourceFlags, xL, 1, gn, gKeys, gBuy, gSell, gTpo, gUnk, gOrd, grp, grp, y1s, y2s, lenMax, false, volC, upC, dnC, upF, dnF, volMax);
+                RpDrawSideOverlays(g, eff.b, eff.a, xR, -1, gn, gKeys, gBuy, gSell, gTpo, gUnk, gOrd, grp, grp, y1s, y2s, lenMax, false, volC, upC, dnC, upF, dnF, volMax);
+                if (eff.dxn) RpDrawTapeStrip(g, conv, clip, xL, xR, yTop, yBot, c, in eff);
+            }
+            finally { _rpWTracking = false; }
+            if (eff.dxj && c.dwt > 0)
+            {
+                float y = (float)RpPriceToChartY(conv, c.dwt), xa = xL, xb = xR;
+                RpDashSpan(ref xa, ref xb, clip, 9f);
+                g.DrawLine(FpPen(eff.dxl, 1.5f, System.Drawing.Drawing2D.DashStyle.Dash), xa, y, xb, y);
+            }
+            if (eff.dxk && c.dww != null && c.dww.Count >= 2)
+            {
+                var pts = new PointF[c.dww.Count];
+                for (int i = 0; i < pts.Length; i++) pts[i] = new PointF((float)conv.GetChartX(new DateTime(c.dww[i].Item1, DateTimeKind.Utc)), (float)RpPriceToChartY(conv, c.dww[i].Item2));
+                g.DrawLines(FpPen(eff.dxm, 1.5f, System.Drawing.Drawing2D.DashStyle.Solid), pts);
+            }
+            if (!active) return;
+            // Resize grips at the outer ends of the left profile and of the tape strip.
+            float ym = (yTop + yBot) / 2f;
+            _rpWDragXL = xL; _rpWDragXR = xR;
+            _rpWGripL = new RectangleF(xL + Math.Max(8f, _rpWActualLenL > 4f ? _rpWActualLenL : lenMax) - 6f, ym - 10f, 12f, 20f);
+            g.FillRectangle(FpBrush(Color.FromArgb(_rpWHovL ? 240 : 170, 150, 220, 210)), _rpWGripL.X + 4f, _rpWGripL.Y, 4f, _rpWGripL.Height);
+            if (eff.dxn)
+            {
+                _rpWGripT = new RectangleF(xR - Math.Max(8f, _rpWActualLenT) - 6f, ym - 10f, 12f, 20f);
+                g.FillRectangle(FpBrush(Color.FromArgb(_rpWHovT ? 240 : 170, 150, 220, 210)), _rpWGripT.X + 4f, _rpWGripT.Y, 4f, _rpWGripT.Height);
+            }
+            if (chipSink != null) RpDrawChips(g, clip, xL, yBot, boxId, chipSink, eff);
         }
     }
 }

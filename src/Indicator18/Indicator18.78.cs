@@ -280,23 +280,23 @@ namespace Indicator18
             // The bit that RpSrcBit gives for the selected source is masked out, so a guide equal
             // to the source does not count as active.
             int effVolProf = eff.OverlayFlags & ~RpSrcBit(eff.SourceFlags);
-            int effDom = eff.SecondaryOverlayFlags & ~RpSrcBit(eff.SecondarySourceFlags);
+            int effDom = eff.b & ~RpSrcBit(eff.a);
             var labels = new (string txt, byte act, bool on)[]
             {
                 ("PRI " + RpSourceName(eff.SourceFlags), 0, eff.SourceFlags != 0),
                 ("GUIDE" + RpOverlayInitials(effVolProf), 8, effVolProf != 0),
-                ("DATA " + RpSourceName(eff.SecondarySourceFlags), 1, eff.SecondarySourceFlags != 0),
+                ("DATA " + RpSourceName(eff.a), 1, eff.a != 0),
                 ("GUIDE" + RpOverlayInitials(effDom), 9, effDom != 0),
-                ("LVL " + eff.LevelCount.ToString(), 2, eff.LevelsOn),
-                ("QTY", 3, eff.TapeOn),
-                ("VEL", 6, eff.VelocityOn),
-                (eff.MaxVolumeMultiplier.ToString() + "x", 4, true),
+                ("LVL " + eff.C.ToString(), 2, eff.dxi),
+                ("QTY", 3, eff.dxj),
+                ("VEL", 6, eff.dxk),
+                (eff.c.ToString() + "x", 4, true),
                 ("SNAP", 5, RangeProfileMagnet),
-                ("TL", 11, eff.TimelapseOn),
-                ("HST " + (eff.TapeManual
-                    ? new[] { "off", "dim", "rev", "both" }[Math.Max(0, Math.Min(3, eff.TapeMode))]
-                    : "auto"), 12, eff.TapeManual),
-                ("HIST " + Math.Max(1, Math.Min(50, eff.TapeStrength)).ToString() + "x", 13, eff.TapeManual),
+                ("TL", 11, eff.dxp),
+                ("HST " + (eff.dxn
+                    ? new[] { "off", "dim", "rev", "both" }[Math.Max(0, Math.Min(3, eff.D))]
+                    : "auto"), 12, eff.dxn),
+                ("HIST " + Math.Max(1, Math.Min(50, eff.d)).ToString() + "x", 13, eff.dxn),
                 ("SET", 7, true),
             };
             var fontChip = OvFont(false, 8f, false, false);
@@ -322,7 +322,7 @@ namespace Indicator18
                     // QTY and VEL take their own colours only when on, and SET always has a fixed
                     // colour. The temporary brush is disposed in finally even if DrawString
                     // throws.
-                    try { if (on && act == 3) fg = new SolidBrush(eff.TapeColor); else if (on && act == 6) fg = new SolidBrush(eff.VelocityColor); else if (act == 7) fg = new SolidBrush(Color.FromArgb(235, 239, 108, 100)); g.DrawString(txt, fontChip, fg ?? (on ? bgBr : txBr), new RectangleF(ch.X, ch.Y, ch.Width, ch.Height), ctrState0); } finally { fg?.Dispose(); }
+                    try { if (on && act == 3) fg = new SolidBrush(eff.dxl); else if (on && act == 6) fg = new SolidBrush(eff.dxm); else if (act == 7) fg = new SolidBrush(Color.FromArgb(235, 239, 108, 100)); g.DrawString(txt, fontChip, fg ?? (on ? bgBr : txBr), new RectangleF(ch.X, ch.Y, ch.Width, ch.Height), ctrState0); } finally { fg?.Dispose(); }
                     // The action byte, not the label text, identifies the chip in chipSink,
                     // together with its rectangle and boxId.
                     chipSink.Add((ch, act, boxId));
@@ -598,7 +598,7 @@ namespace Indicator18
                 }
                 catch { lay.Status = Resources.TextResources.DwellTapeUnavailable(); return; }
             }
-            lay.IsReady = true;
+            lay.SpringAvailable = true;
             lay.DwellDelta = dtY;
             var pos = new List<double>(n);
             for (int s = 0; s < n; s++) { double rs = da.BidVolumes[s] + da.AskVolumes[s]; if (rs > 0 && dw[s] >= 0.05) pos.Add(1 / dw[s]); else if (lay.IsEstimated && dw[s] >= 0.5) pos.Add(1 / dw[s]); }

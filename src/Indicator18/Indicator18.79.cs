@@ -11,6 +11,18 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Tape meter", 2757)] public bool TapeMeterVerticalEnabled;
+        [InputParameter("Tape meter width px", 2758, 120, 320, 1, 0)] public int TapeMeterWidthPx = 180;
+        [InputParameter("Tape meter sessions", 2759, 1, 5, 1, 0)] public int TapeMeterSessions = 1;
+        [InputParameter("Tape speed gauge", 2760)] public bool TapeSpeedGaugeEnabled;
+        [InputParameter("Session hours (empty = platform session)", 2761)] public string SessionLevelsHours = "";
+        private int _tmAutoStep, _tmLayerStep, _tmRowTicks, _tmStepEff, _tmWinNetTk;
+        private float _tmBaseX, _tmLaneX1;
+        private DateTime _tmBuiltUtc, _tmSessOpen, _tmSessClose;
+        private string _tmDiag, _tmLayerSym, _vtSessName;
+        private bool _tmWinOk;
+        private double _tmWinVol;
+        private readonly System.Collections.Generic.List<(DateTime inicio, DateTime fim)> _tmWins = new System.Collections.Generic.List<(DateTime inicio, DateTime fim)>();
         internal void DrawTapeMeterBase(Graphics g, IChartWindow chartWindow)
         {
             ChartConverterState conv = default;
@@ -214,12 +226,12 @@ namespace Indicator18
 
             // ---- chart-price → meter-Y conversion around the current close ----
             double curYc = conv.Converter.GetChartY(curClose);
-            // Fits a straight line through the converter over 100 ticks above the close. IsLinear
+            // Fits a straight line through the converter over 100 ticks above the close. UseLinear
             // records whether that line still matches the converter within 0.6 px at
             // AbsorptionMinAttackVolume ticks away.
             conv.Scale = (conv.Converter.GetChartY(curClose + 100.0 * tickPrice) - curYc) / (100.0 * tickPrice);
             conv.Offset = curYc - conv.Scale * curClose;
-            conv.IsLinear = Math.Abs(conv.Offset + conv.Scale * (curClose + AbsorptionMinAttackVolume * tickPrice)
+            conv.UseLinear = Math.Abs(conv.Offset + conv.Scale * (curClose + AbsorptionMinAttackVolume * tickPrice)
                                          - conv.Converter.GetChartY(curClose + AbsorptionMinAttackVolume * tickPrice)) < 0.6;
             float tapeYA = float.NaN, tapeYB = float.NaN;   // Y extent of the profiles for the tape atmosphere
             for (int li = 0; li < _tmLayers.Count; li++)
@@ -241,7 +253,7 @@ namespace Indicator18
             Font hdrFont = OvFontLabel;
             SolidBrush hdrBrush = FpBrush(Color.FromArgb(165, OvTextMuted.R, OvTextMuted.G, OvTextMuted.B));
             SizeF leftHdrSize = g.MeasureString(TextResources.TapeMeterLeftHeader(), hdrFont);
-            // With dwell off, the right header is dimmed and the caption falls back to DwellLabel
+            // With dwell off, the right header is dimmed and the caption falls back to Status
             // or the fallback text.
             bool dwellOn = _tmLayers.Count > 0 && _tmLayers[0].Dwell != null && _tmLayers[0].SpringAvailable;
             SizeF rightHdrSize = g.MeasureString(TextResources.TapeMeterRightHeader(), hdrFont);
@@ -251,7 +263,7 @@ namespace Indicator18
             if (hdrY + leftHdrSize.Height <= tmBodyTop + 1f)
             {
                 g.DrawString(TextResources.TapeMeterLeftHeader(), hdrFont, hdrBrush, tmLeft + (tmBaseX - tmLeft - leftHdrSize.Width) * 0.5f, hdrY);
-                string dwellLabel = _tmLayers.Count > 0 ? _tmLayers[0].DwellLabel : null;
+                string dwellLabel = _tmLayers.Count > 0 ? _tmLayers[0].Status : null;
                 g.DrawString(TextResources.TapeMeterRightHeader(), hdrFont, dwellOn ? hdrBrush : FpBrush(Color.FromArgb(120, OvTextMuted.R, OvTextMuted.G, OvTextMuted.B)), tmBaseX + (tmRightEdge - tmBaseX - rightHdrSize.Width) * 0.5f, hdrY);
                 Font capFont = OvFontSmall;
                 SolidBrush capBrush = FpBrush(Color.FromArgb(SpringMaxRecoverySec, OvTextMuted.R, OvTextMuted.G, OvTextMuted.B));
@@ -405,9 +417,9 @@ namespace Indicator18
                     // Net ticks run from the layer's open price to the last close. For example,
                     // open 100.00, close 100.75 and tick 0.25 give 3. Totals count as valid only
                     // when the open price is positive.
-                    if (curLayer.OpenPrice > 0 && tickPrice > 0)
+                    if (curLayer.LastOpen > 0 && tickPrice > 0)
                     {
-                        _tmWinNetTk = (int)Math.Round((lastBar.Close - curLayer.OpenPrice) / tickPrice);
+                        _tmWinNetTk = (int)Math.Round((lastBar.Close - curLayer.LastOpen) / tickPrice);
                         _tmWinOk = true;
                     }
                 }
@@ -521,9 +533,9 @@ namespace Indicator18
                     double[] dwell = isCurLayer ? _tmLayers[li].Dwell : null;
                     // The dwell array must match the bin count. The check dwell ≥ 0.05 keeps pace
                     // (1 / dwell) at or below 20.
-                    if (dwell != null && dwell.Length == tpr.BinLo.Length && _tmLayers[li].SpringAvailable && _tmLayers[li].DwellMedian > 0 && dwell[i] >= 0.05)
+                    if (dwell != null && dwell.Length == tpr.BinLo.Length && _tmLayers[li].SpringAvailable && _tmLayers[li].DwellMax > 0 && dwell[i] >= 0.05)
                     {
-                        double median = _tmLayers[li].DwellMedian;
+                        double median = _tmLayers[li].DwellMax;
                         double pace = 1d / dwell[i];
                         // Up to the median, width grows linearly to AbsorptionCMaintainRatio.
                         // Above it, at most 0.15 more is added on a log scale that saturates at
@@ -540,7 +552,7 @@ namespace Indicator18
                             int dwellAlpha = 55 + (int)(100f * dwellFrac);
                             double[] deltas = _tmLayers[li].DwellDelta;
                             double delta = deltas != null && deltas.Length == tpr.BinLo.Length ? deltas[i] : 0d;
-                            double deltaMin = _tmLayers[li].DwellDeltaThreshold;
+                            double deltaMin = _tmLayers[li].DeltaScale;
                             int red = 135, green = 162, blue = 185;
                             // A bar is tinted only when the threshold is positive and |delta|
                             // reaches it. Positive delta takes the bullish colour.

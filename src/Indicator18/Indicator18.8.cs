@@ -83,11 +83,11 @@ namespace Indicator18
 				var profitFactor = ComputeProfitFactor(metricRows.Select(DelegateCache.KeyedPairDoubleSelector03));
 				var tradeMaxDrawdown = ComputeMaxDrawdown(metricRows.Select(DelegateCache.KeyedPairDoubleSelector04));
 				var advanMaxDrawdown = ComputeMaxDrawdown(metricRows.Select(DelegateCache.KeyedPairDoubleSelector05));
-				// Taking [0] and [^1] as the first and last open times is only valid because
+				// Taking the first and last rows as the first and last open times is only valid because
 				// metricRows is sorted by time. DateTime.MinValue marks "no trade" and is written
 				// later as an empty field.
 				var firstOpenUtc = totalCount > 0 ? metricRows[0].Log().OpenTimeUtc() : DateTime.MinValue;
-				var lastOpenUtc = totalCount > 0 ? metricRows[^1].Log().OpenTimeUtc() : DateTime.MinValue;
+				var lastOpenUtc = totalCount > 0 ? metricRows[metricRows.Count - 1].Log().OpenTimeUtc() : DateTime.MinValue;
 				// Counts the distinct values of the second time selector. For example, 10 trades
 				// over 4 distinct values gives 2.5 trades per day.
 				var activeDays = totalCount > 0 ? metricRows.Select(DelegateCache.KeyedPairTimeSelector02).Distinct().Count() : 0;

@@ -9,6 +9,8 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        private bool _tmAnchorDrag, _tmAnchorMoved;
+        private int _tmAnchorDragX0;
         private readonly List<DwellLayer> _tmLayers;
         private DateTime _tmAnchorUtc;
         private bool _tmFollowBar;

@@ -19,6 +19,10 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        private readonly ConcurrentQueue<(int, string)> _fpqTyped = new ConcurrentQueue<(int, string)>();
+        private string _adaptiveBgKey, _lastBoxExportSignature, _lastEngineLvnSig;
+        private DateTime _lastBoxCheckUtc, _lastBoxExportTime, _lastEngineLvnExport, _lastEngineLvnTickUtc;
+        private int _lastBoxExportCount;
         // --- Settings input typing: act index -> (min, max). ---
         private static (int min, int max) FpqTypedRange(int act) => act switch
         {

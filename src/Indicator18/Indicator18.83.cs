@@ -13,6 +13,12 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
+        [InputParameter("User boxes: labels", 2762)] public bool ShowUserBoxLabels = true;
+        [InputParameter("User boxes: extras", 2763)] public bool ShowUserBoxExtras;
+        [InputParameter("User boxes: absorption count", 2764)] public bool ShowBoxAbsorptionCount = true;
+        [InputParameter("User boxes: iceberg estimate", 2765)] public bool ShowBoxIcebergEstimation = true;
+        [InputParameter("User boxes: force built-in analyzer", 2766)] public bool UserBoxForceUseCSharp;
+        [InputParameter("Big trade paradigm tag", 2767, 0, 6, 1, 0)] public int BTParadigmMode;
         /// <summary>
         /// Paints one overlay per rectangle drawing on the current chart. All failures are
         /// swallowed so that chart painting itself never fails.

@@ -856,6 +856,10 @@ namespace Indicator18
             return "强破" + RegimeToShortCode(regime) + side + "于" + BandToShortText(band) + "信" + synth;
         }
 
+        // Theme families: the patient blueprint is the CL family, rough exploration the MNQ family
+        // (the upper-case family names ResolvePresetFamilyName returns).
+        private const string PatientBlueprintPresetName = "CL", RoughExplorationPresetName = "MNQ";
+
         /// <summary>
         /// The preset name is first reduced to its family, so variants share a theme. A new scheme
         /// is built on every call, including once per drawn line.

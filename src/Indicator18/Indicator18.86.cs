@@ -34,7 +34,7 @@ namespace Indicator18
                 g.DrawString(txt, f, b, tx, ty);
             }
         }
-        private static void DrawBacktestSummaryOverlay(Graphics g, Chart.IChartWindow chartWindow, List<global::Model.TradeLog> trades)
+        private static void DrawBacktestSummaryOverlay(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow, List<global::Model.TradeLog> trades)
         {
             // Null or empty input draws nothing, so n is at least 1 below.
             if (trades == null || trades.Count == 0) return;
@@ -314,7 +314,7 @@ namespace Indicator18
             }
         }
         /// <summary>Full-height ambient temperature gradient: pNormal=neutral, stress=orange, crisis=red. Gradient fades in from the window edges.</summary>
-        private void DrawAmbientTemperature(Graphics g, Chart.IChartWindow chartWindow, global::Model.StrategyContext renderSnapshot)
+        private void DrawAmbientTemperature(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow, global::Model.StrategyContext renderSnapshot)
         {
             // v3.15.16: when OrderVane Suite host is collapsing this indicator into its 10-canvas, skip drawing entirely.
             if (OrderVaneSuiteEnabled) return;
@@ -369,6 +369,12 @@ namespace Indicator18
                 new Rectangle(rect.Right - fadeW - 1, rect.Top, fadeW + 1, barH), edgeColor, peakColor, LinearGradientMode.Horizontal))
                 g.FillRectangle(rightBrush, rect.Right - fadeW, rect.Top, fadeW, barH);
         }
+        // Footprint-bar lookup for shelf lives; while it is not filled, lives run on the level arrays.
+        private bool footprintActive;
+        private int _vsLkCount;
+        private long[] footprintTimes;
+        private double[] footprintLows, footprintHighs;
+
         private void VsAdvanceLife(double price, long fromTk, double tol, LevelLifeState st)
         {
             // Footprint arrays are used only when footprint is active and the count exceeds one.

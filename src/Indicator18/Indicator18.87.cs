@@ -12,6 +12,101 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Session levels", 2768)] public bool SessionLevelsEnabled;
+        [InputParameter("Session levels: auto profile", 2769)] public bool SessionLevelsAutoProfile;
+        [InputParameter("Session levels: days back", 2770, 1, 10, 1, 0)] public int SessionLevelsDaysBack = 3;
+        [InputParameter("Session levels: extend lines", 2771)] public bool SessionLevelsExtendLines;
+        [InputParameter("Session levels: show band", 2772)] public bool SessionLevelsShowBand = true;
+        [InputParameter("Session levels: touch verdict", 2773)] public bool SessionLevelsTouchVerdict;
+        [InputParameter("Session levels: band ticks", 2774, 1, 20, 1, 0)] public int SessionLevelsBandTicks = 2;
+        [InputParameter("Volume shelves: extend past touch", 2775)] public bool VolumeShelfExtendPastTouch;
+        [InputParameter("VWAP bands: SD bands", 2776)] public bool VwapBandsShowSdBands = true;
+        [InputParameter("VWAP bands: line width", 2777, 1, 5, 1, 0)] public int VwapBandsLineWidth = 1;
+        private readonly Dictionary<(long, int), OrderFlowState> _vsLife = new Dictionary<(long, int), OrderFlowState>();
+        private readonly double[] _vsQ = new double[7];
+        private List<double> _vsQBuf;
+        private DateTime _vsQUtc, _vtCfgPollUtc, _vtLastOpenUtc, _vtLastCloseUtc;
+        private double _vsFloorEma;
+        private int _vsDiagDraw, _vsDiagDropCap, _vsDiagDropMin, _vsDiagDropPrice, _vsDiagDropRight, _vsDiagDropTouch, _vsDiagLbl, _vsDiagLblW, _vsDiagLblZ, _vsDiagOff, _vtCfgGen;
+        private SessionSettings _vtCfg;
+        private readonly object _vtCoreLock = new object();
+        private readonly Dictionary<long, (bool, DateTime, DateTime, string, long)> _vtCoreCache = new Dictionary<long, (bool, DateTime, DateTime, string, long)>();
+        private ISessionsContainer _vtCoreSc;
+        private readonly List<VwapBandPoint> _vwapBandsHistory = new List<VwapBandPoint>();
+        private ShelfJob _vsJob;
+        private long _vsJobVer;
+        private DateTime _vsJobUtc;
+
+        /// <summary>
+        /// Merges the shelves of a finished detection job into the tracked set (a shelf already
+        /// tracked keeps its state) and, at most every 2 s, starts the next detection over the
+        /// footprint tape on a worker.
+        /// </summary>
+        private void VsShelfJobDrain()
+        {
+            var job = _vsJob;
+            if (job != null && job.IsDone)
+            {
+                _vsJob = null;
+                if (!job.IsCancelled && job.Clusters != null && string.Equals(job.Symbol, Symbol?.Name, StringComparison.Ordinal))
+                {
+                    var ctx = new ShelfDrainContext { owner = this, advanceTime = LevelLifeTol() };
+                    foreach (var row in job.Clusters) if (!ctx.ContainsLife(row.A, row.bud)) ctx.AddLife(row);
+                }
+            }
+            if (_vsJob != null || !IsModuleActive(VolumeShelfEnabled, ComponentRegistry.ComponentRule.Level0)) return;
+            if ((DateTime.UtcNow - _vsJobUtc).TotalSeconds < 2) return;
+            _vsJobUtc = DateTime.UtcNow;
+            long iv = ComputePtBarIntervalTicks();
+            double tick = Symbol?.TickSize ?? 0;
+            long newest = iv > 0 ? FpNewestBarTk(iv) : 0;
+            if (newest <= 0 || tick <= 0) return;
+            job = new ShelfJob
+            {
+                Symbol = Symbol?.Name, TickSize = tick, Step = (int)Math.Max(1, iv / TimeSpan.TicksPerSecond),
+                FromTick = newest - LevelClusterer.HistoryLimit * iv, ToTick = newest, Threshold = VolumeShelfStrength,
+                MinVolume = VolumeShelfMinVolume, IncludeLive = true, Version = ++_vsJobVer, CreatedTick = DateTime.UtcNow.Ticks
+            };
+            _vsJob = job;
+            System.Threading.Tasks.Task.Run(new ShelfDetectContext { owner = this, shelfJob = job }.RunShelfJob);
+        }
+
+        // Walks the shelf's hold/flip verdict over the bars since fromTk; bars that touch it call back OnTouch/OnClose.
+        private void VsAdvanceVerdict(OrderFlowState lf, long fromTk, double tol)
+        {
+            EnsurePtBarPriceLookup();
+            double tick = Symbol?.TickSize ?? 0;
+            if (_ptLkCount > 1 && tick > 0)
+                lf.Process(levelTickTimes, levelLowPrices, levelHighPrices, levelCloses, levelVolumes, _ptLkCount, lf.Price, fromTk, tol, tick, this);
+        }
+
+        // Shelves rank by their volume, weighted by how many timeframes confirmed them.
+        private static double VsShelfRankScore(OrderFlowState lf) => (lf.BuyVolume + lf.SellVolume) * Math.Max(1, lf.ScaleCount);
+
+        private static string VsFmtVol(double v) => FormatVolume2(v);
+
+        private static string VsLabelModeText(int mode) => mode <= 0 ? Resources.TextResources.aDE() : mode.ToString(CultureInfo.InvariantCulture);
+
+        private static double VsStepStrength(double v, bool up) => Math.Max(1.5, Math.Min(ModeTransitionDelta, Math.Round(v + (up ? 0.1 : -0.1), 1)));
+
+        // Live prints at the shelf price (within half a tick) since the shelf's anchor.
+        private int VsCountPrintsIn(long fromTk, double price)
+        {
+            double half = (Symbol?.TickSize ?? 0) / 2;
+            if (half <= 0 || MicroRuntime == null) return 0;
+            int n = 0;
+            lock (_msBufLock)
+            {
+                var pts = MicroRuntime.Points;
+                for (int i = pts.Count - 1; i >= 0; i--)
+                {
+                    if (pts[i] == null) continue;
+                    if (pts[i].Time.Ticks < fromTk) break;
+                    if (Math.Abs(pts[i].Value - price) <= half) n++;
+                }
+            }
+            return n;
+        }
         // ============================================================
         //  VOLUME SHELVES — horizontal lines at tracked volume shelf bands,
         //  with an optional compact volume readout per shelf.
@@ -364,7 +459,7 @@ namespace Indicator18
                 for (int i = 0; i < count; i++)
                 {
                     VwapBandPoint pt = _vwapBandsHistory[i];
-                    float cx = (float)cc.GetChartX(pt.Time);
+                    float cx = (float)cc.GetChartX(pt.BarTime);
                     pointsVwap[i] = new PointF(cx, (float)cc.GetChartY(pt.Vwap));
 
                     if (showBands)

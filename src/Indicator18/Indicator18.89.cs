@@ -17,6 +17,14 @@ namespace Indicator18
 		// gives the neutral value, the key itself.
 		private static string E(string key) => key;
 
+		// Sound files (default: the tones EnsureDefaultSoundFiles writes), summary decay, configured suite tier.
+		[InputParameter("Big trade sound (buy) file", 2590)] public string BigTradeSoundBuyFile = Resources.TextResources.gX();
+		[InputParameter("Big trade sound (sell) file", 2590)] public string BigTradeSoundSellFile = Resources.TextResources.gx();
+		[InputParameter("Aggression sound (buy) file", 2591)] public string AggressionBucketSoundBuyFile = Resources.TextResources.gY();
+		[InputParameter("Aggression sound (sell) file", 2591)] public string AggressionBucketSoundSellFile = Resources.TextResources.gy();
+		[InputParameter("Signal summary recency decay", 2592, 0.5, 0.99, 0.01, 2)] public double SummaryRecencyDecay = 0.85;
+		[InputParameter("Suite tier (0-4)", 2592, 0, 4, 1, 0)] public int VelnoLiaSuiteTier = 0;
+
 		// === Static helpers: per-direction cooldown anchors ===
 
 		private static bool IsAllowedByCooldownAnchor(int absIndex, int anchorAbsIndex, int cooldownBars, int signalDirection)
@@ -61,14 +69,14 @@ namespace Indicator18
 
 		// === Signal-history adapters (last-N summaries) ===
 
-		private static void AddSignalHistory(List<SignalHistoryEntry> target, IndicatorState snapshot, int capacity)
+		private static void AddSignalHistory(List<PivotLevel> target, IndicatorState snapshot, int capacity)
 		{
 			// Null and zero-signal snapshots leave the history as it is. A bar whose signal later
 			// drops to zero keeps its earlier entry.
 			if (snapshot == null || snapshot.Signal == 0)
 				return;
 
-			SignalHistoryEntry last = target.Count > 0 ? target[target.Count - 1] : null;
+			PivotLevel last = target.Count > 0 ? target[target.Count - 1] : null;
 			// A snapshot for the same bar as the last entry overwrites that entry in place, so a
 			// recomputed bar keeps one entry with its latest values. Only the last entry is
 			// checked, so this relies on snapshots arriving in bar order.
@@ -84,7 +92,7 @@ namespace Indicator18
 				return;
 			}
 
-			target.Add(new SignalHistoryEntry
+			target.Add(new PivotLevel
 			{
 				BarAbsIndex = snapshot.BarAbsIndex,
 				BarIndex = snapshot.BarIndex,
@@ -102,12 +110,12 @@ namespace Indicator18
 				target.RemoveAt(0);
 		}
 
-		private IEnumerable<string> BuildWeightedSummaryLines(List<SignalHistoryEntry> source, string title, int lookback, DeltaTotals bandHeat)
+		private IEnumerable<string> BuildWeightedSummaryLines(List<PivotLevel> source, string title, int lookback, DeltaTotals bandHeat)
 		{
 			List<string> lines = new List<string>();
 			// Sorting newest first makes index 0 the newest bar, whatever order the list is in. A
 			// lookback of zero or less selects nothing and produces the no-signals line.
-			List<SignalHistoryEntry> selected = source.OrderByDescending(entry => entry.BarAbsIndex).Take(lookback).ToList();
+			List<PivotLevel> selected = source.OrderByDescending(entry => entry.BarAbsIndex).Take(lookback).ToList();
 			lines.Add(title + E("SummarySectionPrefix") + selected.Count + E("SummaryCountSep") + lookback + E("SummaryLastSuffix"));
 
 			if (selected.Count == 0)
@@ -128,7 +136,7 @@ namespace Indicator18
 
 			for (int i = 0; i < selected.Count; i += 1)
 			{
-				SignalHistoryEntry entry = selected[i];
+				PivotLevel entry = selected[i];
 				// The newest entry gets weight 1. With decay 0.9 the weights run 1, 0.9, 0.81.
 				double recencyWeight = Math.Pow(decay, i);
 				double weightedScore = entry.Confidence01 * recencyWeight;
@@ -151,7 +159,7 @@ namespace Indicator18
 			// This is the recency-weighted mean confidence. For example, confidences 0.8 and 0.6
 			// with decay 0.9 give (0.8 + 0.54) / 1.9 ≈ 0.705.
 			double avgWeight = weightTotal > 0.0 ? totalAbsWeight / weightTotal : 0.0;
-			SignalHistoryEntry newest = selected[0];
+			PivotLevel newest = selected[0];
 
 			lines.Add(E("SummaryLabelPrefix") + buyCount + E("SummaryCountSep") + sellCount + E("SummaryWeightSum") + FormatSigned(directionalSum) + E("SummaryAvgWeight") + avgWeight.ToString(E("NumberFormat")));
 			lines.Add(E("SummaryBandPrefix") + FormatSigned(bandHeat.LeftLabel) + E("Args_DashSp") + FormatSigned(bandHeat.RightLabel) + E("Args_DashSp") + FormatSigned(bandHeat.CenterLabel));
@@ -161,11 +169,11 @@ namespace Indicator18
 			return lines;
 		}
 
-		private DeltaTotals ComputeBandHeatSummary(List<SignalHistoryEntry> source, int lookback)
+		private DeltaTotals ComputeBandHeatSummary(List<PivotLevel> source, int lookback)
 		{
 			DeltaTotals result = new DeltaTotals();
 			// Unlike the text summary, at least one entry is always taken here.
-			List<SignalHistoryEntry> selected = source.OrderByDescending(entry => entry.BarAbsIndex).Take(Math.Max(1, lookback)).ToList();
+			List<PivotLevel> selected = source.OrderByDescending(entry => entry.BarAbsIndex).Take(Math.Max(1, lookback)).ToList();
 			result.SampleCount = selected.Count;
 			if (selected.Count == 0)
 				return result;
@@ -173,7 +181,7 @@ namespace Indicator18
 			double decay = Math.Max(0.5, Math.Min(0.99, SummaryRecencyDecay));
 			for (int i = 0; i < selected.Count; i += 1)
 			{
-				SignalHistoryEntry entry = selected[i];
+				PivotLevel entry = selected[i];
 				if (entry.Signal == 0)
 					continue;
 
@@ -276,12 +284,26 @@ namespace Indicator18
 			}
 		}
 
+		/// <summary>
+		/// The closed-bar check behind a strong signal's alert: sends one line (symbol, regime,
+		/// side, band) to Telegram and the Alert Hub channels that are set up, and reports whether
+		/// any of them took it, so the alert cooldown anchor moves only for a sent alert.
+		/// </summary>
 		private bool TrySendStrongAlert(IndicatorState s)
 		{
-			return false;
+			if (s == null || s.Signal == 0) return false;
+			string symbol = Symbol?.Name ?? Resources.TextResources.DefaultSymbolName();
+			string text = symbol + E("SummaryFieldSep") + RegimeToShortCode(s.Regime) + E("SummaryFieldSep") + (s.Signal > 0 ? E("SignalBuyWord") : E("SignalSellWord")) + E("SummaryBandFieldSep") + BandToShortText(s.Band);
+			bool telegram = TryOpenTelegramWindow(false);
+			if (telegram) System.Threading.Tasks.Task.Run(new TelegramSignalSender { Owner = this, Message = text }.Send);
+			return SendAlertHubText(text, symbol) | telegram;
 		}
 
 		// === VWAP data accessors ===
+		// Session VWAP accumulators: volume, price x volume and price squared x volume since the session date.
+		private double _vwapBandsCumVol, _vwapBandsCumPV, _vwapBandsCumSqPV, _vwapBandsValue, _vwapBandsStdDev;
+		private bool _vwapBandsHasData;
+		private DateTime _vwapBandsSessionDate;
 
 		public double VwapBandsCurrentVwap
 		{
@@ -362,6 +384,11 @@ namespace Indicator18
 		/// Effective tier = the lower of the configured tier and the licensed tier.
 		/// Cached for 60s so module checks don't hit the license validator on every call.
 		/// </summary>
+		private SuiteTier _effectiveSuiteTier;
+		private DateTime _lastSuiteTierResolveUtc;
+		// Bumped on every settings change, so the DOM window config rebuilds.
+		private int _domWinCfgRev;
+
 		private SuiteTier ResolveEffectiveSuiteTier(bool forceRefresh = false)
 		{
 			SuiteTier configuredTier = SuiteTier.Off;

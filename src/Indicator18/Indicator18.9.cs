@@ -131,7 +131,7 @@ namespace Indicator18
             // Timestamp, then the veto bitmask, then the session ID give ties a stable order in
             // the audit file.
             var orderedRows = (vetoRows ?? Array.Empty<RuleEvaluation>())
-                .Where(IsProfitabilityVetoRow)
+                .Where(IsProfitabilityVetoAuditCandidate)
                 .OrderBy(row => row.Timestamp)
                 .ThenBy(row => row.VetoTriggeredBitmask)
                 .ThenBy(row => row.LogSessionId)
@@ -427,7 +427,7 @@ namespace Indicator18
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
 
             return (vetoRows ?? Array.Empty<RuleEvaluation>())
-                .Where(IsProfitabilityVetoRow)
+                .Where(IsProfitabilityVetoAuditCandidate)
                 .Select(row =>
                 {
                     string tradeId = BuildTradeId(row);
@@ -458,5 +458,23 @@ namespace Indicator18
                 .ThenBy(outcome => outcome.VetoReason, StringComparer.Ordinal)
                 .ToList();
         }
+
+        private const string NoneText = "none", TriggeredDailySummaryWinStatus = "Win", TriggeredDailySummaryLossStatus = "Loss", TriggeredDailySummaryPendingStatus = "Pending",
+            TriggeredDailySummaryInfinityText = "Infinity", TriggeredDailySummaryNegativeInfinityText = "-Infinity", TriggeredDailySummaryTagCombination = "combination",
+            TriggeredTradeDateKeyFormat = "yyyy-MM-dd", TriggeredTradeTimestampFormat = "yyyy-MM-dd HH:mm:ss", CsvTimeFormat = TriggeredTradeTimestampFormat,
+            TriggeredTradeWasTriggeredValue = "1", TriggeredTradeWasNotTriggeredValue = "0", ProfitabilityVetoSummaryOverallScope = "overall", ProfitabilityVetoSummaryDailyScope = "daily";
+
+        // A trade counts as closed once it has an exit; open or unset trades stay out of the daily summary.
+        private static bool IsClosedTradeStatus(TradeKind status) => status != TradeKind.Open && status != TradeKind.None;
+
+        // Same rule as the daily summary status: a losing trade is a loss, anything else a win.
+        private static string ResolveTradeOutcomeStatus(double pnl) => pnl < 0 ? TriggeredDailySummaryLossStatus : TriggeredDailySummaryWinStatus;
+
+        // Blank keys group together under one visible value.
+        private static string NormalizeOutcomeKey(string key) => string.IsNullOrWhiteSpace(key) ? NoneText : key.Trim();
+
+        // The combination tag joins the strategy, regime and formation keys of the veto row.
+        private static string BuildProfitabilityVetoTagValue(RuleEvaluation row)
+            => NormalizeOutcomeKey(row.StrategyTag) + "|" + NormalizeOutcomeKey(row.EntryContext.RegimeStatus) + "|" + NormalizeOutcomeKey(row.EntryContext.FormationPhase);
     }
 }

@@ -21,6 +21,11 @@ namespace Indicator18
         }
 
         private DateTime _cachedSettingsUtc = DateTime.MinValue;
+        // The last handed-out settings list, the per-build separator copies and their build count.
+        private IList<SettingItem> _cachedSettings;
+        private Dictionary<SettingItemSeparatorGroup, SettingItemSeparatorGroup> _genSecMap;
+        private int _genCounter, _settingsGetterHits;
+        private static int _diagModeCached;
 
         private static void SettingsDiagAppend(string line)
         {
@@ -163,7 +168,7 @@ namespace Indicator18
                         try
                         {
                             foreach (var s in baseLocal) { if (s == null) continue; try { if (!s.Visible) s.Visible = true; } catch {  } }
-                            SettingsDiagAppend($"override-applied visCount0 -> {baseLocal.Count}{global::Resources.TextResources.alN()}{hasLicense}{global::Resources.TextResources.aln()}{addonTier}");
+                            SettingsDiagAppend($"override-applied visCount0 -> {baseLocal.Count}{(global::Resources.TextResources.alN())}{hasLicense}{(global::Resources.TextResources.aln())}{addonTier}");
                         }
                         catch {  }
                     }

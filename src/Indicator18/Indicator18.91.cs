@@ -455,6 +455,7 @@ namespace Indicator18
         private static DateTime _ovTgLastTryUtc = DateTime.MinValue;
         private static readonly object _ovUpdLock = new();
         private static DateTime _ovUpdLastCheckUtc = DateTime.MinValue;
+        private static bool _ovUpdAvailable, _ovUpdChecking;
         /// <summary>
         /// This font is created once and shared by every chart. Disposing it anywhere would break
         /// all later draws that use it.

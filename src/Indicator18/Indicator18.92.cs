@@ -25,6 +25,7 @@ namespace Indicator18
         internal readonly int[] _twSecs;
         internal readonly int[] _twEndAgo;
         internal readonly long[] tapeExtPoints;
+        internal int _twCount;
 
         #endregion
 
@@ -149,7 +150,7 @@ namespace Indicator18
                 bool isBuy = pending.Phase > 0;
                 // SideMode 0 keeps both sides, 1 keeps only buys, 2 keeps only sells. Any other
                 // value keeps nothing. A Phase of 0 counts as a sell.
-                bool accepted = filter.SideMode == 0 || (filter.SideMode == 1 && isBuy) || (filter.SideMode == 2 && !isBuy);
+                bool accepted = filter.SideFilter == 0 || (filter.SideFilter == 1 && isBuy) || (filter.SideFilter == 2 && !isBuy);
                 if (accepted)
                 {
                     pending.Items.Add(new BarSnapshot
@@ -171,10 +172,10 @@ namespace Indicator18
 
         private static double NormalizeTape(double av, ref FlagState2 tape)
         {
-            // Baseline mode takes precedence over the linear/curve choice.
-            if (tape.UseBaseline) return BsgTapeNorm(av - tape.Baseline, tape.BaselineScale);
-            // Linear mode caps at 1. For example, av 50 over Scale 200 gives 0.25.
-            return tape.UseLinear ? Math.Min(1d, av / tape.Scale) : BsgTapeNorm(av, tape.Scale);
+            // Colour-map mode takes precedence over the linear/curve choice.
+            if (tape.ColorMap) return BsgTapeNorm(av - tape.ColorBase, tape.ColorRange);
+            // Linear mode caps at 1. For example, av 50 over Normalizer 200 gives 0.25.
+            return tape.LineMap ? Math.Min(1d, av / tape.Normalizer) : BsgTapeNorm(av, tape.Normalizer);
         }
 
         /// <summary>
@@ -204,74 +205,74 @@ namespace Indicator18
         private void DrawTapeBar(ref ChartRenderState render, ref FlagState2 tape, ref LevelLayout layout, ref BrushHolder brush, ref ProfileState bar)
         {
             // int.MinValue marks a bar with no screen column.
-            if (bar.X == int.MinValue || bar.Volume <= 0d) return;
+            if (bar.Column == int.MinValue || bar.PeakSpeed <= 0d) return;
 
-            if (tape.ShowVolume && volumeP95 > 0d && bar.TotalVolume > 0d)
+            if (tape.Backdrop && volumeP95 > 0d && bar.PeakVolume > 0d)
             {
-                float norm = (float)BsgTapeNorm(bar.TotalVolume, volumeP95);
+                float norm = (float)BsgTapeNorm(bar.PeakVolume, volumeP95);
                 brush.Brush.Color = Color.FromArgb(110, 160, 178, 200);
                 if (tape.Mirrored)
                 {
                     // The usable height is layout.Index - 3. Mirrored bars grow from the vertical
                     // middle: up for delta >= 0, down otherwise.
                     float half = Math.Max(1f, norm * (layout.Index - 3f) * 0.5f);
-                    AddRect(layout.Rows, brush.Brush.Color, bar.X, layout.Height + layout.Index * 0.5f - half, 1f, half * 2f);
+                    AddRect(layout.Rows, brush.Brush.Color, bar.Column, layout.Height + layout.Index * 0.5f - half, 1f, half * 2f);
                 }
                 else
                 {
                     float len = Math.Max(1f, norm * (layout.Index - 3f));
-                    AddRect(layout.Rows, brush.Brush.Color, bar.X, layout.Height + layout.Index - 1f - len, 1f, len);
+                    AddRect(layout.Rows, brush.Brush.Color, bar.Column, layout.Height + layout.Index - 1f - len, 1f, len);
                 }
             }
 
             // The bar's own average wins. The tape-wide average is the fallback, and with neither
             // the alpha and big flag stay at their minimum.
-            double average = bar.Average > 0d ? bar.Average : tape.AverageSize;
-            // Alpha runs from 75 to 180. For example, volume at half of average * BigMultiplier
+            double average = bar.Control > 0d ? bar.Control : tape.Average;
+            // Alpha runs from 75 to 180. For example, volume at half of average * HotMultiplier
             // gives 75 + 52 = 127.
-            int alpha = 75 + (int)(Math.Min(1d, average > 0d ? bar.Volume / (average * tape.BigMultiplier) : 0d) * 105d);
-            bool up = bar.Delta >= 0d;
+            int alpha = 75 + (int)(Math.Min(1d, average > 0d ? bar.PeakSpeed / (average * tape.HotMultiplier) : 0d) * 105d);
+            bool up = bar.SignedSpeed >= 0d;
             Color baseColor = up ? render.PrimaryColor : render.SecondaryColor;
             brush.Brush.Color = Color.FromArgb(alpha, baseColor.R, baseColor.G, baseColor.B);
-            bool isBig = average > 0d && bar.Volume >= average * tape.BigMultiplier;
+            bool isBig = average > 0d && bar.PeakSpeed >= average * tape.HotMultiplier;
 
             if (tape.Mirrored)
             {
                 float half = (layout.Index - 3f) * 0.5f;
                 float mid = layout.Height + layout.Index * 0.5f;
-                float len = Math.Max(1.5f, (float)NormalizeTape(bar.Volume, ref tape) * half);
-                AddRect(layout.Columns, brush.Brush.Color, bar.X, up ? mid - len : mid, 1f, len);
+                float len = Math.Max(1.5f, (float)NormalizeTape(bar.PeakSpeed, ref tape) * half);
+                AddRect(layout.Columns, brush.Brush.Color, bar.Column, up ? mid - len : mid, 1f, len);
                 if (isBig)
                 {
                     brush.Brush.Color = Color.FromArgb(250, 255, 150, 110);
                     // The 2 px cap for big trades sits just beyond the bar's far end on whichever
                     // side it grows.
-                    AddRect(layout.Cells, brush.Brush.Color, bar.X, up ? mid - len - 2f : mid + len, 1f, 2f);
+                    AddRect(layout.Cells, brush.Brush.Color, bar.Column, up ? mid - len - 2f : mid + len, 1f, 2f);
                 }
             }
             else
             {
-                float len = Math.Max(2f, (float)NormalizeTape(bar.Volume, ref tape) * (layout.Index - 3f));
-                AddRect(layout.Columns, brush.Brush.Color, bar.X, layout.Height + layout.Index - 1f - len, 1f, len);
+                float len = Math.Max(2f, (float)NormalizeTape(bar.PeakSpeed, ref tape) * (layout.Index - 3f));
+                AddRect(layout.Columns, brush.Brush.Color, bar.Column, layout.Height + layout.Index - 1f - len, 1f, len);
                 if (isBig)
                 {
                     brush.Brush.Color = Color.FromArgb(250, 255, 150, 110);
-                    AddRect(layout.Cells, brush.Brush.Color, bar.X, layout.Height + layout.Index - 3f - len, 1f, 2f);
+                    AddRect(layout.Cells, brush.Brush.Color, bar.Column, layout.Height + layout.Index - 3f - len, 1f, 2f);
                 }
             }
         }
 
         /// <summary>
-        /// A segment ends at the next start. The last one ends at start + MaxSpan, or at EndTicks
-        /// when MaxSpan is 0. Any segment is then capped to MaxSpan. For example, starts 0 and 100
-        /// with MaxSpan 30 make the first segment end at 30.
+        /// A segment ends at the next start. The last one ends at start + IntervalTk, or at EvTk
+        /// when IntervalTk is 0. Any segment is then capped to IntervalTk. For example, starts 0 and 100
+        /// with IntervalTk 30 make the first segment end at 30.
         /// </summary>
         private static long ComputeSegmentEnd(int i, ref LongSeriesState series)
         {
-            long end = i + 1 < series.Count
-                ? series.Times[i + 1]
-                : series.MaxSpan > 0L ? series.Times[i] + series.MaxSpan : series.EndTicks;
-            if (series.MaxSpan > 0L && end - series.Times[i] > series.MaxSpan) end = series.Times[i] + series.MaxSpan;
+            long end = i + 1 < series.NBar
+                ? series.BarTk[i + 1]
+                : series.IntervalTk > 0L ? series.BarTk[i] + series.IntervalTk : series.EvTk;
+            if (series.IntervalTk > 0L && end - series.BarTk[i] > series.IntervalTk) end = series.BarTk[i] + series.IntervalTk;
             return end;
         }
 
@@ -315,7 +316,7 @@ namespace Indicator18
         {
             // Unparsed or missing parts stay 0 and parts past the third are ignored. For example,
             // "v1.2" gives [1, 2, 0] and "1.x.3" gives [1, 0, 3].
-            string[] parts = s.TrimStart('v', 'V').Split('.', StringSplitOptions.None);
+            string[] parts = s.TrimStart('v', 'V').Split('.');
             int[] version = new int[3];
             for (int i = 0; i < 3 && i < parts.Length; i++) int.TryParse(parts[i].Trim(), out version[i]);
             return version;
@@ -463,7 +464,7 @@ namespace Indicator18
 
         private static float PriceToY(double v, ref CvdLayout map)
         {
-            return (float)(map.Bottom - (v - map.Min) / map.Range * map.Height);
+            return (float)(map.Bottom - (v - map.Minimum) / map.Range * map.Height);
         }
 
         private static float ComputeXCenter(int bq, ref GridLayout map)
@@ -476,12 +477,12 @@ namespace Indicator18
             return Math.Min((float)(map.Width - 1), (left + right + 1f) * 0.5f);
         }
 
-        private float GetChartY(double p, ref DomRenderContext painter)
+        private float GetChartY(double p, ref ChartConverterState painter)
         {
             return painter.UseLinear ? (float)(painter.Offset + painter.Scale * p) : (float)painter.Converter.GetChartY(p);
         }
 
-        private void DrawAlignedText(string t, float cx, float cw, char al, ref DomRenderContext painter, ref FontHolder font)
+        private void DrawAlignedText(string t, float cx, float cw, char al, ref ChartConverterState painter, ref FontHolder font)
         {
             if (string.IsNullOrEmpty(t) || cw <= 0f) return;
             float width = painter.Graphics.MeasureString(t, font.Font).Width;
@@ -507,29 +508,29 @@ namespace Indicator18
         {
             // NaN and the MinValue/MaxValue sentinels are not levels.
             if (double.IsNaN(px) || px == double.MinValue || px == double.MaxValue) return;
-            // The price is stored as a rounded tick count. Ticks, Tags and Kinds stay
+            // The price is stored as a rounded tick count. A, ewk and ewl stay
             // index-aligned.
-            levels.Ticks.Add((long)Math.Round(px / scale.TickSize));
-            levels.Tags.Add(tag);
-            levels.Kinds.Add(kind);
+            levels.A.Add((long)Math.Round(px / scale.A));
+            levels.ewk.Add(tag);
+            levels.ewl.Add(kind);
         }
 
         private static void DrawButton(int act, string glyph, string fallback, string tip, bool close, ref CaptionPaintState state)
         {
             // Buttons are laid out right to left, with each call moving X one button width left
             // before painting.
-            state.X = state.X - state.ButtonWidth;
-            Rectangle rect = new Rectangle(state.X, state.Bounds.Top, state.ButtonWidth, state.ButtonHeight);
-            bool hot = state.Form.hoverAction == act;
+            state.RightEdge = state.RightEdge - state.Pad;
+            Rectangle rect = new Rectangle(state.RightEdge, state.Bounds.Top, state.Pad, state.TitleHeight);
+            bool hot = state.Form.hoveredKind == act;
             if (hot)
             {
-                Color fill = close ? Color.FromArgb(232, 17, 35) : Color.FromArgb(40, state.Accent.R, state.Accent.G, state.Accent.B);
+                Color fill = close ? Color.FromArgb(232, 17, 35) : Color.FromArgb(40, state.TitleColor.R, state.TitleColor.G, state.TitleColor.B);
                 state.Graphics.FillRectangle(state.Form.GetSolidBrush(fill), rect);
             }
-            string text = state.GlyphFont != null ? glyph : fallback;
-            Font font = state.GlyphFont ?? state.FallbackFont;
+            string text = state.SmallFont != null ? glyph : fallback;
+            Font font = state.SmallFont ?? state.TitleFont;
             SizeF size = state.Graphics.MeasureString(text, font);
-            Color textColor = hot ? (close ? Color.White : state.Accent) : state.TextColor;
+            Color textColor = hot ? (close ? Color.White : state.TitleColor) : state.SubColor;
             state.Graphics.DrawString(text, font, state.Form.GetSolidBrush(textColor),
                 rect.X + (rect.Width - size.Width) / 2f + 1f,
                 rect.Y + (rect.Height - size.Height) / 2f + 1f);
@@ -541,7 +542,7 @@ namespace Indicator18
 
         private static bool HasSpace(float need, ref FontMetricsState metrics)
         {
-            return metrics.Remaining - need >= metrics.Minimum;
+            return metrics.eze - need >= metrics.Minimum;
         }
 
         private static void Accumulate(double a0, double p0, ref PairState pair)
@@ -554,10 +555,10 @@ namespace Indicator18
 
         private static void DrawRightText(string t, float right, float left, ref TapeDrawState tape, ref BrushHolder2 brush)
         {
-            float width = tape.Graphics.MeasureString(t, tape.Font).Width;
+            float width = tape.A.MeasureString(t, tape.ezk).Width;
             float x = right - width + 2f;
             // The text is dropped rather than drawn more than 3 px left of the left bound.
-            if (x >= left - 3f) tape.Graphics.DrawString(t, tape.Font, brush.Brush, x, tape.Y);
+            if (x >= left - 3f) tape.A.DrawString(t, tape.ezk, brush.A, x, tape.ezl);
         }
 
         private void DrawModeTab(string t, float ty, int bi, Color c, float bh, ref DrawContext ctx, ref FloatHolder box, ref TapeGaugeLayout tab)
@@ -567,16 +568,16 @@ namespace Indicator18
             // selected tab always draws.
             if (!selected && bh < tab.TabHeight + 2f) return;
             Color color = selected ? c : OvTextMuted;
-            if (selected) ctx.Graphics.FillRectangle(FpBrush(Color.FromArgb(210, c.R, c.G, c.B)), box.Left + 1.5f, ty + 1f, 2.5f, tab.TabHeight - 2f);
-            ctx.Graphics.DrawString(t, tab.Font, FpBrush(Color.FromArgb(selected ? 245 : 88, color.R, color.G, color.B)), box.Left + (selected ? 6.5f : 3f), ty);
+            if (selected) ctx.A.FillRectangle(FpBrush(Color.FromArgb(210, c.R, c.G, c.B)), box.A + 1.5f, ty + 1f, 2.5f, tab.TabHeight - 2f);
+            ctx.A.DrawString(t, tab.Font, FpBrush(Color.FromArgb(selected ? 245 : 88, color.R, color.G, color.B)), box.A + (selected ? 6.5f : 3f), ty);
         }
 
-        private static double ScaleToChart(double pr, ref ConverterState conv)
+        private static double ScaleToChart(double pr, ref ChartConverterState conv)
         {
             return conv.UseLinear ? conv.Offset + conv.Scale * pr : conv.Converter.GetChartY(pr);
         }
 
-        private static float MeasureWidth(string t, ref GraphicsHolder graphics, ref FontState font)
+        private static float MeasureWidth(string t, ref ChartRenderState graphics, ref FontHolder font)
         {
             try
             {
@@ -600,8 +601,8 @@ namespace Indicator18
             foreach (KeyValuePair<double, double> level in p.Levels)
             {
                 // Amounts are summed per price key. Keys must match as exact doubles.
-                if (map.Totals.ContainsKey(level.Key)) map.Totals[level.Key] += level.Value;
-                else map.Totals[level.Key] = level.Value;
+                if (map.A.ContainsKey(level.Key)) map.A[level.Key] += level.Value;
+                else map.A[level.Key] = level.Value;
             }
         }
 
@@ -610,7 +611,7 @@ namespace Indicator18
             if (br.IsEmpty) return;
             // The right edge only grows when edge.Y lies within 10 px of the rectangle's vertical
             // span.
-            if (edge.Y >= br.Top - 10f && edge.Y <= br.Bottom + 10f) edge.Right = Math.Max(edge.Right, br.Right + 6f);
+            if (edge.Y >= br.Top - 10f && edge.Y <= br.Bottom + 10f) edge.X = Math.Max(edge.X, br.Right + 6f);
         }
 
         private static float ChartXOf(DateTime u, ref ChartContext chart)
@@ -645,11 +646,11 @@ namespace Indicator18
         {
             float y = PriceY(price, ref ctx);
             // Lines more than 40 px outside the area are culled. A NaN Y is also skipped.
-            if (float.IsNaN(y) || y < ctx.Area.Top - 40 || y > ctx.Area.Bottom + 40) return;
+            if (float.IsNaN(y) || y < ctx.Clip.Top - 40 || y > ctx.Clip.Bottom + 40) return;
 
             // The band is drawn only for solid, emphasized lines with a positive half-width, and
             // only if it is at least 1 px tall.
-            if (ctx.Options.ShowBand() && ctx.BandHalfWidth > 0d && !dashed && ctx.Emphasized)
+            if (ctx.Config.ShowBand() && ctx.BandHalfWidth > 0d && !dashed && ctx.IsCurrent)
             {
                 float yUp = PriceY(price + ctx.BandHalfWidth, ref ctx);
                 float yDown = PriceY(price - ctx.BandHalfWidth, ref ctx);
@@ -659,32 +660,32 @@ namespace Indicator18
                     float height = Math.Abs(yUp - yDown);
                     if (height >= 1f)
                     {
-                        ctx.Graphics.FillRectangle(FpBrush(Color.FromArgb(70, col)), ctx.Left, top, ctx.Right - ctx.Left, height);
+                        ctx.Graphics.FillRectangle(FpBrush(Color.FromArgb(70, col)), ctx.LeftX, top, ctx.RightX - ctx.LeftX, height);
                         Pen edgePen = FpPen(Color.FromArgb(150, col), 1f, DashStyle.Dot);
-                        ctx.Graphics.DrawLine(edgePen, ctx.Left, top, ctx.Right, top);
-                        ctx.Graphics.DrawLine(edgePen, ctx.Left, top + height, ctx.Right, top + height);
+                        ctx.Graphics.DrawLine(edgePen, ctx.LeftX, top, ctx.RightX, top);
+                        ctx.Graphics.DrawLine(edgePen, ctx.LeftX, top + height, ctx.RightX, top + height);
                     }
                 }
             }
 
-            DashStyle style = ctx.Emphasized
+            DashStyle style = ctx.IsCurrent
                 ? (dashed ? DashStyle.Dash : DashStyle.Solid)
                 : (dashed ? DashStyle.DashDot : DashStyle.Dash);
             // The base alpha is scaled by ctx.Alpha / 255 in integer math. For example, 235 at
             // Alpha 128 gives 117.
             Pen pen = FpPen(Color.FromArgb((dashed ? 190 : 235) * ctx.Alpha / 255, col),
-                ctx.Emphasized ? (dashed ? 1.2f : 1.6f) : (dashed ? 1f : 1.2f), style);
-            ctx.Graphics.DrawLine(pen, ctx.Left, y, ctx.Right, y);
+                ctx.IsCurrent ? (dashed ? 1.2f : 1.6f) : (dashed ? 1f : 1.2f), style);
+            ctx.Graphics.DrawLine(pen, ctx.LeftX, y, ctx.RightX, y);
 
-            if (ctx.Options.ShowLabel())
+            if (ctx.Config.ShowLabel())
             {
-                string label = tag + Strings.cA() + DecimalFormatter.FormatRounded(price, ctx.Instrument.TickSize);
+                string label = tag + Strings.cA() + DecimalFormatter.FormatRounded(price, ctx.Profile.TickSize);
                 Font font = OvFont(false, 7.5f, true, false);
                 SizeF size = FpMeasure(ctx.Graphics, label, font);
-                float lx = ctx.LabelRight - size.Width - 4f;
+                float lx = ctx.LabelRightX - size.Width - 4f;
                 float ly = y - size.Height - 2f;
                 // A label that would start above the area flips below the line.
-                if (ly < ctx.Area.Top) ly = y + 2f;
+                if (ly < ctx.Clip.Top) ly = y + 2f;
                 lx = OvLabelLeftOfChips(lx, ly, size.Width, size.Height);
                 ctx.Graphics.FillRectangle(FpBrush(Color.FromArgb(170, 12, 18, 26)), lx - 3f, ly, size.Width + 6f, size.Height);
                 ctx.Graphics.DrawString(label, font, FpBrush(Color.FromArgb(245 * ctx.Alpha / 255, col)), lx, ly);

@@ -408,374 +408,116 @@ namespace Indicator18
 
         public sealed class ConfluenceResult
         {
-            public DateTime time;
+            public DateTime Time;
 
-            public int totalScore;
+            public int Score;
 
-            public int bullCount;
+            public int BullScore;
 
-            public int bearCount;
+            public int BearScore;
 
-            public int supportCount;
+            public int BullCount;
 
-            public int resistanceCount;
+            public int BearCount;
 
-            public int sourceCount;
+            public int Bias;
 
-            public bool isAligned;
+            public bool Conflict;
         }
 
         /// <summary>
-        /// One price ladder of rowCount rows. Per-row state is kept as parallel arrays that share
+        /// One price ladder of bins rows. Per-row state is kept as parallel arrays that share
         /// the same row index.
         /// </summary>
         internal sealed class DomBook
         {
             /// <summary>
-            /// The layer arrays are allocated with eight entries per row, the same count as this
-            /// constant.
+            /// The slot arrays hold eight entries per row, the same count as this constant.
             /// </summary>
             internal const int SliceCount = 8;
 
-            public long anchorTick = long.MinValue;
-
-            public int rowCount;
-
-            public int halfRows;
-
-            public int refreshDivisor = 2;
-
-            public int historyColumns;
-
+            // Geometry: rows originTick .. originTick + bins - 1, bins = 2 * half + 1; the add and
+            // pull rings keep ringWin one-second buckets per row.
+            public long originTick = long.MinValue;
+            public int bins, half, ringWin;
             public double tickSize;
-
-            public double[] bidSizes;
-
-            public double[] askSizes;
-
-            public long[] bidUpdateTicks;
-
-            public long[] askUpdateTicks;
-
-            public long[] bidHistory;
-
-            public long[] askHistory;
-
-            public long[] tradeHistory;
-
-            public long[] buyHistory;
-
-            public long[] sellHistory;
-
-            public double[] buyVolumes;
-
-            public double[] sellVolumes;
-
-            public double[] totalVolumes;
-
-            public double[] bidAdds;
-
-            public double[] askAdds;
-
-            public double[] bidPulls;
-
-            public double[] askPulls;
-
-            public double[] deltaVolumes;
-
-            public long[] buyTradeCounts;
-
-            public long[] sellTradeCounts;
-
-            public double[] bidPeaks;
-
-            public double[] askPeaks;
-
-            public double[] bidAverages;
-
-            public double[] askAverages;
-
-            public double[] imbalances;
-
-            public double[] cumulativeDeltas;
-
-            public long lastTradeTicks;
-
-            public long lastQuoteTicks;
-
-            public double[] recentBuyVolumes;
-
-            public double[] recentSellVolumes;
-
-            public double[] sessionBuyVolumes;
-
-            public double[] sessionSellVolumes;
-
-            public double[] windowBuyVolumes;
-
-            public double[] windowSellVolumes;
-
-            public int[] bidIcebergCounts;
-
-            public int[] askIcebergCounts;
-
-            public int[] bidRefillCounts;
-
-            public int[] askRefillCounts;
-
-            public double[] bidRefillVolumes;
-
-            public double[] askRefillVolumes;
-
-            public long[] bidRefillTicks;
-
-            public long[] askRefillTicks;
-
-            public double[] bidAbsorbed;
-
-            public double[] askAbsorbed;
-
-            public long[] bidAbsorbTicks;
-
-            public long[] askAbsorbTicks;
-
-            public double[] bidLayers;
-
-            public double[] askLayers;
-
-            public int[] bidLayerHeads;
-
-            public int[] askLayerHeads;
-
-            public double[] bidMaxima;
-
-            public double[] askMaxima;
-
-            public long maximaResetTicks;
-
-            public double[] bidQueueEstimates;
-
-            public double[] myOrderSizes;
-
-            public long[] myOrderTicks;
-
-            public int[] myOrderCounts;
-
-            public double[] askQueueEstimates;
-
-            public long lastOrderTicks;
-
-            public bool hasOrders;
-
-            public int orderTotal;
-
-            /// <summary>
-            /// High starts below low, so a highTick under lowTick means no tick has been recorded
-            /// yet.
-            /// </summary>
-            public long highTick = long.MinValue;
-
-            public long lowTick = long.MaxValue;
-
-            public bool isInitialized = false;
-
-            public bool isFrozen = false;
-
-            public bool isSaved = false;
-
-            public long lastBidTick;
-
-            public long lastAskTick;
-
-            public long lastPriceTick;
-
-            /// <summary>
-            /// Presized to 16,384 entries to avoid rehashing during early growth. The dictionary
-            /// still grows on its own beyond that.
-            /// </summary>
-            public Dictionary<long, TimeVolumeState> timeVolumes = new Dictionary<long, TimeVolumeState>(16384);
-
-            public int[] bidStreaks;
-
-            public int[] askStreaks;
-
-            public long[] tapeTicks;
-
-            public long[] tapeSizes;
-
-            public int tapeHead;
-
-            public int tapeCount;
-
-            public long tapeBuyTotal;
-
-            public long tapeSellTotal;
-
-            public long lastBuyTicks;
-
-            public long lastSellTicks;
-
-            public long sweepStartTicks;
-
-            public long sweepEndTicks;
-
-            public long sweepWindowTicks = 1500000L;
-
-            public long alertHoldTicks = 8000000L;
-
-            public long[] sweepPrices;
-
-            public long[] sweepTimes;
-
-            public long[] alertPrices;
-
-            public int[] alertSizes;
-
-            public int sweepCount;
-
-            public int alertCount;
-
-            public long[] deleteTicks;
-
-            public long[] deleteSizes;
-
-            public long deleteBidTotal;
-
-            public long deleteAskTotal;
-
-            public long[] bidDeleteFlashTicks;
-
-            public long[] askDeleteFlashTicks;
-
-            public bool hasPosition = false;
-
-            public long positionHighTick = long.MinValue;
-
-            public long positionLowTick = long.MaxValue;
-
-            public long positionOpenTicks;
-
-            public long positionSize;
-
-            public long positionEntryTick;
-
-            public long positionAdverseTicks;
-
-            public long positionFavorableTicks;
-
-            public long realizedTicks;
-
-            public long lastFillTicks;
-
-            public long lastFillTick;
-
-            public long cumulativeResetTicks;
-
-            public long changeBaseTick;
-
-            public long sessionStartTicks;
-
-            public long sessionOpenTick;
-
-            public string sessionTag;
-
-            public bool isStale = false;
-
-            public bool HasNewData = false;
-
-            public long bookVersion;
-
-            public long tradeVersion;
-
-            public long renderedBookVersion;
-
-            public long renderedTradeVersion;
-
-            public long lastSaveTicks;
-
-            public long lastLoadTicks;
-
-            /// <summary>
-            /// Every per-row array has rowCount entries. The five history arrays have rowCount *
-            /// historyColumns cells each. With halfRows 40 and historyColumns 300 there are 81 rows
-            /// and 24,300 cells per history array.
-            /// </summary>
-            public DomBook(int halfRows, int historyColumns)
+            public long topBid = long.MinValue, topAsk = long.MaxValue;
+
+            // Per-row depth (yRem*), last depth change (lvlB*), inflow (bidF/askF, zeroed by the
+            // add/pull reset) and cumulative wash (hitB/hitA) with their reset bases (k/K).
+            public double[] yRemB, yRemA, bidF, askF, hitB, hitA, k, K;
+            public long[] lvlBB, lvlBA, lvlPB, lvlPA, yhFlowTB, yhFlowTA, lvlTsAddB, lvlTsAddA, lvlCancelB, lvlCancelA, lvlTouch;
+            public double[] yhHitB, yhHitA, yhRestB, yhRestA, chgCnt, recSegTop, restRefillsB, restRefillsA, restRefB, restRefA,
+                insideB, insideA, yhAddB, yhAddA, lvlFlowB, lvlFlowA, yhFlowB, yhFlowA, yhLastFlashB, yhLastFlashA, specBB, specBA,
+                yhTsAddB, yhTsAddA, segBU, segBD, segAU, segAD;
+            public int[] ordB, ordA, chgCntB, chgCntA, lvlRefBurstsB, lvlRefBurstsA, segUp, segDn;
+            public long[] ringB, ringWashB, ringA, ringWashA, ringBU;
+
+            // Prints per row: session volume and trade counts, recent volume (SlotBuffer), and
+            // the per-row eaten-volume runs matched against book decreases.
+            public double[] buyQ, sellQ, lBuys, lSells, lsBuy, lsSell, liBuy, liSell, liBuy8, liSell8, bAggr;
+            public int[] buyTr, sellTr, lcBuy, lcSell, bcAggr;
+            public long[] lBuysTk, lSellsTk, lsBuyTk, lsSellTk, bAggrTk, shEatBuyTk, shEatSellTk;
+            public double[] shEat, shEatBid, shEatBuyLast, shEatSellLast, shEatBuyRun, shEatSellRun,
+                shRunLoAsk, shRunHiBid, shRunLoBid, shRunHiAsk, shAskBase, shBidBase, cfu, cfv, cfx, cfy;
+
+            // Pending decreases (256-slot ring), book decreases for print matching (256), and the
+            // removal tape of native order rows.
+            public readonly long[] pendT = new long[256], pendTk = new long[256], pendQty = new long[256], pendFlashQty = new long[256], pendAddTicks = new long[256];
+            public readonly int[] pendSide = new int[256];
+            public int pendHead, pendCount;
+            public readonly long[] tcRem = new long[256], tcLine = new long[256], tcBookTk = new long[256];
+            public readonly int[] tcSide = new int[256];
+            public int tcHead, tcN, tcMatches;
+            public readonly long[] tapeId = new long[DOM_TAPE_N], tapeT = new long[DOM_TAPE_N];
+            public int tapeHead, tapeCount;
+            public readonly Dictionary<long, TimeVolumeState> orders = new Dictionary<long, TimeVolumeState>(16384);
+
+            // Settings copied in by DomEnsure (times in DateTime ticks).
+            public long decayMs, deterFlowMs, restMs, decayW20Ticks, tcExpiryTicks, tcWindowTicks;
+            public int restTh, shPcRingN;
+            public bool recSegOn, topSeeded, shPcRingVol, shPcRingFrac, cgj;
+
+            // State and stamps: replay window, add/pull reset (addPullMinTicks), attach (s) and
+            // session (S) stamps, the range tracker and the values carried over a rebuild.
+            public long aggressorReplayUntilTicks, addPullMinTicks, S, s = DateTime.UtcNow.Ticks, cia, cii, cij, q, cik;
+            public bool cil, HasNewData;
+            public long shPcRingHi = long.MinValue, shPcRingLo = long.MaxValue, lastShVolClearTk;
+            public int Version;
+
+            // Diagnostic counters.
+            public int quotes, closedMarkers, skippedNonDepth, qAggregate, qOrder, qOrderType, ordAdds, ordRemoves, ordMoves, ordRevises,
+                ordShrinks, ordGrows, ordOverflow, ordOutOfOrder, sideFlips, recenters, recInterval, ptBorrowed, ptExpired, nPrints,
+                shPcRingCount, shPcClears, shVolClears;
+            public bool ordersFed;
+            public string firstQuote;
+            public long firstQuoteTicks, lastQuoteTicks;
+
+            public DomBook(int half, int ringWin)
             {
-                this.halfRows = halfRows;
-                // Always odd: halfRows rows on each side of one middle row.
-                rowCount = 2 * halfRows + 1;
-                this.historyColumns = historyColumns;
-                bidSizes = new double[rowCount];
-                askSizes = new double[rowCount];
-                bidUpdateTicks = new long[rowCount];
-                askUpdateTicks = new long[rowCount];
-                int cellCount = rowCount * this.historyColumns;
-                bidHistory = new long[cellCount];
-                askHistory = new long[cellCount];
-                tradeHistory = new long[cellCount];
-                buyHistory = new long[cellCount];
-                sellHistory = new long[cellCount];
-                buyVolumes = new double[rowCount];
-                sellVolumes = new double[rowCount];
-                totalVolumes = new double[rowCount];
-                bidAdds = new double[rowCount];
-                askAdds = new double[rowCount];
-                bidPulls = new double[rowCount];
-                askPulls = new double[rowCount];
-                deltaVolumes = new double[rowCount];
-                buyTradeCounts = new long[rowCount];
-                sellTradeCounts = new long[rowCount];
-                bidPeaks = new double[rowCount];
-                askPeaks = new double[rowCount];
-                bidAverages = new double[rowCount];
-                askAverages = new double[rowCount];
-                imbalances = new double[rowCount];
-                cumulativeDeltas = new double[rowCount];
-                recentBuyVolumes = new double[rowCount];
-                recentSellVolumes = new double[rowCount];
-                sessionBuyVolumes = new double[rowCount];
-                sessionSellVolumes = new double[rowCount];
-                windowBuyVolumes = new double[rowCount];
-                windowSellVolumes = new double[rowCount];
-                bidIcebergCounts = new int[rowCount];
-                askIcebergCounts = new int[rowCount];
-                bidRefillCounts = new int[rowCount];
-                askRefillCounts = new int[rowCount];
-                bidRefillVolumes = new double[rowCount];
-                askRefillVolumes = new double[rowCount];
-                bidRefillTicks = new long[rowCount];
-                askRefillTicks = new long[rowCount];
-                bidAbsorbed = new double[rowCount];
-                askAbsorbed = new double[rowCount];
-                bidAbsorbTicks = new long[rowCount];
-                askAbsorbTicks = new long[rowCount];
-                // Eight layer entries per row, matching SliceCount.
-                bidLayers = new double[rowCount * 8];
-                askLayers = new double[rowCount * 8];
-                bidLayerHeads = new int[rowCount];
-                askLayerHeads = new int[rowCount];
-                bidMaxima = new double[rowCount];
-                askMaxima = new double[rowCount];
-                myOrderSizes = new double[rowCount];
-                myOrderTicks = new long[rowCount];
-                myOrderCounts = new int[rowCount];
-                bidStreaks = new int[rowCount];
-                askStreaks = new int[rowCount];
-                // The tape buffers use DOM_TAPE_N. The sweep, alert and delete buffers are fixed
-                // at 256 entries whatever rowCount is.
-                tapeTicks = new long[DOM_TAPE_N];
-                tapeSizes = new long[DOM_TAPE_N];
-                sweepPrices = new long[256];
-                sweepTimes = new long[256];
-                alertPrices = new long[256];
-                alertSizes = new int[256];
-                deleteTicks = new long[256];
-                deleteSizes = new long[256];
-                bidDeleteFlashTicks = new long[rowCount];
-                askDeleteFlashTicks = new long[rowCount];
-                bidQueueEstimates = new double[rowCount];
-                askQueueEstimates = new double[rowCount];
+                this.half = half;
+                // Always odd: half rows on each side of one middle row.
+                bins = 2 * half + 1;
+                this.ringWin = ringWin;
+                int n = bins;
+                yRemB = new double[n]; yRemA = new double[n]; bidF = new double[n]; askF = new double[n]; hitB = new double[n]; hitA = new double[n]; k = new double[n]; K = new double[n];
+                lvlBB = new long[n]; lvlBA = new long[n]; lvlPB = new long[n]; lvlPA = new long[n]; yhFlowTB = new long[n]; yhFlowTA = new long[n];
+                lvlTsAddB = new long[n]; lvlTsAddA = new long[n]; lvlCancelB = new long[n]; lvlCancelA = new long[n]; lvlTouch = new long[n];
+                yhHitB = new double[n]; yhHitA = new double[n]; yhRestB = new double[n]; yhRestA = new double[n]; chgCnt = new double[n]; recSegTop = new double[n];
+                restRefillsB = new double[n]; restRefillsA = new double[n]; restRefB = new double[n]; restRefA = new double[n]; insideB = new double[n]; insideA = new double[n];
+                yhAddB = new double[n]; yhAddA = new double[n]; lvlFlowB = new double[n]; lvlFlowA = new double[n]; yhFlowB = new double[n]; yhFlowA = new double[n];
+                yhLastFlashB = new double[n]; yhLastFlashA = new double[n]; specBB = new double[n]; specBA = new double[n]; yhTsAddB = new double[n]; yhTsAddA = new double[n];
+                segBU = new double[n]; segBD = new double[n]; segAU = new double[n]; segAD = new double[n];
+                ordB = new int[n]; ordA = new int[n]; chgCntB = new int[n]; chgCntA = new int[n]; lvlRefBurstsB = new int[n]; lvlRefBurstsA = new int[n];
+                segUp = new int[n * SliceCount]; segDn = new int[n * SliceCount];
+                ringB = new long[n * ringWin]; ringWashB = new long[n * ringWin]; ringA = new long[n * ringWin]; ringWashA = new long[n * ringWin]; ringBU = new long[n * ringWin];
+                buyQ = new double[n]; sellQ = new double[n]; lBuys = new double[n]; lSells = new double[n]; lsBuy = new double[n]; lsSell = new double[n];
+                liBuy = new double[n * SliceCount]; liSell = new double[n * SliceCount]; liBuy8 = new double[n]; liSell8 = new double[n]; bAggr = new double[n];
+                buyTr = new int[n]; sellTr = new int[n]; lcBuy = new int[n]; lcSell = new int[n]; bcAggr = new int[n];
+                lBuysTk = new long[n]; lSellsTk = new long[n]; lsBuyTk = new long[n]; lsSellTk = new long[n]; bAggrTk = new long[n]; shEatBuyTk = new long[n]; shEatSellTk = new long[n];
+                shEat = new double[n]; shEatBid = new double[n]; shEatBuyLast = new double[n]; shEatSellLast = new double[n]; shEatBuyRun = new double[n]; shEatSellRun = new double[n];
+                shRunLoAsk = new double[n]; shRunHiBid = new double[n]; shRunLoBid = new double[n]; shRunHiAsk = new double[n]; shAskBase = new double[n]; shBidBase = new double[n];
+                cfu = new double[n]; cfv = new double[n]; cfx = new double[n]; cfy = new double[n];
             }
         }
 
@@ -786,82 +528,82 @@ namespace Indicator18
         {
             public const int TradeCapacity = 32768;
 
-            public int slotCount;
+            public int slots;
 
-            public int rowsPerSlot;
+            public int B;
 
-            public float[] buyCells;
+            public float[] bidRow;
 
-            public float[] sellCells;
+            public float[] askRow;
 
-            public long[] slotStartTicks;
+            public long[] time;
 
-            public long[] slotBaseTicks;
+            public long[] left;
 
-            public long[] slotTradeCounts;
+            public long[] bestBid;
 
-            public long[] slotVolumes;
+            public long[] bestAsk;
 
             /// <summary>
             /// The per-trade arrays repeat the literal 32768 instead of using TradeCapacity, so
             /// both must change together.
             /// </summary>
-            public readonly long[] tradeTimes = new long[32768];
+            public readonly long[] dotT = new long[32768];
 
-            public readonly long[] tradePriceTicks = new long[32768];
+            public readonly long[] dotTick = new long[32768];
 
-            public readonly float[] tradeBuySizes = new float[32768];
+            public readonly float[] dotUp = new float[32768];
 
-            public readonly float[] tradeSellSizes = new float[32768];
+            public readonly float[] dotDown = new float[32768];
 
-            public int tradeHead;
+            public int slot;
 
-            public long tradeTotal;
+            public long dotsCount;
 
-            public double[] heatValues;
+            public double[] bidAcc;
 
-            public double[] heatScratch;
+            public double[] askAcc;
 
-            public int slotHead;
+            public int depthCount;
 
-            public long lastSlotStart = long.MinValue;
+            public long ivs = long.MinValue;
 
-            public long lastTradeTick = long.MinValue;
+            public long lastIvs = long.MinValue;
 
-            public long lastFlushTicks;
+            public long D;
 
-            public long savedTradeTotal;
+            public long dotCommits;
 
-            public string symbolKey;
+            public string sym;
 
-            public double lastPrice;
+            public double tickSize;
 
-            public long lastPersistTicks = long.MinValue;
+            public long lastSubTick = long.MinValue;
 
-            public long heatVersion;
+            public long gen;
 
-            public int filterSize;
+            public int cji;
 
             public DomFlow(int slots, int heatLength)
             {
-                slotCount = slots;
+                this.slots = slots;
                 // Slot height is fixed at 201 rows, independent of any book's row count. With 120
                 // slots, each cell array holds 24,120 floats.
-                rowsPerSlot = 201;
-                buyCells = new float[slots * rowsPerSlot];
-                sellCells = new float[slots * rowsPerSlot];
-                slotStartTicks = new long[slots];
-                slotBaseTicks = new long[slots];
-                slotTradeCounts = new long[slots];
-                slotVolumes = new long[slots];
+                B = 201;
+                bidRow = new float[slots * B];
+                askRow = new float[slots * B];
+                time = new long[slots];
+                left = new long[slots];
+                bestBid = new long[slots];
+                bestAsk = new long[slots];
                 // long.MinValue marks a slot that has not been started, kept apart from any real
                 // start time including 0.
                 for (int i = 0; i < slots; i++)
                 {
-                    slotStartTicks[i] = long.MinValue;
+                    time[i] = long.MinValue;
                 }
-                heatValues = new double[heatLength];
-                heatScratch = new double[heatLength];
+                bidAcc = new double[heatLength];
+                askAcc = new double[heatLength];
             }
         }
 
@@ -909,114 +651,119 @@ namespace Indicator18
 
         private sealed class DomFlowSnapshot
         {
-            public string symbol;
+            // cjw symbol, a the reason a read gave no rows; per slot ckc zone, ckd base tick,
+            // cke/ckf best bid/ask, ckg/ckh averaged bid/ask depth rows; per print cki zone, c
+            // tick, ckj/ckk buy/sell volume.
+            public string cjw;
 
-            public string key;
+            public string a;
 
-            public long[] slotStartTicks = new long[0];
+            public long[] ckc = new long[0];
 
-            public long[] slotBaseTicks = new long[0];
+            public long[] ckd = new long[0];
 
-            public long[] slotTradeCounts = new long[0];
+            public long[] cke = new long[0];
 
-            public long[] slotVolumes = new long[0];
+            public long[] ckf = new long[0];
 
-            public float[] buyCells = new float[0];
+            public float[] ckg = new float[0];
 
-            public float[] sellCells = new float[0];
+            public float[] ckh = new float[0];
 
-            public long[] tradeTimes = new long[0];
+            public long[] cki = new long[0];
 
-            public long[] tradePriceTicks = new long[0];
+            public long[] c = new long[0];
 
-            public float[] tradeBuySizes = new float[0];
+            public float[] ckj = new float[0];
 
-            public float[] tradeSellSizes = new float[0];
+            public float[] ckk = new float[0];
 
-            public long createdTicks;
+            public long cka;
 
-            public double tickSize;
+            public double cjx;
 
-            public int slotCount;
+            public int b;
 
-            public int rowsPerSlot;
+            public int cjz;
 
-            public int tradeCount;
+            public int C;
 
-            public long firstTick;
+            public int cjy;
 
-            public long lastTick;
+            public long ckb;
 
-            public int tradeHead;
+            public int B;
 
-            public int version;
+            public long cjv;
 
             /// <summary>
             /// Grows only, and replaced arrays start zeroed, so earlier slot data is discarded when
             /// a grow happens. The four slot arrays are replaced together and checked only through
-            /// slotStartTicks.Length.
+            /// ckc.Length.
             /// </summary>
-            public void EnsureSlotCapacity(int slots, int rows)
+            public void A(int slots, int rows)
             {
-                if (slotStartTicks.Length < slots)
+                if (ckc.Length < slots)
                 {
-                    slotStartTicks = new long[slots];
-                    slotBaseTicks = new long[slots];
-                    slotTradeCounts = new long[slots];
-                    slotVolumes = new long[slots];
+                    ckc = new long[slots];
+                    ckd = new long[slots];
+                    cke = new long[slots];
+                    ckf = new long[slots];
                 }
-                // Only buyCells is checked. sellCells is always replaced alongside it, so both
-                // keep the same length, slots * rows.
-                if (buyCells.Length < slots * rows)
+                // Only ckg is checked. ckh is always replaced alongside it, so both keep the same
+                // length, slots * rows.
+                if (ckg.Length < slots * rows)
                 {
-                    buyCells = new float[slots * rows];
-                    sellCells = new float[slots * rows];
+                    ckg = new float[slots * rows];
+                    ckh = new float[slots * rows];
                 }
             }
 
             /// <summary>
-            /// Same grow-only rule for the four per-trade arrays. They are keyed on
-            /// tradeTimes.Length and zeroed when replaced.
+            /// Same grow-only rule for the four per-print arrays. They are keyed on cki.Length and
+            /// zeroed when replaced.
             /// </summary>
-            public void EnsureTradeCapacity(int trades)
+            public void A(int trades)
             {
-                if (tradeTimes.Length < trades)
+                if (cki.Length < trades)
                 {
-                    tradeTimes = new long[trades];
-                    tradePriceTicks = new long[trades];
-                    tradeBuySizes = new float[trades];
-                    tradeSellSizes = new float[trades];
+                    cki = new long[trades];
+                    c = new long[trades];
+                    ckj = new float[trades];
+                    ckk = new float[trades];
                 }
             }
         }
 
         private sealed class DomSnapshot2
         {
-            public string symbol = Resources.TextResources.DefaultSymbolName();
+            // a symbol, A chart id, ckl park time; the tape ring copy is ckn/cko/B/ckp/ckq with
+            // head ckr and count cks; ckt/cku carry the session-volume start and last open.
+            public string a = Resources.TextResources.DefaultSymbolName();
 
-            public long createdTicks;
+            public long ckl;
 
-            public string key = Resources.TextResources.DefaultSymbolName();
+            public string A = Resources.TextResources.DefaultSymbolName();
 
-            public DomBook book;
+            public DomBook ckm;
 
-            public long[] priceTicks;
+            public long[] ckn;
 
-            public long[] bidSizes;
+            public long[] cko;
 
-            public long[] askSizes;
+            public long[] B;
 
-            public int[] bidCounts;
+            public int[] ckp;
 
-            public int[] askCounts;
+            public int[] ckq;
 
-            public int levelCount;
+            public int ckr;
 
-            public int tradeCount;
+            public int cks;
 
-            public DateTime capturedAt;
+            public DateTime ckt;
 
-            public long version;
+            public long cku;
         }
 
         internal sealed class MarkSnapshot
@@ -1028,38 +775,40 @@ namespace Indicator18
 
         internal sealed class MboSnapshot
         {
-            public int count;
+            // n bins from tick firstT; per bin bsIdx/asIdx start and bsCnt/asCnt order count in
+            // the packed bSize/aSize and bAgeH/aAgeH (age in seconds) arrays.
+            public int n;
 
-            public int[] bidOrderCounts;
+            public int[] bsCnt;
 
-            public int[] askOrderCounts;
+            public int[] asCnt;
 
-            public int[] bidQueuePositions;
+            public int[] bsIdx;
 
-            public int[] askQueuePositions;
+            public int[] asIdx;
 
-            public double[] bidSizes;
+            public double[] bSize;
 
-            public double[] askSizes;
+            public double[] aSize;
 
-            public float[] bidRatios;
+            public float[] bAgeH;
 
-            public float[] askRatios;
+            public float[] aAgeH;
 
-            public long anchorTick;
+            public long firstT;
 
-            public long version;
+            public long StampTicks;
 
-            public int topRow;
+            public int LevelCount;
 
-            public int bottomRow;
+            public int OrderCount;
 
-            public int maxOrders;
-            public int bidTotal;
+            public int AggregateCount;
+            public int BidLevels;
 
-            public int askTotal;
+            public int AskLevels;
 
-            public float maxRatio;
+            public float dwellMed;
         }
 
         internal sealed class LevelState
@@ -1085,213 +834,64 @@ namespace Indicator18
         {
             public RangeProfile profile;
 
-            public Dictionary<long, int> rowIndex;
+            public Dictionary<long, int> barIdx;
 
-            public double pocPrice;
+            public double clm;
 
-            public double valueAreaHigh;
+            public double a;
 
-            public double valueAreaLow;
+            public double B;
 
-            public double maxVolume;
+            public double scale;
 
-            public bool isComplete;
+            public bool cln;
 
-            public long builtTicks;
+            public long clo;
 
-            public bool isDirty;
+            public bool clp;
         }
 
         internal sealed class DomLadderRows
         {
             /// <summary>
             /// Arrays start empty rather than null, so readers can take Length before the first
-            /// EnsureCapacity.
+            /// Alloc. One row groups step ticks from firstTk; the names follow the snapshot
+            /// fields summed into them.
             /// </summary>
-            public double[] prices = new double[0];
+            public double[] sums = new double[0], cumBid = new double[0], cumCovDN = new double[0], cumCovPC = new double[0],
+                cumMassPC = new double[0], cumMassDN = new double[0], askPrices = new double[0], bidPrices = new double[0],
+                askLive = new double[0], bidMass = new double[0], decayAsks = new double[0], decayBids = new double[0],
+                attrVolume = new double[0], shares = new double[0], shareRuns = new double[0], cumUp = new double[0], cumDown = new double[0],
+                askShare = new double[0], bidShare = new double[0], askAtt = new double[0], bidAtt = new double[0],
+                otherAsk = new double[0], otherBid = new double[0], askDepthCum = new double[0], bidDepthCum = new double[0],
+                askAttr = new double[0], bidAttr = new double[0], peakValue = new double[0], liveAskW = new double[0], liveBidW = new double[0];
+            public int[] cumCovCntAsk = new int[0], cumCovCntBid = new int[0], domAsk = new int[0], domBid = new int[0],
+                askHits = new int[0], bidHits = new int[0], bookAskN = new int[0], bookBidN = new int[0];
+            public long[] peakTk = new long[0], shRingTk = new long[0], lastAskTk = new long[0], lastBidTk = new long[0];
+            // Eight slices per row.
+            public double[] bookAge = new double[0], bookMass = new double[0];
 
-            public double[] bidSizes = new double[0];
+            public int nRows, step, maxDomSlot;
 
-            public double[] askSizes = new double[0];
+            public long firstTk, attrStampTk;
 
-            public double[] buyVolumes = new double[0];
-
-            public double[] sellVolumes = new double[0];
-
-            public double[] totalVolumes = new double[0];
-
-            public double[] bidAdds = new double[0];
-
-            public double[] askAdds = new double[0];
-
-            public double[] bidPulls = new double[0];
-
-            public double[] askPulls = new double[0];
-
-            public int[] bidIcebergCounts = new int[0];
-
-            public int[] askIcebergCounts = new int[0];
-
-            public int[] bidRefillCounts = new int[0];
-
-            public int[] askRefillCounts = new int[0];
-
-            public double[] bidPeaks = new double[0];
-
-            public double[] askPeaks = new double[0];
-
-            public double[] bidAverages = new double[0];
-
-            public double[] askAverages = new double[0];
-
-            public double[] imbalances = new double[0];
-
-            public double[] cumulativeDeltas = new double[0];
-
-            public double[] deltaVolumes = new double[0];
-
-            public int[] bidFlags = new int[0];
-
-            public int[] askFlags = new int[0];
-
-            public double[] bidQueueEstimates = new double[0];
-
-            public double[] askQueueEstimates = new double[0];
-
-            public double[] recentBuyVolumes = new double[0];
-
-            public double[] recentSellVolumes = new double[0];
-
-            public double[] windowBuyVolumes = new double[0];
-
-            public double[] windowSellVolumes = new double[0];
-
-            public double[] bidRefillVolumes = new double[0];
-
-            public double[] askRefillVolumes = new double[0];
-
-            public double[] heatValues = new double[0];
-
-            public double[] bidAbsorbed = new double[0];
-
-            public double[] askAbsorbed = new double[0];
-
-            public long[] bidDeleteTicks = new long[0];
-
-            public long[] askDeleteTicks = new long[0];
-
-            public double[] bidLayers = new double[0];
-
-            public double[] askLayers = new double[0];
-
-            public double[] bidMaxima = new double[0];
-
-            public double[] askMaxima = new double[0];
-
-            public int[] bidLayerHeads = new int[0];
-
-            public int[] askLayerHeads = new int[0];
-
-            public long[] bidFlashTicks = new long[0];
-
-            public long[] askFlashTicks = new long[0];
-
-            public int count;
-
-            public long version;
-
-            public int capacity;
-
-            public long lastTick = long.MinValue;
-
-            public int firstRow;
-
-            public double maxBid;
-
-            public double maxQueue;
-
-            public double maxAsk;
-
-            public double maxBuy;
-
-            public double maxSell;
-
-            public double maxVolume;
-
-            public double maxDelta;
-
-            public double maxImbalance;
-
-            public double maxBidAdd;
-
-            public double maxAskAdd;
-
-            public double maxBidPull;
-
-            public double maxAskPull;
-
-            public double maxHeat;
+            public double attrScale, maxLevel, maxCum, avgLevel, maxDepth, maxShareImb, maxCumForIntensity, maxMassPForIntensity,
+                maxCumRun, maxDepthSum, maxAttr, maxVol, maxVolMult;
 
             /// <summary>
-            /// Grows every per-row array together, keyed only on prices.Length, so all arrays must
+            /// Grows every per-row array together, keyed only on sums.Length, so all arrays must
             /// keep the same length. Contents are not copied: after a grow every array is zeroed,
             /// and rows must be refilled.
             /// </summary>
-            internal void EnsureCapacity(int rows)
+            internal void Alloc(int rows)
             {
-                if (prices.Length < rows)
-                {
-                    // Grows to at least double the old size to keep reallocations rare. From 100
-                    // rows, a request for 150 gives 200 and a request for 500 gives 500. From the
-                    // initial empty arrays, the size equals the request.
-                    int size = Math.Max(rows, prices.Length * 2);
-                    prices = new double[size];
-                    bidSizes = new double[size];
-                    askSizes = new double[size];
-                    buyVolumes = new double[size];
-                    sellVolumes = new double[size];
-                    totalVolumes = new double[size];
-                    bidAdds = new double[size];
-                    askAdds = new double[size];
-                    bidPulls = new double[size];
-                    askPulls = new double[size];
-                    bidIcebergCounts = new int[size];
-                    askIcebergCounts = new int[size];
-                    bidRefillCounts = new int[size];
-                    askRefillCounts = new int[size];
-                    bidPeaks = new double[size];
-                    askPeaks = new double[size];
-                    bidAverages = new double[size];
-                    askAverages = new double[size];
-                    imbalances = new double[size];
-                    cumulativeDeltas = new double[size];
-                    deltaVolumes = new double[size];
-                    bidFlags = new int[size];
-                    askFlags = new int[size];
-                    bidQueueEstimates = new double[size];
-                    askQueueEstimates = new double[size];
-                    recentBuyVolumes = new double[size];
-                    recentSellVolumes = new double[size];
-                    windowBuyVolumes = new double[size];
-                    windowSellVolumes = new double[size];
-                    bidRefillVolumes = new double[size];
-                    askRefillVolumes = new double[size];
-                    heatValues = new double[size];
-                    bidFlashTicks = new long[size];
-                    askFlashTicks = new long[size];
-                    bidAbsorbed = new double[size];
-                    askAbsorbed = new double[size];
-                    bidDeleteTicks = new long[size];
-                    askDeleteTicks = new long[size];
-                    // Layer arrays hold eight entries per row, so they are sized eight times the
-                    // row count.
-                    bidLayers = new double[size * 8];
-                    askLayers = new double[size * 8];
-                    bidLayerHeads = new int[size];
-                    askLayerHeads = new int[size];
-                    bidMaxima = new double[size];
-                    askMaxima = new double[size];
-                }
+                if (sums.Length >= rows) return;
+                // Grows to at least double the old size to keep reallocations rare. From 100
+                // rows, a request for 150 gives 200 and a request for 500 gives 500.
+                int n = Math.Max(rows, sums.Length * 2);
+                foreach (var f in typeof(DomLadderRows).GetFields())
+                    if (f.FieldType.IsArray)
+                        f.SetValue(this, Array.CreateInstance(f.FieldType.GetElementType(), f.Name == nameof(bookAge) || f.Name == nameof(bookMass) ? n * 8 : n));
             }
         }
 
@@ -1327,12 +927,12 @@ namespace Indicator18
 
             public double get_Level()
             {
-                return selector.get_Level();
+                return selector.Level;
             }
 
             public bool get_IsActive()
             {
-                return selector.get_IsActive();
+                return selector.IsActive;
             }
 
             public BarScale()
@@ -1363,9 +963,9 @@ namespace Indicator18
                 // The adaptive path always deactivates the selector first. A fixed level stays
                 // engaged only while fixedLevel stays positive.
                 selector.Deactivate();
-                // With no levels, or with A at long.MinValue, the previous level is returned
+                // With no levels, or with wLo at long.MinValue, the previous level is returned
                 // unchanged and neither the throttle time nor the selector's state is touched.
-                if (snapshot == null || snapshot.A == long.MinValue || snapshot.levelCount <= 0)
+                if (snapshot == null || snapshot.wLo == long.MinValue || snapshot.levelCount <= 0)
                 {
                     return get_Level();
                 }
@@ -1405,13 +1005,13 @@ namespace Indicator18
                 double fourthSum = 0.0;
                 for (int i = 0; i < levelCount; i++)
                 {
-                    long tick = snapshot.A + i;
+                    long tick = snapshot.wLo + i;
                     // Floor division, so negative ticks group the same way as positive ones. With
                     // groupSize 4, tick -1 gives -(1+3)/4 = -1, tick -4 gives -(4+3)/4 = -1 and
                     // tick -5 gives -(5+3)/4 = -2. Plain truncation would put -3..-1 into group 0
                     // with 0..3, giving that group seven ticks.
                     long group = ((tick >= 0) ? (tick / groupSize) : (-(-tick + groupSize - 1) / groupSize));
-                    // Levels are consecutive ticks from A upward, so each group is one contiguous
+                    // Levels are consecutive ticks from wLo upward, so each group is one contiguous
                     // run and is visited only once. A group change therefore closes the previous
                     // group for good.
                     if (group != currentGroup)
@@ -1443,7 +1043,7 @@ namespace Indicator18
                     else
                     {
                         firstSum += snapshot.sums[i];
-                        secondSum += snapshot.cof[i];
+                        secondSum += snapshot.cumBid[i];
                     }
                 }
                 // The last group has no following group change to close it, so it is flushed here.
@@ -1512,19 +1112,19 @@ namespace Indicator18
 
         private sealed class DomSvaState
         {
-            public int loadedCount;
+            public int epoch;
 
-            public DateTime loadedAt;
+            public DateTime retryAfterUtc;
 
-            public string symbol;
+            public string sym;
 
-            public double tickSize;
+            public double tick;
 
-            public long startTicks;
+            public long openTk;
 
-            public long endTicks;
+            public long fromTk;
 
-            public HistoricalData history;
+            public HistoricalData hd;
 
             public IVolumeAnalysisCalculationProgress progress;
 
@@ -1568,44 +1168,44 @@ namespace Indicator18
 
         private sealed class DiskCacheEntry
         {
-            public long startTicks;
+            public long OpenTicks;
 
-            public long endTicks;
+            public long CloseTicks;
 
-            public Dictionary<long, double[]> levels;
+            public Dictionary<long, double[]> Buckets;
 
-            public long[] priceTicks;
+            public long[] BarTicks;
 
-            public double tickSize;
+            public double PriceVolumeSum;
 
-            public double[] buyVolumes;
+            public double[] BarOpen;
 
-            public double[] sellVolumes;
+            public double[] BarHigh;
 
-            public double[] totalVolumes;
+            public double[] BarLow;
 
-            public double totalVolume;
+            public double Volume;
 
-            public double poc;
+            public double BuyVolume;
 
-            public double valueAreaHigh;
+            public double SellVolume;
 
-            public double valueAreaLow;
+            public double NeutralVolume;
         }
 
         private sealed class SvaDiskEntry
         {
             /// <summary>
-            /// Volatile for the same cross-thread visibility. isLoaded and isDirty carry no such
+            /// Volatile for the same cross-thread visibility. IsLoaded and IsComplete carry no such
             /// guarantee.
             /// </summary>
-            public volatile bool isLoading;
+            public volatile bool IsLoading;
 
-            public bool isLoaded;
+            public bool IsLoaded;
 
-            public bool isDirty;
+            public bool IsComplete;
 
-            public readonly Dictionary<long, DiskCacheEntry> entries = new Dictionary<long, DiskCacheEntry>(16);
+            public readonly Dictionary<long, DiskCacheEntry> Entries = new Dictionary<long, DiskCacheEntry>(16);
         }
     }
 }

@@ -21,157 +21,44 @@ namespace Indicator18
     {
         /// <summary>
         /// Per-level arrays for one depth snapshot. Every array has levelCount entries except
-        /// wideSeries1 and wideSeries2, which hold 8 per level, so levelCount 50 gives 400.
+        /// bookAge and bookMassBid, which hold 8 per level, so levelCount 50 gives 400.
         /// </summary>
         internal sealed class DomSnapshot
         {
-            public long longValue1;
-            /// <summary>
-            /// Starts at long.MinValue, below any real value. minValue further down starts at
-            /// long.MaxValue for the same reason.
-            /// </summary>
-            public long maxValue = -9223372036854775808L;
+            // levelCount rows from tick wLo; afterRange/closeRange are the best bid/ask ticks.
+            public long wLo = long.MinValue;
+            public long afterRange = long.MinValue;
             public int levelCount;
-            public int columnCount;
-            public double[] bidPrices;
-            public double[] series1;
-            public int[] intSeries1;
-            public int[] intSeries2;
-            public double[] askPrices;
-            public double[] series2;
-            public double[] series3;
-            public double[] series4;
-            public int[] intSeries3;
-            public int[] intSeries4;
-            public int[] intSeries5;
-            public int[] intSeries6;
-            public double[] series5;
-            public double[] series6;
-            public long[] longSeries1;
-            public long[] longSeries2;
-            public long[] longSeries3;
-            public double[] series7;
-            public double[] series8;
-            public long[] longSeries4;
-            public long[] longSeries5;
-            public double[] series9;
-            public double[] wideSeries1;
-            public double[] wideSeries2;
-            public int[] intSeries7;
-            public int[] intSeries8;
-            public double[] series10;
-            public double[] series11;
-            public double doubleValue1;
-            public long longValue2;
-            public long longValue3;
-            public long longValue4;
-            public long minValue = 9223372036854775807L;
-            public long longValue5;
-            public long longValue6;
-            public long longValue7;
-            public long longValue8;
-            public string textValue;
-            public bool flagValue;
-            public double[] sums;
-            public double[] series12;
-            public long[] longSeries6;
-            public long[] longSeries7;
-            public double[] series13;
-            public double[] series14;
-            public double[] series15;
-            public double[] series16;
-            public double[] series17;
-            public double[] series18;
-            public double[] series19;
-            public double[] series20;
-            public double[] series21;
-            public double[] series22;
-            public double[] series23;
-            public double[] series24;
-            public double[] series25;
-            public double[] series26;
-            public double[] series27;
-            public double[] series28;
-            public long longValue9;
-            public long longValue10;
-            public long counter1;
-            public long counter2;
-            public long counter3;
-            public long counter4;
-            public long counter5;
-            public long counter6;
-            public long counter7;
-            public long counter8;
-            public long counter9;
-            public long counter10;
-            public long counter11;
-            public long counter12;
-            public long counter13;
-            public long counter14;
-            public long counter15;
-            public long counter16;
-            public long counter17;
-            public long counter18;
-            public long counter19;
-            public long counter20;
-            public long counter21;
-            public long longValue11;
+            public int rateSlots;
+            public double tick;
+            public long closeRange = long.MaxValue;
+            // Feed counters: quotes, skipped, order rows, aggregate rows; coc the first quote id.
+            public long cpo, d, E, e, version, publishTicks;
+            public string coc;
+            // Depth (sums bid, cumBid ask); bid adds (askPrices) and cumulative pulls (bidPrices,
+            // base bidPricesBase); ask adds (askLive) and pulls (bidMass, base bidMassBase); the
+            // windowed adds and pulls (cumCovDN/cumCovPC bid, cumMassPC/cumMassDN ask); session
+            // volume M/m and recent volume n/O (buy/sell).
+            public double[] sums, cumBid, bidPrices, bidPricesBase, askPrices, askLive, bidMass, bidMassBase, cumCovDN, cumCovPC,
+                cumMassPC, cumMassDN, decayAsks, decayBids, askShare, bidShare, askShareRun, bidShareRun, askProm, bidProm,
+                askInner, bidInner, askDepthCum, bidDepthCum, askAttr, bidAttr, liveAskW, liveBidW, peakValue, othBookAge,
+                othBookMass, M, m, n, O;
+            public int[] cumCovCntAsk, cumCovCntBid, domAsk, domBid, askHits, bidHits, topAskN, topBidN, buyTr, sellTr;
+            public long[] lastAskTk, lastBidTk, peakTk, shRingTk, shRingTk2, bidCap, askCap;
+            // Eight slices per level.
+            public double[] bookAge, bookMassBid;
+
             /// <summary>
             /// levelCount must not be negative, since a negative array length throws
-            /// OverflowException here; zero gives empty arrays. columnCount is only stored.
+            /// OverflowException here; zero gives empty arrays. rateSlots is only stored.
             /// </summary>
-            public DomSnapshot(int levelCount, int columnCount)
+            public DomSnapshot(int levelCount, int rateSlots)
             {
                 this.levelCount = levelCount;
-                this.columnCount = columnCount;
-                this.bidPrices = new double[levelCount];
-                this.series1 = new double[levelCount];
-                this.intSeries1 = new int[levelCount];
-                this.intSeries2 = new int[levelCount];
-                this.askPrices = new double[levelCount];
-                this.series2 = new double[levelCount];
-                this.series3 = new double[levelCount];
-                this.series4 = new double[levelCount];
-                this.intSeries3 = new int[levelCount];
-                this.intSeries4 = new int[levelCount];
-                this.intSeries5 = new int[levelCount];
-                this.intSeries6 = new int[levelCount];
-                this.series5 = new double[levelCount];
-                this.series6 = new double[levelCount];
-                this.longSeries1 = new long[levelCount];
-                this.longSeries2 = new long[levelCount];
-                this.longSeries3 = new long[levelCount];
-                this.series7 = new double[levelCount];
-                this.series8 = new double[levelCount];
-                this.longSeries4 = new long[levelCount];
-                this.longSeries5 = new long[levelCount];
-                this.series9 = new double[levelCount];
-                this.wideSeries1 = new double[levelCount * 8];
-                this.wideSeries2 = new double[levelCount * 8];
-                this.intSeries7 = new int[levelCount];
-                this.intSeries8 = new int[levelCount];
-                this.series10 = new double[levelCount];
-                this.series11 = new double[levelCount];
-                this.sums = new double[levelCount];
-                this.series12 = new double[levelCount];
-                this.longSeries6 = new long[levelCount];
-                this.longSeries7 = new long[levelCount];
-                this.series13 = new double[levelCount];
-                this.series14 = new double[levelCount];
-                this.series15 = new double[levelCount];
-                this.series16 = new double[levelCount];
-                this.series17 = new double[levelCount];
-                this.series18 = new double[levelCount];
-                this.series19 = new double[levelCount];
-                this.series20 = new double[levelCount];
-                this.series21 = new double[levelCount];
-                this.series22 = new double[levelCount];
-                this.series23 = new double[levelCount];
-                this.series24 = new double[levelCount];
-                this.series25 = new double[levelCount];
-                this.series26 = new double[levelCount];
-                this.series27 = new double[levelCount];
-                this.series28 = new double[levelCount];
+                this.rateSlots = rateSlots;
+                foreach (var f in typeof(DomSnapshot).GetFields())
+                    if (f.FieldType.IsArray)
+                        f.SetValue(this, Array.CreateInstance(f.FieldType.GetElementType(), f.Name == nameof(bookAge) || f.Name == nameof(bookMassBid) ? levelCount * 8 : levelCount));
             }
         }
     
@@ -180,122 +67,45 @@ namespace Indicator18
         /// </summary>
         internal sealed class DomWindowConfig
         {
-            public int TapeSweepMs;
-            public int TapeAlertSize;
-            public int Profile2Minutes;
-            public double opacity;
+            public string Symbol2 = "";
             public string SessionTag = "";
-            public int FlowMarkerMaxPx;
-            public int FlowMinTradeSize;
-            public int FlowMarkerScale;
-            public bool Option30;
-            public bool Option31;
-            public bool Option32;
-            public int DelFlashMs;
-            public bool Option33;
-            public bool Option34;
-            public bool Option35;
-            public bool Option36;
-            public bool Option37;
-            public bool Option38;
-            public bool Option39;
-            public bool Option41;
-            public bool Option42;
-            public bool Option43;
-            public bool Option44;
-            public bool Option45;
-            public bool Option46;
-            public bool Option47;
-            public double tickSize;
+            public double Tick;
             public int Surface;
+            // a row height px, B font pt, b theme, C recenter ticks, c min depth highlight,
+            // D scroll ticks, d ticks per row, E imbalance levels, e power meter sec, F tape rows,
+            // f tape group ms, G iceberg min refills, g absorption chip min fill.
+            public int a, B, b, C, c, D, d, E, e, F, f, G, g;
             public double TapeMinSize;
             public double LargeLotMult;
-            public int FlowHeatUpperPct;
-            public int FlowHeatFixedMax;
-            public int FlowHeatStyleIndex;
-            public bool Option40;
-            public bool Option29;
-            public string titleText = "";
-            public int IntOption1;
-            public int IntOption2;
-            public int IntOption3;
-            public int IntOption4;
-            public int IntOption5;
-            public int IntOption6;
-            public int IntOption7;
-            public int IntOption8;
-            public int IntOption9;
-            public int IntOption10;
-            public int IntOption11;
-            public int IntOption12;
-            public int IntOption13;
-            public bool Option1;
-            public bool Option2;
-            public bool Option3;
-            public bool Option4;
-            public bool Option5;
-            public bool Option6;
-            public bool Option7;
-            public bool Option8;
-            public bool Option9;
-            public bool Option10;
-            public bool Option11;
-            public bool Option12;
-            public bool Option13;
-            public bool Option14;
-            public bool Option15;
-            public bool Option16;
-            public bool Option17;
-            public bool Option18;
-            public bool PosPnlTicks;
-            public bool Option19;
-            public bool Option20;
-            public bool Option21;
-            public bool Option22;
-            public bool Option23;
-            public bool Option24;
-            public bool Option25;
-            public bool Option26;
-            public bool Option27;
-            public bool Option28;
-            public int BookPmLevels = 0;
-            public int TapeWidthPx = 0;
-            public int BarFullWidthLots;
-            public int WindowFlowMinutes;
-            public int FlowHeatLowerPct;
-            public int FlowHeatFixedMin = 0;
-            public int FlowWidthPx;
-            public int TapeDialSec;
-            public int CostLots = 0;
-            public int VolatilityFadeMs = 0;
-            public int RecentResetMs = 0;
-            public int DelCumResetSec;
-            public int TapeSweepLevels = 0;
-            public int ImbalanceFormula;
-            public bool AutoRecenter;
-            public bool PrevCenterLine;
-            public bool TheoLine;
-            public bool AlwaysOnTop;
-            public bool ColCumulative;
-            public bool ColVolume;
-            public bool ColTrades;
-            public bool ColImbalance;
-            public bool ColOrders;
-            public bool AbsorptionChips;
-            public bool TapePanel;
-            public bool PowerMeter;
-            public bool MyOrdersQueueEst;
-            public bool WallsOn;
-            public Color accentColor;
+            public bool AutoRecenter, PrevCenterLine, TheoLine, AlwaysOnTop, ColCumulative, ColVolume, ColTrades, ColImbalance, ColOrders;
+            public bool AbsorptionChips, TapePanel, PowerMeter, MyOrdersQueueEst, WallsOn;
+            public Color LastPriceColor;
+            // Column and behaviour switches: v changes, H recent, h LTQ, I/i/J volume profile
+            // sides/delta/total, j notes, K/k reset recent on position/recenter, l levels,
+            // M depth as percent, m tape alert sound, N title change, n net position,
+            // L judgment line, o/P position average and SL/TP lines, p P/L ticks column,
+            // q/R/r recent keep/previous/fill segments, S session OHL row, s/T/t/U/u pull
+            // options, V iceberg row, W tape dial, w queue boxes, X flow panel, Z diagnostics,
+            // z add/pull split, aA session VWAP line, ad cell notes, aE recenter hold.
+            public bool v, H, h, I, i, J, j, K, k, l, M, m, N, O, n, L, o, P, p, PosPnlTicks, q, R, r, S, s, V, T, t, U, u, W, w, X, Z, z, aA, ad, aE;
+            public int VolatilityFadeMs, RecentResetMs, ImbalanceFormula, TapeSweepLevels, TapeSweepMs, TapeAlertSize, Profile2Minutes, CostLots;
+            public int DelCumResetSec, BookPmLevels, DelFlashMs, TapeDialSec, BarFullWidthLots;
+            public int WindowFlowMinutes, FlowMarkerMaxPx, FlowMinTradeSize, FlowMarkerScale, FlowHeatStyleIndex, FlowHeatFixedMin, FlowHeatFixedMax;
+            public int FlowWidthPx, TapeWidthPx, FlowHeatLowerPct, FlowHeatUpperPct;
+            // Flow panel: FlowMarkerAccent draws the last-price line, TrailVelocityValue the best
+            // bid/ask lines, FlowShowTotals the volume bars, FlowShowLabels groups the trade dots.
+            public bool FlowMarkersOn, FlowMarkerAccent, TrailVelocityValue, FlowHeatLogScale, FlowHeatRankBlend, FlowHeatFixedRange;
+            public bool FlowShowTotals, FlowSplitSides, FlowShowLabels, Overlays;
+            public double ChangePercent;
             public bool HasChangePercent;
         }
     
         private sealed class DomWindowItem
         {
             public string Symbol2 = "";
-            public Thread worker;
-            public long lastTick;
-            public DomWindowForm form;
+            public Thread Thread2;
+            public long ParkedTicks;
+            public DomWindowForm Form2;
         }
     
         private sealed partial class DomWindowForm : Form
@@ -705,9 +515,9 @@ namespace Indicator18
                     if (this.customTitle)
                     {
                         // WM_NCCALCSIZE with wParam set: the default handler computes the frame
-                        // first, then field a of the first rectangle is put back to its value from
+                        // first, then field Top of the first rectangle is put back to its value from
                         // before the call. This way the system reserves no caption on that side.
-                        // While maximized, a moves by as much as A grew, never less. Returning 0
+                        // While maximized, Top moves by as much as Left grew, never less. Returning 0
                         // keeps this rectangle as the client area.
                         if (m.Msg == 131 && m.WParam != IntPtr.Zero && m.LParam != IntPtr.Zero)
                         {
@@ -716,7 +526,7 @@ namespace Indicator18
                             try
                             {
                                 Bounds4 after = Marshal.PtrToStructure<Bounds4>(m.LParam);
-                                after.a = before.a + (DomWindowForm.IsZoomed(this.Handle) ? Math.Max(0, after.A - before.A) : 0);
+                                after.Top = before.Top + (DomWindowForm.IsZoomed(this.Handle) ? Math.Max(0, after.Left - before.Left) : 0);
                                 Marshal.StructureToPtr(after, m.LParam, false);
                             }
                             catch
@@ -1292,7 +1102,7 @@ namespace Indicator18
     
             private bool commandActive;
     
-            private TextBox commandBox;
+            internal TextBox commandBox;
     
             private double commandValue;
             private bool commandPending;
@@ -1570,7 +1380,7 @@ namespace Indicator18
             internal bool layoutFlag4;
 
             internal long lastChangeTicks;
-            private int pendingKind;
+            private int bufferWidth;
             private int pendingValue;
             private bool isPainting;
             private bool paintRequested;
@@ -1580,7 +1390,49 @@ namespace Indicator18
             /// <summary>
             /// SRCCOPY raster operation (0x00CC0020) for BitBlt.
             /// </summary>
-            private const int SrcCopy = 13369376;
+            private const int RasterCopy = 13369376;
+
+            // Ladder geometry of the last paint, read by the mouse handlers: body x range, body
+            // top (minRecenterWidth) and bottom, rows, row height, gap row and gap height, the
+            // first row's tick key and ticks per row.
+            internal int ladderLeft, ladderRight, ladderBottom, ladderRowCount, ladderRowHeight, ladderGeoOffset, ladderGeoFactor, ladderTicksPerRow;
+            internal long ladderBaseKey, viewCenterKey = long.MinValue, markStepTicks = 1, menuPriceTicks, editingKey = long.MinValue;
+            internal bool manualScroll;
+            // Hit areas of the last paint: EQ sliders and value boxes (row index), resize grips.
+            internal readonly List<ValueTuple<Rectangle, int>> sliderRects = new List<ValueTuple<Rectangle, int>>(5);
+            internal readonly List<ValueTuple<Rectangle, int>> sliderValueRects = new List<ValueTuple<Rectangle, int>>(5);
+            internal Rectangle tapeGripRect, flowGripRect, hoveredArea;
+            internal int hoveredKind = -1, sliderDragIndex = -1;
+            private bool tapeResizing, flowResizing, columnDragging;
+            private int tapeResizeStartX, tapeResizeStartWidth, flowResizeStartX, flowResizeStartWidth, resizeColumnStartX, resizeColumnStartWidth;
+            private string dragColumn, resizeColumn;
+            private Point dragColumnStart;
+            internal long lastMouseMoveTicks, lastInputTicks;
+            // Paint pipeline state.
+            private bool invalidatedSinceBlit, overlayRequested, recentActivity;
+            private Bitmap snapshotBitmap;
+            private long handoverTicks;
+            private bool markHotKeyRegistered, recenterHotKeyRegistered, spaceHotKeyRegistered;
+            private bool? captionFontInstalled;
+            internal float fontSize = 9f;
+            internal string totalText;
+            internal double[] dqSegSz = new double[64];
+            internal float[] dqSegAh = new float[64];
+            // Note page of the current symbol.
+            private bool pageLoaded;
+            private string pageSymbol;
+            // Position of this symbol, refreshed by RefreshPositionStats.
+            private DateTime lastPositionRefresh;
+            internal double netPosition, grossPnl, averagePrice, pnlTicks, lastNetPosition;
+            internal bool hasPositionData, hasGrossPnl, hasAveragePrice, hasPnlTicks, hasLastNetPosition;
+            internal readonly List<double> stopPrices = new List<double>(4), targetPrices = new List<double>(4);
+            // Tape tooltip texts and their keys, tape-alert baseline, dial needle, hover settle
+            // key and time, overlay vetoes.
+            internal string cto, ctp, ctw, cty;
+            internal int ctq = int.MinValue;
+            internal long ctr = long.MinValue, ctz = long.MinValue, cub, cuv, cve = long.MinValue, cvf;
+            internal float cua = -1f;
+            internal bool cya, cyb;
         }
     }
 }

@@ -150,7 +150,7 @@ namespace Indicator18
                             owner.DomFlowMinTradeSize = Math.Max(0, Math.Min(50, owner.DomFlowMinTradeSize + step));
                             break;
                         case 4:
-                            owner.DomFlowMarkerScale = this.ComputeTrailWidth(owner.DomFlowMarkerScale, step);
+                            owner.DomFlowMarkerScale = ComputeTrailWidth(owner.DomFlowMarkerScale, step);
                             break;
                     }
                     owner.InvalidateSettingsCache();
@@ -382,7 +382,7 @@ namespace Indicator18
             /// With commit false, or text that does not parse as an integer, the box closes and the
             /// setting is left unchanged.
             /// </summary>
-            private void CommitNumericEditor(bool commit)
+            internal void CommitNumericEditor(bool commit)
             {
                 TextBox box = this.filterBox;
                 if (box == null || !box.Visible) return;
@@ -451,10 +451,10 @@ namespace Indicator18
                 this.commandBox.BringToFront();
                 bool flag = this.commandBox.Focus();
                 this.commandBox.SelectAll();
-                this.ForwardSetting(Resources.TextResources.aXg() + key.ToString() + Resources.TextResources.aXH() + (flag ? 1 : 0).ToString() + Resources.TextResources.aXh() + this.commandBox.Bounds.ToString() + Resources.TextResources.aXI() + (this.commandBox.Visible ? 1 : 0).ToString());
+                ForwardSetting(Resources.TextResources.aXg() + key.ToString() + Resources.TextResources.aXH() + (flag ? 1 : 0).ToString() + Resources.TextResources.aXh() + this.commandBox.Bounds.ToString() + Resources.TextResources.aXI() + (this.commandBox.Visible ? 1 : 0).ToString());
             }
 
-            private void CommitTextEditor(bool commit)
+            internal void CommitTextEditor(bool commit)
             {
                 // Returns when the editor is already hidden, so repeated calls from Escape and
                 // focus changes do nothing.
@@ -466,7 +466,7 @@ namespace Indicator18
                     // An empty note deletes the row's entry rather than storing blank text.
                     if (text.Length == 0) this.rowTexts.Remove(this.editingKey); else this.rowTexts[this.editingKey] = text;
                     // Saved at once. Without a config the change stays in memory only.
-                    if (config != null) this.WritePageEntries(config.tickSize);
+                    if (config != null) this.WritePageEntries(config.Tick);
                 }
                 this.commandBox.Visible = false;
                 // long.MinValue marks that no row is being edited.
@@ -482,7 +482,7 @@ namespace Indicator18
             private void ImportPageFile()
             {
                 Indicator18.DomWindowConfig config = this.owner._domWinCfg;
-                if (config == null || config.tickSize <= 0.0) return;
+                if (config == null || config.Tick <= 0.0) return;
                 try
                 {
                     using OpenFileDialog openFileDialog = new OpenFileDialog
@@ -491,8 +491,8 @@ namespace Indicator18
                         Filter = Resources.TextResources.aXJ(),
                     };
                     if (openFileDialog.ShowDialog(this) != DialogResult.OK) return;
-                    int count = this.ReadPageEntries(openFileDialog.FileName, config.tickSize, true);
-                    this.WritePageEntries(config.tickSize);
+                    int count = this.ReadPageEntries(openFileDialog.FileName, config.Tick, true);
+                    this.WritePageEntries(config.Tick);
                     // The count includes removals and replacements, not only new notes.
                     this.ShowStatus(Resources.TextResources.aXj() + count.ToString() + Resources.TextResources.aXK());
                 }
@@ -507,7 +507,7 @@ namespace Indicator18
                 Indicator18.DomWindowConfig config = this.owner._domWinCfg;
                 if (MessageBox.Show(this, Resources.TextResources.aXL() + this.pageSymbol + Resources.TextResources.bk(), Resources.TextResources.XL(), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
                 this.rowTexts.Clear();
-                if (config != null) this.WritePageEntries(config.tickSize);
+                if (config != null) this.WritePageEntries(config.Tick);
                 this.ShowStatus(Resources.TextResources.aXl());
             }
 

@@ -169,20 +169,20 @@ namespace Indicator18
                     // current settings.
                     contextMenu.Items.Clear();
                     Indicator18.DomWindowForm.PaletteHolder db = default(Indicator18.DomWindowForm.PaletteHolder);
-                    db.A = Indicator18.DomWinPalette(owner.DomWindowTheme);
-                    contextMenu.Renderer = new Indicator18.DomWindowForm.TapeMenuRenderer(db.A);
-                    contextMenu.BackColor = db.A.E;
-                    contextMenu.ForeColor = db.A.b;
+                    db.Palette = Indicator18.DomWinPalette(owner.DomWindowTheme);
+                    contextMenu.Renderer = new Indicator18.DomWindowForm.TapeMenuRenderer(db.Palette);
+                    contextMenu.BackColor = db.Palette.E;
+                    contextMenu.ForeColor = db.Palette.b;
                     // The palette and the ready flag are stored so RefreshPalette can recolour
                     // this menu after a theme change.
-                    palette = db.A;
+                    palette = db.Palette;
                     paletteReady = true;
                     // Icon entries point at the items just cleared, so the map is emptied to hold
                     // only the new items.
                     iconByItem.Clear();
                     // db carries the palette and is passed by ref to every builder call below.
                     this.AddMenuItem(contextMenu.Items, Resources.TextResources.aXw(), Resources.TextResources.xI(), Resources.TextResources.aXX(), new System.Action(this.RefreshMenuState), false, null, ref db);
-                    this.AddMenuItem(contextMenu.Items, Resources.TextResources.aXx(), null, Resources.TextResources.aXY(), new System.Action(Indicator18.DomWindowForm.SharedActions.cyn.InvokeGlobalRecenter), false, null, ref db);
+                    this.AddMenuItem(contextMenu.Items, Resources.TextResources.aXx(), null, Resources.TextResources.aXY(), new System.Action(Indicator18.DomWindowForm.SharedActions.Instance.InvokeGlobalRecenter), false, null, ref db);
                     contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
                     this.AddToggleMenu(contextMenu.Items, Resources.TextResources.xK(), owner.DomWindowAutoRecenter, 52, null, null, ref db);
                     this.AddToggleMenu(contextMenu.Items, Resources.TextResources.aXy(), owner.DomWindowRecenterHold, 157, null, null, ref db);
@@ -190,7 +190,7 @@ namespace Indicator18
                     this.AddToggleMenu(contextMenu.Items, Resources.TextResources.aXz(), owner.DomWindowCellNotes, 156, null, null, ref db);
                     contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
                     System.Windows.Forms.ToolStripMenuItem dc = this.AddDropDownMenu(Resources.TextResources.xP(), Resources.TextResources.xO(), ref db);
-                    this.BuildColumnMenu(dc.DropDownItems, db.A);
+                    this.BuildColumnMenu(dc.DropDownItems, db.Palette);
                     System.Windows.Forms.ToolStripMenuItem dd = this.AddDropDownMenu(Resources.TextResources.axA(), Resources.TextResources.xr(), ref db);
                     System.Windows.Forms.ToolStripMenuItem de = this.AddSubMenu(dd.DropDownItems, Resources.TextResources.axa(), ref db);
                     // The submenu caption shows the same clamped rows-per-tick value.
@@ -209,11 +209,11 @@ namespace Indicator18
                         // own index. A lambda capturing the for variable would see its final value
                         // instead. The object carries the array index, not the step value.
                         Indicator18.DomWindowForm.StepCommandOne di = new Indicator18.DomWindowForm.StepCommandOne();
-                        di.czd = this;
-                        di.czc = dh;
+                        di.Window = this;
+                        di.Offset = dh;
                         // Rows-per-tick below 1 is shown and compared as 1, so a stored 0 checks
                         // the "1" entry. Only the value 1 gets its own label.
-                        this.AddCheckedDropDownItem(df, dg[dh] == 1 ? Resources.TextResources.axb() : dg[dh].ToString(), System.Math.Max(1, owner.DomLadderRowsPerTick) == dg[dh], new System.Action(di.A), ref db);
+                        this.AddCheckedDropDownItem(df, dg[dh] == 1 ? Resources.TextResources.axb() : dg[dh].ToString(), System.Math.Max(1, owner.DomLadderRowsPerTick) == dg[dh], new System.Action(di.Apply), ref db);
                     }
                     de.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
                     this.AddToggleMenu(de.DropDownItems, Resources.TextResources.axC(), owner.DomSessionOhlRow, 92, null, null, ref db);
@@ -247,11 +247,11 @@ namespace Indicator18
                     for (int dx = 0; dx < dw.Length; dx++)
                     {
                         Indicator18.DomWindowForm.StepCommandTwo dy = new Indicator18.DomWindowForm.StepCommandTwo();
-                        dy.czf = this;
-                        dy.cze = dx;
+                        dy.Window = this;
+                        dy.Offset = dx;
                         // An entry is checked only when the stored minutes equal it exactly. Any
                         // other value leaves every entry unchecked.
-                        this.AddCheckedDropDownItem(dv, dw[dx].ToString() + Resources.TextResources.vJ(), owner.DomWindowFlowMinutes == dw[dx], new System.Action(dy.A), ref db);
+                        this.AddCheckedDropDownItem(dv, dw[dx].ToString() + Resources.TextResources.vJ(), owner.DomWindowFlowMinutes == dw[dx], new System.Action(dy.Apply), ref db);
                     }
                     // Style 0 and colour mode 1 decide which heat submenus exist, as set out
                     // below.
@@ -282,11 +282,11 @@ namespace Indicator18
                         for (int ef = 0; ef < ee.Length; ef++)
                         {
                             Indicator18.DomWindowForm.StepCommandThree eg = new Indicator18.DomWindowForm.StepCommandThree();
-                            eg.czh = this;
-                            eg.czg = ef;
+                            eg.Window = this;
+                            eg.Offset = ef;
                             // Entry 0 gets its own label. An entry is checked only on an exact
                             // match, so a value not in the list checks nothing.
-                            this.AddCheckedDropDownItem(ed, ee[ef] == 0 ? Resources.TextResources.aDE() : ee[ef].ToString() + (dx2 ? Resources.TextResources.axN() : Resources.TextResources.axm()), owner.DomFlowHeatLowerPct == ee[ef], new System.Action(eg.A), ref db);
+                            this.AddCheckedDropDownItem(ed, ee[ef] == 0 ? Resources.TextResources.aDE() : ee[ef].ToString() + (dx2 ? Resources.TextResources.axN() : Resources.TextResources.axm()), owner.DomFlowHeatLowerPct == ee[ef], new System.Action(eg.Apply), ref db);
                         }
                     }
                     // The scale submenu appears only when the style is not 0 and the colour mode
@@ -321,11 +321,11 @@ namespace Indicator18
                     for (int eo = 0; eo < en.Length; eo++)
                     {
                         Indicator18.DomWindowForm.StepCommandFour ep = new Indicator18.DomWindowForm.StepCommandFour();
-                        ep.czj = this;
-                        ep.czi = eo;
+                        ep.Window = this;
+                        ep.Offset = eo;
                         // The same exact-match rule applies to row height, and also to font size
                         // and recenter ticks below.
-                        this.AddCheckedDropDownItem(em, en[eo].ToString() + Resources.TextResources.axU(), owner.DomWindowRowHeightPx == en[eo], new System.Action(ep.A), ref db);
+                        this.AddCheckedDropDownItem(em, en[eo].ToString() + Resources.TextResources.axU(), owner.DomWindowRowHeightPx == en[eo], new System.Action(ep.Apply), ref db);
                     }
                     System.Windows.Forms.ToolStripMenuItem eq = this.AddSubMenu(el.DropDownItems, Resources.TextResources.axu(), ref db);
                     int[] er = new int[]
@@ -339,9 +339,9 @@ namespace Indicator18
                     for (int es = 0; es < er.Length; es++)
                     {
                         Indicator18.DomWindowForm.StepCommandFive et = new Indicator18.DomWindowForm.StepCommandFive();
-                        et.czl = this;
-                        et.czk = es;
-                        this.AddCheckedDropDownItem(eq, er[es].ToString() + Resources.TextResources.axV(), owner.DomWindowFontPt == er[es], new System.Action(et.A), ref db);
+                        et.Window = this;
+                        et.Offset = es;
+                        this.AddCheckedDropDownItem(eq, er[es].ToString() + Resources.TextResources.axV(), owner.DomWindowFontPt == er[es], new System.Action(et.Apply), ref db);
                     }
                     System.Windows.Forms.ToolStripMenuItem eu = this.AddSubMenu(el.DropDownItems, Resources.TextResources.axv(), ref db);
                     int[] ev = new int[]
@@ -354,9 +354,9 @@ namespace Indicator18
                     for (int ew = 0; ew < ev.Length; ew++)
                     {
                         Indicator18.DomWindowForm.StepCommandSix ex = new Indicator18.DomWindowForm.StepCommandSix();
-                        ex.czn = this;
-                        ex.czm = ew;
-                        this.AddCheckedDropDownItem(eu, ev[ew].ToString() + Resources.TextResources.axW(), owner.DomWindowRecenterTicks == ev[ew], new System.Action(ex.A), ref db);
+                        ex.Window = this;
+                        ex.Offset = ew;
+                        this.AddCheckedDropDownItem(eu, ev[ew].ToString() + Resources.TextResources.axW(), owner.DomWindowRecenterTicks == ev[ew], new System.Action(ex.Apply), ref db);
                     }
                     System.Windows.Forms.ToolStripMenuItem de2 = this.AddDropDownMenu(Resources.TextResources.axw(), Resources.TextResources.axX(), ref db);
                     string[] df2 = new string[]
@@ -372,8 +372,8 @@ namespace Indicator18
                     for (int dg2 = 0; dg2 < df2.Length; dg2++)
                     {
                         Indicator18.DomWindowForm.ThemeCycler dh3 = new Indicator18.DomWindowForm.ThemeCycler();
-                        dh3.cyu = this;
-                        dh3.cyt = dg2;
+                        dh3.Window = this;
+                        dh3.TargetTheme = dg2;
                         // The array index is the theme number compared with DomWindowTheme, so
                         // reordering the names changes which theme each entry selects.
                         this.AddCheckedDropDownItem(de2, df2[dg2], owner.DomWindowTheme == dg2, new System.Action(dh3.CycleTheme), ref db);
@@ -388,14 +388,14 @@ namespace Indicator18
                     for (int dh = 0; dh < dh2.Length; dh++)
                     {
                         Indicator18.DomWindowForm.SnapTargetCycler di2 = new Indicator18.DomWindowForm.SnapTargetCycler();
-                        di2.cyw = this;
-                        di2.cyv = dh;
+                        di2.Window = this;
+                        di2.TargetCount = dh;
                         // As with themes, the index is the stored snap-target value.
                         this.AddCheckedDropDownItem(dg3, dh2[dh], owner.DomWindowSnapTargets == dh, new System.Action(di2.CycleSnapTargets), ref db);
                     }
                     contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
                     System.Windows.Forms.ToolStripMenuItem ei = this.AddDropDownMenu(Resources.TextResources.wn(), Resources.TextResources.aYa(), ref db);
-                    this.AddMenuItem(ei.DropDownItems, Resources.TextResources.aYB(), null, null, new System.Action(Indicator18.DomWindowForm.SharedActions.cyn.OpenHelpLink), false, null, ref db);
+                    this.AddMenuItem(ei.DropDownItems, Resources.TextResources.aYB(), null, null, new System.Action(Indicator18.DomWindowForm.SharedActions.Instance.OpenHelpLink), false, null, ref db);
                     this.AddMenuItem(ei.DropDownItems, Resources.TextResources.aYb(), null, null, new System.Action(this.OnMenuCloseRequested), false, null, ref db);
                     this.AddMenuItem(ei.DropDownItems, Resources.TextResources.aYC(), null, null, new System.Action(this.OnMenuReset), false, null, ref db);
                     // This item has no action and is disabled, so it only displays text.
@@ -476,23 +476,23 @@ namespace Indicator18
                     // The old palette is kept before the field is overwritten, so old and new
                     // colours can be listed side by side.
                     Indicator18.Palette db = palette;
-                    da.czp = Indicator18.DomWinPalette(owner.DomWindowTheme);
-                    palette = da.czp;
-                    da.czo = new Indicator18.DomWindowForm.TapeMenuRenderer(da.czp);
+                    da.Palette = Indicator18.DomWinPalette(owner.DomWindowTheme);
+                    palette = da.Palette;
+                    da.Renderer = new Indicator18.DomWindowForm.TapeMenuRenderer(da.Palette);
                     // This array and the next list the same nine palette fields in the same order.
                     // They are built as a matched pair, so a field added to one must go at the
                     // same position in the other.
-                    da.A = new System.Drawing.Color[]
+                    da.SourceColors = new System.Drawing.Color[]
                     {
-                    db.b, db.C, db.c, db.d, db.D, db.E, db.a, db.A, db.B
+                    db.b, db.C, db.c, db.d, db.D, db.E, db.a, db.Palette, db.B
                     };
-                    da.a = new System.Drawing.Color[]
+                    da.TargetColors = new System.Drawing.Color[]
                     {
-                    da.czp.b, da.czp.C, da.czp.c, da.czp.d, da.czp.D, da.czp.E, da.czp.a, da.czp.A, da.czp.B
+                    da.Palette.b, da.Palette.C, da.Palette.c, da.Palette.d, da.Palette.D, da.Palette.E, da.Palette.a, da.Palette.A, da.Palette.B
                     };
                     // Only ForeColor is set directly here. The rest of the strip is recoloured
                     // through the shared state passed by ref.
-                    contextMenu.ForeColor = da.czp.b;
+                    contextMenu.ForeColor = da.Palette.b;
                     this.ApplyThemeToStrip(contextMenu, 0, ref da);
                 }
                 catch { }

@@ -35,7 +35,7 @@ namespace Indicator18
                     bool st=!(owner.XhRaw==lastOwnerX&&lastOwnerKey==lastOwnerKeyBase&&lastSnapValue==lastOwnerFlag)||(lastSnapFlag!=lastOwnerLimit&&lastSnapValue>=minRecenterWidth);
                     if(owner.XhRaw!=lastOwnerX)lastChangeTicks=tk;
                     // Repaint after 250 ms, on a settings change, on new DOM data, at the refresh deadline or on a new mark revision.
-                    bool tick=!(tk-lastTickCheck<2500000L&&owner._domWinCfgRev==lastConfigRevision&&!owner.DomWinHasNewData()&&(lastRefreshDeadline==0||tk<lastRefreshDeadline)&&System.Threading.Volatile.Read(in owner._domMarkRev)==lastMarkRevision)||forceRedraw;
+                    bool tick=!(tk-lastTickCheck<2500000L&&owner._domWinCfgRev==lastConfigRevision&&!owner.DomWinHasNewData()&&(lastRefreshDeadline==0||tk<lastRefreshDeadline)&&System.Threading.Volatile.Read(ref owner._domMarkRev)==lastMarkRevision)||forceRedraw;
                     // Once a pending action outlives its deadline, the window effects are
                     // released.
                     if(pendingAction&&tk>pendingActionDeadline)ReleaseWindowEffects();
@@ -244,9 +244,9 @@ namespace Indicator18
             private sealed class MenuCommandHandler{public Action Action;public ColumnMenuBuilder Builder;internal void OnCommandItemClick(object s,EventArgs da){try{Action();}catch{}Builder.Window.Invalidate();}}
             /// <summary>
             /// Only M without Ctrl or Alt is handled, and Shift is allowed. The key is consumed and
-            /// the menu closed even when cxr is 0, in which case no mark request is sent.
+            /// the menu closed even when menuPriceTicks is 0, in which case no mark request is sent.
             /// </summary>
-            private sealed class ShortcutKeyHandler{public DomWindowForm Window;public long PriceKey;internal void OnShortcutKeyDown(object s,KeyEventArgs da){if(!(da.KeyCode==Keys.M&&!da.Control)||da.Alt)return;da.Handled=true;da.SuppressKeyPress=true;var dc=Window.cxr;try{Window.dropDownMenu.Close();}catch{}if(dc!=0){Window.SubmitMarkRequest(dc,TextResources.aXa());Window.Invalidate();}}internal void OnShortcutClick(object s,EventArgs da){Window.SubmitMarkRequest(PriceKey,TextResources.Bcc());Window.Invalidate();}}
+            private sealed class ShortcutKeyHandler{public DomWindowForm Window;public long PriceKey;internal void OnShortcutKeyDown(object s,KeyEventArgs da){if(!(da.KeyCode==Keys.M&&!da.Control)||da.Alt)return;da.Handled=true;da.SuppressKeyPress=true;var dc=Window.menuPriceTicks;try{Window.dropDownMenu.Close();}catch{}if(dc!=0){Window.SubmitMarkRequest(dc,TextResources.aXa());Window.Invalidate();}}internal void OnShortcutClick(object s,EventArgs da){Window.SubmitMarkRequest(PriceKey,TextResources.Bcc());Window.Invalidate();}}
             [StructLayout(LayoutKind.Auto)]private struct RendererState{public System.Drawing.Color[]SourceColors,TargetColors;public TapeMenuRenderer Renderer;public Indicator18.Palette Palette;}
             [StructLayout(LayoutKind.Auto)]private struct  PaletteHolder{public Indicator18.Palette Palette;}
             private struct Bounds4{public int Left,Top,Right,Bottom;}
@@ -257,23 +257,23 @@ namespace Indicator18
         /// </summary>
         internal struct DomReplayRecord{
             public int Tick;
-            public int Row;
-            public int Column;
+            public int Metric1;
+            public int Metric2;
             public double Price;
             public double Volume;
-            public int TradeCount;
-            public int OrderCount;
+            public int Metric3;
+            public int Metric4;
             public bool IsBuy;
             public bool IsSell;
             public double Bid;
             public double Ask;
             public double Last2;
-            public double Delta;
+            public double Metric5;
             /// <summary>
-            /// A record is visible if Tick, TradeCount or Volume is positive, or Ask is positive.
+            /// A record is visible if Tick, Metric3 or Volume is positive, or Ask is positive.
             /// An all-zero record with Ask 1.5 is visible. A NaN Volume counts as not positive.
             /// </summary>
-            public bool HasVisibleContent()=>!(Tick<=0&&TradeCount<=0&&!(Volume>0d))||Ask>0d;
+            public bool HasVisibleContent()=>!(Tick<=0&&Metric3<=0&&!(Volume>0d))||Ask>0d;
         }
 
         /// <summary>

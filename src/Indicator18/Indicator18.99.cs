@@ -303,7 +303,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
         public int Trades;
         public double MaxAdverse;
         public double MaxFavorable;
-        public bool IsFlat;
+        public bool HasSnapshot;
 
         /// <summary>
         /// Multiplier resets to 1 rather than 0, so scaling by it after a reset leaves values
@@ -320,7 +320,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
             this.Trades = 0;
             this.MaxAdverse = 0D;
             this.MaxFavorable = 0D;
-            this.IsFlat = false;
+            this.HasSnapshot = false;
         }
     }
 
@@ -328,7 +328,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
     {
         public bool IsLong;
         public bool IsShort;
-        public int Bars;
+        public int HitCount;
         public double Price;
         public string Reason = string.Empty;
     }
@@ -567,7 +567,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
             bool liveBarActive = IsLiveBarActive(state);
             bool refreshComposite = NeedsCompositeRefresh(state.CompositeEveryTick, stateChanged, barAdvanced, this.Calendar.Current is not null, this.Calendar.Last is not null, this.Calendar.LastTickIndex >= 0);
             bool refreshMtf = NeedsMtfRefresh(state, stateChanged, barAdvanced, liveBarActive, this.Session.Level, this.IsTradingTime(cursor.Time));
-            return BuildPlan(cursor, state, stateChanged, barAdvanced, refreshComposite, refreshMtf, liveBarActive);
+            return BuildRuntimeUpdatePlan(cursor, state, stateChanged, barAdvanced, refreshComposite, refreshMtf, liveBarActive);
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
             return stateChanged || barAdvanced || liveBarActive || level < 0 || tradingTime;
         }
 
-        internal static RuntimeUpdatePlan BuildPlan(BarCursor cursor, PlanState state, bool stateChanged, bool barAdvanced, bool refreshComposite, bool refreshMtf, bool liveBarActive)
+        internal static RuntimeUpdatePlan BuildRuntimeUpdatePlan(BarCursor cursor, PlanState state, bool stateChanged, bool barAdvanced, bool refreshComposite, bool refreshMtf, bool liveBarActive)
         {
             // Update and redraw share one condition, so a plan never asks for one without the
             // other.
@@ -1038,7 +1038,7 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
             }
             // The comment is extended only while it is non-blank and lacks the checked marker.
             // This keeps repeated calls during one hold from growing it every time.
-            if (!string.IsNullOrWhiteSpace(this.Dependencies.Settings2.Comment) && !this.Dependencies.Settings2.Comment.Contains(TextResources.aZv(), System.StringComparison.Ordinal))
+            if (!string.IsNullOrWhiteSpace(this.Dependencies.Settings2.Comment) && this.Dependencies.Settings2.Comment.IndexOf(TextResources.aZv(), System.StringComparison.Ordinal) < 0)
             {
                 this.Dependencies.Settings2.Comment += TextResources.aZW();
             }

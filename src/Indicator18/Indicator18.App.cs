@@ -15,6 +15,15 @@ namespace Indicator18
 {
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
 	{
+		internal static volatile bool _serverModeActive;
+		private readonly object _serverBufLock = new object();
+		private readonly List<OrderLine> _serverTickBuf = new List<OrderLine>();
+		private QuoteClient _serverClient;
+		private volatile bool _serverSending;
+		private DateTime _lastServerSendUtc;
+		private int _serverEventCount, _serverSendCount, _serverSessState;
+		private long _serverTotalTicks, _serverRawEventTotal;
+
 		internal int ServerEventCount => System.Threading.Volatile.Read(ref _serverEventCount);
 
 		internal string ServerDiag()
@@ -62,6 +71,11 @@ namespace Indicator18
 
 		private void TickServerDetect()
 		{
+			// Server mode is active once the service accepted the login; from then on the server is
+			// the only source of big-trade events (local ones after the start time are refused).
+			bool active = ServerModeEnabled && _serverSessState == 1;
+			if (active && !_serverModeActive) _serverModeStartUtc = DateTime.UtcNow;
+			_serverModeActive = active;
 			ServerDetectContext context = new ServerDetectContext();
 			context.owner = this;
 			// Only one fetch runs at a time. The flag is set below before the background task
@@ -339,6 +353,27 @@ namespace Indicator18
 				";";
 		}
 
+
+		[InputParameter("Preset mode (0-6)", 2269, 0, 6, 1, 0)] public int PresetMode = 0;
+		[InputParameter("CL profile", 2270, variants: new object[] { "Auto", 0, "Conservative", 1 })] public int CLProfileMode = 0;
+		[InputParameter("MNQ profile", 2271, variants: new object[] { "Auto", 0, "Aggressive", 1 })] public int MNQProfileMode = 0;
+		[InputParameter("One-minute suppression", 2272, variants: new object[] { "Auto", 0, "Force on", 1, "Force off", 2 })] public int OneMinuteSuppressionModeInput = 0;
+		[InputParameter("Indicator surface", 2273, variants: new object[] { "Scalp internals", 0, "Execution refinement", 1 })] public int IndicatorSurfaceModeInput = 0;
+		[InputParameter("Live bar handling", 2274, variants: new object[] { "Update only", 0, "Update and append", 1, "Replay and replace", 2 })] public int LiveBarModeInput = 0;
+		[InputParameter("Composite session", 2275, variants: new object[] { "Auto", 0, "RTH only", 1, "All sessions", 2 })] public int CompositeSessionModeInput = 0;
+		[InputParameter("Display policy", 2276, variants: new object[] { "Research", 0, "Trader", 1 })] public int DisplayPolicyModeInput = 0;
+		[InputParameter("Weak signal display", 2277, variants: new object[] { "Offset labels", 0, "Debug only", 1, "Hidden", 2, "Show only", 3 })] public int WeakDisplayMode = 0;
+		[InputParameter("Reference price offset (ticks)", 2278, -50, 50, 1, 0)] public int ReferencePriceOffsetTicks = 0;
+		[InputParameter("Max signals painted", 2279, 10, 5000, 10, 0)] public int MaxPaintSignals = 300;
+		[InputParameter("Weak signal history capacity", 2280, 10, 5000, 10, 0)] public int WeakHistoryCapacity = 200;
+		[InputParameter("Strong signal history capacity", 2281, 10, 5000, 10, 0)] public int StrongHistoryCapacity = 200;
+		[InputParameter("Weak summary lookback (signals)", 2282, 1, 500, 1, 0)] public int WeakSummaryLookbackCount = 20;
+		[InputParameter("Strong summary lookback (signals)", 2283, 1, 500, 1, 0)] public int StrongSummaryLookbackCount = 20;
+		[InputParameter("Show bar coloring", 2284)] public bool ShowBarColoring = true;
+		[InputParameter("Show panel", 2285)] public bool ShowPanel = true;
+		[InputParameter("Compact trading panel", 2286)] public bool CompactTradingPanel = false;
+		[InputParameter("Live preview event confidence factor", 2287, 0, 1, 0.05, 2)] public double LivePreviewEventConfidenceMultiplier = 0.7;
+		[InputParameter("Live preview structural confidence factor", 2288, 0, 1, 0.05, 2)] public double LivePreviewStructuralConfidenceMultiplier = 0.85;
 
 		private PresetMode2 ResolvePresetMode()
 		{

@@ -266,7 +266,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         foreach (var kvp in compositeEngine.TimeLine.OrderByDescending(item => item.Key))
         {
             var profile = kvp.Value.Profile;
-            FinalizeSessionProfile(profile, isPrior: kvp.Key < newestSessionDate);
+            FinalizeSessionProfile(profile, kvp.Key < newestSessionDate);
             compositeEngine.Orders.Add(profile);
         }
     }
@@ -531,7 +531,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
                     AddTpoBracketToProfile(session, br.Value);
             }
             // The newest of the recent dates is finalized as live; older ones as prior.
-            FinalizeSessionProfile(session, isPrior: session.SessionDate < newestSessionDate);
+            FinalizeSessionProfile(session, session.SessionDate < newestSessionDate);
             sessions.Add(session);
         }
 

@@ -308,6 +308,9 @@ namespace Indicator18
             return 0.0;
         }
 
+        // Minutes since midnight ET.
+        private const int ET_0915 = 555, ET_1025 = 625, ET_1045 = 645, ET_1130 = 690, ET_1300 = 780, ET_1400 = 840;
+
         /// <summary>Returns true if in Wed 10:25-10:45 ET (EIA release).</summary>
         internal static bool IsEiaBlackoutWindow(DateTime signalTimeUtc)
         {
@@ -791,6 +794,10 @@ namespace Indicator18
         /// Ensure methods keep an existing model; Reset methods always discard it. Both use a
         /// maximum run length of 500.
         /// </summary>
+        internal BocpdModel BocpdState, BocpdStateFast;
+        internal BounceState2 BounceState;
+        internal DualRingBuffer LambdaState;
+
         internal void EnsureBocpdRuntime(double hazardRate)
         {
             if (BocpdState == null)

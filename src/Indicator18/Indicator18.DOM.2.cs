@@ -11,6 +11,7 @@ namespace Indicator18
         private const int DomSvaDiskCap = 12;
         private const long FlushThreshold = 10000;
         private const int DomFlowEqHeadH = 23;
+        private const int DomFlowEqH = 168;
         private const int FpLadderFillMaxRows = 600;
 
         [InputParameter("Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)", sortIndex: 989)]
@@ -41,7 +42,7 @@ namespace Indicator18
             double[] seg = null, int segBase = 0, int segN = 0, double segOv = 0, int groupMs = 0)
         {
             ClockStamp ago;
-            ago.A = nowTk;
+            ago.NowTicks = nowTk;
             // Grouped rows show a price range. For example, gb=4000, step=4, tick=0.25 spans 1000
             // to 1000.75.
             string seg0 = (gb * tick).ToString(pxFmt) + (step > 1 ? Resources.TextResources.t() + ((gb + step - 1) * tick).ToString(pxFmt) : Resources.TextResources.DefaultSymbolName());
@@ -256,9 +257,9 @@ namespace Indicator18
             long now = DateTime.UtcNow.Ticks;
             // A title change clears the dial history and peak state, so peaks from the previous
             // title do not carry over.
-            if (!string.Equals(f.ctw, cfg.titleText, StringComparison.Ordinal))
+            if (!string.Equals(f.ctw, cfg.Symbol2, StringComparison.Ordinal))
             {
-                f.ctw = cfg.titleText ?? Resources.TextResources.DefaultSymbolName();
+                f.ctw = cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName();
                 Array.Clear(f.volumeHistory, 0, f.volumeHistory.Length);
                 Array.Clear(f.timeHistory, 0, f.timeHistory.Length);
                 f.elements.b();
@@ -484,12 +485,12 @@ namespace Indicator18
             k.ezl = head2Y + (sRowH - sLh) / 2f;
             BrushHolder2 k2;
             k2.A = f.GetSolidBrush(pal.c);
-            if (v.dur > 0) k.A.DrawString(Resources.TextResources.aBV(), k.ezk, k2.A, v.c - 2, k.ezl);
+            if (v.dur > 0) k.A.DrawString(Resources.TextResources.aBV(), k.ezk, k2.A, v.arrR - 2, k.ezl);
             DrawRightText(Resources.TextResources.aBv(),
-                v.b, v.b - pxChars * adv, ref k, ref k2);
-            DrawRightText(Resources.TextResources.aBW(), v.B, v.B - 4 * adv, ref k, ref k2);
-            DrawRightText(Resources.TextResources.WV(), v.A, v.a, ref k, ref k2);
-            f.rowHitAreas.Add((new Rectangle((int)v.a, (int)head2Y, System.Math.Max(1, rect.Right - 1 - (int)v.a), sRowH), 22));
+                v.arrTickRel, v.arrTickRel - pxChars * adv, ref k, ref k2);
+            DrawRightText(Resources.TextResources.aBW(), v.pxTickRel, v.pxTickRel - 4 * adv, ref k, ref k2);
+            DrawRightText(Resources.TextResources.WV(), v.qtyR, v.pxR, ref k, ref k2);
+            f.rowHitAreas.Add((new Rectangle((int)v.pxR, (int)head2Y, System.Math.Max(1, rect.Right - 1 - (int)v.pxR), sRowH), 22));
             k.A.DrawLine(f.GetPen(Color.FromArgb(MicroLogHeartbeatIntervalSec, pal.B.R, pal.B.G, pal.B.B), 1f, DashStyle.Solid),
                 rect.X + 4, head2Y + sRowH - 1, rect.Right - 5, head2Y + sRowH - 1);
             f.levelTexts[22] = f.cto;
@@ -520,12 +521,12 @@ namespace Indicator18
                     if (flooded)
                     {
                         k.A.FillRectangle(f.GetSolidBrush(Color.FromArgb(38, ink.R, ink.G, ink.B)), (float)(rect.X + 1), y, (float)(rect.Width - 2), (float)rowH);
-                        f.rowHitAreas.Add((new Rectangle(rect.X + 1, (int)y, System.Math.Max(1, (int)v.a - rect.X - 2), rowH), DomFlowEqHeadH));
+                        f.rowHitAreas.Add((new Rectangle(rect.X + 1, (int)y, System.Math.Max(1, (int)v.pxR - rect.X - 2), rowH), DomFlowEqHeadH));
                     }
 
                     string tag = r2.cqe > 1 ? Resources.TextResources.WV() + r2.cqe.ToString() : null;
                     string price = DlFmt(r2.cqd);
-                    string vol = (r2.a * cfg.tickSize).ToString(Resources.TextResources.Db());
+                    string vol = (r2.a * cfg.Tick).ToString(Resources.TextResources.Db());
                     DomTapeRowX(in v, adv, padL, tag?.Length ?? 0, price.Length, vol.Length, arrow, out float tagX, out float priceX, out bool wantPrice, out float volX, out bool wantV, out float arrowX, out bool wantA, out float tmX, out int clockW);
                     if (tag != null)
                     {
@@ -554,7 +555,7 @@ namespace Indicator18
             }
 
             if (iEq)
-                f.rowHitAreas.Add((new Rectangle((int)v.a, (int)(head2Y + sRowH), System.Math.Max(1, rect.Right - 1 - (int)v.a), System.Math.Max(1, (int)(y - head2Y - sRowH))), 22));
+                f.rowHitAreas.Add((new Rectangle((int)v.pxR, (int)(head2Y + sRowH), System.Math.Max(1, rect.Right - 1 - (int)v.pxR), System.Math.Max(1, (int)(y - head2Y - sRowH))), 22));
         }
 
         private int BottomStripReservedHeight()

@@ -8,6 +8,28 @@ namespace Indicator18
         //  DOM PILLAR — native depth-of-market book: (re)build per symbol/tick/window,
         //  aggregated seeding, recent/VP/SVP clears and session-open resets.
         // ============================================================================
+        [InputParameter("DOM fill match window (ms)", 2000, 50, 1000, 10, 0)]
+        public int DomFillMatchMs = 250;
+        [InputParameter("DOM iceberg refill window (ms)", 2001, 100, 5000, 50, 0)]
+        public int DomIcebergRefillMs = 1000;
+        [InputParameter("DOM reset after range (ticks, 0=off)", 2002, 0, 10000, 1, 0)]
+        public int DomRangeResetTicks = 0;
+        [InputParameter("DOM range reset clears volume profile", 2003)]
+        public bool DomResetVpOnRange = false;
+        [InputParameter("DOM range reset clears recent", 2004)]
+        public bool DomResetRecentOnRange = false;
+        [InputParameter("DOM reset volume profile at session open", 2005)]
+        public bool DomResetVpAtOpen = true;
+        [InputParameter("DOM reset session profile at session open", 2006)]
+        public bool DomResetSvpAtOpen = true;
+        [InputParameter("DOM session source", 2007, int.MinValue, int.MaxValue, 0.01, 2, new object[] { "Bars", 0, "Sessions", 1, "Custom", 2 })]
+        public int DomSessionScope = 0;
+        [InputParameter("DOM custom session open (HH:mm)", 2008)]
+        public string DomSessionOpen = "";
+        [InputParameter("DOM custom session close (HH:mm)", 2009)]
+        public string DomSessionClose = "";
+        private bool _domRenderActive;
+        private System.DateTime _domBaseRetryUtc, _domSessTickUtc, _domFeedDiagUtc;
 
         // (OV-DOM-OPTS §13.19) route this instance to the per-chart native-DOM engine iff the
         // DOM module is ON.
@@ -36,7 +58,7 @@ namespace Indicator18
                 b = _domBook;
                 // Tick sizes are compared with a tolerance because they are doubles. Any change of
                 // window, pull window, tick or symbol name discards the book.
-                rebuild = b == null || b.B != domWin || b.b != domPull || System.Math.Abs(b.cfc - tick) > 1e-12
+                rebuild = b == null || b.half != domWin || b.ringWin != domPull || System.Math.Abs(b.tickSize - tick) > 1e-12
                        || !string.Equals(_domSym, symName, System.StringComparison.Ordinal);
                 // OV-DOM-SCOPE-01: adopt a retained carry state after symbol swaps.
                 if (rebuild && b == null && chartId != null && DomStateAdoptLocked(chartId, symName, domWin, domPull, tick))
@@ -51,7 +73,7 @@ namespace Indicator18
                     bool sameSym = b != null && string.Equals(_domSym, symName, System.StringComparison.Ordinal);
                     long svAnchor = sameSym ? b.cia : 0;
                     bool resVolZ = sameSym && b.cil;     // OV-DOM-VIZ-09 one-shot re-arm
-                    b = new DomBook(domWin, domPull) { cfc = tick }; b.cil = resVolZ; b.cia = svAnchor;
+                    b = new DomBook(domWin, domPull) { tickSize = tick }; b.cil = resVolZ; b.cia = svAnchor;
                     if (sameSym)
                     {
                         b.cii = prev.cii; b.cij = prev.cij;
@@ -70,35 +92,35 @@ namespace Indicator18
                             }
                         } catch { }
                     }
-                    // cfb is the last price's tick index minus the window, which puts the last
-                    // price at index domWin. Example: 100.25 / 0.25 = 401 ticks, domWin 200, cfb
-                    // 201. With no price found, cfb is left as constructed, and the retry block
+                    // originTick is the last price's tick index minus the window, which puts the last
+                    // price at index domWin. Example: 100.25 / 0.25 = 401 ticks, domWin 200, originTick
+                    // 201. With no price found, originTick is left as constructed, and the retry block
                     // below acts only while it equals long.MinValue.
-                    if (lastPx > 0) b.cfb = (long)System.Math.Round(lastPx / tick) - domWin;
+                    if (lastPx > 0) b.originTick = (long)System.Math.Round(lastPx / tick) - domWin;
                     _domBook = b; _domSym = symName; _domSnap = null; _domSeedNeeded = true;
                 }
                 // Hot constants each update: a mid-session change lands without a rebuild.
-                b.chg = System.Math.Max(50, System.Math.Min(1000, DomFillMatchMs)) * FlushThreshold;
+                b.decayMs = System.Math.Max(50, System.Math.Min(1000, DomFillMatchMs)) * FlushThreshold;
                 // If ServerBufMaxTicks is below 100, the result is 100.
-                b.chh = System.Math.Max(100, System.Math.Min(ServerBufMaxTicks, DomIcebergRefillMs)) * FlushThreshold;
-                b.cfw = System.Math.Max(1, DomIcebergMinRefills);
-                b.cgi = System.Math.Max(0, DomRecentResetMs) * FlushThreshold;
+                b.restMs = System.Math.Max(100, System.Math.Min(ServerBufMaxTicks, DomIcebergRefillMs)) * FlushThreshold;
+                b.restTh = System.Math.Max(1, DomIcebergMinRefills);
+                b.tcExpiryTicks = System.Math.Max(0, DomRecentResetMs) * FlushThreshold;
                 b.cgj = DomRecentKeepUntilRetrade;
-                b.chr = System.Math.Max(0, System.Math.Min(ServerBufMaxTicks, DomDelFlashMs)) * FlushThreshold;
-                b.chv = DomDelCumulative && DomDelResetOnMove;
-                b.cgf = System.Math.Max(0, System.Math.Min(500, DomTapeGroupMs)) * FlushThreshold;
-                b.cgk = System.Math.Max(0, DomRangeResetTicks);
-                b.cgl = DomResetVpOnRange;
-                b.cgm = DomResetRecentOnRange;
-                b.cgn = DomResetRecentOnRecenter;
+                b.deterFlowMs = System.Math.Max(0, System.Math.Min(ServerBufMaxTicks, DomDelFlashMs)) * FlushThreshold;
+                b.topSeeded = DomDelCumulative && DomDelResetOnMove;
+                b.decayW20Ticks = System.Math.Max(0, System.Math.Min(500, DomTapeGroupMs)) * FlushThreshold;
+                b.shPcRingN = System.Math.Max(0, DomRangeResetTicks);
+                b.shPcRingVol = DomResetVpOnRange;
+                b.shPcRingFrac = DomResetRecentOnRange;
+                b.recSegOn = DomResetRecentOnRecenter;
             }
             // OV-DOM-HANG-FIX-01: a book without a price base adopts the native Last (or the
             // latest bar close) once it is available. Throttled to once per second, reads off-lock,
-            // writes cfb under the lock only if the book is unchanged.
+            // writes originTick under the lock only if the book is unchanged.
             {
                 DomBook bbk;
                 lock (_domLock) { bbk = _domBook; }
-                if (bbk != null && bbk.cfb == long.MinValue
+                if (bbk != null && bbk.originTick == long.MinValue
                     && (System.DateTime.UtcNow - _domBaseRetryUtc).TotalSeconds >= 1.0) {
                     // Stamped before the read, so a failed lookup also waits a full second before
                     // the next try.
@@ -118,10 +140,10 @@ namespace Indicator18
                     if (lastPx2 > 0) lock (_domLock) {
                         // Recheck under the lock. The price was read off-lock, so the book may
                         // have been replaced or given a base in the meantime, and only the same
-                        // unanchored book is written. Uses the book's own B rather than domWin for
+                        // unanchored book is written. Uses the book's own half rather than domWin for
                         // that reason.
-                        if (ReferenceEquals(_domBook, bbk) && bbk.cfb == long.MinValue) {
-                            bbk.cfb = (long)System.Math.Round(lastPx2 / tick) - bbk.B;
+                        if (ReferenceEquals(_domBook, bbk) && bbk.originTick == long.MinValue) {
+                            bbk.originTick = (long)System.Math.Round(lastPx2 / tick) - bbk.half;
                             bbk.HasNewData = true;                  // OV-DOM-VIZ-06: paint once after adoption
                         }
                     }
@@ -137,43 +159,43 @@ namespace Indicator18
             lock (_domLock) {
                 DomBook b = _domBook;
                 if (b == null) return;
-                System.Array.Clear(b.L, 0, b.a); System.Array.Clear(b.l, 0, b.a);
-                System.Array.Clear(b.cfz, 0, b.a); System.Array.Clear(b.cga, 0, b.a);
-                System.Array.Clear(b.M, 0, b.a); System.Array.Clear(b.m, 0, b.a);
-                System.Array.Clear(b.cgb, 0, b.a); System.Array.Clear(b.cgc, 0, b.a);
+                System.Array.Clear(b.lBuys, 0, b.bins); System.Array.Clear(b.lSells, 0, b.bins);
+                System.Array.Clear(b.lBuysTk, 0, b.bins); System.Array.Clear(b.lSellsTk, 0, b.bins);
+                System.Array.Clear(b.lsBuy, 0, b.bins); System.Array.Clear(b.lsSell, 0, b.bins);
+                System.Array.Clear(b.lsBuyTk, 0, b.bins); System.Array.Clear(b.lsSellTk, 0, b.bins);
                 DomRecSegClearAll(b);                        // OV-DOMVIZ-RECSEG-01 full-clear
-                b.cgr++; b.HasNewData = true;
+                b.shPcClears++; b.HasNewData = true;
             }
         }
         internal void DomClearRecentSide(bool above)             // (OV-DOM-OPTS-21)
         {
             lock (_domLock) {
                 DomBook b = _domBook;
-                if (b == null || b.cfb == System.Int64.MinValue) return;
-                long lastAskSeen = b.chw, lastBidSeen = b.chx;
+                if (b == null || b.originTick == System.Int64.MinValue) return;
+                long lastAskSeen = b.topBid, lastBidSeen = b.topAsk;
                 // OV-ADDPULL-CENTER-FIX-01: activity center between the two sides, else whichever is known.
                 long mid;
-                // The midpoint truncates toward zero. Example: chw 400 and chx 404 give mid 402.
+                // The midpoint truncates toward zero. Example: topBid 400 and topAsk 404 give mid 402.
                 // Clearing above then touches only ticks 403 and up. Each check is against the
                 // sentinel that field is compared to here.
                 if (lastAskSeen != long.MinValue && lastBidSeen != System.Int64.MaxValue) mid = (lastAskSeen + lastBidSeen) / 2;
                 else if (lastAskSeen != long.MinValue) mid = lastAskSeen;
                 else if (lastBidSeen != System.Int64.MaxValue) mid = lastBidSeen;
                 else return;  // no reference at all
-                int half = b.a;
+                int half = b.bins;
                 int cleared = 0;
                 for (int i = 0; i < half; i++)
                 {
-                    long tk = b.cfb + i;
+                    long tk = b.originTick + i;
                     // The mid tick itself is never cleared on either side.
                     if (above ? tk <= mid : tk >= mid) continue;   // only the requested side (mid itself excluded)
-                    b.L[i] = 0; b.l[i] = 0; b.cfz[i] = 0; b.cga[i] = 0;
-                    b.M[i] = 0; b.m[i] = 0; b.cgb[i] = 0; b.cgc[i] = 0;
-                    global::App.Licensing.SlotBuffer.ClearSlots(b.N, b.cgd, b.O, i);            // OV-DOMVIZ-RECSEG-01: ask half
-                    global::App.Licensing.SlotBuffer.ClearSlots(b.n, b.cge, b.o, i);            // + bid half
+                    b.lBuys[i] = 0; b.lSells[i] = 0; b.lBuysTk[i] = 0; b.lSellsTk[i] = 0;
+                    b.lsBuy[i] = 0; b.lsSell[i] = 0; b.lsBuyTk[i] = 0; b.lsSellTk[i] = 0;
+                    global::App.Licensing.SlotBuffer.ClearSlots(b.liBuy, b.lcBuy, b.liBuy8, i);            // OV-DOMVIZ-RECSEG-01: ask half
+                    global::App.Licensing.SlotBuffer.ClearSlots(b.liSell, b.lcSell, b.liSell8, i);            // + bid half
                     cleared++;
                 }
-                if (cleared > 0) { b.cgr++; b.HasNewData = true; }
+                if (cleared > 0) { b.shPcClears++; b.HasNewData = true; }
             }
         }
 
@@ -190,17 +212,17 @@ namespace Indicator18
             lock (_domLock) {
                 DomBook b = _domBook;
                 if (b == null) return;
-                System.Array.Clear(b.cfm, 0, b.a); System.Array.Clear(b.cfn, 0, b.a);
-                System.Array.Clear(b.cfk, 0, b.a); System.Array.Clear(b.cfl, 0, b.a);
-                System.Array.Clear(b.P, 0, b.a); System.Array.Clear(b.cgg, 0, b.a); System.Array.Clear(b.cgh, 0, b.a);
+                System.Array.Clear(b.buyQ, 0, b.bins); System.Array.Clear(b.sellQ, 0, b.bins);
+                System.Array.Clear(b.buyTr, 0, b.bins); System.Array.Clear(b.sellTr, 0, b.bins);
+                System.Array.Clear(b.bAggr, 0, b.bins); System.Array.Clear(b.bcAggr, 0, b.bins); System.Array.Clear(b.bAggrTk, 0, b.bins);
                 // OV-DOMVIZ-RESETS-01: followed by the shared add/pull reset — no half-reset frame.
                 long nowT = System.DateTime.UtcNow.Ticks;
                 DomResetAddPullLocked(b, nowT);
-                System.Array.Clear(b.cfu, 0, b.a); System.Array.Clear(b.cfv, 0, b.a);
-                System.Array.Clear(b.cfx, 0, b.a); System.Array.Clear(b.cfy, 0, b.a);
+                System.Array.Clear(b.cfu, 0, b.bins); System.Array.Clear(b.cfv, 0, b.bins);
+                System.Array.Clear(b.cfx, 0, b.bins); System.Array.Clear(b.cfy, 0, b.bins);
                 // Both stamps get the same now, matching the stamp DomResetAddPullLocked just set.
                 b.S = b.s = nowT;                                            // stamps equal
-                b.cgq++; b.HasNewData = true;
+                b.shVolClears++; b.HasNewData = true;
             }
         }
 
@@ -208,12 +230,12 @@ namespace Indicator18
         // Balance gap zeroed, previous-quantity snapshots = current, stamp = now, repaint flagged.
         private static void DomResetAddPullLocked(DomBook b, long now)
         {
-            System.Array.Clear(b.J, 0, b.a); System.Array.Clear(b.j, 0, b.a);        // balance gap
+            System.Array.Clear(b.askF, 0, b.bins); System.Array.Clear(b.bidF, 0, b.bins);        // balance gap
             // Array.Copy copies the first a current entries over the previous ones, so the next
             // add/pull difference starts from zero.
-            System.Array.Copy(b.I, b.K, b.a);                                        // prevAsk = ask
-            System.Array.Copy(b.i, b.k, b.a);                                        // prevBid = bid
-            b.T = now; b.HasNewData = true;
+            System.Array.Copy(b.hitA, b.K, b.bins);                                        // prevAsk = ask
+            System.Array.Copy(b.hitB, b.k, b.bins);                                        // prevBid = bid
+            b.addPullMinTicks = now; b.HasNewData = true;
         }
         internal void DomClearSvp()                              // (OV-DOM-OPTS-22|24)
         {
@@ -648,30 +670,30 @@ namespace Indicator18
                 // The book may have been rebuilt with another tick size while the snapshot was
                 // fetched off-lock. Seeding a mismatched book would put sizes at the wrong
                 // indices.
-                if (b == null || System.Math.Abs(b.cfc - tick) > 1e-12) return;
-                if (b.cfb == long.MinValue)
+                if (b == null || System.Math.Abs(b.tickSize - tick) > 1e-12) return;
+                if (b.originTick == long.MinValue)
                 {
                     double px = 0;
                     if (bids != null && bids.Length != 0) px = bids[0].Price;
                     else if (asks != null && asks.Length != 0) px = asks[0].Price;
                     if (px <= 0) return;
                     // With no base yet, the book is anchored to the first bid, or else the first
-                    // ask. Example: px 4500.25, tick 0.25 gives 18001 ticks; with B 200, cfb is
+                    // ask. Example: px 4500.25, tick 0.25 gives 18001 ticks; with half 200, originTick is
                     // 17801 and px lands at index 200.
-                    b.cfb = (long)System.Math.Round(px / tick) - b.B;
+                    b.originTick = (long)System.Math.Round(px / tick) - b.half;
                 }
                 if (bids != null)
                 {
                     for (int i = 0; i < bids.Length; i++)
                     {
                         long tk = (long)System.Math.Round(bids[i].Price / tick);
-                        int idx = (int)(tk - b.cfb);
+                        int idx = (int)(tk - b.originTick);
                         // Only levels whose stamp is still zero are filled. A level the live feed
                         // already wrote keeps its value, and seeding never overwrites newer data.
-                        if (idx < 0 || idx >= b.a || b.cff[idx] != 0) continue;
-                        b.cfd[idx] = System.Math.Max(0, OvLevelSize(bids[i], tick));
-                        b.cff[idx] = now;
-                        if (b.cfd[idx] > 0 && tk > b.chw) b.chw = tk;
+                        if (idx < 0 || idx >= b.bins || b.lvlBB[idx] != 0) continue;
+                        b.yRemB[idx] = System.Math.Max(0, OvLevelSize(bids[i], tick));
+                        b.lvlBB[idx] = now;
+                        if (b.yRemB[idx] > 0 && tk > b.topBid) b.topBid = tk;
                     }
                 }
                 if (asks != null)
@@ -679,11 +701,11 @@ namespace Indicator18
                     for (int i = 0; i < asks.Length; i++)
                     {
                         long tk = (long)System.Math.Round(asks[i].Price / tick);
-                        int idx = (int)(tk - b.cfb);
-                        if (idx < 0 || idx >= b.a || b.cfh[idx] != 0) continue;
-                        b.cfe[idx] = System.Math.Max(0, OvLevelSize(asks[i], tick));
-                        b.cfh[idx] = now;
-                        if (b.cfe[idx] > 0 && tk < b.chx) b.chx = tk;
+                        int idx = (int)(tk - b.originTick);
+                        if (idx < 0 || idx >= b.bins || b.lvlBA[idx] != 0) continue;
+                        b.yRemA[idx] = System.Math.Max(0, OvLevelSize(asks[i], tick));
+                        b.lvlBA[idx] = now;
+                        if (b.yRemA[idx] > 0 && tk < b.topAsk) b.topAsk = tk;
                     }
                 }
                 b.HasNewData = true;

@@ -17,6 +17,11 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Stacked zones: max active", 2778, 1, 50, 1, 0)] public int FootprintStackedZoneMaxActive = 8;
+        [InputParameter("Stacked zones: max age bars", 2779, 1, 500, 1, 0)] public int FootprintStackedZoneMaxAgeBars = 50;
+        private int _fpqHoldAct, _fpqHoldTicks;
+        private bool _fpqHoldFired, _fpqHoldUp, _fpqSwallowClick;
+        private System.Threading.Timer _fpqHoldTimer;
         /// <summary>Draw stacked-imbalance zones: fading broken zones first, then active ones.</summary>
         private void DrawStackedImbalanceZonesIfEnabled(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)
         {

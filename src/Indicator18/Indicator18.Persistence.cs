@@ -50,8 +50,8 @@ namespace Indicator18
                 // The last confluence result may be null, and then the bull and bear rows are left
                 // off the card.
                 if (cr != null) {
-                    card.AddPair(TextResources.hs(),  $"{cr.BullCount}{TextResources.hT()}{cr.BullThreshold}{TextResources.eI()}");
-                    card.AddPair(TextResources.ht(), $"{cr.BearCount}{TextResources.hT()}{cr.BearThreshold}{TextResources.eI()}");
+                    card.AddPair(TextResources.hs(),  $"{cr.BullCount}{TextResources.hT()}{cr.BullScore}{TextResources.eI()}");
+                    card.AddPair(TextResources.ht(), $"{cr.BearCount}{TextResources.hT()}{cr.BearScore}{TextResources.eI()}");
                 }
                 FireAlertHubDiscordSlack(card);
             }
@@ -311,6 +311,9 @@ namespace Indicator18
             }
         }
 
+        private bool telegramConfigLoaded;
+        private string telegramBotToken, telegramChatId;
+
         private bool LoadTelegramConfig()
         {
             if (telegramConfigLoaded) return !string.IsNullOrEmpty(telegramBotToken);
@@ -362,7 +365,7 @@ namespace Indicator18
             DateTime candleTs = rule.GetPreviewInstant()?.Timestamp ?? DateTime.UtcNow;
             var sb = new System.Text.StringBuilder();
             sb.AppendLine($"{TextResources.IS()}{signalName}{TextResources.Is()}");
-            sb.AppendLine($"{TextResources.IT()}{symbol}{TextResources.It()}{rule.EntryPrice.ToString(TextResources.bQ())}{TextResources.IU()}{rule.Score.ToString(TextResources.DG())}{TextResources.Iu()}");
+            sb.AppendLine($"{TextResources.IT()}{symbol}{TextResources.It()}{rule.EntryPrice.ToString(TextResources.bQ())}{TextResources.IU()}{rule.Score().ToString(TextResources.DG())}{TextResources.Iu()}");
             sb.AppendLine(TextResources.IV());
             return sb.ToString();
         }
@@ -409,7 +412,7 @@ namespace Indicator18
             sb.AppendLine($"{TextResources.iC()}{t1.ToString(TextResources.bQ())}{TextResources.ic()}{t1Tks.ToString(TextResources.cB())}{TextResources.ib()}");
             sb.AppendLine($"{TextResources.iD()}{t2.ToString(TextResources.bQ())}{TextResources.ic()}{t2Tks.ToString(TextResources.cB())}{TextResources.ib()}");
             sb.AppendLine($"{TextResources.id()}{t1Rr.ToString(TextResources.DG())}{TextResources.Dj()}{t2Rr.ToString(TextResources.DG())}");
-            sb.AppendLine($"{TextResources.iE()}{rule.Score.ToString(TextResources.DG())}{TextResources.Iu()}");
+            sb.AppendLine($"{TextResources.iE()}{rule.Score().ToString(TextResources.DG())}{TextResources.Iu()}");
             sb.AppendLine($"{TextResources.ie()}{candleTs.ToLocalTime().ToString(TextResources.DateTimeFormat())}{TextResources.Iu()}");
             sb.AppendLine(TextResources.Iy());
 

@@ -72,6 +72,17 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
     # region Audible Trading Sounds
 
+    [InputParameter("Big trade sound", 2289)] public bool BigTradeSoundEnabled = false;
+    [InputParameter("Aggression bucket sound", 2290)] public bool AggressionBucketSoundEnabled = false;
+    [InputParameter("Sound cooldown (ms)", 2291, 0, 60000, 100, 0)] public int BigTradeSoundCooldownMs = 1500;
+    [InputParameter("Sound volume (1-10)", 2292, 1, 10, 1, 0)] public int BigTradeSoundVolume = 7;
+    private DateTime _lastSoundUtc, _lastClusterSoundUtc;
+    private readonly object _sndLock = new object();
+    private string _sndAliasOpen;
+
+    [System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "mciSendString", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern int mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr callback);
+
     internal void PlayMarkerSound(int direction, DateTime eventUtc)
         => PlayDirectionalSound(direction, eventUtc, BigTradeSoundEnabled, BigTradeSoundBuyFile, BigTradeSoundSellFile, ref _lastSoundUtc);
 
@@ -287,6 +298,86 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
     //  Multi-Channel Alert System - Discord · Slack · Email · SMS
     // ---------------------------------------------------------------------------
 
+    [InputParameter("Alert Hub enabled", 2293)] public bool AlertHubEnabled = false;
+    [InputParameter("Alert Hub: attach chart screenshot", 2294)] public bool AlertHubScreenshotEnabled = false;
+    [InputParameter("Alert Hub: min seconds between sends", 2295, 1, 3600, 1, 0)] public int AlertHubThrottleSec = 5;
+    [InputParameter("Alert Hub: send test", 2296)] public bool AlertHubSendTest = false;
+    [InputParameter("Alert Hub: API key", 2297)] public string AlertHubApiKey = string.Empty;
+    private const int AlertHubColorCritical = 15158332, AlertHubColorWarning = 15105570, AlertHubColorTest = 3066993;
+    private readonly SemaphoreSlim alertHubSemaphore = new SemaphoreSlim(1, 1);
+    private bool alertHubConfigLoaded, alertHubDiscordWebhookUrlDiscovered, alertHubSlackWebhookUrlDiscovered, alertHubTwilioWebhookUrlDiscovered;
+    private string alertHubDiscordWebhookUrl, alertHubSlackWebhookUrl, alertHubEmailSmtpServer, alertHubEmailUsername, alertHubEmailPassword, alertHubEmailToAddress;
+    private string alertHubTwilioSid, alertHubTwilioAuthToken, alertHubTwilioFromNumber, alertHubTwilioToNumber, alertHubDiscordAvatarUrl, alertHubScreenshotMessageText;
+    private int alertHubEmailSmtpPort = 587;
+    private DateTime alertHubDiscordBackoffUntilUtc, alertHubSlackBackoffUntilUtc, alertHubTwilioBlockedUntilUtc;
+    private DateTime lastAlertHubDiscordSendTime, lastAlertHubSlackSendTime, lastAlertHubEmailSendTime, lastAlertHubSmsSendTime;
+    private DateTime _lastAlertHubZoneTouchSendTime, lastAlertHubDriftAlertSendTime, lastAlertHubSltpAlertSendTime, lastAlertHubBucketAlertSendTime, lastAlertHubConflictAlertSendTime;
+    private DateTime lastAlertHubStackedAlertSendTime, lastAlertHubSurgeAlertSendTime, lastAlertHubLiquidityRunAlertSendTime, lastAlertHubDeltaPartAlertSendTime;
+    private DateTime lastAlertHubTrappedAlertSendTime, lastAlertHubDeltaFlipAlertSendTime, lastAlertHubUnfinishedAlertSendTime;
+    private long _alertHubLastSeenZoneTouchCount, alertHubLastSeenConflictCount;
+    private int alertHubLastSeenDriftCount, alertHubLastSeenSltpAlertCount, alertHubLastSeenBucketCount, alertHubLastSeenStackedCount, alertHubLastSeenSurgeCount;
+    private int alertHubLastSeenLiquidityRunCount, alertHubLastSeenDeltaPartCount, alertHubLastSeenTrappedCount, alertHubLastSeenDeltaFlipCount, alertHubLastSeenUnfinishedCount;
+    internal double _klLastTouchZoneScore;
+    internal string _klLastTouchZoneTags;
+
+    private static bool IsAlertHubChannelBlocked(DateTime blockedUntilUtc, bool autoDiscoveryAttempted) => DateTime.UtcNow < blockedUntilUtc;
+
+    // Alert Hub event cards go out through the channel senders below; each sender reads its own
+    // configured URL or credentials, which are the values the callers pass.
+    private Task AlertHubSendDiscordAsync(string url, AlertCard card, string avatarUrl, bool screenshot, string messageText)
+        => SendDiscordWebhookAsync(card, screenshot);
+
+    private Task AlertHubSendSlackAsync(string url, AlertCard card) => SendSlackWebhookAsync(card);
+
+    private void AlertHubSendEmail(string body) => SendEmailSmtp(body, Symbol?.Name ?? string.Empty, AlertHubScreenshotEnabled);
+
+    private Task AlertHubSendSmsAsync(string sid, string authToken, string fromNumber, string toNumber, string message)
+        => SendTwilioSmsAsync(message);
+
+    /// <summary>
+    /// Posts a JSON body (or, for a body that is not JSON, a form body) to a configured URL, one
+    /// send at a time. A 429 answer hands the Retry-After deadline to onBackoff. An unset or
+    /// template URL sends nothing.
+    /// </summary>
+    private async Task DispatchViaRequestAsync<T>(string url, string json, SemaphoreSlim semaphore, Action<DateTime> onBackoff,
+        string basicAuthUser = null, string basicAuthPass = null)
+    {
+        if (!IsValid(url) || json == null) return;
+        bool isJson = json.TrimStart().StartsWith("{", StringComparison.Ordinal);
+        var content = new StringContent(json, Encoding.UTF8, isJson ? Resources.TextResources.e() : "application/x-www-form-urlencoded");
+        await PostAlertHubAsync(url, content, semaphore, onBackoff, basicAuthUser, basicAuthPass).ConfigureAwait(false);
+    }
+
+    /// <summary>Posts the payload JSON with the screenshot as a file part (multipart form data).</summary>
+    private async Task DispatchViaFileRequestAsync<T>(string url, string embedJson, byte[] screenshotBytes, SemaphoreSlim semaphore, Action<DateTime> onBackoff)
+    {
+        if (!IsValid(url)) return;
+        var content = new MultipartFormDataContent();
+        content.Add(new StringContent(embedJson, Encoding.UTF8, Resources.TextResources.e()), Resources.TextResources.BCV());
+        if (screenshotBytes != null && screenshotBytes.Length != 0)
+        {
+            var image = new ByteArrayContent(screenshotBytes);
+            image.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(Resources.TextResources.he());
+            content.Add(image, Resources.TextResources.BCv(), Resources.TextResources.hE());
+        }
+        await PostAlertHubAsync(url, content, semaphore, onBackoff, null, null).ConfigureAwait(false);
+    }
+
+    private static async Task PostAlertHubAsync(string url, HttpContent content, SemaphoreSlim semaphore, Action<DateTime> onBackoff, string user, string pass)
+    {
+        await semaphore.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+            if (user != null)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(Resources.TextResources.BcA(),
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(user + Resources.TextResources.aS() + pass)));
+            using var response = await alertHubHttp.SendAsync(request).ConfigureAwait(false);
+            if ((int)response.StatusCode == 429) onBackoff?.Invoke(ComputeAlertHubBackoffUntil(response));
+        }
+        finally { semaphore.Release(); }
+    }
+
     /// <summary>Minimum cooldown between consecutive Discord alerts (minimum = 1 sec).</summary>
     private TimeSpan AlertHubDiscordMinInterval => TimeSpan.FromSeconds(Math.Max(1, AlertHubThrottleSec));
     /// <summary>Minimum cooldown between consecutive Slack alerts (minimum = 1 sec).</summary>
@@ -447,7 +538,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
     private async Task SendDiscordWebhookAsync(AlertCard card, bool captureScreenshot)
     {
-        if (IsAlertHubChannelBlocked(alertHubDiscordBlockedUntilUtc, autoDiscoveryAttempted: alertHubDiscordWebhookUrlDiscovered)) return;
+        if (IsAlertHubChannelBlocked(alertHubDiscordBackoffUntilUtc, autoDiscoveryAttempted: alertHubDiscordWebhookUrlDiscovered)) return;
 
         string embedJson = BuildDiscordEmbedJson(card, captureScreenshot);
 
@@ -463,7 +554,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
                     embedJson: embedJson,
                     screenshotBytes: screenshotBytes,
                     semaphore: alertHubSemaphore,
-                    onBackoff: backoffUntil => alertHubDiscordBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+                    onBackoff: backoffUntil => alertHubDiscordBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
                 return;
             }
             catch (Exception)
@@ -475,12 +566,12 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             url: alertHubDiscordWebhookUrl,
             json: embedJson,
             semaphore: alertHubSemaphore,
-            onBackoff: backoffUntil => alertHubDiscordBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+            onBackoff: backoffUntil => alertHubDiscordBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
     }
 
     private async Task SendDiscordWebhookAsync(string content, bool captureScreenshot)
     {
-        if (IsAlertHubChannelBlocked(alertHubDiscordBlockedUntilUtc, autoDiscoveryAttempted: alertHubDiscordWebhookUrlDiscovered)) return;
+        if (IsAlertHubChannelBlocked(alertHubDiscordBackoffUntilUtc, autoDiscoveryAttempted: alertHubDiscordWebhookUrlDiscovered)) return;
 
         string safeContent = EscapeDiscordContent(content);
         // The payload is built by hand, so the content must pass through EscapeDiscordContent
@@ -497,7 +588,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
                     embedJson: json,
                     screenshotBytes: screenshotBytes,
                     semaphore: alertHubSemaphore,
-                    onBackoff: backoffUntil => alertHubDiscordBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+                    onBackoff: backoffUntil => alertHubDiscordBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
                 return;
             }
             catch (Exception)
@@ -509,7 +600,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             url: alertHubDiscordWebhookUrl,
             json: json,
             semaphore: alertHubSemaphore,
-            onBackoff: backoffUntil => alertHubDiscordBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+            onBackoff: backoffUntil => alertHubDiscordBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
     }
 
     private string FormatAlertHubMessage(RuleEvaluation rule, string symbol)
@@ -542,7 +633,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
     private async Task SendSlackWebhookAsync(AlertCard card)
     {
-        if (IsAlertHubChannelBlocked(alertHubSlackBlockedUntilUtc, autoDiscoveryAttempted: alertHubSlackWebhookUrlDiscovered)) return;
+        if (IsAlertHubChannelBlocked(alertHubSlackBackoffUntilUtc, autoDiscoveryAttempted: alertHubSlackWebhookUrlDiscovered)) return;
 
         string blocksJson = BuildSlackBlocksJson(card);
 
@@ -550,12 +641,12 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             url: alertHubSlackWebhookUrl,
             json: blocksJson,
             semaphore: alertHubSemaphore,
-            onBackoff: backoffUntil => alertHubSlackBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+            onBackoff: backoffUntil => alertHubSlackBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
     }
 
     private async Task SendSlackWebhookAsync(string content)
     {
-        if (IsAlertHubChannelBlocked(alertHubSlackBlockedUntilUtc, autoDiscoveryAttempted: alertHubSlackWebhookUrlDiscovered)) return;
+        if (IsAlertHubChannelBlocked(alertHubSlackBackoffUntilUtc, autoDiscoveryAttempted: alertHubSlackWebhookUrlDiscovered)) return;
 
         string safeContent = EscapeDiscordContent(content);
         string json = "{\"text\":\"" + safeContent + "\"}";
@@ -564,7 +655,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             url: alertHubSlackWebhookUrl,
             json: json,
             semaphore: alertHubSemaphore,
-            onBackoff: backoffUntil => alertHubSlackBlockedUntilUtc = backoffUntil).ConfigureAwait(true);
+            onBackoff: backoffUntil => alertHubSlackBackoffUntilUtc = backoffUntil).ConfigureAwait(true);
     }
 
     // ---------------------------------------------------------------------------
@@ -768,7 +859,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         if (!IsModuleActive(AlertHubEnabled, ComponentRegistry.ComponentRule.Level14)) return;
         if (!LoadAlertHubConfig()) return;
 
-        int total = DrawingTracker.MovedCount();
+        int total = DrawingTracker.MovedCount;
         if (total <= alertHubLastSeenDriftCount) return;
 
         // For example, a watermark of 3 and a count of 7 report 4 new events. As with the other
@@ -811,7 +902,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         if (!IsModuleActive(AlertHubEnabled, ComponentRegistry.ComponentRule.Level14)) return;
         if (!LoadAlertHubConfig()) return;
 
-        int total = PositionThrottle.ThrottleCount();
+        int total = PositionThrottle.ThrottleCount;
         if (total <= alertHubLastSeenSltpAlertCount) return;
 
         int newCount = total - alertHubLastSeenSltpAlertCount;
@@ -844,7 +935,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             if (IsValid(alertHubEmailSmtpServer) && IsValid(alertHubEmailUsername) && IsValid(alertHubEmailToAddress))
             {
                 string plain = card.BuildReport(Resources.TextResources.HH());
-                _ = Task.Run(() => SendEmailSmtp(plain, symbol, AlertHubScreenshotEnabled));
+                _ = Task.Run(() => SendEmailSmtp(plain, Symbol?.Name, AlertHubScreenshotEnabled));
             }
             if (IsValid(alertHubTwilioSid) && IsValid(alertHubTwilioAuthToken) && IsValid(alertHubTwilioToNumber))
             {

@@ -19,6 +19,36 @@ namespace Indicator18
 {
     public sealed partial class Indicator18
     {
+        // Order-flow feature inputs (footprint, tape, book, VP retest).
+        [InputParameter("Footprint absorption ratio", 2561, 1, 20, 0.1, 1)] public double FootprintAbsorptionRatio = 2.5;
+        [InputParameter("Footprint stacked imbalance min levels", 2561, 2, 20, 1, 0)] public int FootprintImbalanceStackMin = 3;
+        [InputParameter("Footprint stacked imbalance ratio", 2562, 1.1, 20, 0.1, 1)] public double FootprintImbalanceStackRatio = 3;
+        [InputParameter("Precise absorption volume multiplier", 2562, 1, 20, 0.1, 1)] public double PreciseAbsorptionVolumeMultiplier = 2;
+        [InputParameter("Precise absorption max move (ticks)", 2563, 0, 50, 1, 0)] public double PreciseAbsorptionMaxMoveTicks = 2;
+        [InputParameter("Precise delta divergence min delta", 2563, 0, 100000, 10, 0)] public double PreciseDeltaDivMinDelta = 200;
+        [InputParameter("Intra-bar CVD min delta", 2564, 0, 100000, 10, 0)] public double IntraBarCvdMinDelta = 300;
+        [InputParameter("Big trade min count", 2564, 1, 100, 1, 0)] public int BigTradeMinCount = 3;
+        [InputParameter("Big trade window (s)", 2565, 5, 3600, 5, 0)] public int BigTradeWindowSec = 60;
+        [InputParameter("Big trade zone interval (s)", 2565, 10, 7200, 10, 0)] public double BigTradeZoneTimeIntervalSec = 300;
+        [InputParameter("Big trade zone min trade volume", 2566, 1, 100000, 1, 0)] public double BigTradeZoneMinTradeVolume = 20;
+        [InputParameter("Big trade zone max trade volume", 2566, 1, 1000000, 1, 0)] public double BigTradeZoneMaxTradeVolume = 100000;
+        [InputParameter("Iceberg detection window (s)", 2567, 1, 600, 1, 0)] public int IcebergDetectionWindowSec = 30;
+        [InputParameter("Iceberg detection min fills", 2567, 1, 100, 1, 0)] public int IcebergDetectionMinFills = 5;
+        [InputParameter("Iceberg detection min volume", 2568, 1, 100000, 1, 0)] public double IcebergDetectionMinVolume = 50;
+        [InputParameter("Stop run volume multiplier", 2568, 1, 20, 0.1, 1)] public double StopRunVolumeMultiplier = 2;
+        [InputParameter("Stop run book depletion (fraction)", 2569, 0, 1, 0.05, 2)] public double StopRunBookDepletionPct = 0.3;
+        [InputParameter("Order book imbalance threshold", 2569, 1, 100000, 1, 0)] public int OrderBookImbalanceThreshold = 30;
+        [InputParameter("Sub-bar momentum window (min)", 2570, 1, 60, 1, 0)] public int SubBarMomentumWindowMin = 5;
+        [InputParameter("Confluence zone alert min score", 2570, 0, 1, 0.05, 2)] public double ConfluenceZoneAlertMinScore = 0.7;
+        [InputParameter("VP retest rule", 2571)] public bool VpRetestEnabled = true;
+        [InputParameter("VP retest min score", 2571, 0, 10, 0.5, 1)] public double VpRetestMinScore = 6;
+        [InputParameter("VP retest cooldown bars", 2572, 0, 200, 1, 0)] public int VpRetestCooldownBars = 10;
+        [InputParameter("VP retest requires MTF data", 2572)] public bool VpRetestRequireMtf = false;
+        [InputParameter("VP retest: skip weak hours", 2573)] public bool VpRetestExcludeBadHours = false;
+        [InputParameter("VP retest: skip Thursday", 2573)] public bool VpRetestExcludeThursday = false;
+        [InputParameter("VP retest: skip lunch", 2574)] public bool VpRetestExcludeLunch = false;
+        [InputParameter("VP retest: skip trend days", 2574)] public bool VpRetestExcludeTrendDay = false;
+
 		private void ComputeFootprintFeatures(TradeFeatureSnapshot snapshot, IndicatorState s, double tickSize, double val, double vah, double poc)
 {
     // BUY/SELL/BIG BUY/BIG SELL — реальные данные из VolumeAnalysisData текущего бара
@@ -550,6 +580,13 @@ private void ComputeLiveMicroFeatures(TradeFeatureSnapshot snapshot, IndicatorSt
     }
 }
 
+
+// Pending VAH breakouts per symbol awaiting their retest, and the last VP retest trigger (-1: none).
+private readonly Dictionary<string, List<ChannelState>> _vahBreakPending = new Dictionary<string, List<ChannelState>>();
+private int _vpRetestLastTriggerAbsIdx = -1;
+// Confluence zone entries counted so far; the last entered zone midpoint (NaN: none).
+private long _klZoneTouchCount;
+private double _klLastTouchKey = double.NaN;
 
 internal void ResetVpRetestState()
 {

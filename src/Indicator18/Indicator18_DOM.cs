@@ -19,9 +19,9 @@ namespace Indicator18
             {
                 ColumnMenuBuilder dc = new ColumnMenuBuilder
                 {
-                    czq = db,
-                    czr = this,
-                    czs = da
+                    Palette = db,
+                    Window = this,
+                    Items = da
                 };
                 dc.AddCheckItem(TextResources.wF(), owner.DomColCumulative, 2);
                 dc.AddCheckItem(TextResources.aYh(), owner.DomColVolume, 3);
@@ -40,36 +40,36 @@ namespace Indicator18
                 dc.AddCheckItem(TextResources.aYN(), owner.DomColLevels, 78);
                 dc.AddCheckItem(TextResources.wn(), owner.DomColNotes, 71);
                 dc.AddCheckItem(TextResources.aYn(), owner.DomColPnlTicks, 133);
-                dc.czs.Add(new ToolStripSeparator());
+                dc.Items.Add(new ToolStripSeparator());
                 dc.AddCheckItem(TextResources.aYO(), owner.DomDepthAsPercent, 81);
                 bool domImbalanceFormula = owner.DomImbalanceFormula == 1;
                 // The label reflects the current formula. The click handler swaps it when the
                 // choice flips.
-                dc.czt = dc.AddCheckItem(domImbalanceFormula ? TextResources.aYP() : TextResources.aYo(), domImbalanceFormula, 82);
-                dc.czt.Click += dc.OnImbalanceTextUpdate;
+                dc.ImbalanceItem = dc.AddCheckItem(domImbalanceFormula ? TextResources.aYP() : TextResources.aYo(), domImbalanceFormula, 82);
+                dc.ImbalanceItem.Click += dc.OnImbalanceTextUpdate;
                 bool domDelCumulative = owner.DomDelCumulative;
-                dc.czu = dc.AddCheckItem(domDelCumulative ? TextResources.aYQ() : TextResources.aYp(), domDelCumulative, 93);
-                dc.czu.Click += dc.OnCumulativeTextUpdate;
+                dc.CumulativeItem = dc.AddCheckItem(domDelCumulative ? TextResources.aYQ() : TextResources.aYp(), domDelCumulative, 93);
+                dc.CumulativeItem.Click += dc.OnCumulativeTextUpdate;
                 dc.AddCheckItem(TextResources.aYq(), owner.DomColAddPullSplit, 143);
                 dc.AddCheckItem(TextResources.aYR(), owner.DomDelSides, 163);
                 dc.AddCheckItem(TextResources.aYr(), owner.DomDelApart, 161);
                 dc.AddCheckItem(TextResources.aYS(), owner.DomDelResetOnMove, 164);
                 dc.AddCheckItem(TextResources.aYs(), owner.DomPmSplit, 166);
-                dc.czs.Add(new ToolStripSeparator());
+                dc.Items.Add(new ToolStripSeparator());
                 dc.AddCommandItem(TextResources.aYT(), dc.ApplyStepSeventyFive);
                 dc.AddCommandItem(TextResources.aYt(), dc.ApplyStepSeventySix);
                 dc.AddCommandItem(TextResources.aYU(), dc.ApplyStepSeventySeven);
                 dc.AddCommandItem(TextResources.aYu(), dc.ResetColumnLayout);
                 // This is a disabled, display-only footer line.
                 ToolStripMenuItem footerItem = new ToolStripMenuItem(TextResources.aYV()) { Enabled = false };
-                dc.czs.Add(footerItem);
+                dc.Items.Add(footerItem);
             }
             private void ShowContextMenu(Point da, long db)
             {
                 ShortcutKeyHandler dc = new ShortcutKeyHandler
                 {
-                    daa = this,
-                    dab = db
+                    Window = this,
+                    PriceKey = db
                 };
                 try
                 {
@@ -81,7 +81,7 @@ namespace Indicator18
                     }
                     // The KeyDown handler is wired only when the menu is first created, so the
                     // price of each later opening is also kept on the form.
-                    menuPriceTicks = dc.dab;
+                    menuPriceTicks = dc.PriceKey;
                     dropDownMenu.Items.Clear();
                     // The renderer and back color are rebuilt on every opening, so a theme change
                     // shows the next time the menu is opened.
@@ -90,8 +90,8 @@ namespace Indicator18
                     // A step of at least 1 tick keeps the marked range non-empty. For example,
                     // price 1000 with step 0 checks 1000..1001.
                     long de = Math.Max(1L, markStepTicks);
-                    bool df = Indicator18.DomMarkAt(owner._domMarkPub, dc.dab, dc.dab + de, out var _);
-                    string dg = this.FormatPrice(dc.dab);
+                    bool df = Indicator18.DomMarkAt(owner._domMarkPub, dc.PriceKey, dc.PriceKey + de, out var _);
+                    string dg = this.FormatPrice(dc.PriceKey);
                     ToolStripMenuItem dh = new ToolStripMenuItem((df ? TextResources.aYW() : TextResources.aYv()) + dg)
                     {
                         ShortcutKeyDisplayString = TextResources.aE(),
@@ -122,9 +122,9 @@ namespace Indicator18
                 {
                     try
                     {
-                        markHotKeyRegistered = this.RegisterHotKey(((Control)this).Handle, DomWindowForm.MarkHotKeyId, 16384u, 77u);
-                        recenterHotKeyRegistered = this.RegisterHotKey(((Control)this).Handle, DomWindowForm.RecenterHotKeyId, 16384u, 82u);
-                        spaceHotKeyRegistered = this.RegisterHotKey(((Control)this).Handle, DomWindowForm.TitleBarAttribute, 16384u, 32u);
+                        markHotKeyRegistered = RegisterHotKey(((Control)this).Handle, DomWindowForm.MarkHotKeyId, 16384u, 77u);
+                        recenterHotKeyRegistered = RegisterHotKey(((Control)this).Handle, DomWindowForm.RecenterHotKeyId, 16384u, 82u);
+                        spaceHotKeyRegistered = RegisterHotKey(((Control)this).Handle, DomWindowForm.TitleBarAttribute, 16384u, 32u);
                         // This counts as registered if any one key succeeded. Release unregisters
                         // only the ones that did.
                         pendingAction = markHotKeyRegistered || recenterHotKeyRegistered || spaceHotKeyRegistered;
@@ -147,15 +147,15 @@ namespace Indicator18
                     {
                         if (markHotKeyRegistered)
                         {
-                            this.UnregisterHotKey(((Control)this).Handle, DomWindowForm.MarkHotKeyId);
+                            UnregisterHotKey(((Control)this).Handle, DomWindowForm.MarkHotKeyId);
                         }
                         if (recenterHotKeyRegistered)
                         {
-                            this.UnregisterHotKey(((Control)this).Handle, DomWindowForm.RecenterHotKeyId);
+                            UnregisterHotKey(((Control)this).Handle, DomWindowForm.RecenterHotKeyId);
                         }
                         if (spaceHotKeyRegistered)
                         {
-                            this.UnregisterHotKey(((Control)this).Handle, DomWindowForm.TitleBarAttribute);
+                            UnregisterHotKey(((Control)this).Handle, DomWindowForm.TitleBarAttribute);
                         }
                     }
                 }
@@ -628,9 +628,9 @@ namespace Indicator18
             }
             private long ComputeHandoverDeadline()
             {
-                long da = Volatile.Read(in handoverTicks);
+                long da = Volatile.Read(ref handoverTicks);
                 long num = 30000000L;
-                long num2 = Volatile.Read(in s_domWinHandoverTk);
+                long num2 = Volatile.Read(ref s_domWinHandoverTk);
                 // Normally the deadline is 3 s after the handover (30,000,000 ticks). If the
                 // shared handover stamp lies between 1 s before and 3 s after this one, the
                 // deadline stretches to 60 s.

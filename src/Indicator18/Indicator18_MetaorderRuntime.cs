@@ -4,6 +4,8 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        internal MetaorderState2 MetaorderState;
+
         internal void EnsureMetaorderRuntime()
         {
             if (MetaorderState == null)
@@ -206,7 +208,7 @@ namespace Indicator18
         /// True when the group lasted more than two standard deviations above the recent mean
         /// duration. False while that deviation is zero.
         /// </summary>
-        internal bool MetaorderIsLargeDuration(int offset)
+        internal bool MetaorderIsLargeDuration(int offset = 0)
         {
             var m = MetaorderGetCompleted(offset);
             if (m == null) return false;

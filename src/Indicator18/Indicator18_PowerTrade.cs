@@ -10,6 +10,12 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        private readonly SegmentAccumulator _ptDetector = new SegmentAccumulator(0.01);
+        private long _ptIvLatched;
+        private string _ptIvLatchKey;
+        private static int _ptSnapRebuilds;
+        private static long _ptSnapRebuildTicks;
+
         private static int ComputeAggressionTicks(double priceMin, double priceMax, double tickSize)
             => SegmentAccumulator.CountSteps(priceMin, priceMax, tickSize);
 

@@ -10,6 +10,20 @@ namespace Indicator18
 {
 	public sealed partial class Indicator18 : global::TradingPlatform.BusinessLayer.Indicator, global::TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
 	{
+		private bool _rpGripForce;
+		private int _tvchBarCount, _vtAutoGen;
+		private DateTime _tvchCalcUtc;
+		private string _tvchDiag, _vtAutoDiag, _vtAutoProfileTxt, _vtAutoWarnTxt, _vtAutoWindowTxt;
+		private readonly List<AlertState> _tvchMarks = new List<AlertState>();
+		private readonly List<long> _vaAccTk = new List<long>();
+		private readonly List<string> _vaAccTg = new List<string>();
+		private readonly Dictionary<string, object> _vtAutoCache = new Dictionary<string, object>();
+		private readonly Dictionary<string, DateTime> _vtAutoMissUtc = new Dictionary<string, DateTime>();
+		private readonly Dictionary<string, string> _vtAutoLabel = new Dictionary<string, string>();
+		private long _vtAutoPocPt, _vtAutoVahPt, _vtAutoValPt, _vtVpSigBuilt, _vtVpSigT0, _vtVpSigT1;
+		private double _vtAutoTick;
+		private LevelSnapshot _vtLevelSnap;
+		private ProfileBlock _vtVpSnap;
 		/// <summary>
 		/// Tries the UTC date and the day before, so a session that opened on the previous date and
 		/// is still running is found. Open is inclusive, close exclusive. Returns false with
@@ -122,7 +136,7 @@ namespace Indicator18
 						break;
 					}
 					g.DrawLine(FpPen(Color.FromArgb(80, color.R, color.G, color.B), 1f, DashStyle.Dot), num4, clientRectangle.Top, num4, clientRectangle.Bottom);
-					Font font = OvFont(bold: false, 7.5f, label: true, mono: false);
+					Font font = OvFont(false, 7.5f, true, false);
 					SizeF sizeF = FpMeasure(g, "наступний відкр", font);
 					float num5 = num4 + 3f;
 					float y = (float)clientRectangle.Top + (float)OlTopReservedHeight(clientRectangle) + 4f;
@@ -152,7 +166,7 @@ namespace Indicator18
 
 		internal void VtDrawAutoPrevProfiles(Graphics g, IChartWindow chartWindow, int phase, List<(RectangleF Rect, string Id)> hitSink, List<(Rectangle Rect, byte Col, string Id)> chipSink)
 		{
-			if (!IsModuleActive(required: true, global::Trading.ComponentRegistry.ComponentRule.Level16))
+			if (!IsModuleActive(true, global::Trading.ComponentRegistry.ComponentRule.Level16))
 			{
 				_vtAutoDiag = "вимкнено ввімкн. панель";
 				return;
@@ -678,7 +692,7 @@ namespace Indicator18
 				time2 = dateTime;
 			}
 			List<RectangleF> list = new List<RectangleF>(8);
-			Font font = OvFont(bold: false, 7.5f, label: true, mono: false);
+			Font font = OvFont(false, 7.5f, true, false);
 			foreach (AlertState current in _tvchMarks)
 			{
 				if (current.EndTime < time || current.StartTime > time2)

@@ -13,6 +13,17 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
     {
+        [InputParameter("Absorption DOM confirm depth", 2780, 0, 20, 1, 0)] public int AbsorptionDomConfirmDepth = 3;
+        [InputParameter("Absorption volume label", 2781)] public bool AbsorptionShowVolumeLabel = true;
+        [InputParameter("Bar POC delta mode", 2782, 0, 3, 1, 0)] public int BarPocDeltaMode;
+        [InputParameter("Big trade markers at bar center", 2783)] public bool PowerTradeMarkerXAtBarCenter;
+        private App.Planning.BarSnapshot[] _abChartSrcCache, _abChartSrcDerivedRef, _abDerivedCache;
+        private int _abChartSrcLiveCount, _abDerivedPtsLen, _abDerivedSettingsKey, _bsgMeterDragPx0, _bsgMeterDragY0;
+        private long _abDerivedFromTicks, _abDerivedToTicks;
+        private readonly Dictionary<long, float> _barAxisXByTk = new Dictionary<long, float>();
+        private static System.Reflection.FieldInfo _bsgAxisPadFi;
+        private static Type _bsgAxisType;
+        private DateTime _bsgMeterDragRefreshUtc;
     private void DrawAbsorptionMarksIfEnabled(Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)
     {
         if (g == null || chartWindow == null) return;

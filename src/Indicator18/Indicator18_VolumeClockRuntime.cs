@@ -4,7 +4,9 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
-        internal void ResetVolumeClockRuntime(int barSize)
+        internal VolumeClockState VolClockState;
+
+        internal void ResetVolumeClockRuntime(int barSize = 0)
         {
             VolClockState = new VolumeClockState(barSize);
         }

@@ -5,6 +5,8 @@ namespace Indicator18
 {
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, Contracts.IIndicatorHost
     {
+        internal VpinState2 VpinState;
+
         internal void EnsureVpinRuntime(int bucketSize, int windowBuckets)
         {
             if (VpinState == null)

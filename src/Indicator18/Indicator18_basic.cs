@@ -497,6 +497,43 @@ namespace Indicator18
 			}
 		}
 
+		/// <summary>
+		/// Shelf detection for one queued job, on a worker thread: the footprint tape of the job's
+		/// interval (Step seconds) over [FromTick, ToTick] is grouped into multi-timeframe volume
+		/// shelves by LevelClusterer with Threshold as the volume multiplier (Merge selects sliding
+		/// windows; without IncludeLive the forming block is cut off). Shelves under MinVolume or
+		/// crowding a stronger one are dropped, the rest go to Clusters (strongest first, at most
+		/// MaxClusters when set). IsDone is set last, on every path.
+		/// </summary>
+		private void VsShelfJobRun(ShelfJob job)
+		{
+			if (job == null) return;
+			var found = new List<ShelfCluster>();
+			try
+			{
+				long iv = job.Step > 0 ? job.Step * TimeSpan.TicksPerSecond : 3000000000L;
+				var bars = job.IsCancelled || job.TickSize <= 0 ? null : FpGetBarsLevels(iv, job.FromTick, job.ToTick > 0 ? job.ToTick : long.MaxValue);
+				var times = new List<long>();
+				var levels = new List<Dictionary<double, (double, double)>>();
+				if (bars != null)
+					foreach (var bar in bars.OrderBy(b => b.Key))
+					{
+						var lv = new Dictionary<double, (double, double)>(bar.Value.Count);
+						foreach (var c in bar.Value) lv[c.Key * job.TickSize] = (c.Value[0], c.Value[1]);
+						times.Add(bar.Key);
+						levels.Add(lv);
+					}
+				var clusters = LevelClusterer.BuildClusters(times, levels, iv, job.IncludeLive ? 0L : DateTime.UtcNow.Ticks, job.Threshold, job.TickSize, job.Merge,
+					out _, out int samples, out _, out _, out _);
+				clusters.Sort((x, y) => y.TotalVolume.CompareTo(x.TotalVolume));
+				LevelClusterer.ProcessLevels(clusters, job.MinVolume, new HashSet<int>(), (t, b) => false, found.Add, out _, out _, out _, out _, out _);
+				if (job.MaxClusters > 0 && found.Count > job.MaxClusters) found.RemoveRange(job.MaxClusters, found.Count - job.MaxClusters);
+				job.RowCount = samples;
+			}
+			catch { }
+			finally { job.Clusters = found; job.IsDone = true; }
+		}
+
 		private sealed class ShelfDetectContext
 		{
 			public Indicator18 owner;
@@ -526,13 +563,13 @@ namespace Indicator18
 				// An existing entry with the same key is overwritten.
 				owner._vsLife[(row.A, row.bud)] = new OrderFlowState
 				{
-					A = row.bue,
-					a = row.a,
-					B = row.B,
-					dyb = lifeMetricsForVsEntry,
-					dyc = row.buf,
-					dye = row.buh,
-					dyd = VS_SCALES_MIN[((row.buj >= 0) ? ((row.buj < VS_SCALES_MIN.Length) ? row.buj : (VS_SCALES_MIN.Length - 1)) : 0)]
+					Price = row.bue,
+					BuyVolume = row.a,
+					SellVolume = row.B,
+					LastTouch = lifeMetricsForVsEntry,
+					ScaleCount = row.buf,
+					LastHitTicks = row.buh,
+					Age = VS_SCALES_MIN[((row.buj >= 0) ? ((row.buj < VS_SCALES_MIN.Length) ? row.buj : (VS_SCALES_MIN.Length - 1)) : 0)]
 				};
 			}
 		}
@@ -542,8 +579,8 @@ namespace Indicator18
 			public int minCounter;
 			internal bool IsExpired((long, OrderFlowState) d)
 			{
-				// Entries whose dyc is below minCounter count as expired.
-				return d.Item2.dyc < minCounter;
+				// Entries whose ScaleCount is below minCounter count as expired.
+				return d.Item2.ScaleCount < minCounter;
 			}
 		}
 

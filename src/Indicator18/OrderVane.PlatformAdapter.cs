@@ -308,6 +308,15 @@ namespace Indicator18
         /// Raw event prices are quantized into bands of PriceNodeBandTicks ticks before
         /// accumulation.
         /// </summary>
+        [InputParameter("Price nodes: band (ticks)", 2298, 1, 50, 1, 0)] public int PriceNodeBandTicks = 4;
+        [InputParameter("Price nodes: lookback big trades", 2299, 100, 50000, 100, 0)] public int PriceNodeLookbackEvents = 2000;
+        [InputParameter("Price nodes: min trades per node", 2300, 1, 100, 1, 0)] public int PriceNodeMinTrades = 3;
+        [InputParameter("Price nodes: max nodes", 2301, 1, 50, 1, 0)] public int PriceNodeMaxNodes = 10;
+        [InputParameter("Price nodes: max age (rebuilds)", 2302, 10, 5000, 10, 0)] public int PriceNodeMaxAgeBars = 200;
+        [InputParameter("Stacked imbalance events", 2303)] public bool StackedImbalanceEventEnabled = true;
+        private const int QueueMaxSize = 100_000;
+        private readonly List<PanelState> _pnLife = new();
+
         internal void RebuildPriceNodes()
         {
             if (!IsModuleActive(PriceNodeEnabled, ComponentRegistry.ComponentRule.Level3)) return;

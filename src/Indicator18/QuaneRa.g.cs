@@ -11,6 +11,182 @@ namespace Indicator18
     #region Indicator18
     public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicator, TradingPlatform.BusinessLayer.IVolumeAnalysisIndicator, global::Contracts.IIndicatorHost
     {
+        [InputParameter("Tape gauge window sec", 2784, 2, 60, 1, 0)] public int TapeGaugeWindowSec = 10;
+        [InputParameter("Tape gauge scale", 2785, 1, 3, 0.1, 1)] public double TapeGaugeScale = 1.0;
+        [InputParameter("Tape impact sample trades", 2786, 20, 500, 10, 0)] public int TapeImpactSampleTrades = 100;
+        [InputParameter("Tape wave reversal ticks", 2787, 1, 100, 1, 0)] public int TapeWaveRevTicks = 4;
+        private int _tapeGaugeYLast = int.MinValue, _tgTrCount;
+        private DateTime _tapePulseUtc, _tvSaveUtc;
+        private string _tapeScaleLbl, _tgTrSym, _tapeSeedSym, _twSym;
+        private readonly long[] _tapeWinPt = new long[TAPE_ROLL_CAP], _tapeWinVol = new long[TAPE_ROLL_CAP], _tapeWinBuy = new long[TAPE_ROLL_CAP], _tapeWinSell = new long[TAPE_ROLL_CAP];
+        private readonly float[] _tgTrE = new float[TG_TRAIL_N], _tgTrR = new float[TG_TRAIL_N];
+        private long _tgTrSec, _twUpEndSec, _twDnEndSec, _twUpPrevEndSec, _twDnPrevEndSec, _twUpExtPt, _twDnExtPt, _twLastTk, _twLegStartPt, _twLegExtPt, _twLegStartTk, _twLegExtTk;
+        private int _twUpNet, _twDnNet, _twUpPrevNet, _twDnPrevNet, _twUpSecs, _twDnSecs;
+        private double _twUpVol, _twDnVol, _twUpPrevVol, _twDnPrevVol, _twLegVol, _twLegExtVol, _tvVolFloorRef, _tapeBaseVps, _tapeBaseEff;
+        private sbyte _twLegDir;
+        private bool _twForming;
+
+        // Live prints stamped at or after fromTk, oldest first, at most maxCount of the newest. A print
+        // carries its price in Value, its size in Price and its aggressor side in Count.
+        private List<global::App.Planning.PricePoint> TapePrints(long fromTk, int maxCount = int.MaxValue)
+        {
+            var res = new List<global::App.Planning.PricePoint>();
+            if (MicroRuntime == null) return res;
+            lock (_msBufLock)
+            {
+                var pts = MicroRuntime.Points;
+                for (int i = pts.Count - 1; i >= 0 && res.Count < maxCount; i--)
+                {
+                    if (pts[i] == null) continue;
+                    if (pts[i].Time.Ticks < fromTk) break;
+                    res.Add(pts[i]);
+                }
+            }
+            res.Reverse();
+            return res;
+        }
+
+        private static long TapeAgoTk(int sec) => DateTime.UtcNow.Ticks - sec * TimeSpan.TicksPerSecond;
+
+        // Volume per second over the last win seconds, and its ratio to the seeded baseline pace.
+        private (double, double) TapeSpeedSnapshot(int win)
+        {
+            double vol = 0;
+            foreach (var p in TapePrints(TapeAgoTk(win))) vol += p.Price;
+            double speed = vol / Math.Max(1, win);
+            return (speed, _tapeBaseVps > 0 ? speed / _tapeBaseVps : 0);
+        }
+
+        // Buyer- and seller-initiated volume per second over the last win seconds.
+        private (double, double) TapeSpeedSideRates(int win)
+        {
+            double b = 0, s = 0;
+            foreach (var p in TapePrints(TapeAgoTk(win))) { if (p.Count > 0) b += p.Price; else if (p.Count < 0) s += p.Price; }
+            return (b / Math.Max(1, win), s / Math.Max(1, win));
+        }
+
+        private bool TapeSeedNeeded(string sym) => sym != null && !string.Equals(sym, _tapeSeedSym, StringComparison.Ordinal);
+
+        // Baseline from bar history: volume per second and ticks moved per contract.
+        private void TapeSeedBaseline(string sym, double seedVol, int seedSec, double seedEff, int effN)
+        {
+            _tapeSeedSym = sym;
+            _tapeBaseVps = seedSec > 0 ? seedVol / seedSec : 0;
+            _tapeBaseEff = effN > 0 ? seedEff / effN : 0;
+        }
+
+        // Seconds of live tape recorded so far.
+        private int TapeBaselineSeconds()
+        {
+            if (MicroRuntime == null) return 0;
+            lock (_msBufLock)
+            {
+                var pts = MicroRuntime.Points;
+                return pts.Count == 0 || pts[0] == null ? 0 : (int)Math.Max(0, (DateTime.UtcNow - pts[0].Time).TotalSeconds);
+            }
+        }
+
+        private long TapeLastPriceTick()
+        {
+            double tick = Symbol?.TickSize ?? 0;
+            var last = TapePrints(TapeAgoTk(3600), 1);
+            return tick > 0 && last.Count > 0 ? (long)Math.Round(last[0].Value / tick) : 0;
+        }
+
+        /// <summary>
+        /// Effort against result over the last n trades: (valid, baseline known, net ticks moved, pace
+        /// against the baseline, volume against the move the baseline expects for it, trades, volume,
+        /// (buy volume, sell volume, seconds spanned)).
+        /// </summary>
+        private (bool, bool, double, double, double, long, double, double, double, int) TapeEffortResult(int n, long buyMix)
+        {
+            var pts = TapePrints(TapeAgoTk(3600), n);
+            double tick = Symbol?.TickSize ?? 0;
+            bool bl = _tapeBaseVps > 0;
+            if (pts.Count < 2 || tick <= 0) return (false, bl, 0d, 0d, 0d, pts.Count, 0d, 0d, 0d, 0);
+            double vol = 0, b = 0, s = 0;
+            foreach (var p in pts) { vol += p.Price; if (p.Count > 0) b += p.Price; else if (p.Count < 0) s += p.Price; }
+            double net = Math.Round((pts[pts.Count - 1].Value - pts[0].Value) / tick);
+            int secs = Math.Max(1, (int)Math.Ceiling((DateTime.UtcNow - pts[0].Time).TotalSeconds));
+            double pace = bl ? vol / secs / _tapeBaseVps : 0;
+            double absorb = bl && _tapeBaseEff > 0 ? vol * _tapeBaseEff / Math.Max(1d, Math.Abs(net)) : 0;
+            return (true, bl, net, pace, absorb, pts.Count, vol, b, s, secs);
+        }
+
+        // Per-second trail of the last n trades within the trail length: price in ticks (0 = no
+        // print that second), volume and its buy and sell parts. Returns the seconds filled.
+        private int TapeWindowSeries(int n, long[] pt, long[] vol, long[] buy, long[] sell, long buyMix)
+        {
+            int cap = pt.Length;
+            Array.Clear(pt, 0, cap); Array.Clear(vol, 0, cap); Array.Clear(buy, 0, cap); Array.Clear(sell, 0, cap);
+            double tick = Symbol?.TickSize ?? 0;
+            if (tick <= 0) return 0;
+            long nowSec = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
+            var pts = TapePrints((nowSec - cap + 1) * TimeSpan.TicksPerSecond, n);
+            if (pts.Count == 0) return 0;
+            int count = (int)Math.Min(cap, nowSec - pts[0].Time.Ticks / TimeSpan.TicksPerSecond + 1);
+            foreach (var p in pts)
+            {
+                int i = count - 1 - (int)(nowSec - p.Time.Ticks / TimeSpan.TicksPerSecond);
+                if (i < 0 || i >= count) continue;
+                long v = (long)Math.Round(p.Price);
+                pt[i] = (long)Math.Round(p.Value / tick);
+                vol[i] += v;
+                if (p.Count > 0) buy[i] += v; else if (p.Count < 0) sell[i] += v;
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Splits the live tape into waves: a wave runs while price extends in one direction and ends
+        /// once it comes back revTicks from its extreme. Each finished wave is logged and becomes the
+        /// latest wave of its side, the one before it the previous.
+        /// </summary>
+        private void TapeWaves(int revTicks)
+        {
+            double tick = Symbol?.TickSize ?? 0;
+            string sym = Symbol?.Name;
+            if (tick <= 0) return;
+            if (!string.Equals(sym, _twSym, StringComparison.Ordinal))
+            {
+                _twSym = sym; _twLastTk = 0; _twLegDir = 0; _twLegStartPt = 0;
+                _twUpEndSec = _twDnEndSec = _twUpPrevEndSec = _twDnPrevEndSec = 0;
+            }
+            foreach (var p in TapePrints(Math.Max(_twLastTk + 1, TapeAgoTk(3600))))
+            {
+                long tk = p.Time.Ticks, pt = (long)Math.Round(p.Value / tick);
+                _twLastTk = tk;
+                _twLegVol += p.Price;
+                if (_twLegStartPt == 0) { _twLegStartPt = _twLegExtPt = pt; _twLegStartTk = _twLegExtTk = tk; _twLegVol = _twLegExtVol = p.Price; continue; }
+                if (_twLegDir == 0)
+                {
+                    if (pt != _twLegStartPt) { _twLegDir = (sbyte)Math.Sign(pt - _twLegStartPt); _twLegExtPt = pt; _twLegExtTk = tk; _twLegExtVol = _twLegVol; }
+                    continue;
+                }
+                if ((pt - _twLegExtPt) * _twLegDir > 0) { _twLegExtPt = pt; _twLegExtTk = tk; _twLegExtVol = _twLegVol; continue; }
+                if ((_twLegExtPt - pt) * _twLegDir < revTicks) continue;
+                int net = (int)(_twLegExtPt - _twLegStartPt);
+                int secs = (int)((_twLegExtTk - _twLegStartTk) / TimeSpan.TicksPerSecond);
+                long endSec = _twLegExtTk / TimeSpan.TicksPerSecond;
+                if (_twLegDir > 0)
+                {
+                    _twUpPrevEndSec = _twUpEndSec; _twUpPrevNet = _twUpNet; _twUpPrevVol = _twUpVol;
+                    _twUpEndSec = endSec; _twUpNet = net; _twUpVol = _twLegExtVol; _twUpSecs = secs; _twUpExtPt = _twLegExtPt;
+                }
+                else
+                {
+                    _twDnPrevEndSec = _twDnEndSec; _twDnPrevNet = _twDnNet; _twDnPrevVol = _twDnVol;
+                    _twDnEndSec = endSec; _twDnNet = net; _twDnVol = _twLegExtVol; _twDnSecs = secs; _twDnExtPt = _twLegExtPt;
+                }
+                AddTapeEntry(_twLegDir, net, _twLegExtVol, secs, (int)((DateTime.UtcNow.Ticks - _twLegExtTk) / TimeSpan.TicksPerSecond), _twLegExtPt);
+                // The turn starts the next wave at the extreme, carrying the volume traded since.
+                _twLegVol -= _twLegExtVol;
+                _twLegDir = (sbyte)-_twLegDir; _twLegStartPt = _twLegExtPt; _twLegStartTk = _twLegExtTk;
+                _twLegExtPt = pt; _twLegExtTk = tk; _twLegExtVol = _twLegVol;
+            }
+            _twForming = _twLegDir != 0;
+        }
+
         private void DrawTapeSpeedGaugeIfEnabled(System.Drawing.Graphics g, TradingPlatform.BusinessLayer.Chart.IChartWindow chartWindow)
         {
             DrawContext ctx = default;
@@ -409,7 +585,7 @@ namespace Indicator18
                         float scaleW = ctx.A.MeasureString(scaleStr, fSm, int.MaxValue, sf).Width;
                         if (sampleW + scaleW + 6f > gX)
                         {
-                            scaleStr = scaleStr.Split(' ', StringSplitOptions.None)[0];
+                            scaleStr = scaleStr.Split(' ')[0];
                             scaleW = ctx.A.MeasureString(scaleStr, fSm, int.MaxValue, sf).Width;
                         }
                         if (sampleW + scaleW + 3f <= gX)
@@ -471,11 +647,11 @@ namespace Indicator18
                     ctx.A.DrawLine(chamPen, col.A, cB, col.A + ct2, cB);
                     ctx.A.DrawRectangle(FpPen(Color.FromArgb(150, OvBorderDim.R, OvBorderDim.G, OvBorderDim.B), 1f, DashStyle.Solid), col.A, ty, ct2 - 1f, th - 1f);
 
-                    layout.A = (verdict == Resources.TextResources.aBZ() || verdict == Resources.TextResources.aBY()) ? 2 : ((verdict == Resources.TextResources.aBy() || verdict == Resources.TextResources.aBx()) ? 0 : -1);
+                    layout.SelectedIndex = (verdict == Resources.TextResources.aBZ() || verdict == Resources.TextResources.aBY()) ? 2 : ((verdict == Resources.TextResources.aBy() || verdict == Resources.TextResources.aBx()) ? 0 : -1);
                     bool burstLow = tpsAvail && tpswDual.Item5 <= 0.6 && tpswDual.Item4 > 0d && tpswDual.Item4 < 0.8;
                     string verdictLine = burstLow ? (effort >= 0d ? Resources.TextResources.abg() : Resources.TextResources.abG()) : Resources.TextResources.abf();
-                    layout.ezq = OvFontMicro;
-                    layout.ezp = layout.ezq.GetHeight(ctx.A);
+                    layout.Font = OvFontMicro;
+                    layout.TabHeight = layout.Font.GetHeight(ctx.A);
                     DrawModeTab(Resources.TextResources.abH(), ty + 1f, 2, Color.FromArgb(150, 205, 235), cA - ty, ref ctx, ref col, ref layout);
                     DrawModeTab(Resources.TextResources.abh(), cA + 1f, 1, OvTextMuted, cB - cA, ref ctx, ref col, ref layout);
                     DrawModeTab(verdictLine, cB + 1f, 0, burstLow ? OvTextMuted : OvWarn, ty + th - cB, ref ctx, ref col, ref layout);

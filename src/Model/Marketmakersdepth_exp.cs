@@ -218,15 +218,26 @@ namespace Model
 
     internal sealed class BarMetrics
     {
-        public double Value1; public double Value2; public double Value3; public double Value4; public double Value5; public double Value6; public double Value7; public double Value8;
-        public double Value9; public double Value10; public double Value11; public double Value12; public bool Flag1; public bool Flag2; public bool Flag3; public bool Flag4;
+        public double A; public double a; public double B; public double b; public double C; public double c; public double D; public double gbo;
+        public double E; public double e; public double F; public double f; public bool gbp; public bool gbq; public bool gbr; public bool gbs;
+        public bool IsZeroCross;
         public BarMetrics() { }
+        public double Price => B;
+        public double LowPrice => A; public double MinPrice => A;
+        public double HighPrice => a; public double MaxPrice => a;
+        public double TotalVolume => b; public double Delta => gbo; public double BuyVolume => E;
+        public double Score => c; public bool IsActive => gbs;
     }
 
     internal sealed class TradeRecord
     {
-        public double Value1; public double Value2; public BandKind Band; public double Value3; public string label;
+        public double A; public double a; public BandKind gbt; public double B; public string label;
+        public double Side; public bool IsHistorical; public int TradeCount; public double directionalScore; public bool gci;
         public TradeRecord() { }
+        public double StartPrice { get => A; set => A = value; } public double Low { get => A; set => A = value; } public double MinPrice => A;
+        public double EndPrice { get => a; set => a = value; } public double High { get => a; set => a = value; } public double MaxPrice => a;
+        public BandKind Kind { get => gbt; set => gbt = value; } public BandKind Type => gbt;
+        public double Strength { get => B; set => B = value; }
     }
 
     internal sealed class InstrumentState
@@ -238,6 +249,29 @@ namespace Model
         public bool Flag4; public bool Flag5; public DateTime Time1; public DateTime Time2; public string Text1; public string Text2; public bool Flag6;
         public string Text3; public string Text4; public string Text5; public string Text6; public string Text7; public string Text8; public double Value12;
         public string Text9; public string Text10; public DateTime Time3; public double Value13; public bool Flag7; public double Value14;
+        public string A, AnchorName, Comment, CompositeNote, Detail, details;
+        public string gco, gcp, gcr, gcs, gct, gcu;
+        public string gcv, gcw, gcy, Kind, Label, Name;
+        public string Origin, preferredSourceTag, stateNote, summary;
+        public double a, AnchorPrice, B, b, C, c;
+        public double Confidence, D, E, Erosion, f;
+        public double F, g, G, gby, gbz, gcd;
+        public double gcx, HoldCount, MaxDelta, MergeWeight;
+        public double MidPrice, poc, pocketCount, Point, Progress, Rank;
+        public double RejectCount, RetestCount, Strength, structureAgreement, TotalVolume, totalVolume;
+        public double TouchCount, vah, val, ValueAreaHigh, ValueAreaLow;
+        public double ValueHigh, ValueLow;
+        public int FirstCount, FourthCount, gca, gcb, gcc, gcf;
+        public int gcg, gch, LiveFirstCount, LiveSecondCount, LiveThirdCount, LookBack;
+        public int SecondCount, ThirdCount;
+        public PositionState gbv;
+        public bool gce, gci, gcj, gck, gcl, gcq;
+        public bool gda, IsActive, IsComposite, IsFresh, IsManual, IsMerged;
+        public bool IsPinned, IsReady, SessionActive, volumePadActive;
+        public DateTime gcm, gcn, gcz;
+        public string Source { get => A; set => A = value; }
+        public double CenterPrice => gby; public double UpperPrice => a; public double LowerPrice => B; public double MaxVolume => b;
+        public bool IsValid => gda;
         public InstrumentState() { }
     }
 
@@ -249,6 +283,30 @@ namespace Model
         public readonly List<Zone> Zones1 = new List<Zone>(); public readonly List<Zone> Zones2 = new List<Zone>();
         public readonly List<Zone> Zones3 = new List<Zone>(); public Dictionary<SignalBand, Zone> ZonesByBand;
         public List<PivotLevel> Pivots1; public List<PivotLevel> Pivots2; public int Count1; public bool Flag1; public bool Flag2; public bool Flag3;
+        public App.Planning.PlanState A;
+        public App.Planning.IndicatorState a, B, b, C, CurrentBar, gdc;
+        public App.Planning.IndicatorState LatestState, Planning, PreviewBar;
+        public IndicatorState AnchorBar, ConfirmedBar, LastClosedBar;
+        public InstrumentState c, D, FirstComposite, gdd, gde, gdf;
+        public InstrumentState gdg, gdh, LiveModel, MergedComposite, OperatingModel, PrimaryModel;
+        public InstrumentState PrimaryZone, SecondaryZone, SecondComposite, TertiaryZone, ThirdComposite;
+        public List<App.Planning.PivotLevel> FastPivots = new(), SlowPivots = new();
+        public string gdb, gdi, gdj, gdk, NotesText, StatusText;
+        public List<IndicatorState> gdl = new(), Signals = new();
+        public List<Zone> gdm = new(), gdn = new(), gdo = new();
+        public Dictionary<SignalBand, Zone> gdp = new();
+        public List<PivotLevel> gdq = new(), gdr = new();
+        public int gds, LatestProcessedAbsIndex;
+        public bool gdt, gdu, gdv;
+        public PlanState Settings;
+        public List<Zone> ActiveLines => gdo; public List<Zone> FailedLines => gdm; public List<Zone> HistoricalLines => gdn;
+        public Dictionary<SignalBand, Zone> ActiveLinesByBand => gdp;
+        public InstrumentState fastModel, slowModel, anchoredModel, liveModel, compositeTelemetryModel, mtfModel;
+        public IndicatorState pocketModel, clusterReference, selected, Composite, Preview;
+        public string disagreement, summary, chart;
+        public bool HasComposite, PreviewEligible;
+        public PlanState CompositeVersion;
+        public global::Indicator18.Indicator18.HmmModel Hmm;
         public StrategyContext() { }
     }
 
@@ -257,6 +315,16 @@ namespace Model
         public StrategyContext Context; public readonly List<string> Notes = new List<string>(); public IndicatorState State1; public IndicatorState State2;
         public Profile Profile; public IndicatorState State3; public bool Flag1; public bool Flag2; public int Count1; public int Count2; public bool Flag3; public bool Flag4; public DeltaTotals Totals1;
         public DeltaTotals Totals2; public bool Flag5; public double Value1; public AlignmentState Alignment; public string Text1;
+        public double AlignmentScore, gef;
+        public bool b, C, gdy, gdz, gec, HasAlignment;
+        public bool HasFastPivots, HasSlowPivots, IsDetailed, ShowNarrative;
+        public App.Planning.IndicatorState CurrentBar, gdw, PreviewBar, PreviousBar;
+        public int FastLookback, SlowLookback;
+        public App.Planning.DeltaTotals FastTotals, ged, gee, SlowTotals;
+        public AlignmentState geg;
+        public string gei, Text;
+        public List<string> Lines = new();
+        public StrategyContext Snapshot;
         public StrategyConfig() { }
     }
 
@@ -264,6 +332,8 @@ namespace Model
     {
         public double Mean; public double Lower; public double Upper; public int SampleCount; public EstimateQuality Quality;
         public double Width => Math.Abs(this.Upper - Lower);
+        public double A() => Width;
+        public int geo => SampleCount;
         /// <summary>
         /// Interval width is measured relative to |Mean|, so a zero mean is never significant. Mean
         /// 0.5 with bounds 0.4 and 0.6 gives a relative width of 0.4. Both the width test and the
@@ -281,7 +351,7 @@ namespace Model
 
         public static ProportionEstimate FromProportion(double proportion, int sampleCount)
         {
-            double clamped = Math.Clamp(proportion, 0.0, 1.0);
+            double clamped = Math.Max(0.0, Math.Min(1.0, proportion));
             // Uses the largest binomial deviation, where p(1-p) peaks at 0.25, so the interval
             // does not depend on the proportion itself. Counts of 0 or less are treated as 1,
             // which gives a margin of 0.98. With 100 samples the margin is 0.098, so a proportion
@@ -350,6 +420,33 @@ namespace Model
         public double Value6; public double Value7; public double Value8; public double Value9; public double Value10; public double Value11; public double Value12; public double Value13;
         public double Value14; public double Value15; public double Value16; public string Text3; public string Text4; public double Value17; public string Text5; public string Text6;
         public double Value18; public string Text7; public string Text8; public string Text9;
+        public DateTime A, a, B, EndTime, FirstTime, LastTime;
+        public DateTime SessionDate, SessionStart, StartTime, Time;
+        public double Agreement, b, BalanceCongestion, c, C, CompletenessScore;
+        public double Confidence, ContinuityHealth, ContinuousAskVolume, ContinuousBidVolume, ContinuousCoverage, ContinuousPriceVolume;
+        public double ContinuousQuoteCoverage, ContinuousReliabilityScore, ContinuousTickIntervalCvInverse, CorridorScore, D, Drawdown;
+        public double EventDistortion, F, G, Gain, GenotypeIdStability, gfe;
+        public double gfh, gfi, gfj, gfk, GtFoundationSmoothedMagnitude, HigherFriction;
+        public double HsmmDecodedAggressorPressureS, IntersessionRetention, Loss, LowerFriction, LvnPrimaryScore, LvnScore;
+        public double LvnSecondaryScore, NarrativeConfidence, OverlapContinuity, OverlumpingFriction, OvernightDistortion, Participation;
+        public double Pnl, Poc, PocketScore, PocPrice, PointOfControl, PracticeConfidence;
+        public double Quality, QualityScore, RangeWidth, RegimeCoherence, RegimeGraphScore, RunUp;
+        public double Samples, SessionFriction, SessionQualityScore, SessionSwingArmByPrice, SessionSwingLegByPrice, ShapeScore;
+        public double SharedAcceptance, SmoothingAcceptance, SourceScore, SourceWeight, StairstepAcceptance, StructuralAlignmentScore;
+        public double StructuralLvnScore, SyntheticShare, Tension, TotalVolume, TpoBracketCount, Vah;
+        public double Val, ValueAreaHigh, ValueAreaLow, ValueAreaWidth, Vpoc, Weight;
+        public double WidthPenalty;
+        public int BarCount, CloseFallbackCount, ContinuousVolumeSampleCount, GapBarCount, gfm, TpoColumnCount;
+        public string Category, ContextualSummary, ContinuitySummary, gfq, gfr, gfs;
+        public string gft, Label, LvnClassTag, NarrativeTag, OverlumpingSummary, QualityTag;
+        public string ReferenceBracketSummary, ReferenceSessionSummary, RegimeTag, SelectionMode, SessionName, ShapeTag;
+        public string Source, SourceTag, StairstepSummary, Summary, TransitionSummary;
+        public bool ContinuousVolumeReliable, gqn, gqo, HasFullCoverage, HasOvernightSegment, HasValueArea;
+        public bool IsComplete, IsEth, IsRth, StartsOvernight;
+        public SortedDictionary<double, double> DeltaByPrice = new(), Histogram = new(), VolumeByPrice = new();
+        public Dictionary<double, int> TpoCountByPrice = new(), TpoLevelCounts = new();
+        public double MigrationScore, EdgeScore, CompositeScore;
+        public string LvnClass, RegimeChainTag, PreferredSource;
         public SessionSnapshot() { }
     }
 
@@ -358,6 +455,8 @@ namespace Model
         public readonly SessionSnapshot Snapshot = new SessionSnapshot();
         public readonly Dictionary<DateTime, HashSet<double>> PricesByTime = new Dictionary<DateTime, HashSet<double>>();
         public int lastBarIndex = -1;
+        public SessionSnapshot Profile => Snapshot;
+        public Dictionary<DateTime, HashSet<double>> TpoBracketPriceKeys => PricesByTime;
         public SessionTracker() { }
     }
 
@@ -379,6 +478,38 @@ namespace Model
         public string Text1; public string Text2; public string Text3; public string Text4; public string Text5; public bool Flag1;
         public string Text6; public double Value6; public string Text7; public string Text8; public string Text9;
         public double Value7; public string Text10;
+        public SortedDictionary<double, double> a = new(), AskVolume = new(), B = new(), BidVolume = new(), CompositeAllDataByPrice = new(), CompositeSwingLegByPrice = new();
+        public SortedDictionary<double, double> PriceVolume = new();
+        public string AnchoredSummary, ContextualSummary, E, FrozenSelectionSummary, ggp, ggq;
+        public string ggr, ggt, ggw, Horizon, PreferredSource, QualityTag;
+        public string RegimeGraphSummary, Status, StructuralAlignmentPolicy, StructuralAlignmentSelectionSummary, Summary;
+        public double AverageSessionQualityScore, c, CompositeLowPrice, CompositeMaxPrice, CompositeMinPrice, CompositeQualityScore;
+        public double CompositeSwingArmByPrice, Confidence, ContinuousCoverage, e;
+        public double ggl, ggm, ggx, POC, StructuralAlignmentScore;
+        public double SwingPoc, SwingVah, SwingVal, VAH, VAL;
+        public int b, C, CanonicalTopographyLocalMinimaCount, CanonicalTopographyOccupancyQualifiedCount, CanonicalTopographyRetainedCount, CanonicalTopographyTpQualifiedCount;
+        public int ContinuousSessionsUsed, gge, ggf, RequestedDays, SessionsAvailable;
+        public int SessionsUsed;
+        public double Poc, ValueAreaHigh, ValueAreaLow;
+        public List<LvnLevel> CanonicalLvnNodes = new(), LVNNodes = new();
+        public SortedDictionary<double, double> Levels = new();
+        public List<LvnPocket> LVNPockets = new();
+        public List<LvnCorridor> LVNCorridors = new();
+        public List<LvnLevel> ResearchLvnDetections = new(), Voids = new();
+        public List<LvnPocket> Lvns = new(), AtomicNodes = new();
+        public List<LvnCorridor> MicroLvns = new();
+        public SortedDictionary<double, double> VolumeByPrice = new(), BuyByPrice = new(), DeltaByPrice = new();
+        public string ProfileId, ProfileToken;
+        public CompositeSessionMode ProfileMode;
+        public int SessionCount;
+        public double Reliability, ClusterCandidateCount;
+        public List<LvnLevel> LvnNodes => LVNNodes;
+        public bool ggs, StructuralAlignmentSelectionApplied;
+        public CompositeSessionMode StepTicks;
+        public SortedDictionary<double, double> ggb => PriceVolume;
+        public double ggi => POC; public double ggj => VAH; public double ggk => VAL;
+        public List<LvnLevel> ggc => LVNNodes; public List<LvnLevel> ggd => CanonicalLvnNodes;
+        public List<LvnPocket> ggg => LVNPockets; public List<LvnCorridor> ggh => LVNCorridors;
         public PositionState() { }
     }
 
@@ -386,13 +517,19 @@ namespace Model
     {
         public readonly List<PriceBin> Bins = new List<PriceBin>();
         public int Count; public bool Flag; public double Value1; public double Value2; public double Value3; public string Text;
+        public int B, BinTicks, gip;
+        public string Description;
+        public double gin, PocPrice, TotalDelta, TotalVolume;
+        public IReadOnlyList<PriceBin> gio;
+        public bool IsSynthetic;
+        public List<PriceBin> TickProfile = new();
         public ExecutionBatch() { }
     }
 }
 
 namespace App.Planning
 {
-    internal struct VolumeBucket
+    internal partial struct VolumeBucket
     {
         public double Volume; public double BuyVolume; public double SellVolume; public double Delta; public double DeltaPercent;
         public double VolumeShare; public double DeltaShare; public double PocPrice; public double MaxVolume; public int Count;
@@ -444,7 +581,7 @@ namespace App.Planning
         }
     }
 
-    internal struct DeltaTotals
+    internal partial struct DeltaTotals
     {
         public int Count; public double Value1; public double Value2; public double Value3;
         public double Total => Value1 + Value2 + Value3;
@@ -454,21 +591,22 @@ namespace App.Planning
         public double MaxAbs => Math.Max(Math.Abs(Value1), Math.Max(Math.Abs(Value2), Math.Abs(Value3)));
     }
 
-    internal sealed class PivotLevel
+    internal sealed partial class PivotLevel
     {
         public int Count1; public DateTime Time; public MarketRegime Regime; public SignalBand Band; public int Count2;
         public double Value1; public double Value2; public string Text;
+        public int BarAbsIndex, BarIndex, Signal; public double Score, Confidence01, StrengthWeight;
         public PivotLevel() { }
     }
 
-    internal sealed class Zone
+    internal sealed partial class Zone
     {
         public int Count1; public int Count2; public DateTime Time; public int Count3; public double Value1; public SignalBand Band; public SignalBias Bias;
         public SignalStrength Strength; public int Count4; public double Value2; public string Text; public LineState Line; public bool Flag; public int Count5;
         public Zone() { }
     }
 
-    internal sealed class IndicatorInstance
+    internal sealed partial class IndicatorInstance
     {
         private readonly string name;
         public TradingPlatform.BusinessLayer.Period Period; public TradingPlatform.BusinessLayer.HistoricalData History;
@@ -488,7 +626,7 @@ namespace App.Planning
         public string Name => name;
     }
 
-    internal sealed class IndicatorState
+    internal sealed partial class IndicatorState
     {
         public int BarIndex; public DateTime Time; public double Value1; public double High; public double Low; public double Value2; public double Value3;
         public VolumeBucket Bucket1; public VolumeBucket Bucket2; public VolumeBucket Bucket3; public VolumeBucket Bucket4;
@@ -546,7 +684,7 @@ namespace App.Planning
         /// <summary>
         /// Clamped so unset or inverted High and Low never give a negative range.
         /// </summary>
-        public double Range => Math.Max(High - Low, 0.0);
+        public double Range() => Math.Max(High - Low, 0.0);
         public int ReferenceIndex = -1;
         public IndicatorState() { }
     }

@@ -16,10 +16,9 @@ namespace Model
     /// <summary>What one update has to refresh.</summary>
     internal struct RuntimeUpdatePlan
     {
-        public BarCursor Cursor, TickContext;
-        public PlanState State, BackgroundPlan;
+        public BarCursor Cursor;
+        public PlanState State;
         public bool StateChanged, BarAdvanced, RefreshComposite, RefreshMtf, LiveBarActive, NeedsUpdate, NeedsRedraw;
-        public bool UpdateComposite, UpdateMtf, ProcessClosedBars, RefreshLivePreview, UpdateOperationalHealth;
     }
 
     /// <summary>

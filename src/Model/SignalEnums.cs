@@ -33,9 +33,10 @@ namespace Model
         None, none, A, a, B, Undefined, Medium, Standard, Strong, Structured, bullish, bearish
     }
 
+    /// <summary>The short names stand for the same states.</summary>
     public enum LineState
     {
-        Active, Failed, Historical, A, a, B
+        Active, Failed, Historical, A = Active, a = Failed, B = Historical
     }
 
     public enum AlignmentState

@@ -84,7 +84,7 @@ public static class ChartInfoOverlay
                     using (var statusBrush = new SolidBrush(statusColor))
                     {
                         string line = key + TextResources.StatusSeparator() + report.Status
-                            + TextResources.ScoreSeparator() + report.Score.ToString(TextResources.ScoreFormat())
+                            + TextResources.ScoreSeparator() + report.Percent.ToString(TextResources.ScoreFormat())
                             + TextResources.LineSuffix();
                         g.DrawString(line, fontLine, statusBrush, x0 + padX, y);
                     }

@@ -446,7 +446,7 @@ namespace Trading
 
                         // Archive lines are comma-separated, with UTC ticks in column 0 and volume
                         // in column 3.
-                        string[] parts = line.Split(',', StringSplitOptions.None);
+                        string[] parts = line.Split(',');
                         if (parts.Length < 4)
                             continue;
 

@@ -30,7 +30,7 @@ namespace Trading
             var hash = new HashCode();
             // A missing symbol hashes the same as a symbol whose name is string.Empty.
             hash.Add(instance.Symbol?.Name ?? string.Empty, StringComparer.Ordinal);
-            var inputSurfaceSuppressed = instance.OneMinuteSuppressionModeInput == OneMinuteSuppressionMode.Suppress1Mand2mOnly;
+            var inputSurfaceSuppressed = (global::Model.OneMinuteSuppressionMode)instance.OneMinuteSuppressionModeInput == global::Model.OneMinuteSuppressionMode.Suppress1Mand2mOnly;
             // The flag is added even when false, so the two suppression states always stay apart,
             // even though the primary-bar data below is added only when suppressed.
             hash.Add(inputSurfaceSuppressed);

@@ -669,7 +669,7 @@ namespace App.Licensing
                 Key = pcKey,
                 ProductCode = productCode,
                 IsActive = false,
-                Type = Resources.TextResources.FallbackLicenseType
+                Type = Resources.TextResources.FallbackLicenseType()
             };
             result.Message = $"{Resources.TextResources.ProductNotLicensedPrefix()}{displayProduct}{Resources.TextResources.ProductNotLicensedMiddle()}{options.ServerUrl}{Resources.TextResources.ProductNotLicensedSuffix()}";
             result.Source = Resources.TextResources.LocalFallbackSource();

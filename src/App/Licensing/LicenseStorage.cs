@@ -251,7 +251,7 @@ namespace App.Licensing
                 // half-written file. A failed write leaves the previous file in place.
                 string tmp = filePath + ".tmp";
                 File.WriteAllBytes(tmp, Encrypt(plain));
-                File.Move(tmp, filePath, true);
+                if (File.Exists(filePath)) File.Replace(tmp, filePath, null); else File.Move(tmp, filePath);
                 return true;
             }
             catch { return false; }

@@ -9,324 +9,435 @@ namespace App.Planning
     /// </summary>
     internal struct PlanState
     {
-        /// <summary>
-        /// In a default PlanState every number is zero, every flag is false and every string is
-        /// null rather than empty. Readers of Text1 to Text8 must allow for null.
-        /// </summary>
-        public string Text1;
-
-        public double Value1,
-                         Value2,
-                         Value3,
-                         Value4,
-                         Value5,
-                         Value6,
-                         Value7,
-                         Value8,
-                         Value9,
-                         Value10,
-                         Value11,
-                         Value12,
-                         Value13,
-                         Value14,
-                         Value15,
-                         Value16,
-                         Value17,
-                         Value18;
-
-        public int Number1,
-                    Number2,
-                    Number3,
-                    Number4,
-                    Number5;
-
-        /// <summary>
-        /// Phase, Failure, SurfaceMode, LiveBarMode and SessionMode start at the enum value 0 when
-        /// the struct is created with default or new.
-        /// </summary>
-        public SignalPhase Phase;
-        public bool Flag1,
-                    Flag2,
-                    Flag3,
-                    Flag4;
-
-        public string Text2;
-        public FailureClass Failure;
-
-        public string Text3;
-        public bool Flag5;
-
-        public double Value19;
-
-        public int Number6,
-                    Number7,
-                    Number8;
-
-        public string Text4;
-
-        public int Number9,
-                    Number10;
-
-        public double Value20,
-                         Value21,
-                         Value22;
-
-        public bool Flag6,
-                    Flag7,
-                    Flag8,
-                    Flag9,
-                    Flag10;
-
-        public double Value23,
-                         Value24;
-
-        public bool Flag11;
-
-        public double Value25,
-                         Value26,
-                         Value27,
-                         Value28,
-                         Value29,
-                         Value30,
-                         Value31,
-                         Value32,
-                         Value33;
-
-        public bool Flag12;
-
-        public double Value34,
-                         Value35,
-                         Value36,
-                         Value37,
-                         Value38,
-                         Value39,
-                         Value40,
-                         Value41;
-
-        public string Text5;
-        public bool Flag13;
-        public string Text6;
-        public IndicatorSurfaceMode SurfaceMode;
-        public string Text7;
-        public LiveBarHandlingMode LiveBarMode;
-        public string Text8;
-        public bool Flag14,
-                    Flag15,
-                    Flag16;
-
-        public int Number11;
-        public bool Flag17,
-                    Flag18;
-
-        public double Value42,
-                         Value43;
-
-        public bool Flag19;
-
-        public double Value44;
-
-        public int Number12,
-                    Number13,
-                    Number14;
-
-        public double Value45;
-
-        public int Number15;
-
-        public double Value46;
-
-        public int Number16,
-                    Number17;
-        public bool Flag20;
-        public int Number18,
-                    Number19,
-                    Number20;
-
-        public CompositeSessionMode SessionMode;
-        public int Number21,
-                    Number22,
-                    Number23,
-                    Number24;
-
-        public double Value47,
-                         Value48,
-                         Value49;
-
-        public int Number25;
-        public bool Flag21,
-                    Flag22;
-
-        public double Value50;
-        public bool Flag23;
-
-        public double Value51,
-                         Value52;
-        public bool Flag24;
-
-        public double Value53,
-                         Value54,
-                         Value55,
-                         Value56,
-                         Value57,
-                         Value58,
-                         Value59;
-
-        public bool Flag25;
-
-        public double Value60,
-                         Value61;
-
-        public int Number26,
-                    Number27;
-
-        public double Value62;
-
-        public int Number28;
-
-        public double Value63;
-        public bool Flag26;
-
-        public double Value64;
-
-        public int Number29,
-                    Number30;
-
-        public double Value65;
-        public bool Flag27;
-        public bool Flag28;
-
-        public int Number31,
-                    Number32;
-        public bool Flag29;
-        public int Number33;
-
-        public double Value66;
-        public int Number34;
-
-        public bool Flag30;
-
-        public double Value67;
-
-        public int Number35;
-        public bool Flag31;
-
+        // In a default PlanState every number is zero, every flag is false, every string is null
+        // rather than empty and every enum starts at its value 0.
+        public string Preset;
+        public double MinBiasDelta;
+        public double MinAbsDeltaWeak;
+        public double MinAbsDeltaStrong;
+        public double MinBasisRatio;
+        public double MinBodyPercent;
+        public double WickReversalPercent;
+        public double AbsorptionOppPct;
+        public double DecayFactor;
+        public double OppositeDampFactor;
+        public double ActiveScore;
+        public double ActiveScoreTop;
+        public double ActiveScoreMiddle;
+        public double ActiveScoreBottom;
+        public double StrongScore;
+        public double StrongScoreTop;
+        public double StrongScoreMiddle;
+        public double StrongScoreBottom;
+        public double FailureFlip;
+        public int SignalLine;
+        public int CooldownTop;
+        public int CooldownMiddle;
+        public int CooldownBottom;
+        public int CooldownStrong;
+        public SignalPhase WeakDisplay;
+        public bool ShowWeakLabels;
+        public bool ShowWeakSummaryPanel;
+        public bool ShowStrongSummaryPanel;
+        public bool StrongAlerts;
+        public string StrongFailureAutoPolicySummary;
+        public FailureClass StrongFailureConflictPolicy;
+        public string StrongFailureConflictPolicyName;
+        public bool StrongFailureLabelCollisionAvoidanceEnabled;
+        public double StrongFailureLabelCollisionStepFactor;
+        public int StrongFailureLabelCollisionMinStepTicks;
+        public int StrongFailureLabelCollisionMaxSteps;
+        public int StrongFailureLabelCollisionPaddingPixels;
+        public string ConflictsCsvPath;
+        public int MaxSnapshotHistory;
+        public int RecentSnapshotMemoryLookbackBars;
+        public double RecentSnapshotMemoryDecay;
+        public double RecentSnapshotTransitionThreshold;
+        public double RecentSnapshotExhaustionThreshold;
+        public bool EnableRecentSnapshotTransitionState;
+        public bool EnableTransitionSignalGating;
+        public bool EnableTransitionStrengthPromotion;
+        public bool SuppressCounterSpikeSignals;
+        public bool CapPendingTransitionStrong;
+        public double ConfirmedTransitionPromotionFactor;
+        public double ConfirmedContinuationPromotionFactor;
+        public bool EnableRecentMemoryScoreModulation;
+        public double RecentScoreModulationWeight;
+        public double RecentAgreementBoostFactor;
+        public double RecentDisagreementPenaltyFactor;
+        public double RecentHysteresisContinuationBonus;
+        public double RecentHysteresisFlipPenalty;
+        public double RecentDecayPenaltyFactor;
+        public double RecentNeutralConfidenceThreshold;
+        public double RecentMinScoreFactor;
+        public double RecentMaxScoreFactor;
+        public bool EnableModeConditionedBlend;
+        public double ModeBlendWeight;
+        public double ModeLeakFactor;
+        public double ModeAgreementFactor;
+        public double ModeStrengthFactor;
+        public double ModeClarityFactor;
+        public double ModeMinScoreFactor;
+        public double ModeMaxScoreFactor;
+        public double StrongFailureAutoClarityThreshold;
+        public string StrongFailureAutoPolicyReason;
+        public bool OneMinuteSuppressionActive;
+        public string OneMinuteSuppressionReason;
+        public IndicatorSurfaceMode BehaviorPolicyMode;
+        public string BehaviorPolicyName;
+        public LiveBarHandlingMode LiveBarHandlingMode;
+        public string LiveBarHandlingName;
+        public bool ShowLivePreviewOnChart;
+        public bool ShowLivePreviewInPanel;
+        public bool PreviewArrowsOnly;
+        public int PreviewOpacityPercent;
+        public bool HoldPreviewOnOperationalStorm;
+        public bool MutePreviewAlertsOnOperationalStorm;
+        public double MtfFreshnessPenaltyPerLagBar;
+        public double MtfMaxLagBars;
+        public bool MtfFavorHigherTimeframeConsensus;
+        public double MtfHigherTimeframeConsensusFloor;
+        public int MtfTailRewindBars1m;
+        public int MtfTailRewindBars5m;
+        public int MtfTailRewindBars15m;
+        public double MtfWideTailRewindMultiplier;
+        public int MtfTailRewindMaxBars;
+        public double MtfStormDampingStrength;
+        public int MtfStormRecentThreshold;
+        public int MtfStormPerFrameThreshold;
+        public bool EnableCompositeLvn;
+        public int CompositeDays;
+        public int FastCompositeDays;
+        public int SlowCompositeDays;
+        public CompositeSessionMode CompositeSessionMode;
+        public int CompositeRTHHours;
+        public int LvnPriceBandTicks;
+        public int LvnLocalWindowTicks;
+        public int LvnPocketMergeTicks;
+        public double LvnVolumePercentileMax;
+        public double LvnTpoPercentileMax;
+        public double LvnMinValleyDepth;
+        public int LvnMinPersistenceDays;
+        public bool LvnRequireRealVolumeAnalysis;
+        public bool LvnSinglePrintBoostEnabled;
+        public double LvnSinglePrintBoost;
+        public bool LvnBayesianPersistenceEnabled;
+        public double LvnBayesianPriorAlpha;
+        public double LvnBayesianPriorBeta;
+        public bool LvnUserPatternBoostEnabled;
+        public double LvnUserPatternAcceptanceBoost;
+        public double LvnUserPatternHeightMinTicks;
+        public double LvnUserPatternHeightMaxTicks;
+        public double LvnNodeWeight;
+        public double LvnEventWeight;
+        public double LvnTransitPromotionThreshold;
+        public double LvnReclaimPromotionThreshold;
+        public bool DrawNearestCompositeLvn;
+        public double LvnCanonicalPocRatio;
+        public double LvnCanonicalHvnRatio;
+        public int LvnCanonicalLocalWindow;
+        public int LvnCanonicalHvnProximityTicks;
+        public double LvnCanonicalVaTolerance;
+        public int LvnCanonicalPocDistanceTicks;
+        public double L2S2LvnBreakthroughBonus;
+        public bool L1S1LvnMicroOverride;
+        public double L1S1LvnBiasThreshold;
+        public int L1S1LvnMinGrade;
+        public int L1S1MinAbsorptionGrade;
+        public double L2S2LvnPocketCenterPenalty;
+        public bool L1S1PocketEdgeOverride;
+        public bool L1S1MicroExitEnabled;
+        public int L1S1MicroExitProximityTicks;
+        public int L1S1MicroExitMinMfeTicks;
+        public bool AdaptiveLvnEnabled;
+        public int AdaptiveLvnPriceWindowTicks;
+        public double AdaptiveLvnMinOverlapRatio;
+        public int LvnRenderSource;
+        public bool C4UncertaintyGateEnabled;
+        public double C4MaxRelativeBandwidth;
+        public int C4MinEffectiveSamples;
+        public bool P2AvoidanceEnabled;
         public double Value68;
-
         public int Number36;
-
-        public double Value69,
-                         Value70,
-                         Value71,
-                         Value72;
-        public bool Flag32,
-                    Flag33;
-
-        public double Value73,
-                         Value74,
-                         Value75,
-                         Value76,
-                         Value77;
-
-        public bool Flag34;
-
-        public int Number37,
-                    Number38;
-
-        public double Value78,
-                         Value79;
-        public bool Flag35;
-        public int Number39,
-                    Number40,
-                    Number41,
-                    Number42,
-                    Number43,
-                    Number44;
-        public bool Flag36,
-                    Flag37;
-
-        public int Number45;
-
-        public double Value80,
-                         Value81;
-        public bool Flag38;
-
-        public int Number46;
-
-        public double Value82,
-                         Value83,
-                         Value84;
-        public bool Flag39;
-
-        public int Number47;
-
-        public double Value85,
-                         Value86;
-        public bool Flag40;
-        public int Number48,
-                    Number49;
-        public bool Flag41,
-                    Flag42;
-        public int Number50,
-                    Number51,
-                    Number52,
-                    Number53,
-                    Number54,
-                    Number55,
-                    Number56;
-
-        public double Value87;
-        public bool Flag43,
-                    Flag44,
-                    Flag45,
-                    Flag46,
-                    Flag47;
-
-        public int Number57;
-
-        public double Value88;
-
-        public int Number58,
-                    Number59;
-        public bool Flag48,
-                    Flag49;
-
+        public double Value69;
+        public double P2AvoidanceWeight;
+        public double P2MinSamplesPerBin;
+        public double P2ConfluenceWeightDelta;
+        public bool ShowCompositeLvnInPanel;
+        public bool ShowCompactCompositeLine;
+        public double CompositeValueAreaOverlapMin;
+        public double CompositePocDriftMaxWidth;
+        public double CompositeRangeAnomalyThreshold;
+        public double CompositeRangeAnomalyPenaltyWeight;
+        public double CompositePocketConfluenceBoost;
+        public bool EnableAnchoredComposite;
+        public int AnchoredCompositeMaxDays;
+        public int AnchoredCompositeMinSessions;
+        public double AnchoredCompositeBreakOverlapMax;
+        public double AnchoredCompositeBreakDriftMin;
+        public bool UseManualAnchoredComposite;
+        public int AnchoredCompositeManualDateYmd;
+        public int AnchoredCompositeManualTimeHhmm;
+        public int AnchoredCompositeManualDateYmd2;
+        public int AnchoredCompositeManualTimeHhmm2;
+        public int AnchoredCompositeManualDateYmd3;
+        public int AnchoredCompositeManualTimeHhmm3;
+        public bool EnableHybridManualFrozenGuidance;
+        public bool HybridFrozenPreferAnchorRegime;
+        public int HybridFrozenAnchorMinSessions;
+        public double HybridFrozenManualAnchorBoost;
+        public double HybridFrozenPreAnchorPenalty;
+        public bool EnableAutoAnchoredGuidance;
+        public int AutoAnchoredGuidanceMaxCandidates;
+        public double AutoAnchoredBreakScoreMin;
+        public double AutoAnchoredQualityFloor;
+        public double AutoAnchoredMigrationBoost;
+        public bool DrawCompositeLvnPocketZone;
+        public int CompositeLvnPocketZoneOpacityPercent;
+        public double CompositeLvnMinPocketQuality;
+        public double CompositeStormDampingStrength;
+        public bool had;
+        public int CompositeStormRecentThreshold;
+        public int CompositeStormFullOrEmptyThreshold;
+        public bool EnableFrozenLiveCompositeWorkflow;
+        public bool ShowLiveDevelopingCompositeMap;
+        public int Number50;
+        public int hai;
+        public int LiveMapPromoteMinMinutes;
+        public int LiveMapIbMinutes;
+        public int LiveMapIbMinBrackets;
+        public int LiveMapPocStableTicks;
+        public int LiveMapVaStableTicks;
+        public double LiveMapStableHitsRequired;
+        public bool Flag43;
+        public bool Flag44;
+        public bool hao;
+        public bool Flag46;
+        public bool Flag47;
+        public int LiveMapRetestTouchesRequired;
+        public double LiveMapPromotionScoreThreshold;
+        public int Number58;
+        public int Number59;
+        public bool Flag48;
+        public bool DrawFrozenCompositeBackdrop;
         public double Value89;
-        public bool Flag50;
-        public double Value90,
-                         Value91;
-        public bool Flag51,
-                    Flag52,
-                    Flag53;
+        public bool DrawLiveCompositeOverlay;
+        public double Value90;
+        public double Value91;
+        public bool UsePromotedLiveCompositeAsPrimary;
+        public bool EnableLiveMapMigrationOverride;
+        public bool EnableContextualFrozenScoring;
+        public double Value92;
+        public double Value93;
+        public double ContextualFrozenEventPenaltyWeight;
+        public double ContextualFrozenMigrationBoostWeight;
+        public double ContextualFrozenShapeCompatibilityWeight;
+        public double ContextualFrozenLvnQualityWeight;
+        public double ContextualFrozenSessionQualityWeight;
+        public double ContextualFrozenAuctionQualityWeight;
+        public double ContextualFrozenOvernightPenaltyWeight;
+        public double ContextualFrozenNarrativeWeight;
+        public double ContextualFrozenOutlierPenaltyWeight;
+        public double ContextualFrozenInclusionFloor;
+        public bool hbd;
+        public bool hbe;
+        public int Number60;
+        public int hbg;
+        public bool MicroModulationEnabled;
+        public double MicroModulationWeight;
+        public int VpinBucketSize;
+        public int VpinWindowBuckets;
+        public double BocpdHazardRate;
+        public bool TimeMultiplierEnabled;
+        public double TScoreThreshold;
+        public double CScoreThreshold;
+        public int SpringWindowBars;
+        public int EntropyWindowSize;
+        public int StrategyDecayLookback;
 
-        public double Value92,
-                         Value93,
-                         Value94,
-                         Value95,
-                         Value96,
-                         Value97,
-                         Value98,
-                         Value99,
-                         Value100,
-                         Value101,
-                         Value102,
-                         Value103;
-        public bool Flag54,
-                    Flag55;
+        // The same fields under the names the pipeline stages read.
+        public string A { get => Preset; set => Preset = value; }
+        public double gwh { get => MinBiasDelta; set => MinBiasDelta = value; }
+        public double a { get => MinAbsDeltaWeak; set => MinAbsDeltaWeak = value; }
+        public double B { get => MinAbsDeltaStrong; set => MinAbsDeltaStrong = value; }
+        public double b { get => MinBasisRatio; set => MinBasisRatio = value; }
+        public double C { get => MinBodyPercent; set => MinBodyPercent = value; }
+        public double c { get => WickReversalPercent; set => WickReversalPercent = value; }
+        public double D { get => AbsorptionOppPct; set => AbsorptionOppPct = value; }
+        public double e { get => ActiveScore; set => ActiveScore = value; }
+        public double F { get => ActiveScoreTop; set => ActiveScoreTop = value; }
+        public double f { get => ActiveScoreMiddle; set => ActiveScoreMiddle = value; }
+        public double G { get => ActiveScoreBottom; set => ActiveScoreBottom = value; }
+        public double g { get => StrongScore; set => StrongScore = value; }
+        public double H { get => StrongScoreTop; set => StrongScoreTop = value; }
+        public double h { get => StrongScoreMiddle; set => StrongScoreMiddle = value; }
+        public double I { get => StrongScoreBottom; set => StrongScoreBottom = value; }
+        public int gwi { get => SignalLine; set => SignalLine = value; }
+        public int gwj { get => CooldownTop; set => CooldownTop = value; }
+        public int gwk { get => CooldownMiddle; set => CooldownMiddle = value; }
+        public int gwl { get => CooldownBottom; set => CooldownBottom = value; }
+        public SignalPhase gwn { get => WeakDisplay; set => WeakDisplay = value; }
+        public bool gwo { get => ShowWeakLabels; set => ShowWeakLabels = value; }
+        public bool gwp { get => ShowWeakSummaryPanel; set => ShowWeakSummaryPanel = value; }
+        public bool gwq { get => ShowStrongSummaryPanel; set => ShowStrongSummaryPanel = value; }
+        public bool gwr { get => StrongAlerts; set => StrongAlerts = value; }
+        public string gws { get => StrongFailureAutoPolicySummary; set => StrongFailureAutoPolicySummary = value; }
+        public bool gwv { get => StrongFailureLabelCollisionAvoidanceEnabled; set => StrongFailureLabelCollisionAvoidanceEnabled = value; }
+        public double J { get => StrongFailureLabelCollisionStepFactor; set => StrongFailureLabelCollisionStepFactor = value; }
+        public int gww { get => StrongFailureLabelCollisionMinStepTicks; set => StrongFailureLabelCollisionMinStepTicks = value; }
+        public int gwx { get => StrongFailureLabelCollisionMaxSteps; set => StrongFailureLabelCollisionMaxSteps = value; }
+        public int gwy { get => StrongFailureLabelCollisionPaddingPixels; set => StrongFailureLabelCollisionPaddingPixels = value; }
+        public string gwz { get => ConflictsCsvPath; set => ConflictsCsvPath = value; }
+        public int gxa { get => MaxSnapshotHistory; set => MaxSnapshotHistory = value; }
+        public double j { get => RecentSnapshotMemoryDecay; set => RecentSnapshotMemoryDecay = value; }
+        public double K { get => RecentSnapshotTransitionThreshold; set => RecentSnapshotTransitionThreshold = value; }
+        public double gxb { get => RecentSnapshotExhaustionThreshold; set => RecentSnapshotExhaustionThreshold = value; }
+        public bool gxc { get => EnableRecentSnapshotTransitionState; set => EnableRecentSnapshotTransitionState = value; }
+        public bool gxd { get => EnableTransitionSignalGating; set => EnableTransitionSignalGating = value; }
+        public bool gxe { get => EnableTransitionStrengthPromotion; set => EnableTransitionStrengthPromotion = value; }
+        public bool gxf { get => SuppressCounterSpikeSignals; set => SuppressCounterSpikeSignals = value; }
+        public bool gxg { get => CapPendingTransitionStrong; set => CapPendingTransitionStrong = value; }
+        public double L { get => ConfirmedTransitionPromotionFactor; set => ConfirmedTransitionPromotionFactor = value; }
+        public double l { get => ConfirmedContinuationPromotionFactor; set => ConfirmedContinuationPromotionFactor = value; }
+        public bool gxh { get => EnableRecentMemoryScoreModulation; set => EnableRecentMemoryScoreModulation = value; }
+        public double M { get => RecentScoreModulationWeight; set => RecentScoreModulationWeight = value; }
+        public double m { get => RecentAgreementBoostFactor; set => RecentAgreementBoostFactor = value; }
+        public double gxi { get => RecentDisagreementPenaltyFactor; set => RecentDisagreementPenaltyFactor = value; }
+        public double n { get => RecentHysteresisContinuationBonus; set => RecentHysteresisContinuationBonus = value; }
+        public double O { get => RecentHysteresisFlipPenalty; set => RecentHysteresisFlipPenalty = value; }
+        public double o { get => RecentDecayPenaltyFactor; set => RecentDecayPenaltyFactor = value; }
+        public double P { get => RecentNeutralConfidenceThreshold; set => RecentNeutralConfidenceThreshold = value; }
+        public double p { get => RecentMinScoreFactor; set => RecentMinScoreFactor = value; }
+        public double Q { get => RecentMaxScoreFactor; set => RecentMaxScoreFactor = value; }
+        public bool gxj { get => EnableModeConditionedBlend; set => EnableModeConditionedBlend = value; }
+        public double q { get => ModeBlendWeight; set => ModeBlendWeight = value; }
+        public double R { get => ModeLeakFactor; set => ModeLeakFactor = value; }
+        public double r { get => ModeAgreementFactor; set => ModeAgreementFactor = value; }
+        public double S { get => ModeStrengthFactor; set => ModeStrengthFactor = value; }
+        public double s { get => ModeClarityFactor; set => ModeClarityFactor = value; }
+        public double T { get => ModeMinScoreFactor; set => ModeMinScoreFactor = value; }
+        public double t { get => ModeMaxScoreFactor; set => ModeMaxScoreFactor = value; }
+        public bool gxl { get => OneMinuteSuppressionActive; set => OneMinuteSuppressionActive = value; }
+        public string gxm { get => OneMinuteSuppressionReason; set => OneMinuteSuppressionReason = value; }
+        public IndicatorSurfaceMode gxn { get => BehaviorPolicyMode; set => BehaviorPolicyMode = value; }
+        public string gxo { get => BehaviorPolicyName; set => BehaviorPolicyName = value; }
+        public LiveBarHandlingMode gxp { get => LiveBarHandlingMode; set => LiveBarHandlingMode = value; }
+        public string gxq { get => LiveBarHandlingName; set => LiveBarHandlingName = value; }
+        public bool gxr { get => ShowLivePreviewOnChart; set => ShowLivePreviewOnChart = value; }
+        public bool gxs { get => ShowLivePreviewInPanel; set => ShowLivePreviewInPanel = value; }
+        public bool gxt { get => PreviewArrowsOnly; set => PreviewArrowsOnly = value; }
+        public int gxu { get => PreviewOpacityPercent; set => PreviewOpacityPercent = value; }
+        public bool gxv { get => HoldPreviewOnOperationalStorm; set => HoldPreviewOnOperationalStorm = value; }
+        public bool gxw { get => MutePreviewAlertsOnOperationalStorm; set => MutePreviewAlertsOnOperationalStorm = value; }
+        public bool gxx { get => MtfFavorHigherTimeframeConsensus; set => MtfFavorHigherTimeframeConsensus = value; }
+        public bool gye { get => EnableCompositeLvn; set => EnableCompositeLvn = value; }
+        public int gyf { get => CompositeDays; set => CompositeDays = value; }
+        public int gyg { get => FastCompositeDays; set => FastCompositeDays = value; }
+        public int gyh { get => SlowCompositeDays; set => SlowCompositeDays = value; }
+        public CompositeSessionMode gyi { get => CompositeSessionMode; set => CompositeSessionMode = value; }
+        public int k { get => LvnPriceBandTicks; set => LvnPriceBandTicks = value; }
+        public double X { get => LvnVolumePercentileMax; set => LvnVolumePercentileMax = value; }
+        public double x { get => LvnTpoPercentileMax; set => LvnTpoPercentileMax = value; }
+        public double Y { get => LvnMinValleyDepth; set => LvnMinValleyDepth = value; }
+        public double gym { get => LvnBayesianPriorAlpha; set => LvnBayesianPriorAlpha = value; }
+        public double gyn { get => LvnBayesianPriorBeta; set => LvnBayesianPriorBeta = value; }
+        public double ab { get => LvnNodeWeight; set => LvnNodeWeight = value; }
+        public double aC { get => LvnEventWeight; set => LvnEventWeight = value; }
+        public double ac { get => LvnTransitPromotionThreshold; set => LvnTransitPromotionThreshold = value; }
+        public double aD { get => LvnReclaimPromotionThreshold; set => LvnReclaimPromotionThreshold = value; }
+        public bool gys { get => DrawNearestCompositeLvn; set => DrawNearestCompositeLvn = value; }
+        public bool gzm { get => ShowCompactCompositeLine; set => ShowCompactCompositeLine = value; }
+        public double aK { get => CompositeValueAreaOverlapMin; set => CompositeValueAreaOverlapMin = value; }
+        public double ak { get => CompositePocDriftMaxWidth; set => CompositePocDriftMaxWidth = value; }
+        public double aL { get => CompositeRangeAnomalyThreshold; set => CompositeRangeAnomalyThreshold = value; }
+        public double al { get => CompositeRangeAnomalyPenaltyWeight; set => CompositeRangeAnomalyPenaltyWeight = value; }
+        public double gzn { get => CompositePocketConfluenceBoost; set => CompositePocketConfluenceBoost = value; }
+        public double am { get => AnchoredCompositeBreakOverlapMax; set => AnchoredCompositeBreakOverlapMax = value; }
+        public double gzo { get => AnchoredCompositeBreakDriftMin; set => AnchoredCompositeBreakDriftMin = value; }
+        public bool gzp { get => UseManualAnchoredComposite; set => UseManualAnchoredComposite = value; }
+        public int gzq { get => AnchoredCompositeManualDateYmd; set => AnchoredCompositeManualDateYmd = value; }
+        public int gzr { get => AnchoredCompositeManualTimeHhmm; set => AnchoredCompositeManualTimeHhmm = value; }
+        public bool gzw { get => EnableHybridManualFrozenGuidance; set => EnableHybridManualFrozenGuidance = value; }
+        public bool gzx { get => HybridFrozenPreferAnchorRegime; set => HybridFrozenPreferAnchorRegime = value; }
+        public int gzy { get => HybridFrozenAnchorMinSessions; set => HybridFrozenAnchorMinSessions = value; }
+        public double an { get => HybridFrozenManualAnchorBoost; set => HybridFrozenManualAnchorBoost = value; }
+        public double aO { get => HybridFrozenPreAnchorPenalty; set => HybridFrozenPreAnchorPenalty = value; }
+        public bool gzz { get => EnableAutoAnchoredGuidance; set => EnableAutoAnchoredGuidance = value; }
+        public int w { get => AutoAnchoredGuidanceMaxCandidates; set => AutoAnchoredGuidanceMaxCandidates = value; }
+        public double ao { get => AutoAnchoredBreakScoreMin; set => AutoAnchoredBreakScoreMin = value; }
+        public bool hab { get => DrawCompositeLvnPocketZone; set => DrawCompositeLvnPocketZone = value; }
+        public double aQ { get => CompositeLvnMinPocketQuality; set => CompositeLvnMinPocketQuality = value; }
+        public double hac { get => CompositeStormDampingStrength; set => CompositeStormDampingStrength = value; }
+        public bool hag { get => EnableFrozenLiveCompositeWorkflow; set => EnableFrozenLiveCompositeWorkflow = value; }
+        public bool hah { get => ShowLiveDevelopingCompositeMap; set => ShowLiveDevelopingCompositeMap = value; }
+        public int haj { get => LiveMapPromoteMinMinutes; set => LiveMapPromoteMinMinutes = value; }
+        public int hak { get => LiveMapIbMinutes; set => LiveMapIbMinutes = value; }
+        public int hal { get => LiveMapIbMinBrackets; set => LiveMapIbMinBrackets = value; }
+        public int ham { get => LiveMapPocStableTicks; set => LiveMapPocStableTicks = value; }
+        public double han { get => LiveMapStableHitsRequired; set => LiveMapStableHitsRequired = value; }
+        public bool has { get => DrawLiveCompositeOverlay; set => DrawLiveCompositeOverlay = value; }
+        public bool hax { get => EnableContextualFrozenScoring; set => EnableContextualFrozenScoring = value; }
+        public double aZ { get => ContextualFrozenInclusionFloor; set => ContextualFrozenInclusionFloor = value; }
+        public bool hbh { get => MicroModulationEnabled; set => MicroModulationEnabled = value; }
+        public double az { get => MicroModulationWeight; set => MicroModulationWeight = value; }
+        public bool hbk { get => TimeMultiplierEnabled; set => TimeMultiplierEnabled = value; }
+        public double Ba { get => TScoreThreshold; set => TScoreThreshold = value; }
+        public string PresetName { get => Preset; set => Preset = value; }
+        public bool EnableStrongAlerts { get => StrongAlerts; set => StrongAlerts = value; }
+        public bool ShowWeakSummaryInPanel { get => ShowWeakSummaryPanel; set => ShowWeakSummaryPanel = value; }
+        public bool ShowStrongSummaryInPanel { get => ShowStrongSummaryPanel; set => ShowStrongSummaryPanel = value; }
+        public bool ShowWeakLabelsInChart { get => ShowWeakLabels; set => ShowWeakLabels = value; }
+        public FailureClass StrongFailureConflictPolicyResolved { get => StrongFailureConflictPolicy; set => StrongFailureConflictPolicy = value; }
+        public SignalPhase WeakDisplayModeResolved { get => WeakDisplay; set => WeakDisplay = value; }
+        public int CompositeSlowDays { get => SlowCompositeDays; set => SlowCompositeDays = value; }
+        public int CompositeFastLookbackDays { get => FastCompositeDays; set => FastCompositeDays = value; }
+        public int PriceBinTicks { get => LvnPriceBandTicks; set => LvnPriceBandTicks = value; }
+        public IndicatorSurfaceMode DisplayMode { get => BehaviorPolicyMode; set => BehaviorPolicyMode = value; }
+        public string ConfigurationPreset { get => Preset; set => Preset = value; }
+        public int AnchoredCompositeManualAnchorYmd1 { get => AnchoredCompositeManualDateYmd; set => AnchoredCompositeManualDateYmd = value; }
+        public int AnchoredCompositeManualAnchorHhmm1 { get => AnchoredCompositeManualTimeHhmm; set => AnchoredCompositeManualTimeHhmm = value; }
+        public int AnchoredCompositeManualAnchorYmd2 { get => AnchoredCompositeManualDateYmd2; set => AnchoredCompositeManualDateYmd2 = value; }
+        public int AnchoredCompositeManualAnchorHhmm2 { get => AnchoredCompositeManualTimeHhmm2; set => AnchoredCompositeManualTimeHhmm2 = value; }
+        public int AnchoredCompositeManualAnchorYmd3 { get => AnchoredCompositeManualDateYmd3; set => AnchoredCompositeManualDateYmd3 = value; }
+        public int AnchoredCompositeManualAnchorHhmm3 { get => AnchoredCompositeManualTimeHhmm3; set => AnchoredCompositeManualTimeHhmm3 = value; }
+        public bool AnchoredCompositeManualAnchorEnabled { get => UseManualAnchoredComposite; set => UseManualAnchoredComposite = value; }
+        public bool UseCompositeLvn { get => EnableCompositeLvn; set => EnableCompositeLvn = value; }
+        public bool HigherTimeframeConsensusEnabled { get => MtfFavorHigherTimeframeConsensus; set => MtfFavorHigherTimeframeConsensus = value; }
+        public CompositeSessionMode CompositeStepTicks { get => CompositeSessionMode; set => CompositeSessionMode = value; }
+        public FailureClass InboundUpdatePolicy { get => StrongFailureConflictPolicy; set => StrongFailureConflictPolicy = value; }
 
-        public int Number60,
-                    Number61;
-        public bool Flag56;
-        public double Value104;
-        public int Number62,
-                    Number63;
-        public double Value105;
-        public bool Flag57;
-        public double Value106,
-                         Value107;
-
-        public int Number64,
-                    Number65,
-                    Number66;
+        public bool AlertOnLivePreview, AnchorEnabled, AnchoredCompositeAutoAnchorEnabled, CompositeEveryTick, CompositeNodeTickConfirmationEnabled, CompositeNodeVpGapProximityEnabled;
+        public bool EnableFailureLabelCollisionShift, EnableLvnEngine, EnableTrueMtfFusion, HidePreviewLevels, HysteresisEnabled, IsPreviewEnabled;
+        public bool LivePromotionEnabled, LvnParticipantFilterEnabled, LvnVaFilter, MtfStateDiagnosticsEnabled, PreviewAlways, PreviewEvents;
+        public bool PreviewStructure, RequireSlowProfileConfirmation, ShowCompactStormTags, ShowDiagnostics, ShowFrozenSelectionExplain, ShowVerbose;
+        public bool UseComposite, UseCompositeSourceSelection, UseContextualSelection, UseCooldown, UseExchangeInformedAttribution, UseHierarchicalBayesianPersistence;
+        public bool UseLvnClassBias, UseMtf, UseOperationalHold, UseOverlapPrefilter, UseRegimeGraph, UseSourcePreference;
+        public double AbsorptionDefendVolume, AbsorptionMaintainRatio, AbsorptionMinAttackPercent, AbsorptionMinAttackVolume, AbsorptionWeight, AccumulationDecay;
+        public double AccumulationSuppressionMultiplier, AnchoredCompositeAutoAnchorMaxLegs, AnchoredCompositeAutoAnchorMinConfidence, AnchoredCompositeAutoAnchorMinQualityScore, AnchoredWeight, AutoAnchorRegimeBiasWeight;
+        public double ClearCooldownMinutes, CompositeAnchoredOverlapMax, CompositeAnchoredPocDriftMin, CompositeEventSalvoThreshold, CompositeExecutionWeight, CompositeHvnThreshold;
+        public double CompositeLvnThreshold, CompositeNodeArmTraversalThreshold, CompositeNodeIcebergIntervalCvThreshold, CompositeNodeLegTraversalThreshold, CompositeNodeTickConfirmationBoost, CompositeNodeVpGapProximityScoreBoost;
+        public double CompositeNodeVpGapProximityTicksHigh, CompositeNodeVpGapProximityTicksLow, CompositeRegimeAnomalousMaxRangeRatio, CompositeRegimeMinPocDriftWidth, CompositeSessionOverlapMin, CompositeSessionPocDriftMaxWidth;
+        public double CompositeSessionRangeAnomalyThreshold, CompositeStrongFailureThreshold, CompositeStrongLiquidityStressThreshold, CompositeStrongMacroThreshold, CompositeStrongMicroThreshold, CompositeStrongSpreadDepthThreshold;
+        public double CompositeValueAreaPct, CompositeZoneWeight, ComputedTickSize, ContinuationConflictCeiling, ContinuationFailNeutral, CvdActiveThreshold;
+        public double CvdStrongThreshold, CvdWeakThreshold, DeltaWeight, DemotionBars, DemotionThreshold, EdgePocVolume;
+        public double EventDistortionPenalty, ExtremeInternalPocVolume, FailFloor, FailureLabelCollisionTickSizeOverride, FastWeight, FreshnessPenaltyPerLagBar;
+        public double HazardWindow, HierarchicalPriorFailureCount, HierarchicalPriorSuccessCount, HoldMinutes, ImmediateAcceptanceFloor, ImmediateRejectionFloor;
+        public double LastPrice, LvnCompositePocketContiguousGapTicks, LvnHighThresholdPct, LvnLocalMinimumLookbackBins, LvnLowThresholdPct, LvnParticipantWeight;
+        public double LvnPocketConfluenceWeight, LvnRelativePocketMinimumOverlapTicks, LvnSignificanceLevel, LvnUnifiedWeightAnchored, LvnUnifiedWeightFast, LvnUnifiedWeightSlow;
+        public double LvnWeight, MaintenanceWindow, MaxLagBars, MaxPocketDistanceTicks, MinHeldBars, MinOverlapFraction;
+        public double MtfHigherTimeframeConsensusMinConfidence, MtfHistoryCutRewindFactor, MtfMaxResyncBars, MtfStabilityWeight, MtfTailRewindBars3m, NarrativeCompatibilityWeight;
+        public double NarrativeConfidenceWeight, OverlapRangeTicks, OvernightDistortionPenalty, OvernightDistortionThreshold, OvernightSourceWeightBonus, PriceBucketSizeSetting;
+        public double PromotionThreshold, QualityWeight, RElActiveThreshold, RElStrongThreshold, RElWeakThreshold, RangeAnomalyPenalty;
+        public double RegLite, RegimeGraphWeight, RloActiveThreshold, RloBreakoutRatio, RloBreakoutVolume, RloStrongThreshold;
+        public double RloWeakThreshold, ShapeCompatibilityWeight, ShapeScoreWeight, SlowWeight, TickUnitPercent, TpoWeight;
+        public double VolumeBinSize, VolumeWeight, aN, aq;
+        public int AlertCooldownBars, CompositeFastMaPeriod, CompositeHistogramBinCount, CompositeHvnTopN, CompositeLvnMaxCount, CompositeMinConfirmingMetrics;
+        public int CompositeMode, CompositeNodeMinPersistenceDays, CompositeNodePersistenceLookbackBars, CompositeProfileLookbackDays, CompositeSlowLookbackDays, CompositeSlowMaPeriod;
+        public int CompositeTpoBracketMinutes, ConfirmCooldownBarsActive, ConfirmCooldownBarsStrong, ConfirmCooldownBarsWeak, FailureLabelCollisionCooldownBars, FailureLabelCollisionMaxStrongTicks;
+        public int FailureLabelCollisionSeverityBoost, HealthRangeWindow, HeatPruneWarmupBars, LvnBinSizeTicks, LvnDynamicPersistenceLookbackBars, LvnMinSampleCount;
+        public int LvnParticipantMinCount, LvnStrategy, LvnTpFilterZoneBars, MinImbalanceRun, ModulationDelay, MtfResyncFrameWarnCount;
+        public int MtfResyncWarnCountRecent, PreviewAlertOperationalRecoveryMinutes, PreviewOperationalRecoveryMinutes, Stage;
+        public string DisplayPolicyDetail, DisplayPolicySummary, FailureLabelCollisionSummary, InstrumentPreset, Label, StrongFailureConflictSummary;
     }
     /// <summary>
     /// Session and Balance are structs, so storing them here copies them. Later changes to the
@@ -334,35 +445,52 @@ namespace App.Planning
     /// </summary>
     internal struct PlanRecord
     {
-        public Session Session;
-        public Balance Balance;
-        public global::Indicator18.Indicator18.IndicatorSettingsState Settings;
+        public Session A;
+        public Balance hbq;
+        public global::Indicator18.Indicator18.IndicatorSettingsState hbr;
+        public Session Evaluation { get => A; set => A = value; }
+        public global::Indicator18.Indicator18.IndicatorSettingsState MicroContext { get => hbr; set => hbr = value; }
     }
     /// <summary>
-    /// Transform is nested by value, so copying a Segment copies its transform too. Regime and
-    /// SecondRegime are separate fields with no link between them.
+    /// Transform is nested by value, so copying a Segment copies its transform too. A and hcn
+    /// are separate fields with no link between them.
     /// </summary>
     internal struct Segment
     {
-        public MarketRegime Regime;
-        public Transform Transform;
+        public MarketRegime A;
+        public Transform hck;
 
-        public double Value1,
-                         Value2;
+        public double hcl,
+                         a;
 
-        public SignalBias Bias;
-        public MarketRegime SecondRegime;
-        public SignalStrength Strength;
+        public SignalBias hcm;
+        public MarketRegime hcn;
+        public SignalStrength hco;
 
-        public double Value3,
-                         Value4;
+        public double B,
+                         b;
 
-        public int Number1,
-                    Number2;
-        public SignalBand Band;
+        public int hcp,
+                    hcq;
+        public SignalBand hcr;
 
-        public double Value5,
-                         Value6;
+        public double C,
+                         c;
+
+        // The names the decision stage uses for the same fields.
+        public MarketRegime PriceOnlyDominantSide { get => A; set => A = value; }
+        public Transform Scores { get => hck; set => hck = value; }
+        public double BullPressure { get => hcl; set => hcl = value; }
+        public double Strength { get => a; set => a = value; }
+        public MarketRegime RegimeState { get => hcn; set => hcn = value; }
+        public SignalStrength MarketConditionTag { get => hco; set => hco = value; }
+        public double ConfidenceOnChosenSide { get => B; set => B = value; }
+        public double Score { get => B; set => B = value; }
+        public int Direction { get => hcp; set => hcp = value; }
+        public int ModulationRevision { get => hcq; set => hcq = value; }
+        public SignalBand SignalBand { get => hcr; set => hcr = value; }
+        public double ThresholdUsed { get => C; set => C = value; }
+        public double StrongThresholdUsed { get => c; set => c = value; }
     }
 
     /// <summary>
@@ -371,22 +499,23 @@ namespace App.Planning
     /// </summary>
     internal struct RouteInfo
     {
-        public Offsets Offsets;
-        public ReferenceClusterCondition Condition;
-        public Assignment Assignment;
-        public TransitionInfo Transition;
+        public Offsets A;
+        public ReferenceClusterCondition hcs;
+        public Assignment hct;
+        public TransitionInfo hcu;
     }
     /// <summary>
-    /// Text defaults to null and Flag to false until set.
+    /// hde defaults to null and hdf to false until set.
     /// </summary>
     internal struct Route
     {
-        public ProfileStats Stats;
-        public Offsets Offsets;
-        public ReferenceClusterCondition Condition;
-        public FailureClass Failure;
-        public string Text;
-        public bool Flag;
+        public ProfileStats A;
+        public Offsets hda;
+        public ReferenceClusterCondition hdb;
+        public FailureClass hdd;
+        public string hde;
+        public bool hdf;
+        public string EntryBlockReason { get => hde; set => hde = value; }
     }
     /// <summary>
     /// Every member is stored inline, so copying a Document duplicates Segment, RouteInfo, Route,
@@ -394,13 +523,24 @@ namespace App.Planning
     /// </summary>
     internal struct Document
     {
-        public Session Session;
-        public Vector Vector;
-        public string Text;
-        public Segment Segment;
-        public RouteInfo RouteInfo;
-        public Workspace Workspace;
-        public Route Route;
-        public ExportOptions Options;
+        public Session A;
+        public Vector hdk;
+        public string hdl;
+        public Segment hdm;
+        public RouteInfo hdn;
+        public Workspace hdo;
+        public Route hdp;
+        public ExportOptions hdq;
+
+        // The names the decision stage uses for the same fields.
+        public Session Evaluation { get => A; set => A = value; }
+        public Vector Impulses { get => hdk; set => hdk = value; }
+        public string Notes { get => hdl; set => hdl = value; }
+        public string Outcome { get => hdl; set => hdl = value; }
+        public Segment Decision { get => hdm; set => hdm = value; }
+        public Segment Signal { get => hdm; set => hdm = value; }
+        public Workspace Quality { get => hdo; set => hdo = value; }
+        public Route Execution { get => hdp; set => hdp = value; }
+        public ExportOptions Structure { get => hdq; set => hdq = value; }
     }
 }

@@ -6,9 +6,14 @@ namespace App.Planning
     /// </summary>
     public struct Measurement
     {
-        public double Value1, Value2;
-        public int Number;
-        public double Value3, Value4;
-        public System.DateTime Time;
+        public double price, totalVolume;
+        public int eventCount;
+        public double buyVolume, sellVolume;
+        public System.DateTime firstSeen;
+        public double A => price;
+        public double a => totalVolume;
+        public double Value => totalVolume;
+        public double B => buyVolume;
+        public double b => sellVolume;
     }
 }

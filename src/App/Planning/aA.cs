@@ -4,8 +4,16 @@ namespace App.Planning
 
     internal struct Extent
     {
-        public double Value1, Value2, Value3, Value4, Value5, Value6;
+        public double A, a, B, gjd, C, c;
         public string Text;
+
+        // Bull, bear, rejection from the top and the bottom, absorption at the bottom and the top.
+        public double MigrationUp { get => A; set => A = value; }
+        public double MigrationDown { get => a; set => a = value; }
+        public double RejectUpTest { get => B; set => B = value; }
+        public double RejectDownTest { get => gjd; set => gjd = value; }
+        public double AbsorbUpTest { get => C; set => C = value; }
+        public double AbsorbDownTest { get => c; set => c = value; }
     }
 
     /// <summary>
@@ -14,28 +22,29 @@ namespace App.Planning
     /// </summary>
     internal struct ColorScheme
     {
-        public Color Color1,
-            Color2,
-            Color3,
-            Color4,
-            Color5,
-            Color6,
-            Color7,
-            Color8,
-            Color9,
-            Color10,
-            Color11,
-            Color12,
-            Color13,
-            Color14;
+        public Color EntryStrong,
+            EntryWeak,
+            BreakStrong,
+            BreakWeak,
+            AbsorbStrong,
+            AbsorbWeak,
+            SweepStrong,
+            SweepWeak,
+            TransitionStrong,
+            TransitionWeak,
+            AccumulationStrong,
+            AccumulationWeak,
+            LandingStrong,
+            LandingWeak;
     }
 
     /// <summary>
-    /// Text is null until assigned.
+    /// gjo is null until assigned.
     /// </summary>
     internal struct Offsets
     {
-        public double Value1, Value2, Value3, Value4;
-        public string Text;
+        public double A, a, B, b;
+        public string gjo;
+        public double TransitionActivation;
     }
 }

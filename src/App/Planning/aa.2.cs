@@ -1,37 +1,38 @@
 namespace App.Planning
 {
     /// <summary>
-    /// Stats and Offsets are held by value, so editing an Assignment's copy leaves the source
+    /// gju and gjv are held by value, so editing an Assignment's copy leaves the source
     /// untouched.
     /// </summary>
     internal struct Assignment
     {
-        public int Number1;
-        public double Value1, Value2;
-        public int Number2, Number3;
-        public double Value3;
-        public ProfileStats Stats;
-        public Offsets Offsets;
-        public ReferenceClusterCondition Condition;
-        public string Text;
+        public int A;
+        public double gjr, a;
+        public int gjs, B;
+        public double gjt;
+        public ProfileStats gju;
+        public Offsets gjv;
+        public ReferenceClusterCondition gjw;
+        public string gjx;
+        public ReferenceClusterCondition ModeMemory => gjw;
     }
 
     /// <summary>
-    /// Text1 and Text2 start as null, not empty, so check them before use.
+    /// A and gkb start as null, not empty, so check them before use.
     /// </summary>
     internal struct Notice
     {
-        public string Text1;
-        public double Value;
-        public bool Flag1,
-            Flag2,
-            Flag3;
-        public string Text2;
+        public string A;
+        public double gjz;
+        public bool gka,
+            a,
+            B;
+        public string gkb;
     }
 
     internal struct Dimensions
     {
-        public double Value1, Value2, Value3, Value4, Value5, Value6, Value7;
-        public string Text;
+        public double A, a, B, b, C, c, D;
+        public string gkd;
     }
 }

@@ -4,62 +4,106 @@ namespace App.Planning
     using Model;
 
     /// <summary>
-    /// Unset Time1 and Time2 are DateTime.MinValue, so a span taken between an unset and a set time
+    /// Unset gkx and a are DateTime.MinValue, so a span taken between an unset and a set time
     /// is huge rather than zero.
     /// </summary>
     internal struct Timing
     {
-        public int Number;
-        public DateTime Time1, Time2;
-        public double Value1, Value2, Value3, Value4, Value5;
+        public int A;
+        public DateTime gkx, a;
+        public double gky, gkz, B, b, C;
+
+        // The bar as the feeders name it: index, open and close time, open, high, low, close and
+        // volume.
+        public int Index { get => A; set => A = value; }
+        public DateTime BarTime { get => gkx; set => gkx = value; }
+        public DateTime TimeLeft { get => gkx; set => gkx = value; }
+        public DateTime TimeRight { get => a; set => a = value; }
+        public double Open { get => gky; set => gky = value; }
+        public double High { get => gkz; set => gkz = value; }
+        public double Low { get => B; set => B = value; }
+        public double Close { get => b; set => b = value; }
+        public double Volume { get => C; set => C = value; }
     }
 
     /// <summary>
-    /// Text1 and Text2 default to null. Time1 and Time2 default to DateTime.MinValue.
+    /// A and gmf default to null. glp and glq default to DateTime.MinValue.
     /// </summary>
     internal struct Schedule
     {
-        public string Text1;
-        public bool Flag1,
-            Flag2,
-            Flag3,
-            Flag4;
-        public DateTime Time1,
-            Time2;
-        public int Number1;
-        public double Value1,
-            Value2;
-        public MarketRegime Regime;
-        public SignalStrength Strength;
-        public double Value3;
-        public int Number2,
-            Number3,
-            Number4;
-        public double Value4,
-            Value5,
-            Value6;
-        public bool Flag5,
-            Flag6;
-        public int Number5,
-            Number6;
-        public string Text2;
+        public string A;
+        public bool glo,
+            a,
+            B,
+            b;
+        public DateTime glp,
+            glq;
+        public int glr;
+        public double gls,
+            glt;
+        public MarketRegime glu;
+        public SignalStrength glv;
+        public double glw;
+        public int glx,
+            gly,
+            glz;
+        public double gma,
+            C,
+            c;
+        public bool gmb,
+            gmc;
+        public int gmd,
+            gme;
+        public string gmf;
+
+        public bool Valid { get => glo; set => glo = value; }
+        public DateTime BarTime { get => glp; set => glp = value; }
+        public int Direction { get => glr; set => glr = value; }
+        public double Confidence { get => gls; set => gls = value; }
+        public MarketRegime Regime { get => glu; set => glu = value; }
+        public SignalStrength Strength { get => glv; set => glv = value; }
+        public bool Confirmed, Promoted, PromotionEligible, LowerFrameConflict, CoverageReady, Asymmetric, Developing;
+        public int BarIndex, PromotionPersistenceCount, RegimeFlipCooldownRemaining, DivergenceCount, DownsideFailureDirectionBias, Persistence, PromotedContextOverlayTTL;
+        public double SignalConfidence, Cvd, PromotedConfidence, BuyDominancePercent, SellDominancePercent, AbsorptionRatio, AbsorptionScore, StabilityCount;
+        public string Tag, Summary;
     }
 
     /// <summary>
-    /// Time defaults to DateTime.MinValue, and Text1 to Text7 default to null, until assigned.
+    /// Time defaults to DateTime.MinValue, and the texts default to null, until assigned.
     /// </summary>
     internal struct Profile
     {
-        public bool Flag1;
+        public bool IsSet;
         public DateTime Time;
-        public t Kind;
-        public bool Flag2, Flag3, Flag4, Flag5, Flag6, Flag7;
-        public string Text1, Text2;
-        public int Number1, Number2;
-        public string Text3;
-        public string Text4;
-        public string Text5;
-        public string Text6;
-        public string Text7;
+        public global::Indicator18.Indicator18.HoldSeverity Severity;
+        public bool HasMtfNote, HasCompositeNote, MtfStorm, CompositeStorm, IsHeld, IsCoolingDown;
+        public string HoldReason, MtfReason;
+        public int MtfStormCount, CompositeStormCount;
+        public string CompositeReason;
+        public string Reason;
+        public string Detail;
+        public string Badge;
+        public string HoldText;
+
+        // The operational-health names for the same fields.
+        public bool A => IsSet;
+        public bool b => MtfStorm;
+        public bool C => CompositeStorm;
+        public bool c => IsHeld;
+        public bool D => IsCoolingDown;
+        public bool Initialized { get => IsSet; set => IsSet = value; }
+        public bool Enabled => IsSet;
+        public bool MtfNeedsAttention { get => MtfStorm; set => MtfStorm = value; }
+        public bool MtfStormActive => MtfStorm;
+        public bool CompositeNeedsAttention { get => CompositeStorm; set => CompositeStorm = value; }
+        public bool CompositeStormActive => CompositeStorm;
+        public bool PreviewHoldActive { get => IsHeld; set => IsHeld = value; }
+        public bool StormGuardActive => IsHeld;
+        public string PreviewHoldReason { get => HoldReason; set => HoldReason = value; }
+        public string StormGuardReason => HoldReason;
+        public string PrimaryReason { get => Reason; set => Reason = value; }
+        public string PreviewSuppressedReason => Reason;
+        public bool HasNote;
+        public string Note;
     }
 }

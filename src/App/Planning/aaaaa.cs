@@ -5,75 +5,125 @@ namespace App.Planning
 
     internal struct Balance
     {
-        public double Value1, Value2, Value3, Value4, Value5;
-        public bool Flag1,
-            Flag2;
-        public double Value6, Value7;
+        public double A, a, B, b, C;
+        public bool hbo,
+            hbp;
+        public double c, D;
+
+        // The names the impulse seeding uses: body share, wick shares, band strengths and the
+        // breaks beyond the previous bar.
+        public double AcceptanceScore => a;
+        public double UpperRejectionScore => b;
+        public double LowerRejectionScore => C;
+        public bool UpperConfirmed => hbo;
+        public bool LowerConfirmed => hbp;
+        public double UpperStrength => c;
+        public double LowerStrength => D;
     }
 
     /// <summary>
-    /// Time defaults to DateTime.MinValue and Text to null. Copying a Session copies its four
+    /// hbs defaults to DateTime.MinValue and hcf to null. Copying a Session copies its four
     /// buckets and its band and bias values along with it.
     /// </summary>
     internal struct Session
     {
-        public int Number1,
-            Number2;
-        public DateTime Time;
-        public double Value1,
-            Value2,
-            Value3,
-            Value4,
-            Value5;
-        public VolumeBucket Bucket1,
-            Bucket2,
-            Bucket3,
-            Bucket4;
-        public SignalBand Band;
-        public SignalBias Bias1,
-            Bias2,
-            Bias3;
-        public bool Flag1;
-        public CompositeLvn Lvn;
-        public string Text;
-        public int Number3;
-        public bool Flag2;
-        public PriceBinFeatureProfile FeatureProfile;
-        public BandFeatureSet Features;
+        public int A,
+            a;
+        public DateTime hbs;
+        public double hbt,
+            hbu,
+            B,
+            b,
+            C;
+        public VolumeBucket hbv,
+            hbw,
+            hbx,
+            hby;
+        public SignalBand hbz;
+        public SignalBias hca,
+            hcb,
+            hcc;
+        public bool hcd;
+        public CompositeLvn hce;
+        public string hcf;
+        public int hcg;
+        public bool hch;
+        public PriceBinFeatureProfile hci;
+        public BandFeatureSet hcj;
+
+        // The bar as other stages name it: index, open, high, low, close, the upper and lower
+        // bands, the synthetic-profile flag and the composite.
+        public int AbsoluteIndex { get => A; set => A = value; }
+        public int BarIndex => A;
+        public double Open => hbt;
+        public double High => hbu;
+        public double HighPrice => hbu;
+        public double RangeHigh => hbu;
+        public double Low => B;
+        public double LowPrice => B;
+        public double RangeLow => B;
+        public double Close => b;
+        public double ClosePrice => b;
+        public double LastPrice => b;
+        public VolumeBucket UpperBand => hbv;
+        public VolumeBucket LowerBand => hbx;
+        public SignalBand PriceBinSignal => hbz;
+        public bool IsSyntheticProfile => hcd;
+        public CompositeLvn CompositeLvn => hce;
+        public PriceBinFeatureProfile PriceBinFeatures => hci;
+        public BandFeatureSet BandFeatures => hcj;
+        public BandFeatureSet Features => hcj;
+        public double ArmPrice, PreviousClosePrice;
+        public bool IsPhaseTransitionWindow;
     }
 
     internal struct Vector
     {
-        public double Value1, Value2, Value3, Value4, Value5, Value6;
+        public double A, a, B, b, C, c;
+
+        // Impulse seeds: bull, bear, rejection from the top and the bottom, absorption at the
+        // bottom and the top.
+        public double MigrationUp { get => A; set => A = value; }
+        public double MigrationDown { get => a; set => a = value; }
+        public double RejectUpTest { get => B; set => B = value; }
+        public double RejectDownTest { get => b; set => b = value; }
+        public double AbsorbUpTest { get => C; set => C = value; }
+        public double AbsorbDownTest { get => c; set => c = value; }
+        public double Bull => A;
+        public double Bear => a;
     }
 
     /// <summary>
-    /// Settings has the same type as PlanRecord.Settings, but each struct holds its own field.
+    /// hcw has the same type as PlanRecord.hbr, but each struct holds its own field.
     /// Setting one does not set the other.
     /// </summary>
     internal struct Workspace
     {
-        public ScoreModulation Modulation;
-        public Dimensions Dimensions;
-        public global::Indicator18.Indicator18.IndicatorSettingsState Settings;
-        public ModulationResult Result;
-        public Notice Notice;
-        public MtfDecision Decision;
+        public ScoreModulation A;
+        public Dimensions hcv;
+        public global::Indicator18.Indicator18.IndicatorSettingsState hcw;
+        public ModulationResult hcx;
+        public Notice hcy;
+        public MtfDecision Mtf;
+        public MtfDecision hcz => Mtf;
+        public ModulationResult AnchorRetention, GroupMemory;
     }
 
     /// <summary>
-    /// The three text fields start as null and Value as zero, so an unfilled ExportOptions has
+    /// The text fields start as null and hdi as zero, so an unfilled ExportOptions has
     /// every flag false.
     /// </summary>
     internal struct ExportOptions
     {
-        public bool Flag1,
-            Flag2,
-            Flag3,
-            Flag4;
-        public string Text1,
-            Text2;
-        public double Value;
-        public string Text3;
+        public bool A,
+            a,
+            B,
+            b;
+        public string hdg,
+            hdh;
+        public double hdi;
+        public string hdj;
+        public bool OpposingImpulseKilledAcceptance, SetupFamilyOverride, LegacyBlockingCohort, StructuralContradictionOverride;
+        public string FailedBreakoutDirection, FailedAuctionDirection, Interaction;
     }
 }
