@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using LicenseServerStandIn;
 using TradingPlatform.BusinessLayer;
 using TradingPlatform.BusinessLayer.Chart;
+using TradingPlatform.BusinessLayer.Native;
 
 internal static class Program
 {
@@ -43,6 +44,9 @@ internal static class Program
         var chart = new ChartView(1280, 720) { TickSize = symbol.TickSize, HistoricalData = history };
         var indicator = new Indicator18.Indicator18();
         indicator.Start(symbol, history, chart);
+        // The user types a licence key into the settings; the stand-in server refuses it.
+        indicator.Settings = new[] { new SettingItem("License key", "EXAMPLE-KEY-THE-STAND-IN-REFUSES") };
+
 
         foreach (var f in live)
         {
@@ -55,7 +59,10 @@ internal static class Program
             }
         }
 
+        // The licence check runs in the background; give its request a moment to reach the server.
+        for (int i = 0; i < 50 && licenceServer.RequestCount == 0; i++) System.Threading.Thread.Sleep(100);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(pngPath)));
+
         using (var bmp = new Bitmap(chart.MainWindow.ClientRectangle.Width, chart.MainWindow.ClientRectangle.Height))
         {
             using (var g = Graphics.FromImage(bmp)) chart.Paint(g);

@@ -1,5 +1,6 @@
 using System;
 using App.Levels;
+using N = Contracts.LevelKind;
 
 namespace Contracts
 {
@@ -12,7 +13,7 @@ namespace Contracts
         public double Size;
         public DateTime OpenedAt;
         public DateTime ClosedAt;
-        public TouchDispatcher Notifier;
+        public TouchOutcome Notifier;
         public int Lots;
         public double Profit;
         public bool IsLong;
@@ -96,12 +97,5 @@ namespace Contracts
                 default: return NeutralValue;
             }
         }
-    }
-
-    /// <summary>Trade side: A long, a short.</summary>
-    public enum N
-    {
-        A,
-        a
     }
 }

@@ -86,9 +86,12 @@ public readonly struct PriceTouch
     }
 }
 
+/// <summary>A and a are the short names TradeBook uses for the first two levels.</summary>
 public enum LevelKind
 {
     PointOfControl,
     ValueAreaHigh,
-    ValueAreaLow
+    ValueAreaLow,
+    A = PointOfControl,
+    a = ValueAreaHigh
 }

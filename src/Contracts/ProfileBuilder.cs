@@ -87,7 +87,7 @@ namespace Contracts
                 ticks++;
             }
             int pocIndex, highIndex, lowIndex;
-            if (!Indicators.FindValueArea(profile, valueArea, out pocIndex, out highIndex, out lowIndex)) return false;
+            if (!Indicators.FindValueArea(profile, valueArea, out lowIndex, out highIndex, out pocIndex)) return false;
             // Profile indices are offsets from minTick, so they convert back to prices as (minTick
             // + index) * tick.
             poc = (minTick + pocIndex) * tick;

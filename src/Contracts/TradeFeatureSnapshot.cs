@@ -118,7 +118,9 @@ namespace Contracts
         private double _Q_double, _q_double, _R_double, _r_double, _S_double, _s_double, _BookAlpha, _BookBeta, _BookDelta, _BookEpsilon, _BookEta, _BookGamma;
         private double _BookScore, _BookZeta, _ExecutionPenalty, _FpCandleDelta, _FpCVDTrendUsdt, _Multiplier, _RawMicroTotal, _SurfaceScore, _TapeDeviation, _TapeMaximum, _TapeMean, _TapeMinimum;
         private double _TapeScore, _TapeVariance, _Threshold, _T_double, _t_double, _U_double, _v, _W, _w, _X, _x, _Y;
-        private double _y, _z_double;
+        private double _y, _z_double, _BK_double, _Bk_double, _BL_double, _Bc_double, _L_double, _l_double, _u_double, _V_double;
+        private double _BD_double, _Bd_double, _BE_double, _Be_double, _BF_double;
+        private bool _bA_bool;
         private DateTime _EntryWindowNy;
         private int _FpBigTradeCount, _FpOrderBookImbalance, _LastPrice, _MtfM15Atr, _SetupBarAbsIdx, _k_int, _L_int, _l_int, _BottomPadding, _FpBigTradeBearishCount, _FpBigTradeBullishCount;
         private int _FpBigTradeZoneCount, _FpConnectedWindowMinutes, _FpLiveDelta, _FpStackedImbalanceBars, _LeftPadding, _RightPadding, _TapeCount, _TopPadding, _u_int, _V_int;
@@ -200,9 +202,11 @@ namespace Contracts
         public void b(double value) => _b = value;
         public void b(bool value) => _b_bool = value;
         public void b(string value) => _b_string = value;
+        public string b() => _b_string;
         public void BA(double value) => _BA = value;
         public void Ba(double value) => _Ba = value;
         public void bA(double value) => _bA = value;
+        public void bA(bool value) => _bA_bool = value;
         public void ba(bool value) => _ba = value;
         public double BB() => _BB;
         public void BB(double value) => _BB = value;
@@ -210,12 +214,19 @@ namespace Contracts
         public void Bb(double value) => _Bb = value;
         public void BC(double value) => _BC = value;
         public void Bc(bool value) => _Bc = value;
+        public void Bc(double value) => _Bc_double = value;
         public void BD(bool value) => _BD = value;
+        public void BD(double value) => _BD_double = value;
         public void Bd(bool value) => _Bd = value;
+        public void Bd(double value) => _Bd_double = value;
         public double BE() => _BE;
         public void BE(bool value) => _BE_bool = value;
+        public void BE(double value) => _BE_double = value;
         public void Be(bool value) => _Be = value;
+        public void Be(double value) => _Be_double = value;
         public void BF(bool value) => _BF = value;
+        public void BF(double value) => _BF_double = value;
+
         public void Bf(double value) => _Bf = value;
         public void BG(double value) => _BG = value;
         public void Bg(double value) => _Bg = value;
@@ -230,10 +241,13 @@ namespace Contracts
         public double bJ() => _bJ;
         public bool bj() => _bj;
         public void BK(bool value) => _BK = value;
+        public void BK(double value) => _BK_double = value;
         public void Bk(bool value) => _Bk = value;
+        public void Bk(double value) => _Bk_double = value;
         public bool bK() => _bK;
         public double bk() => _bk;
         public void BL(bool value) => _BL = value;
+        public void BL(double value) => _BL_double = value;
         public void BM(bool value) => _BM = value;
         public void Bm(bool value) => _Bm = value;
         public void BN(bool value) => _BN = value;
@@ -286,6 +300,7 @@ namespace Contracts
         public void G(bool value) => _G = value;
         public void G(double value) => _G_double = value;
         public void G(string value) => _G_string = value;
+        public string G() => _G_string;
         public double g() => _g;
         public void g(double value) => _g = value;
         public void g(bool value) => _g_bool = value;
@@ -341,8 +356,10 @@ namespace Contracts
         public void k(int value) => _k_int = value;
         public void L(bool value) => _L = value;
         public void L(int value) => _L_int = value;
+        public void L(double value) => _L_double = value;
         public void l(bool value) => _l = value;
         public void l(int value) => _l_int = value;
+        public void l(double value) => _l_double = value;
         public void M(bool value) => _M = value;
         public void M(double value) => _M_double = value;
         public void m(bool value) => _m = value;
@@ -467,8 +484,10 @@ namespace Contracts
         public void U(double value) => _U_double = value;
         public void u(bool value) => _u = value;
         public void u(int value) => _u_int = value;
+        public void u(double value) => _u_double = value;
         public void V(bool value) => _V = value;
         public void V(int value) => _V_int = value;
+        public void V(double value) => _V_double = value;
         public void v(double value) => _v = value;
         public void v(bool value) => _v_bool = value;
         public void W(double value) => _W = value;

@@ -21,15 +21,15 @@ namespace Indicator18
 private struct NakedPocEntry
 {
 public double Price;
-public DateTime Time;
+public DateTime SessionDate;
 public bool IsFilled;
 }
 private struct SessionPocVaEntry
 {
-public DateTime Time;
+public DateTime SessionDate;
 public double Poc;
-public double ValueAreaHigh;
-public double ValueAreaLow;
+public double Vah;
+public double Val;
 }
 /// <summary>
 /// This is a value type that nests many other structs, so every assignment or by-value argument
@@ -38,111 +38,48 @@ public double ValueAreaLow;
 internal struct IndicatorSettingsState
 {
 /// <summary>
-/// Both flags are false in a default instance, so a zeroed state reads as neither ready nor valid.
+/// A (ready) and a (counter signal) are false in a default instance, so a zeroed state reads as not ready.
 /// </summary>
-public bool IsReady;
-public bool IsValid;
-public Indicator18.AbsorptionEvent Absorption;
-public Indicator18.RegimeState Regime;
-public Indicator18.VpinResult Vpin;
-public Indicator18.ProfileRowInfo ProfileRow;
-public Indicator18.MarkerInfo2 Marker;
-public Indicator18.LvnProximityResult LvnProximity;
-public Indicator18.TradeContext Trade;
-public Indicator18.SignalState Signal;
-public Indicator18.ExitState Exit;
-public Indicator18.EntropyResult Entropy;
-public Indicator18.AlertFlags Alerts;
-public Indicator18.DualModeResult DualMode;
-public Indicator18.CellStatistics Cells;
-public Indicator18.ImpactResult Impact;
-public Indicator18.LiquidityCascadeResult Cascade;
-public Indicator18.MetaManagementResult MetaManagement;
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public double Value5;
-public double Value6;
-public double Value7;
-public double Value8;
-public int Count1;
-public double Value9;
-public int Count2;
-public double Value10;
-public double Value11;
-public double Value12;
-public double Value13;
-public double Value14;
-public double Value15;
-public double Value16;
-public double Value17;
-public int Count3;
-public double Value18;
-public int Count4;
-public double Value19;
-public double Value20;
-public int Count5;
-public double Value21;
-public int Count6;
-public int Count7;
-public int Count8;
-public int Count9;
-public double Value22;
-public double Value23;
-public bool Flag1;
-public double Value24;
-public double Value25;
-public double Value26;
-public double Value27;
-public double Value28;
-public int Count10;
-public bool Flag2;
-public bool Flag3;
-public double Value29;
-public double Value30;
-public int Count11;
-public double Value31;
-public double Value32;
-public double Value33;
-public double Value34;
-public double Value35;
-public double Value36;
-public double Value37;
-public double Value38;
-public double Value39;
-public int Count12;
-public double Value40;
-public double Value41;
-public double Value42;
-public double Value43;
-public double Value44;
-public double Value45;
-public double Value46;
-public double Value47;
-public double Value48;
-public double Value49;
-public double Value50;
-public double Value51;
-public double Value52;
-public double Value53;
-public double Value54;
-public double Value55;
-public double Value56;
-public double Value57;
-public double Value58;
-public double Value59;
-public bool Flag4;
-public double Value60;
-public double Value61;
-public double Value62;
-public int Count13;
-public double Value63;
-public double Value64;
-public double Value65;
-public double Value66;
-public double Value67;
-public double Value68;
+public bool A;
+public bool a;
+public Indicator18.AbsorptionEvent cdp;
+public Indicator18.RegimeState cdq;
+public Indicator18.VpinResult cdr;
+public Indicator18.ProfileRowInfo cds;
+public Indicator18.MarkerInfo2 cdt;
+public Indicator18.LvnProximityResult cdu;
+public Indicator18.TradeContext cdv;
+public Indicator18.SignalState cdw;
+public Indicator18.ExitState cdx;
+public Indicator18.EntropyResult cdy;
+public Indicator18.AlertFlags cdz;
+public Indicator18.DualModeResult cea;
+public Indicator18.CellStatistics ceb;
+public Indicator18.ImpactResult cec;
+public Indicator18.LiquidityCascadeResult ced;
+public Indicator18.MetaManagementResult cee;
+// Written by BuildMicroModulationContext.
+public double B, b, C, c, D, d, E, e, F, f, g, H, h, I, i, J, j, K, k, L, l, M, m, N, n, O, o, P, p, Q, q, R, r, S, s, T, t, U, u, V, v, W, w, X, x, Y, y, Z, z, aA, aa, aB, ab, aC, ac, aD, ad, aE, ae, aF, af, aG, ag, aH, ah, cef, ceg, cej;
+public int ceh, cei, cek, cel, cem, cen, ceo, cep, ceq, ces, cev, cew, cey;
+public bool cer, cet, ceu, cex;
+// Iceberg pattern (DetectIcebergPattern) and the risk inputs read by the bar pipeline.
+public int icebergDetected, icebergSide, DynamicDailyLossLimit, SlippageEstimateTicks, OFISampleCount;
+public double icebergConfidence, icebergSizeTotal;
+// Modulation and log inputs that nothing computes yet; they stay at their neutral zero.
+public double AcceptanceRate, AlgorithmicEntropy, AlternativeSide, ArrivalRatio, BaselineRate, BigTradeBias, BookResilience, Burstiness, Cooccurrence, DecayRate, DepthLevels, DirectionalDistance, Elasticity, FlowBias, FragilityRatio, GrindMomentum, ImpactScore, LaunderingCount, MedianInterval, ModeScale, PermutationConfidence, PermutationEntropy, PilotBias, ReversalSide, SpectralRho, TrustBias, TsallisMean, VetoScore, FinalScore, MicrostructureScore, SignedQuoteScore, OFIForwardScore, OFIBackwardScore;
+public bool AlternativeConfirmed, PromotedPath, VolatilitySurprise, ImpactReady;
+public Indicator18.MicroReading BuyPressure, SellPressure;
+public Indicator18.EodTrustInfo EodTrust;
+public Indicator18.MicroReading HazardState;
+public Indicator18.PromotionInfo Promotion;
+// The names the modulation, the log and the bar pipeline read.
+public bool IsActive => A; public bool IsAvailable => A; public bool MicrostructureReady => A; public bool IsLong => a;
+public Indicator18.AbsorptionEvent Absorption => cdp; public Indicator18.RegimeState Exhaustion => cdq; public Indicator18.RegimeState Regime => cdq;
+public Indicator18.VpinResult Vpin => cdr; public Indicator18.ProfileRowInfo Bocpd => cds; public Indicator18.MarkerInfo2 Marker => cdt;
+public Indicator18.TradeContext TradeContext => cdv; public Indicator18.SignalState Signal => cdw; public Indicator18.ExitState Exit => cdx;
+public Indicator18.EntropyResult Entropy => cdy; public Indicator18.LiquidityCascadeResult Cascade => ced;
+public double Hurst => Q; public double Omega => n; public double Lambda => p; public double VpinCeiling => aF; public double CurrentVPIN => cdr.Center;
+public int MetaorderStatus => ces; public bool MetaorderIsLargeMeta => cet; public double PhaseTransition => cdz.isPhaseTransition ? 1.0 : 0.0;
 }
 /// <summary>
 /// Every implementation must assign all four out buckets on every return path, including when it
@@ -155,14 +92,14 @@ private delegate int CountCalculator(global::App.Planning.PlanState state, globa
 private delegate global::Model.CompositeLvn SideResolver(global::App.Planning.Session session, global::App.Planning.PlanState state);
 private delegate string LabelFormatter(global::App.Planning.PlanState state, string text, global::Model.SessionBoundaryInfo boundary);
 /// <summary>
-/// Close is 0 and is the value of default(PriceMode).
+/// None is 0 and is the value of default(PriceMode).
 /// </summary>
 internal enum PriceMode
 {
-Close,
-Typical,
-Median,
-Weighted
+None,
+Type1,
+Type2,
+Type3
 }
 /// <summary>
 /// None2 is 0 and is the default value.
@@ -175,14 +112,14 @@ Failed,
 Expired
 }
 /// <summary>
-/// Hidden is 0, so a zeroed RowLabelInfo.Grade reads Hidden.
+/// None is 0, so a zeroed RowLabelInfo.Grade reads None.
 /// </summary>
 internal enum DisplayMode
 {
-Hidden,
-Compact,
-Normal,
-Detailed
+None,
+GradeA,
+GradeB,
+GradeC
 }
 internal struct BarStatistics
 {
@@ -198,31 +135,31 @@ public string cScoreExplanation;
 internal struct DualModeResult
 {
 public Indicator18.LabelMode Mode;
-public double Value1;
-public double Value2;
-public Indicator18.RowLabelInfo Row;
-public double Value3;
-public string Description;
+public double tScore;
+public double cScore;
+public Indicator18.RowLabelInfo tf;
+public double SizeMultiplier;
+public string summary;
 }
 /// <summary>
-/// Off is 0 and is the default value.
+/// LargeUp is 0 and is the default value.
 /// </summary>
 internal enum ClusterMode
 {
-Off,
-Volume,
-Delta,
-Trades
+LargeUp,
+SmallUp,
+SmallDown,
+LargeDown
 }
 internal struct AlertFlags
 {
-public bool Flag1;
-public bool Flag2;
-public bool Flag3;
-public bool Flag4;
-public int Count;
-public bool Flag5;
-public string Description;
+public bool whaleFragmentation;
+public bool causeTraceDivergence;
+public bool bookShapeChanged;
+public bool flowConcentrationChanged;
+public int signalCount;
+public bool isPhaseTransition;
+public string summary;
 }
 internal struct MarkerInfo2
 {
@@ -232,13 +169,14 @@ public bool IsBlocked;
 public string Summary;
 }
 /// <summary>
-/// Calm is 0 and is the default value.
+/// Neutral is 0 and is the default value.
 /// </summary>
 internal enum HmmRegime
 {
-Calm,
-Trending,
-Volatile
+Neutral,
+Normal,
+Stress,
+Crisis
 }
 internal struct CascadeInput
 {
@@ -269,34 +207,34 @@ Halt
 }
 internal struct AtrRegimeResult
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public bool Flag1;
-public bool Flag2;
-public bool Flag3;
+public double ThresholdScaleFactor;
+public double SizeAdjustment;
+public double AtrRatio;
+public bool AtrCvHigh;
+public bool IsHighVolatility;
+public bool IsLowVolatility;
 public string Description;
 }
 internal struct MetaManagementResult
 {
 public Indicator18.LifecycleResult Lifecycle;
 public Indicator18.AtrRegimeResult AtrRegime;
-public Indicator18.ProfileTextInfo ProfileText;
-public double Value;
+public Indicator18.ProfileTextInfo TfResonance;
+public double CombinedSizeAdjustment;
 public string Description;
 }
 private struct MultiImbalanceTrade
 {
 public DateTime Time;
-public double Price;
-public int Count;
+public double Volume;
+public int Aggressor;
 }
 internal enum FuelKind
 {
 None,
-Initiative,
-Responsive,
-Exhausted
+Consumption,
+Engagement,
+Competition
 }
 /// <summary>
 /// None is 0 and is the default value.
@@ -304,11 +242,11 @@ Exhausted
 internal enum DeathKind
 {
 None,
-Absorbed,
-Faded,
-Reversed,
-Expired,
-Broken
+GapFailure,
+Confluence,
+FuelFade,
+DeepPullback,
+PushShrink
 }
 internal struct SwingLeg
 {
@@ -331,20 +269,26 @@ internal enum AbsorptionSide
 /// it is assigned.
 /// </summary>
 None2 = 0,
-Bid = 3,
-Ask = 4,
-Both = 5
+C = 3,
+B = 4,
+A = 5,
+Weak = C,
+Moderate = B,
+Strong = A,
+fusion = C
 }
 /// <summary>
-/// Off is 0, so a zeroed ModeInput.PriceActionLevel reads Off.
+/// None is 0, so a zeroed ModeInput.PriceActionLevel reads None.
 /// </summary>
 internal enum FillMode
 {
-Off,
-Solid,
-Gradient,
-Outline,
-Hatched
+None,
+A,
+B,
+C,
+D,
+none = None,
+fusion = A
 }
 internal struct ProfileRowInfo
 {
@@ -362,11 +306,11 @@ public string Description;
 }
 internal enum LabelMode
 {
-None,
-Short,
-Long,
-Full,
-Custom
+Inactive,
+Transition,
+Trend,
+Counter,
+Dual
 }
 internal struct RowStatistics
 {
@@ -412,30 +356,30 @@ public double activeThreshold;
 }
 internal struct EntropyResult
 {
-public double Value1;
-public double Value2;
-public bool Flag1;
-public bool Flag2;
-public bool Flag3;
+public double Value;
+public double Delta;
+public bool IsOrdered;
+public bool IsChaotic;
+public bool IsNeutral;
 public double Value3;
-public string Description;
+public string Summary;
 }
 internal struct LvnProximityResult
 {
-public double Value1;
-public int Count1;
-public int Count2;
-public int Count3;
-public double Value2;
-public string Description;
+public double Score;
+public int LvnHits;
+public int HvnHits;
+public int VaEdgeHits;
+public double DeepFlowBias;
+public string Summary;
 }
 internal struct ImpactResult
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
-public string Description;
+public double Sigma;
+public double MetaorderSize;
+public double DailyVolume;
+public double ImpactBps;
+public string Summary;
 }
 internal struct CellStatistics
 {
@@ -449,11 +393,13 @@ public string Description;
 /// <summary>
 /// A default instance has Level None2 and PenaltyMultiplier 0, not 1.
 /// </summary>
-internal struct LiquidityCascadeResult
+internal sealed class LiquidityCascadeResult
 {
 public Indicator18.CascadeLevel Level;
+public bool IsActive => Level != Indicator18.CascadeLevel.None2;
+public bool IsSevere => Level == Indicator18.CascadeLevel.Critical;
 public double AbsorptionStrength;
-public double Score;
+public double VpinValue;
 public bool HasAbsorptionSignal;
 public bool HasVpinSignal;
 public bool HasLatentLiquiditySignal;
@@ -478,9 +424,9 @@ public string Description;
 }
 internal struct ProfileTextInfo
 {
-public double Value1;
-public double Value2;
-public string Text;
+public double ResonanceCoefficient;
+public double ResonanceScore;
+public string Description;
 }
 /// <summary>
 /// The values run from Default = 0 to Custom = 6 in declaration order. A zeroed ColorInfo.Genotype
@@ -488,30 +434,33 @@ public string Text;
 /// </summary>
 internal enum ColorMode
 {
-Default,
-Delta,
-Volume,
-Trades,
-Imbalance,
-Heat,
-Custom
+None,
+Choppy,
+Accelerating,
+Erratic,
+Steady,
+Regular,
+Mixed
 }
 /// <summary>
-/// PriceSide.Bid is 1 and PriceSide.Ask is 2, but AbsorptionSide.Bid is 3 and AbsorptionSide.Ask is
-/// 4. A plain integer cast between the two enums does not map side to side.
+/// PriceSide.GradeA is 1 and PriceSide.GradeB is 2, but AbsorptionSide.C is 3 and AbsorptionSide.B is
+/// 4. A plain integer cast between the two enums does not map grade to grade.
 /// </summary>
 internal enum PriceSide
 {
 None,
-Bid,
-Ask,
-Both
+GradeA,
+GradeB,
+GradeC,
+Aligned = GradeA,
+Partial = GradeB
 }
 internal enum BreathingKind
 {
 None,
 Expanding,
-Contracting
+Contracting,
+Partial
 }
 internal struct ColorInfo
 {
@@ -526,14 +475,14 @@ public string Summary;
 }
 private struct AbsorptionStackZone
 {
-public bool IsActive;
-public double Value1;
-public double Value2;
-public double Value3;
-public int Count;
-public long Ticks1;
-public long Ticks2;
-public long Ticks3;
+public bool A;
+public double dqb;
+public double a;
+public double B;
+public int dqc;
+public long dqd;
+public long dqe;
+public long dqf;
 }
 /// <summary>
 /// This type is public and nested in a public class, so code outside the assembly can see it.
@@ -541,10 +490,10 @@ public long Ticks3;
 /// </summary>
 public struct FluxWallSnapshot
 {
-public double Value1;
-public bool Flag;
-public double Value2;
-public double Value3;
+public double Price;
+public bool IsBid;
+public double Size;
+public double AgeSec;
 }
 internal struct FloatBounds
 {
@@ -558,25 +507,25 @@ public int dur;
 }
 private enum ChartPartMode
 {
-None,
-Body,
-Wick,
-Volume,
-Delta,
-Profile,
-Labels,
-All
+A,
+a,
+B,
+b,
+C,
+c,
+D,
+d
 }
 /// <summary>
 /// This type is public like FluxWallSnapshot, so its field layout is visible beyond the assembly.
 /// </summary>
 public struct PulledWallSnapshot
 {
-public double Value1;
-public bool Flag1;
-public double Value2;
-public double Value3;
-public bool Flag2;
+public double Price;
+public bool IsBid;
+public double OrigSize;
+public double FadedAgoSec;
+public bool IsBreakout;
 }
 /// <summary>
 /// Both colour fields default to Color.Empty, and every int setting defaults to 0.
@@ -610,8 +559,8 @@ public Color BorderColor => dxl; public Color DeltaColor => dxm; public int Swin
 }
 private struct BoolPair
 {
-public bool First;
-public bool Second;
+public bool Bull;
+public bool Bear;
 }
 private struct BarVolumeEntry
 {
@@ -634,11 +583,11 @@ public float BaseH;
 }
 internal struct TimeVolumeState
 {
-public long Time;
-public int Count;
-public double Volume;
-public long Start;
-public long End;
+public long tick;
+public int side;
+public double size;
+public long changePriority;
+public long firstT;
 }
 internal struct TapeEntry
 {
@@ -679,10 +628,11 @@ public Color sliceColor => e.IsEmpty ? c : e; public Color dwellColor => H;
 }
 internal struct LevelSnapshot2
 {
-public double Value1;
-public double Value2;
-public double Value3;
-public double Value4;
+public double Price;
+public double BuyVolume;
+public double SellVolume;
+public double OtherVolume;
+public double Volume => BuyVolume + SellVolume + OtherVolume;
 }
 /// <summary>
 /// Returning void does not relax the rule: all four out buckets must be assigned before the method

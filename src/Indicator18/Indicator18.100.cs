@@ -54,7 +54,7 @@ namespace Indicator18 {
                 if (state == null || !plan.hbe) {
                     Dependencies.Settings2.a = global::System.DateTime.MinValue;
                     if (state != null)
-                        Dependencies.Evaluator.a(plan, state);
+                        Dependencies.Evaluator.ApplyProfile(plan, state);
                     return false;
                 }
                 // An unset event time falls back to the current UTC time.
@@ -69,14 +69,14 @@ namespace Indicator18 {
                     Dependencies.Settings2.a = holdMinutes > 0
                         ? stamp.AddMinutes(holdMinutes)
                         : stamp;
-                    return Dependencies.Evaluator.a(plan, state).D;
+                    return Dependencies.Evaluator.ApplyProfile(plan, state).D;
                 }
                 // Only an expired or absent hold is cleared here. The return value comes from the
                 // evaluator either way.
                 bool withinHold = Dependencies.Settings2.a > global::System.DateTime.MinValue && stamp <= Dependencies.Settings2.a;
                 if (!withinHold)
                     Dependencies.Settings2.a = global::System.DateTime.MinValue;
-                global::App.Planning.Profile profile = Dependencies.Evaluator.a(plan, state);
+                global::App.Planning.Profile profile = Dependencies.Evaluator.ApplyProfile(plan, state);
                 return profile.D;
             }
             private bool IsEligible(global::App.Planning.IndicatorState state) {

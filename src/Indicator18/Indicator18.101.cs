@@ -652,7 +652,7 @@ namespace Indicator18
                 // callers skip whitespace text.
                 if (current == null || !current.HasPreview)
                     return string.Empty;
-                return dependencies.textFormatter.DescribeProfile(config.Profile);
+                return dependencies.textFormatter.BuildHoldText(config.Profile);
             }
         }
     }

@@ -495,7 +495,7 @@ namespace Indicator18
                         bar.B = swap;
                     }
 
-                    global::Model.ExecutionBatch batch = context.BatchProvider(plan, bar.a, bar.B, bar.hbu, bar.hbt, bar.b, bar.C, out bar.hcd);
+                    global::Model.ExecutionBatch batch = context.Calculator(plan, bar.a, bar.B, bar.hbu, bar.hbt, bar.b, bar.C, out bar.hcd);
                     bool hasBins = batch != null && batch.gio != null && batch.gio.Count > 0;
                     // Without bins, the bar is rebuilt from the updater and resolver and marked as
                     // fallback. That hcd flag later damps the size multipliers.
@@ -531,6 +531,7 @@ namespace Indicator18
             private sealed class ClosedBarSnapshotBuilder
             {
                 private readonly ContextBundle state;
+                private int _diagLvnFastZeroCount, _diagLvnFastZeroSlowNonZeroCount;
 
                 public ClosedBarSnapshotBuilder(ContextBundle bundle)
                 {
@@ -545,7 +546,7 @@ namespace Indicator18
                     ApplyCompositeMetadata(snapshot, document);
                     ApplyClosedBarSnapshotRecentMemoryMetadata(snapshot, document, plan, isLivePreview);
                     // This settings hook runs last, after every metadata block is written.
-                    state.Settings5.A(snapshot, plan);
+                    state.Settings5.ApplyToState(snapshot, plan);
                     return snapshot;
                 }
 

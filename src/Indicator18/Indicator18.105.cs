@@ -31,9 +31,9 @@ namespace Indicator18
                 for (int i = 0; i < walls.Length; i++)
                 {
                     FluxWallSnapshot wall = walls[i];
-                    if (wall.Bars < MinLevelBars) continue;
+                    if (wall.AgeSec < MinLevelBars) continue;
                     // A MinLevelStrength of zero or less turns the strength filter off.
-                    if (MinLevelStrength > 0d && wall.Strength < MinLevelStrength) continue;
+                    if (MinLevelStrength > 0d && wall.Size < MinLevelStrength) continue;
                     // Bid walls above and ask walls below the last price are ignored; a wall
                     // exactly at the last price passes on either side.
                     if (wall.IsBid && wall.Price > context.LastPrice) continue;

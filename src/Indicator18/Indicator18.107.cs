@@ -102,11 +102,17 @@ namespace Indicator18
 
             public double BuyVolume;
 
-            public char Marker;
+            public char Origin;
 
             public double SellVolume;
 
             public double PocPrice;
+
+            public double Trades;
+
+            public double Vlo;
+
+            public double Vhi;
 
             public TradingPlatform.BusinessLayer.HistoryItemBar Bar;
         }
@@ -115,13 +121,23 @@ namespace Indicator18
         {
             public double Price;
 
-            public double BidVolume;
+            public double SellVolume;
 
-            public double AskVolume;
+            public double BuyVolume;
 
             public double Delta;
 
-            public double Total;
+            public double TotalVolume;
+
+            public double BuyTrades;
+
+            public double SellTrades;
+
+            public bool InValueArea;
+
+            public double Volume => TotalVolume;
+
+            public double Trades => BuyTrades + SellTrades;
 
             public double BidRatio;
 
@@ -173,89 +189,124 @@ namespace Indicator18
 
         internal sealed class LevelLifeState : App.Licensing.SearchState
         {
+            // When the level's life ended (0 while alive), under the names its readers use.
+            public long EndTicks => MatchTimestamp;
+            public long Ticks => MatchTimestamp;
+            public long BreakEndUtcTicks => MatchTimestamp;
+            public long a => MatchTimestamp;
         }
 
         private sealed class LvnLifeNode
         {
-            public long Tick;
+            // dwd: tick first seen; A: price; a: score; dwe: scans unmatched; dwf: tick it died (0 = alive)
+            public long dwd;
 
-            public double Price;
+            public double A;
 
-            public double Strength;
+            public double a;
 
-            public int TouchCount;
+            public int dwe;
 
-            public long LastTick;
+            public long dwf;
 
             /// <summary>
             /// Each node creates and owns its own state object. Being readonly, the reference
             /// cannot be swapped, but the object's contents can still change.
             /// </summary>
-            public readonly Indicator18.LevelLifeState Life = new Indicator18.LevelLifeState();
+            public readonly Indicator18.LevelLifeState dwg = new Indicator18.LevelLifeState();
         }
 
         private sealed class RangeProfile
         {
-            public long StartTick;
+            // A/a box start/end ticks, dwh/dwi price low/high, dwj row step ticks, dwk value area %,
+            // dwl build time, dwm row keys (ticks), dwn/dwo/B buy/sell/other volume per row, b/C TPO
+            // rows, dwp tick size, dwt total volume, dwu/c the series' other sums, dwv TPO bars.
+            public long A;
 
-            public long EndTick;
+            public long a;
 
-            public double High;
+            public double dwi;
 
-            public double Low;
+            public double dwh;
 
-            public int BarCount;
+            public int dwj;
 
-            public int RowCount;
+            public int dwk;
 
-            public System.DateTime Time;
+            public System.DateTime dwl;
 
-            public long[] Ticks;
+            public long[] dwm;
 
-            public double[] Volumes;
+            public double[] B;
 
-            public double[] BuyVolumes;
+            public double[] dwn;
 
-            public double[] SellVolumes;
+            public double[] dwo;
 
-            public double[] Deltas;
+            public double[] b;
 
-            public double[] Trades;
+            public double[] C;
 
-            public double TotalVolume;
+            public double dwt;
 
-            public double PocPrice;
+            public double c;
 
-            public double ValueAreaHigh;
+            public double dwu;
 
-            public double ValueAreaLow;
+            public double dwp;
 
-            public int PocIndex;
-
-            /// <summary>
-            /// Peaks and Labels, like the arrays above, are null until assigned. Check them before
-            /// use.
-            /// </summary>
-            public System.Collections.Generic.List<System.ValueTuple<long, double>> Peaks;
-
-            public bool IsDirty;
-
-            public System.Collections.Generic.List<System.ValueTuple<float, float, string, int, bool>> Labels;
-
-            public double[] Smoothed;
-
-            public string Key;
+            public int dwv;
 
             /// <summary>
-            /// These three ticks start at long.MinValue, the same value LevelSnapshot.IsValid3
-            /// treats as unset. A tick of 0 therefore still counts as a real tick. Keep that value
-            /// if these fields feed a snapshot.
+            /// dww (the VWAP points) and dwy, like the arrays above, are null until assigned. Check
+            /// them before use.
             /// </summary>
-            public long PocTick = -9223372036854775808L;
+            public System.Collections.Generic.List<System.ValueTuple<long, double>> dww;
 
-            public long VahTick = -9223372036854775808L;
+            public bool dwx;
 
-            public long ValTick = -9223372036854775808L;
+            public System.Collections.Generic.List<System.ValueTuple<float, float, string, int, bool>> dwy;
+
+            public double[] dwz;
+
+            public string dxa;
+
+            /// <summary>
+            /// These three ticks (POC, value area high and low) start at long.MinValue, the same
+            /// value LevelSnapshot.IsValid3 treats as unset. A tick of 0 therefore still counts as
+            /// a real tick. Keep that value if these fields feed a snapshot.
+            /// </summary>
+            public long dwq = -9223372036854775808L;
+
+            public long dwr = -9223372036854775808L;
+
+            public long dws = -9223372036854775808L;
+
+            public double Interval;
+
+            // The names the cache file, the session, auto-profile, tape-meter and DOM readers use.
+            public long StartTicks { get => A; set => A = value; }
+            public long EndTicks { get => a; set => a = value; }
+            public double LowPrice { get => dwh; set => dwh = value; } public double PriceLow { get => dwh; set => dwh = value; } public double PriceLo => dwh;
+            public double HighPrice { get => dwi; set => dwi = value; } public double PriceHigh { get => dwi; set => dwi = value; } public double PriceHi => dwi;
+            public int StartIndex { get => dwj; set => dwj = value; } public int RowTicks { get => dwj; set => dwj = value; } public int PriceStepTicks => dwj;
+            public int EndIndex { get => dwk; set => dwk = value; } public int ValueAreaPct { get => dwk; set => dwk = value; } public int VaPercent => dwk;
+            public System.DateTime RequestUtc { get => dwl; set => dwl = value; } public System.DateTime BuiltUtc { get => dwl; set => dwl = value; }
+            public long BuiltTicks => dwl.Ticks; public long stampTk => dwl.Ticks;
+            public long[] BinTicks { get => dwm; set => dwm = value; } public long[] RowVolumes { get => dwm; set => dwm = value; }
+            public long[] Prices => dwm; public long[] PriceTicks => dwm; public long[] BinLo => dwm; public long[] PriceKeys => dwm;
+            public double[] BuyVolumes { get => dwn; set => dwn = value; } public double[] BuyVol => dwn; public double[] AskVolumes => dwn; public double[] volumes => dwn;
+            public double[] SellVolumes { get => dwo; set => dwo = value; } public double[] SellVol => dwo; public double[] BidVolumes => dwo; public double[] upVolumes => dwo;
+            public double[] DeltaVolumes { get => B; set => B = value; } public double[] ticks => B;
+            public double TickSize { get => dwp; set => dwp = value; }
+            public long FromTicks { get => dwq; set => dwq = value; } public long PocTicks => dwq;
+            public long ToTicks { get => dwr; set => dwr = value; } public long VahTicks => dwr;
+            public long LastTicks { get => dws; set => dws = value; } public long ValTicks => dws;
+            public double TotalVolume { get => dwt; set => dwt = value; } public double VtMax => dwt;
+            public double MaxVolume { get => dwu; set => dwu = value; }
+            public double PocPrice { get => c; set => c = value; }
+            public int BinCount { get => dwv; set => dwv = value; } public int Tpo => dwv;
+            public bool ModeFlag => dwx;
         }
 
         private sealed class BoxConfig
@@ -470,7 +521,25 @@ namespace Indicator18
 
         private sealed class SessionSettings
         {
-            public bool Enabled { get; set; } = true;
+            private bool enabled = true, autoProfile, extendLines, showBand, boxRth, touchVerdict;
+            private bool? manualOverride;
+            private int daysBack, vaPct, bandTicks;
+            private string manualOpen, manualClose;
+            public bool Enabled() => enabled; public void SetEnabled(bool v) => enabled = v;
+            public bool AutoProfile() => autoProfile; public void SetAutoProfile(bool v) => autoProfile = v;
+            public int DaysBack() => daysBack; public void SetDaysBack(int v) => daysBack = v;
+            public bool ExtendLines() => extendLines; public void SetExtendLines(bool v) => extendLines = v;
+            public bool ShowBand() => showBand; public void SetShowBand(bool v) => showBand = v;
+            public bool BoxRth() => boxRth; public void SetBoxRth(bool v) => boxRth = v;
+            public bool TouchVerdict() => touchVerdict; public void SetTouchVerdict(bool v) => touchVerdict = v;
+            public int VaPct() => vaPct; public void SetVaPct(int v) => vaPct = v;
+            public int BandTicks() => bandTicks; public void SetBandTicks(int v) => bandTicks = v;
+            public bool? ManualOverride() => manualOverride; public void SetManualOverride(bool? v) => manualOverride = v;
+            public string ManualOpen() => manualOpen; public void SetManualOpen(string v) => manualOpen = v;
+            public string ManualClose() => manualClose; public void SetManualClose(string v) => manualClose = v;
+            // The legend reads these display switches.
+            public bool IsCurrent() => ShowLevels; public bool ShowPoc() => ShowLabels; public bool ShowDelta() => ShowSummary;
+            public bool UsePrecisePoc() => autoProfile;
 
             public int ThresholdPercent { get; set; } = 70;
 
@@ -478,7 +547,8 @@ namespace Indicator18
 
             public int MaxCount { get; set; } = 5;
 
-            public string AccountName { get; set; } = Resources.TextResources.DefaultSymbolName();
+            private string accountName = Resources.TextResources.DefaultSymbolName();
+            public string AccountName() => accountName;
 
             /// <summary>
             /// The type is bool? and starts as true, so code reading it must handle null as well as
@@ -516,17 +586,17 @@ namespace Indicator18
         /// </summary>
         internal sealed class LevelSnapshot
         {
-            public readonly long StartTick;
+            public readonly long VahTicks;
 
-            public readonly long EndTick;
+            public readonly long ValTicks;
 
-            public readonly long PeakTick;
+            public readonly long PocTicks;
 
             public readonly double ratio;
 
-            public readonly string Label;
+            public readonly string SessionLabel;
 
-            public readonly string Note;
+            public readonly string ProfileLabel;
 
             public LevelSnapshot
             (
@@ -538,12 +608,12 @@ namespace Indicator18
                 string note
             )
             {
-                StartTick = startTick;
-                EndTick = endTick;
-                PeakTick = peakTick;
+                VahTicks = startTick;
+                ValTicks = endTick;
+                PocTicks = peakTick;
                 this.ratio = ratio;
-                Label = label;
-                Note = note;
+                SessionLabel = label;
+                ProfileLabel = note;
             }
 
             public bool IsValid3
@@ -552,9 +622,9 @@ namespace Indicator18
                 {
                     // A snapshot is valid only when the ratio is above zero and both ends are set.
                     // A NaN or zero ratio fails, and so does either end still at long.MinValue.
-                    // PeakTick is not checked, so it may still be long.MinValue on a valid
+                    // PocTicks is not checked, so it may still be long.MinValue on a valid
                     // snapshot.
-                    return ratio > 0d && StartTick != long.MinValue && !(EndTick == long.MinValue);
+                    return ratio > 0d && VahTicks != long.MinValue && !(ValTicks == long.MinValue);
                 }
             }
         }
@@ -634,17 +704,19 @@ namespace Indicator18
 
         private sealed class AlertState
         {
-            public System.DateTime FirstTime;
+            public System.DateTime StartTime;
 
-            public System.DateTime LastTime;
+            public System.DateTime EndTime;
 
             public double Price;
 
-            public int Count;
+            public int Side;
 
-            public bool IsSent;
+            public bool IsStrong;
 
             public string Message;
+
+            public double Score;
         }
 
         internal sealed class DomVaResult

@@ -196,7 +196,7 @@ namespace Indicator18
             /// </summary>
             internal int OutcomeValue(global::Contracts.RuleEvaluation item) => (int)item.Outcome();
 
-            internal global::App.Licensing.VetoAuditPair<string, string> ReasonModeKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditPair<string, string>(item.VetoReason(), item.AuditMode());
+            internal global::App.Licensing.VetoAuditPair<string, string> ReasonModeKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditPair<string, string>(item.VetoReason, item.AuditMode());
 
             internal int GroupCount(IGrouping<global::App.Licensing.VetoAuditPair<string, string>, Indicator18.ClusterItem> group) => group.Count();
 
@@ -204,7 +204,7 @@ namespace Indicator18
 
             internal string GroupMode(IGrouping<global::App.Licensing.VetoAuditPair<string, string>, Indicator18.ClusterItem> group) => group.Key.AuditMode();
 
-            internal global::App.Licensing.VetoAuditSubtype<string, string, string> ReasonModeSubtypeKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditSubtype<string, string, string>(item.VetoReason(), item.AuditMode(), item.Subtype());
+            internal global::App.Licensing.VetoAuditSubtype<string, string, string> ReasonModeSubtypeKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditSubtype<string, string, string>(item.VetoReason, item.AuditMode(), item.Subtype());
 
             internal int GroupCount(IGrouping<global::App.Licensing.VetoAuditSubtype<string, string, string>, Indicator18.ClusterItem> group) => group.Count();
 
@@ -214,7 +214,7 @@ namespace Indicator18
 
             internal string GroupSubtype(IGrouping<global::App.Licensing.VetoAuditSubtype<string, string, string>, Indicator18.ClusterItem> group) => group.Key.Subtype();
 
-            internal global::App.Licensing.VetoAuditAssist<string, string, string, string> ReasonModeAssistKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditAssist<string, string, string, string>(item.VetoReason(), item.AuditMode(), item.FiveMinAssist(), item.OneMinExec());
+            internal global::App.Licensing.VetoAuditAssist<string, string, string, string> ReasonModeAssistKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditAssist<string, string, string, string>(item.VetoReason, item.AuditMode(), item.FiveMinAssist(), item.OneMinExec());
 
             internal int GroupCount(IGrouping<global::App.Licensing.VetoAuditAssist<string, string, string, string>, Indicator18.ClusterItem> group) => group.Count();
 
@@ -226,7 +226,7 @@ namespace Indicator18
 
             internal string GroupOneMinExec(IGrouping<global::App.Licensing.VetoAuditAssist<string, string, string, string>, Indicator18.ClusterItem> group) => group.Key.OneMinExec();
 
-            internal global::App.Licensing.VetoAuditSubtypeAssist<string, string, string, string, string> ReasonModeSubtypeAssistKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditSubtypeAssist<string, string, string, string, string>(item.VetoReason(), item.AuditMode(), item.Subtype(), item.FiveMinAssist(), item.OneMinExec());
+            internal global::App.Licensing.VetoAuditSubtypeAssist<string, string, string, string, string> ReasonModeSubtypeAssistKey(Indicator18.ClusterItem item) => new global::App.Licensing.VetoAuditSubtypeAssist<string, string, string, string, string>(item.VetoReason, item.AuditMode(), item.Subtype(), item.FiveMinAssist(), item.OneMinExec());
 
             internal int GroupCount(IGrouping<global::App.Licensing.VetoAuditSubtypeAssist<string, string, string, string, string>, Indicator18.ClusterItem> group) => group.Count();
 
@@ -260,7 +260,7 @@ namespace Indicator18
 
             internal DateTime Time(Indicator18.ClusterItem item) => item.Time();
 
-            internal string Reason(Indicator18.ClusterItem item) => item.VetoReason();
+            internal string Reason(Indicator18.ClusterItem item) => item.VetoReason;
 
             internal bool IsLoss(Indicator18.ClusterItem item) => item.Pnl() < 0d;
 

@@ -77,10 +77,10 @@ namespace Indicator18
                 }
             }
             /// <summary>
-            /// exp and ItemValues are indexed in step with ItemNames. Unknown names fall back to
+            /// ItemPositions and ItemValues are indexed in step with ItemNames. Unknown names fall back to
             /// PlotLeft and 0.
             /// </summary>
-            internal float GetItemX(string da) { int db = System.Array.IndexOf(ItemNames, da); return db < 0 ? PlotLeft : exp[db]; }
+            internal float GetItemX(string da) { int db = System.Array.IndexOf(ItemNames, da); return db < 0 ? PlotLeft : ItemPositions[db]; }
             internal float GetItemValue(string da) { int db = System.Array.IndexOf(ItemNames, da); return db < 0 ? 0f : ItemValues[db]; }
             /// <summary>
             /// Registers a hover area and its text at slot dd.A, then moves to the next slot. Null
@@ -141,7 +141,7 @@ namespace Indicator18
                 Graphics.DrawString(de, LabelFont, Canvas.GetSolidBrush(Palette.c), dn + dk, @do);
                 // This hit area uses the fixed slot df rather than dj.A, so it does not advance
                 // the running slot counter.
-                Canvas.rowHitAreas.Add((new System.Drawing.Rectangle((int)(dn + dk), TopY + 1, (int)System.Math.Ceiling(dl), System.Math.Max(1, BottomY - TopY - 1)), df)); Canvas.levelTexts[df] = dg.b();
+                Canvas.rowHitAreas.Add((new System.Drawing.Rectangle((int)(dn + dk), TopY + 1, (int)System.Math.Ceiling(dl), System.Math.Max(1, BottomY - TopY - 1)), df)); Canvas.levelTexts[df] = dg.get_TooltipText();
                 AddLabelRegion(db, dc, dh, ref dj);
             }
             /// <summary>
@@ -162,7 +162,7 @@ namespace Indicator18
                 for (var dd = 0; dd < ItemNames.Length; dd++)
                 {
                     if (ItemValues[dd] <= 0) continue;
-                    var de = exp[dd];
+                    var de = ItemPositions[dd];
                     // Boundaries within half a pixel of the plot edges are skipped so they do not
                     // draw over the frame edges.
                     if (de <= PlotLeft + 0.5f || de >= PlotRight - 0.5f) continue;

@@ -269,7 +269,7 @@ namespace Indicator18
                             tempResponse = null;
                             // Only 429 changes the backoff. Other failure statuses are ignored,
                             // and the next send waits only for the minimum interval.
-                            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                            if (response.StatusCode == (HttpStatusCode)429)
                                 Owner.alertHubDiscordBackoffUntilUtc =
                                     Indicator18.ComputeAlertHubBackoffUntil(response);
 
@@ -427,7 +427,7 @@ namespace Indicator18
                             tempResponse = pending.GetResult();
                             response = tempResponse;
                             tempResponse = null;
-                            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                            if (response.StatusCode == (HttpStatusCode)429)
                                 Owner.alertHubDiscordBackoffUntilUtc =
                                     Indicator18.ComputeAlertHubBackoffUntil(response);
 
@@ -543,7 +543,7 @@ namespace Indicator18
                         rawResponse = null;
                         // As with Discord, only 429 sets a backoff. The deadline comes from the
                         // response via ComputeAlertHubBackoffUntil.
-                        if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                        if (response.StatusCode == (HttpStatusCode)429)
                             Owner.alertHubSlackBackoffUntilUtc =
                                 Indicator18.ComputeAlertHubBackoffUntil(response);
                     }
@@ -644,7 +644,7 @@ namespace Indicator18
                         tempResponse = pending.GetResult();
                         response = tempResponse;
                         tempResponse = null;
-                        if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                        if (response.StatusCode == (HttpStatusCode)429)
                             Owner.alertHubSlackBackoffUntilUtc = Indicator18.ComputeAlertHubBackoffUntil(response);
                     }
                 }

@@ -87,16 +87,16 @@ namespace Indicator18
             snapshot.A(s.gol);
             snapshot.A(symbol ?? string.Empty);
             snapshot.a(sourceDiagnostics?.Text ?? string.Empty);
-            snapshot.B(sourceDiagnostics?.a() ?? string.Empty);
-            snapshot.A(sourceDiagnostics?.B() ?? false);
+            snapshot.B(sourceDiagnostics?.Reason ?? string.Empty);
+            snapshot.A(sourceDiagnostics?.PreferLivePreview ?? false);
             // int.MinValue marks a missing diagnostics object, so it can't be confused with a real
             // count of 0.
-            snapshot.a(sourceDiagnostics != null ? sourceDiagnostics.cci() : int.MinValue);
-            snapshot.B(sourceDiagnostics != null ? sourceDiagnostics.C() : int.MinValue);
-            snapshot.b(sourceDiagnostics?.c() ?? string.Empty);
-            snapshot.a(sourceDiagnostics?.D() ?? false);
-            snapshot.C(sourceDiagnostics?.d() ?? string.Empty);
-            snapshot.B(sourceDiagnostics?.E() ?? false);
+            snapshot.a(sourceDiagnostics != null ? sourceDiagnostics.PreviewRichness : int.MinValue);
+            snapshot.B(sourceDiagnostics != null ? sourceDiagnostics.SignalRichness : int.MinValue);
+            snapshot.b(sourceDiagnostics?.RuntimeState ?? string.Empty);
+            snapshot.a(sourceDiagnostics?.HasPreviewSnapshot ?? false);
+            snapshot.C(sourceDiagnostics?.PreviewAnchorComment ?? string.Empty);
+            snapshot.B(sourceDiagnostics?.RuntimeHasPreviewAnchor ?? false);
             snapshot.c(ResolveBacktestDev15mProgressFallbackReason(s));
 
             snapshot.A(s.b);

@@ -546,9 +546,9 @@ namespace Indicator18
                 if (_renderPNormal + _renderPStress + _renderPCrisis < 0.01)
                 {
                     var live = renderSnapshot.Hmm;
-                    _renderPNormal = live?.ProbNormal ?? 0;
-                    _renderPStress = live?.ProbStress ?? 0;
-                    _renderPCrisis = live?.ProbCrisis ?? 0;
+                    _renderPNormal = live?.PriorA ?? 0;
+                    _renderPStress = live?.PriorB ?? 0;
+                    _renderPCrisis = live?.PriorC ?? 0;
                     if (_renderPNormal + _renderPStress + _renderPCrisis < 0.01)
                     {
                         _renderPNormal = 0.70;
@@ -816,6 +816,207 @@ namespace Indicator18
                     try { benchmark.Dispose(); } catch { }
                 }
             }
+        }
+
+        // Time of the newest closed bar already handed to the per-bar feeders.
+        private DateTime _fedClosedBarTime;
+
+        /// <summary>
+        /// Builds the engines of the update pipeline and the panel renderer; the risk limits hold
+        /// the multi-timeframe frames that the coordinator and the bar cache share.
+        /// </summary>
+        public Indicator18()
+        {
+            Name = BaseIndicatorName;
+            SeparateWindow = false;
+            var frames = new RiskLimits();
+            runtimeEngine = new OrderMarker();
+            runtimeCoordinator = new IDomSource(runtimeEngine, signalEngine, compositeEngine, frames, ResolveRuntimeSettings, () => Count, IsInRthSession);
+            mtfController = new BarCache(new DependencyBag(frames, () => Symbol, () => Count, () => GetTimeByAbsIndex(Count - 2), GetRequiredMtfHistoryFromTime,
+                () => UseVolumeAnalysisIfAvailable, TryTailRewindMtfFrame, EvaluatePreparedBarCore, AnalyzeClosedBarContext, TryBuildBandMetricsFromVolumeAnalysisData, BuildSyntheticBandMetrics));
+            compositeController = new CompositeController(new IndicatorContext(compositeEngine, runtimeEngine, () => Count, GetTimeByAbsIndex, ResolveCompositeSessionBoundaryInfo,
+                BuildCompositeCacheSignature, TryRebuildCompositeSessionCache, UpdateCompositeSessionCacheIncrementally, RebuildCompositeProfilesFromSessionCache, BuildCompositeLvnContext));
+            operationalHealthEngine = new OperationalHealthEngine(runtimeEngine, previewEngine, compositeEngine, compositeController, mtfController, () => Count, GetTimeByAbsIndex, ResolvePrimaryBarCloseTime);
+            previewController = new CaptionUpdater(new EngineDependencies(previewEngine, runtimeEngine, signalEngine, operationalHealthEngine, mtfController, () => Count, GetTimeByAbsIndex, EvaluateBarCore, () => Symbol?.Name));
+            signalEvaluationEngine = IDomFormatter.Create(new DependencyBundle(compositeEngine, compositeController, operationalHealthEngine, runtimeEngine, signalEngine, mtfController,
+                () => Count, AbsIndexToOffset, Time, Low, High, Open, Close, Volume, ResolveStateTickSize, BuildPrimaryPriceBinProfile, BuildSyntheticBandMetrics,
+                BuildSyntheticPriceBinProfile, ApplyReferenceOffset, () => WeakHistoryCapacity, () => StrongHistoryCapacity, () => ShowBarColoring, MarkSignalBandIndex,
+                MarkOppositeActiveLinesAsFailed, IsAllowedByBandAlertCooldown, TrySendStrongAlert, MarkAlertBandIndex, RecordDomSnapshot, TrimSnapshotHistory, SetBarColor,
+                UpdateVisualSignalLineStates, GetTimeByAbsIndex));
+            renderEngine = new IDomLogger(new PanelDependencies(signalEngine, previewEngine, compositeEngine, runtimeEngine, operationalHealthEngine,
+                () => ShowWeakSummaryInPanel || ShowStrongSummaryInPanel, () => MaxVisualSignalHistory, () => ShowPanel, () => WeakSummaryLookbackCount, () => StrongSummaryLookbackCount,
+                ComputeBandHeatSummary, BuildWeightedSummaryLines, BuildActiveBandStateText, BuildCompositeProfileForRender, BuildAnchoredCompositeProfileForRender, ResolveStateTickSize,
+                UpdateCompositeStateTelemetry));
+            _midPriceSigns = new List<int>();
+            _multiImbalanceTrades = new List<MultiImbalanceTrade>();
+            _tmLayers = new List<DwellLayer>();
+            _ovMenuTok = Guid.NewGuid().ToString();
+            _ovMenuTags = new string[5];
+            _twDir = new sbyte[64]; _twNetTk = new int[64]; tapeVolumes = new double[64]; _twSecs = new int[64]; _twEndAgo = new int[64]; tapeExtPoints = new long[64];
+        }
+
+        /// <summary>
+        /// Runs on load and after a symbol or timeframe change. A failure is kept for the startup
+        /// banner.
+        /// </summary>
+        protected override void OnInit()
+        {
+            _removed = _domWinKill = false;
+            _fedClosedBarTime = DateTime.MinValue;
+            _startupError = null;
+            try
+            {
+                ResetState();
+                StartLicenseValidationAsync();
+                EnsureMicroSubscriptions();
+                EnsurePowerTradesNativeSubscribed();
+                DomEnsure();
+            }
+            catch (Exception ex)
+            {
+                _startupError = DescribeStartupFailure(ex);
+            }
+        }
+
+        /// <summary>
+        /// The update plan runs first so the closed bars are evaluated before the feeders, pollers
+        /// and ticks below read them; each of those throttles itself.
+        /// </summary>
+        protected override void OnUpdate(UpdateArgs args)
+        {
+            if (TryBuildPrimaryBarCursor(out var cursor))
+                ExecuteUpdatePlan(BuildRuntimeUpdatePlan(cursor));
+            FeedClosedBars();
+            ProcessAutoTradeIntentForLiveBar();
+            SampleSurgeFormingBar();
+            EvaluateConfluenceZoneTouch(Close(0));
+            BackfillConfluenceIfNeeded();
+            CheckPtTfBoundary();
+            EnsurePowerTradesNativeSubscribed();
+            PruneOldEvents(DateTime.UtcNow.AddHours(-PowerTradeHistoryHours));
+            PublishFpPanelSnapshot();
+            TickServerDetect();
+            PositionThrottle.ReportNewPositions();
+            SendConfluenceZoneAlertIfNew();
+            SendSLTPMissingAlertIfNew();
+            SendAggressionBucketAlertIfNew();
+            SendConfluenceConflictAlertIfNew();
+            SendStackedImbalanceAlertIfNew();
+            SendSurgeAlertIfNew();
+            SendLiquidityRunAlertIfNew();
+            SendDeltaParticipationAlertIfNew();
+            SendTrappedTradersAlertIfNew();
+            SendDeltaFlipAlertIfNew();
+            SendUnfinishedBusinessAlertIfNew();
+            DomEnsure();
+            if (_domActive)
+            {
+                DomWinChartTick();
+                DomMarksTick();
+                var snap = DomPublishIfDirty();
+                if (snap != null)
+                    DomMboPoll(snap.wLo, snap.levelCount, snap.tick, false, snap);
+            }
+            TickUserBoxesExport();
+            TickEngineLvnExport(signalEngine.OrdersById.TryGetValue(Count - 2, out var closed) ? closed : null);
+        }
+
+        /// <summary>
+        /// Feeds every bar closed since the last call, oldest first (the whole history on the
+        /// first call); the detectors that read the newest closed bar themselves run once after.
+        /// </summary>
+        private void FeedClosedBars()
+        {
+            int offset = 1;
+            while (offset < Count && Time(offset) > _fedClosedBarTime)
+                offset++;
+            if (offset == 1)
+                return;
+            string symbol = ResolveBacktestSymbolName();
+            double tickSize = ResolveBacktestTickSize();
+            for (offset--; offset >= 1; offset--)
+            {
+                if (!(HistoricalData[offset] is HistoryItemBar bar))
+                    continue;
+                var prev = HistoricalData[offset + 1] as HistoryItemBar;
+                double delta = bar.VolumeAnalysisData?.Total?.Delta ?? 0d;
+                double prevDelta = prev?.VolumeAnalysisData?.Total?.Delta ?? 0d;
+                FeedBarPoc(bar);
+                FeedSurgeBar(bar.TimeLeft, delta, bar.Volume);
+                FeedDeltaParticipationBar(bar.TimeLeft, bar.High, bar.Low, delta);
+                FeedUnfinishedBusiness(bar.TimeLeft, bar);
+                if (prev != null)
+                {
+                    FeedDeltaFlip(bar.TimeLeft, prevDelta, delta, Math.Max(prev.High, bar.High), Math.Min(prev.Low, bar.Low));
+                    FeedTrappedTraders(bar.TimeLeft, prev.High, prev.Low, prev.Close, prev.Volume, prevDelta, bar.Close);
+                }
+                if (signalEngine.OrdersById.TryGetValue(Count - 1 - offset, out var snapshot) && snapshot != null)
+                {
+                    var f = BuildTradeFeatureSnapshot(snapshot, symbol, tickSize);
+                    UpdateIvbCache(f.Symbol ?? string.Empty, f.AbsoluteBarIndexInCombined, f.UtcTimestamp, bar.High, bar.Low);
+                    UpdateVpRetestPending(f.Symbol, f.AbsoluteBarIndexInCombined, bar.Close, f, f.AtrPoints);
+                }
+            }
+            _fedClosedBarTime = Time(1);
+            DetectLiquidityRuns();
+            RebuildPriceNodes();
+            EvaluateFluxPatterns();
+        }
+
+        /// <summary>
+        /// One-shot requests are consumed first; the licence is released before it is validated
+        /// again. The microstructure runtimes are rebuilt so new VPIN, BOCPD and entropy inputs
+        /// take effect.
+        /// </summary>
+        protected override void OnSettingsUpdated()
+        {
+            HandleSymbolPresetRequest();
+            HandleFootprintStylePresetRequest();
+            HandleAlertHubSendTestRequest();
+            HandleLicenseDeactivateRequest();
+            StartLicenseValidationAsync();
+            ResetMicroSignalRuntimes();
+            ReinitializeMicroSubscriptions();
+            InvalidateSettingsCache();
+            runtimeCoordinator.ClearState();
+        }
+
+        /// <summary>
+        /// Runs on removal and before a reload: windows are parked or closed, the DOM state saved,
+        /// handlers released, threads and timers stopped and the state cleared.
+        /// </summary>
+        protected override void OnClear()
+        {
+            _removed = true;
+            DomWinClose();
+            BtwOnDispose();
+            DomFlowSaveOnDispose();
+            DomStatePark();
+            DomReset();
+            DomMarkUnhook();
+            UnhookRangeProfileMouse();
+            UnhookBtlMouse();
+            ReleaseMicroSubscriptions();
+            UnsubscribePowerTradesNative();
+            FpqDisposeHoldTimer();
+            ShutdownTickLogger();
+            ShutdownBigTradeCache();
+            ResetState();
+            ResetMicroRuntime();
+            ResetPowerTradeStateForReload();
+            ResetIvbState();
+            ResetVpRetestState();
+            ResetMicroSignalRuntimes();
+        }
+
+        // Same clamped inputs as EnsureMicroSubscriptions.
+        private void ResetMicroSignalRuntimes()
+        {
+            ResetVpinRuntime(Math.Max(100, Math.Min(2000, VpinBucketSize)), Math.Max(10, Math.Min(200, VpinWindowBuckets)));
+            ResetBocpdRuntime(Math.Max(0.001, Math.Min(0.05, BocpdHazardRate)));
+            if (BocpdMultiScaleEnabled)
+                ResetBocpdRuntimeFast(Math.Max(0.010, Math.Min(0.100, BocpdHazardRateFast)));
+            ResetEntropyRuntime(Math.Max(20, Math.Min(500, EntropyWindowSize)), 0);
         }
 
         /// <summary>

@@ -321,7 +321,7 @@ namespace Indicator18
 
         internal static bool TestShouldRunLivePreview(PlanState rt)
         {
-            return IDomSource.ShouldRunLivePreview(rt);
+            return IDomSource.IsLiveBarActive(rt);
         }
 
         internal static bool TestShouldPrepareMtf(
@@ -332,7 +332,7 @@ namespace Indicator18
             int lastPreparedClosedAbsIndex,
             bool shouldRefreshAnyFrame)
         {
-            return IDomSource.ShouldPrepareMtf(rt, runtimeChanged, hasPendingClosedBars, shouldRunPreview, lastPreparedClosedAbsIndex, shouldRefreshAnyFrame);
+            return IDomSource.NeedsMtfRefresh(rt, runtimeChanged, hasPendingClosedBars, shouldRunPreview, lastPreparedClosedAbsIndex, shouldRefreshAnyFrame);
         }
 
         internal static bool TestShouldPrepareComposite(
@@ -343,7 +343,7 @@ namespace Indicator18
             bool hasSlowProfile,
             bool hasAnchoredEvaluation)
         {
-            return IDomSource.ShouldPrepareComposite(enableAnchoredComposite, runtimeChanged, hasPendingClosedBars, hasFastProfile, hasSlowProfile, hasAnchoredEvaluation);
+            return IDomSource.NeedsCompositeRefresh(enableAnchoredComposite, runtimeChanged, hasPendingClosedBars, hasFastProfile, hasSlowProfile, hasAnchoredEvaluation);
         }
 
         internal static Profile TestBuildOperationalHealthStateCore(
@@ -361,7 +361,7 @@ namespace Indicator18
             bool previewAlertMuteActive,
             string previewHoldReason)
         {
-            return OperationalHealthEngine.BuildHealthState(DateTime.UtcNow, mtfIssue, mtfStorm, mtfRecentRewindCount, mtfSummary, mtfReason, compositeIssue, compositeStorm, compositeRecentBuildCount, compositeSummary, compositeReason, previewHoldActive, previewAlertMuteActive, previewHoldReason);
+            return OperationalHealthEngine.CreateProfile(DateTime.UtcNow, mtfIssue, mtfStorm, mtfRecentRewindCount, mtfSummary, mtfReason, compositeIssue, compositeStorm, compositeRecentBuildCount, compositeSummary, compositeReason, previewHoldActive, previewAlertMuteActive, previewHoldReason);
         }
 
         internal static RuntimeUpdatePlan TestBuildRuntimeUpdatePlanCore(

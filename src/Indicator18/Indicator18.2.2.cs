@@ -683,22 +683,22 @@ namespace Indicator18
                         {
                             MtfBias = segment.hcp,
                             HasStructure = isDynamicExit,
-                            Side = workspace.hcw.cdv.dgx.A,
+                            Side = workspace.hcw.cdv.Exit.Kind,
                             HasMomentum = workspace.hcw.cdp != null &&
-                                workspace.hcw.cdp.A >= AbsorptionSide.fusion,
-                            Level = workspace.hcw.cdv.dgw,
+                                workspace.hcw.cdp.Settings6 >= AbsorptionSide.fusion,
+                            Level = workspace.hcw.cdv.Entry,
                             Absorption = workspace.hcw.cdp != null
-                                ? workspace.hcw.cdp.A
+                                ? workspace.hcw.cdp.Settings6
                                 : AbsorptionSide.None2,
                             PriceActionLevel = workspace.hcw.cdq != null
-                                ? workspace.hcw.cdq.A
+                                ? workspace.hcw.cdq.Profile
                                 : FillMode.none,
                             HasPriceActionConfirm = workspace.hcw.cdq != null &&
-                                workspace.hcw.cdq.A >= FillMode.fusion,
+                                workspace.hcw.cdq.Profile >= FillMode.fusion,
                             HasAbsorptionConfirm = workspace.hcw.cdw != null &&
                                 workspace.hcw.cdw.IsLong,
                             HasCounterSignal = workspace.hcw.cdx != null &&
-                                workspace.hcw.cdx.A,
+                                workspace.hcw.cdx.IsTriggered,
                             HasStrongAbsorption = isCorePocket,
                             HasModerateAbsorption = isUpperPocket,
                             HasWeakAbsorption = isLowerPocket,
@@ -711,10 +711,10 @@ namespace Indicator18
 
                     if (plan.hbh)
                     {
-                        // When hbk is off, cdt.A is forced to 1.0 before the microstructure
+                        // When hbk is off, cdt.Quality is forced to 1.0 before the microstructure
                         // modulation reads it.
                         if (!plan.hbk)
-                            workspace.hcw.cdt.A = 1.0;
+                            workspace.hcw.cdt.Quality = 1.0;
 
                         workspace.hcx = EvaluateMicrostructureModulation(
                             segment.hcp,

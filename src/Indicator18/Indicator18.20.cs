@@ -33,35 +33,35 @@ namespace Indicator18
                 if (h == null || h.ivs == long.MinValue || h.time[(h.slot - 1 + h.slots) % h.slots] == long.MinValue) {
                     // m is cleared and its revision bumped only once; further calls return false
                     // until data appears.
-                    if (m.cjp != long.MinValue || m.A != 0) { m.A = 0; m.cjp = long.MinValue; m.cjj = -1L; m.cjs = 0L; m.cjt = -1L; m.cju++; return true; }
+                    if (m.lastTradeTick != long.MinValue || m.count != 0) { m.count = 0; m.lastTradeTick = long.MinValue; m.sessionId = -1L; m.tradeTotal = 0L; m.copiedTicks = -1L; m.version++; return true; }
                     return false; }
                 long zE = h.ivs - 1L;
                 // A full copy is needed when the generation stamp or the dimensions changed, m was
                 // never synced, zE moved backwards, or the gap reaches the ring length. For
-                // example, a=600, cjp=1000 and zE=1700 gives a gap of 700, so a full copy.
-                bool fl = m.cjj != h.gen || m.A != h.slots || m.a != h.B || m.cjp == long.MinValue || zE < m.cjp || zE - m.cjp >= h.slots;
-                if (fl) { if (m.A != h.slots || m.a != h.B) { m.A = h.slots; m.a = h.B; m.cjk = new float[h.bidRow.Length]; m.cjl = new float[h.askRow.Length]; m.cjm = new long[h.slots]; m.cjn = new long[h.slots]; m.B = new long[h.slots]; m.b = new long[h.slots]; }
-                    Array.Copy(h.bidRow, m.cjk, h.bidRow.Length); Array.Copy(h.askRow, m.cjl, h.askRow.Length); Array.Copy(h.time, m.cjm, h.slots); Array.Copy(h.left, m.cjn, h.slots); Array.Copy(h.bestBid, m.B, h.slots); Array.Copy(h.bestAsk, m.b, h.slots);
-                    m.cjj = h.gen; m.cjs = 0L; m.cjt = -1L; }
-                else { long sh = zE - m.cjp;
+                // example, slots=600, lastTradeTick=1000 and zE=1700 gives a gap of 700, so a full copy.
+                bool fl = m.sessionId != h.gen || m.count != h.slots || m.capacity != h.B || m.lastTradeTick == long.MinValue || zE < m.lastTradeTick || zE - m.lastTradeTick >= h.slots;
+                if (fl) { if (m.count != h.slots || m.capacity != h.B) { m.count = h.slots; m.capacity = h.B; m.buyCells = new float[h.bidRow.Length]; m.sellCells = new float[h.askRow.Length]; m.slotStartTicks = new long[h.slots]; m.slotBaseTicks = new long[h.slots]; m.slotTradeCounts = new long[h.slots]; m.slotVolumes = new long[h.slots]; }
+                    Array.Copy(h.bidRow, m.buyCells, h.bidRow.Length); Array.Copy(h.askRow, m.sellCells, h.askRow.Length); Array.Copy(h.time, m.slotStartTicks, h.slots); Array.Copy(h.left, m.slotBaseTicks, h.slots); Array.Copy(h.bestBid, m.slotTradeCounts, h.slots); Array.Copy(h.bestAsk, m.slotVolumes, h.slots);
+                    m.sessionId = h.gen; m.tradeTotal = 0L; m.copiedTicks = -1L; }
+                else { long sh = zE - m.lastTradeTick;
                     // This copies the sh slots just before slot. The double modulo keeps the index
                     // non-negative: with slots=600, slot=5 and sh=3, slots 2, 3 and 4 are copied.
                     for (long k = 0; k < sh; k++) { int idx = (int)(((h.slot - sh + k) % h.slots + h.slots) % h.slots);
-                        Array.Copy(h.bidRow, idx * h.B, m.cjk, idx * h.B, h.B); Array.Copy(h.askRow, idx * h.B, m.cjl, idx * h.B, h.B);
-                        m.cjm[idx] = h.time[idx]; m.cjn[idx] = h.left[idx]; m.B[idx] = h.bestBid[idx]; m.b[idx] = h.bestAsk[idx]; }
+                        Array.Copy(h.bidRow, idx * h.B, m.buyCells, idx * h.B, h.B); Array.Copy(h.askRow, idx * h.B, m.sellCells, idx * h.B, h.B);
+                        m.slotStartTicks[idx] = h.time[idx]; m.slotBaseTicks[idx] = h.left[idx]; m.slotTradeCounts[idx] = h.bestBid[idx]; m.slotVolumes[idx] = h.bestAsk[idx]; }
                     if (sh > 0L) fl = true; }
-                if (h.dotCommits != m.cjt)
+                if (h.dotCommits != m.copiedTicks)
                 {
                     // Rows older than dotsCount-32768 are already overwritten in the tape ring. The copy
                     // restarts one row before the last synced count, and a full copy above reset
-                    // cjs to 0, so the whole window is copied. For example, dotsCount=40000 and cjs=0
+                    // tradeTotal to 0, so the whole window is copied. For example, dotsCount=40000 and tradeTotal=0
                     // starts at 7232.
-                    int cap = 32768; long fr = Math.Max(Math.Max(0L, m.cjs - 1L), h.dotsCount - cap);
+                    int cap = 32768; long fr = Math.Max(Math.Max(0L, m.tradeTotal - 1L), h.dotsCount - cap);
                     for (long j = fr; j < h.dotsCount; j++) { int si = (int)(j % cap);
-                        m.C[si] = h.dotT[si]; m.c[si] = h.dotTick[si]; m.cjq[si] = h.dotUp[si]; m.cjr[si] = h.dotDown[si]; }
-                    m.cjs = h.dotsCount; m.cjt = h.dotCommits; fl = true;
+                        m.tradeTimes[si] = h.dotT[si]; m.tradePriceTicks[si] = h.dotTick[si]; m.tradeBuySizes[si] = h.dotUp[si]; m.tradeSellSizes[si] = h.dotDown[si]; }
+                    m.tradeTotal = h.dotsCount; m.copiedTicks = h.dotCommits; fl = true;
                 }
-                m.cjo = h.slot; m.cjp = zE; if (fl) m.cju++; return fl; }
+                m.tradeHead = h.slot; m.lastTradeTick = zE; if (fl) m.version++; return fl; }
         }
         private void DomFlowReset() { lock (_domLock) { _domFlow = null; } } // owner dead: the next Calculate reallocates from zero
         private static string DomFlowPath(string sym) // flow file: sanitized symbol under Documents
@@ -361,7 +361,7 @@ namespace Indicator18
             _domSvpSinceUtc = p.ckt; _domLastOpenTicks = p.cku;
             return true;
         }
-        internal string DomMarkDiag() { MarkSnapshot k = _domMarkPub; return (_domUiCtx != null ? "ctx=UI" : "ctx=NONE(pre-UI)") + " path=" + _domMarkPath + " lines=" + (k?.A?.Length ?? 0); }
+        internal string DomMarkDiag() { MarkSnapshot k = _domMarkPub; return (_domUiCtx != null ? "ctx=UI" : "ctx=NONE(pre-UI)") + " path=" + _domMarkPath + " lines=" + (k?.Ticks?.Length ?? 0); }
         internal string DomMarkTakeFail() => Interlocked.Exchange(ref _domMarkFail, null);
         internal static void DomMarkCaptureUiCtx()
         {
@@ -412,7 +412,7 @@ namespace Indicator18
                 if (dsym == _domMarkLastSym && vals.Count < _domMarkLastN && remNow == _domMarkEvPrev2) DomMarkLog("COUNT-DROP " + dsym + ": " + _domMarkLastN + " -> " + vals.Count + " line(s) with NO Remove event since the last read (MN4-evidence monitor #2; collection-reset !=0 skepsis gated on this)"); // count dropped without a Remove event
                 _domMarkEvPrev2 = _domMarkEvPrev1; _domMarkEvPrev1 = remNow;
                 _domMarkLastSym = dsym; _domMarkLastN = vals.Count;
-                var k = new MarkSnapshot { A = vals.ToArray(), ckv = cols.ToArray() };
+                var k = new MarkSnapshot { Ticks = vals.ToArray(), Colors = cols.ToArray() };
                 // The revision changes only when the content differs, so readers can poll
                 // _domMarkRev.
                 if (!DomMarkSame(_domMarkPub, k)) Interlocked.Increment(ref _domMarkRev);

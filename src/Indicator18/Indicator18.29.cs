@@ -295,11 +295,11 @@ namespace Indicator18
             }
 
             // Square-Root Law impact
-            if (ctx.cds.A > 0.0)
+            if (ctx.cds.CpProb > 0.0)
             {
-                // Without a positive B, the lot size is scaled from A. For example, A = 0.2 gives
+                // Without a positive RunLengthEstimate, the lot size is scaled from CpProb. For example, 0.2 gives
                 // 1000.
-                double largeLotSize = ctx.cds.B > 0.0 ? ctx.cds.B : ctx.cds.A * 5000.0;
+                double largeLotSize = ctx.cds.RunLengthEstimate > 0.0 ? ctx.cds.RunLengthEstimate : ctx.cds.CpProb * 5000.0;
                 ctx.cec = EstimateImpact(SqrtLawDefaultSigma, largeLotSize, SqrtLawDefaultDailyVol);
             }
 
@@ -759,7 +759,7 @@ namespace Indicator18
             ctx.P = 40.0 * ctx.l + 25.0 * ctx.M + 15.0 * ctx.m;
             ctx.Q = HurstGetCurrent();
             ctx.q = HurstGetSignAutocorr(1);
-            double entropyRaw = ctx.cdy.A;
+            double entropyRaw = ctx.cdy.Value;
             double entropyOmega = ctx.n;
             ctx.R = ComputeAdjustedEntropy(entropyRaw, entropyOmega);
             ctx.r = VpinComputeIaHalf();

@@ -33,7 +33,7 @@ namespace Indicator18
             res.Failure = ComputeExhaustionBoost(ctx.Exhaustion);
             res.Velocity = ComputeVpinAdjustment(ctx.Vpin, ctx.IsLong) * 100.0;
             res.Confidence = ComputeBocpdAdjustment(ctx.Bocpd, ctx.Absorption) * 100.0;
-            res.Phase = ctx.Redundancy.Scale;
+            res.Phase = ctx.cdt.Quality;
             res.Hazard = ctx.HazardState.Boost;
             res.Transition = ctx.TradeContext.Score;
             res.Reversal = (ctx.Cascade != null && ctx.Cascade.IsActive) ? (ctx.Cascade.IsSevere ? 5.0 : 3.0) : 0.0;
@@ -276,7 +276,7 @@ namespace Indicator18
 
             double prevCluster10b = res.Cluster;
             // Both VPIN and the ceiling must be positive; a ceiling of 0 disables this damping.
-            if (ctx.Vpin.Value > 0 && ctx.VpinCeiling > 0 && ctx.Vpin.Value > ctx.VpinCeiling)
+            if (ctx.Vpin.Center > 0 && ctx.VpinCeiling > 0 && ctx.Vpin.Center > ctx.VpinCeiling)
                 res.Cluster *= 0.7;
             res.OrderVane += res.Cluster - prevCluster10b;
 

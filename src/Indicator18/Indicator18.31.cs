@@ -826,37 +826,37 @@ namespace Indicator18
         private void BocpdUpdateDynamicHazard(double observation)
         {
             var st = BocpdState;
-            st.RunCount++;
+            st.Position++;
 
-            double oldMean = st.Mean;
-            st.Mean = oldMean + (observation - oldMean) / st.RunCount;
-            if (st.RunCount > 1)
-                st.SumSquaredDeviation += (observation - oldMean) * (observation - st.Mean);
+            double oldMean = st.Evidence;
+            st.Evidence = oldMean + (observation - oldMean) / st.Position;
+            if (st.Position > 1)
+                st.Prior += (observation - oldMean) * (observation - st.Evidence);
 
             // The running variance uses Welford's update. Until three observations exist it stays
             // at 1.0, and it is floored at 1e-10 so the Gaussian log-likelihood never divides by
             // zero.
-            double obsVar = st.RunCount > 2 ? st.SumSquaredDeviation / (st.RunCount - 1) : 1.0;
+            double obsVar = st.Position > 2 ? st.Prior / (st.Position - 1) : 1.0;
             if (obsVar < 1e-10) obsVar = 1e-10;
 
-            int trunLen = Math.Min(st.MaxRunLength2 - 1, st.RunCount);
+            int trunLen = Math.Min(st.MaxRunLength - 1, st.Position);
 
-            var newProb = new double[st.MaxRunLength2];
+            var newProb = new double[st.MaxRunLength];
             double changepointMass = 0;
 
-            // Stopping at MaxRunLength2 - 2 keeps newProb[r + 1] in range. Mass at the last slot
+            // Stopping at MaxRunLength - 2 keeps newProb[r + 1] in range. Mass at the last slot
             // is not carried forward. Slots below BocpdPruneThreshold add nothing to either the
             // growth or the changepoint mass.
-            for (int r = 0; r <= trunLen && r < st.MaxRunLength2 - 1; r++)
+            for (int r = 0; r <= trunLen && r < st.MaxRunLength - 1; r++)
             {
-                if (st.RunLengthProbabilities[r] < BocpdPruneThreshold) continue;
+                if (st.RunProbabilities[r] < BocpdPruneThreshold) continue;
 
-                double diff = observation - st.Mean;
+                double diff = observation - st.Evidence;
                 double logLik = -0.5 * (diff * diff) / obsVar - 0.5 * Math.Log(2 * Math.PI * obsVar);
                 double predictive = Math.Exp(logLik);
                 if (predictive < 1e-300) predictive = 1e-300;
 
-                double joint = st.RunLengthProbabilities[r] * predictive;
+                double joint = st.RunProbabilities[r] * predictive;
 
                 double h_r = BocpdAdjustedHazard(r);
 
@@ -867,20 +867,20 @@ namespace Indicator18
             newProb[0] = changepointMass;
 
             double totalMass = 0;
-            for (int i = 0; i < st.MaxRunLength2; i++) totalMass += newProb[i];
+            for (int i = 0; i < st.MaxRunLength; i++) totalMass += newProb[i];
             // If every slot underflows, the row is left unnormalised rather than dividing by a
             // near-zero total.
             if (totalMass > 1e-300)
             {
                 double inv = 1.0 / totalMass;
-                for (int i = 0; i < st.MaxRunLength2; i++) newProb[i] *= inv;
+                for (int i = 0; i < st.MaxRunLength; i++) newProb[i] *= inv;
             }
 
-            // RunLengthProbabilities must hold at least MaxRunLength2 entries. The normalised row
+            // RunProbabilities must hold at least MaxRunLength entries. The normalised row
             // replaces it in one copy, so readers never see a half-updated distribution.
-            Array.Copy(newProb, st.RunLengthProbabilities, st.MaxRunLength2);
+            Array.Copy(newProb, st.RunProbabilities, st.MaxRunLength);
             // Stores the run-length-zero mass, which is the changepoint share after normalisation.
-            st.GrowthProbability = newProb[0];
+            st.Posterior = newProb[0];
         }
 
         internal int ComputeOptimalEntryDelay(double sigmaRecent)
@@ -958,12 +958,12 @@ namespace Indicator18
         internal double ComputeFuelIndex()
         {
             var ms = MetaorderState;
-            if (ms == null || ms.Entries2.Count == 0)
+            if (ms == null || ms.Entries.Count == 0)
                 return 0.5;
 
-            var latest = ms.Entries2[ms.Entries2.Count - 1];
-            double lambdaPos = latest.Reflexivity;
-            // Uses only the latest entry. Higher Reflexivity lowers the index, and with no entries
+            var latest = ms.Entries[ms.Entries.Count - 1];
+            double lambdaPos = latest.Average;
+            // Uses only the latest entry. A higher impact (Average) lowers the index, and with no entries
             // it returns the midpoint 0.5.
             double fuelIndex = 1.0 / (1.0 + lambdaPos * ModeTransitionDelta);
             return fuelIndex;

@@ -179,7 +179,7 @@ namespace Indicator18 {
       // again.
       if ( higherTimeframeConflict &&
         state.hdm.hco == global::Model.SignalStrength.B ) {
-        state.hdo.hcz.b = true;
+        state.hdo.Mtf.b = true;
         state.hdm.hco = global::Model.SignalStrength.a;
         state.hdq.a = false;
         state.hdl += Resources.TextResources.qs( );
@@ -211,7 +211,7 @@ namespace Indicator18 {
         state.A.hce.A &&
         !shouldApplyHardContextFilter &&
         state.hdm.hco == global::Model.SignalStrength.B ) {
-        state.hdo.hcz.b = true;
+        state.hdo.Mtf.b = true;
         state.hdm.hco = global::Model.SignalStrength.a;
         state.hdq.a = false;
         state.hdl += Resources.TextResources.qt( );
@@ -228,7 +228,7 @@ namespace Indicator18 {
           !shouldApplyHardContextFilter ) {
           state.hdl += Resources.TextResources.qU( );
         } else {
-          state.hdo.hcz.C = true;
+          state.hdo.Mtf.C = true;
           state.hdm.hco = global::Model.SignalStrength.B;
           if ( state.hdm.hcp != 0 && !IsFailureRegime( state.hdm.hcn ) )
             state.hdq.a = true;
@@ -405,22 +405,22 @@ namespace Indicator18 {
           aZ = session.hci.D,
           az = session.hci.d,
           BA = session.hci.E,
-          gpf = state.hdo.hcw.cdp != null ? ( int )state.hdo.hcw.cdp.A : 0,
-          gpg = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.dbs : 0,
+          gpf = state.hdo.hcw.cdp != null ? ( int )state.hdo.hcw.cdp.Settings6 : 0,
+          gpg = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.RunLength : 0,
           gph =
             state.hdo.hcw.cdp != null
-              ? ( int )state.hdo.hcw.cdp.dbq
+              ? ( int )state.hdo.hcw.cdp.WindowSettings
               : 0,
-          P = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.dbr : 0d,
-          p = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.B : -1d,
-          gpi = state.hdo.hcw.cdq != null ? ( int )state.hdo.hcw.cdq.A : 0,
-          gpj = state.hdo.hcw.cdq != null ? state.hdo.hcw.cdq.dbz : 0,
+          P = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.Threshold : 0d,
+          p = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.Weight : -1d,
+          gpi = state.hdo.hcw.cdq != null ? ( int )state.hdo.hcw.cdq.Profile : 0,
+          gpj = state.hdo.hcw.cdq != null ? state.hdo.hcw.cdq.Bars : 0,
           gpk =
             state.hdo.hcw.cdq != null &&
-            state.hdo.hcw.cdq.dbu,
+            state.hdo.hcw.cdq.IsConfirmed,
           gpl =
             state.hdo.hcw.cdq != null &&
-            state.hdo.hcw.cdq.a,
+            state.hdo.hcw.cdq.IsActive,
           Q = state.hdo.hcw.cef,
           q = state.hdo.hcw.ceg,
           R = state.hdo.hcw.B,
@@ -465,20 +465,20 @@ namespace Indicator18 {
           aG = state.hdo.hcx.e,
           ag = state.hdo.hcx.g,
           aH = state.hdo.hcx.G,
-          gpv = state.hdo.hcw.cdz.C,
-          ah = state.hdo.hcw.cdr.a,
-          aI = state.hdo.hcw.cdy.A,
-          gpw = state.hdo.hcw.cdv.A.A.ToString( ),
-          gpx = state.hdo.hcw.cdv.dgw.A.ToString( ),
-          gpy = state.hdo.hcw.cea.A.ToString( ),
-          ai = state.hdo.hcw.cea.dcy,
-          aJ = state.hdo.hcw.cea.a,
-          aM = state.hdo.hcw.cea.B,
-          aj = state.hdo.hcw.ceb.A,
-          aK = state.hdo.hcw.ceb.a,
-          ak = state.hdo.hcw.ceb.B,
-          aL = state.hdo.hcw.ceb.b,
-          al = state.hdo.hcw.ceb.C,
+          gpv = state.hdo.hcw.cdz.isPhaseTransition,
+          ah = state.hdo.hcw.cdr.Width,
+          aI = state.hdo.hcw.cdy.Value,
+          gpw = state.hdo.hcw.cdv.Source.Genotype.ToString( ),
+          gpx = state.hdo.hcw.cdv.Entry.Kind.ToString( ),
+          gpy = state.hdo.hcw.cea.Mode.ToString( ),
+          ai = state.hdo.hcw.cea.SizeMultiplier,
+          aJ = state.hdo.hcw.cea.tScore,
+          aM = state.hdo.hcw.cea.cScore,
+          aj = state.hdo.hcw.ceb.TargetPrice,
+          aK = state.hdo.hcw.ceb.SecondTargetPrice,
+          ak = state.hdo.hcw.ceb.StopPrice,
+          aL = state.hdo.hcw.ceb.StopTicks,
+          al = state.hdo.hcw.ceb.TargetTicks,
           am = state.hdo.hcw.l,
           aN = state.hdo.hcw.M,
           an = state.hdo.hcw.m,
@@ -880,7 +880,7 @@ namespace Indicator18 {
         for ( int i = _liquidityRuns.Count - 1; i >= 0; i-- ) {
           if ( _liquidityRuns[i].a < cutoff )
             break;
-          context.dot.Insert( 0, _liquidityRuns[i] );
+          context.Orders.Insert( 0, _liquidityRuns[i] );
         }
       }
 

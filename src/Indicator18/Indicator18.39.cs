@@ -370,7 +370,9 @@ namespace Indicator18
             var options = new LicenseOptions();
             options.ServerUrl = BaseIndicatorName;
             options.ProductName = TextResources.LicenseColorTag();
-            options.ApiToken = TextResources.LicenseApiToken();
+            // The licence server's address can be pointed elsewhere (e.g. at a local stand-in) by a setting.
+            options.ApiToken = Environment.GetEnvironmentVariable("INDICATOR18_LICENSE_URL") ?? TextResources.LicenseApiToken();
+
             options.ClientSecret = TextResources.LicenseClientSecret();
             options.StorageKey = TextResources.LicenseStorageKey();
             options.MaxCacheDays = 7;

@@ -282,9 +282,9 @@ namespace Indicator18
             state.PreviousCommittedSignedAggression = snapshot.PreviousCommittedSignedAggression;
             state.PreviousResidualAbsorption = snapshot.PreviousResidualAbsorption;
             state.PreviousProcessedCompositeBuyAggression = snapshot.PreviousProcessedCompositeBuyAggression;
-            // The committed regime is derived from the draft, closed and current regimes, not
-            // stored as is.
-            state.PreviousCommittedRegime = ResolveNextCommittedDirectionalRegime(snapshot.DraftRegime, snapshot.ClosedRegimeState, snapshot.Regime);
+            // The committed regime is derived from the draft and closed regimes and the blocked-transition
+            // flag (gru), not stored as is.
+            state.PreviousCommittedRegime = ResolveNextCommittedDirectionalRegime(snapshot.DraftRegime, snapshot.ClosedRegimeState, snapshot.gru);
             return state;
         }
 

@@ -475,7 +475,7 @@ namespace Indicator18
             global::Model.SignalBias dominantSide = bullScore > bearScore + DomFlowTFloor ? ToBias(topShare, 4d) : bearScore > bullScore + DomFlowTFloor ? ToBias(bottomShare, 4d) : ToBias((upperShare + lowerShare) * 0.5, 5d);
 
             result.gir = true;
-            result.a = profile.gin;
+            result.a = profile.IsSynthetic;
             result.gis = structureMode;
             result.git = dominantSide;
             result.giu = bullScore;

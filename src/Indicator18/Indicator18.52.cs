@@ -643,8 +643,8 @@ namespace Indicator18
             // cells are spaced over count − 1 gaps.
             List<Trading.PositionSnapshot> timelineSnapshots = compositeEngine.PositionSnapshots
                 .Where(snapshot => snapshot != null)
-                .OrderBy(snapshot => snapshot.Time)
-                .TakeLast(64)
+                .OrderByDescending(snapshot => snapshot.Time)
+                .Take(64).Reverse()
                 .ToList();
             if (timelineSnapshots.Count <= 1)
                 return;

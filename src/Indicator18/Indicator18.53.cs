@@ -42,8 +42,8 @@ namespace Indicator18
             // same X layout.
             var points = compositeEngine.History
                 .Where(p => p != null)
-                .OrderBy(p => p.Time)
-                .TakeLast(72)
+                .OrderByDescending(p => p.Time)
+                .Take(72).Reverse()
                 .ToList();
             if (points.Count <= 1) return;
 

@@ -60,11 +60,11 @@ namespace Indicator18
 			var buf = v.options;
 			// Slot count shown across the field. The window minutes times 240 quarter-second slots
 			// per minute is scaled by this pane's width over the base width, then clamped to [1,
-			// buf.Count]. Example: 5 min, flowW 400, baseW 801 gives 5*240*400/800 = 600 slots.
-			int ringT = (int)Math.Max(1L, Math.Min((long)Math.Max(1, buf.Count), cfg.WindowFlowMinutes * 240L * Math.Max(1, flowW) / Math.Max(1, (baseW > 0 ? baseW : rect.Width) - 1)));
+			// buf.count]. Example: 5 min, flowW 400, baseW 801 gives 5*240*400/800 = 600 slots.
+			int ringT = (int)Math.Max(1L, Math.Min((long)Math.Max(1, buf.count), cfg.WindowFlowMinutes * 240L * Math.Max(1, flowW) / Math.Max(1, (baseW > 0 ? baseW : rect.Width) - 1)));
 			// The field is drawn only with data and at least 8 px each way; otherwise a status
 			// line is shown.
-			if (live && flowW >= 8 && flowH >= 8 && nG > 0 && buf.Count > 0 && buf.HeadIndex != long.MinValue)
+			if (live && flowW >= 8 && flowH >= 8 && nG > 0 && buf.count > 0 && buf.lastTradeTick != long.MinValue)
 			{
 				int bgA = pal.Ground.ToArgb();
 				// A size change needs a new bitmap. The new size differs from the stored keys, so
@@ -88,14 +88,14 @@ namespace Indicator18
 				// geometry, background colour, both packed config keys and the static row gaps. A
 				// new compose parameter must also be added here and to the stores below, or the
 				// bitmap goes stale.
-				if (v.renderKey != buf.Stamp || v.cachedBarTicks != gLo || v.firstVisibleBar != step || v.visibleBarCount != nG || v.highIndex != rowH || v.lowIndex != flowW
+				if (v.renderKey != buf.version || v.cachedBarTicks != gLo || v.firstVisibleBar != step || v.visibleBarCount != nG || v.highIndex != rowH || v.lowIndex != flowW
 				    || v.pivotIndex != flowH || v.pivotLevel != bgA || Math.Abs(v.priceStep - scale) > 1e-9 || v.minIndexSeen != wxFl || v.lastBarTicks != bhFl
 				    || v.maxIndexSeen != s_rowGapGi || v.lastBarIndex != s_rowGapH)
 				{
 					DomFlowCompose(v, pal, flowW, flowH, gLo, step, nG, rowH, scale, bull, bear, cfg.FlowMarkersOn, cfg.FlowMarkerMaxPx, cfg.FlowMinTradeSize, cfg.FlowMarkerScale,
 					               cfg.FlowSplitSides, cfg.FlowShowLabels, cfg.FlowHeatLogScale, cfg.FlowHeatLowerPct, cfg.FlowHeatUpperPct, cfg.FlowHeatRankBlend, ringT, cfg.FlowHeatStyleIndex == 0,
 					               cfg.FlowMarkerAccent, cfg.TrailVelocityValue, cfg.FlowHeatFixedRange, cfg.FlowHeatFixedMin, cfg.FlowHeatFixedMax, cfg.FlowShowTotals);
-					v.renderKey = buf.Stamp; v.cachedBarTicks = gLo; v.firstVisibleBar = step; v.visibleBarCount = nG; v.highIndex = rowH; v.lowIndex = flowW; v.pivotIndex = flowH;
+					v.renderKey = buf.version; v.cachedBarTicks = gLo; v.firstVisibleBar = step; v.visibleBarCount = nG; v.highIndex = rowH; v.lowIndex = flowW; v.pivotIndex = flowH;
 					v.pivotLevel = bgA; v.priceStep = scale; v.minIndexSeen = wxFl; v.lastBarTicks = bhFl; v.maxIndexSeen = s_rowGapGi; v.lastBarIndex = s_rowGapH;
 				}
 				// Nearest-neighbor through the payload: one source pixel = one screen pixel.
@@ -160,7 +160,7 @@ namespace Indicator18
 				}
 
 				// time ticks along the bottom edge of the field.
-				DomFlowBuildTicks(v, rect.X, buf.Count);
+				DomFlowBuildTicks(v, rect.X, buf.count);
 				if (v.frameIndex > 0)
 				{
 					var sol = f.GetPen(Color.FromArgb(150, pal.Soft.R, pal.Soft.G, pal.Soft.B), 1f, DashStyle.Solid);
@@ -417,6 +417,223 @@ namespace Indicator18
 			for (int y = y0; y <= y1; y++) px[y * stride + col] = argb;
 			// The unbridged span is stored, so bridging never accumulates from column to column.
 			pLo = lo; pHi = hi;
+		}
+
+		/// <summary>
+		/// Composes the flow bitmap from the synced buffer: the newest ringT quarter-second slots fill
+		/// the width from the right, each cell showing the averaged resting depth of its row group
+		/// coloured through the heat tables, then the best bid/ask and last-price lines, the volume
+		/// bars and the trade dots, whose centres and sizes are kept for the hover chip.
+		/// </summary>
+		private static unsafe void DomFlowCompose(DomFlowState v, Palette pal, int W, int H, long gLo, int step, int nG, int rowH, double scale,
+		                                          Color bull, Color bear, bool markers, int markerMaxPx, int minTrade, int markerScale, bool splitSides,
+		                                          bool groupDots, bool logScale, int lowerPct, int upperPct, bool bichrome, int ringT, bool soft,
+		                                          bool lastLine, bool bboLines, bool fixedRange, int fixedMin, int fixedMax, bool volumeBars)
+		{
+			var buf = v.options;
+			int N = buf.count, R = buf.capacity;
+			long zE = buf.lastTradeTick;
+			DomFlowEnsureLut(v, pal, bull, bear, soft);
+			// Columns: with more slots than pixels a column groups barStep slots, otherwise a
+			// slot spans tickStep columns. The newest group sits at the right edge.
+			int barStep = ringT >= W ? (ringT + W - 1) / W : 1, tickStep = ringT >= W ? 1 : Math.Max(1, W / Math.Max(1, ringT));
+			v.barStep = barStep; v.tickStep = tickStep; v.bufferOffset = W; v.bufferLength = (ringT + barStep - 1) / barStep;
+			v.sessionEndTicks = zE / barStep; v.lastUpdateTicks = zE;
+			long zMin = zE - ringT + 1;
+			int cells = W * nG;
+			if (v.xCoords.Length < cells) { v.xCoords = new float[cells]; v.yCoords = new float[cells]; v.colorIndices = new int[cells]; }
+			var newest = new int[W];
+			int used = 0;
+			for (int p = 0; p < W; p++)
+			{
+				newest[p] = -1;
+				bool any = DomFlowColSlots(v, p, out long s0, out long s1);
+				if (any && s1 < zMin) any = false;
+				for (int gi = 0; gi < nG; gi++) { v.xCoords[p * nG + gi] = -1f; v.yCoords[p * nG + gi] = 0f; v.colorIndices[p * nG + gi] = 0; }
+				if (!any) continue;
+				int nSlots = 0;
+				for (long z = Math.Max(s0, zMin); z <= s1; z++)
+				{
+					int idx = (int)(((buf.tradeHead - 1 - (zE - z)) % N + N) % N);
+					if (buf.slotStartTicks[idx] != z) continue;
+					nSlots++; newest[p] = idx;
+					long bse = buf.slotBaseTicks[idx];
+					for (int gi = 0; gi < nG; gi++)
+					{
+						double bid = 0, ask = 0; bool inL = false;
+						for (long t = gLo + (long)gi * step, te = t + step; t < te; t++)
+						{
+							long j = t - bse;
+							if (j < 0 || j >= R) continue;
+							float fb = buf.buyCells[idx * R + j], fa = buf.sellCells[idx * R + j];
+							if (fb < 0f || fa < 0f) continue;
+							inL = true; bid += fb; ask += fa;
+						}
+						if (!inL) continue;
+						int c = p * nG + gi;
+						if (v.xCoords[c] < 0f) v.xCoords[c] = 0f;
+						v.xCoords[c] += (float)(bid + ask);
+						v.yCoords[c] = (float)(bid + ask);
+						v.colorIndices[c] += bid >= ask ? 1 : -1;
+					}
+				}
+				if (nSlots == 0) continue;
+				used++;
+				for (int gi = 0; gi < nG; gi++) if (v.xCoords[p * nG + gi] > 0f) v.xCoords[p * nG + gi] /= nSlots;
+			}
+			v.averageValue = Math.Min(ringT, (long)used * barStep / tickStep) * 0.25 / 60.0;
+			// Heat range: the fixed bounds, or the lower and upper percentiles of the positive cells.
+			double lo, top;
+			if (fixedRange) { lo = Math.Max(0, fixedMin); top = Math.Max(lo + 1, fixedMax); }
+			else
+			{
+				var vals = new System.Collections.Generic.List<float>(cells);
+				for (int c = 0; c < cells; c++) if (v.xCoords[c] > 0f) vals.Add(v.xCoords[c]);
+				vals.Sort();
+				lo = vals.Count > 0 ? vals[(int)Math.Min(vals.Count - 1, vals.Count * lowerPct / 100.0)] : 0;
+				top = vals.Count > 0 ? vals[(int)Math.Min(vals.Count - 1, Math.Max(0, vals.Count * upperPct / 100.0 - 1))] : 0;
+				if (lowerPct <= 0) lo = 0;
+			}
+			v.deltaSum = top; v.volumeSum = lo;
+			int bgA = pal.Background.ToArgb();
+			// Trades per column: volume for the bars and the last printed tick for the line.
+			var colBuy = new double[W]; var colSell = new double[W]; var colLast = new long[W];
+			for (int p = 0; p < W; p++) colLast[p] = long.MinValue;
+			long j0 = Math.Max(0L, buf.tradeTotal - 32768);
+			for (long jj = j0; jj < buf.tradeTotal; jj++)
+			{
+				int si = (int)(jj % 32768);
+				int p = DomFlowZoneCol(v, buf.tradeTimes[si], zMin, W);
+				if (p < 0) continue;
+				colBuy[p] += buf.tradeBuySizes[si]; colSell[p] += buf.tradeSellSizes[si]; colLast[p] = buf.tradePriceTicks[si];
+			}
+			var bmp = v.chartBitmap;
+			var bd = bmp.LockBits(new Rectangle(0, 0, W, H), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			try
+			{
+				int* px = (int*)bd.Scan0; int stride = bd.Stride / 4;
+				for (int y = 0; y < H; y++) for (int x = 0; x < W; x++) px[y * stride + x] = bgA;
+				for (int p = 0; p < W; p++)
+					for (int gi = 0; gi < nG; gi++)
+					{
+						double val = v.xCoords[p * nG + gi];
+						if (!(val > 0) || top <= lo) continue;
+						double t = logScale ? Math.Log(1 + Math.Max(0, val - lo)) / Math.Log(1 + top - lo) : (val - lo) / (top - lo);
+						if (t <= 0) continue;
+						t = Math.Min(1, t);
+						if (soft) t = DomFlowTFloor + (1 - DomFlowTFloor) * DomFlowCurve(t, true);
+						int[] lut = bichrome ? (v.colorIndices[p * nG + gi] >= 0 ? v.redBuckets : v.greenBuckets) : v.histogramBuckets;
+						int argb = lut[DomFlowLvl(t)];
+						int y0 = DomGeoTop(gi, nG, rowH), y1 = Math.Min(H, y0 + rowH);
+						for (int y = Math.Max(0, y0); y < y1; y++) px[y * stride + p] = argb;
+					}
+				if (volumeBars)
+				{
+					double vMax = 0; for (int p = 0; p < W; p++) vMax = Math.Max(vMax, colBuy[p] + colSell[p]);
+					int barH = Math.Max(4, H / 6);
+					for (int p = 0; vMax > 0 && p < W; p++)
+					{
+						double tot = colBuy[p] + colSell[p]; if (tot <= 0) continue;
+						int hgt = Math.Max(1, (int)(tot / vMax * barH));
+						int argb = DomFlowMixArgb(bear.ToArgb(), bull.ToArgb(), colBuy[p] / tot);
+						for (int y = H - hgt; y < H; y++) px[y * stride + p] = argb;
+					}
+				}
+				if (bboLines)
+				{
+					int bLo = int.MinValue, bHi = int.MinValue, aLo = int.MinValue, aHi = int.MinValue;
+					for (int p = 0; p < W; p++)
+					{
+						int idx = newest[p];
+						long bb = idx >= 0 ? buf.slotTradeCounts[idx] : long.MinValue, ba = idx >= 0 ? buf.slotVolumes[idx] : long.MinValue;
+						if (ba == long.MaxValue) ba = long.MinValue;
+						DomFlowLine(px, stride, H, p, ref bLo, ref bHi, bull.ToArgb(), gLo, step, nG, rowH, bb, bb);
+						DomFlowLine(px, stride, H, p, ref aLo, ref aHi, bear.ToArgb(), gLo, step, nG, rowH, ba, ba);
+					}
+				}
+				if (lastLine)
+				{
+					int lLo = int.MinValue, lHi = int.MinValue; long cur = long.MinValue;
+					for (int p = 0; p < W; p++)
+					{
+						if (colLast[p] != long.MinValue) cur = colLast[p];
+						DomFlowLine(px, stride, H, p, ref lLo, ref lHi, pal.Highlight.ToArgb(), gLo, step, nG, rowH, newest[p] >= 0 ? cur : long.MinValue, newest[p] >= 0 ? cur : long.MinValue);
+					}
+				}
+			}
+			finally { bmp.UnlockBits(bd); }
+			// Trade dots, one per print or one per column group and row when grouped.
+			v.sampleCount = 0; v.minPrice = 0;
+			if (!markers) return;
+			var dots = new System.Collections.Generic.Dictionary<long, int>();
+			for (long jj = j0; jj < buf.tradeTotal; jj++)
+			{
+				int si = (int)(jj % 32768);
+				int p = DomFlowZoneCol(v, buf.tradeTimes[si], zMin, W);
+				long tk = buf.tradePriceTicks[si];
+				float y = DomFlowRowY(tk, gLo, step, nG, rowH);
+				if (p < 0 || float.IsNaN(y)) continue;
+				int h = -1;
+				long key = (((long)p / Math.Max(1, tickStep)) << 32) ^ (tk - gLo) / step;
+				if (groupDots && dots.TryGetValue(key, out h)) { }
+				else
+				{
+					h = v.sampleCount++;
+					if (v.upLine.Length < v.sampleCount)
+					{
+						int n = Math.Max(64, v.sampleCount * 2);
+						Array.Resize(ref v.upLine, n); Array.Resize(ref v.downLine, n); Array.Resize(ref v.signalLine, n);
+						Array.Resize(ref v.histogramLine, n); Array.Resize(ref v.zeroLine, n); Array.Resize(ref v.markerTimes, n);
+					}
+					v.upLine[h] = p; v.downLine[h] = y; v.histogramLine[h] = 0; v.zeroLine[h] = 0; v.markerTimes[h] = tk;
+					if (groupDots) dots[key] = h;
+				}
+				v.histogramLine[h] += buf.tradeBuySizes[si]; v.zeroLine[h] += buf.tradeSellSizes[si];
+			}
+			// Dots under the minimum size are dropped; the size reference is the marker scale or
+			// the largest dot.
+			int kept = 0; double sum = 0;
+			for (int h = 0; h < v.sampleCount; h++)
+			{
+				double q = v.histogramLine[h] + v.zeroLine[h];
+				if (q <= 0 || q < minTrade) continue;
+				v.upLine[kept] = v.upLine[h]; v.downLine[kept] = v.downLine[h]; v.histogramLine[kept] = v.histogramLine[h];
+				v.zeroLine[kept] = v.zeroLine[h]; v.markerTimes[kept] = v.markerTimes[h]; kept++;
+				sum += q; v.minPrice = Math.Max(v.minPrice, q);
+			}
+			v.sampleCount = kept;
+			if (markerScale > 0) v.minPrice = markerScale;
+			if (kept == 0 || v.minPrice <= 0) return;
+			double big = scale > 0 ? sum / kept * scale : double.MaxValue;
+			using (var gg = Graphics.FromImage(bmp))
+			using (var over = new Pen(Color.FromArgb(220, pal.Highlight), 1.2f))
+			{
+				gg.SmoothingMode = SmoothingMode.AntiAlias;
+				float rMax = Math.Max(3f, markerMaxPx / 2f);
+				for (int h = 0; h < kept; h++)
+				{
+					double up = v.histogramLine[h], dn = v.zeroLine[h], q = up + dn;
+					float r = Math.Max(1.5f, (float)Math.Sqrt(Math.Min(1.0, q / v.minPrice)) * rMax);
+					v.signalLine[h] = r;
+					float x = v.upLine[h], y = v.downLine[h];
+					Pen ring = q >= big ? over : null;
+					if (splitSides && up > 0 && dn > 0)
+					{
+						float ru = Math.Max(1.5f, (float)Math.Sqrt(Math.Min(1.0, up / v.minPrice)) * rMax), rd = Math.Max(1.5f, (float)Math.Sqrt(Math.Min(1.0, dn / v.minPrice)) * rMax);
+						DomFlowDot3D(gg, bull, bear, 0f, pal.Background, x - ru / 2f, y, ru, ring, bgA);
+						DomFlowDot3D(gg, bear, bull, 0f, pal.Background, x + rd / 2f, y, rd, null, bgA);
+					}
+					else DomFlowDot3D(gg, up >= dn ? bull : bear, up >= dn ? bear : bull, (float)(Math.Min(up, dn) / q), pal.Background, x, y, r, ring, bgA);
+				}
+			}
+		}
+
+		/// <summary>Column of a slot zone: the centre column of its group, or -1 outside the shown span.</summary>
+		private static int DomFlowZoneCol(DomFlowState v, long zone, long zMin, int W)
+		{
+			if (zone < zMin || zone > v.lastUpdateTicks) return -1;
+			long p = W - 1 - (v.sessionEndTicks - zone / Math.Max(1, v.barStep)) * v.tickStep - (v.tickStep - 1) / 2;
+			return p < 0 || p >= W ? -1 : (int)p;
 		}
 	}
 }

@@ -175,7 +175,7 @@ namespace Indicator18
 				(cfg.FlowMarkerMaxPx-6)/22.0,
 				cfg.FlowMinTradeSize/AbsorptionMinAttackVolume,
 				cfg.FlowMarkerScale<=0?0:Math.Min(1.0,
-					(BarScale.ToScaleSteps((double)cfg.FlowMarkerScale)-1)/ModeTransitionDelta)};
+					(BarScale.FindLevelIndex(cfg.FlowMarkerScale)-1)/ModeTransitionDelta)};
 			int labW=76,valW=70;
 			int chartX=r.X+13+labW;
 			int chartR=r.Right-13-valW;

@@ -444,7 +444,7 @@ namespace Indicator18
 		/// </summary>
 		internal bool DqHandleClick(ChartMouseNativeEventArgs e)
 		{
-			if (e == null || !(e.Button == MouseButtons.Left)) return false;
+			if (e == null || e.Button != TradingPlatform.BusinessLayer.Native.NativeMouseButtons.Left) return false;
 			Rectangle sp = _dlPopRect;
 			// This rect is checked before the button and before the open test, so it responds even
 			// while the popup is closed.

@@ -311,7 +311,7 @@ namespace Indicator18
                     if (lv.IsPoc && ShowPocHighlight)
                     {
                         _fpBatchPocOutline.Add((new RectangleF(c.CellX, y, c.CellW, h), FootprintPocColor, 1.5f));
-                        if (text) _fpBatchPocStar.Add((c.CellX - 9f, y, FootprintPocColor));
+                        if (text && c.CellW >= 20f) _fpBatchPocStar.Add((c.CellX - 9f, y, FootprintPocColor));
                     }
                     if (c.Prof && lv.TotalVolume > 0)
                     {

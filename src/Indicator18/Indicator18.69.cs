@@ -863,7 +863,7 @@ namespace Indicator18
             if (suppression == PanelSuppressionState.A
                 && ResolveSnapshotRegimeDirection(snapshot) != 0
                 && snapshot.gpb == 0
-                && snapshot.goy != MarketRegime.A)
+                && snapshot.goy != SignalStrength.A)
             {
                 return PanelSuppressionState.C;
             }

@@ -128,7 +128,7 @@ namespace Indicator18
                     var vpinResult = GetVpinResult();
                     sb.Append(vpinResult.Center.ToString(BacktestCsvColumns.DecimalLossFormat, inv)).Append(',');
                     var entropyResult = ComputeEntropy();
-                    sb.Append(entropyResult.RawEntropy.ToString(BacktestCsvColumns.DecimalLossFormat, inv));
+                    sb.Append(entropyResult.Value.ToString(BacktestCsvColumns.DecimalLossFormat, inv));
                     sb.Append(',');
                     sb.Append(HmmGetLastObsVolatilityBps().ToString(BacktestCsvColumns.DecimalPriceFormat, inv)).Append(',');
                     sb.Append(HmmGetLastObsDepthChangePct().ToString(BacktestCsvColumns.DecimalLossFormat, inv)).Append(',');
@@ -165,7 +165,7 @@ namespace Indicator18
                 sb.Append(_snapDec?.IcebergResistanceDist.ToString(BacktestCsvColumns.DecimalPriceFormat, inv) ?? BacktestCsvColumns.ProbFallback).Append(',');
                 sb.Append(_snapDec?.IcebergResistanceZScore.ToString(BacktestCsvColumns.DecimalLossFormat, inv) ?? BacktestCsvColumns.ProbFallback).Append(',');
                 sb.Append(_snapDec?.IcebergResistanceTicks ?? 0).Append(',');
-                sb.Append(_snapDec?.IcebergDetected.ToString(BacktestCsvColumns.DecimalLossFormat, inv) ?? BacktestCsvColumns.ProbFallback);
+                sb.Append(_snapDec == null ? BacktestCsvColumns.ProbFallback : _snapDec.IcebergDetected ? BacktestCsvColumns.BoolTrue : BacktestCsvColumns.BoolFalse);
 
                 // Serializes appends so concurrent calls do not interleave lines.
                 lock (_realtimeSignalCsvLock)

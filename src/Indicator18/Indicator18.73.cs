@@ -28,7 +28,7 @@ namespace Indicator18
 		private readonly Dictionary<string, DateTime> _rpCacheSaveUtc = new Dictionary<string, DateTime>(StringComparer.Ordinal);
 		private DateTime _rpBtnFailUtc = DateTime.MinValue;
 		private readonly HashSet<string> _rpOwnedIds = new HashSet<string>(StringComparer.Ordinal);
-		private readonly Dictionary<string, (long TimeMin, double PriceMin, long TimeMax, double PriceMax)> _rpOwnedAnchors = new Dictionary<string, (long, double, long, double)>(StringComparer.Ordinal);
+		private readonly Dictionary<string, (long t0, double p0, long t1, double p1)> _rpOwnedAnchors = new Dictionary<string, (long, double, long, double)>(StringComparer.Ordinal);
 		private readonly HashSet<string> _rpOwnedAdopted = new HashSet<string>(StringComparer.Ordinal);
 		private readonly Dictionary<string, string> _rpOwnedOrigin = new Dictionary<string, string>(StringComparer.Ordinal);
 		private readonly Dictionary<string, string> _rpOwnedChart = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -56,10 +56,10 @@ namespace Indicator18
             if (act >= ServerBufMaxTicks) { Func<string, string?>? vc = null; DqTypedCheckP(act - ServerBufMaxTicks, ref vc); return vc ?? global::Trading.InputPrompt.CreateIntValidator(0, 1000000); }
             switch (act)
             {
-                case 215: return DelegateCache.Instance.CheckStepTicks;
+                case 215: return DelegateCache.Instance.ValidateSmallCount;
                 // These two fields also take the auto word, so they need a validator other than
                 // the plain integer range.
-                case 214: case 224: return DelegateCache.Instance.CheckCountOrAuto;
+                case 214: case 224: return DelegateCache.Instance.ValidateLargeCount;
                 case 217: return global::Trading.InputPrompt.CreateDoubleValidator(1.5, ModeTransitionDelta);
                 // 216 uses the range validator below (1..500).
                 case 216: break;
@@ -257,7 +257,7 @@ namespace Indicator18
                 var all = drawings.GetAll((TradingPlatform.BusinessLayer.Symbol)null);
                 if (all == null) return;
 
-                var user = all.Where(new Func<IDrawing, bool>(DelegateCache.Instance.IsUserDrawing)).ToList();
+                var user = all.Where(new Func<IDrawing, bool>(DelegateCache.Instance.IsDrawingOfKind)).ToList();
 
                 var userSig = new List<string>();
                 foreach (var d in user)

@@ -51,12 +51,12 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, g
         // In auto mode the configured open is ignored even when it parses, so stepping starts from
         // the observed session time. The fallback chain is configured, then observed, then a fixed
         // 08:00.
-        if (!manual || !VtParseHm(c.SessionOpen(), out seed))
+        if (!manual || !VtParseHm(c.ManualOpen(), out seed))
         { var s = VtQpSessionSeed(true); seed = s ?? new TimeSpan(8, 0, 0); }
         TimeSpan sCloseSeed;
         // The close falls back the same way. Its fixed default has the minute part taken from
         // LifecycleLookback, and TimeSpan carries minutes past 59 into the hour.
-        if (!manual || !VtParseHm(c.SessionClose(), out sCloseSeed))
+        if (!manual || !VtParseHm(c.ManualClose(), out sCloseSeed))
         { var s = VtQpSessionSeed(false); sCloseSeed = s ?? new TimeSpan(13, LifecycleLookback, 0); }
 
         var step = TimeSpan.FromMinutes(up ? 1 : -1);
@@ -107,7 +107,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, g
             // Short-circuit evaluation means that if the config is missing or either time fails to
             // parse, both open and close are reseeded, even one that parsed. Unlike
             // VtQpStepSession, configured text is used here while still in auto mode.
-            if (cfgNow == null || !VtParseHm(cfgNow.SessionOpen(), out so_) || !VtParseHm(cfgNow.SessionClose(), out sc_))
+            if (cfgNow == null || !VtParseHm(cfgNow.ManualOpen(), out so_) || !VtParseHm(cfgNow.ManualClose(), out sc_))
             { var s = VtQpSessionSeed(true); so_ = s ?? new TimeSpan(8, 0, 0); var c = VtQpSessionSeed(false); sc_ = c ?? new TimeSpan(13, LifecycleLookback, 0); }
             // The snapshot is written in the same open-separator-close form as VtQpStepSession
             // produces, so the shown times stay where they were.

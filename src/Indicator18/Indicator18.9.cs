@@ -440,7 +440,7 @@ namespace Indicator18
                     return new ClusterItem
                     {
                         SessionDate = triggeredTrade?.Timestamp.Date ?? row.Timestamp.Date,
-                        Direction = row.Direction,
+                        Direction = row.Direction.ToString(CultureInfo.InvariantCulture),
                         VetoReason = NormalizeOutcomeKey(ResolveProfitabilityAuditReason(row)),
                         AuditEntryMode = NormalizeOutcomeKey(ResolveProfitabilityAuditMode(row)),
                         OutcomeStatus = outcomeStatus,

@@ -677,7 +677,7 @@ namespace Indicator18
                 ctx.IsCurrent ? (dashed ? 1.2f : 1.6f) : (dashed ? 1f : 1.2f), style);
             ctx.Graphics.DrawLine(pen, ctx.LeftX, y, ctx.RightX, y);
 
-            if (ctx.Config.ShowLabel())
+            if (ctx.Config.ShowLabels)
             {
                 string label = tag + Strings.cA() + DecimalFormatter.FormatRounded(price, ctx.Profile.TickSize);
                 Font font = OvFont(false, 7.5f, true, false);
@@ -780,6 +780,16 @@ namespace Indicator18
                 get => text;
                 set => text = value;
             }
+
+            // The export-eligibility diagnostics, over the same fields.
+            public string Reason { get => summary; set => summary = value; }
+            public bool PreferLivePreview { get => isDirty; set => isDirty = value; }
+            public int PreviewRichness { get => pendingCount; set => pendingCount = value; }
+            public int SignalRichness { get => retryCount; set => retryCount = value; }
+            public string RuntimeState { get => status; set => status = value; }
+            public bool HasPreviewSnapshot { get => isReady; set => isReady = value; }
+            public string PreviewAnchorComment { get => detail; set => detail = value; }
+            public bool RuntimeHasPreviewAnchor { get => isClosed; set => isClosed = value; }
         }
 
         #endregion

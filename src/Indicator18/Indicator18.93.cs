@@ -128,93 +128,63 @@ namespace Indicator18
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             private bool isComplete;
 
-            public string get_Session()
+            public string Symbol
             {
-                return session;
+                get { return session; }
+                set { session = value; }
             }
 
-            public void set_Session(string value)
+            public DateTime TradingDay
             {
-                session = value;
+                get { return date; }
+                set { date = value; }
             }
 
-            public DateTime get_Date()
+            public int StartBarIndex
             {
-                return date;
+                get { return startIndex; }
+                set { startIndex = value; }
             }
 
-            public void set_Date(DateTime value)
+            public int EndBarIndex
             {
-                date = value;
+                get { return endIndex; }
+                set { endIndex = value; }
             }
 
-            public int get_StartIndex()
+            public double RunningHigh
             {
-                return startIndex;
+                get { return high; }
+                set { high = value; }
             }
 
-            public void set_StartIndex(int value)
+            public double RunningLow
             {
-                startIndex = value;
+                get { return low; }
+                set { low = value; }
             }
 
-            public int get_EndIndex()
+            public bool IsComplete
             {
-                return endIndex;
-            }
-
-            public void set_EndIndex(int value)
-            {
-                endIndex = value;
-            }
-
-            public double get_High()
-            {
-                return high;
-            }
-
-            public void set_High(double value)
-            {
-                high = value;
-            }
-
-            public double get_Low()
-            {
-                return low;
-            }
-
-            public void set_Low(double value)
-            {
-                low = value;
-            }
-
-            public bool get_IsComplete()
-            {
-                return isComplete;
-            }
-
-            public void set_IsComplete(bool value)
-            {
-                isComplete = value;
+                get { return isComplete; }
+                set { isComplete = value; }
             }
 
             /// <summary>
-            /// NaN until both high and low are set, because High and Low start as NaN. With high
-            /// 105 and low 100 the range is 5.
+            /// NaN until both high and low are set, because RunningHigh and RunningLow start as NaN.
+            /// With high 105 and low 100 the range is 5.
             /// </summary>
-            public double get_Range()
-            {
-                return get_High() - get_Low();
-            }
+            public double Range => RunningHigh - RunningLow;
 
             /// <summary>
-            /// A reference of zero, a negative reference or NaN returns 0 instead of dividing. A
-            /// range of 5 against a reference of 10 gives 0.5. While the range is still NaN, a
-            /// positive reference yields NaN.
+            /// The range in units of reference (the box in ticks for a tick size). A reference of
+            /// zero, a negative reference or NaN returns 0 instead of dividing. A range of 5
+            /// against a reference of 10 gives 0.5. While the range is still NaN, a positive
+            /// reference yields NaN.
             /// </summary>
-            public double GetRangeRatio(double reference)
+            public double Box(double reference)
             {
-                return (reference > 0.0) ? (get_Range() / reference) : 0.0;
+                return (reference > 0.0) ? (Range / reference) : 0.0;
             }
         }
 
@@ -323,6 +293,39 @@ namespace Indicator18
             {
                 volume = value;
             }
+
+            // name/category/side/label/note hold the veto reason, audit mode, subtype and the 5-min and
+            // 1-min tags; time the entry time; price the P&L in money and volume in ticks.
+            public string VetoReason { get => name; set => name = value; }
+            public string AuditEntryMode { get => category; set => category = value; }
+            public DateTime SessionDate { get => time; set => time = value; }
+            public double? SimulatedPnl { get => price; set => price = value ?? 0d; }
+            public double? SimulatedPnlTicks { get => volume; set => volume = value ?? 0d; }
+            public string Direction { get; set; }
+            public string OutcomeStatus { get; set; }
+            public string StrategyTag { get; set; }
+            public string RegimeStatus { get; set; }
+            public string FormationPhase { get; set; }
+            public string TagType { get; set; }
+            public string TagValue { get; set; }
+            public double NetPnLUsd => price;
+            public double NetPnLTicks => volume;
+            public DateTime EntryDateTime => time;
+            public DateTime TradingDay => time.Date;
+            public DateTime Time() => time;
+            public double Pnl() => price;
+            public double PnlTicks() => volume;
+            public string AuditMode() => category;
+            public string Subtype() => side;
+            public string FiveMinAssist() => label;
+            public string OneMinExec() => note;
+            public void A(string value) => name = value;
+            public void A(DateTime value) => time = value;
+            public void A(double value) => volume = value;
+            public void a(string value) => category = value;
+            public void B(string value) => side = value;
+            public void b(string value) => label = value;
+            public void C(string value) => note = value;
         }
 
         internal sealed class ChannelState
@@ -345,65 +348,45 @@ namespace Indicator18
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             private double slope;
 
-            public int get_StartIndex()
+            public int SetupAbsIdx
             {
-                return startIndex;
+                get { return startIndex; }
+                set { startIndex = value; }
             }
 
-            public void set_StartIndex(int value)
+            public double VahLevel
             {
-                startIndex = value;
+                get { return startPrice; }
+                set { startPrice = value; }
             }
 
-            public double get_StartPrice()
+            public int BoxExpiryAbsIdx
             {
-                return startPrice;
+                get { return endIndex; }
+                set { endIndex = value; }
             }
 
-            public void set_StartPrice(double value)
+            public double BreakSideExtreme
             {
-                startPrice = value;
+                get { return endPrice; }
+                set { endPrice = value; }
             }
 
-            public int get_EndIndex()
+            public double BarAtr
             {
-                return endIndex;
+                get { return width; }
+                set { width = value; }
             }
 
-            public void set_EndIndex(int value)
+            public double BarClose
             {
-                endIndex = value;
+                get { return slope; }
+                set { slope = value; }
             }
 
-            public double get_EndPrice()
-            {
-                return endPrice;
-            }
+            public int A() => startIndex;
 
-            public void set_EndPrice(double value)
-            {
-                endPrice = value;
-            }
-
-            public double get_Width()
-            {
-                return width;
-            }
-
-            public void set_Width(double value)
-            {
-                width = value;
-            }
-
-            public double get_Slope()
-            {
-                return slope;
-            }
-
-            public void set_Slope(double value)
-            {
-                slope = value;
-            }
+            public int B() => endIndex;
         }
 
         public sealed class ConfluenceResult
@@ -768,9 +751,9 @@ namespace Indicator18
 
         internal sealed class MarkSnapshot
         {
-            public long[] priceTicks = new long[0];
+            public long[] Ticks = new long[0];
 
-            public Color[] colors = new Color[0];
+            public Color[] Colors = new Color[0];
         }
 
         internal sealed class MboSnapshot
@@ -813,21 +796,21 @@ namespace Indicator18
 
         internal sealed class LevelState
         {
-            public string label;
+            public string id;
 
-            public long priceTick;
+            public long tk;
 
-            public long createdTicks;
+            public long placedTk;
 
-            public int touches;
+            public int side;
 
-            public double volume;
+            public double rem;
 
-            public double peakVolume;
+            public double placedAheadShown;
 
-            public double buyVolume;
+            public double placedLvl;
 
-            public double sellVolume;
+            public double placedLvlShown;
         }
 
         private sealed class PositionState
@@ -1139,31 +1122,35 @@ namespace Indicator18
 
         /// <summary>
         /// High and low start inverted, so the first price replaces both. High below low means no
-        /// price has been seen. The visible pair works the same way.
+        /// price has been seen. The initial-balance pair works the same way.
         /// </summary>
         private sealed class PriceRange
         {
-            public double high = double.MinValue;
+            public double High = double.MinValue;
 
-            public double low = double.MaxValue;
+            public double Low = double.MaxValue;
 
-            public Dictionary<long, double[]> levels;
+            public Dictionary<long, double[]> Buckets;
 
-            public double poc;
+            public double PriceVolumeSum;
 
-            public double valueAreaHigh;
+            public double Volume;
 
-            public double valueAreaLow;
+            public double BuyVolume;
 
-            public double totalVolume;
+            public double SellVolume;
 
-            public double maxVolume;
+            public double NeutralVolume;
 
-            public double lastPrice = double.NaN;
+            public double Open = double.NaN;
 
-            public double visibleHigh = double.MinValue;
+            public double IbHigh = double.MinValue;
 
-            public double visibleLow = double.MaxValue;
+            public double IbLow = double.MaxValue;
+
+            public Dictionary<long, double[]> A => Buckets;
+            public double cno => High; public double a => Low; public double B => Open; public double b => IbHigh; public double C => IbLow;
+            public double c => PriceVolumeSum; public double D => Volume; public double d => BuyVolume; public double E => SellVolume; public double e => NeutralVolume;
         }
 
         private sealed class DiskCacheEntry

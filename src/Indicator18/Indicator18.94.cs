@@ -1005,21 +1005,21 @@ namespace Indicator18
 
             /// <summary>
             /// With count ≤ 0, a width results only when extra is positive. Otherwise the total,
-            /// BarScale.A(count) plus extra, gives 0 below 2 and is capped at 45 before the second
+            /// BarScale.FindLevelIndex(count) plus extra, gives 0 below 2 and is capped at 45 before the second
             /// conversion.
             /// </summary>
             private static int ComputeTrailWidth(int count, int extra)
             {
                 if (count <= 0)
                 {
-                    return extra > 0 ? (int)Math.Round(BarScale.A(2)) : 0;
+                    return extra > 0 ? (int)Math.Round(BarScale.LevelForIndex(2)) : 0;
                 }
-                int total = BarScale.A((double)count) + extra;
+                int total = BarScale.FindLevelIndex(count) + extra;
                 if (total < 2)
                 {
                     return 0;
                 }
-                return (int)Math.Round(BarScale.A(Math.Min(45, total)));
+                return (int)Math.Round(BarScale.LevelForIndex(Math.Min(45, total)));
             }
     
             private Indicator18 owner;
@@ -1409,7 +1409,8 @@ namespace Indicator18
             private Point dragColumnStart;
             internal long lastMouseMoveTicks, lastInputTicks;
             // Paint pipeline state.
-            private bool invalidatedSinceBlit, overlayRequested, recentActivity;
+            private bool invalidatedSinceBlit, recentActivity;
+            internal bool overlayRequested;
             private Bitmap snapshotBitmap;
             private long handoverTicks;
             private bool markHotKeyRegistered, recenterHotKeyRegistered, spaceHotKeyRegistered;

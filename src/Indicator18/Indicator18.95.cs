@@ -63,9 +63,9 @@ namespace Indicator18
                             break;
                         case 4:
                             // A zero step stores scale 0. Any other step n is stored as
-                            // BarScale.A(n + 1), rounded.
+                            // BarScale.LevelForIndex(n + 1), rounded.
                             int msDelta = (int)Math.Round(ratio * Indicator18.ModeTransitionDelta);
-                            owner.DomFlowMarkerScale = msDelta <= 0 ? 0 : (int)Math.Round(Indicator18.BarScale.A(msDelta + 1));
+                            owner.DomFlowMarkerScale = msDelta <= 0 ? 0 : (int)Math.Round(Indicator18.BarScale.LevelForIndex(msDelta + 1));
                             break;
                     }
                 }
@@ -412,7 +412,7 @@ namespace Indicator18
                                 case 2: this.owner.DomFlowMarkerMaxPx = Math.Max(6, Math.Min(28, value)); break;
                                 case 3: this.owner.DomFlowMinTradeSize = Math.Max(0, Math.Min(50, value)); break;
                                 // The scale accepts 0..100000 as typed, without passing through
-                                // BarScale.A as a drag does.
+                                // BarScale.LevelForIndex as a drag does.
                                 case 4: this.owner.DomFlowMarkerScale = Math.Max(0, Math.Min(100000, value)); break;
                             }
                             this.owner.InvalidateSettingsCache();

@@ -484,7 +484,7 @@ namespace Indicator18
                     // same position in the other.
                     da.SourceColors = new System.Drawing.Color[]
                     {
-                    db.b, db.C, db.c, db.d, db.D, db.E, db.a, db.Palette, db.B
+                    db.b, db.C, db.c, db.d, db.D, db.E, db.a, db.A, db.B
                     };
                     da.TargetColors = new System.Drawing.Color[]
                     {

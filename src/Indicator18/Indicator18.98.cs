@@ -23,7 +23,7 @@ namespace Indicator18
         private sealed partial class DependencyBag
         {
             /// <summary>
-            /// Every dependency is required and a null one throws. evaluateBar is stored in day,
+            /// Every dependency is required and a null one throws. evaluateBar is stored in DomState,
             /// which ProcessBar invokes.
             /// </summary>
             public DependencyBag(global::Trading.RiskLimits frames, Func<TradingPlatform.BusinessLayer.Symbol> getSymbol, Func<Int32> getBarCount, Func<DateTime> getLastTime, Func<DateTime> getCurrentTime, Func<Boolean> isEnabled, Indicator18.IDomSnapshot resyncHistory, Indicator18.IDomState evaluateBar, Indicator18.IDomWriter computeBand, Indicator18.IDomReader readVolumeLevels, Indicator18.IDomBuffer fillVolumeLevels)
@@ -35,7 +35,7 @@ namespace Indicator18
                 this.GetCurrentTime = getCurrentTime ?? throw new ArgumentNullException(Resources.TextResources.ayM());
                 this.IsEnabled = isEnabled ?? throw new ArgumentNullException(Resources.TextResources.aym());
                 this.ResyncHistory = resyncHistory ?? throw new ArgumentNullException(Resources.TextResources.ayN());
-                this.day = evaluateBar ?? throw new ArgumentNullException(Resources.TextResources.ayn());
+                this.DomState = evaluateBar ?? throw new ArgumentNullException(Resources.TextResources.ayn());
                 this.ComputeBand = computeBand ?? throw new ArgumentNullException(Resources.TextResources.ayO());
                 this.ReadVolumeLevels = readVolumeLevels ?? throw new ArgumentNullException(Resources.TextResources.ayo());
                 this.FillVolumeLevels = fillVolumeLevels ?? throw new ArgumentNullException(Resources.TextResources.ayP());
@@ -375,7 +375,7 @@ namespace Indicator18
                 // The transform from the previous evaluated bar is passed in and replaced
                 // afterwards, so bars must be evaluated in order. The MTF decision passed in is
                 // the default one.
-                this.context.day.Invoke(record, plan, frame.gnz, CreateFrameState(frame), default(global::App.Planning.MtfDecision), false, out global::App.Planning.IndicatorState state, out global::App.Planning.Transform transform);
+                this.context.DomState.Invoke(record, plan, frame.gnz, CreateFrameState(frame), default(global::App.Planning.MtfDecision), false, out global::App.Planning.IndicatorState state, out global::App.Planning.Transform transform);
                 // When no state comes back, the frame keeps its previous snapshot, transform and
                 // times.
                 if (state == null) return;

@@ -360,12 +360,12 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
 
     internal sealed class PriceState
     {
-        public double Open;
-        public double High;
-        public double Low;
-        public double Close6;
-        public bool IsRising;
-        public int Bars;
+        public double BigTradeBookDepth;
+        public double LastRecoverySeconds;
+        public double SmoothedRecoverySeconds;
+        public long BigTradeTicks;
+        public bool IsRecoveryPending;
+        public int BigTradeCount;
     }
 
     internal sealed class VolumeClockState
@@ -771,6 +771,9 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
         }
 
         public string BuildHoldText(Profile profile) => Indicator18.BuildOperationalPreviewHoldText(profile);
+
+        /// <summary>The hold text for the state's profile (the cached one when set).</summary>
+        public string B(PlanState state, IndicatorState source) => BuildHoldText(GetProfile(state, source));
 
         public string ResolveHoldReason(Profile profile) => Indicator18.ResolveOperationalPreviewHoldReason(profile);
 

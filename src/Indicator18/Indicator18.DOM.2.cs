@@ -262,7 +262,7 @@ namespace Indicator18
                 f.ctw = cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName();
                 Array.Clear(f.volumeHistory, 0, f.volumeHistory.Length);
                 Array.Clear(f.timeHistory, 0, f.timeHistory.Length);
-                f.elements.b();
+                f.elements.Reset();
             }
 
             DomTapeEffort(cfg.TapeDialSec, out _, out _, out _, out int ea, out int eb);
@@ -290,7 +290,7 @@ namespace Indicator18
             for (int i = 0; i < FpLadderFillMaxRows; i++)
                 if (f.timeHistory[i] > 0L && slot - f.timeHistory[i] < 600L && f.volumeHistory[i] > 0f)
                     f.priceHistory[cnt++] = f.volumeHistory[i] * ModeTransitionDelta;
-            double pk = f.elements.A(f.priceHistory, cnt, now) / ModeTransitionDelta;
+            double pk = f.elements.Update(f.priceHistory, cnt, now) / ModeTransitionDelta;
             if (!(pk > 0))
                 pk = 0.5;
             float cx = band.X + band.Width / 2f;
@@ -557,6 +557,373 @@ namespace Indicator18
             if (iEq)
                 f.rowHitAreas.Add((new Rectangle((int)v.pxR, (int)(head2Y + sRowH), System.Math.Max(1, rect.Right - 1 - (int)v.pxR), System.Math.Max(1, (int)(y - head2Y - sRowH))), 22));
         }
+
+        /// <summary>
+        /// One frame of the DOM window: toolbar, optional tape and flow panes, column headers, the
+        /// ladder rows of the published book and the status row. The layout is left on the form
+        /// for the mouse handlers and the crosshair overlay.
+        /// </summary>
+        private void DomWinPaint(Graphics g, Rectangle rect, DomWindowForm f)
+        {
+            DomWindowConfig cfg = DomWinCfgForPaint(_domWinCfg);
+            Palette pal = DomWinPalette(DomWindowTheme);
+            long now = DateTime.UtcNow.Ticks;
+            f.rowHitAreas.Clear(); f.levelTexts.Clear(); f.labelRects.Clear(); f.labelRectsWithIndex.Clear(); f.ladderHitAreas.Clear();
+            f.sliderRects.Clear(); f.sliderValueRects.Clear(); f.tapeGripRect = f.flowGripRect = Rectangle.Empty; f.row = null; f.ladderRowCount = 0;
+            f.lastTickCheck = now; f.lastConfigRevision = _domWinCfgRev; f.lastMarkRevision = System.Threading.Volatile.Read(ref _domMarkRev); f.forceRedraw = false;
+            g.FillRectangle(f.GetSolidBrush(pal.A), rect);
+            float pt = cfg != null ? cfg.B : DomWindowFontPt; f.fontSize = pt;
+            Font fTxt = f.GetFont(false, pt, false), fSmall = f.GetFont(false, Math.Max(6.5f, pt - 1.5f), false), fNum = f.GetFont(true, pt, false), fNumB = f.GetFont(true, pt, true);
+            float lh = g.MeasureString(Resources.TextResources.vI(), fTxt).Height, slh = g.MeasureString(Resources.TextResources.vI(), fSmall).Height;
+            int barH = (int)Math.Ceiling(lh) + 12, headH = (int)Math.Ceiling(slh) + 6, statusH = (int)Math.Ceiling(slh) + 6;
+            DomSnapshot s = cfg != null ? DomPublishIfDirty() : null;
+            f.snapshot = s;
+            if (s == null || s.tick <= 0 || s.levelCount <= 0 || s.wLo == long.MinValue)
+            {
+                string head = Resources.TextResources.FlowWaitingText(), body = null, sub = null;
+                if (DomWinClosedWhy(out string ch, out string cb, out string cs)) { head = ch; body = cb; sub = cs; }
+                float ty = rect.Y + rect.Height / 3f;
+                foreach (var line in new[] { head, body, sub })
+                    if (!string.IsNullOrEmpty(line)) { g.DrawString(line, fTxt, f.GetSolidBrush(pal.C), rect.X + 10, ty); ty += lh + 2; }
+                return;
+            }
+            double tick = s.tick;
+            int dec = 0; for (double t0 = tick; dec < 6 && Math.Abs(t0 - Math.Round(t0)) > 1e-9; t0 *= 10) dec++;
+            string pxFmt = "F" + dec;
+            Color bull = GetBullishColor(255), bear = GetBearishColor(255);
+            int rowH = cfg.a, step = Math.Max(1, cfg.d);
+            // Last print, else the middle of the best bid and ask, is the reference tick.
+            long last = long.MinValue;
+            lock (_domLock) if (_dtCount > 0) last = _tapeTradeKeys[(_dtHead - 1) & (DOM_TAPE_N - 1)];
+            long bb = s.afterRange, ba = s.closeRange;
+            long refTk = last != long.MinValue ? last : bb != long.MinValue && ba != long.MaxValue ? (bb + ba) / 2 : s.wLo + s.levelCount / 2;
+            if (DomMboSegments) DomMboPoll(s.wLo, s.levelCount, tick, true, s);
+            if (cfg.n || cfg.o || cfg.P || cfg.PosPnlTicks) f.RefreshPositionStats(cfg.Symbol2);
+            if (!cfg.TapePanel && cfg.TapeAlertSize > 0) DomWinTapeAlert(f, cfg);
+            DomFeedDiag(cfg.Z, s);
+            // Toolbar: symbol, last price, change, badges on the left; switches on the right.
+            g.FillRectangle(f.GetSolidBrush(pal.a), rect.X, rect.Y, rect.Width, barH);
+            g.DrawLine(f.GetPen(pal.B, 1f), rect.X, rect.Y + barH - 1, rect.Right, rect.Y + barH - 1);
+            float padL = g.MeasureString(Resources.TextResources.wy(), fNum).Width, pawW = g.MeasureString(Resources.TextResources.wZ(), fNum).Width;
+            float adv = Math.Max(1f, (padL - pawW) * 0.5f), resCap = Math.Max(0f, (pawW - 2f * adv) * 0.5f);
+            float tyB = rect.Y + (barH - lh) / 2f, bx = rect.X + 8;
+            string lastTxt = last != long.MinValue ? (last * tick).ToString(pxFmt) : Resources.TextResources.DefaultSymbolName();
+            g.DrawString(cfg.Symbol2, fNumB, f.GetSolidBrush(pal.b), bx, tyB); bx += g.MeasureString(cfg.Symbol2, fNumB).Width + 6;
+            g.DrawString(lastTxt, fNumB, f.GetSolidBrush(cfg.LastPriceColor.IsEmpty ? pal.b : cfg.LastPriceColor), bx, tyB); bx += g.MeasureString(lastTxt, fNumB).Width + 6;
+            string tot = cfg.Symbol2 + Resources.TextResources.cA() + lastTxt;
+            if (DomWinChange(cfg, tick, pxFmt, last != long.MinValue ? last * tick : 0, out string pts, out string pct, out int sign))
+            {
+                string chg = (pts != null ? pts + Resources.TextResources.cA() : Resources.TextResources.DefaultSymbolName()) + pct;
+                g.DrawString(chg, fNum, f.GetSolidBrush(sign > 0 ? bull : sign < 0 ? bear : pal.C), bx, tyB); bx += g.MeasureString(chg, fNum).Width + 6;
+                tot += Resources.TextResources.cA() + chg;
+            }
+            f.totalText = tot;
+            float badgeY = rect.Y + (barH - 13f) / 2f;
+            if (cfg.n && f.hasPositionData && Math.Abs(f.netPosition) > 1e-9)
+            { string t = DlFmt(f.netPosition); DomWinBadge(g, f, bx, badgeY, t, f.netPosition > 0 ? bull : bear, true, fNum, adv); bx += t.Length * adv + 13; }
+            if (cfg.PosPnlTicks && f.hasPnlTicks)
+            { string t = DlFmt(Math.Round(f.pnlTicks)); DomWinBadge(g, f, bx, badgeY, t, f.pnlTicks >= 0 ? bull : bear, false, fNum, adv); bx += t.Length * adv + 13; }
+            if (cfg.CostLots > 0)
+                foreach (bool buy in new[] { true, false })
+                    if (DomCostTicks(s, cfg.CostLots, buy, out double ct, out bool shortDepth))
+                    { string t = ct.ToString(Resources.TextResources.ad()); DomWinBadge(g, f, bx, badgeY, t, buy ? bull : bear, shortDepth, fNum, adv); bx += t.Length * adv + 13; }
+            if (now - s.publishTicks > 60 * TimeSpan.TicksPerSecond && DomWinClosedWhy(out string cHead, out _, out _))
+            { g.DrawString(cHead, fSmall, f.GetSolidBrush(pal.d), bx, rect.Y + (barH - slh) / 2f); bx += g.MeasureString(cHead, fSmall).Width + 6; }
+            var pc = new PaintContext { Canvas = f, Palette = pal, Graphics = g, Font = fSmall, scaleFactor = tick, numberFormat = pxFmt, ViewOptions = cfg, BarData = s,
+                NarrowFont = fSmall, WeightOverrides = DomWinColumnWidths(), LabelFont = fSmall, SmallFont = fSmall, smallFont = fSmall, TextHeight = slh, ShowLabels = true,
+                ShowLevelA = cfg.l, ShowLevelB = cfg.I, ShowLevelC = cfg.H, ShowLevelD = cfg.ColOrders, ShowLevelE = cfg.ColVolume, ShowLevelF = cfg.Profile2Minutes > 0,
+                ShowMinMarker = cfg.ColTrades, ShowMaxMarker = cfg.h, ShowAverageMarker = cfg.z, ShowSplitMarker = cfg.ColImbalance, ShowCumulative = cfg.ColCumulative,
+                ShowNetBars = cfg.i, ShowTotals = cfg.J, ShowRatio = cfg.v, ShowPercentBars = cfg.j, Symbol = DomAddPullWindowSec.ToString() + Resources.TextResources.an(),
+                PositiveColor = bull, NegativeColor = bear, nowTicks = now, owner = this, stepSize = step };
+            var fm = new FontMetricsState { eze = rect.Right - 6, ezf = 0, ezg = barH - 8, Minimum = bx + 4, B = rect.Y, b = 16, C = barH };
+            foreach (var tab in new (string T, bool On, int Id)[] {
+                (Resources.TextResources.xP(), false, 4), (Resources.TextResources.axA(), false, 6), (Resources.TextResources.aXZ(), cfg.AlwaysOnTop, 3),
+                (Resources.TextResources.xK(), cfg.AutoRecenter, 2), (Resources.TextResources.aXx(), false, 1), (Resources.TextResources.wS(), cfg.TapePanel, 7),
+                (Resources.TextResources.axc(), cfg.W, 17), (Resources.TextResources.axE(), cfg.X, 14), (Resources.TextResources.axd(), cfg.Overlays, 15), (Resources.TextResources.aXr(), false, 5) })
+            {
+                if (tab.Id == 17 && !cfg.TapePanel || tab.Id == 15 && !cfg.X) continue;
+                fm.ezf = (int)Math.Ceiling(g.MeasureString(tab.T, fSmall).Width) + 12;
+                pc.DrawTabAligned(tab.T, tab.T, tab.On, tab.Id, 1, null, false, ref fm);
+            }
+            if (HasSpace(2 * fm.b + 6, ref fm))
+            {
+                fm.eze -= fm.b; pc.DrawArrow2(true, 147, fm.eze, ref fm);
+                fm.eze -= fm.b + 2; pc.DrawArrow2(false, 146, fm.eze, ref fm);
+            }
+            // Panes left of the ladder: tape from x 0, then flow.
+            int top = rect.Y + barH, bodyTop = top + headH, statusTop = rect.Bottom - statusH, bodyBot = statusTop;
+            int nG = Math.Max(1, (bodyBot - bodyTop) / Math.Max(1, rowH));
+            s_rowGapGi = 0; s_rowGapH = 0;
+            // Centre: chosen on a reset, kept while the reference stays cfg.C ticks inside the view.
+            if (f.centerTick == long.MinValue || (cfg.AutoRecenter && !f.manualScroll && !(cfg.aE && f.lastSnapValue >= 0)
+                && (refTk < f.centerTick - (nG / 2) * step + cfg.C || refTk > f.centerTick + (nG / 2) * step - cfg.C)))
+            { f.centerTick = refTk; f.manualScroll = false; }
+            long center = f.manualScroll && f.viewCenterKey != long.MinValue ? f.viewCenterKey : f.centerTick;
+            f.viewCenterKey = center;
+            long gLo = (long)Math.Floor((double)center / step) * step - (long)(nG / 2) * step;
+            int x0 = rect.X;
+            int pxChars = DomTapePxChars(last != long.MinValue ? last * tick : 0);
+            if (cfg.TapePanel)
+            {
+                int tw = cfg.TapeWidthPx > 0 ? cfg.TapeWidthPx : Math.Max(150, (int)Math.Ceiling(DomTapeNeedW(adv, resCap, pxChars, false)));
+                tw = Math.Min(tw, rect.Width / 2);
+                DomWinTape(g, f, cfg, pal, new Rectangle(x0, top, tw, rect.Bottom - top), fSmall, fNum, bull, bear, headH, adv, resCap, pxChars, false);
+                f.tapeGripRect = new Rectangle(x0 + tw - 3, top, 6, rect.Bottom - top);
+                x0 += tw;
+            }
+            f.currentRowIndex = x0;
+            if (cfg.X)
+            {
+                int fw = cfg.FlowWidthPx > 0 ? cfg.FlowWidthPx : (rect.Right - x0) * 2 / 5;
+                fw = Math.Max(0, Math.Min(fw, rect.Right - x0 - 200));
+                if (fw >= 30)
+                {
+                    DomWinFlow(g, f, cfg, pal, new Rectangle(x0, top, fw, rect.Bottom - top), headH, bodyTop, bodyBot, gLo, step, nG, rowH, cfg.LargeLotMult, bull, bear, fSmall, true, rect.Width);
+                    DomWinFlowTicks(g, f, pal, x0, fw - 1, statusTop, statusH, fSmall);
+                    f.flowGripRect = new Rectangle(x0 + fw - 3, top, 6, rect.Bottom - top);
+                    x0 += fw;
+                }
+            }
+            // Ladder columns share the remaining width by weight.
+            int lx0 = x0, lx1 = rect.Right;
+            string[] keys = DomWinColumnOrder();
+            float[] colX = new float[keys.Length], colWd = new float[keys.Length];
+            float wSum = 0; for (int k = 0; k < keys.Length; k++) wSum += colWd[k] = pc.MeasureText(keys[k]);
+            float cx0 = lx0;
+            for (int k = 0; k < keys.Length; k++) { colX[k] = cx0; colWd[k] = wSum > 0 ? colWd[k] / wSum * (lx1 - lx0) : 0; cx0 += colWd[k]; }
+            int ColOf(string key) => Array.IndexOf(keys, key);
+            int kPx = ColOf(Resources.TextResources.uE());
+            pc.ItemNames = keys; pc.ItemValues = colWd; pc.ItemPositions = colX; pc.PlotLeft = lx0; pc.PlotRight = lx1;
+            pc.TopY = top; pc.BottomY = bodyTop; pc.RightX = bodyBot; pc.GeoTopA = nG; pc.GeoTopB = rowH;
+            pc.HighlightX = kPx >= 0 ? colX[kPx] : 0; pc.HighlightWidth = kPx >= 0 ? colWd[kPx] : 0;
+            var o = f.rowCache;
+            DomBuildRows(s, gLo, step, nG, sessionVolumeProfile, cfg.ColCumulative, cfg.LargeLotMult, o);
+            if (pc.ShowLevelF) DomBuildRows(s, gLo, step, nG, rangeVolumeProfile, false, cfg.LargeLotMult, _dlRows2);
+            double depthHi = f.priceScale.Update(s, step, cfg.c, now);
+            f.volumeScale.Update(s, step, 0, now);
+            float boxW = 0; double boxHi = 0;
+            if (cfg.w) DomQueueFrame(DomMboPublished, adv, cfg.LargeLotMult, out boxW, out boxHi);
+            // Headers.
+            g.FillRectangle(f.GetSolidBrush(pal.a), lx0, top, lx1 - lx0, headH);
+            var ls = new LabelState { A = 300, ezi = slh, ezj = depthHi > 0 ? DlFmt(depthHi) : null };
+            for (int k = 0; k < keys.Length; k++)
+            {
+                if (colWd[k] < 2) continue;
+                string key = keys[k];
+                string tip = DomWinInfoTip(pc.GetLabelPair(key).Item1);
+                if (key == Resources.TextResources.Wr() || key == Resources.TextResources.WS()) pc.DrawAlignedLabel(key, colX[k], colWd[k], 'c', tip, ref ls);
+                else pc.DrawLabel(key, colX[k], colWd[k], k == kPx ? 'c' : 'r', tip, ref ls);
+                var hr = new Rectangle((int)colX[k], top, (int)colWd[k], headH);
+                f.labelRects.Add((hr, key));
+                f.labelRectsWithIndex.Add((new Rectangle(hr.Right - 3, top, 6, headH), key, hr.Width));
+            }
+            pc.FillHighlight();
+            // Rows. Per-row values that the ladder rows do not carry come from the snapshot.
+            double RowSum(double[] a, int gi) { double v = 0; for (long t = gLo + (long)gi * step, e = t + step; t < e; t++) { long i = t - s.wLo; if (i >= 0 && i < s.levelCount) v += a[i]; } return v; }
+            int RowCnt(int[] a, int gi) { int v = 0; for (long t = gLo + (long)gi * step, e = t + step; t < e; t++) { long i = t - s.wLo; if (i >= 0 && i < s.levelCount) v += a[i]; } return v; }
+            var ltq = new double[nG];
+            lock (_domLock)
+                for (int i = _dtCount - 1; i >= 0; i--)
+                {
+                    int p = (_dtHead - 1 - i) & (DOM_TAPE_N - 1);
+                    long gi = (long)Math.Floor((double)(_tapeTradeKeys[p] - gLo) / step);
+                    if (gi >= 0 && gi < nG) ltq[gi] = _dtVolMilli[p] * 0.001;
+                }
+            double vpMax = 0, tradesMax = 0;
+            for (int gi = 0; gi < nG; gi++) { vpMax = Math.Max(vpMax, RowSum(s.M, gi) + RowSum(s.m, gi)); tradesMax = Math.Max(tradesMax, RowCnt(s.buyTr, gi) + RowCnt(s.sellTr, gi)); }
+            double depthTot = 0; for (int gi = 0; gi < nG; gi++) depthTot += o.sums[gi] + o.cumBid[gi];
+            pc.TotalVolume = depthTot;
+            var anchor = cfg.s ? new BandAnchor { A = o.maxShareImb, a = o.maxMassPForIntensity } : new BandAnchor { A = o.maxDepth, a = o.maxCumForIntensity };
+            MarkSnapshot marks = _domMarkPub;
+            var gridPen = f.GetPen(Color.FromArgb(60, pal.B.R, pal.B.G, pal.B.B), 1f);
+            for (int gi = 0; gi < nG; gi++)
+            {
+                long rk = gLo + (long)gi * step;
+                int y = bodyTop + DomGeoTop(gi, nG, rowH);
+                if (y + rowH > bodyBot) continue;
+                float ty = y + (rowH - slh) / 2f;
+                bool isBid = bb != long.MinValue && rk <= bb, isAsk = ba != long.MaxValue && rk + step - 1 >= ba;
+                f.ladderHitAreas.Add((new Rectangle(lx0, y, lx1 - lx0, rowH), rk));
+                if (bb >= rk && bb < rk + step) g.FillRectangle(f.GetSolidBrush(Color.FromArgb(40, bull)), lx0, y, lx1 - lx0, rowH);
+                if (ba >= rk && ba < rk + step) g.FillRectangle(f.GetSolidBrush(Color.FromArgb(40, bear)), lx0, y, lx1 - lx0, rowH);
+                if (f.rowHighlight > 0 && gi == nG - 1 - f.rowHighlight) g.FillRectangle(f.GetSolidBrush(Color.FromArgb(30, pal.D)), lx0, y, lx1 - lx0, rowH);
+                g.DrawLine(gridPen, lx0, y + rowH - 1, lx1, y + rowH - 1);
+                var band = new BandRect { A = y, a = rowH };
+                var fv = new FloatValueHolder { A = ty };
+                for (int k = 0; k < keys.Length; k++)
+                {
+                    float x = colX[k], w = colWd[k];
+                    if (w < 2) continue;
+                    string key = keys[k], text = null;
+                    Color ink = pal.b;
+                    if (k == kPx)
+                    {
+                        text = (rk * tick).ToString(pxFmt);
+                        if (DomMarkAt(marks, rk, rk + step, out Color mc)) g.FillRectangle(f.GetSolidBrush(Color.FromArgb(110, mc.IsEmpty ? pal.H : mc)), x, y, w, rowH - 1);
+                        if (last >= rk && last < rk + step) ink = cfg.LastPriceColor.IsEmpty ? pal.D : cfg.LastPriceColor;
+                        else if (!isBid && !isAsk) ink = pal.C;
+                    }
+                    else if (key == Resources.TextResources.Wr() || key == Resources.TextResources.WS())
+                    {
+                        bool bid = key == Resources.TextResources.Wr();
+                        double v = bid ? o.sums[gi] : o.cumBid[gi];
+                        if (v <= 0) continue;
+                        Color side = bid ? bull : bear;
+                        double full = cfg.BarFullWidthLots > 0 ? cfg.BarFullWidthLots : o.maxLevel;
+                        float bw = full > 0 ? (float)Math.Min(1.0, v / full) * (w - 2) : 0;
+                        DomWinGradBar(g, f, bid ? x + w - 1 - bw : x + 1, y + 1, bw, rowH - 2, side, 60, 20, !bid);
+                        text = cfg.M ? pc.FormatValue(v) : DlFmt(v);
+                        bool drawn = false;
+                        if (cfg.w && boxW > 0) drawn = DomWinQueue(g, f, pal, x, w, y, rowH, rk, step, bid, boxW, boxHi, fSmall, adv, fNum, slh, side, cfg.c > 0 && v >= cfg.c, 0f, 0f, text);
+                        else if (DomMboSegments) DomWinSeg(g, f, pal, x, y, w, rowH, rk, step, bid, fSmall, adv, slh, resCap);
+                        if (drawn) continue;
+                        if (v >= o.maxVolMult || depthHi > 0 && v >= depthHi) { DomWinBadge(g, f, bid ? x + w - text.Length * adv - 11 : x + 2, y + (rowH - 13f) / 2f, text, side, true, fNum, adv); continue; }
+                        DomWinDwellCap(g, f, pal, x, y, w, rowH, bid, s, rk, step, now, DomMboPublished?.dwellMed ?? 0f);
+                        int ice = bid ? o.domBid[gi] : o.domAsk[gi];
+                        if (cfg.V && ice >= cfg.G) text = Resources.TextResources.WV() + ice + Resources.TextResources.cA() + text;
+                    }
+                    else if (key == Resources.TextResources.yH() || key == Resources.TextResources.yb() || key == Resources.TextResources.yC())
+                    {
+                        bool bidSide = key == Resources.TextResources.yb() || key != Resources.TextResources.yC() && !isAsk;
+                        bool both = key == Resources.TextResources.yH() && !isBid && !isAsk;
+                        double adds = (bidSide || both ? (cfg.s ? o.askPrices[gi] : o.cumCovDN[gi]) : 0) + (!bidSide || both ? (cfg.s ? o.askLive[gi] : o.cumMassPC[gi]) : 0);
+                        double pulls = (bidSide || both ? (cfg.s ? o.bidPrices[gi] : o.cumCovPC[gi]) : 0) + (!bidSide || both ? (cfg.s ? o.bidMass[gi] : o.cumMassDN[gi]) : 0);
+                        pc.DrawDeltaBar(x, w, adds, pulls, bidSide ? bull : bear, ref band, ref anchor);
+                    }
+                    else if (key == Resources.TextResources.yh())
+                    {
+                        double adds = cfg.s ? o.askPrices[gi] + o.askLive[gi] : o.cumCovDN[gi] + o.cumMassPC[gi];
+                        double pulls = cfg.s ? o.bidPrices[gi] + o.bidMass[gi] : o.cumCovPC[gi] + o.cumMassDN[gi];
+                        pc.DrawPairedValues(adds, pulls, x, w, ref fv);
+                    }
+                    else if (key == Resources.TextResources.Wt())
+                    {
+                        double bv = o.sums[gi], av = o.cumBid[gi];
+                        if (bv + av <= 0) continue;
+                        double imb = cfg.ImbalanceFormula == 1 ? bv - av : (bv - av) / (bv + av) * 100;
+                        text = imb.ToString(Resources.TextResources.aF()) + (cfg.ImbalanceFormula == 1 ? Resources.TextResources.DefaultSymbolName() : Resources.TextResources.cx());
+                        ink = imb > 0 ? bull : imb < 0 ? bear : pal.C;
+                    }
+                    else if (key == Resources.TextResources.yi())
+                    {
+                        double v = o.cumUp[gi] > 0 ? o.cumUp[gi] : o.cumDown[gi];
+                        if (v <= 0) continue;
+                        DomWinGradBar(g, f, x + 1, y + 1, o.maxCumRun > 0 ? (float)(v / o.maxCumRun) * (w - 2) : 0, rowH - 2, o.cumUp[gi] > 0 ? bull : bear, 45, 15, true);
+                        text = DlFmt(v);
+                    }
+                    else if (key == Resources.TextResources.ye())
+                    {
+                        var lv = _domLevelPub;
+                        if (lv != null) for (int i = 0; i < lv.barTicks.Length; i++) if (lv.barTicks[i] >= rk && lv.barTicks[i] < rk + step) { text = lv.labelTexts[i]; ink = pal.D; break; }
+                    }
+                    else if (key == Resources.TextResources.yB() || key == Resources.TextResources.ya())
+                    {
+                        double v = RowSum(key == Resources.TextResources.yB() ? s.M : s.m, gi);
+                        if (v > 0) { text = DlFmt(v); ink = key == Resources.TextResources.yB() ? bull : bear; }
+                    }
+                    else if (key == Resources.TextResources.yF() || key == Resources.TextResources.yI())
+                    {
+                        bool bid = key == Resources.TextResources.yF();
+                        double v = bid ? o.decayBids[gi] : o.decayAsks[gi];
+                        if (v <= 0) continue;
+                        if (cfg.r && DomWinRecSeg(g, f, pal, x, y, w, rowH, o, gi, bid, fSmall, adv, slh, resCap)) continue;
+                        text = DlFmt(v); ink = bid ? bear : bull;
+                        if (f.lastSnapFlag >= x && f.lastSnapFlag < x + w && f.lastSnapValue >= y && f.lastSnapValue < y + rowH)
+                        {
+                            f.rowHitAreas.Add((new Rectangle((int)x, y, (int)w, rowH), 290));
+                            f.levelTexts[290] = DomWinRecTip(pc.GetLabelPair(key).Item1, pc.GetLabelPair(key).Item2, rk, step, tick, pxFmt, v, bid ? o.lastBidTk[gi] : o.lastAskTk[gi],
+                                o.peakValue[gi], o.peakTk[gi], now, cfg.RecentResetMs, cfg.R, bid ? o.bookMass : o.bookAge, gi * 8, bid ? o.bookBidN[gi] : o.bookAskN[gi], bid ? o.otherBid[gi] : o.otherAsk[gi], cfg.f);
+                        }
+                    }
+                    else if (key == Resources.TextResources.Wq()) { int n = o.cumCovCntBid[gi] + o.cumCovCntAsk[gi]; if (n > 0) text = n.ToString(); }
+                    else if (key == Resources.TextResources.yf() || key == Resources.TextResources.yG())
+                    {
+                        var src = key == Resources.TextResources.yf() ? o : _dlRows2;
+                        double v = src.attrVolume[gi];
+                        if (v <= 0) continue;
+                        DomWinGradBar(g, f, x + 1, y + 1, src.maxCum > 0 ? (float)(v / src.maxCum) * (w - 2) : 0, rowH - 2, pal.D, 55, 15, true);
+                        text = DlFmt(v);
+                    }
+                    else if (key == Resources.TextResources.Ws()) { int n = RowCnt(s.buyTr, gi) + RowCnt(s.sellTr, gi); if (n > 0) text = n.ToString(); }
+                    else if (key == Resources.TextResources.yg()) { if (ltq[gi] > 0) text = DlFmt(ltq[gi]); }
+                    else if (key == Resources.TextResources.yJ()) { double d = RowSum(s.M, gi) - RowSum(s.m, gi); if (d != 0) { text = DlFmt(d); ink = d > 0 ? bull : bear; } }
+                    else if (key == Resources.TextResources.yj())
+                    {
+                        double v = RowSum(s.M, gi) + RowSum(s.m, gi);
+                        if (v <= 0) continue;
+                        DomWinGradBar(g, f, x + 1, y + 1, vpMax > 0 ? (float)(v / vpMax) * (w - 2) : 0, rowH - 2, pal.C, 45, 15, true);
+                        text = DlFmt(v);
+                    }
+                    else if (key == Resources.TextResources.yK()) { int n = o.askHits[gi] + o.bidHits[gi]; if (n > 0) text = n.ToString(); }
+                    else if (key == Resources.TextResources.yk())
+                    {
+                        for (long t = rk; t < rk + step && text == null; t++) f.rowTexts.TryGetValue(t, out text);
+                        if (text != null) text = pc.FitText(text, w - 4); ink = pal.C;
+                    }
+                    if (string.IsNullOrEmpty(text)) continue;
+                    float tw = g.MeasureString(text, fSmall).Width;
+                    if (tw > w - 2) continue;
+                    g.DrawString(text, k == kPx ? fNum : fSmall, f.GetSolidBrush(ink), k == kPx ? x + (w - tw) / 2 : x + w - tw - 2, ty);
+                }
+            }
+            // Horizontal marks: previous centre, mid price, position average, stops and targets.
+            void HLine(long tk, Color c, DashStyle ds)
+            {
+                long gi = (long)Math.Floor((double)(tk - gLo) / step);
+                if (gi < 0 || gi >= nG) return;
+                float y = bodyTop + DomGeoMid(gi, nG, rowH);
+                g.DrawLine(f.GetPen(c, 1f, ds), lx0, y, lx1, y);
+            }
+            if (cfg.PrevCenterLine && f.previousCenterTick != long.MinValue) HLine(f.previousCenterTick, pal.c, DashStyle.Dot);
+            if (cfg.TheoLine && bb != long.MinValue && ba != long.MaxValue) HLine((bb + ba) / 2, pal.D, DashStyle.Dash);
+            if (cfg.o && f.hasAveragePrice) HLine((long)Math.Round(f.averagePrice / tick), pal.d, DashStyle.Dash);
+            if (cfg.P) { foreach (double p in f.stopPrices) HLine((long)Math.Round(p / tick), bear, DashStyle.Dot); foreach (double p in f.targetPrices) HLine((long)Math.Round(p / tick), bull, DashStyle.Dot); }
+            if (cfg.MyOrdersQueueEst)
+                foreach (var mo in DomPollMyOrders(s))
+                {
+                    long gi = (long)Math.Floor((double)(mo.tk - gLo) / step);
+                    if (gi < 0 || gi >= nG || kPx < 0) continue;
+                    double ahead = DomAheadEst(mo, s);
+                    string t = DlFmt(mo.rem) + (ahead >= 0 ? Resources.TextResources.cA() + DlFmt(ahead) : Resources.TextResources.DefaultSymbolName());
+                    DomWinBadge(g, f, colX[kPx] + 2, bodyTop + DomGeoTop((int)gi, nG, rowH) + (rowH - 13f) / 2f, t, mo.side < 0 ? bull : bear, true, fNum, adv);
+                }
+            pc.DrawGridLines(nG, pc.GetDomX);
+            if (f.lastRenderCount >= 0) g.DrawLine(f.GetPen(pal.D, 2f), f.lastRenderCount, top, f.lastRenderCount, bodyBot);
+            // Status row: buy/sell effort of the power window (or the session volume in view) and the column totals.
+            pc.PanelRect = new Rectangle(rect.X, statusTop, rect.Width, statusH); pc.BaselineY = statusTop; pc.PanelHeight = statusH;
+            if (cfg.PowerMeter) { DomTapeEffort(cfg.e, out double by, out double sy, out _, out _, out _); pc.PosValue = by; pc.NegValue = sy; }
+            else for (int gi = 0; gi < nG; gi++) { pc.PosValue += RowSum(s.M, gi); pc.NegValue += RowSum(s.m, gi); }
+            int kb = ColOf(Resources.TextResources.Wr()), ka = ColOf(Resources.TextResources.WS()), ki = ColOf(Resources.TextResources.Wt());
+            int kB = ColOf(Resources.TextResources.yB()), kA = ColOf(Resources.TextResources.ya()), kD = ColOf(Resources.TextResources.yH()), kS = ColOf(Resources.TextResources.yh());
+            if (kb >= 0) { pc.PosBarLeft = colX[kb]; pc.PosBarRight = colWd[kb]; }
+            if (ka >= 0) { pc.NegBarLeft = colX[ka]; pc.NegBarRight = colWd[ka]; }
+            if (ki >= 0) { pc.SplitLabelLeft = colX[ki]; pc.SplitLabelWidth = colWd[ki]; }
+            if (kB >= 0) { pc.SumALeft = colX[kB]; pc.SumARight = colWd[kB]; }
+            if (kA >= 0) { pc.SumBLeft = colX[kA]; pc.SumBRight = colWd[kA]; }
+            if (kD >= 0) { pc.ProfileTop = colX[kD]; pc.ProfileWidth = colWd[kD]; }
+            if (kS >= 0) { pc.ProfileOffset = colX[kS]; pc.ProfileWidthB = colWd[kS]; }
+            pc.DrawVolumeBars();
+            if (cfg.X && f.currentRowIndex < lx0) DomWinFlowTicks(g, f, pal, f.currentRowIndex, lx0 - f.currentRowIndex - 1, statusTop, statusH, fSmall);
+            // A status message stays 3 s at the point where it was raised.
+            if (!string.IsNullOrEmpty(f.statusMessage) && now - f.statusTicks < 3 * TimeSpan.TicksPerSecond)
+            {
+                var sz = g.MeasureString(f.statusMessage, fSmall);
+                float sx = Math.Max(rect.X + 2, Math.Min(rect.Right - sz.Width - 8, f.statusX >= 0 ? f.statusX + 12 : rect.X + 8));
+                float sy = Math.Max(top + 2, Math.Min(rect.Bottom - sz.Height - 4, f.statusY >= 0 ? f.statusY + 12 : top + 4));
+                g.FillRectangle(f.GetSolidBrush(Color.FromArgb(235, pal.E.IsEmpty ? pal.a : pal.E)), sx - 4, sy - 1, sz.Width + 8, sz.Height + 2);
+                g.DrawString(f.statusMessage, fSmall, f.GetSolidBrush(pal.b), sx, sy);
+                f.forceRedraw = true;
+            }
+            // Geometry for the mouse handlers and the crosshair overlay.
+            f.ladderLeft = lx0; f.ladderRight = lx1; f.minRecenterWidth = bodyTop; f.ladderBottom = bodyTop + nG * rowH; f.ladderRowCount = nG; f.ladderRowHeight = rowH;
+            f.ladderGeoOffset = s_rowGapGi; f.ladderGeoFactor = s_rowGapH; f.ladderBaseKey = gLo; f.ladderTicksPerRow = step; f.markStepTicks = step;
+            f.row = new DomPanelLayout { A = lx0, a = kPx >= 0 ? (int)colX[kPx] : lx0, B = lx1, b = bodyTop, C = bodyTop + nG * rowH, c = nG, D = rowH, d = s_rowGapGi, E = s_rowGapH,
+                e = f.lastOwnerKey, F = statusTop, f = statusH, dus = gLo, dut = step, duu = tick, duv = pxFmt, duw = kPx >= 0 ? colWd[kPx] : 0, dux = kPx >= 0 ? colX[kPx] : 0,
+                duy = fSmall, duz = pal, dva = keys, dvb = colX, dvc = colWd, dvd = true };
+            f.overlayRequested = true;
+            f.lastOwnerX = XhRaw; f.lastOwnerKeyBase = f.lastOwnerKey; f.lastOwnerFlag = f.lastSnapValue; f.lastOwnerLimit = f.lastSnapFlag;
+        }
+        private readonly DomLadderRows _dlRows2 = new DomLadderRows();
 
         private int BottomStripReservedHeight()
         {

@@ -85,7 +85,7 @@ namespace Indicator18
                 // Select up to the max active count.
                 List<SignalInfo> act = new List<SignalInfo>(maxAct);
                 // Fills act with at most maxAct of the unbroken candidates.
-                StatisticsHelpers.SelectDistinct<SignalInfo>(cand, DelegateCache.Instance.HasRecord, DelegateCache.Instance.HasRecordWithTrade, maxAct, act);
+                StatisticsHelpers.SelectDistinct<SignalInfo>(cand, DelegateCache.Instance.Entry, DelegateCache.Instance.Strength, maxAct, act);
                 // Fading zones draw UNDER the actives so the live signal owns the overlap region.
                 foreach (SignalInfo ev in fading) DrawOneStackedZone(g, chartWindow, clip, ev, nowTks, zIvl, maxAgeBars, true);
                 // The last argument marks fading (true) versus active (false) drawing.

@@ -48,6 +48,14 @@ namespace Indicator18
             public double Vwap, StdDev;
         }
 
+        /// <summary>End-of-day trust applied by the microstructure modulation.</summary>
+        internal struct EodTrustInfo { public string Source; public double TrustMultiplier, EffectiveWeight; }
+
+        internal struct PromotionInfo { public bool IsPromoted; }
+
+        /// <summary>One microstructure reading: a value and the boost it gives.</summary>
+        internal struct MicroReading { public double Value, Boost; }
+
         internal struct ParticipantQuality
         {
             public int TotalBandSamples;

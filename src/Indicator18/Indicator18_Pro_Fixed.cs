@@ -292,7 +292,7 @@ namespace Indicator18
 				RangeProfileSettings effective = ResolveEffectiveSettings(key);
 				// The panel's VA% overrides the per-profile value, clamped to 1..100; row ticks
 				// are clamped to 1..50.
-				effective.VaPercent = Math.Max(1, Math.Min(100, settings.VaPercent()));
+				effective.VaPercent = Math.Max(1, Math.Min(100, settings.VaPct()));
 				int num17 = Math.Max(1, Math.Min(50, effective.RowTicks));
 				// A session recorded as empty is rebuilt once its miss is 5 seconds old, so
 				// history that loads later can fill it; until then the cached null is reused.
@@ -872,7 +872,7 @@ namespace Indicator18
 		{
 			get
 			{
-				return VtConfig()?.VaPercent() ?? 70;
+				return VtConfig()?.VaPct() ?? 70;
 			}
 		}
 

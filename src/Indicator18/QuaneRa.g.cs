@@ -461,7 +461,7 @@ namespace Indicator18
                                         {
                                             TvLoadMarks(seedSym);
                                             if (calibrate) TvBackfillMarks(history, barCount, barSec, step, tick, seedSym);
-                                            tapeEvents.Sort(DelegateCache.PriceBucketComparer03 ?? (DelegateCache.PriceBucketComparer03 = new Comparison<PriceBucket>(DelegateCache.Instance.B)));
+                                            tapeEvents.Sort(DelegateCache.PriceBucketComparer03 ?? (DelegateCache.PriceBucketComparer03 = new Comparison<PriceBucket>(DelegateCache.Instance.CompareByPrice3)));
                                             if (tapeEvents.Count > FpLadderFillMaxRows) tapeEvents.RemoveRange(0, tapeEvents.Count - FpLadderFillMaxRows);
                                         }
                                         catch { }

@@ -255,15 +255,15 @@ namespace Model
         public string Origin, preferredSourceTag, stateNote, summary;
         public double a, AnchorPrice, B, b, C, c;
         public double Confidence, D, E, Erosion, f;
-        public double F, g, G, gby, gbz, gcd;
+        public double F, g, G, gby, gcd;
         public double gcx, HoldCount, MaxDelta, MergeWeight;
-        public double MidPrice, poc, pocketCount, Point, Progress, Rank;
+        public double MidPrice, poc, Point, Progress, Rank;
         public double RejectCount, RetestCount, Strength, structureAgreement, TotalVolume, totalVolume;
         public double TouchCount, vah, val, ValueAreaHigh, ValueAreaLow;
         public double ValueHigh, ValueLow;
         public int FirstCount, FourthCount, gca, gcb, gcc, gcf;
         public int gcg, gch, LiveFirstCount, LiveSecondCount, LiveThirdCount, LookBack;
-        public int SecondCount, ThirdCount;
+        public int SecondCount, ThirdCount, gbz, pocketCount;
         public PositionState gbv;
         public bool gce, gci, gcj, gck, gcl, gcq;
         public bool gda, IsActive, IsComposite, IsFresh, IsManual, IsMerged;
@@ -423,15 +423,15 @@ namespace Model
         public DateTime A, a, B, EndTime, FirstTime, LastTime;
         public DateTime SessionDate, SessionStart, StartTime, Time;
         public double Agreement, b, BalanceCongestion, c, C, CompletenessScore;
-        public double Confidence, ContinuityHealth, ContinuousAskVolume, ContinuousBidVolume, ContinuousCoverage, ContinuousPriceVolume;
+        public double Confidence, ContinuityHealth, ContinuousCoverage;
         public double ContinuousQuoteCoverage, ContinuousReliabilityScore, ContinuousTickIntervalCvInverse, CorridorScore, D, Drawdown;
-        public double EventDistortion, F, G, Gain, GenotypeIdStability, gfe;
+        public double EventDistortion, F, G, Gain, GenotypeIdStability;
         public double gfh, gfi, gfj, gfk, GtFoundationSmoothedMagnitude, HigherFriction;
         public double HsmmDecodedAggressorPressureS, IntersessionRetention, Loss, LowerFriction, LvnPrimaryScore, LvnScore;
         public double LvnSecondaryScore, NarrativeConfidence, OverlapContinuity, OverlumpingFriction, OvernightDistortion, Participation;
         public double Pnl, Poc, PocketScore, PocPrice, PointOfControl, PracticeConfidence;
         public double Quality, QualityScore, RangeWidth, RegimeCoherence, RegimeGraphScore, RunUp;
-        public double Samples, SessionFriction, SessionQualityScore, SessionSwingArmByPrice, SessionSwingLegByPrice, ShapeScore;
+        public double Samples, SessionFriction, SessionQualityScore, ShapeScore;
         public double SharedAcceptance, SmoothingAcceptance, SourceScore, SourceWeight, StairstepAcceptance, StructuralAlignmentScore;
         public double StructuralLvnScore, SyntheticShare, Tension, TotalVolume, TpoBracketCount, Vah;
         public double Val, ValueAreaHigh, ValueAreaLow, ValueAreaWidth, Vpoc, Weight;
@@ -443,7 +443,7 @@ namespace Model
         public string Source, SourceTag, StairstepSummary, Summary, TransitionSummary;
         public bool ContinuousVolumeReliable, gqn, gqo, HasFullCoverage, HasOvernightSegment, HasValueArea;
         public bool IsComplete, IsEth, IsRth, StartsOvernight;
-        public SortedDictionary<double, double> DeltaByPrice = new(), Histogram = new(), VolumeByPrice = new();
+        public SortedDictionary<double, double> DeltaByPrice = new(), Histogram = new(), VolumeByPrice = new(), gfe = new(), ContinuousPriceVolume = new(), ContinuousBidVolume = new(), ContinuousAskVolume = new(), SessionSwingArmByPrice = new(), SessionSwingLegByPrice = new();
         public Dictionary<double, int> TpoCountByPrice = new(), TpoLevelCounts = new();
         public double MigrationScore, EdgeScore, CompositeScore;
         public string LvnClass, RegimeChainTag, PreferredSource;
@@ -479,15 +479,15 @@ namespace Model
         public string Text6; public double Value6; public string Text7; public string Text8; public string Text9;
         public double Value7; public string Text10;
         public SortedDictionary<double, double> a = new(), AskVolume = new(), B = new(), BidVolume = new(), CompositeAllDataByPrice = new(), CompositeSwingLegByPrice = new();
-        public SortedDictionary<double, double> PriceVolume = new();
+        public SortedDictionary<double, double> PriceVolume = new(), CompositeSwingArmByPrice = new();
         public string AnchoredSummary, ContextualSummary, E, FrozenSelectionSummary, ggp, ggq;
         public string ggr, ggt, ggw, Horizon, PreferredSource, QualityTag;
         public string RegimeGraphSummary, Status, StructuralAlignmentPolicy, StructuralAlignmentSelectionSummary, Summary;
-        public double AverageSessionQualityScore, c, CompositeLowPrice, CompositeMaxPrice, CompositeMinPrice, CompositeQualityScore;
-        public double CompositeSwingArmByPrice, Confidence, ContinuousCoverage, e;
+        public double AverageSessionQualityScore, CompositeLowPrice, CompositeMaxPrice, CompositeMinPrice, CompositeQualityScore;
+        public double Confidence, ContinuousCoverage, e;
         public double ggl, ggm, ggx, POC, StructuralAlignmentScore;
         public double SwingPoc, SwingVah, SwingVal, VAH, VAL;
-        public int b, C, CanonicalTopographyLocalMinimaCount, CanonicalTopographyOccupancyQualifiedCount, CanonicalTopographyRetainedCount, CanonicalTopographyTpQualifiedCount;
+        public int b, C, c, CanonicalTopographyLocalMinimaCount, CanonicalTopographyOccupancyQualifiedCount, CanonicalTopographyRetainedCount, CanonicalTopographyTpQualifiedCount;
         public int ContinuousSessionsUsed, gge, ggf, RequestedDays, SessionsAvailable;
         public int SessionsUsed;
         public double Poc, ValueAreaHigh, ValueAreaLow;
@@ -584,11 +584,11 @@ namespace App.Planning
     internal partial struct DeltaTotals
     {
         public int Count; public double Value1; public double Value2; public double Value3;
-        public double Total => Value1 + Value2 + Value3;
+        public double Total() => Value1 + Value2 + Value3;
         /// <summary>
         /// Takes the largest magnitude of the three values, ignoring sign.
         /// </summary>
-        public double MaxAbs => Math.Max(Math.Abs(Value1), Math.Max(Math.Abs(Value2), Math.Abs(Value3)));
+        public double MaxAbs() => Math.Max(Math.Abs(Value1), Math.Max(Math.Abs(Value2), Math.Abs(Value3)));
     }
 
     internal sealed partial class PivotLevel
@@ -623,7 +623,7 @@ namespace App.Planning
         public DateTime Time4 = DateTime.MinValue;
         public readonly List<DateTime> Times = new List<DateTime>();
         public IndicatorInstance(string name) { this.name = name; }
-        public string Name => name;
+        public string Name() => name;
     }
 
     internal sealed partial class IndicatorState
@@ -704,9 +704,9 @@ namespace App.Planning
             this.isReady = isReady;
         }
 
-        public IReadOnlyDictionary<int, IndicatorState> Levels => levels;
-        public CooldownState[] Bars => bars;
-        public bool IsReady => isReady;
+        public IReadOnlyDictionary<int, IndicatorState> Levels() => levels;
+        public CooldownState[] Bars() => bars;
+        public bool IsReady() => isReady;
     }
 
     public static class QualityMonitor

@@ -62,6 +62,20 @@ namespace Trading
         public readonly CooldownState[] Slots = new CooldownState[3];
         public int Version = 1;
         public Transform Settings = new Transform { Regime = MarketRegime.Unknown };
+        public int hll;
+
+        // The same members as the signal engine names them.
+        public object A => SyncRoot;
+        public Dictionary<int, IndicatorState> hlf => OrdersById;
+        public List<PivotLevel> hlg => OpenOrders;
+        public List<PivotLevel> a => ClosedOrders;
+        public Dictionary<SignalBand, Zone> hlh => Positions;
+        public List<Zone> hli => Fills;
+        public CooldownState[] hlj => Slots;
+        public CooldownState[] CooldownStates => Slots;
+        public int hlk { get => BarIndex; set => BarIndex = value; }
+        public int B { get => Version; set => Version = value; }
+        public Transform hlm { get => Settings; set => Settings = value; }
     }
 
     internal sealed class StrategyState
@@ -137,6 +151,16 @@ namespace Trading
         public DateTime ClosedAt = DateTime.MinValue;
         public readonly List<OrderRequest> Requests = new List<OrderRequest>();
         public readonly List<PositionSnapshot> PositionSnapshots = new List<PositionSnapshot>();
+        public int hlx;
+
+        // The fast, slow and anchored composite profiles and the history under the names the
+        // composite stage uses.
+        public PositionState hlp => Current;
+        public PositionState a => Last;
+        public PositionState B => Pending;
+        public int c => Index;
+        public int D => Limit;
+        public List<PositionSnapshot> History => PositionSnapshots;
     }
 
     internal sealed class RiskLimits
@@ -179,6 +203,9 @@ namespace Trading
         public DateTime ExpiresAt = DateTime.MinValue;
         public int Revision = -1;
         public string Reason = string.Empty;
+        public IndicatorState A => Order;
+        public DateTime a { get => SubmittedAt; set => SubmittedAt = value; }
+        public string hnh, FiredCandleTimeLocal;
     }
 
     internal sealed class OrderMarker
@@ -187,6 +214,8 @@ namespace Trading
         public int Index;
         public Profile Owner;
         public bool IsVisible = true;
+        public PlanState A => Kind;
+        public PlanState Composite => Kind;
     }
 
     public sealed class TickData

@@ -430,7 +430,7 @@ public sealed class LevelTracker : ITouchSink
 
         return new Trade
         {
-            Side = (N)state.source,
+            Side = state.source,
             Status = state.strength,
             Id = state.direction,
             Size = state.price,

@@ -15,6 +15,7 @@ namespace App.Planning
         public double High;
         public double Low;
         public double Close;
+        public DateTime A => Time;
     }
 
     public sealed class TickSnapshot
@@ -61,6 +62,7 @@ namespace App.Planning
         public double Swap;
         public string Comment;
         internal LevelLifeState Handle;
+        public DateTime a => CloseTime;
     }
 
     public sealed class PricePoint
@@ -99,6 +101,10 @@ namespace App.Planning
         public readonly List<OhlcStats> Bars = new List<OhlcStats>(2048);
         public DateTime OldestTime;
         public DateTime NewestTime;
+
+        // The tape feeder stamps OldestTime and the book feeder NewestTime on each capture.
+        public DateTime mTapeUtc => this.OldestTime;
+        public DateTime mBookUtc => this.NewestTime;
 
         /// <summary>
         /// Resets both bounds to DateTime.MinValue, meaning no data. List.Clear does not shrink

@@ -20,7 +20,7 @@ namespace App.Planning
         public bool gmo;
         public int gmp, gmq, gmr, gms, gmt;
         public bool gmu;
-        public double gmv;
+        public int gmv;
         public string gmw, gmx, gmy, gmz, gna, gnb;
 
         public bool Enabled => A;

@@ -201,8 +201,8 @@ namespace App.Planning
         public int CompositeStormFullOrEmptyThreshold;
         public bool EnableFrozenLiveCompositeWorkflow;
         public bool ShowLiveDevelopingCompositeMap;
-        public int Number50;
         public int hai;
+        public int haj;
         public int LiveMapPromoteMinMinutes;
         public int LiveMapIbMinutes;
         public int LiveMapIbMinBrackets;
@@ -211,7 +211,7 @@ namespace App.Planning
         public double LiveMapStableHitsRequired;
         public bool Flag43;
         public bool Flag44;
-        public bool hao;
+        public bool Flag45;
         public bool Flag46;
         public bool Flag47;
         public int LiveMapRetestTouchesRequired;
@@ -289,9 +289,9 @@ namespace App.Planning
         public int gwy { get => StrongFailureLabelCollisionPaddingPixels; set => StrongFailureLabelCollisionPaddingPixels = value; }
         public string gwz { get => ConflictsCsvPath; set => ConflictsCsvPath = value; }
         public int gxa { get => MaxSnapshotHistory; set => MaxSnapshotHistory = value; }
+        public int gxb { get => RecentSnapshotMemoryLookbackBars; set => RecentSnapshotMemoryLookbackBars = value; }
         public double j { get => RecentSnapshotMemoryDecay; set => RecentSnapshotMemoryDecay = value; }
         public double K { get => RecentSnapshotTransitionThreshold; set => RecentSnapshotTransitionThreshold = value; }
-        public double gxb { get => RecentSnapshotExhaustionThreshold; set => RecentSnapshotExhaustionThreshold = value; }
         public bool gxc { get => EnableRecentSnapshotTransitionState; set => EnableRecentSnapshotTransitionState = value; }
         public bool gxd { get => EnableTransitionSignalGating; set => EnableTransitionSignalGating = value; }
         public bool gxe { get => EnableTransitionStrengthPromotion; set => EnableTransitionStrengthPromotion = value; }
@@ -346,12 +346,12 @@ namespace App.Planning
         public double ac { get => LvnTransitPromotionThreshold; set => LvnTransitPromotionThreshold = value; }
         public double aD { get => LvnReclaimPromotionThreshold; set => LvnReclaimPromotionThreshold = value; }
         public bool gys { get => DrawNearestCompositeLvn; set => DrawNearestCompositeLvn = value; }
-        public bool gzm { get => ShowCompactCompositeLine; set => ShowCompactCompositeLine = value; }
         public double aK { get => CompositeValueAreaOverlapMin; set => CompositeValueAreaOverlapMin = value; }
         public double ak { get => CompositePocDriftMaxWidth; set => CompositePocDriftMaxWidth = value; }
         public double aL { get => CompositeRangeAnomalyThreshold; set => CompositeRangeAnomalyThreshold = value; }
         public double al { get => CompositeRangeAnomalyPenaltyWeight; set => CompositeRangeAnomalyPenaltyWeight = value; }
-        public double gzn { get => CompositePocketConfluenceBoost; set => CompositePocketConfluenceBoost = value; }
+        public bool gzm { get => EnableAnchoredComposite; set => EnableAnchoredComposite = value; }
+        public int gzn { get => AnchoredCompositeMinSessions; set => AnchoredCompositeMinSessions = value; }
         public double am { get => AnchoredCompositeBreakOverlapMax; set => AnchoredCompositeBreakOverlapMax = value; }
         public double gzo { get => AnchoredCompositeBreakDriftMin; set => AnchoredCompositeBreakDriftMin = value; }
         public bool gzp { get => UseManualAnchoredComposite; set => UseManualAnchoredComposite = value; }
@@ -370,11 +370,11 @@ namespace App.Planning
         public double hac { get => CompositeStormDampingStrength; set => CompositeStormDampingStrength = value; }
         public bool hag { get => EnableFrozenLiveCompositeWorkflow; set => EnableFrozenLiveCompositeWorkflow = value; }
         public bool hah { get => ShowLiveDevelopingCompositeMap; set => ShowLiveDevelopingCompositeMap = value; }
-        public int haj { get => LiveMapPromoteMinMinutes; set => LiveMapPromoteMinMinutes = value; }
-        public int hak { get => LiveMapIbMinutes; set => LiveMapIbMinutes = value; }
-        public int hal { get => LiveMapIbMinBrackets; set => LiveMapIbMinBrackets = value; }
-        public int ham { get => LiveMapPocStableTicks; set => LiveMapPocStableTicks = value; }
-        public double han { get => LiveMapStableHitsRequired; set => LiveMapStableHitsRequired = value; }
+        public int hak { get => LiveMapPromoteMinMinutes; set => LiveMapPromoteMinMinutes = value; }
+        public int hal { get => LiveMapIbMinutes; set => LiveMapIbMinutes = value; }
+        public int ham { get => LiveMapIbMinBrackets; set => LiveMapIbMinBrackets = value; }
+        public int han { get => LiveMapPocStableTicks; set => LiveMapPocStableTicks = value; }
+        public double hao { get => LiveMapStableHitsRequired; set => LiveMapStableHitsRequired = value; }
         public bool has { get => DrawLiveCompositeOverlay; set => DrawLiveCompositeOverlay = value; }
         public bool hax { get => EnableContextualFrozenScoring; set => EnableContextualFrozenScoring = value; }
         public double aZ { get => ContextualFrozenInclusionFloor; set => ContextualFrozenInclusionFloor = value; }
@@ -392,7 +392,6 @@ namespace App.Planning
         public int CompositeSlowDays { get => SlowCompositeDays; set => SlowCompositeDays = value; }
         public int CompositeFastLookbackDays { get => FastCompositeDays; set => FastCompositeDays = value; }
         public int PriceBinTicks { get => LvnPriceBandTicks; set => LvnPriceBandTicks = value; }
-        public IndicatorSurfaceMode DisplayMode { get => BehaviorPolicyMode; set => BehaviorPolicyMode = value; }
         public string ConfigurationPreset { get => Preset; set => Preset = value; }
         public int AnchoredCompositeManualAnchorYmd1 { get => AnchoredCompositeManualDateYmd; set => AnchoredCompositeManualDateYmd = value; }
         public int AnchoredCompositeManualAnchorHhmm1 { get => AnchoredCompositeManualTimeHhmm; set => AnchoredCompositeManualTimeHhmm = value; }
@@ -405,7 +404,9 @@ namespace App.Planning
         public bool HigherTimeframeConsensusEnabled { get => MtfFavorHigherTimeframeConsensus; set => MtfFavorHigherTimeframeConsensus = value; }
         public CompositeSessionMode CompositeStepTicks { get => CompositeSessionMode; set => CompositeSessionMode = value; }
         public FailureClass InboundUpdatePolicy { get => StrongFailureConflictPolicy; set => StrongFailureConflictPolicy = value; }
+        public LiveBarHandlingMode LiveBarMode { get => LiveBarHandlingMode; set => LiveBarHandlingMode = value; }
 
+        public global::Indicator18.Indicator18.CompositeProfileDisplayMode DisplayMode;
         public bool AlertOnLivePreview, AnchorEnabled, AnchoredCompositeAutoAnchorEnabled, CompositeEveryTick, CompositeNodeTickConfirmationEnabled, CompositeNodeVpGapProximityEnabled;
         public bool EnableFailureLabelCollisionShift, EnableLvnEngine, EnableTrueMtfFusion, HidePreviewLevels, HysteresisEnabled, IsPreviewEnabled;
         public bool LivePromotionEnabled, LvnParticipantFilterEnabled, LvnVaFilter, MtfStateDiagnosticsEnabled, PreviewAlways, PreviewEvents;
@@ -413,30 +414,31 @@ namespace App.Planning
         public bool UseComposite, UseCompositeSourceSelection, UseContextualSelection, UseCooldown, UseExchangeInformedAttribution, UseHierarchicalBayesianPersistence;
         public bool UseLvnClassBias, UseMtf, UseOperationalHold, UseOverlapPrefilter, UseRegimeGraph, UseSourcePreference;
         public double AbsorptionDefendVolume, AbsorptionMaintainRatio, AbsorptionMinAttackPercent, AbsorptionMinAttackVolume, AbsorptionWeight, AccumulationDecay;
-        public double AccumulationSuppressionMultiplier, AnchoredCompositeAutoAnchorMaxLegs, AnchoredCompositeAutoAnchorMinConfidence, AnchoredCompositeAutoAnchorMinQualityScore, AnchoredWeight, AutoAnchorRegimeBiasWeight;
-        public double ClearCooldownMinutes, CompositeAnchoredOverlapMax, CompositeAnchoredPocDriftMin, CompositeEventSalvoThreshold, CompositeExecutionWeight, CompositeHvnThreshold;
-        public double CompositeLvnThreshold, CompositeNodeArmTraversalThreshold, CompositeNodeIcebergIntervalCvThreshold, CompositeNodeLegTraversalThreshold, CompositeNodeTickConfirmationBoost, CompositeNodeVpGapProximityScoreBoost;
-        public double CompositeNodeVpGapProximityTicksHigh, CompositeNodeVpGapProximityTicksLow, CompositeRegimeAnomalousMaxRangeRatio, CompositeRegimeMinPocDriftWidth, CompositeSessionOverlapMin, CompositeSessionPocDriftMaxWidth;
-        public double CompositeSessionRangeAnomalyThreshold, CompositeStrongFailureThreshold, CompositeStrongLiquidityStressThreshold, CompositeStrongMacroThreshold, CompositeStrongMicroThreshold, CompositeStrongSpreadDepthThreshold;
-        public double CompositeValueAreaPct, CompositeZoneWeight, ComputedTickSize, ContinuationConflictCeiling, ContinuationFailNeutral, CvdActiveThreshold;
-        public double CvdStrongThreshold, CvdWeakThreshold, DeltaWeight, DemotionBars, DemotionThreshold, EdgePocVolume;
-        public double EventDistortionPenalty, ExtremeInternalPocVolume, FailFloor, FailureLabelCollisionTickSizeOverride, FastWeight, FreshnessPenaltyPerLagBar;
-        public double HazardWindow, HierarchicalPriorFailureCount, HierarchicalPriorSuccessCount, HoldMinutes, ImmediateAcceptanceFloor, ImmediateRejectionFloor;
-        public double LastPrice, LvnCompositePocketContiguousGapTicks, LvnHighThresholdPct, LvnLocalMinimumLookbackBins, LvnLowThresholdPct, LvnParticipantWeight;
-        public double LvnPocketConfluenceWeight, LvnRelativePocketMinimumOverlapTicks, LvnSignificanceLevel, LvnUnifiedWeightAnchored, LvnUnifiedWeightFast, LvnUnifiedWeightSlow;
-        public double LvnWeight, MaintenanceWindow, MaxLagBars, MaxPocketDistanceTicks, MinHeldBars, MinOverlapFraction;
-        public double MtfHigherTimeframeConsensusMinConfidence, MtfHistoryCutRewindFactor, MtfMaxResyncBars, MtfStabilityWeight, MtfTailRewindBars3m, NarrativeCompatibilityWeight;
-        public double NarrativeConfidenceWeight, OverlapRangeTicks, OvernightDistortionPenalty, OvernightDistortionThreshold, OvernightSourceWeightBonus, PriceBucketSizeSetting;
-        public double PromotionThreshold, QualityWeight, RElActiveThreshold, RElStrongThreshold, RElWeakThreshold, RangeAnomalyPenalty;
-        public double RegLite, RegimeGraphWeight, RloActiveThreshold, RloBreakoutRatio, RloBreakoutVolume, RloStrongThreshold;
-        public double RloWeakThreshold, ShapeCompatibilityWeight, ShapeScoreWeight, SlowWeight, TickUnitPercent, TpoWeight;
-        public double VolumeBinSize, VolumeWeight, aN, aq;
-        public int AlertCooldownBars, CompositeFastMaPeriod, CompositeHistogramBinCount, CompositeHvnTopN, CompositeLvnMaxCount, CompositeMinConfirmingMetrics;
-        public int CompositeMode, CompositeNodeMinPersistenceDays, CompositeNodePersistenceLookbackBars, CompositeProfileLookbackDays, CompositeSlowLookbackDays, CompositeSlowMaPeriod;
-        public int CompositeTpoBracketMinutes, ConfirmCooldownBarsActive, ConfirmCooldownBarsStrong, ConfirmCooldownBarsWeak, FailureLabelCollisionCooldownBars, FailureLabelCollisionMaxStrongTicks;
-        public int FailureLabelCollisionSeverityBoost, HealthRangeWindow, HeatPruneWarmupBars, LvnBinSizeTicks, LvnDynamicPersistenceLookbackBars, LvnMinSampleCount;
-        public int LvnParticipantMinCount, LvnStrategy, LvnTpFilterZoneBars, MinImbalanceRun, ModulationDelay, MtfResyncFrameWarnCount;
-        public int MtfResyncWarnCountRecent, PreviewAlertOperationalRecoveryMinutes, PreviewOperationalRecoveryMinutes, Stage;
+        public double AccumulationSuppressionMultiplier, AnchoredCompositeAutoAnchorMinConfidence, AnchoredCompositeAutoAnchorMinQualityScore, AnchoredWeight, AutoAnchorRegimeBiasWeight, ClearCooldownMinutes;
+        public double CompositeAnchoredOverlapMax, CompositeAnchoredPocDriftMin, CompositeEventSalvoThreshold, CompositeExecutionWeight, CompositeHvnThreshold, CompositeLvnThreshold;
+        public double CompositeNodeArmTraversalThreshold, CompositeNodeIcebergIntervalCvThreshold, CompositeNodeLegTraversalThreshold, CompositeNodeTickConfirmationBoost, CompositeNodeVpGapProximityScoreBoost, CompositeNodeVpGapProximityTicksHigh;
+        public double CompositeNodeVpGapProximityTicksLow, CompositeRegimeAnomalousMaxRangeRatio, CompositeRegimeMinPocDriftWidth, CompositeSessionOverlapMin, CompositeSessionPocDriftMaxWidth, CompositeSessionRangeAnomalyThreshold;
+        public double CompositeStrongFailureThreshold, CompositeStrongLiquidityStressThreshold, CompositeStrongMacroThreshold, CompositeStrongMicroThreshold, CompositeStrongSpreadDepthThreshold, CompositeValueAreaPct;
+        public double CompositeZoneWeight, ComputedTickSize, ContinuationConflictCeiling, ContinuationFailNeutral, CvdActiveThreshold, CvdStrongThreshold;
+        public double CvdWeakThreshold, DeltaWeight, DemotionBars, DemotionThreshold, EdgePocVolume, EventDistortionPenalty;
+        public double ExtremeInternalPocVolume, FailFloor, FailureLabelCollisionTickSizeOverride, FastWeight, FreshnessPenaltyPerLagBar, HierarchicalPriorFailureCount;
+        public double HierarchicalPriorSuccessCount, ImmediateAcceptanceFloor, ImmediateRejectionFloor, LastPrice, LvnCompositePocketContiguousGapTicks, LvnHighThresholdPct;
+        public double LvnLowThresholdPct, LvnParticipantWeight, LvnPocketConfluenceWeight, LvnRelativePocketMinimumOverlapTicks, LvnSignificanceLevel, LvnUnifiedWeightAnchored;
+        public double LvnUnifiedWeightFast, LvnUnifiedWeightSlow, LvnWeight, MaxLagBars, MaxPocketDistanceTicks, MinHeldBars;
+        public double MinOverlapFraction, MtfHigherTimeframeConsensusMinConfidence, MtfHistoryCutRewindFactor, MtfStabilityWeight, NarrativeCompatibilityWeight, NarrativeConfidenceWeight;
+        public double OverlapRangeTicks, OvernightDistortionPenalty, OvernightDistortionThreshold, OvernightSourceWeightBonus, PriceBucketSizeSetting, PromotionThreshold;
+        public double QualityWeight, RElActiveThreshold, RElStrongThreshold, RElWeakThreshold, RangeAnomalyPenalty, RegLite;
+        public double RegimeGraphWeight, RloActiveThreshold, RloBreakoutRatio, RloBreakoutVolume, RloStrongThreshold, RloWeakThreshold;
+        public double ShapeCompatibilityWeight, ShapeScoreWeight, SlowWeight, TickUnitPercent, TpoWeight, VolumeBinSize;
+        public double VolumeWeight, aN, aq;
+        public int AlertCooldownBars, AnchoredCompositeAutoAnchorMaxLegs, CompositeFastMaPeriod, CompositeHistogramBinCount, CompositeHvnTopN, CompositeLvnMaxCount;
+        public int CompositeMinConfirmingMetrics, CompositeMode, CompositeNodeMinPersistenceDays, CompositeNodePersistenceLookbackBars, CompositeProfileLookbackDays, CompositeSlowLookbackDays;
+        public int CompositeSlowMaPeriod, CompositeTpoBracketMinutes, ConfirmCooldownBarsActive, ConfirmCooldownBarsStrong, ConfirmCooldownBarsWeak, FailureLabelCollisionCooldownBars;
+        public int FailureLabelCollisionMaxStrongTicks, FailureLabelCollisionSeverityBoost, FastWindow, HazardWindow, HealthRangeWindow, HeatPruneWarmupBars;
+        public int HoldMinutes, LvnBinSizeTicks, LvnDynamicPersistenceLookbackBars, LvnLocalMinimumLookbackBins, LvnMinSampleCount, LvnParticipantMinCount;
+        public int LvnStrategy, LvnTpFilterZoneBars, MaintenanceWindow, MinImbalanceRun, ModulationDelay, MtfMaxResyncBars;
+        public int MtfResyncFrameWarnCount, MtfResyncWarnCountRecent, MtfTailRewindBars3m, PreviewAlertOperationalRecoveryMinutes, PreviewOperationalRecoveryMinutes, SlowWindow;
+        public int Stage;
         public string DisplayPolicyDetail, DisplayPolicySummary, FailureLabelCollisionSummary, InstrumentPreset, Label, StrongFailureConflictSummary;
     }
     /// <summary>

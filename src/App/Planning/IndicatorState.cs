@@ -55,14 +55,15 @@ namespace App.Planning
         public string gpd { get => Text3; set => Text3 = value; }
         public double N { get => Value25; set => Value25 = value; }
         public double n { get => Value26; set => Value26 = value; }
-        public double O { get => Value27; set => Value27 = value; }
         public double o { get => Value28; set => Value28 = value; }
-        public int gpe { get => Count5; set => Count5 = value; }
-        public double P { get => Value29; set => Value29 = value; }
-        public double p { get => Value30; set => Value30 = value; }
-        public int gpf { get => Count6; set => Count6 = value; }
-        public int gpg { get => Count7; set => Count7 = value; }
-        public bool gph { get => Flag1; set => Flag1 = value; }
+        public int gpe { get => Count4; set => Count4 = value; }
+        public int gpf { get => Count5; set => Count5 = value; }
+        public double gpg { get => Value29; set => Value29 = value; }
+        public double gph { get => Value30; set => Value30 = value; }
+        public int gpi { get => Count6; set => Count6 = value; }
+        public int gpj { get => Count7; set => Count7 = value; }
+        public bool gpk { get => Flag1; set => Flag1 = value; }
+        public bool gpl { get => Flag2; set => Flag2 = value; }
         public double Q { get => Value31; set => Value31 = value; }
         public double q { get => Value32; set => Value32 = value; }
         public double R { get => Value33; set => Value33 = value; }
@@ -71,9 +72,9 @@ namespace App.Planning
         public double s { get => Value36; set => Value36 = value; }
         public double T { get => Value37; set => Value37 = value; }
         public double t { get => Value38; set => Value38 = value; }
-        public int gpi { get => Count8; set => Count8 = value; }
+        public int gpm { get => Count8; set => Count8 = value; }
         public double U { get => Value39; set => Value39 = value; }
-        public int gpj { get => Count9; set => Count9 = value; }
+        public int gpn { get => Count9; set => Count9 = value; }
         public double u { get => Value40; set => Value40 = value; }
         public double V { get => Value41; set => Value41 = value; }
         public double v { get => Value42; set => Value42 = value; }
@@ -82,16 +83,16 @@ namespace App.Planning
         public double X { get => Value45; set => Value45 = value; }
         public double x { get => Value46; set => Value46 = value; }
         public double Y { get => Value47; set => Value47 = value; }
-        public int gpk { get => Count10; set => Count10 = value; }
+        public int gpo { get => Count10; set => Count10 = value; }
         public double y { get => Value48; set => Value48 = value; }
-        public int gpl { get => Count11; set => Count11 = value; }
+        public int gpp { get => Count11; set => Count11 = value; }
         public double Z { get => Value49; set => Value49 = value; }
         public double z { get => Value50; set => Value50 = value; }
-        public int gpm { get => Count12; set => Count12 = value; }
+        public int gpq { get => Count12; set => Count12 = value; }
         public double aA { get => Value51; set => Value51 = value; }
-        public int gpn { get => Count13; set => Count13 = value; }
-        public int gpo { get => Count15; set => Count15 = value; }
-        public int gpp { get => Count16; set => Count16 = value; }
+        public int gpr { get => Count13; set => Count13 = value; }
+        public int gps { get => Count15; set => Count15 = value; }
+        public int gpt { get => Count16; set => Count16 = value; }
         public double aa { get => Value52; set => Value52 = value; }
         public double aB { get => Value53; set => Value53 = value; }
         public double ab { get => Value54; set => Value54 = value; }
@@ -106,28 +107,26 @@ namespace App.Planning
         public double aG { get => Value63; set => Value63 = value; }
         public double ag { get => Value64; set => Value64 = value; }
         public double aH { get => Value65; set => Value65 = value; }
+        public int gpu;
         public double ah { get => Value66; set => Value66 = value; }
-        public double aI { get => Value67; set => Value67 = value; }
-        public string gpq { get => Text5; set => Text5 = value; }
-        public string gpr { get => Text6; set => Text6 = value; }
-        public double ai { get => Value68; set => Value68 = value; }
-        public double aJ { get => Value69; set => Value69 = value; }
-        public double aj { get => Value70; set => Value70 = value; }
-        public double aK { get => Value71; set => Value71 = value; }
+        public bool gpv;
+        public string gpw { get => Text4; set => Text4 = value; }
+        public string gpx { get => Text5; set => Text5 = value; }
+        public string gpy { get => Text6; set => Text6 = value; }
         public double ak { get => Value72; set => Value72 = value; }
         public double aL { get => Value73; set => Value73 = value; }
         public double al { get => Value74; set => Value74 = value; }
-        public double aM { get => Value75; set => Value75 = value; }
+        public double gqa { get => Value75; set => Value75 = value; }
         public double am { get => Value76; set => Value76 = value; }
-        public double gps { get => Value77; set => Value77 = value; }
-        public double gpt { get => Value78; set => Value78 = value; }
-        public double gpu { get => Value79; set => Value79 = value; }
-        public double gpv { get => Value80; set => Value80 = value; }
-        public double gpw { get => Value81; set => Value81 = value; }
-        public double gpx { get => Value82; set => Value82 = value; }
-        public double gpy { get => Value83; set => Value83 = value; }
-        public double gpz { get => Value84; set => Value84 = value; }
-        public double gqa { get => Value85; set => Value85 = value; }
+        public double aN { get => Value77; set => Value77 = value; }
+        public double an { get => Value78; set => Value78 = value; }
+        public double aO { get => Value79; set => Value79 = value; }
+        public double ao { get => Value80; set => Value80 = value; }
+        public double aP { get => Value81; set => Value81 = value; }
+        public double ap { get => Value82; set => Value82 = value; }
+        public double aQ { get => Value83; set => Value83 = value; }
+        public double aq { get => Value84; set => Value84 = value; }
+        public double aR { get => Value85; set => Value85 = value; }
         public int gqb { get => Count17; set => Count17 = value; }
         public string gqd { get => Text9; set => Text9 = value; }
         public bool gqe { get => Flag4; set => Flag4 = value; }
@@ -206,6 +205,7 @@ namespace App.Planning
         public bool grv { get => Flag13; set => Flag13 = value; }
         public bool grw { get => Flag14; set => Flag14 = value; }
         public bool grx { get => Flag15; set => Flag15 = value; }
+        public int O { get => Count28; set => Count28 = value; }
         public double BI { get => Value119; set => Value119 = value; }
         public double gry { get => Value120; set => Value120 = value; }
         public double grz { get => Value121; set => Value121 = value; }
@@ -244,19 +244,22 @@ namespace App.Planning
         public int gtg { get => Count34; set => Count34 = value; }
         public int gth { get => Count35; set => Count35 = value; }
         public int gti { get => Count36; set => Count36 = value; }
-        public bool gtj { get => Flag30; set => Flag30 = value; }
-        public bool gtk { get => Flag31; set => Flag31 = value; }
+        public bool gtk { get => Flag30; set => Flag30 = value; }
+        public double P, p;
         public bool gtr { get => Flag32; set => Flag32 = value; }
         public bool gts { get => Flag33; set => Flag33 = value; }
         public bool gtt { get => Flag34; set => Flag34 = value; }
         public string gtu { get => Text50; set => Text50 = value; }
         public string gtv { get => Text51; set => Text51 = value; }
         public string gtw { get => Text52; set => Text52 = value; }
+        public int gtx { get => Count37; set => Count37 = value; }
+        public int gty { get => Count38; set => Count38 = value; }
+        public int gtz { get => Count39; set => Count39 = value; }
         public double BL { get => Value125; set => Value125 = value; }
         public double Bl { get => Value126; set => Value126 = value; }
-        public double gtx { get => Value127; set => Value127 = value; }
-        public double gty { get => Value128; set => Value128 = value; }
-        public double gtz { get => Value129; set => Value129 = value; }
+        public double BM { get => Value127; set => Value127 = value; }
+        public double Bm { get => Value128; set => Value128 = value; }
+        public double BN { get => Value129; set => Value129 = value; }
         public bool gua { get => Flag35; set => Flag35 = value; }
         public bool gub { get => Flag36; set => Flag36 = value; }
         public bool guc { get => Flag37; set => Flag37 = value; }
@@ -288,15 +291,17 @@ namespace App.Planning
         public double Bv { get => Value146; set => Value146 = value; }
         public bool gum { get => Flag40; set => Flag40 = value; }
         public double BW { get => Value147; set => Value147 = value; }
+        public int gun { get => Count43; set => Count43 = value; }
+        public int guo { get => Count44; set => Count44 = value; }
         public double Bw { get => Value148; set => Value148 = value; }
         public double BX { get => Value149; set => Value149 = value; }
-        public double gun { get => Value150; set => Value150 = value; }
-        public double guo { get => Value151; set => Value151 = value; }
+        public double Bx { get => Value150; set => Value150 = value; }
+        public double BY { get => Value151; set => Value151 = value; }
         public int gup { get => Count45; set => Count45 = value; }
         public int gux { get => Count52; set => Count52 = value; }
-        public bool guy { get => Flag42; set => Flag42 = value; }
-        public bool guz { get => Flag43; set => Flag43 = value; }
-        public int gva { get => Count53; set => Count53 = value; }
+        public bool guy { get => Flag41; set => Flag41 = value; }
+        public bool guz { get => Flag42; set => Flag42 = value; }
+        public bool gva { get => Flag43; set => Flag43 = value; }
         public int gvb { get => Count54; set => Count54 = value; }
         public int gvc { get => Count55; set => Count55 = value; }
         public int gvd { get => Count56; set => Count56 = value; }
@@ -331,7 +336,8 @@ namespace App.Planning
         public bool gwc { get => Flag44; set => Flag44 = value; }
         public bool gwd { get => Flag45; set => Flag45 = value; }
         public string gwe { get => Text68; set => Text68 = value; }
-        public double gwf { get => Value158; set => Value158 = value; }
+        public int gwf { get => Count70; set => Count70 = value; }
+        public double bb { get => Value158; set => Value158 = value; }
         public string gwg { get => Text69; set => Text69 = value; }
         public double Close { get => Value2; set => Value2 = value; }
         public double ClosePrice { get => Value2; set => Value2 = value; }
@@ -377,5 +383,51 @@ namespace App.Planning
         public string Label11 { get => Text11; set => Text11 = value; }
         public string Label12 { get => Text12; set => Text12 = value; }
         public string Label13 { get => Text13; set => Text13 = value; }
+        public DateTime SnapshotTime, UtcTimestamp;
+        public MarketRegime ClosedRegimeState, DraftRegime, HigherRegime;
+        public Segment FastFrame, MediumFrame, SlowFrame;
+        public SignalBias BiasFast, BiasMedium, BiasSession, BiasSlow, SgnProfileBias;
+        public SignalPhase ProductionRole;
+        public SignalStrength Tier;
+        public bool AlertFired, CompositeDown, CompositeInside, CompositeStorm, CompositeUp, CooldownActive, CorridorDown, CorridorInside;
+        public bool CorridorUp, DecisionFired, Dev15mCycleComplete, Dev15mReadyFor2Point8Cross, DomIsBuy, DomIsSell, HasComposite, HasLine;
+        public bool HasMicroConfirm, HasPreview, HasSignal, HoldActive, IsAlertable, IsAnchoredHigh, IsAnchoredLow, IsCompact;
+        public bool IsConfirmed, IsExecuted, IsFailure, IsFuelBurst, IsLivePreview, IsMtfPublished, IsSpring, IsStrongFailure;
+        public bool IsSummary, LvnBearContextAvailable, LvnBullContextAvailable, MtfAligned, MtfHardOppose, MtfSoftRegime, MtfStorm, NeedSignalLine;
+        public bool ShowEntry, ShowExit, ShowLabel, ShowStop, ShowTarget, UsesFastPivots, UsesSlowPivots;
+        public bool bC, dnanoCaution, pocketConfirmed;
+        public double aJ, aK, aM, ai, aj;
+
+        public double BG, BJ, BK, BZ, Bi, Bj, Bk, BodyMinTicks;
+        public double BookChange, BookDelta, BookSkew, Boost, By, Confidence, Confidence01, Cvd;
+        public double Decay, DecisionScore, Delta, Dev15mCycleStageProgress, DisbForce, DomAsk, DomBid, DomLast;
+        public double DomMetric1, DomMetric2, DomMetric3, DomMetric4, DomMetric5, DomPrice, DomVolume, EdgeLong;
+        public double EdgeShort, EffForce, EntryPrice, ExitPrice, FallbackMidPrice, FlowCumulative, FlowDelta, FlowMagnitude;
+        public double Freshness, FuelRatio, HeartScore, HighPrice, HvaLowerRange, HvaUpperRange, LocationScore, LongScore;
+        public double LowPrice, LowVolumeClusterPocPrice, LvnDepth, LvnScore, LvnScoreBaseline, Momentum, NetBigTrades, NetImbalance;
+        public double NetScore, OmegaAlpha, PocketDepth, PocketWidth, Pressure, PreviousClose, PreviousCommittedSignedAggression, PreviousHazard;
+        public double PreviousProcessedCompositeBuyAggression, PreviousResidualAbsorption, PreviousSignedMaintainScore, Price, PriceExtensionRatio, PulseScore, Quality, QualityScore;
+        public double ReferencePrice, RegimeScore, RewardLong, RewardShort, RiskLong, RiskShort, Score, SecondTargetPrice;
+        public double ShortScore, SignalPrice, SizeLong, SizeShort, Stability, StopPrice, StreakScore, StrengthWeight;
+        public double SwingVPTicksToPoc, SwingVP_POC, SwingVP_VAH, SwingVP_VAL, TargetPrice, Threshold, TrustForce, TurqForce;
+        public double UnnamedForce, VolumeUnitRatio, aI, ask, bid, oneToThreeImbalanceScore, stackedTrueImbalanceScore;
+        public int AbsIndex, AnchorIndex, BarAbsIndex, BlockCount, BoomState, CollisionClearancePixels, CompositeStormCount, Direction;
+        public int DomTick, EndBar, EntryCount, ExecutedAbsoluteIndex, ExitCount, ExpiryAbsIndex, HoldState, Index;
+        public int LongVotes, LossCount, MaxLabelCollisionSteps, MicroConfirmCount, MicroConfirmDirection, MtfStormCount, NeutralVotes, OpenCount;
+        public int PivotLvnScore, PivotLvnWeight, PocketCount, RegimeAge, RegimeSlotIndex, RenderArrowForPrimarySemantics, RenderMode, SessionBars;
+        public int ShortVotes, Signal, SignalCount, SignalKind, SkipCount, StreakLength, TotalBars, WinCount;
+        public int dominantDirection, gtj, resistanceLevels, supportLevels;
+        public string AuditNote, BookState, Category, CompositeEntry, CompositeExit, CompositeName, CompositeNote, CompositeReason;
+        public string CompositeStop, CompositeSummary, CompositeWarning, ContextNote, CorridorName, DecisionReason, DecisionRuleName, DecisionTag;
+        public string DecisionText, DeltaNote, Dev15mCycleState, Dev15mCycleStateValue, DiagnosticsReason, DiagnosticsState, DirectionText, EntryNote;
+        public string EvidenceSource, ExecutedLabel, ExitNote, ExitReason, ExpectedLabel, FallbackReason, FilterNote, FlowState;
+        public string FooterNote, FrameSummary, GateNote, GateReason, HigherRegimeName, HoldBadge, HoldDetail, HoldLevel;
+        public string HoldReason, LiquidityNote, LvnBearContext, LvnBearContextDetails, LvnBullContext, LvnBullContextDetails, LvnType, ModeName;
+        public string MtfSummary, Notes, OverrideNote, PhaseName, PocketName, PostLvnMoveLocationSummary, PostLvnStateProbabilityDown, PostLvnStateProbabilityUp;
+        public string PresetName, PreviewMode, ReferenceSource, RegimeName, RiskNote, SetupName, SignalLabel, SignalName;
+        public string SizeNote, StateName, SupportiveRuleNames, Symbol, TraceNote, TrendName, VerboseNote, VolumeNote;
+        public string gpz;
+        public DateTime evaluationTimeUtc;
+        public string DevTFSeed_15Min, DevTFState_15Min, DevExecSeed_1Min, DevExecState_1Min;
     }
 }

@@ -602,6 +602,7 @@ namespace App.Planning
             public int MinTrades;
             public double MinVolume;
             public double RangeFactor;
+            public int A => BuyClusters; public int a => SellClusters; public int B => TotalClusters; public int b => BucketCount;
         }
 
         public sealed class ReversalStats
@@ -613,6 +614,7 @@ namespace App.Planning
             public int MinRun;
             public double MinReversalVolume;
             public double WindowSeconds;
+            public int A => BuyReversals; public int a => SellReversals; public int B => TotalReversals; public int b => BucketCount;
         }
 
         private sealed class MinuteBucket

@@ -15,5 +15,6 @@ namespace App.Planning
         public double Value => totalVolume;
         public double B => buyVolume;
         public double b => sellVolume;
+        public int hkl => eventCount;
     }
 }

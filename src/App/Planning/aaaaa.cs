@@ -54,7 +54,7 @@ namespace App.Planning
         // The bar as other stages name it: index, open, high, low, close, the upper and lower
         // bands, the synthetic-profile flag and the composite.
         public int AbsoluteIndex { get => A; set => A = value; }
-        public int BarIndex => A;
+        public DateTime BarIndex => hbs;
         public double Open => hbt;
         public double High => hbu;
         public double HighPrice => hbu;

@@ -1,0 +1,52 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace Indicator18.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_ProcessesTheClosedBarsAndIngestsLiveTrades()
+        {
+            using var host = new TestHost();
+            // Every bar but the forming one has gone through the closed-bar pipeline.
+            var engine = TestHost.Get<object>(host.Indicator, "signalEngine");
+            Assert.Equal(host.History.Count - 1, TestHost.Get<int>(engine, "hlk"));
+
+            for (int i = 0; i < 5; i++) host.Trade(6001.25, 2, i % 2 == 0);
+            Assert.Equal(5, host.Indicator.MicroTapeCaptureCount);
+        }
+
+        [Fact]
+        public void RefusedLicence_RequestReachesTheServerAndTheWatermarkIsPainted()
+        {
+            using var host = new TestHost();
+            host.Indicator.Settings = new[] { new TradingPlatform.BusinessLayer.SettingItem("License key", "KEY-THE-STAND-IN-REFUSES") };
+            for (int i = 0; i < 100 && host.Licence.RequestCount == 0; i++) Thread.Sleep(50);
+            Assert.True(host.Licence.RequestCount > 0);
+            Assert.False(host.Indicator.IsLicenseValid());
+
+            // The frame with the indicator differs from the bare chart by the watermark.
+            using var withIndicator = host.Paint();
+            host.Indicator.Dispose();
+            using var bare = host.Paint();
+            int changed = 0;
+            for (int x = 0; x < bare.Width; x += 4)
+                for (int y = 0; y < bare.Height; y += 4)
+                    if (bare.GetPixel(x, y) != withIndicator.GetPixel(x, y)) changed++;
+            Assert.True(changed > 20);
+        }
+
+        [Fact]
+        public void Dispose_DetachesFromTheFeed()
+        {
+            var host = new TestHost();
+            host.Trade(6001.0, 1, true);
+            host.Dispose();
+            Assert.True(host.Indicator._removed);
+            host.Trade(6001.0, 1, true);
+            Assert.Equal(1, host.Indicator.MicroTapeCaptureCount);
+        }
+    }
+}

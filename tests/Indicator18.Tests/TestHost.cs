@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
+using LicenseServerStandIn;
+using TradingPlatform.BusinessLayer;
+using TradingPlatform.BusinessLayer.Chart;
+
+namespace Indicator18.Tests
+{
+    // Does the platform's part for a test: a symbol with one-minute bars, its history, a chart,
+    // the refusing licence stand-in, and Indicator18 started on them.
+    internal sealed class TestHost : IDisposable
+    {
+        public readonly RefusingLicenseServer Licence = new RefusingLicenseServer();
+        public readonly Symbol Symbol = new Symbol("ES", 0.25);
+        public readonly HistoricalData History;
+        public readonly ChartView Chart = new ChartView(900, 500);
+        public readonly Indicator18 Indicator = new Indicator18();
+        public DateTime Next;
+
+        public TestHost(int bars = 60)
+        {
+            Environment.SetEnvironmentVariable("INDICATOR18_LICENSE_URL", Licence.Url);
+            var t = new DateTime(2026, 12, 14, 14, 30, 0, DateTimeKind.Utc);
+            double p = 6000;
+            for (int i = 0; i < bars; i++, t = t.AddMinutes(1))
+            {
+                double c = p + (i % 7 < 3 ? 0.75 : -0.5);
+                Symbol.Bars.Add(new HistoryItemBar(t, t.AddMinutes(1), p, Math.Max(p, c) + 0.5, Math.Min(p, c) - 0.5, c, 500 + 37 * (i % 11)));
+                p = c;
+            }
+            Next = t;
+            History = Symbol.GetHistory(Period.MIN1, Symbol.Bars[0].TimeLeft);
+            Chart.TickSize = Symbol.TickSize;
+            Chart.HistoricalData = History;
+            Indicator.Start(Symbol, History, Chart);
+        }
+
+        // A trade at the next second, through the symbol's event as the platform raises it.
+        public void Trade(double price, double size, bool buy)
+        {
+            Next = Next.AddSeconds(1);
+            Symbol.PushLast(new Last(Next, price, size, buy ? AggressorFlag.Buy : AggressorFlag.Sell));
+        }
+
+        public Bitmap Paint()
+        {
+            var bmp = new Bitmap(Chart.MainWindow.ClientRectangle.Width, Chart.MainWindow.ClientRectangle.Height);
+            using (var g = Graphics.FromImage(bmp)) Chart.Paint(g);
+            return bmp;
+        }
+
+        public void Dispose()
+        {
+            Indicator.Dispose();
+            Licence.Dispose();
+        }
+
+        public static T Get<T>(object target, string field) =>
+            (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
+
+        public static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
+    }
+}
