@@ -12,11 +12,17 @@ namespace Model
         VolAccTransition
     }
 
+    // Three bands (the signal engine keeps one cooldown slot per band); the code names each band
+    // in several ways: by regime (Impulse/Observe/Failure), by close location or volume third
+    // (High/Middle/Low, Upper/Lower, Top/Bottom, bullish/none), and by frame (Fast/Base/Slow).
     public enum SignalBand
     {
-        none, A, B, Base, Bottom, Center, Top, Upper, Middle, Lower, High, Medium, Low, Left, Right, Fast, Slow, Impulse, Failure,
-        Observe, bullish
+        Impulse, Observe, Failure,
+        High = Impulse, Upper = Impulse, Top = Impulse, bullish = Impulse, Fast = Impulse, Left = Impulse, A = Impulse,
+        Middle = Observe, Center = Observe, Medium = Observe, Base = Observe,
+        Low = Failure, Lower = Failure, Bottom = Failure, none = Failure, Slow = Failure, Right = Failure, B = Failure
     }
+
 
     public enum SignalBias
     {
