@@ -952,9 +952,14 @@ namespace Indicator18
                 }
                 if (signalEngine.OrdersById.TryGetValue(Count - 1 - offset, out var snapshot) && snapshot != null)
                 {
-                    var f = BuildTradeFeatureSnapshot(snapshot, symbol, tickSize);
-                    UpdateIvbCache(f.Symbol ?? string.Empty, f.AbsoluteBarIndexInCombined, f.UtcTimestamp, bar.High, bar.Low);
-                    UpdateVpRetestPending(f.Symbol, f.AbsoluteBarIndexInCombined, bar.Close, f, f.AtrPoints);
+                    // A snapshot that fails to build leaves the rule caches as they are.
+                    try
+                    {
+                        var f = BuildTradeFeatureSnapshot(snapshot, symbol, tickSize);
+                        UpdateIvbCache(f.Symbol ?? string.Empty, f.AbsoluteBarIndexInCombined, f.UtcTimestamp, bar.High, bar.Low);
+                        UpdateVpRetestPending(f.Symbol, f.AbsoluteBarIndexInCombined, bar.Close, f, f.AtrPoints);
+                    }
+                    catch { }
                 }
             }
             _fedClosedBarTime = Time(1);

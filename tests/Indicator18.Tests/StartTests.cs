@@ -11,8 +11,9 @@ namespace Indicator18.Tests
         {
             using var host = new TestHost();
             // Every bar but the forming one has gone through the closed-bar pipeline.
-            var engine = TestHost.Get<object>(host.Indicator, "signalEngine");
-            Assert.Equal(host.History.Count - 1, TestHost.Get<int>(engine, "hlk"));
+            var engine = TestHost.Get<Trading.StrategyContext>(host.Indicator, "signalEngine");
+            Assert.Equal(host.History.Count - 1, engine.hlk);
+
 
             for (int i = 0; i < 5; i++) host.Trade(6001.25, 2, i % 2 == 0);
             Assert.Equal(5, host.Indicator.MicroTapeCaptureCount);
