@@ -32,7 +32,10 @@ namespace Indicator18
         private DateTime _lastAnchorMonitorUtc, _lastRecolorPaintUtc, primaryLastKnownClosedBarTime;
         private double _lastHmmPNormal, _lastHmmPStress, _lastHmmPCrisis;
         private Rectangle _tmRect, _dlRect, _dtRect;
-        private bool _fpAxisFast, _domReplayLoaded, autoTradeEnabled;
+        private bool _fpAxisFast, _domReplayLoaded;
+        // Auto-trade intents run when any of the four rule switches is on.
+        private bool autoTradeEnabled => AutoTradeL1Enabled || AutoTradeS1Enabled || AutoTradeL2Enabled || AutoTradeS2Enabled;
+
         private int _fpClusterPaintExcCount, _ovQuickBtnDrawn;
         private string _fpClusterPaintExcLast;
         private Dictionary<long, DomReplayRecord> _domReplayCache;

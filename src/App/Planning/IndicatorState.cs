@@ -420,7 +420,9 @@ namespace App.Planning
         public string AuditNote, BookState, Category, CompositeEntry, CompositeExit, CompositeName, CompositeNote, CompositeReason;
         public string CompositeStop, CompositeSummary, CompositeWarning, ContextNote, CorridorName, DecisionReason, DecisionRuleName, DecisionTag;
         public string DecisionText, DeltaNote, Dev15mCycleState, Dev15mCycleStateValue, DiagnosticsReason, DiagnosticsState, DirectionText, EntryNote;
-        public string EvidenceSource, ExecutedLabel, ExitNote, ExitReason, ExpectedLabel, FallbackReason, FilterNote, FlowState;
+        public string EvidenceSource = string.Empty;
+        public string ExecutedLabel, ExitNote, ExitReason, ExpectedLabel, FallbackReason, FilterNote, FlowState;
+
         public string FooterNote, FrameSummary, GateNote, GateReason, HigherRegimeName, HoldBadge, HoldDetail, HoldLevel;
         public string HoldReason, LiquidityNote, LvnBearContext, LvnBearContextDetails, LvnBullContext, LvnBullContextDetails, LvnType, ModeName;
         public string MtfSummary, Notes, OverrideNote, PhaseName, PocketName, PostLvnMoveLocationSummary, PostLvnStateProbabilityDown, PostLvnStateProbabilityUp;
