@@ -16,15 +16,15 @@ namespace Contracts
         public int AbsoluteBarIndex, BarIndex, CurrentRuleCountAboveThreshold, LastAbsIdx, RecentLossStreak, VetoTriggeredBitmask;
         public double AggregateScore, BaseEligibleThreshold, BaseTriggerThreshold, BoostedScore, BoxTicks, BrkDistTicks;
         public double CandidateScore, CandleScore, CounterScore, CumulativeSessionPnL, Direction, DiscountScore;
-        public double DistanceScore, EligibleMargin, EligibleScoreThreshold, EligibleThreshold, EligibleThresholdOverride, ExpectedTarget1Points;
+        public double DistanceScore, EligibleMargin, EligibleThreshold, EligibleThresholdOverride, ExpectedTarget1Points;
         public double ExpectedTarget2Points, ExpectedValuePoints, FailureScore, FinalEligibleThreshold, FinalTriggerThreshold, FootprintScore;
         public double HistoricalScore, IvbAggregateScore, IvbEntryPrice, IvbMinScoreForTrigger, IvbStopPrice, IvbT1Price;
         public double IvbT2Price, IvbTriggerPrice, Kind01, Kind02, Kind03, MicroAlignedBookScore;
         public double MicroAlignedMomentum, MicroAlignedStale, MicroAlignedTapeScore, MicroAlignedTotal, MicroAlignmentScore, MicroSizeMultiplier;
-        public double MomentumScore, OverallScore, PenalizedScore, PriceLevel, ProfitabilitySizeMultiplier, RiskPoints;
+        public double MomentumScore, PenalizedScore, PriceLevel, ProfitabilitySizeMultiplier, RiskPoints;
         public double ScoreThreshold, SelectionEligibleThreshold, SelectionTriggerThreshold, SignalKind, SizeMultiplier, StructureScore;
-        public double SubtypeLabel, Target1LossSensitivity, Target2LossSensitivity, ThresholdValue, TotalCounterStrength, TotalMicroConfirmations;
-        public double TrendPenalty, TriggerMargin, TriggerScore, TriggerScoreThreshold, TriggerThreshold, TriggerThresholdOverride;
+        public double SubtypeLabel, Target1LossSensitivity, Target2LossSensitivity, ThresholdValue, TotalMicroConfirmations;
+        public double TrendPenalty, TriggerMargin, TriggerScore, TriggerThreshold, TriggerThresholdOverride;
         public double Value01, Value02, Value03, Value04, Value05, Value06;
         public double Value07, Value08, Value09, Value10, Value11, Value12;
         public double Value13, Value14, Value15, ValueShelfScore;
@@ -33,7 +33,7 @@ namespace Contracts
         public bool Flag05, Flag06, Flag07, Flag08, Flag09, ForceWatchRoute;
         public bool GatePassed, IsHardBlock, IsMicroExitEligible, IsSuppressed, IsVetoed, MasterAllow;
         public bool MicroBlocking, MicroConfirmed, MicroRejected, MicroRelaxed, PassedMasterVeto, PassedThreshold;
-        public bool ShadowBlocked, ShadowPending, StructureGatePassed, SubtypeTriggerPassed, TradeEligible, TradeWasTriggered;
+        public bool ShadowBlocked, ShadowPending, StructureGatePassed, SubtypeTriggerPassed, TradeWasTriggered;
         public bool TriggerEligible, TriggerGatePassed;
         public string AuditMode, BlockReason, ConstraintsSummary, DecisionSource, Label01, Label02;
         public string Label03, LogSessionId, MicroReason, Notes, RejectReason, ReservedTokens;
@@ -41,7 +41,7 @@ namespace Contracts
         public DateTime BarTimeUtc, Timestamp;
         public global::Indicator18.Indicator18.DevAssistTag DevAssistTag, ProfileType;
         public App.Planning.IndicatorState Feature;
-        public global::Indicator18.Indicator18.InstrumentKind ProfileSubtype, Subtype;
+        public global::Indicator18.Indicator18.InstrumentKind Subtype;
         public global::Indicator18.Indicator18.QualityBucket QualityBucket;
         public global::Indicator18.Indicator18.BacktestRuleTable RuleTable;
 
@@ -62,6 +62,12 @@ namespace Contracts
         public double Target1Price { get => TargetPrice; set => TargetPrice = value; }
         public double TargetPrice1 { get => TargetPrice; set => TargetPrice = value; }
         public double Target2 { get => Target2Price; set => Target2Price = value; }
+        public double OverallScore { get => ConstraintsScore; set => ConstraintsScore = value; }
+        public double TotalCounterStrength { get => ConstraintsScore; set => ConstraintsScore = value; }
+        public double EligibleScoreThreshold { get => EligibleThreshold; set => EligibleThreshold = value; }
+        public double TriggerScoreThreshold { get => TriggerThreshold; set => TriggerThreshold = value; }
+        public bool TradeEligible { get => Triggered; set => Triggered = value; }
+        public global::Indicator18.Indicator18.InstrumentKind ProfileSubtype { get => Subtype; set => Subtype = value; }
         public double TargetPrice2 { get => Target2Price; set => Target2Price = value; }
 
         public bool Fired() => Triggered;

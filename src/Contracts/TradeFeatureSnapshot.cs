@@ -10,12 +10,19 @@ namespace Contracts
     {
         public int BarIndex => AbsoluteBarIndex;
         public DateTime Time => EntryTime;
+        // Names the rules and feeders use for values the builder sets under another.
+        public double CurrentPrice { get => Close; set => Close = value; }
+        public double CurrentClose { get => Close; set => Close = value; }
+        public double PocPrice { get => Poc; set => Poc = value; }
+        public DateTime UtcTimestamp { get => EntryTime; set => EntryTime = value; }
+        public int AbsoluteBarIndexInCombined { get => AbsoluteBarIndex; set => AbsoluteBarIndex = value; }
+        public bool IsLunch { get => LunchSessionContext; set => LunchSessionContext = value; }
         public double MicroAlignedTotal;
         public bool MicroConfirmedProvisional, MicroRejected;
         private double aN_, an_;
         public double aN() => aN_;
         public double an() => an_;
-        public int AbsoluteBarIndex, AbsoluteBarIndexInCombined, AskDepth, BarsBetweenLiquidityOrderblockAndLiquiditySweep, BearishPocShiftConsecutiveCount, BidDepth;
+        public int AbsoluteBarIndex, AskDepth, BarsBetweenLiquidityOrderblockAndLiquiditySweep, BearishPocShiftConsecutiveCount, BidDepth;
         public int BigTradeLadderSteps, BigTradeZonesDetected, CascadeState, CtvDelta;
         public int DevAge, DevBias, ExpectedAbsorptionNetGrade, ExpectedLvnNetGrade, FootprintDelta, GravityTrapType;
         public int IcebergResistanceTicks, ImbalanceBarIndex, LvnBreakthroughLevels;
@@ -39,7 +46,7 @@ namespace Contracts
         public bool HigherHighAfterLowerHighs, HtfBullishPocAbove, IcebergDetected, IdealL1, ImbalanceAligned, ImpossibleSetup;
         public bool InExpectedZone, InitiativeCandle, InitiativeCandleDetected, IntraBarCvdAlignBullish, IntraBarCvdAligned, IntraBarCvDivergence;
         public bool IntraBarDeltaDivBullish, Is_Absorption_Rejection_Precise, Is_BetweenHighAndLowVol_1MinOR_ValueArea70Pct, Is_DoubleTest_Andmore2, Is_LevelNotAbsorbEasily, Is_Market_In_Range_Accumulation_Distribution;
-        public bool Is_SingleTest, Is_StopRun_Penetration_Rejection, Is_Strong_Bearish_Fake_Down_Followthrough, Is_TrendLongAccepting, Is_WideValueArea_L1S1, IsLunch;
+        public bool Is_SingleTest, Is_StopRun_Penetration_Rejection, Is_Strong_Bearish_Fake_Down_Followthrough, Is_TrendLongAccepting, Is_WideValueArea_L1S1;
         public bool IsNearHVN, IsReady, IsRejectionDetected, L1_FootprintAbsorption, L1_FootprintDeltaDivergence, L1_FootprintFinishedAuction;
         public bool L1RejectionOrNotEnoughSpaceForT1, LiquidityChaseBlockActive, LowerHigh, LunchSessionContext, MA50_EMA_200_Dist_Overlap, MetaorderActive;
         public bool MicroConfirmedVisible, MicroDataAvailable, MicroEvaluationTriggered, MultiDayBalanceBound, MultiSessionBalance, NarrowIbDayL1S1;
@@ -62,8 +69,8 @@ namespace Contracts
         public bool VwapContextBullish, WasReenteredMany, WhaleTrapLongFar, WhaleTrapLongMid, WhaleTrapShortFar, WhaleTrapShortMid;
         public bool WithinVaInteriorLvn;
         public global::Indicator18.Indicator18.AbsorptionState AbsorptionState;
-        public double Close, CurrentPrice, HighestNakedPoc, HtfPocVolumeShare, IcebergPocketPrice, Poc, PocDev15MinToPocH4, PocPrice, PreviousDayRange, RecentSwingHigh, RecentSwingLow, ReferencePrice, SessionMid, SlowVah, TickSize;
-        public double AdverseSelectionMean, AtrPoints, AttackVolume, CascadeAwareStopMultiplier, CurrentBidAskSpreadTicks, CurrentClose;
+        public double Close, HighestNakedPoc, HtfPocVolumeShare, IcebergPocketPrice, Poc, PocDev15MinToPocH4, PreviousDayRange, RecentSwingHigh, RecentSwingLow, ReferencePrice, SessionMid, SlowVah, TickSize;
+        public double AdverseSelectionMean, AtrPoints, AttackVolume, CascadeAwareStopMultiplier, CurrentBidAskSpreadTicks;
         public double CurrentSpread, CvdQualGlobalReversal, DailyContractedNY, DDS, DistToIvbTargetPoints, DistToNearbyResistancePoints;
         public double DistToNearbySupportPoints, DistToProfileHighVaPoints, DistToProfileLowVaPoints, DistToVwapPoints, DrawdownProxy, EffectiveIcebergIntervalCv;
         public double EntropyRaw, ExpectedLvnBias, FutureShortUnfinishedv2, FutureUnfinishedVolumeLvl, HistoricalScore, HmmMostLikelyState;
@@ -83,7 +90,7 @@ namespace Contracts
         public string TriggerSubtypeLabel, VolumePatternId, VolumeReason;
         public EntryLocation CurrentValueState, ExpectedLocation;
         public Dev15mState Dev15m, DevState, FifteenMinuteState;
-        public DateTime EntryTime, UtcTimestamp;
+        public DateTime EntryTime;
         public global::Indicator18.Indicator18.FiveMinTag FiveMinAssist, FiveMinTag;
         public Bias FtRsBias, HtfBias;
         public LvnType LvnPocket, PriceInLvn;
@@ -96,12 +103,12 @@ namespace Contracts
         private string _a, _B, _b_string, _C_string, _c_string, _D_string, _d_string, _E_string, _e_string, _G_string, _g_string, _H_string;
         private string _Subtitle, _Title;
         private bool _a_bool, _aA, _aa_bool, _aB, _ab, _aC_bool, _ac_bool, _aD_bool, _ad_bool, _aE_bool, _ae_bool, _aF;
-        private bool _af, _aG_bool, _ag_bool, _aH_bool, _ah_bool, _aI_bool, _B_bool, _b_bool, _ba, _Bc, _BD, _Bd;
-        private bool _BE_bool, _Be, _BF, _Bh_bool, _bj, _BK, _Bk, _bK, _BL, _BM, _Bm, _BN;
-        private bool _Bn_bool, _BO, _Bo, _BP, _Bp, _BQ, _Bq, _BR, _Br, _BS, _Bs, _BT;
-        private bool _Bt, _BU, _Bu, _C, _c, _cM, _D, _d_bool, _E_bool, _e, _F, _f;
+        private bool _af, _aG_bool, _ag_bool, _ah_bool, _aI_bool, _B_bool, _b_bool, _ba, _Bc, _BD;
+        private bool _BE_bool, _BF, _bj, _bK, _Bm, _BN;
+        private bool _Bn_bool, _Bo, _Bp, _BQ, _Bq, _BR, _Br, _BS, _BT;
+        private bool _Bt, _BU, _Bu, _c, _cM, _d_bool, _E_bool, _e, _F, _f;
         private bool _fuv_bool, _G, _g_bool, _BullAcceptance, _DayIsTrendDay, _FpNegativeCandleDelta, _FpPositiveCandleDelta, _FpBearishCVD, _FpBigTradeDominanceBear, _FpBigTradeDominanceBull, _FpBullishCVD, _IsGreenCandle;
-        private bool _IsRedCandle, _SessionIsLunch, _H_bool, _h_bool, _FpEffortVsResultBear, _FpEffortVsResultBull, _I_bool, _i_bool, _J_bool, _j_bool, _K, _k;
+        private bool _IsRedCandle, _H_bool, _h_bool, _FpEffortVsResultBear, _FpEffortVsResultBull, _I_bool, _i_bool, _J_bool, _j_bool, _K, _k;
         private bool _L, _l, _M, _m, _N, _n, _O, _o, _P_bool, _p, _Q, _q;
         private bool _R, _r, _S, _s, _BuyAbsorptionMax, _FpBearishCVDAligned, _FpBearishStackedImbalance, _FpBigTradeAlignedBear, _FpBigTradeAlignedBull, _FpBigTradeBearZone, _FpBigTradeBullZone, _FpBigTradeZoneAligned;
         private bool _FpBigTradeZoneContrary, _FpBigTradeZoneNearHvn, _FpBigTradeZoneNearLvn, _FpBullishCVDAligned, _FpBullishStackedImbalance, _FpBuyAbsorptionMax, _FpBuyAbsorptionTop, _FpBuyExhaustionTop, _FpConnectedBearDominance, _FpConnectedBullDominance, _FpCVDPriceDivergenceBear, _FpCVDPriceDivergenceBull;
@@ -110,9 +117,9 @@ namespace Contracts
         private bool _V, _v_bool, _W_bool, _w_bool, _X_bool, _x_bool, _Y_bool, _y_bool, _z;
         private double _a_double, _aA_double, _aa, _aB_double, _ab_double, _aC, _ac, _aD, _ad, _aE, _ae, _aF_double;
         private double _af_double, _aG, _ag, _aH, _ah, _aI, _ai, _aK, _aL, _al, _aM, _am;
-        private double _aX, _ax, _aY, _ay, _aZ, _az, _B_double, _b, _BA, _Ba, _bA, _BB;
+        private double _aX, _ax, _aY, _ay, _aZ, _az, _B_double, _BA, _Ba, _bA, _BB;
         private double _Bb, _BC, _BE, _Bf, _BG, _Bg, _BH, _Bh, _BI, _Bi, _bi, _BJ;
-        private double _Bj, _bJ, _bk, _Bn, _C_double, _c_double, _cG, _cq, _cV, _D_double, _d, _DQ;
+        private double _Bj, _bJ, _Bn, _cV, _d, _DQ;
         private double _E, _e_double, _F_double, _f_double, _fuv, _G_double, _g, _BarLow, _FpIntraBarCVD, _H, _h, _I;
         private double _i, _J, _j, _K_double, _M_double, _m_double, _N_double, _n_double, _O_double, _o_double, _P, _p_double;
         private double _Q_double, _q_double, _R_double, _r_double, _S_double, _s_double, _BookAlpha, _BookBeta, _BookDelta, _BookEpsilon, _BookEta, _BookGamma;
@@ -122,7 +129,7 @@ namespace Contracts
         private double _BD_double, _Bd_double, _BE_double, _Be_double, _BF_double;
         private bool _bA_bool;
         private DateTime _EntryWindowNy;
-        private int _FpBigTradeCount, _FpOrderBookImbalance, _LastPrice, _MtfM15Atr, _SetupBarAbsIdx, _k_int, _L_int, _l_int, _BottomPadding, _FpBigTradeBearishCount, _FpBigTradeBullishCount;
+        private int _FpBigTradeCount, _FpOrderBookImbalance, _MtfM15Atr, _SetupBarAbsIdx, _k_int, _L_int, _l_int, _BottomPadding, _FpBigTradeBearishCount, _FpBigTradeBullishCount;
         private int _FpBigTradeZoneCount, _FpConnectedWindowMinutes, _FpLiveDelta, _FpStackedImbalanceBars, _LeftPadding, _RightPadding, _TapeCount, _TopPadding, _u_int, _V_int;
         public void A(LvnType value) => _A = value;
         public void A(EntryLocation value) => _A_EntryLocation = value;
@@ -135,9 +142,9 @@ namespace Contracts
         private bool _A_bool;
         private double _A_double;
         public void A(global::Indicator18.Indicator18.AbsorptionState value) => _A_AbsorptionState = value;
-        public void A(string value) => _A_string = value;
+        public void A(string value) => Symbol = value;
         public void A(bool value) => _A_bool = value;
-        public void A(double value) => _A_double = value;
+        public void A(double value) => Close = value;
         public void A(int value) => AbsoluteBarIndex = value;
         public int A() => AbsoluteBarIndex;
         public void A(DateTime value) => EntryTime = value;
@@ -151,7 +158,7 @@ namespace Contracts
         public void aa(double value) => _aa = value;
         public void aa(bool value) => _aa_bool = value;
         public bool aB() => _aB;
-        public void aB(bool value) => _aB = value;
+        public void aB(bool value) => LunchSessionContext = value;
         public void aB(double value) => _aB_double = value;
         public bool ab() => _ab;
         public void ab(bool value) => _ab = value;
@@ -179,7 +186,7 @@ namespace Contracts
         public void ag(double value) => _ag = value;
         public void ag(bool value) => _ag_bool = value;
         public void aH(double value) => _aH = value;
-        public void aH(bool value) => _aH_bool = value;
+        public void aH(bool value) => AtSessionOpenContext = value;
         public void ah(double value) => _ah = value;
         public void ah(bool value) => _ah_bool = value;
         public void aI(double value) => _aI = value;
@@ -199,7 +206,7 @@ namespace Contracts
         public void B(string value) => _B = value;
         public void B(bool value) => _B_bool = value;
         public void B(double value) => _B_double = value;
-        public void b(double value) => _b = value;
+        public void b(double value) => Poc = value;
         public void b(bool value) => _b_bool = value;
         public void b(string value) => _b_string = value;
         public string b() => _b_string;
@@ -217,12 +224,12 @@ namespace Contracts
         public void Bc(double value) => _Bc_double = value;
         public void BD(bool value) => _BD = value;
         public void BD(double value) => _BD_double = value;
-        public void Bd(bool value) => _Bd = value;
+        public void Bd(bool value) => InitiativeCandleDetected = value;
         public void Bd(double value) => _Bd_double = value;
         public double BE() => _BE;
         public void BE(bool value) => _BE_bool = value;
         public void BE(double value) => _BE_double = value;
-        public void Be(bool value) => _Be = value;
+        public void Be(bool value) => BookSweepBullish = value;
         public void Be(double value) => _Be_double = value;
         public void BF(bool value) => _BF = value;
         public void BF(double value) => _BF_double = value;
@@ -232,7 +239,7 @@ namespace Contracts
         public void Bg(double value) => _Bg = value;
         public void BH(double value) => _BH = value;
         public void Bh(double value) => _Bh = value;
-        public void Bh(bool value) => _Bh_bool = value;
+        public void Bh(bool value) => AtRoundNumber = value;
         public void BI(double value) => _BI = value;
         public void Bi(double value) => _Bi = value;
         public double bi() => _bi;
@@ -240,46 +247,47 @@ namespace Contracts
         public void Bj(double value) => _Bj = value;
         public double bJ() => _bJ;
         public bool bj() => _bj;
-        public void BK(bool value) => _BK = value;
+        public void BK(bool value) => NearVWAP = value;
         public void BK(double value) => _BK_double = value;
-        public void Bk(bool value) => _Bk = value;
+        public void Bk(bool value) => PriceAboveAvwap = value;
         public void Bk(double value) => _Bk_double = value;
         public bool bK() => _bK;
-        public double bk() => _bk;
-        public void BL(bool value) => _BL = value;
+        public double bk() => _ae;
+        public void BL(bool value) => BelowAvwap = value;
         public void BL(double value) => _BL_double = value;
-        public void BM(bool value) => _BM = value;
+        public void BM(bool value) => HigherHighAfterLowerHighs = value;
         public void Bm(bool value) => _Bm = value;
         public void BN(bool value) => _BN = value;
         public double Bn() => _Bn;
         public void Bn(bool value) => _Bn_bool = value;
-        public void BO(bool value) => _BO = value;
+        public void BO(bool value) => CompressionBreakout = value;
         public void Bo(bool value) => _Bo = value;
-        public void BP(bool value) => _BP = value;
+        public void BP(bool value) => BollingerBandExpanding = value;
         public void Bp(bool value) => _Bp = value;
         public void BQ(bool value) => _BQ = value;
         public void Bq(bool value) => _Bq = value;
         public void BR(bool value) => _BR = value;
         public void Br(bool value) => _Br = value;
         public void BS(bool value) => _BS = value;
-        public void Bs(bool value) => _Bs = value;
+        public void Bs(bool value) => SessionCvdAligned = value;
         public void BT(bool value) => _BT = value;
         public void Bt(bool value) => _Bt = value;
         public void BU(bool value) => _BU = value;
         public void Bu(bool value) => _Bu = value;
-        public void C(bool value) => _C = value;
-        public void C(double value) => _C_double = value;
+        public void C(bool value) => NearPOCCurrentVolumeProfile = value;
+        public void C(double value) => Vah = value;
         public void C(string value) => _C_string = value;
         public void c(bool value) => _c = value;
-        public void c(double value) => _c_double = value;
+        public void c(double value) => Val = value;
         public void c(string value) => _c_string = value;
-        public double cG() => _cG;
+        public double cG() => _aL;
         public bool cM() => _cM;
-        public double cq() => _cq;
+        public double cq() => _am;
         public double cV() => _cV;
-        public void D(bool value) => _D = value;
+        public void D(bool value) => NearVal = value;
         public void D(string value) => _D_string = value;
-        public void D(double value) => _D_double = value;
+        public void D(double value) => TickSize = value;
+        public void D(int value) => TicksFromPoc = value;
         public void d(double value) => _d = value;
         public void d(bool value) => _d_bool = value;
         public void d(string value) => _d_string = value;
@@ -321,10 +329,10 @@ namespace Contracts
         public bool GetHasFpBullishCVD() => _FpBullishCVD;
         public bool GetIsGreenCandle() => _IsGreenCandle;
         public bool GetIsRedCandle() => _IsRedCandle;
-        public double GetLastPrice() => _LastPrice;
+        public double GetLastPrice() => Close;
         public double GetMtfM15Atr() => _MtfM15Atr;
         public double GetPoc() => Poc;
-        public bool GetSessionIsLunch() => _SessionIsLunch;
+        public bool GetSessionIsLunch() => LunchSessionContext;
         public int GetSetupBarAbsIdx() => _SetupBarAbsIdx;
         public double GetTickSize() => TickSize;
         public double GetVah() => Vah;
@@ -381,10 +389,10 @@ namespace Contracts
         public void Q(double value) => _Q_double = value;
         public void q(bool value) => _q = value;
         public void q(double value) => _q_double = value;
-        public bool R() => _R;
+        public bool R() => _c;
         public void R(bool value) => _R = value;
         public void R(double value) => _R_double = value;
-        public bool r() => _r;
+        public bool r() => NearVal;
         public void r(bool value) => _r = value;
         public void r(double value) => _r_double = value;
         public void S(bool value) => _S = value;

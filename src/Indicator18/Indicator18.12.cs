@@ -721,22 +721,22 @@ namespace Indicator18
             RuleEvaluation eval;
             switch (ruleId)
             {
-                case RuleId.a:
+                case RuleId.L1:
                     eval = EvaluateL1(f);
                     break;
-                case RuleId.B:
+                case RuleId.L2:
                     eval = EvaluateL2(f);
                     break;
-                case RuleId.b:
+                case RuleId.S1:
                     eval = EvaluateS1(f);
                     break;
-                case RuleId.C:
+                case RuleId.S2:
                     eval = EvaluateS2(f);
                     break;
-                case RuleId.c:
+                case RuleId.IvbLong:
                     eval = EvaluateIvb(f, true);
                     break;
-                case RuleId.D:
+                case RuleId.IvbShort:
                     eval = EvaluateIvb(f, false);
                     break;
                 case RuleId.d:

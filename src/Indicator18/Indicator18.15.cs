@@ -676,7 +676,7 @@ namespace Indicator18
                 r.EligibleThreshold,
                 gatePassed,
                 triggerGatePassed);
-            // r.Triggered is read as set by the caller; this method does not change it.
+            // TradeEligible above is the rule's Triggered.
             r.Reason = r.Triggered ? triggeredReason : rejectedReason;
             // This must run last so it sees the micro fields as finally set.
             AttachRuleResultMicroFields(r);

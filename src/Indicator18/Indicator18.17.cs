@@ -623,6 +623,7 @@ namespace Indicator18
                 if (footprintRenderAllowed)
                 {
                     try { DrawDomTapeIfEnabled(paintGraphics, paintWindow); } catch { }
+                    try { XhDrawOnChart(paintGraphics, paintWindow); } catch { }
                 }
 
                 // Tape meter, DOM ladder and DOM tape rects are excluded from

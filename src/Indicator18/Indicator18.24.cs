@@ -188,6 +188,7 @@ namespace Indicator18
                 {
                     IAsyncResult ar = f.BeginInvoke(new Action(delegate
                     {
+                        f.CaptureSnapshot(n);
                         f.Hide();
                         try { _ = DqNameCommit(DqName.Text); } catch { }
                         DQMValidSave();
@@ -252,7 +253,7 @@ namespace Indicator18
                 DomWindowForm f = got.Form2; _domWinForm = f; _domWinThread = got.Thread2;
                 // Runs on the form's thread; Show comes last so the window appears with the
                 // settings and size already applied.
-                try { f.BeginInvoke(new Action(delegate { if (!global::Resources.TextResources.nT(OvChartIdSafe() ?? global::Resources.TextResources.DefaultSymbolName())) ScpCheckAlertNow(); DqApply(0); try { DqCtSize = _ctSize; } catch { } DomWinCenterOnChartPrice(); f.Show(); })); }
+                try { f.BeginInvoke(new Action(delegate { f.AttachHost(this); if (!global::Resources.TextResources.nT(OvChartIdSafe() ?? global::Resources.TextResources.DefaultSymbolName())) ScpCheckAlertNow(); DqApply(0); try { DqCtSize = _ctSize; } catch { } DomWinCenterOnChartPrice(); f.Show(); })); }
                 catch { _domWinForm = null; _domWinThread = null; return false; }
                 return true;
             }

@@ -228,7 +228,7 @@ namespace Indicator18
                                 + Strings.FieldSeparator() + evt.Multiplier.ToString(inv)
                                 + Strings.FieldSeparator() + evt.Mode.ToString(inv)
                                 + Strings.FieldSeparator() + evt.Scale.ToString(inv)
-                                + Strings.FieldSeparator() + Strings.TrueFlag());
+                                + Strings.FieldSeparator() + Strings.VadRowSuffix());
 
                         }
                     }

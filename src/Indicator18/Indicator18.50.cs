@@ -64,10 +64,9 @@ namespace Indicator18
         /// </summary>
         private void DrawDomLadderBaseIfEnabled(Graphics g, IChartWindow chartWindow)
         {
-            _dlRect = Rectangle.Empty;
+            _dlRect = _dlPopRect = Rectangle.Empty;
             _dlReservedRightW = 0;
             if (g == null || chartWindow?.CoordinatesConverter == null || !chartWindow.IsMainWindow) return;
-            DomEnsure();
             if (!_domRenderActive || DomSurface != 1) return;
             DomSnapshot s = DomPublishIfDirty();
             if (s == null || s.tick <= 0 || s.levelCount <= 0 || s.sums == null || s.cumBid == null) return;
@@ -102,7 +101,6 @@ namespace Indicator18
                 rows.Add((r, bid, ask));
                 max = Math.Max(max, Math.Max(bid, ask));
             }
-            if (max <= 0) return;
             float mid = rc.Left + w / 2f, half = w / 2f - 4f;
             Font f = OvFontNumSm;
             float fh = f.GetHeight(g);
@@ -127,6 +125,10 @@ namespace Indicator18
                 if (s.closeRange >= row.Tk && s.closeRange < row.Tk + step) g.DrawRectangle(FpPen(GetDeltaNegColor(255), 1f), rc.Left + 2, y, w - 4, h);
             }
             g.DrawLine(FpPen(Color.FromArgb(120, OvBorderDim), 1f), mid, rc.Top + 2, mid, rc.Bottom - 2);
+            // Pop-out button (DqHandleClick): moves the DOM to its own window.
+            _dlPopRect = new Rectangle(rc.Right - 22, rc.Top + 4, 18, 18);
+            OvSurface(g, _dlPopRect, false, false, 234);
+            g.DrawRectangle(FpPen(OvTextPri, 1f), _dlPopRect.X + 5, _dlPopRect.Y + 5, 8, 8);
         }
 
         private static long WallKey(long priceTk, bool isBid) => LevelMath.EncodeKey(priceTk, isBid);

@@ -500,10 +500,10 @@ namespace Indicator18
         {
             return new[]
             {
-                EvaluateBacktestRule(feature, RuleId.First),
-                EvaluateBacktestRule(feature, RuleId.Second),
-                EvaluateBacktestRule(feature, RuleId.Third),
-                EvaluateBacktestRule(feature, RuleId.Fourth)
+                EvaluateBacktestRule(feature, RuleId.L1),
+                EvaluateBacktestRule(feature, RuleId.L2),
+                EvaluateBacktestRule(feature, RuleId.S1),
+                EvaluateBacktestRule(feature, RuleId.S2)
             };
         }
 

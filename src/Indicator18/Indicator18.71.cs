@@ -273,7 +273,7 @@ namespace Indicator18
         internal void EnsureRpMouseHook()
         {
             // Hooks only when at least one feature needs chart mouse events.
-            if (!RangeProfileQuickChips && !RangeProfileDrawButton && !(BarStatsGridEnabled && BarStatsPosition == 1) && !(BarStatsGridEnabled && BarStatsShowTapeSpeed) && !OverlayLegendEnabled && !XhDeskOn() && !DqHookNeeded()) return;
+            if (!RangeProfileQuickChips && !RangeProfileDrawButton && !FootprintQuickPanelEnabled && !(BarStatsGridEnabled && BarStatsPosition == 1) && !(BarStatsGridEnabled && BarStatsShowTapeSpeed) && !OverlayLegendEnabled && !XhDeskOn() && !DqHookNeeded()) return;
             var chart = CurrentChart;
             // A repeat call on the same chart does nothing, so handlers are not added twice.
             if (chart == null || chart == _rpHookedChart) return;

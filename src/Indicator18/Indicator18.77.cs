@@ -307,9 +307,9 @@ namespace Indicator18
                 if (eff.dxn) RpDrawTapeStrip(g, conv, clip, xL, xR, yTop, yBot, c, in eff);
             }
             finally { _rpWTracking = false; }
-            if (eff.dxj && c.dwt > 0)
+            if (eff.dxj && c.dwq != long.MinValue)
             {
-                float y = (float)RpPriceToChartY(conv, c.dwt), xa = xL, xb = xR;
+                float y = (float)RpPriceToChartY(conv, (c.dwq + step / 2.0) * tick), xa = xL, xb = xR;
                 RpDashSpan(ref xa, ref xb, clip, 9f);
                 g.DrawLine(FpPen(eff.dxl, 1.5f, System.Drawing.Drawing2D.DashStyle.Dash), xa, y, xb, y);
             }

@@ -336,7 +336,7 @@ namespace Indicator18
         private static bool IsShortRule(RuleId ruleId)
         {
             // Only these two rule IDs count as short; every other rule is treated as long.
-            return ruleId == RuleId.AbsorptionShort || ruleId == RuleId.DistributionShort;
+            return ruleId == RuleId.S1 || ruleId == RuleId.S2;
         }
 
         private static string EscapeCsv(string text)

@@ -2781,7 +2781,7 @@ namespace Resources
         public static string Cr() => nameof(Cr);
         public static string CScoreFormat() => "{0}";
         public static string CssVariablePrefix() => nameof(CssVariablePrefix);
-        public static string CsvExtension() => nameof(CsvExtension);
+        public static string CsvExtension() => ".csv";
         public static string CsvFileNamePattern() => nameof(CsvFileNamePattern);
         public static string CsvFilesSeparator() => nameof(CsvFilesSeparator);
         public static string CsvFolderName() => nameof(CsvFolderName);
@@ -2817,8 +2817,8 @@ namespace Resources
         public static string DateTimeFormat() => "yyyy-MM-dd HH:mm:ss";
         public static string DateTimeSeparator() => nameof(DateTimeSeparator);
         public static string DayFileFormat() => "yyyyMMdd";
-        public static string DayFilePattern() => nameof(DayFilePattern);
-        public static string DayFileSeparator() => nameof(DayFileSeparator);
+        public static string DayFilePattern() => "_*.csv";
+        public static string DayFileSeparator() => "_";
         public static string DayLabel() => nameof(DayLabel);
         public static string DB() => "0.##";
         public static string Db() => "0.##";
@@ -3350,7 +3350,7 @@ namespace Resources
         public static string gP() => "/gP";
         public static string gQ() => nameof(gQ);
         public static string gq() => nameof(gq);
-        public static string GR() => nameof(GR);
+        public static string GR() => "\n";
         public static string gR() => nameof(gR);
         public static string gr() => nameof(gr);
         public static string GridLevelLabelPrefix() => nameof(GridLevelLabelPrefix);
@@ -3382,7 +3382,7 @@ namespace Resources
         public static string ha() => nameof(ha);
         public static string HB() => "{\"HB\":[{";
         public static string Hb() => "\"Hb\":\"";
-        public static string hB() => nameof(hB);
+        public static string hB() => "\\n";
         public static string hb() => nameof(hb);
         public static string HC() => "\",";
         public static string Hc() => "\"Hc\":";
@@ -3395,7 +3395,7 @@ namespace Resources
         public static string HE() => "{\"HE\":\"";
         public static string He() => "\",\"He\":\"";
         public static string hE() => nameof(hE);
-        public static string he() => "image/png";
+        public static string he() => "image/jpeg";
         public static string HeaderSampleText() => nameof(HeaderSampleText);
         public static string HF() => "\"}";
         public static string Hf() => "],";
@@ -3407,7 +3407,7 @@ namespace Resources
         public static string hg() => "\\\"";
         public static string HH() => nameof(HH);
         public static string Hh() => "\"},";
-        public static string hH() => nameof(hH);
+        public static string hH() => "\r";
         public static string hh() => nameof(hh);
         public static string HI() => "\"HI\":\"";
         public static string Hi() => "o";

@@ -6,26 +6,22 @@ using System.Reflection;
 using System.Threading;
 using TradingPlatform.BusinessLayer;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Indicator18.Tests
 {
     public class PaintTests
     {
-        private readonly ITestOutputHelper o;
-        public PaintTests(ITestOutputHelper o) { this.o = o; }
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         private static object F(object x, string n) => x.GetType().GetField(n, All)?.GetValue(x) ?? x.GetType().GetProperty(n, All).GetValue(x);
         private static void Set(object x, string n, object v) => x.GetType().GetField(n, All).SetValue(x, v);
 
-        // The live tape is stamped with the wall clock (CaptureLastPrint), so the trades go into the
-        // bar of the current minute; one more print opens the next chart bar and closes that one.
-        // Levels: (price, buy volume, sell volume); the closing print is a buy of 1 at the last level.
-        private static (TestHost Host, DateTime BarA) FootprintHost(params (double P, double Buy, double Sell)[] levels)
+        // Footprint host. The live tape is stamped with the wall clock (CaptureLastPrint), so the
+        // prints (price, buy volume, sell volume) go into the bar of the current minute; then an
+        // empty print (dropped by the tape) at closePrice opens the next chart bar and closes it.
+        private static (TestHost Host, DateTime BarA) FootprintHost(double closePrice, params (double P, double Buy, double Sell)[] levels)
         {
-            // The tick engine keeps a disk cache per symbol that it loads when it starts.
-            var cache = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Resources.TextResources.DataFolderName(), "BigTradesCache");
-            if (System.IO.Directory.Exists(cache)) foreach (var f in System.IO.Directory.GetFiles(cache, "ES*")) System.IO.File.Delete(f);
+            // The tick engine keeps its tape on disk per symbol and interval and loads it when it starts.
+            if (System.IO.Directory.Exists(CacheDir)) foreach (var f in System.IO.Directory.GetFiles(CacheDir, "ES" + Resources.TextResources.OQ() + "*")) System.IO.File.Delete(f);
             var host = new TestHost();
             host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true) };
             host.Indicator.Update(UpdateReason.HistoricalBar);
@@ -33,17 +29,20 @@ namespace Indicator18.Tests
             var now = DateTime.UtcNow;
             var barA = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
             host.Next = barA;
-            for (int i = 0; i < levels.Length; i++)
+            foreach (var l in levels)
             {
-                if (levels[i].Buy > 0) host.Trade(levels[i].P, levels[i].Buy - (i == levels.Length - 1 ? 1 : 0), true);
-                if (levels[i].Sell > 0) host.Trade(levels[i].P, levels[i].Sell, false);
+                if (l.Buy > 0) host.Trade(l.P, l.Buy, true);
+                if (l.Sell > 0) host.Trade(l.P, l.Sell, false);
             }
             host.Next = barA.AddMinutes(1);
-            host.Trade(levels[levels.Length - 1].P, 1, true);
+            host.Trade(closePrice, 0, true);
             host.Chart.BarsWidth = 60;
             host.Chart.MainWindow.FitPrices();
             return (host, barA);
         }
+
+        private static readonly (double, double, double)[] BarLevels =
+            { (6002.00, 6, 4), (6001.75, 30, 2), (6001.50, 30, 3), (6001.25, 25, 2), (6001.00, 5, 5), (6000.75, 0, 8), (6000.50, 4, 0) };
 
         private static Bitmap Draw(TestHost host, string painter, params object[] more)
         {
@@ -53,26 +52,358 @@ namespace Indicator18.Tests
             return bmp;
         }
 
+        // Whether any pixel of rows y-1..y+1 between x0 and x1 is within 3 per channel of c (alpha included).
+        private static bool RowHas(Bitmap bmp, int y, int x0, int x1, Color c) =>
+            Enumerable.Range(x0, x1 - x0 + 1).SelectMany(x => new[] { bmp.GetPixel(x, y - 1), bmp.GetPixel(x, y), bmp.GetPixel(x, y + 1) }).Any(p => Math.Abs(p.A - c.A) <= 3 && Math.Abs(p.R - c.R) <= 3 && Math.Abs(p.G - c.G) <= 3 && Math.Abs(p.B - c.B) <= 3);
+
+        private static int Y(TestHost host, double price) => (int)Math.Round(host.Chart.MainWindow.GetChartY(price));
+
         [Fact]
-        public void Probe()
+        public void CurrentBarHighlight_TintsEachBodyByDirectionBeforeTheLicenceWall()
         {
-            var (host, barA) = FootprintHost((6002.00, 6, 4), (6001.75, 30, 2), (6001.50, 30, 3), (6001.25, 25, 2), (6001.00, 5, 5), (6000.75, 0, 8), (6000.50, 4, 0));
+            using var host = new TestHost();
+            var w = host.Chart.MainWindow;
+            using var lit = host.Paint();
+            host.Indicator.Settings = new[] { new SettingItem("Current bar highlight", false) };
+            using var bare = host.Paint();
+            // Offset 1 is an up bar, offset 0 a down bar (TestHost's pattern); alpha 60 over the body.
+            foreach (var (off, hl) in new[] { (1, Color.FromArgb(80, 220, 120)), (0, Color.FromArgb(240, 100, 120)) })
+            {
+                int x = (int)w.GetChartX(host.History.Time(off)) + 4, y = (int)((w.GetChartY(host.History.Open(off)) + w.GetChartY(host.History.Close(off))) / 2);
+                Color b = bare.GetPixel(x, y), l = lit.GetPixel(x, y);
+                Assert.InRange(l.R, b.R + (hl.R - b.R) * 60 / 255 - 2, b.R + (hl.R - b.R) * 60 / 255 + 2);
+                Assert.InRange(l.G, b.G + (hl.G - b.G) * 60 / 255 - 2, b.G + (hl.G - b.G) * 60 / 255 + 2);
+                Assert.InRange(l.B, b.B + (hl.B - b.B) * 60 / 255 - 2, b.B + (hl.B - b.B) * 60 / 255 + 2);
+            }
+        }
+
+        [Fact]
+        public void FootprintCluster_PaintsTheTapesLevelsOfEachBar()
+        {
+            var (host, barA) = FootprintHost(6002.50, BarLevels);
+            using var _ = host;
+            using var bmp = Draw(host, "DrawFootprintClusterIfEnabled");
+            var s = ((IDictionary)F(host.Indicator, "_fpBarCache"))[barA.Ticks];
+            Assert.Equal('t', F(s, "Origin"));
+            Assert.Equal(124.0, F(s, "Volume"));
+            Assert.Equal(100.0 - 24.0, F(s, "Delta"));
+            Assert.Equal(6001.50, F(s, "PocPrice"));
+            Assert.Equal(new[] { 6002.00, 6001.75, 6001.50, 6001.25, 6001.00, 6000.75, 6000.50 }, ((IList)F(s, "Levels")).Cast<object>().Select(l => (double)F(l, "Price")));
+            // Bid x ask columns: sells left of the bar axis, buys right, in the row's top margin (above the text).
+            float axis = ((System.Collections.Generic.Dictionary<long, float>)F(host.Indicator, "_barAxisXByTk"))[barA.Ticks];
+            float rowH = (float)(host.Chart.MainWindow.GetChartY(6000) - host.Chart.MainWindow.GetChartY(6000.25));
+            Color Cell(double price, int side) => bmp.GetPixel((int)axis + side * 8, (int)(host.Chart.MainWindow.GetChartY(price) - rowH / 2 + 3));
+            Color sellOnly = Cell(6000.75, -1), buyHeavy = Cell(6001.75, 1), emptyBuy = Cell(6000.75, 1);
+            Assert.True(sellOnly.R > sellOnly.G && sellOnly.A > 0, sellOnly.ToString());
+            Assert.True(buyHeavy.G > buyHeavy.R && buyHeavy.A > sellOnly.A, buyHeavy.ToString());
+            Assert.True(emptyBuy.A < sellOnly.A, emptyBuy.ToString());
+        }
+
+        [Fact]
+        public void ClosedFootprintBar_FeedsNakedPocZeroPrintAuctionAndStackedZoneUntilPriceTradesThrough()
+        {
+            var (host, barA) = FootprintHost(6002.50, BarLevels);
             using var _ = host;
             var ind = host.Indicator;
-            foreach (var n in new[] { "FootprintStackedZoneExtendEnabled", "FootprintUnfinishedAuctionShow", "FootprintPocExtendEnabled", "ZeroPrintEnabled", "BarPocEnabled" }) Set(ind, n, true);
-            using var fp = Draw(host, "DrawFootprintClusterIfEnabled");
-            fp.Save("/tmp/pt/fp.png");
-            using (var crop = fp.Clone(new Rectangle(760, 290, 140, 210), fp.PixelFormat)) using (var big = new Bitmap(crop, 560, 840)) big.Save("/tmp/pt/fpz.png");
-            var cache = (IDictionary)F(ind, "_fpBarCache");
-            foreach (DictionaryEntry e in cache) { var s = e.Value; if (((IList)F(s, "Levels")).Count > 0) o.WriteLine(new DateTime((long)e.Key) + " " + F(s,"Origin") + " " + ((IList)F(s,"Levels")).Count + " " + F(s,"Volume") + " poc " + F(s,"PocPrice")); }
-            o.WriteLine("poc " + ((IDictionary)F(ind, "_fpPocLife")).Count + " ua " + ((IDictionary)F(ind, "_fpUaLife")).Count + " zp " + ((IDictionary)F(ind, "_fpZpLife")).Count);
-            foreach (var p in new[] { "DrawStackedImbalanceZonesIfEnabled", "DrawUnfinishedAuctionIfEnabled", "DrawNakedPocIfEnabled", "DrawZeroPrintsIfEnabled", "DrawBarPoc" })
-            { using var b = Draw(host, p); b.Save("/tmp/pt/" + p + ".png"); }
-            var conv = host.Chart.MainWindow;
-            o.WriteLine("xA " + conv.GetChartX(barA) + " y6001.5 " + conv.GetChartY(6001.5) + " y6002 " + conv.GetChartY(6002));
-            foreach (DictionaryEntry e in (IDictionary)F(ind, "_fpPocLife")) { var v = e.Value; o.WriteLine("pocl " + new DateTime((long)e.Key) + " " + F(v,"Item1") + " end " + F(F(v,"Item2"), "EndTicks")); }
-            foreach (DictionaryEntry e in cache) { var s = e.Value; foreach (var l in (IList)F(s, "Levels")) o.WriteLine(F(l,"Price")+" "+F(l,"BuyVolume")+"/"+F(l,"SellVolume")+" ask "+F(l,"IsAskImbalance")+" bid "+F(l,"IsBidImbalance")+" poc "+F(l,"IsPoc")); }
-            Assert.True(false);
+            ind.Settings = new[] { new SettingItem("Footprint: extend stacked imbalance zones", true), new SettingItem("Footprint: show unfinished auction", true),
+                new SettingItem("Footprint: extend naked POC", true), new SettingItem("Zero prints", true) };
+            Draw(host, "DrawFootprintClusterIfEnabled").Dispose();
+            int xA = (int)host.Chart.MainWindow.GetChartX(barA), right = 895;
+            using (var poc = Draw(host, "DrawNakedPocIfEnabled"))
+                Assert.True(RowHas(poc, Y(host, 6001.50), right - 20, right, Color.FromArgb(190, 255, 200, 80)));
+            using (var zp = Draw(host, "DrawZeroPrintsIfEnabled"))
+                Assert.True(RowHas(zp, Y(host, 6000.75), right - 20, right, Color.FromArgb(200, 80, 215, 255)));
+            using (var ua = Draw(host, "DrawUnfinishedAuctionIfEnabled"))
+            {
+                Assert.True(RowHas(ua, Y(host, 6002.00), right - 20, right, Color.FromArgb(200, 186, 132, 232)));
+                Assert.Equal(0, ua.GetPixel(right, Y(host, 6000.50)).A); // both sides traded only at the high
+            }
+            // The three stacked ask imbalances (6001.75..6001.25) make one buy zone, outlined to the right edge.
+            using (var zone = Draw(host, "DrawStackedImbalanceZonesIfEnabled"))
+            {
+                Assert.True(RowHas(zone, Y(host, 6001.75), right - 20, right, Color.FromArgb(120, 80, 210, 130)));
+                Assert.True(RowHas(zone, Y(host, 6001.25), right - 20, right, Color.FromArgb(120, 80, 210, 130)));
+                Assert.Equal(0, zone.GetPixel(right, Y(host, 6000.75)).A);
+            }
+            // A print at the POC in the next bar ends the naked POC there.
+            host.Trade(6001.50, 1, false);
+            using (var poc = Draw(host, "DrawNakedPocIfEnabled"))
+            {
+                Assert.False(RowHas(poc, Y(host, 6001.50), right - 20, right, Color.FromArgb(190, 255, 200, 80)));
+                Assert.True(RowHas(poc, Y(host, 6001.50), xA + 10, xA + 50, Color.FromArgb(75, 255, 200, 80)));
+            }
+        }
+
+        private static readonly string CacheDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Resources.TextResources.DataFolderName(), "BigTradesCache");
+        private static readonly string RpCacheFile = Resources.TextResources.RangeProfileCachePrefix() + "ES" + Resources.TextResources.CacheFileExtension();
+        private const TradingPlatform.BusinessLayer.Native.NativeMouseButtons Left = TradingPlatform.BusinessLayer.Native.NativeMouseButtons.Left;
+
+        // Range-profile host: the footprint bar A, the profile on with its draw button, and a box
+        // dragged over bar A with the chart mouse (button, press in bar A, release in bar B).
+        private static (TestHost Host, DateTime BarA, string BoxId) RangeProfileHost(params SettingItem[] more)
+        {
+            foreach (var f in new[] { Resources.TextResources.RangeProfileOwnedFileName(), Resources.TextResources.agW(), RpCacheFile })
+                System.IO.File.Delete(System.IO.Path.Combine(CacheDir, f));
+            var (host, barA) = FootprintHost(6002.50, BarLevels);
+            host.Indicator.Settings = new[] { new SettingItem("Range profile on rectangles", true), new SettingItem("Range profile draw button (on-chart)", true) }.Concat(more).ToArray();
+            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            var btn = (Rectangle)F(host.Indicator, "_rpBtnRect");
+            host.Chart.RaiseMouseClick(btn.X + btn.Width / 2, btn.Y + btn.Height / 2, Left);
+            int xA = (int)host.Chart.MainWindow.GetChartX(barA);
+            host.Chart.RaiseMouseDown(xA + 10, Y(host, 6002.25), Left);
+            host.Chart.RaiseMouseMove(xA + 80, Y(host, 6000.25), Left);
+            host.Chart.RaiseMouseUp(xA + 80, Y(host, 6000.25), Left);
+            return (host, barA, host.Chart.Drawings.GetAll(null).Single().Id);
+        }
+
+        [Fact]
+        public void RangeProfile_BoxDrawnWithTheChartMouse_ProfilesTheTapeAndKeepsTheBoxOnDisk()
+        {
+            var (host, barA, id) = RangeProfileHost();
+            using var _ = host;
+            // The release makes a platform rectangle, fitted to the high and low of the bars it spans.
+            var box = host.Chart.Drawings.GetAll(null).Single();
+            Assert.Equal(TradingPlatform.BusinessLayer.Chart.DrawingType.Rectangle, box.Type);
+            Assert.Equal((barA, 6002.00), box.GetPoint(0));
+            Assert.Equal((barA.AddMinutes(1), 6000.50), box.GetPoint(1));
+            // Layer 0: the volume histogram grows from the box's right edge, the POC row (6001.50, a
+            // row per tick upward from its price) in the POC colour; layer 1: the POC line through that row.
+            using var layer0 = Draw(host, "DrawRangeProfilesIfEnabled", 0);
+            using var layer1 = Draw(host, "DrawRangeProfilesIfEnabled", 1);
+            int xR = (int)host.Chart.MainWindow.GetChartX(barA.AddMinutes(1)), xL = (int)host.Chart.MainWindow.GetChartX(barA);
+            Color poc = layer0.GetPixel(xR - 3, Y(host, 6001.625)), vol = layer0.GetPixel(xR - 3, Y(host, 6001.125));
+            Assert.True(poc.A > 0 && poc.R > poc.B + 100, poc.ToString());
+            Assert.True(vol.A > 0 && vol.B > vol.R, vol.ToString());
+            Assert.True(RowHas(layer1, Y(host, 6001.625), xL + 5, xR - 5, Color.FromArgb(255, 255, 200, 80)));
+            // The owned-box file written on creation and the profile cache line are read back by another instance.
+            using var other = new TestHost();
+            TestHost.Call(other.Indicator, "RpReloadOwnedFromDisk");
+            var anchors = (System.Collections.Generic.Dictionary<string, (long, double, long, double)>)F(other.Indicator, "_rpOwnedAnchors");
+            Assert.Equal((barA.Ticks, 6000.50, barA.AddMinutes(1).Ticks, 6002.00), anchors[id]);
+            for (int i = 0; i < 40 && !System.IO.File.Exists(System.IO.Path.Combine(CacheDir, RpCacheFile)); i++) Thread.Sleep(50);
+            TestHost.Call(other.Indicator, "RpLoadCacheFromDisk");
+            object built = ((IDictionary)F(host.Indicator, "_rpCache"))[id], loaded = ((IDictionary)F(other.Indicator, "_rpCache"))[id];
+            foreach (var f in new[] { "dwm", "dwn", "dwo" }) Assert.Equal((IEnumerable)F(built, f), (IEnumerable)F(loaded, f));
+            Assert.Equal(24006L, F(loaded, "dwq"));
+        }
+
+        [Fact]
+        public void RangeProfileChips_SetTheBoxsOwnSourceThroughThePopupAndTheBoxConfigFileReadsBack()
+        {
+            var (host, barA, id) = RangeProfileHost(new SettingItem("Range profile quick chips (click under box)", true));
+            using var _ = host;
+            var ind = host.Indicator;
+            Draw(host, "DrawRangeProfilesIfEnabled", 0).Dispose();
+            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            // The right-source chip (action 1) of the new box opens its popup; the row of source 3 applies it to this box only.
+            var chip = ((System.Collections.Generic.List<(Rectangle, byte, string)>)F(ind, "_rpChips")).Single(c => c.Item2 == 1 && c.Item3 == id).Item1;
+            Assert.True(host.Chart.RaiseMouseClick(chip.X + chip.Width / 2, chip.Y + chip.Height / 2, Left).Handled);
+            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            var row = ((System.Collections.Generic.List<(Rectangle, int)>)F(ind, "_rpPopupItems")).Single(r => r.Item2 == 3).Item1;
+            host.Chart.RaiseMouseClick(row.X + row.Width / 2, row.Y + row.Height / 2, Left);
+            Assert.Equal(1, ind.RangeProfileRightSource);
+            var other = new Indicator18();
+            TestHost.Call(other, "RpReloadBoxCfgFromDisk");
+            var cfg = ((IDictionary)F(other, "_rpBoxCfg"))[id];
+            Assert.Equal(3, F(cfg, "a"));
+            Assert.Equal(ind.RangeProfileLeftSource, F(cfg, "dxb"));
+            Assert.Equal(ind.RangeProfileShowPoc, F(cfg, "dxd"));
+            Assert.Equal(ind.RangeProfilePocColor.ToArgb() & 0xFFFFFF, F(cfg, "D"));
+        }
+
+        [Fact]
+        public void BarStatsGrid_ShowsEachBarsTapeVolumeAndDeltaInAStripUnderTheBars()
+        {
+            var (host, barA) = FootprintHost(6002.50, BarLevels);
+            using var _ = host;
+            host.Indicator.Settings = new[] { new SettingItem("Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)", true),
+                new SettingItem("Bar stats: show Volume row", true), new SettingItem("Bar stats: show Delta row", true), new SettingItem("Bar stats: show Max Delta row", true) };
+            using var bmp = Draw(host, "DrawBarStatsGridIfEnabled");
+            int a = host.History.Count - 2;
+            Assert.Equal(barA, ((DateTime[])F(host.Indicator, "_bsgTimes"))[a]);
+            Assert.Equal(124.0, ((double[])F(host.Indicator, "_bsgVolume"))[a]);
+            Assert.Equal(76.0, ((double[])F(host.Indicator, "_bsgDelta"))[a]);
+            Assert.Equal(85.0, ((double[])F(host.Indicator, "_bsgMaxDelta"))[a]); // running delta peaks after the buys at 6001.00
+            // Three rows above the bottom edge, drawn under bar A, nothing above them.
+            int x = (int)host.Chart.MainWindow.GetChartX(barA) + 30;
+            Assert.NotEqual(0, bmp.GetPixel(x, 490).A);
+            Assert.Equal(0, bmp.GetPixel(x, 400).A);
+        }
+
+        [Fact]
+        public void ExecutionStrength_GaugesBuyAgainstSellVolumeOfTheRecentBars()
+        {
+            var (host, _) = FootprintHost(6002.50, BarLevels);
+            using var __ = host;
+            host.Indicator.Settings = new[] { new SettingItem("Execution strength gauge", true) };
+            using var bmp = Draw(host, "DrawExecutionStrengthIfEnabled");
+            // Buys 100 against sells 24 (417 %) fill the track with the buy colour from its middle (x 134)
+            // to its right end (x 254); the left half stays the bare track.
+            int y = 500 - 56 + 8;
+            Color right = bmp.GetPixel(250, y), left = bmp.GetPixel(20, y);
+            Assert.True(right.B - right.R > 60, right.ToString());
+            Assert.True(left.A > 0 && Math.Abs(left.B - left.R) < 30, left.ToString());
+        }
+
+        [Fact]
+        public void TapeMeter_ProfilesTheSessionTapeBesideTheNewestBar()
+        {
+            var (host, _) = FootprintHost(6002.50, BarLevels);
+            using var __ = host;
+            host.Indicator.Settings = new[] { new SettingItem("Tape meter", true) };
+            using var bmp = Draw(host, "DrawTapeMeterBase");
+            var rect = (Rectangle)F(host.Indicator, "_tmRect");
+            Assert.True(rect.Width >= 120 && rect.Right <= 892, rect.ToString());
+            var profile = F(((IList)F(host.Indicator, "_tmLayers"))[0], "Profile");
+            Assert.Equal(24006L, F(profile, "dwq")); // POC 6001.50
+            Assert.Equal(124.0, F(profile, "dwt"));
+            Assert.NotEqual(0, bmp.GetPixel(rect.X + rect.Width / 2, Y(host, 6001.50)).A);
+        }
+
+        [Fact]
+        public void TapeSpeedGauge_SplitsTheLiveTapeIntoWavesOnItsCard()
+        {
+            using var host = new TestHost();
+            host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true), new SettingItem("Tape speed gauge", true) };
+            // An 8-tick leg up, then 4 ticks back (the reversal that ends a wave), 10 lots a print.
+            var prices = new[] { 6000.00, 6000.50, 6001.00, 6001.50, 6002.00, 6001.50, 6001.00 };
+            for (int i = 0; i < prices.Length; i++) host.Trade(prices[i], 10, i < 5);
+            using var bmp = Draw(host, "DrawTapeSpeedGaugeIfEnabled");
+            Assert.Equal(8, F(host.Indicator, "_twUpNet"));
+            Assert.Equal(50.0, F(host.Indicator, "_twUpVol"));
+            Assert.Equal(0L, F(host.Indicator, "_twDnEndSec"));
+            // The card (176 x 212) sits at the right edge, 8 px in, at the height the gauge keeps.
+            int top = (int)F(host.Indicator, "_tapeGaugeYLast");
+            Assert.NotEqual(0, bmp.GetPixel(900 - 8 - 88, top + 106).A);
+            Assert.Equal(0, bmp.GetPixel(900 - 8 - 176 - 20, top + 106).A);
+        }
+
+        [Fact]
+        public void VolumeShelves_MarkTheLevelThatOutweighsItsWindowOnAWorker()
+        {
+            // Nine levels of 10 and one of 200 at 6001.00: only that level passes 2.5 x the window's mean (29).
+            var levels = Enumerable.Range(0, 10).Select(i => (6000.00 + 0.25 * i, i == 4 ? 120.0 : 6.0, i == 4 ? 80.0 : 4.0)).ToArray();
+            var (host, barA) = FootprintHost(6002.50, levels);
+            using var _ = host;
+            host.Indicator.Settings = new[] { new SettingItem("Volume shelves", true) };
+            Draw(host, "DrawVolumeShelvesIfEnabled").Dispose();
+            for (int i = 0; i < 100 && !(F(host.Indicator, "_vsJob") is object job && (bool)F(job, "IsDone")); i++) Thread.Sleep(20);
+            using var bmp = Draw(host, "DrawVolumeShelvesIfEnabled");
+            var life = (IDictionary)F(host.Indicator, "_vsLife");
+            Assert.Equal(1, life.Count);
+            var shelf = life.Values.Cast<object>().Single();
+            Assert.Equal(6001.00, F(shelf, "Price"));
+            Assert.Equal(120.0, F(shelf, "BuyVolume"));
+            Assert.Equal(80.0, F(shelf, "SellVolume"));
+            Assert.NotEqual(0, Enumerable.Range(-1, 3).Max(d => bmp.GetPixel(890, Y(host, 6001.00) + d).A));
+        }
+
+        [Fact]
+        public void BigTradeListButton_OpensTheListWindowWithTheBurstAndClosesIt()
+        {
+            // Big trades are kept for every instance of a symbol; these prices are the other tests' + 5.
+            var start = DateTime.UtcNow;
+            var (host, _) = FootprintHost(6007.50, BarLevels.Select(l => (l.Item1 + 5, l.Item2, l.Item3)).ToArray());
+            using var __ = host;
+            var ind = host.Indicator;
+            // The 124 lots within the 0.8 s window make one big-trade cluster once it has gone stale.
+            Thread.Sleep(1200);
+            ind.Update(UpdateReason.NewTick);
+            ind.Settings = new[] { new SettingItem("Big trade list", true) };
+            Draw(host, "DrawBigTradeListIfEnabled").Dispose();
+            var btn = (Rectangle)F(ind, "_btlBtnRect");
+            Assert.True(host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left).Handled);
+            for (int i = 0; i < 100 && !(bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
+            try
+            {
+                Assert.True((bool)F(ind, "BtwMine"));
+                Thread.Sleep(350);
+                Draw(host, "DrawBigTradeListIfEnabled").Dispose();
+                var items = ((Array)F(TestHost.Get<object>(ind, "s_btwPub"), "Items")).Cast<object>().ToList();
+                var arr = (Array)TestHost.Call(ind, "SnapshotPowerTradeEventsSorted", "ES");
+                Assert.True(items.Count(r => (DateTime)F(r, "Time") >= start) == 1, start.ToString("HH:mm:ss.fff") + " items " + string.Join(";", items.Select(r => ((DateTime)F(r, "Time")).ToString("HH:mm:ss.fff") + "/" + F(r, "Volume") + "/" + F(r, "Price"))) + " ev " + string.Join(";", arr.Cast<object>().Select(e => ((DateTime)F(e, "Time")).ToString("HH:mm:ss.fff") + "/" + F(e, "Maximum") + "/" + F(e, "Total") + "/" + F(e, "Minimum"))));
+                var row = items.Single(r => (DateTime)F(r, "Time") >= start);
+                Assert.Equal(124.0, F(row, "Volume"));
+                Assert.Equal((6005.50 + 6007.00) / 2, F(row, "Price"));
+            }
+            finally { btn = (Rectangle)F(ind, "_btlBtnRect"); host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left); }
+            for (int i = 0; i < 100 && (bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
+            Assert.False((bool)F(ind, "BtwOpen"));
+        }
+
+        [Fact]
+        public void FootprintQuickPanel_OpensFromItsChartButtonAndItsRowsToggleSettings()
+        {
+            using var host = new TestHost();
+            var ind = host.Indicator;
+            Draw(host, "DrawFpQuickPanelIfEnabled", (object)null).Dispose();
+            var btn = (Rectangle)F(ind, "_fpqBtnRect");
+            Assert.True(host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left).Handled);
+            Draw(host, "DrawFpQuickPanelIfEnabled", (object)null).Dispose();
+            // Row 2 toggles the POC highlight and leaves the panel open.
+            var row = ((System.Collections.Generic.List<(Rectangle, int, int)>)F(ind, "_fpqItems")).First(r => r.Item2 == 2).Item1;
+            bool before = ind.ShowPocHighlight;
+            Assert.True(host.Chart.RaiseMouseClick(row.X + row.Width / 2, row.Y + row.Height / 2, Left).Handled);
+            Assert.Equal(!before, ind.ShowPocHighlight);
+            Assert.True((bool)F(ind, "_fpqOpen"));
+            btn = (Rectangle)F(ind, "_fpqBtnRect");
+            host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left);
+            Assert.False((bool)F(ind, "_fpqOpen"));
+        }
+
+        [Fact]
+        public void DrawingTracker_RecordsADrawingMovedBetweenFramesBeforeTheLicenceWall()
+        {
+            using var host = new TestHost();
+            var line = new TradingPlatform.BusinessLayer.Chart.HorizontalLineDrawing();
+            line.SetPoint(0, host.History.Time(5), 6001.00);
+            host.Chart.Drawings.Add(line);
+            host.Paint().Dispose();
+            line.SetPoint(0, host.History.Time(5), 6001.50);
+            Set(host.Indicator, "_lastAnchorMonitorUtc", DateTime.MinValue); // tracking runs once a second
+            host.Paint().Dispose();
+            Assert.Contains(6001.00, Trading.DrawingTracker.GetMovedPrices());
+        }
+
+        [Fact]
+        public void CandleCoverBarModes_ColourTheNativeBarsAndEachNewBarWithTheCoverColour()
+        {
+            using var host = new TestHost();
+            host.Indicator.Settings = new[] { new SettingItem("Footprint: cover mode", 2), new SettingItem("Current bar highlight", false) };
+            TestHost.Call(host.Indicator, "MaintainMainPriceRendererHide");
+            host.Trade(6003.00, 1, true); // opens the next bar
+            TestHost.Call(host.Indicator, "MaintainMainPriceRendererHide");
+            using var bmp = host.Paint();
+            var w = host.Chart.MainWindow;
+            foreach (int off in new[] { 0, 1, 3 })
+            {
+                int x = (int)w.GetChartX(host.History.Time(off)) + 4, y = (int)((w.GetChartY(host.History.Open(off)) + w.GetChartY(host.History.Close(off))) / 2);
+                Assert.Equal(Color.FromArgb(19, 23, 34).ToArgb(), bmp.GetPixel(x, y).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void UserBoxOverlay_OutlinesBoxesNearTheLastPriceAsActiveAndOthersAsIdle()
+        {
+            using var host = new TestHost();
+            host.Indicator.Settings = new[] { new SettingItem("User boxes: extras", true) };
+            host.Trade(6001.00, 1, true);
+            var w = host.Chart.MainWindow;
+            w.FitPrices();
+            var box = new TradingPlatform.BusinessLayer.Chart.RectangleDrawing();
+            box.SetPoint(0, host.History.Time(20), 6002.00); box.SetPoint(1, host.History.Time(10), 6000.00);
+            host.Chart.Drawings.Add(box);
+            int x0 = (int)w.GetChartX(host.History.Time(20)), x1 = (int)w.GetChartX(host.History.Time(10));
+            // Centred within 20 % of the last price: a solid green outline.
+            using (var bmp = Draw(host, "DrawUserBoxOverlay"))
+                Assert.True(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(220, 0, 255, 100)));
+            // With the last price far away the same box is outlined dashed grey.
+            host.Symbol.Last = 8000;
+            using (var bmp = Draw(host, "DrawUserBoxOverlay"))
+            {
+                Assert.False(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(220, 0, 255, 100)));
+                Assert.True(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(120, 128, 128, 128)));
+            }
         }
     }
 }

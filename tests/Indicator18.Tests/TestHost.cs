@@ -6,8 +6,13 @@ using LicenseServerStandIn;
 using TradingPlatform.BusinessLayer;
 using TradingPlatform.BusinessLayer.Chart;
 
+// The indicator keeps static state and the licence address is a process-wide setting, so test
+// classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Indicator18.Tests
 {
+
     // Does the platform's part for a test: a symbol with one-minute bars, its history, a chart,
     // the refusing licence stand-in, and Indicator18 started on them.
     internal sealed class TestHost : IDisposable

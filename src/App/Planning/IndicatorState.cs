@@ -68,6 +68,20 @@ namespace App.Planning
         public double q { get => Value32; set => Value32 = value; }
         public double R { get => Value33; set => Value33 = value; }
         public double r { get => Value34; set => Value34 = value; }
+        // The DOM replay record's names for the fields a DOM recording row holds (RecordDomSnapshot order).
+        public int DomTick { get => gpf; set => gpf = value; }
+        public double DomMetric1 { get => gpg; set => gpg = value; }
+        public double DomMetric2 { get => gph; set => gph = value; }
+        public double DomPrice { get => P; set => P = value; }
+        public double DomVolume { get => p; set => p = value; }
+        public int DomMetric3 { get => gpi; set => gpi = value; }
+        public int DomMetric4 { get => gpj; set => gpj = value; }
+        public bool DomIsBuy { get => gpk; set => gpk = value; }
+        public bool DomIsSell { get => gpl; set => gpl = value; }
+        public double DomBid { get => Q; set => Q = value; }
+        public double DomAsk { get => q; set => q = value; }
+        public double DomLast { get => R; set => R = value; }
+        public double DomMetric5 { get => r; set => r = value; }
         public double S { get => Value35; set => Value35 = value; }
         public double s { get => Value36; set => Value36 = value; }
         public double T { get => Value37; set => Value37 = value; }
@@ -390,7 +404,7 @@ namespace App.Planning
         public SignalPhase ProductionRole;
         public SignalStrength Tier;
         public bool AlertFired, CompositeDown, CompositeInside, CompositeStorm, CompositeUp, CooldownActive, CorridorDown, CorridorInside;
-        public bool CorridorUp, DecisionFired, Dev15mCycleComplete, Dev15mReadyFor2Point8Cross, DomIsBuy, DomIsSell, HasComposite, HasLine;
+        public bool CorridorUp, DecisionFired, Dev15mCycleComplete, Dev15mReadyFor2Point8Cross, HasComposite, HasLine;
         public bool HasMicroConfirm, HasPreview, HasSignal, HoldActive, IsAlertable, IsAnchoredHigh, IsAnchoredLow, IsCompact;
         public bool IsConfirmed, IsExecuted, IsFailure, IsFuelBurst, IsLivePreview, IsMtfPublished, IsSpring, IsStrongFailure;
         public bool IsSummary, LvnBearContextAvailable, LvnBullContextAvailable, MtfAligned, MtfHardOppose, MtfSoftRegime, MtfStorm, NeedSignalLine;
@@ -400,8 +414,8 @@ namespace App.Planning
 
         public double BG, BJ, BK, BZ, Bi, Bj, Bk, BodyMinTicks;
         public double BookChange, BookDelta, BookSkew, Boost, By, Confidence, Confidence01, Cvd;
-        public double Decay, DecisionScore, Delta, Dev15mCycleStageProgress, DisbForce, DomAsk, DomBid, DomLast;
-        public double DomMetric1, DomMetric2, DomMetric3, DomMetric4, DomMetric5, DomPrice, DomVolume, EdgeLong;
+        public double Decay, DecisionScore, Delta, Dev15mCycleStageProgress, DisbForce;
+        public double EdgeLong;
         public double EdgeShort, EffForce, EntryPrice, ExitPrice, FallbackMidPrice, FlowCumulative, FlowDelta, FlowMagnitude;
         public double Freshness, FuelRatio, HeartScore, HighPrice, HvaLowerRange, HvaUpperRange, LocationScore, LongScore;
         public double LowPrice, LowVolumeClusterPocPrice, LvnDepth, LvnScore, LvnScoreBaseline, Momentum, NetBigTrades, NetImbalance;
@@ -412,7 +426,7 @@ namespace App.Planning
         public double SwingVPTicksToPoc, SwingVP_POC, SwingVP_VAH, SwingVP_VAL, TargetPrice, Threshold, TrustForce, TurqForce;
         public double UnnamedForce, VolumeUnitRatio, aI, ask, bid, oneToThreeImbalanceScore, stackedTrueImbalanceScore;
         public int AbsIndex, AnchorIndex, BarAbsIndex, BlockCount, BoomState, CollisionClearancePixels, CompositeStormCount, Direction;
-        public int DomTick, EndBar, EntryCount, ExecutedAbsoluteIndex, ExitCount, ExpiryAbsIndex, HoldState, Index;
+        public int EndBar, EntryCount, ExecutedAbsoluteIndex, ExitCount, ExpiryAbsIndex, HoldState, Index;
         public int LongVotes, LossCount, MaxLabelCollisionSteps, MicroConfirmCount, MicroConfirmDirection, MtfStormCount, NeutralVotes, OpenCount;
         public int PivotLvnScore, PivotLvnWeight, PocketCount, RegimeAge, RegimeSlotIndex, RenderArrowForPrimarySemantics, RenderMode, SessionBars;
         public int ShortVotes, Signal, SignalCount, SignalKind, SkipCount, StreakLength, TotalBars, WinCount;
