@@ -172,8 +172,8 @@ namespace Indicator18
 
         /// <summary>
         /// Hides the form and saves its settings on the form's own thread, then keeps it in the
-        /// static park under this chart's key so a later instance for the same chart can adopt it.
-        /// Returns false when nothing was parked, and the caller then closes the form instead.
+        /// static park under this chart's key so a later instance for the same chart can adopt it;
+        /// unadopted, it closes itself at the handover deadline. Returns false when nothing was parked, and the caller then closes the form instead.
         /// </summary>
         private bool DomWinParkForm(DomWindowForm f, Thread t)
         {

@@ -292,7 +292,8 @@ namespace Model
         public InstrumentState PrimaryZone, SecondaryZone, SecondComposite, TertiaryZone, ThirdComposite;
         public List<App.Planning.PivotLevel> FastPivots = new(), SlowPivots = new();
         public string gdb, gdi, gdj, gdk, NotesText, StatusText;
-        public List<IndicatorState> gdl = new(), Signals = new();
+        public List<IndicatorState> gdl = new();
+        public List<IndicatorState> Signals => gdl;
         public List<Zone> gdm = new(), gdn = new(), gdo = new();
         public Dictionary<SignalBand, Zone> gdp = new();
         public List<PivotLevel> gdq = new(), gdr = new();

@@ -2795,7 +2795,7 @@ namespace Resources
         public static string CurrentSwingTag() => nameof(CurrentSwingTag);
         public static string CurrentVersion() => "1.0";
         public static string CustomRangeSource() => nameof(CustomRangeSource);
-        public static string cv() => "s";
+        public static string cv() => "HH:mm:ss";
         public static string cw() => nameof(cw);
         public static string cX() => "cX_LU";
         public static string cx() => "cx_LL";
@@ -3093,7 +3093,7 @@ namespace Resources
         public static string ExcludedNameExact() => nameof(ExcludedNameExact);
         public static string ExcludedNamePrefix() => nameof(ExcludedNamePrefix);
         public static string ExcludedNameSuffix() => nameof(ExcludedNameSuffix);
-        public static string ExcludedOrderText() => nameof(ExcludedOrderText);
+        public static string ExcludedOrderText() => "Stop";
         public static string ExitTagMaxHold() => nameof(ExitTagMaxHold);
         public static string ExitTagProtective() => nameof(ExitTagProtective);
         public static string ExitTagReversal() => nameof(ExitTagReversal);
@@ -4093,7 +4093,7 @@ namespace Resources
         public static string RejectedSuffix() => nameof(RejectedSuffix);
         public static string RejectedTapeDominates() => nameof(RejectedTapeDominates);
         public static string ReleaseVerdictTag() => nameof(ReleaseVerdictTag);
-        public static string RequiredOrderText() => nameof(RequiredOrderText);
+        public static string RequiredOrderText() => "Limit";
         public static string ResetReason() => nameof(ResetReason);
         public static string ReversalFlatPrefix() => nameof(ReversalFlatPrefix);
         public static string ReversalLossesPrefix() => nameof(ReversalLossesPrefix);
@@ -4666,7 +4666,7 @@ namespace Resources
         public static string xA() => nameof(xA);
         public static string xa() => nameof(xa);
         public static string XB() => nameof(XB);
-        public static string Xb() => "s";
+        public static string Xb() => "mm:ss";
         public static string xB() => nameof(xB);
         public static string xb() => nameof(xb);
         public static string XC() => nameof(XC);

@@ -9,7 +9,7 @@ using TradingPlatform.BusinessLayer.Native;
 namespace TradingPlatform.BusinessLayer.Chart
 {
     // Hline/TL and Box/FillRectangle are the code's other names for the same line and rectangle drawings.
-    public enum DrawingType { HorizontalLine, TrendLine, Rectangle, Hline = HorizontalLine, TL = TrendLine, Box = Rectangle, FillRectangle = Rectangle }
+    public enum DrawingType { HorizontalLine, TrendLine, Rectangle = 4, Hline = HorizontalLine, TL = TrendLine, Box = Rectangle, FillRectangle = Rectangle }
     public enum DrawingCreationMode { Segment }
 
     public interface IChart

@@ -379,7 +379,8 @@ namespace Indicator18.Tests
             Book(h, 5999.75, 6000.00, 10, 15, 20, 5);
             ind.DomWindowNetPosition = ind.DomPosAvgLine = ind.DomPosSlTpLines = ind.DomMyOrdersQueueEst = true;
             Order Own(string id, Symbol sym, Side side, double px, double qty) => new Order { Id = id, Symbol = sym, Side = side, Status = OrderStatus.Opened,
-                OrderTypeId = Resources.TextResources.RequiredOrderText(), Price = px, RemainingQuantity = qty };
+                OrderType = new OrderType { Behavior = OrderTypeBehavior.Limit }, Price = px, RemainingQuantity = qty };
+
             var (orders, positions) = (Core.Instance.Orders, Core.Instance.Positions);
             try
             {

@@ -9,6 +9,8 @@ using Xunit;
 
 namespace Indicator18.Tests
 {
+    // Shares the platform statics (big-trade store, caches) with the other feed tests.
+    [Collection("Platform statics")]
     public class PaintTests
     {
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -18,12 +20,13 @@ namespace Indicator18.Tests
         // Footprint host. The live tape is stamped with the wall clock (CaptureLastPrint), so the
         // prints (price, buy volume, sell volume) go into the bar of the current minute; then an
         // empty print (dropped by the tape) at closePrice opens the next chart bar and closes it.
-        private static (TestHost Host, DateTime BarA) FootprintHost(double closePrice, params (double P, double Buy, double Sell)[] levels)
+        // Big-trade detection (shared by every instance) is off unless a test needs it.
+        private static (TestHost Host, DateTime BarA) FootprintHost(double closePrice, (double P, double Buy, double Sell)[] levels, bool bigTrades = false)
         {
             // The tick engine keeps its tape on disk per symbol and interval and loads it when it starts.
             if (System.IO.Directory.Exists(CacheDir)) foreach (var f in System.IO.Directory.GetFiles(CacheDir, "ES" + Resources.TextResources.OQ() + "*")) System.IO.File.Delete(f);
             var host = new TestHost();
-            host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true) };
+            host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true), new SettingItem("Engine enabled (tick-based)", bigTrades) };
             host.Indicator.Update(UpdateReason.HistoricalBar);
             if (DateTime.UtcNow.Second >= 58) Thread.Sleep(2500);
             var now = DateTime.UtcNow;
@@ -301,9 +304,8 @@ namespace Indicator18.Tests
         [Fact]
         public void BigTradeListButton_OpensTheListWindowWithTheBurstAndClosesIt()
         {
-            // Big trades are kept for every instance of a symbol; these prices are the other tests' + 5.
             var start = DateTime.UtcNow;
-            var (host, _) = FootprintHost(6007.50, BarLevels.Select(l => (l.Item1 + 5, l.Item2, l.Item3)).ToArray());
+            var (host, _) = FootprintHost(6002.50, BarLevels, bigTrades: true);
             using var __ = host;
             var ind = host.Indicator;
             // The 124 lots within the 0.8 s window make one big-trade cluster once it has gone stale.
@@ -320,11 +322,9 @@ namespace Indicator18.Tests
                 Thread.Sleep(350);
                 Draw(host, "DrawBigTradeListIfEnabled").Dispose();
                 var items = ((Array)F(TestHost.Get<object>(ind, "s_btwPub"), "Items")).Cast<object>().ToList();
-                var arr = (Array)TestHost.Call(ind, "SnapshotPowerTradeEventsSorted", "ES");
-                Assert.True(items.Count(r => (DateTime)F(r, "Time") >= start) == 1, start.ToString("HH:mm:ss.fff") + " items " + string.Join(";", items.Select(r => ((DateTime)F(r, "Time")).ToString("HH:mm:ss.fff") + "/" + F(r, "Volume") + "/" + F(r, "Price"))) + " ev " + string.Join(";", arr.Cast<object>().Select(e => ((DateTime)F(e, "Time")).ToString("HH:mm:ss.fff") + "/" + F(e, "Maximum") + "/" + F(e, "Total") + "/" + F(e, "Minimum"))));
                 var row = items.Single(r => (DateTime)F(r, "Time") >= start);
                 Assert.Equal(124.0, F(row, "Volume"));
-                Assert.Equal((6005.50 + 6007.00) / 2, F(row, "Price"));
+                Assert.Equal((6000.50 + 6002.00) / 2, F(row, "Price"));
             }
             finally { btn = (Rectangle)F(ind, "_btlBtnRect"); host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left); }
             for (int i = 0; i < 100 && (bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
@@ -404,6 +404,23 @@ namespace Indicator18.Tests
                 Assert.False(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(220, 0, 255, 100)));
                 Assert.True(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(120, 128, 128, 128)));
             }
+        }
+
+        [Fact]
+        public void OverlayLegend_ItsHeaderClickCollapsesTheEntryList()
+        {
+            using var host = new TestHost();
+            host.Indicator.Settings = new[] { new SettingItem("Overlay legend (level types)", true) };
+            using var open = Draw(host, "DrawOverlayLegendIfEnabled");
+            var r = (Rectangle)F(host.Indicator, "_olToggleRect");
+            int openBottom = (int)F(host.Indicator, "_olBottomY");
+            Assert.True(host.Chart.RaiseMouseClick(r.X + r.Width / 2, r.Y + r.Height / 2, Left).Handled);
+            using var collapsed = Draw(host, "DrawOverlayLegendIfEnabled");
+            // Collapsed to its header pill: the one entry row (16 px) and the padding (10 px) are gone.
+            Assert.Equal(openBottom - 26, (int)F(host.Indicator, "_olBottomY"));
+            var pill = (Rectangle)F(host.Indicator, "_olToggleRect");
+            Assert.NotEqual(0, collapsed.GetPixel(pill.X + 3, pill.Y + 8).A);
+            Assert.Equal(0, collapsed.GetPixel(pill.X + 3, openBottom - 8).A);
         }
     }
 }

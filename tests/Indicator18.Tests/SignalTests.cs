@@ -87,6 +87,45 @@ namespace Indicator18.Tests
                 foreach (var f in comp.GetType().GetFields(System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Take(6)) { var v = f.GetValue(comp); log.Append(f.Name + "=" + (v is System.Collections.ICollection c ? "n" + c.Count : v) + " "); }
                 log.AppendLine();
             });
+            Sec(log, "flux", () =>
+            {
+                var dir = Path.Combine(Path.GetTempPath(), "i18flux" + Guid.NewGuid().ToString("N"));
+                Environment.SetEnvironmentVariable("r", dir);
+                ind.FluxEngineEnabled = true; ind.FluxJsonConfigEnabled = true;
+                log.AppendLine("L9 " + ind.IsModuleActive(true, Trading.ComponentRegistry.ComponentRule.Level9));
+                host.Next = host.Next.AddSeconds(61); host.Trade(6030, 50, true); host.Trade(6030.25, 40, true);
+                host.Next = host.Next.AddSeconds(61); host.Trade(6031, 50, false);
+                log.AppendLine("files " + (Directory.Exists(dir) ? string.Join(",", Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) : "none"));
+                log.AppendLine("status " + Indicator18.FluxJsonStatus);
+                var fires = TestHost.Get<System.Collections.IList>(ind, "_fluxFires");
+                log.AppendLine("fires " + fires.Count);
+                foreach (var f in fires) log.AppendLine("  " + f.GetType().GetField("Message").GetValue(f) + " " + f.GetType().GetField("Outcome").GetValue(f) + " " + f.GetType().GetField("Time").GetValue(f));
+                var pats = (System.Collections.IList)TestHost.Call(ind, "BuildFluxPresets");
+                log.AppendLine("patterns " + pats.Count);
+            });
+            Sec(log, "visuals", () =>
+            {
+                var eng = TestHost.Get<Trading.StrategyContext>(ind, "signalEngine");
+                log.AppendLine("signals gpb!=0: " + eng.OrdersById.Values.Count(s => s.gpb != 0) + " open=" + eng.OpenOrders.Count + " closed=" + eng.ClosedOrders.Count);
+                var re = TestHost.Get<object>(ind, "renderEngine");
+                var snap = re.GetType().GetMethod("BuildPanel").Invoke(re, new object[] { true });
+                var sigs = (System.Collections.ICollection)snap.GetType().GetField("Signals").GetValue(snap);
+                log.AppendLine("render signals " + sigs.Count);
+                foreach (var m in new[] { "DrawAmbientTemperature", "DrawVisibleSignals", "DrawTradeHistory", "DrawSignalDecisionTags" })
+                {
+                    using var bmp = new System.Drawing.Bitmap(900, 500);
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) { g.Clear(System.Drawing.Color.Black); try { TestHost.Call(ind, m, g, host.Chart.MainWindow, snap); } catch (Exception ex) { log.AppendLine(m + " threw " + ex.InnerException); } }
+                    int n = 0; for (int x = 0; x < 900; x += 3) for (int y = 0; y < 500; y += 3) if (bmp.GetPixel(x, y).ToArgb() != System.Drawing.Color.Black.ToArgb()) n++;
+                    log.AppendLine(m + " px=" + n);
+                }
+                foreach (var m in new[] { "DrawBacktestTradeExits", "DrawSwingVaOverlay" })
+                {
+                    using var bmp = new System.Drawing.Bitmap(900, 500);
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) { g.Clear(System.Drawing.Color.Black); try { TestHost.Call(ind, m, g, host.Chart.MainWindow); } catch (Exception ex) { log.AppendLine(m + " threw " + ex.InnerException); } }
+                    int n = 0; for (int x = 0; x < 900; x += 3) for (int y = 0; y < 500; y += 3) if (bmp.GetPixel(x, y).ToArgb() != System.Drawing.Color.Black.ToArgb()) n++;
+                    log.AppendLine(m + " px=" + n);
+                }
+            });
             Sec(log, "trend", () =>
             {
                 double px = 6020;
