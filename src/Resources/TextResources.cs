@@ -1430,7 +1430,7 @@ namespace Resources
         public static string aRz() => nameof(aRz);
         public static string arZ() => nameof(arZ);
         public static string arz() => nameof(arz);
-        public static string aS() => nameof(aS);
+        public static string aS() => ":";
         public static string aSA() => nameof(aSA);
         public static string aSa() => nameof(aSa);
         public static string asA() => nameof(asA);
@@ -1535,7 +1535,7 @@ namespace Resources
         public static string aSz() => nameof(aSz);
         public static string asZ() => nameof(asZ);
         public static string asz() => nameof(asz);
-        public static string aT() => nameof(aT);
+        public static string aT() => ",";
         public static string aTA() => nameof(aTA);
         public static string aTa() => nameof(aTa);
         public static string atA() => nameof(atA);
@@ -3158,7 +3158,7 @@ namespace Resources
         public static string Fi() => nameof(Fi);
         public static string fI() => nameof(fI);
         public static string fi() => nameof(fi);
-        public static string FieldSeparator() => nameof(FieldSeparator);
+        public static string FieldSeparator() => "\u001f";
         public static string FirstCountLabel() => nameof(FirstCountLabel);
         public static string FirstSideText() => nameof(FirstSideText);
         public static string FiveMinAlignedContinuation() => nameof(FiveMinAlignedContinuation);
@@ -4527,7 +4527,7 @@ namespace Resources
         public static string Uy() => nameof(Uy);
         public static string UZ() => nameof(UZ);
         public static string Uz() => nameof(Uz);
-        public static string v() => nameof(v);
+        public static string v() => "|";
         public static string VA() => nameof(VA);
         public static string Va() => nameof(Va);
         public static string VadCacheHeader() => nameof(VadCacheHeader);

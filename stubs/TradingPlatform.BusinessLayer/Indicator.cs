@@ -47,8 +47,9 @@ namespace TradingPlatform.BusinessLayer
         public double Close(int offset = 0) => HistoricalData.Close(offset);
         public double Volume(int offset = 0) => HistoricalData.Volume(offset);
 
-        // Colours the bar at the offset (null restores the chart's own colour).
-        public void SetBarColor(System.Drawing.Color? color, int offset = 0) { if (HistoricalData?[offset] is HistoryItem b) b.BarColor = color; }
+        // Colours the bar at the offset (null or a fully transparent colour restores the chart's own colour).
+        public void SetBarColor(System.Drawing.Color? color, int offset = 0) { if (HistoricalData?[offset] is HistoryItem b) b.BarColor = color?.A > 0 ? color : null; }
+
 
         // A repaint request.
 

@@ -109,8 +109,10 @@ namespace Indicator18.Tests
                 log.AppendLine("signals gpb!=0: " + eng.OrdersById.Values.Count(s => s.gpb != 0) + " open=" + eng.OpenOrders.Count + " closed=" + eng.ClosedOrders.Count);
                 var re = TestHost.Get<object>(ind, "renderEngine");
                 var snap = re.GetType().GetMethod("BuildPanel").Invoke(re, new object[] { true });
-                var sigs = (System.Collections.ICollection)snap.GetType().GetField("Signals").GetValue(snap);
+                var sigs = (System.Collections.ICollection)snap.GetType().GetProperty("Signals").GetValue(snap);
                 log.AppendLine("render signals " + sigs.Count);
+                foreach (var s in eng.OrdersById.Values.Skip(100).Take(6)) log.AppendLine($"  gok={s.gok} gpb={s.gpb} gos={s.gos} goy={s.goy} gox={s.gox} Str={s.Strength} fail={s.IsFailure} lbl={s.ShowLabel} price={s.Price} dir={s.Direction} hasLine={s.HasLine} cat={s.Category}");
+                log.AppendLine("strength dist " + string.Join(",", eng.OrdersById.Values.GroupBy(s => s.goy).Select(g => g.Key + ":" + g.Count())));
                 foreach (var m in new[] { "DrawAmbientTemperature", "DrawVisibleSignals", "DrawTradeHistory", "DrawSignalDecisionTags" })
                 {
                     using var bmp = new System.Drawing.Bitmap(900, 500);

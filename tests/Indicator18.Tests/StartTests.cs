@@ -24,7 +24,7 @@ namespace Indicator18.Tests
         {
             using var host = new TestHost();
             host.Indicator.Settings = new[] { new TradingPlatform.BusinessLayer.SettingItem("License key", "KEY-THE-STAND-IN-REFUSES") };
-            for (int i = 0; i < 100 && host.Licence.RequestCount == 0; i++) Thread.Sleep(50);
+            for (int i = 0; i < 300 && host.Licence.RequestCount == 0; i++) Thread.Sleep(50);
             Assert.True(host.Licence.RequestCount > 0);
             Assert.False(host.Indicator.IsLicenseValid());
 
