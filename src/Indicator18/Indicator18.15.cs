@@ -1237,7 +1237,7 @@ namespace Indicator18
                 volumeDetail,
                 f.ProfileSubtypeLabel,
                 f.HtfBias,
-                s?.EvidenceSource ?? string.Empty,
+                s != null ? s.EvidenceSource.ToString() : string.Empty,
                 f.StopMultiplier,
                 f.HtfPocVolumeShare,
                 f.CascadeAwareStopMultiplier,

@@ -59,13 +59,13 @@ namespace Model
 
     public enum OneMinuteSuppressionMode
     {
-        Auto, AlwaysOn, Off, ForceOn, ForceOff, Suppress1Mand2mOnly
+        Auto, AlwaysOn, Off, ForceOn = AlwaysOn, ForceOff = Off, Suppress1Mand2mOnly
     }
 
     public enum PresetMode2
     {
-        Auto, ES, NQ, MNQ, CL, GC, CompareStrict, CompareConservative, CompareRelaxed, CompareAggressive, ObserveStrict,
-        ObserveRelaxed, ObserveAggressive
+        Auto, ES, NQ, MNQ, CL, GC, CompareStrict, CompareConservative, CompareAggressive, ObserveStrict,
+        ObserveRelaxed, ObserveAggressive, CompareRelaxed = Auto
     }
 
     public enum CLProfileMode2

@@ -1,141 +1,307 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Contracts;
+using TradingPlatform.BusinessLayer;
+using TradingPlatform.BusinessLayer.Chart;
 using Xunit;
 
 namespace Indicator18.Tests
 {
+    // Signal engine, rules, auto-trade intent, exports, flux patterns, presets and the settings dialog.
     public class SignalTests
     {
-        static void Sec(System.Text.StringBuilder log, string name, Action a)
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        // A field or property of any visibility.
+        static object G(object o, string name) =>
+            (object)o.GetType().GetField(name, All)?.GetValue(o) ?? o.GetType().GetProperty(name, All).GetValue(o);
+
+        static void Set(object o, string name, object value) => o.GetType().GetField(name, All).SetValue(o, value);
+
+        static Trading.StrategyContext Engine(TestHost host) => TestHost.Get<Trading.StrategyContext>(host.Indicator, "signalEngine");
+
+        static HistoryItemBar Bar(TestHost host, int abs) => (HistoryItemBar)host.History[abs, SeekOriginHistory.Begin];
+
+        [Fact]
+        public void ClosedBars_FlowThroughSignalEngineMtfFramesAndRenderSnapshot()
         {
-            log.AppendLine("== " + name);
-            try { a(); } catch (Exception ex) { log.AppendLine(ex.ToString()); }
+            using var host = new TestHost(200);
+            var engine = Engine(host);
+            // Bars 0..198 are closed (199 is forming): one state each, carrying the bar's prices.
+            Assert.Equal(Enumerable.Range(0, 199), engine.OrdersById.Keys.OrderBy(k => k));
+            foreach (int i in new[] { 0, 77, 198 })
+            {
+                var s = engine.OrdersById[i];
+                Assert.Equal(Bar(host, i).Close, s.b);
+            }
+
+            // The 15-minute frame is built from the symbol's history: 14:30 .. 17:49 gives 14 buckets,
+            // of which the last is still forming; each closed bucket closes at its 15th minute.
+            var frames = G(G(TestHost.Get<object>(host.Indicator, "mtfController"), "context"), "Frames");
+            var m15 = G(frames, "Tertiary");
+            Assert.Equal(14, ((HistoricalData)G(m15, "History")).Count);
+            var states = (IDictionary)G(m15, "States");
+            Assert.Equal(13, states.Count);
+            Assert.Contains(states.Values.Cast<App.Planning.IndicatorState>(), st => st.b == Bar(host, 14).Close);
+            Assert.Equal(Period.MIN5, G(G(frames, "Secondary"), "Period"));
+
+            // Every closed bar is evaluated by L1, L2, S1 and S2 on its own snapshot.
+            var rows = (IReadOnlyList<RuleEvaluation>)TestHost.Call(host.Indicator, "EvaluateBacktestAllRulesForHistory", 10, false);
+            Assert.Equal(40, rows.Count);
+            Assert.Equal(new[] { RuleId.L1, RuleId.L2, RuleId.S1, RuleId.S2 }, rows.Take(4).Select(r => r.Rule).ToArray());
+            Assert.Equal(Bar(host, 198).Close, rows.Last().Context.Close);
+
+            // A trade in the next minute closes bar 199, which goes through the engine at once.
+            host.Trade(6010, 3, true);
+            Assert.Equal(200, engine.hlk);
+            Assert.Equal(Bar(host, 199).Close, engine.OrdersById[199].b);
+
+            // The panel snapshot the painters get lists the engine's signal bars.
+            var render = TestHost.Get<object>(host.Indicator, "renderEngine");
+            var snapshot = (Model.StrategyContext)render.GetType().GetMethod("BuildPanel").Invoke(render, new object[] { true });
+            Assert.NotEmpty(snapshot.Signals);
+            Assert.All(snapshot.Signals, s => Assert.Same(engine.OrdersById[s.gok], s));
+        }
+
+        static TradeFeatureSnapshot ScoredL2Snapshot(TestHost host, int abs)
+        {
+            var f = Indicator18.TestBuildTradeFeatureSnapshot(host.Indicator, Engine(host).OrdersById[abs], "ES", 0.25, false);
+            // A long trend bar: above POC (+1) and VWAP (+1), higher high (+0.6), trend day (+1),
+            // compression breakout (+0.8), initiative candle (+0.8), bullish sweep (+0.6) = 5.8.
+            f.Poc = f.Close - 2; f.TicksFromPoc = 8;
+            f.PriceAboveAvwap = f.HigherHighAfterLowerHighs = f.TrendDay = f.CompressionBreakout = f.InitiativeCandleDetected = f.BookSweepBullish = true;
+            f.BollingerBandExpanding = f.SessionCvdAligned = f.RangeAccumulationDetected = f.RejectionConfirmedByNextBar = false;
+            // A Hurst exponent between 0.45 and 0.65 neither adds nor takes away.
+            Set(host.Indicator, "_barHurstH", 0.5);
+            return f;
         }
 
         [Fact]
-        public void Probe()
+        public void L2Rule_FiresOnAScoredSnapshotWithLevelsThenCoolsDownAndRespectsGates()
         {
-            var log = new System.Text.StringBuilder();
-            using var host = new TestHost(200);
+            using var host = new TestHost(60);
             var ind = host.Indicator;
-            Sec(log, "settings", () =>
+
+            // The builder carries the bar's own values into the named fields the rules read.
+            var raw = Indicator18.TestBuildTradeFeatureSnapshot(ind, Engine(host).OrdersById[40], "ES", 0.25, false);
+            Assert.Equal(Bar(host, 40).Close, raw.CurrentPrice);
+            Assert.Equal(0.25, raw.TickSize);
+            Assert.Equal(40, raw.AbsoluteBarIndex);
+            Assert.Equal("ES", raw.Symbol);
+            Assert.Equal(Bar(host, 40).TimeLeft, raw.UtcTimestamp);
+
+            // Every L2 evaluation that passes its gates restarts the cooldown, so the closed-bar
+            // evaluations of the start are forgotten first.
+            Set(ind, "_lastL2TriggerAbsIndex", -1);
+            var f = ScoredL2Snapshot(host, 40);
+            var r = Indicator18.TestEvaluateBacktestRule(ind, f, RuleId.L2);
+            Assert.True(r.Eligible);
+            Assert.Equal(5.8, r.ConstraintsScore, 6);
+            Assert.True(r.Triggered);
+            Assert.True(r.Fired());
+            Assert.Equal(f.Close, r.EntryPrice);
+            Assert.True(r.StopPrice < r.EntryPrice);
+            // T2 is at least L2S2MinT2DistanceTicks (8) ticks above the entry.
+            Assert.True(r.Target2Price >= r.EntryPrice + 8 * 0.25);
+
+            // Within L2S2MinBarsBetweenTrades (5) of that trigger the rule stays quiet; at 5 it fires again.
+            Assert.False(Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 44), RuleId.L2).Triggered);
+            Assert.True(Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 45), RuleId.L2).Triggered);
+
+            // A weak bar is eligible but does not fire; the best-rule pick still returns a rule.
+            var weak = ScoredL2Snapshot(host, 55);
+            weak.TrendDay = weak.CompressionBreakout = weak.InitiativeCandleDetected = weak.BookSweepBullish = false;
+            var w = Indicator18.TestEvaluateBacktestRule(ind, weak, RuleId.L2);
+            Assert.True(w.Eligible && !w.Triggered);
+            Assert.Equal(2.6, w.ConstraintsScore, 6);
+
+            // The global score floor turns a trigger off; the session gate blocks before any rule.
+            ind.GlobalScoreFloor = 9;
+            Assert.False(Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 52), RuleId.L2).Triggered);
+            ind.GlobalScoreFloor = 0;
+            ind.SessionGateEnabled = true; ind.SessionGateStartHour = 20;
+            var gated = Indicator18.TestEvaluateBestBacktestRule(ind, ScoredL2Snapshot(host, 58));
+            Assert.True(gated.GateBlocked);
+            Assert.Equal(RuleId.None, gated.Rule);
+        }
+
+        // Arms a fired rule as the closed-bar intent path does.
+        static void Arm(Indicator18 ind, RuleEvaluation rule, App.Planning.IndicatorState snapshot, DateTime armedUtc)
+        {
+            Set(ind, "_pendingRule", rule);
+            Set(ind, "_pendingSnapshot", snapshot);
+            Set(ind, "_pendingTickSize", 0.25);
+            Set(ind, "_pendingDirection", 1);
+            Set(ind, "_pendingSignalTimeUtc", armedUtc);
+            Set(ind, "_lastStalkCheckUtc", DateTime.MinValue);
+        }
+
+        [Fact]
+        public void AutoTradeIntent_ExpiresOnTheUpdateAfter450sAndExecutesWithoutSendingAnOrder()
+        {
+            using var host = new TestHost(60);
+            var ind = host.Indicator;
+            ind.AutoTradeL2Enabled = true;
+            Set(ind, "_lastL2TriggerAbsIndex", -1);
+            var fired = Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 40), RuleId.L2);
+            Assert.True(fired.Fired());
+
+            // A pending entry younger than 450 s survives an update; an older one is dropped by it.
+            Arm(ind, fired, Engine(host).OrdersById[40], DateTime.UtcNow.AddSeconds(-400));
+            host.Trade(6001, 1, true);
+            Assert.Same(fired, TestHost.Get<RuleEvaluation>(ind, "_pendingRule"));
+            Arm(ind, fired, Engine(host).OrdersById[40], DateTime.UtcNow.AddSeconds(-451));
+            host.Trade(6001, 1, true);
+            Assert.Null(TestHost.Get<RuleEvaluation>(ind, "_pendingRule"));
+
+            // Executing goes through the stubbed intent: nothing is submitted, so no position is
+            // registered, and the pending entry is cleared.
+            ind.ExecutionMode = 3;
+            Arm(ind, fired, Engine(host).OrdersById[40], DateTime.UtcNow);
+            TestHost.Call(ind, "ExecutePendingSignal");
+            Assert.Null(TestHost.Get<RuleEvaluation>(ind, "_pendingRule"));
+            Assert.False((bool)G(TestHost.Get<object>(ind, "previewEngine"), "IsMarket"));
+        }
+
+        [Fact]
+        public void RuntimeSettings_ApplyTheSymbolPresetAndTheOneMinuteOverlay()
+        {
+            using var host = new TestHost(60);
+            var ind = host.Indicator;
+            // Auto mode on ES takes the ES preset; one-minute bars switch the suppression overlay on.
+            var rt = (App.Planning.PlanState)TestHost.Call(ind, "ResolveRuntimeSettings");
+            Assert.Equal(Resources.TextResources.aKf() + Resources.TextResources.aKk(), rt.Preset);
+            Assert.Equal(4.8, rt.AbsorptionMinAttackVolume);
+            Assert.Equal(ind.ActiveScoreThreshold + 0.02, rt.ActiveScore, 6);
+
+            // "Force off" leaves the preset as it is.
+            ind.OneMinuteSuppressionModeInput = 2;
+            rt = (App.Planning.PlanState)TestHost.Call(ind, "ResolveRuntimeSettings");
+            Assert.Equal(Resources.TextResources.aKf(), rt.Preset);
+            Assert.Equal(ind.ActiveScoreThreshold, rt.ActiveScore, 6);
+            Assert.False(rt.OneMinuteSuppressionActive);
+        }
+
+        [Fact]
+        public void SettingsDialog_ListsEveryInputShowsAllWhenNoTierModuleResolvesAndCachesUntilInvalidated()
+        {
+            using var host = new TestHost(30);
+            var ind = host.Indicator;
+            int inputs = typeof(Indicator18).GetFields(BindingFlags.Public | BindingFlags.Instance).Count(f => f.GetCustomAttribute<InputParameterAttribute>() != null);
+            var items = ind.Settings;
+            Assert.Equal(inputs, items.Count);
+            Assert.All(items, i => Assert.True(i.Visible));
+
+            // Within the cache second the getter hands out the cached values; invalidating rebuilds.
+            Set(ind, "_cachedSettingsUtc", DateTime.UtcNow);
+            ind.StopDistanceTicks = 33;
+            Assert.Equal(10, ind.Settings.Single(i => i.Name == "Stop distance (ticks)").Value);
+            ind.InvalidateSettingsCache();
+            Assert.Equal(33, ind.Settings.Single(i => i.Name == "Stop distance (ticks)").Value);
+        }
+
+        [Fact]
+        public void ReplayProof_WritesTheEventCountOfTheRange()
+        {
+            using var host = new TestHost(30);
+            var ind = host.Indicator;
+            DateTime from = Bar(host, 5).TimeLeft, to = Bar(host, 14).TimeLeft;
+            Assert.False(ind.TryRunDeterministicReplay(host.History, from, to, "ES").IsActive);
+
+            ind.DeterministicReplayMode = true;
+            var proof = ind.TryRunDeterministicReplay(host.History, from, to, "ES");
+            string path = proof.Tag;
+            try
             {
-                var items = ind.Settings;
-                log.AppendLine($"count={items.Count} visible={items.Count(i => i.Visible)} rel={items.Count(i => i.Relation != null)} desc={items.Count(i => i.Description != null)} sep={items.Count(i => i.SeparatorGroup != null)}");
-            });
-            Sec(log, "runtime", () =>
+                Assert.True(proof.IsActive);
+                Assert.Equal(10, proof.Major);
+                Assert.Contains("EventsReplayed=10 Mismatches=0", File.ReadAllText(path));
+                Assert.False(ind.TryRunDeterministicReplay(host.History, to.AddDays(1), to.AddDays(2), "ES").IsActive);
+            }
+            finally { File.Delete(path); }
+        }
+
+    }
+
+    // Each start writes the symbol's export files and the flux root comes from a process-wide
+    // environment variable, so these run alone.
+    [CollectionDefinition(nameof(SignalFileTests), DisableParallelization = true)]
+    public class SignalFilesCollection { }
+
+    [Collection(nameof(SignalFileTests))]
+    public class SignalFileTests
+    {
+        static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
+        static HistoryItemBar Bar(TestHost host, int abs) => (HistoryItemBar)host.History[abs, SeekOriginHistory.Begin];
+        static object G(object o, string name) => o.GetType().GetProperty(name)?.GetValue(o) ?? o.GetType().GetField(name).GetValue(o);
+
+        [Fact]
+        public void FluxJson_TemplateIsWrittenOnFirstUseParsedToOnePatternAndReparsedAfterAnEdit()
+        {
+            using var host = new TestHost(30);
+            var ind = host.Indicator;
+            string root = Path.Combine(Path.GetTempPath(), "i18flux" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable(Resources.TextResources.r(), root);
+            try
             {
-                var rt = TestHost.Call(ind, "ResolveRuntimeSettings");
-                foreach (var f in rt.GetType().GetFields().Take(12)) log.Append(f.Name + "=" + f.GetValue(rt) + " ");
-                log.AppendLine();
-            });
-            Sec(log, "plan", () =>
+                ind.FluxJsonConfigEnabled = true;
+                var patterns = (IList)TestHost.Call(ind, "BuildFluxPresets");
+                string path = Path.Combine(root, Resources.TextResources.DataFolderName(), Resources.TextResources.HR(), Resources.TextResources.qy());
+                Assert.Equal(Resources.TextResources.Ro(), File.ReadAllText(path));
+                // Three built-in presets, then the template's single pattern.
+                Assert.Equal(4, patterns.Count);
+                Assert.Equal(Resources.TextResources.gm(), G(patterns[3], "Name"));
+
+                // An edit with two entries, one without its required first block, yields one pattern.
+                File.WriteAllText(path, "{\"qz\":[{\"gm\":\"p1\",\"RB\":{\"RD_UU\":\"and\",\"RE\":[{\"Re\":\"RF\"},{\"Re\":\"Rf\"}]}},{\"gm\":\"p2\",\"Rb\":{\"Re\":\"RF\"}},]}");
+                File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
+                patterns = (IList)TestHost.Call(ind, "BuildFluxPresets");
+                Assert.Equal(4, patterns.Count);
+                Assert.Equal("p1", G(patterns[3], "Name"));
+                Assert.Equal(2, ((IList)G(G(patterns[3], "Root"), "Children")).Count);
+            }
+            finally
             {
-                var desk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Desktop", "cs_exp", "data_dev_ideas");
-                ind.EnableBacktestCsvAutoExport = true; ind.BacktestExportTriggeredTradeLog = true; ind.BacktestExportFlushBars = 1;
-                for (int i = 0; i < 3; i++) { host.Trade(6010 + i, 5, true); host.Next = host.Next.AddSeconds(70); host.Trade(6010 + i, 5, false); }
-                var eng = TestHost.Get<Trading.StrategyContext>(ind, "signalEngine");
-                log.AppendLine($"count={ind.Count} hlk={eng.hlk} orders={eng.OrdersById.Count}");
-                log.AppendLine("desk exists " + Directory.Exists(desk) + " " + (Directory.Exists(desk) ? string.Join(",", Directory.GetFiles(desk).Select(Path.GetFileName)) : ""));
-            });
-            Sec(log, "export", () =>
+                Environment.SetEnvironmentVariable(Resources.TextResources.r(), null);
+                try { Directory.Delete(root, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void Exports_UserRectanglesAndEngineLvnLevelsAreWrittenToDocuments()
+        {
+            using var host = new TestHost(30);
+            var ind = host.Indicator;
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Resources.TextResources.Dk());
+            string boxes = Path.Combine(dir, "ES" + Resources.TextResources.aIE()), lvn = Path.Combine(dir, "ES" + Resources.TextResources.aIi());
+            try
             {
-                log.AppendLine("path " + TestHost.Call(ind, "ResolveBacktestAutoExportPath"));
-                var rows = Indicator18.TestEvaluateBacktestRulesForCurrent(ind, false, false);
-                log.AppendLine("rows " + rows.Count + " " + string.Join(",", rows.Select(r => r.Rule + ":" + r.RuleTable + ":" + r.FinalTrigger)));
-                var hist = (System.Collections.Generic.IReadOnlyList<Contracts.RuleEvaluation>)TestHost.Call(ind, "EvaluateBacktestAllRulesForHistory", 50, false);
-                log.AppendLine("hist " + hist.Count + " tables " + string.Join(",", hist.Select(r => r.RuleTable).Distinct()));
-                TestHost.Call(ind, "ProcessBacktestAutoExportForClosedBar", 100000);
-                TestHost.Call(ind, "FlushBacktestAutoExportRows");
-            });
-            Sec(log, "mtf", () =>
-            {
-                var mtf = TestHost.Get<object>(ind, "mtfController");
-                var ctx = TestHost.Get<object>(mtf, "context");
-                var frames = TestHost.Get<object>(ctx, "Frames");
-                foreach (var fn in new[] { "Primary", "Secondary", "Tertiary" })
-                {
-                    var fr = TestHost.Get<object>(frames, fn);
-                    log.Append(fn + ": ");
-                    foreach (var f in fr.GetType().GetFields()) { var v = f.GetValue(fr); log.Append(f.Name + "=" + (v is System.Collections.ICollection c ? "n" + c.Count : v is TradingPlatform.BusinessLayer.HistoricalData h ? "hd" + h.Count : v) + " "); }
-                    log.AppendLine();
-                }
-                log.AppendLine("level " + TestHost.Get<object>(frames, "Level"));
-                var pe = TestHost.Get<object>(ind, "previewEngine");
-                log.AppendLine("preview order " + (TestHost.Get<object>(pe, "Order") != null));
-                var comp = TestHost.Get<object>(ind, "compositeEngine");
-                foreach (var f in comp.GetType().GetFields(System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Take(30)) { var v = f.GetValue(comp); log.Append(f.Name + "=" + (v is System.Collections.ICollection c ? "n" + c.Count : v) + " "); }
-                log.AppendLine();
-                var oh = TestHost.Get<object>(ind, "runtimeEngine");
-                foreach (var f in oh.GetType().GetFields(System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Take(30)) { var v = f.GetValue(oh); log.Append(f.Name + "=" + (v is System.Collections.ICollection c ? "n" + c.Count : v) + " "); }
-                log.AppendLine();
-            });
-            Sec(log, "plan2", () =>
-            {
-                var args = new object[] { null };
-                bool ok = (bool)typeof(Indicator18).GetMethod("TryBuildPrimaryBarCursor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ind, args);
-                var plan = TestHost.Call(ind, "BuildRuntimeUpdatePlan", args[0]);
-                foreach (var f in plan.GetType().GetFields()) log.Append(f.Name + "=" + f.GetValue(plan) + " ");
-                log.AppendLine();
-                var st = plan.GetType().GetField("State").GetValue(plan);
-                foreach (var n in new[] { "LiveBarMode", "PreviewEvents", "PreviewStructure", "PreviewAlways", "UseMtf", "CompositeEveryTick", "gxw" }) { var f = st.GetType().GetField(n) ; var pr = st.GetType().GetProperty(n); log.Append(n + "=" + (f != null ? f.GetValue(st) : pr?.GetValue(st)) + " "); }
-                log.AppendLine("module L5 " + ind.IsModuleActive(true, Trading.ComponentRegistry.ComponentRule.Level5));
-                var cc = TestHost.Get<object>(ind, "compositeController");
-                cc.GetType().GetMethod("Update").Invoke(cc, new[] { st });
-                var comp = TestHost.Get<object>(ind, "compositeEngine");
-                foreach (var f in comp.GetType().GetFields(System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Take(6)) { var v = f.GetValue(comp); log.Append(f.Name + "=" + (v is System.Collections.ICollection c ? "n" + c.Count : v) + " "); }
-                log.AppendLine();
-            });
-            Sec(log, "flux", () =>
-            {
-                var dir = Path.Combine(Path.GetTempPath(), "i18flux" + Guid.NewGuid().ToString("N"));
-                Environment.SetEnvironmentVariable("r", dir);
-                ind.FluxEngineEnabled = true; ind.FluxJsonConfigEnabled = true;
-                log.AppendLine("L9 " + ind.IsModuleActive(true, Trading.ComponentRegistry.ComponentRule.Level9));
-                host.Next = host.Next.AddSeconds(61); host.Trade(6030, 50, true); host.Trade(6030.25, 40, true);
-                host.Next = host.Next.AddSeconds(61); host.Trade(6031, 50, false);
-                log.AppendLine("files " + (Directory.Exists(dir) ? string.Join(",", Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) : "none"));
-                log.AppendLine("status " + Indicator18.FluxJsonStatus);
-                var fires = TestHost.Get<System.Collections.IList>(ind, "_fluxFires");
-                log.AppendLine("fires " + fires.Count);
-                foreach (var f in fires) log.AppendLine("  " + f.GetType().GetField("Message").GetValue(f) + " " + f.GetType().GetField("Outcome").GetValue(f) + " " + f.GetType().GetField("Time").GetValue(f));
-                var pats = (System.Collections.IList)TestHost.Call(ind, "BuildFluxPresets");
-                log.AppendLine("patterns " + pats.Count);
-            });
-            Sec(log, "visuals", () =>
-            {
-                var eng = TestHost.Get<Trading.StrategyContext>(ind, "signalEngine");
-                log.AppendLine("signals gpb!=0: " + eng.OrdersById.Values.Count(s => s.gpb != 0) + " open=" + eng.OpenOrders.Count + " closed=" + eng.ClosedOrders.Count);
-                var re = TestHost.Get<object>(ind, "renderEngine");
-                var snap = re.GetType().GetMethod("BuildPanel").Invoke(re, new object[] { true });
-                var sigs = (System.Collections.ICollection)snap.GetType().GetProperty("Signals").GetValue(snap);
-                log.AppendLine("render signals " + sigs.Count);
-                foreach (var s in eng.OrdersById.Values.Skip(100).Take(6)) log.AppendLine($"  gok={s.gok} gpb={s.gpb} gos={s.gos} goy={s.goy} gox={s.gox} Str={s.Strength} fail={s.IsFailure} lbl={s.ShowLabel} price={s.Price} dir={s.Direction} hasLine={s.HasLine} cat={s.Category}");
-                log.AppendLine("strength dist " + string.Join(",", eng.OrdersById.Values.GroupBy(s => s.goy).Select(g => g.Key + ":" + g.Count())));
-                foreach (var m in new[] { "DrawAmbientTemperature", "DrawVisibleSignals", "DrawTradeHistory", "DrawSignalDecisionTags" })
-                {
-                    using var bmp = new System.Drawing.Bitmap(900, 500);
-                    using (var g = System.Drawing.Graphics.FromImage(bmp)) { g.Clear(System.Drawing.Color.Black); try { TestHost.Call(ind, m, g, host.Chart.MainWindow, snap); } catch (Exception ex) { log.AppendLine(m + " threw " + ex.InnerException); } }
-                    int n = 0; for (int x = 0; x < 900; x += 3) for (int y = 0; y < 500; y += 3) if (bmp.GetPixel(x, y).ToArgb() != System.Drawing.Color.Black.ToArgb()) n++;
-                    log.AppendLine(m + " px=" + n);
-                }
-                foreach (var m in new[] { "DrawBacktestTradeExits", "DrawSwingVaOverlay" })
-                {
-                    using var bmp = new System.Drawing.Bitmap(900, 500);
-                    using (var g = System.Drawing.Graphics.FromImage(bmp)) { g.Clear(System.Drawing.Color.Black); try { TestHost.Call(ind, m, g, host.Chart.MainWindow); } catch (Exception ex) { log.AppendLine(m + " threw " + ex.InnerException); } }
-                    int n = 0; for (int x = 0; x < 900; x += 3) for (int y = 0; y < 500; y += 3) if (bmp.GetPixel(x, y).ToArgb() != System.Drawing.Color.Black.ToArgb()) n++;
-                    log.AppendLine(m + " px=" + n);
-                }
-            });
-            Sec(log, "trend", () =>
-            {
-                double px = 6020;
-                for (int i = 0; i < 40; i++) { host.Next = host.Next.AddSeconds(59); px += (i % 4 == 3 ? -0.5 : 1.25); host.Trade(px, 20 + 10 * i, true); host.Trade(px - 0.25, 5, false); }
-                var hist = Indicator18.TestEvaluateBacktestRulesForHistory(ind, 60, false);
-                foreach (var r in hist.Where(r => r.Rule == Contracts.RuleId.L2).Skip(40)) { var f = r.Context; log.AppendLine($"{r.Rule} cs={r.ConstraintsScore:F2} thr={r.EligibleThreshold}/{r.TriggerThreshold} trg={r.Triggered} C={f.Close} P={f.Poc} tfp={f.TicksFromPoc} av={f.PriceAboveAvwap} hh={f.HigherHighAfterLowerHighs} bb={f.BollingerBandExpanding} ic={f.InitiativeCandleDetected} sw={f.BookSweepBullish} {r.Reason} {r.DecisionSource} {r.ThresholdProfile}"); }
-            });
-            File.WriteAllText("/tmp/sig/probe.txt", log.ToString());
+                var box = new RectangleDrawing();
+                box.SetPoint(0, Bar(host, 3).TimeLeft, 6003);
+                box.SetPoint(1, Bar(host, 9).TimeLeft, 5999.5);
+                host.Chart.Drawings.Add(box);
+                host.Trade(6001, 1, true);
+                // The newest closed bar carries an LVN band. Both exports throttle themselves;
+                // clearing their stamps lets the next tick run them.
+                var state = TestHost.Get<Trading.StrategyContext>(ind, "signalEngine").OrdersById[29];
+                state.BO = 6002; state.Bo = 6000;
+                SetField(ind, "_lastBoxCheckUtc", DateTime.MinValue);
+                SetField(ind, "_lastEngineLvnTickUtc", DateTime.MinValue);
+                host.Trade(6001.25, 1, true);
+
+                var rows = File.ReadAllLines(boxes);
+                Assert.Equal(2, rows.Length);
+                Assert.StartsWith("1" + Resources.TextResources.aT() + "6003", rows[1]);
+                Assert.Contains(box.Id, rows[1]);
+                var levels = File.ReadAllLines(lvn);
+                Assert.Equal(2, levels.Length);
+                Assert.Contains("6001", levels[1]);
+            }
+            finally { File.Delete(boxes); File.Delete(lvn); }
         }
     }
 }
