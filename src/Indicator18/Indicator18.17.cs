@@ -581,6 +581,8 @@ namespace Indicator18
                     DrawVisibleSignals(paintGraphics, paintWindow, renderSnapshot);
                 if (ShowTradeHistory && !pyS2OverlayOn && _showDirSignalsP)
                     DrawTradeHistory(paintGraphics, paintWindow, renderSnapshot);
+                if (ShowTradeHistory && !pyS2OverlayOn && _showDirSignalsP)
+                    foreach (var tradeSignal in renderSnapshot.Signals) DrawTradePriceLines(paintGraphics, paintWindow, tradeSignal);
                 if (ShowBacktestTradeExits && !pyS2OverlayOn && _showDirSignalsP)
                     DrawBacktestTradeExits(paintGraphics, paintWindow);
                 if (PyS2OverlayEnabled && ShowPyS2SignalMarkers && _showDirSignalsP)
@@ -766,6 +768,12 @@ namespace Indicator18
                     && renderSnapshot.Preview != null
                     && _showDirSignalsP)
                     DrawLivePreviewSignal(paintGraphics, paintWindow, renderSnapshot.Preview);
+                if (ShowJudgmentLines)
+                {
+                    DrawJudgmentLevelLines(paintGraphics, paintWindow);
+                    DrawCurrentStateBadge(paintGraphics, paintWindow, renderSnapshot);
+                    DrawExpectedTrajectory(paintGraphics, paintWindow, renderSnapshot);
+                }
                 if (renderSnapshot.HasComposite &&
                     IsModuleActive(true, ComponentRegistry.ComponentRule.Level12))
                     DrawNearestCompositeLvnPocket(paintGraphics, paintWindow, renderSnapshot.Composite!);
@@ -775,6 +783,8 @@ namespace Indicator18
                     DrawSignalDecisionTags(paintGraphics, paintWindow, renderSnapshot);
                 if (ShowSwingVaOverlay)
                     DrawSwingVaOverlay(paintGraphics, paintWindow);
+                if (ShowPanel && paintWindow.IsMainWindow)
+                    DrawTopCenterPanel(paintGraphics, paintWindow, renderEngine.RenderPanel(renderSnapshot));
                 if (footprintRenderAllowed)
                 {
                     try { DrawFpQuickPanelIfEnabled(paintGraphics, paintWindow, default(Rectangle?)); } catch { }
@@ -845,7 +855,7 @@ namespace Indicator18
             signalEvaluationEngine = IDomFormatter.Create(new DependencyBundle(compositeEngine, compositeController, operationalHealthEngine, runtimeEngine, signalEngine, mtfController,
                 () => Count, AbsIndexToOffset, Time, Low, High, Open, Close, Volume, ResolveStateTickSize, BuildPrimaryPriceBinProfile, BuildSyntheticBandMetrics,
                 BuildSyntheticPriceBinProfile, ApplyReferenceOffset, () => WeakHistoryCapacity, () => StrongHistoryCapacity, () => ShowBarColoring, MarkSignalBandIndex,
-                MarkOppositeActiveLinesAsFailed, IsAllowedByBandAlertCooldown, TrySendStrongAlert, MarkAlertBandIndex, RecordDomSnapshot, TrimSnapshotHistory, SetBarColor,
+                MarkOppositeActiveLinesAsFailed, IsAllowedByBandAlertCooldown, TrySendStrongAlert, MarkAlertBandIndex, s => { RecordDomSnapshot(s); RegisterVisualSignalLine(s); }, TrimSnapshotHistory, SetBarColor,
                 UpdateVisualSignalLineStates, GetTimeByAbsIndex));
             renderEngine = new IDomLogger(new PanelDependencies(signalEngine, previewEngine, compositeEngine, runtimeEngine, operationalHealthEngine,
                 () => ShowWeakSummaryInPanel || ShowStrongSummaryInPanel, () => MaxVisualSignalHistory, () => ShowPanel, () => WeakSummaryLookbackCount, () => StrongSummaryLookbackCount,

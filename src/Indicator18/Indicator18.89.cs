@@ -17,11 +17,11 @@ namespace Indicator18
 		// gives the neutral value, the key itself.
 		private static string E(string key) => key;
 
-		// Sound files (default: the tones EnsureDefaultSoundFiles writes), summary decay, configured suite tier.
-		[InputParameter("Big trade sound (buy) file", 2590)] public string BigTradeSoundBuyFile = Resources.TextResources.gX();
-		[InputParameter("Big trade sound (sell) file", 2590)] public string BigTradeSoundSellFile = Resources.TextResources.gx();
-		[InputParameter("Aggression sound (buy) file", 2591)] public string AggressionBucketSoundBuyFile = Resources.TextResources.gY();
-		[InputParameter("Aggression sound (sell) file", 2591)] public string AggressionBucketSoundSellFile = Resources.TextResources.gy();
+		// Sound files (labelled with the keys MaybeSoundFilePicker matches; default: the tones EnsureDefaultSoundFiles writes), summary decay, configured suite tier.
+		[InputParameter("PowerTradesSoundBuyFile", 2590)] public string BigTradeSoundBuyFile = Resources.TextResources.gX();
+		[InputParameter("PowerTradesSoundSellFile", 2590)] public string BigTradeSoundSellFile = Resources.TextResources.gx();
+		[InputParameter("AggressionSoundBuyFile", 2591)] public string AggressionBucketSoundBuyFile = Resources.TextResources.gY();
+		[InputParameter("AggressionSoundSellFile", 2591)] public string AggressionBucketSoundSellFile = Resources.TextResources.gy();
 		[InputParameter("Signal summary recency decay", 2592, 0.5, 0.99, 0.01, 2)] public double SummaryRecencyDecay = 0.85;
 		[InputParameter("Suite tier (0-4)", 2592, 0, 4, 1, 0)] public int VelnoLiaSuiteTier = 0;
 

@@ -103,6 +103,7 @@ namespace Indicator18
                     int visibleCount = 0;
                     _genSecMap = new Dictionary<SettingItemSeparatorGroup, SettingItemSeparatorGroup>(24);
                     _genCounter++;
+                    for (int i = 0; i < baseLocal.Count; i++) if (baseLocal[i] != null) baseLocal[i] = MaybeSoundFilePicker(baseLocal[i], baseLocal[i].Name);
                     foreach (var original in baseLocal)
                     {
                         if (original == null) continue;

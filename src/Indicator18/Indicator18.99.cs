@@ -772,8 +772,8 @@ public sealed partial class Indicator18 : TradingPlatform.BusinessLayer.Indicato
 
         public string BuildHoldText(Profile profile) => Indicator18.BuildOperationalPreviewHoldText(profile);
 
-        /// <summary>The hold text for the state's profile (the cached one when set).</summary>
-        public string B(PlanState state, IndicatorState source) => BuildHoldText(GetProfile(state, source));
+        /// <summary>The state's profile (the cached one when set).</summary>
+        public Profile B(PlanState state, IndicatorState source) => GetProfile(state, source);
 
         public string ResolveHoldReason(Profile profile) => Indicator18.ResolveOperationalPreviewHoldReason(profile);
 

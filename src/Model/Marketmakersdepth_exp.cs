@@ -284,14 +284,17 @@ namespace Model
         public readonly List<Zone> Zones3 = new List<Zone>(); public Dictionary<SignalBand, Zone> ZonesByBand;
         public List<PivotLevel> Pivots1; public List<PivotLevel> Pivots2; public int Count1; public bool Flag1; public bool Flag2; public bool Flag3;
         public App.Planning.PlanState A;
-        public App.Planning.IndicatorState a, B, b, C, CurrentBar, gdc;
-        public App.Planning.IndicatorState LatestState, Planning, PreviewBar;
+        public App.Planning.IndicatorState a, B, b, C, gdc;
+        public App.Planning.IndicatorState LatestState, Planning;
+        // The panel builder's names: the preferred panel snapshot, the other (preview) bar, the hold profile.
+        public App.Planning.IndicatorState CurrentBar => B; public App.Planning.IndicatorState PreviewBar => b;
+        public Profile gdb { get => Profile; set => Profile = value; }
         public IndicatorState AnchorBar, ConfirmedBar, LastClosedBar;
         public InstrumentState c, D, FirstComposite, gdd, gde, gdf;
         public InstrumentState gdg, gdh, LiveModel, MergedComposite, OperatingModel, PrimaryModel;
         public InstrumentState PrimaryZone, SecondaryZone, SecondComposite, TertiaryZone, ThirdComposite;
         public List<App.Planning.PivotLevel> FastPivots = new(), SlowPivots = new();
-        public string gdb, gdi, gdj, gdk, NotesText, StatusText;
+        public string gdi, gdj, gdk, NotesText, StatusText;
         public List<IndicatorState> gdl = new();
         public List<IndicatorState> Signals => gdl;
         public List<Zone> gdm = new(), gdn = new(), gdo = new();
@@ -316,14 +319,16 @@ namespace Model
         public StrategyContext Context; public readonly List<string> Notes = new List<string>(); public IndicatorState State1; public IndicatorState State2;
         public Profile Profile; public IndicatorState State3; public bool Flag1; public bool Flag2; public int Count1; public int Count2; public bool Flag3; public bool Flag4; public DeltaTotals Totals1;
         public DeltaTotals Totals2; public bool Flag5; public double Value1; public AlignmentState Alignment; public string Text1;
-        public double AlignmentScore, gef;
-        public bool b, C, gdy, gdz, gec, HasAlignment;
-        public bool HasFastPivots, HasSlowPivots, IsDetailed, ShowNarrative;
-        public App.Planning.IndicatorState CurrentBar, gdw, PreviewBar, PreviousBar;
+        public double AlignmentScore;
+        public bool HasAlignment, HasFastPivots, HasSlowPivots, IsDetailed, ShowNarrative;
+        public App.Planning.IndicatorState CurrentBar, PreviewBar, PreviousBar;
         public int FastLookback, SlowLookback;
-        public App.Planning.DeltaTotals FastTotals, ged, gee, SlowTotals;
-        public AlignmentState geg;
-        public string gei, Text;
+        public App.Planning.DeltaTotals FastTotals, SlowTotals;
+        public string Text;
+        // The names the top-centre panel and the preview line read for the fields BuildPanelSnapshot sets.
+        public App.Planning.IndicatorState gdw => CurrentBar; public bool gdy => ShowNarrative; public bool gdz => IsDetailed; public string gei => Text;
+        public bool gec => HasFastPivots; public App.Planning.DeltaTotals ged => FastTotals; public bool b => HasSlowPivots; public App.Planning.DeltaTotals gee => SlowTotals;
+        public bool C => HasAlignment; public double gef => AlignmentScore; public AlignmentState geg => Alignment;
         public List<string> Lines = new();
         public StrategyContext Snapshot;
         public StrategyConfig() { }
@@ -493,7 +498,7 @@ namespace Model
         public int SessionsUsed;
         public double Poc, ValueAreaHigh, ValueAreaLow;
         public List<LvnLevel> CanonicalLvnNodes = new(), LVNNodes = new();
-        public SortedDictionary<double, double> Levels = new();
+        public SortedDictionary<double, double> Levels => PriceVolume;
         public List<LvnPocket> LVNPockets = new();
         public List<LvnCorridor> LVNCorridors = new();
         public List<LvnLevel> ResearchLvnDetections = new(), Voids = new();

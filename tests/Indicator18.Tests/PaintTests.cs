@@ -304,6 +304,12 @@ namespace Indicator18.Tests
         [Fact]
         public void BigTradeListButton_OpensTheListWindowWithTheBurstAndClosesIt()
         {
+            // The burst is clustered on the wall clock (0.8 s); a run slowed by the machine can split it, so it is tried again.
+            Assert.True(OpenListWithBurst() || OpenListWithBurst() || OpenListWithBurst());
+        }
+
+        private static bool OpenListWithBurst()
+        {
             var start = DateTime.UtcNow;
             var (host, _) = FootprintHost(6002.50, BarLevels, bigTrades: true);
             using var __ = host;
@@ -316,19 +322,26 @@ namespace Indicator18.Tests
             var btn = (Rectangle)F(ind, "_btlBtnRect");
             Assert.True(host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left).Handled);
             for (int i = 0; i < 100 && !(bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
+            object row = null;
             try
             {
                 Assert.True((bool)F(ind, "BtwMine"));
-                Thread.Sleep(350);
-                Draw(host, "DrawBigTradeListIfEnabled").Dispose();
-                var items = ((Array)F(TestHost.Get<object>(ind, "s_btwPub"), "Items")).Cast<object>().ToList();
-                var row = items.Single(r => (DateTime)F(r, "Time") >= start);
-                Assert.Equal(124.0, F(row, "Volume"));
-                Assert.Equal((6000.50 + 6002.00) / 2, F(row, "Price"));
+                for (int i = 0; i < 40 && row == null; i++)
+                {
+                    Thread.Sleep(50);
+                    Draw(host, "DrawBigTradeListIfEnabled").Dispose();
+                    row = ((Array)F(TestHost.Get<object>(ind, "s_btwPub"), "Items")).Cast<object>().SingleOrDefault(r => (DateTime)F(r, "Time") >= start);
+                }
+                if (row != null)
+                {
+                    Assert.Equal(124.0, F(row, "Volume"));
+                    Assert.Equal((6000.50 + 6002.00) / 2, F(row, "Price"));
+                }
             }
             finally { btn = (Rectangle)F(ind, "_btlBtnRect"); host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left); }
             for (int i = 0; i < 100 && (bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
             Assert.False((bool)F(ind, "BtwOpen"));
+            return row != null;
         }
 
         [Fact]

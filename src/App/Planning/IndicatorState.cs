@@ -56,6 +56,11 @@ namespace App.Planning
         public double N { get => Value25; set => Value25 = value; }
         public double n { get => Value26; set => Value26 = value; }
         public double o { get => Value28; set => Value28 = value; }
+        // The trade prices StoreTradePricesOnSnapshot writes, read by the trade painters as N, n, O and o.
+        public double EntryPrice { get => Value25; set => Value25 = value; }
+        public double StopPrice { get => Value26; set => Value26 = value; }
+        public double TargetPrice { get => Value27; set => Value27 = value; }
+        public double SecondTargetPrice { get => Value28; set => Value28 = value; }
         public int gpe { get => Count4; set => Count4 = value; }
         public int gpf { get => Count5; set => Count5 = value; }
         public double gpg { get => Value29; set => Value29 = value; }
@@ -219,7 +224,7 @@ namespace App.Planning
         public bool grv { get => Flag13; set => Flag13 = value; }
         public bool grw { get => Flag14; set => Flag14 = value; }
         public bool grx { get => Flag15; set => Flag15 = value; }
-        public int O { get => Count28; set => Count28 = value; }
+        public double O { get => Value27; set => Value27 = value; }
         public double BI { get => Value119; set => Value119 = value; }
         public double gry { get => Value120; set => Value120 = value; }
         public double grz { get => Value121; set => Value121 = value; }
@@ -416,14 +421,14 @@ namespace App.Planning
         public double BookChange, BookDelta, BookSkew, Boost, By, Confidence, Confidence01, Cvd;
         public double Decay, DecisionScore, Delta, Dev15mCycleStageProgress, DisbForce;
         public double EdgeLong;
-        public double EdgeShort, EffForce, EntryPrice, ExitPrice, FallbackMidPrice, FlowCumulative, FlowDelta, FlowMagnitude;
+        public double EdgeShort, EffForce, ExitPrice, FallbackMidPrice, FlowCumulative, FlowDelta, FlowMagnitude;
         public double Freshness, FuelRatio, HeartScore, HighPrice, HvaLowerRange, HvaUpperRange, LocationScore, LongScore;
         public double LowPrice, LowVolumeClusterPocPrice, LvnDepth, LvnScore, LvnScoreBaseline, Momentum, NetBigTrades, NetImbalance;
         public double NetScore, OmegaAlpha, PocketDepth, PocketWidth, Pressure, PreviousClose, PreviousCommittedSignedAggression, PreviousHazard;
         public double PreviousProcessedCompositeBuyAggression, PreviousResidualAbsorption, PreviousSignedMaintainScore, Price, PriceExtensionRatio, PulseScore, Quality, QualityScore;
-        public double ReferencePrice, RegimeScore, RewardLong, RewardShort, RiskLong, RiskShort, Score, SecondTargetPrice;
-        public double ShortScore, SignalPrice, SizeLong, SizeShort, Stability, StopPrice, StreakScore, StrengthWeight;
-        public double SwingVPTicksToPoc, SwingVP_POC, SwingVP_VAH, SwingVP_VAL, TargetPrice, Threshold, TrustForce, TurqForce;
+        public double ReferencePrice, RegimeScore, RewardLong, RewardShort, RiskLong, RiskShort, Score;
+        public double ShortScore, SignalPrice, SizeLong, SizeShort, Stability, StreakScore, StrengthWeight;
+        public double SwingVPTicksToPoc, SwingVP_POC, SwingVP_VAH, SwingVP_VAL, Threshold, TrustForce, TurqForce;
         public double UnnamedForce, VolumeUnitRatio, aI, ask, bid, oneToThreeImbalanceScore, stackedTrueImbalanceScore;
         public int AbsIndex, AnchorIndex, BarAbsIndex, BlockCount, BoomState, CollisionClearancePixels, CompositeStormCount, Direction;
         public int EndBar, EntryCount, ExecutedAbsoluteIndex, ExitCount, ExpiryAbsIndex, HoldState, Index;
