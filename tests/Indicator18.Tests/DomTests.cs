@@ -18,14 +18,11 @@ namespace Indicator18.Tests
     {
         const double Tick = 0.25;
 
-        static void Set(object o, string f, object v) =>
-            o.GetType().GetField(f, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(o, v);
-
         // DomEnsure's book for the default window (200 ticks) and pull window (10 s).
         static void Dom(Indicator18 ind)
         {
-            Set(ind, "_domBook", new Indicator18.DomBook(200, 10) { tickSize = Tick });
-            Set(ind, "_domSym", ind.Symbol.Name);
+            TestHost.Set(ind, "_domBook", new Indicator18.DomBook(200, 10) { tickSize = Tick });
+            TestHost.Set(ind, "_domSym", ind.Symbol.Name);
             On(ind);
         }
 
@@ -34,8 +31,8 @@ namespace Indicator18.Tests
         // OnUpdate's DomEnsure turns the DOM off again after every pushed trade.
         static void On(Indicator18 ind)
         {
-            Set(ind, "_domActive", true);
-            Set(ind, "_domRenderActive", true);
+            TestHost.Set(ind, "_domActive", true);
+            TestHost.Set(ind, "_domRenderActive", true);
         }
 
         static void Book(TestHost h, double bid, double ask, params double[] sizes)

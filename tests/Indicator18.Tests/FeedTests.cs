@@ -25,7 +25,6 @@ namespace Indicator18.Tests
             var o = x is Type ? null : x;
             return t.GetField(n, All)?.GetValue(o) ?? t.GetProperty(n, All)?.GetValue(o);
         }
-        private static void Set(object x, string n, object v) => (x as Type ?? x.GetType()).GetField(n, All).SetValue(x is Type ? null : x, v);
         private static object Call(object x, string n, params object[] a) => (x as Type ?? x.GetType()).GetMethod(n, All).Invoke(x is Type ? null : x, a);
         private static void Apply(TestHost h, string label, object v) => h.Indicator.Settings = new[] { new SettingItem(label, v) };
         private static bool Wait(Func<bool> done, int ms = 5000) { for (int i = 0; i < ms / 20 && !done(); i++) Thread.Sleep(20); return done(); }
@@ -219,7 +218,7 @@ namespace Indicator18.Tests
         {
             string dir = Path.Combine(Home, Resources.TextResources.DataFolderName(), Resources.TextResources.gw());
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            Set(Ind, "_soundDefaultsEnsured", false);
+            TestHost.Set(Ind, "_soundDefaultsEnsured", false);
             try
             {
                 using var h = new TestHost();
@@ -336,7 +335,7 @@ namespace Indicator18.Tests
             var checkedAt = (DateTime)F(ind, "_ovUpdLastCheckUtc");
             // A stressed regime shows in the name; the update check waits a day; without an active
             // licence no trial is claimed.
-            Set(ind, "_lastHmmPStress", 0.6); Set(ind, "_lastHmmPNormal", 0.3);
+            TestHost.Set(ind, "_lastHmmPStress", 0.6); TestHost.Set(ind, "_lastHmmPNormal", 0.3);
             Call(ind, "UpdateRolloverNameBadge");
             Assert.Contains("REGULATORS: LIMITED", ind.Name);
             Assert.Equal(checkedAt, F(ind, "_ovUpdLastCheckUtc"));
@@ -349,7 +348,7 @@ namespace Indicator18.Tests
             using var h = new TestHost();
             string text = Indicator18.DescribeStartupFailure(new Exception("outer", new InvalidOperationException(new string('x', 200))));
             Assert.Equal("InvalidOperationException: " + new string('x', 160) + "...", text);
-            Set(h.Indicator, "_startupError", text);
+            TestHost.Set(h.Indicator, "_startupError", text);
             using var bmp = h.Paint();
             // The banner box from (20, 20), 760 x 112, is filled nearly opaque with (26, 14, 14).
             var c = bmp.GetPixel(24, 126);
@@ -374,13 +373,13 @@ namespace Indicator18.Tests
                 ind.Settings = new[] { new SettingItem("Alert Hub enabled", true), new SettingItem("Alert Hub: send test", true) };
                 Assert.False(ind.AlertHubSendTest);
                 WriteHubConfig(hook, true);
-                Set(ind, "alertHubConfigLoaded", false);
+                TestHost.Set(ind, "alertHubConfigLoaded", false);
                 Assert.True((bool)Call(ind, "LoadAlertHubConfig"));
                 Assert.Empty(hook.Got);
                 // Below the gate: a poller's card, with text that needs escaping.
                 var card = Activator.CreateInstance(Ind.GetNestedType("AlertCard", All));
-                Set(card, "Header", "Surge \"up\"");
-                Set(card, "Note", "a\\b\r\nc");
+                TestHost.Set(card, "Header", "Surge \"up\"");
+                TestHost.Set(card, "Note", "a\\b\r\nc");
                 Call(card, "AddPair", "Count", "3 (1 new)");
                 Call(ind, "FireAlertHubDiscordSlack", card, false);
                 Assert.True(Wait(() => hook.Got.Count == 2));
@@ -430,7 +429,7 @@ namespace Indicator18.Tests
                 Assert.Equal(Resources.TextResources.Io(), File.ReadAllText(tg));
                 Assert.Equal(DateTime.MinValue, F(ind, "_telegramConfirmedSentUtc"));
                 File.WriteAllText(tg, "{\"IP\":\"123:abc\",\"Ip\":\"42\"}");
-                Set(ind, "telegramConfigLoaded", false);
+                TestHost.Set(ind, "telegramConfigLoaded", false);
                 Call(ind, "SendTelegramSignalAlert", rule, "ES");
                 var opened = (DateTime)F(ind, "_telegramConfirmedSentUtc");
                 Assert.NotEqual(DateTime.MinValue, opened);
@@ -443,7 +442,7 @@ namespace Indicator18.Tests
                 Assert.True((bool)Call(ind, "LoadAlertHubConfig"));
                 string text = (string)Call(ind, "FormatTelegramMessage", rule, "ES");
                 var sender = Activator.CreateInstance(Ind.GetNestedType("AlertSender", All));
-                Set(sender, "owner", ind); Set(sender, "message", text);
+                TestHost.Set(sender, "owner", ind); TestHost.Set(sender, "message", text);
                 ((System.Threading.Tasks.Task)Call(sender, "SendDiscordAlertAsync")).Wait(5000);
                 ((System.Threading.Tasks.Task)Call(sender, "SendSlackAlertAsync")).Wait(5000);
                 Assert.True(Wait(() => hook.Got.Count == 2));

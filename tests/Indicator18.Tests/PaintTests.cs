@@ -15,7 +15,6 @@ namespace Indicator18.Tests
     {
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         private static object F(object x, string n) => x.GetType().GetField(n, All)?.GetValue(x) ?? x.GetType().GetProperty(n, All).GetValue(x);
-        private static void Set(object x, string n, object v) => x.GetType().GetField(n, All).SetValue(x, v);
 
         // Footprint host. The live tape is stamped with the wall clock (CaptureLastPrint), so the
         // prints (price, buy volume, sell volume) go into the bar of the current minute; then an
@@ -373,7 +372,7 @@ namespace Indicator18.Tests
             host.Chart.Drawings.Add(line);
             host.Paint().Dispose();
             line.SetPoint(0, host.History.Time(5), 6001.50);
-            Set(host.Indicator, "_lastAnchorMonitorUtc", DateTime.MinValue); // tracking runs once a second
+            TestHost.Set(host.Indicator, "_lastAnchorMonitorUtc", DateTime.MinValue); // tracking runs once a second
             host.Paint().Dispose();
             Assert.Contains(6001.00, Trading.DrawingTracker.GetMovedPrices());
         }

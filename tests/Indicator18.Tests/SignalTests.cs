@@ -20,7 +20,6 @@ namespace Indicator18.Tests
         static object G(object o, string name) =>
             (object)o.GetType().GetField(name, All)?.GetValue(o) ?? o.GetType().GetProperty(name, All).GetValue(o);
 
-        static void Set(object o, string name, object value) => o.GetType().GetField(name, All).SetValue(o, value);
 
         static Trading.StrategyContext Engine(TestHost host) => TestHost.Get<Trading.StrategyContext>(host.Indicator, "signalEngine");
 
@@ -76,7 +75,7 @@ namespace Indicator18.Tests
             f.PriceAboveAvwap = f.HigherHighAfterLowerHighs = f.TrendDay = f.CompressionBreakout = f.InitiativeCandleDetected = f.BookSweepBullish = true;
             f.BollingerBandExpanding = f.SessionCvdAligned = f.RangeAccumulationDetected = f.RejectionConfirmedByNextBar = false;
             // A Hurst exponent between 0.45 and 0.65 neither adds nor takes away.
-            Set(host.Indicator, "_barHurstH", 0.5);
+            TestHost.Set(host.Indicator, "_barHurstH", 0.5);
             return f;
         }
 
@@ -96,7 +95,7 @@ namespace Indicator18.Tests
 
             // Every L2 evaluation that passes its gates restarts the cooldown, so the closed-bar
             // evaluations of the start are forgotten first.
-            Set(ind, "_lastL2TriggerAbsIndex", -1);
+            TestHost.Set(ind, "_lastL2TriggerAbsIndex", -1);
             var f = ScoredL2Snapshot(host, 40);
             var r = Indicator18.TestEvaluateBacktestRule(ind, f, RuleId.L2);
             Assert.True(r.Eligible);
@@ -132,12 +131,12 @@ namespace Indicator18.Tests
         // Arms a fired rule as the closed-bar intent path does.
         static void Arm(Indicator18 ind, RuleEvaluation rule, App.Planning.IndicatorState snapshot, DateTime armedUtc)
         {
-            Set(ind, "_pendingRule", rule);
-            Set(ind, "_pendingSnapshot", snapshot);
-            Set(ind, "_pendingTickSize", 0.25);
-            Set(ind, "_pendingDirection", 1);
-            Set(ind, "_pendingSignalTimeUtc", armedUtc);
-            Set(ind, "_lastStalkCheckUtc", DateTime.MinValue);
+            TestHost.Set(ind, "_pendingRule", rule);
+            TestHost.Set(ind, "_pendingSnapshot", snapshot);
+            TestHost.Set(ind, "_pendingTickSize", 0.25);
+            TestHost.Set(ind, "_pendingDirection", 1);
+            TestHost.Set(ind, "_pendingSignalTimeUtc", armedUtc);
+            TestHost.Set(ind, "_lastStalkCheckUtc", DateTime.MinValue);
         }
 
         [Fact]
@@ -146,7 +145,7 @@ namespace Indicator18.Tests
             using var host = new TestHost(60);
             var ind = host.Indicator;
             ind.AutoTradeL2Enabled = true;
-            Set(ind, "_lastL2TriggerAbsIndex", -1);
+            TestHost.Set(ind, "_lastL2TriggerAbsIndex", -1);
             var fired = Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 40), RuleId.L2);
             Assert.True(fired.Fired());
 
@@ -197,7 +196,7 @@ namespace Indicator18.Tests
             Assert.All(items, i => Assert.True(i.Visible));
 
             // Within the cache second the getter hands out the cached values; invalidating rebuilds.
-            Set(ind, "_cachedSettingsUtc", DateTime.UtcNow);
+            TestHost.Set(ind, "_cachedSettingsUtc", DateTime.UtcNow);
             ind.StopDistanceTicks = 33;
             Assert.Equal(10, ind.Settings.Single(i => i.Name == "Stop distance (ticks)").Value);
             ind.InvalidateSettingsCache();
@@ -235,7 +234,6 @@ namespace Indicator18.Tests
     [Collection(nameof(SignalFileTests))]
     public class SignalFileTests
     {
-        static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
         static HistoryItemBar Bar(TestHost host, int abs) => (HistoryItemBar)host.History[abs, SeekOriginHistory.Begin];
         static object G(object o, string name) => o.GetType().GetProperty(name)?.GetValue(o) ?? o.GetType().GetField(name).GetValue(o);
 
@@ -289,8 +287,8 @@ namespace Indicator18.Tests
                 // clearing their stamps lets the next tick run them.
                 var state = TestHost.Get<Trading.StrategyContext>(ind, "signalEngine").OrdersById[29];
                 state.BO = 6002; state.Bo = 6000;
-                SetField(ind, "_lastBoxCheckUtc", DateTime.MinValue);
-                SetField(ind, "_lastEngineLvnTickUtc", DateTime.MinValue);
+                TestHost.Set(ind, "_lastBoxCheckUtc", DateTime.MinValue);
+                TestHost.Set(ind, "_lastEngineLvnTickUtc", DateTime.MinValue);
                 host.Trade(6001.25, 1, true);
 
                 var rows = File.ReadAllLines(boxes);

@@ -65,7 +65,13 @@ namespace Indicator18.Tests
         public static T Get<T>(object target, string field) =>
             (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
 
+        // A type as the target sets a static field.
+        public static void Set(object target, string field, object value) =>
+            (target as Type ?? target.GetType()).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .SetValue(target is Type ? null : target, value);
+
         public static object Call(object target, string method, params object[] args) =>
+
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
     }
 }
