@@ -34,8 +34,8 @@ namespace Indicator18
         /// <summary>
         /// Double buffer swapped by OvOccBeginFrame.
         /// </summary>
-        private List<RectangleF> _ovOccCur;
-        private List<RectangleF> _ovOccLast;
+        private List<RectangleF> _ovOccCur = new List<RectangleF>();
+        private List<RectangleF> _ovOccLast = new List<RectangleF>();
         internal int _olBottomY;
 
         /// <summary>

@@ -40,6 +40,24 @@ namespace Indicator18.Tests
         }
 
         [Fact]
+        public void LicensedFrame_PaintsThePanelsPastTheLicenceWall()
+        {
+            using var host = new TestHost();
+            host.PassLicenceGate();
+            for (int i = 0; i < 40; i++) host.Trade(6001.25 + (i % 4) * 0.25, 2 + i % 5, i % 3 == 0);
+            host.Indicator.Update(TradingPlatform.BusinessLayer.UpdateReason.NewTick);
+
+            // Left of the bars the bare chart is empty; past the wall the quick-panel button and
+            // the top-centre panel paint there.
+            using var frame = host.Paint();
+            int painted = 0;
+            for (int x = 0; x < 350; x += 2)
+                for (int y = 0; y < frame.Height; y += 2)
+                    if (frame.GetPixel(x, y).ToArgb() != System.Drawing.Color.Black.ToArgb()) painted++;
+            Assert.True(painted > 500, painted.ToString());
+        }
+
+        [Fact]
         public void Dispose_DetachesFromTheFeed()
         {
             var host = new TestHost();

@@ -56,14 +56,28 @@ namespace Indicator18.Tests
             return bmp;
         }
 
+        // Lets the licence gate pass, for a test only: a gate whose options bypass licensing.
+        public void PassLicenceGate() =>
+            Set(Indicator, "_licenseGate", new App.Licensing.LicenseManager(new App.Licensing.LicenseOptions { BypassLicensing = true }));
+
+        // Lets the build's tier hold these modules until the host is disposed, for a test only.
+        public void AllowModules(params Trading.ComponentRegistry.ComponentRule[] modules)
+        {
+            var rules = Get<Dictionary<Trading.SuiteTier, HashSet<Trading.ComponentRegistry.ComponentRule>>>(typeof(Trading.ComponentRegistry), "_rules")[Trading.SuiteTier.Pro];
+            foreach (var m in modules) if (rules.Add(m)) _allowed.Add(m);
+        }
+        private readonly List<Trading.ComponentRegistry.ComponentRule> _allowed = new List<Trading.ComponentRegistry.ComponentRule>();
+
         public void Dispose()
         {
+            if (_allowed.Count > 0)
+                Get<Dictionary<Trading.SuiteTier, HashSet<Trading.ComponentRegistry.ComponentRule>>>(typeof(Trading.ComponentRegistry), "_rules")[Trading.SuiteTier.Pro].ExceptWith(_allowed);
             Indicator.Dispose();
             Licence.Dispose();
         }
 
         public static T Get<T>(object target, string field) =>
-            (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
+            (T)(target as Type ?? target.GetType()).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
 
         // A type as the target sets a static field.
         public static void Set(object target, string field, object value) =>
