@@ -159,7 +159,7 @@ namespace Indicator18
             if (curInterval > 0) _klObservedIntervalTicks = curInterval;
 
             if (_confluenceBackfilled) return;
-            if (!ConfluenceZonesEnabled && !LvnRankingEnabled) return;
+            if (!ConfluenceZonesEnabled && !LvnRankingEnabled && !VwapBandsEnabled) return;
             int total = HistoricalData?.Count ?? 0;
             if (total < 3) return;
             // Set before the feed so a throw partway through is not retried on every call. An
@@ -172,16 +172,22 @@ namespace Indicator18
                 // is never fed here, and at most VS_MAX_CAND bars are replayed.
                 for (int i = maxBack; i >= 1; i--)
                 {
-                    if (!(HistoricalData[i, SeekOriginHistory.End] is HistoryItemBar bar)) continue;
-                    if (VwapBandsEnabled || ConfluenceZonesEnabled)
-                        FeedVwapBandsBar(bar.TimeLeft, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume);
-                    FeedKeyLevelsSessionVp(bar);
-                    FeedKeyLevelsPreviousPeriod(bar);
-                    FeedKeyLevelsSessionRange(bar);
+                    if (HistoricalData[i, SeekOriginHistory.End] is HistoryItemBar bar) FeedKeyLevelsBar(bar);
                 }
                 RebuildConfluenceZones();
             }
             catch { }
+        }
+
+        // One closed bar to the VWAP and key-level feeders, from the backfill and then from each
+        // newly closed bar.
+        internal void FeedKeyLevelsBar(HistoryItemBar bar)
+        {
+            if (VwapBandsEnabled || ConfluenceZonesEnabled)
+                FeedVwapBandsBar(bar.TimeLeft, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume);
+            FeedKeyLevelsSessionVp(bar);
+            FeedKeyLevelsPreviousPeriod(bar);
+            FeedKeyLevelsSessionRange(bar);
         }
 
         private static global::Trading.AlertTemplate ScoreConfluenceCluster(List<global::Trading.AlertSettings> members, int rankingMode)

@@ -959,11 +959,17 @@ namespace Indicator18
                 FeedSurgeBar(bar.TimeLeft, delta, bar.Volume);
                 FeedDeltaParticipationBar(bar.TimeLeft, bar.High, bar.Low, delta);
                 FeedUnfinishedBusiness(bar.TimeLeft, bar);
+                // Bars before the one-time backfill are left to it.
+                if (_confluenceBackfilled)
+                    FeedKeyLevelsBar(bar);
                 if (prev != null)
                 {
                     FeedDeltaFlip(bar.TimeLeft, prevDelta, delta, Math.Max(prev.High, bar.High), Math.Min(prev.Low, bar.Low));
                     FeedTrappedTraders(bar.TimeLeft, prev.High, prev.Low, prev.Close, prev.Volume, prevDelta, bar.Close);
                 }
+                // Each closed bar is one calibration sample of the hits recorded until now, over
+                // the bars on the chart.
+                QualityMonitor.SetWindow(Count);
                 if (signalEngine.OrdersById.TryGetValue(Count - 1 - offset, out var snapshot) && snapshot != null)
                 {
                     // A snapshot that fails to build leaves the rule caches as they are.
@@ -979,6 +985,7 @@ namespace Indicator18
             _fedClosedBarTime = Time(1);
             DetectLiquidityRuns();
             RebuildPriceNodes();
+            RebuildConfluenceZones();
             EvaluateFluxPatterns();
         }
 

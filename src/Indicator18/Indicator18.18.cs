@@ -270,7 +270,7 @@ namespace Indicator18
             }
         }
 
-        public bool IsRequirePriceLevelsCalculation { get { return false; } }
+        public bool IsRequirePriceLevelsCalculation { get { return true; } }
 
         public void VolumeAnalysisData_Loaded()
         {

@@ -267,11 +267,11 @@ namespace Model
         public PositionState gbv;
         public bool gce, gci, gcj, gck, gcl, gcq;
         public bool gda, IsActive, IsComposite, IsFresh, IsManual, IsMerged;
-        public bool IsPinned, IsReady, SessionActive, volumePadActive;
+        public bool IsPinned, SessionActive, volumePadActive;
         public DateTime gcm, gcn, gcz;
         public string Source { get => A; set => A = value; }
         public double CenterPrice => gby; public double UpperPrice => a; public double LowerPrice => B; public double MaxVolume => b;
-        public bool IsValid => gda;
+        public bool IsValid => gda; public bool IsReady => gda;
         public InstrumentState() { }
     }
 
@@ -290,9 +290,13 @@ namespace Model
         public App.Planning.IndicatorState CurrentBar => B; public App.Planning.IndicatorState PreviewBar => b;
         public Profile gdb { get => Profile; set => Profile = value; }
         public IndicatorState AnchorBar, ConfirmedBar, LastClosedBar;
-        public InstrumentState c, D, FirstComposite, gdd, gde, gdf;
-        public InstrumentState gdg, gdh, LiveModel, MergedComposite, OperatingModel, PrimaryModel;
-        public InstrumentState PrimaryZone, SecondaryZone, SecondComposite, TertiaryZone, ThirdComposite;
+        public InstrumentState c, D, gdd, gde, gdf;
+        public InstrumentState gdg, gdh;
+        // The composite map's names for the level sets BuildPanel fills: the fast, slow and window
+        // sets, their merge, the best of the three, the live set and the operating one.
+        public InstrumentState FirstComposite => gdd; public InstrumentState SecondComposite => gde; public InstrumentState ThirdComposite => gdf;
+        public InstrumentState PrimaryZone => gdd; public InstrumentState SecondaryZone => gde; public InstrumentState TertiaryZone => gdf;
+        public InstrumentState MergedComposite => gdg; public InstrumentState PrimaryModel => gdh; public InstrumentState LiveModel => c; public InstrumentState OperatingModel => D;
         public List<App.Planning.PivotLevel> FastPivots = new(), SlowPivots = new();
         public string gdi, gdj, gdk, NotesText, StatusText;
         public List<IndicatorState> gdl = new();
@@ -302,14 +306,15 @@ namespace Model
         public List<PivotLevel> gdq = new(), gdr = new();
         public int gds, LatestProcessedAbsIndex;
         public bool gdt, gdu, gdv;
-        public PlanState Settings;
+        public PlanState Settings => A;
         public List<Zone> ActiveLines => gdo; public List<Zone> FailedLines => gdm; public List<Zone> HistoricalLines => gdn;
         public Dictionary<SignalBand, Zone> ActiveLinesByBand => gdp;
         public InstrumentState fastModel, slowModel, anchoredModel, liveModel, compositeTelemetryModel, mtfModel;
-        public IndicatorState pocketModel, clusterReference, selected, Composite, Preview;
+        public IndicatorState pocketModel, clusterReference, selected, Preview;
         public string disagreement, summary, chart;
-        public bool HasComposite, PreviewEligible;
-        public PlanState CompositeVersion;
+        public bool PreviewEligible;
+        // The nearest-LVN painters' names: the chart's snapshot (C), its flag (gdu) and the plan.
+        public IndicatorState Composite => C; public bool HasComposite => gdu; public PlanState CompositeVersion => A;
         public global::Indicator18.Indicator18.HmmModel Hmm;
         public StrategyContext() { }
     }
@@ -449,8 +454,10 @@ namespace Model
         public string Source, SourceTag, StairstepSummary, Summary, TransitionSummary;
         public bool ContinuousVolumeReliable, gqn, gqo, HasFullCoverage, HasOvernightSegment, HasValueArea;
         public bool IsComplete, IsEth, IsRth, StartsOvernight;
-        public SortedDictionary<double, double> DeltaByPrice = new(), Histogram = new(), VolumeByPrice = new(), gfe = new(), ContinuousPriceVolume = new(), ContinuousBidVolume = new(), ContinuousAskVolume = new(), SessionSwingArmByPrice = new(), SessionSwingLegByPrice = new();
+        public SortedDictionary<double, double> DeltaByPrice = new(), Histogram = new(), VolumeByPrice = new(), gfe = new(), ContinuousBidVolume = new(), ContinuousAskVolume = new(), SessionSwingArmByPrice = new(), SessionSwingLegByPrice = new();
         public Dictionary<double, int> TpoCountByPrice = new(), TpoLevelCounts = new();
+        // The session's volume histogram under the name the composite profiles read it by.
+        public SortedDictionary<double, double> ContinuousPriceVolume => VolumeByPrice;
         public double MigrationScore, EdgeScore, CompositeScore;
         public string LvnClass, RegimeChainTag, PreferredSource;
         public SessionSnapshot() { }
