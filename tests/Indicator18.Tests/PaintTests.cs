@@ -25,6 +25,7 @@ namespace Indicator18.Tests
             // The tick engine keeps its tape on disk per symbol and interval and loads it when it starts.
             if (System.IO.Directory.Exists(CacheDir)) foreach (var f in System.IO.Directory.GetFiles(CacheDir, "ES" + Resources.TextResources.OQ() + "*")) System.IO.File.Delete(f);
             var host = new TestHost();
+            host.PassLicenceGate();
             host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true), new SettingItem("Engine enabled (tick-based)", bigTrades) };
             host.Indicator.Update(UpdateReason.HistoricalBar);
             if (DateTime.UtcNow.Second >= 58) Thread.Sleep(2500);
@@ -46,13 +47,16 @@ namespace Indicator18.Tests
         private static readonly (double, double, double)[] BarLevels =
             { (6002.00, 6, 4), (6001.75, 30, 2), (6001.50, 30, 3), (6001.25, 25, 2), (6001.00, 5, 5), (6000.75, 0, 8), (6000.50, 4, 0) };
 
-        private static Bitmap Draw(TestHost host, string painter, params object[] more)
+        // A frame painted through the chart after switching the settings as a user would.
+        internal static Bitmap Frame(TestHost host, params SettingItem[] settings)
         {
-            var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp))
-                TestHost.Call(host.Indicator, painter, new object[] { g, host.Chart.MainWindow }.Concat(more).ToArray());
-            return bmp;
+            if (settings.Length > 0) host.Indicator.Settings = settings;
+            return host.Paint();
         }
+
+        // How many pixels of rows y-1..y+1 between x0 and x1 differ between two frames.
+        internal static int Diff(Bitmap a, Bitmap b, int y, int x0, int x1) =>
+            Enumerable.Range(x0, x1 - x0 + 1).Sum(x => Enumerable.Range(y - 1, 3).Count(r => a.GetPixel(x, r).ToArgb() != b.GetPixel(x, r).ToArgb()));
 
         // Whether any pixel of rows y-1..y+1 between x0 and x1 is within 3 per channel of c (alpha included).
         private static bool RowHas(Bitmap bmp, int y, int x0, int x1, Color c) =>
@@ -84,7 +88,7 @@ namespace Indicator18.Tests
         {
             var (host, barA) = FootprintHost(6002.50, BarLevels);
             using var _ = host;
-            using var bmp = Draw(host, "DrawFootprintClusterIfEnabled");
+            using var bmp = host.Paint();
             var s = ((IDictionary)F(host.Indicator, "_fpBarCache"))[barA.Ticks];
             Assert.Equal('t', F(s, "Origin"));
             Assert.Equal(124.0, F(s, "Volume"));
@@ -96,9 +100,9 @@ namespace Indicator18.Tests
             float rowH = (float)(host.Chart.MainWindow.GetChartY(6000) - host.Chart.MainWindow.GetChartY(6000.25));
             Color Cell(double price, int side) => bmp.GetPixel((int)axis + side * 8, (int)(host.Chart.MainWindow.GetChartY(price) - rowH / 2 + 3));
             Color sellOnly = Cell(6000.75, -1), buyHeavy = Cell(6001.75, 1), emptyBuy = Cell(6000.75, 1);
-            Assert.True(sellOnly.R > sellOnly.G && sellOnly.A > 0, sellOnly.ToString());
-            Assert.True(buyHeavy.G > buyHeavy.R && buyHeavy.A > sellOnly.A, buyHeavy.ToString());
-            Assert.True(emptyBuy.A < sellOnly.A, emptyBuy.ToString());
+            Assert.True(sellOnly.R > sellOnly.G + 40, sellOnly.ToString());
+            Assert.True(buyHeavy.G > buyHeavy.R + 40, buyHeavy.ToString());
+            Assert.True(emptyBuy.R < sellOnly.R - 30 && emptyBuy.G < buyHeavy.G - 30, emptyBuy.ToString());
         }
 
         [Fact]
@@ -106,34 +110,28 @@ namespace Indicator18.Tests
         {
             var (host, barA) = FootprintHost(6002.50, BarLevels);
             using var _ = host;
-            var ind = host.Indicator;
-            ind.Settings = new[] { new SettingItem("Footprint: extend stacked imbalance zones", true), new SettingItem("Footprint: show unfinished auction", true),
-                new SettingItem("Footprint: extend naked POC", true), new SettingItem("Zero prints", true) };
-            Draw(host, "DrawFootprintClusterIfEnabled").Dispose();
+            // Each line at its row to the right edge and not at the other row: the auction is one-sided
+            // only at the high, the zone spans the three stacked ask imbalances (6001.75..6001.25).
+            // (Rows clear of the labels, which move aside for one another when an overlay is toggled.)
+            var lines = new[] { ("Footprint: extend naked POC", 6001.50, 6001.00), ("Zero prints", 6000.75, 6001.50),
+                ("Footprint: show unfinished auction", 6002.00, 6000.50), ("Footprint: extend stacked imbalance zones", 6001.75, 6001.00) };
+            host.Indicator.Settings = lines.Select(l => new SettingItem(l.Item1, true)).ToArray();
+            host.Paint().Dispose(); // the cluster measures the closed bar after these lines have painted
+            using var all = host.Paint();
             int xA = (int)host.Chart.MainWindow.GetChartX(barA), right = 895;
-            using (var poc = Draw(host, "DrawNakedPocIfEnabled"))
-                Assert.True(RowHas(poc, Y(host, 6001.50), right - 20, right, Color.FromArgb(190, 255, 200, 80)));
-            using (var zp = Draw(host, "DrawZeroPrintsIfEnabled"))
-                Assert.True(RowHas(zp, Y(host, 6000.75), right - 20, right, Color.FromArgb(200, 80, 215, 255)));
-            using (var ua = Draw(host, "DrawUnfinishedAuctionIfEnabled"))
+            foreach (var (name, at, notAt) in lines)
             {
-                Assert.True(RowHas(ua, Y(host, 6002.00), right - 20, right, Color.FromArgb(200, 186, 132, 232)));
-                Assert.Equal(0, ua.GetPixel(right, Y(host, 6000.50)).A); // both sides traded only at the high
-            }
-            // The three stacked ask imbalances (6001.75..6001.25) make one buy zone, outlined to the right edge.
-            using (var zone = Draw(host, "DrawStackedImbalanceZonesIfEnabled"))
-            {
-                Assert.True(RowHas(zone, Y(host, 6001.75), right - 20, right, Color.FromArgb(120, 80, 210, 130)));
-                Assert.True(RowHas(zone, Y(host, 6001.25), right - 20, right, Color.FromArgb(120, 80, 210, 130)));
-                Assert.Equal(0, zone.GetPixel(right, Y(host, 6000.75)).A);
+                using var without = Frame(host, new SettingItem(name, false));
+                Assert.True(Diff(all, without, Y(host, at), right - 20, right) > 0, name);
+                Assert.Equal(0, Diff(all, without, Y(host, notAt), right - 20, right));
+                host.Indicator.Settings = new[] { new SettingItem(name, true) };
             }
             // A print at the POC in the next bar ends the naked POC there.
             host.Trade(6001.50, 1, false);
-            using (var poc = Draw(host, "DrawNakedPocIfEnabled"))
-            {
-                Assert.False(RowHas(poc, Y(host, 6001.50), right - 20, right, Color.FromArgb(190, 255, 200, 80)));
-                Assert.True(RowHas(poc, Y(host, 6001.50), xA + 10, xA + 50, Color.FromArgb(75, 255, 200, 80)));
-            }
+            using var after = host.Paint();
+            using var noPoc = Frame(host, new SettingItem(lines[0].Item1, false));
+            Assert.Equal(0, Diff(after, noPoc, Y(host, 6001.50), right - 20, right));
+            Assert.True(Diff(after, noPoc, Y(host, 6001.50), xA + 10, xA + 50) > 0);
         }
 
         private static readonly string CacheDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Resources.TextResources.DataFolderName(), "BigTradesCache");
@@ -147,8 +145,7 @@ namespace Indicator18.Tests
             foreach (var f in new[] { Resources.TextResources.RangeProfileOwnedFileName(), Resources.TextResources.agW(), RpCacheFile })
                 System.IO.File.Delete(System.IO.Path.Combine(CacheDir, f));
             var (host, barA) = FootprintHost(6002.50, BarLevels);
-            host.Indicator.Settings = new[] { new SettingItem("Range profile on rectangles", true), new SettingItem("Range profile draw button (on-chart)", true) }.Concat(more).ToArray();
-            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            Frame(host, new[] { new SettingItem("Range profile on rectangles", true), new SettingItem("Range profile draw button (on-chart)", true) }.Concat(more).ToArray()).Dispose();
             var btn = (Rectangle)F(host.Indicator, "_rpBtnRect");
             host.Chart.RaiseMouseClick(btn.X + btn.Width / 2, btn.Y + btn.Height / 2, Left);
             int xA = (int)host.Chart.MainWindow.GetChartX(barA);
@@ -157,6 +154,20 @@ namespace Indicator18.Tests
             host.Chart.RaiseMouseUp(xA + 80, Y(host, 6000.25), Left);
             return (host, barA, host.Chart.Drawings.GetAll(null).Single().Id);
         }
+
+        // Another instance started with the saved settings on a chart holding the same box, as a
+        // reopened workspace is; it reads the box files in its first frame.
+        private static TestHost Reopened(TestHost host)
+        {
+            var other = new TestHost();
+            other.PassLicenceGate();
+            other.Chart.Drawings.Add(host.Chart.Drawings.GetAll(null).Single());
+            Frame(other, host.Indicator.Settings.ToArray()).Dispose();
+            return other;
+        }
+
+        // The POC line colour (255, 200, 80) under the box's own fill (dodger blue at alpha 40).
+        private static readonly Color PocUnderBox = Color.FromArgb(219, 191, 107);
 
         [Fact]
         public void RangeProfile_BoxDrawnWithTheChartMouse_ProfilesTheTapeAndKeepsTheBoxOnDisk()
@@ -170,23 +181,24 @@ namespace Indicator18.Tests
             Assert.Equal((barA.AddMinutes(1), 6000.50), box.GetPoint(1));
             // Layer 0: the volume histogram grows from the box's right edge, the POC row (6001.50, a
             // row per tick upward from its price) in the POC colour; layer 1: the POC line through that row.
-            using var layer0 = Draw(host, "DrawRangeProfilesIfEnabled", 0);
-            using var layer1 = Draw(host, "DrawRangeProfilesIfEnabled", 1);
+            // The footprint cells, which paint over layer 0, are switched off.
+            using var frame = Frame(host, new SettingItem("Footprint cluster cells enabled", false));
             int xR = (int)host.Chart.MainWindow.GetChartX(barA.AddMinutes(1)), xL = (int)host.Chart.MainWindow.GetChartX(barA);
-            Color poc = layer0.GetPixel(xR - 3, Y(host, 6001.625)), vol = layer0.GetPixel(xR - 3, Y(host, 6001.125));
-            Assert.True(poc.A > 0 && poc.R > poc.B + 100, poc.ToString());
-            Assert.True(vol.A > 0 && vol.B > vol.R, vol.ToString());
-            Assert.True(RowHas(layer1, Y(host, 6001.625), xL + 5, xR - 5, Color.FromArgb(255, 255, 200, 80)));
+            Color poc = frame.GetPixel(xR - 3, Y(host, 6001.625)), vol = frame.GetPixel(xR - 3, Y(host, 6001.125));
+            Assert.True(poc.R > poc.B + 100, poc.ToString());
+            Assert.True(vol.B > vol.R, vol.ToString());
+            Assert.True(RowHas(frame, Y(host, 6001.625), xL + 5, xR - 5, PocUnderBox));
             // The owned-box file written on creation and the profile cache line are read back by another instance.
-            using var other = new TestHost();
-            TestHost.Call(other.Indicator, "RpReloadOwnedFromDisk");
+            for (int i = 0; i < 40 && !System.IO.File.Exists(System.IO.Path.Combine(CacheDir, RpCacheFile)); i++) Thread.Sleep(50);
+            using var other = Reopened(host);
             var anchors = (System.Collections.Generic.Dictionary<string, (long, double, long, double)>)F(other.Indicator, "_rpOwnedAnchors");
             Assert.Equal((barA.Ticks, 6000.50, barA.AddMinutes(1).Ticks, 6002.00), anchors[id]);
-            for (int i = 0; i < 40 && !System.IO.File.Exists(System.IO.Path.Combine(CacheDir, RpCacheFile)); i++) Thread.Sleep(50);
-            TestHost.Call(other.Indicator, "RpLoadCacheFromDisk");
             object built = ((IDictionary)F(host.Indicator, "_rpCache"))[id], loaded = ((IDictionary)F(other.Indicator, "_rpCache"))[id];
             foreach (var f in new[] { "dwm", "dwn", "dwo" }) Assert.Equal((IEnumerable)F(built, f), (IEnumerable)F(loaded, f));
             Assert.Equal(24006L, F(loaded, "dwq"));
+            using var bare = Frame(host, new SettingItem("Range profile on rectangles", false));
+            Assert.False(RowHas(bare, Y(host, 6001.625), xL + 5, xR - 5, PocUnderBox));
+            Assert.True(Diff(frame, bare, Y(host, 6001.625), xR - 3, xR - 3) > 0 && Diff(frame, bare, Y(host, 6001.125), xR - 3, xR - 3) > 0);
         }
 
         [Fact]
@@ -195,18 +207,16 @@ namespace Indicator18.Tests
             var (host, barA, id) = RangeProfileHost(new SettingItem("Range profile quick chips (click under box)", true));
             using var _ = host;
             var ind = host.Indicator;
-            Draw(host, "DrawRangeProfilesIfEnabled", 0).Dispose();
-            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            host.Paint().Dispose();
             // The right-source chip (action 1) of the new box opens its popup; the row of source 3 applies it to this box only.
             var chip = ((System.Collections.Generic.List<(Rectangle, byte, string)>)F(ind, "_rpChips")).Single(c => c.Item2 == 1 && c.Item3 == id).Item1;
             Assert.True(host.Chart.RaiseMouseClick(chip.X + chip.Width / 2, chip.Y + chip.Height / 2, Left).Handled);
-            Draw(host, "DrawRangeProfilesIfEnabled", 1).Dispose();
+            host.Paint().Dispose();
             var row = ((System.Collections.Generic.List<(Rectangle, int)>)F(ind, "_rpPopupItems")).Single(r => r.Item2 == 3).Item1;
             host.Chart.RaiseMouseClick(row.X + row.Width / 2, row.Y + row.Height / 2, Left);
             Assert.Equal(1, ind.RangeProfileRightSource);
-            var other = new Indicator18();
-            TestHost.Call(other, "RpReloadBoxCfgFromDisk");
-            var cfg = ((IDictionary)F(other, "_rpBoxCfg"))[id];
+            using var other = Reopened(host);
+            var cfg = ((IDictionary)F(other.Indicator, "_rpBoxCfg"))[id];
             Assert.Equal(3, F(cfg, "a"));
             Assert.Equal(ind.RangeProfileLeftSource, F(cfg, "dxb"));
             Assert.Equal(ind.RangeProfileShowPoc, F(cfg, "dxd"));
@@ -218,18 +228,19 @@ namespace Indicator18.Tests
         {
             var (host, barA) = FootprintHost(6002.50, BarLevels);
             using var _ = host;
-            host.Indicator.Settings = new[] { new SettingItem("Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)", true),
-                new SettingItem("Bar stats: show Volume row", true), new SettingItem("Bar stats: show Delta row", true), new SettingItem("Bar stats: show Max Delta row", true) };
-            using var bmp = Draw(host, "DrawBarStatsGridIfEnabled");
+            const string grid = "Bar stats grid enabled (per-bar Vol/Delta/MaxD/MinD/V-s/Dur)";
+            using var bmp = Frame(host, new SettingItem(grid, true),
+                new SettingItem("Bar stats: show Volume row", true), new SettingItem("Bar stats: show Delta row", true), new SettingItem("Bar stats: show Max Delta row", true));
             int a = host.History.Count - 2;
             Assert.Equal(barA, ((DateTime[])F(host.Indicator, "_bsgTimes"))[a]);
             Assert.Equal(124.0, ((double[])F(host.Indicator, "_bsgVolume"))[a]);
             Assert.Equal(76.0, ((double[])F(host.Indicator, "_bsgDelta"))[a]);
             Assert.Equal(85.0, ((double[])F(host.Indicator, "_bsgMaxDelta"))[a]); // running delta peaks after the buys at 6001.00
-            // Three rows above the bottom edge, drawn under bar A, nothing above them.
-            int x = (int)host.Chart.MainWindow.GetChartX(barA) + 30;
-            Assert.NotEqual(0, bmp.GetPixel(x, 490).A);
-            Assert.Equal(0, bmp.GetPixel(x, 400).A);
+            // Three rows above the bottom edge, nothing above them (under the bar before A, clear of A's cells).
+            int x = (int)host.Chart.MainWindow.GetChartX(barA) - 30;
+            using var off = Frame(host, new SettingItem(grid, false));
+            Assert.True(Diff(bmp, off, 490, x, x) > 0);
+            Assert.Equal(0, Diff(bmp, off, 400, x, x));
         }
 
         [Fact]
@@ -237,14 +248,14 @@ namespace Indicator18.Tests
         {
             var (host, _) = FootprintHost(6002.50, BarLevels);
             using var __ = host;
-            host.Indicator.Settings = new[] { new SettingItem("Execution strength gauge", true) };
-            using var bmp = Draw(host, "DrawExecutionStrengthIfEnabled");
+            using var bmp = Frame(host, new SettingItem("Execution strength gauge", true));
+            using var off = Frame(host, new SettingItem("Execution strength gauge", false));
             // Buys 100 against sells 24 (417 %) fill the track with the buy colour from its middle (x 134)
             // to its right end (x 254); the left half stays the bare track.
             int y = 500 - 56 + 8;
             Color right = bmp.GetPixel(250, y), left = bmp.GetPixel(20, y);
             Assert.True(right.B - right.R > 60, right.ToString());
-            Assert.True(left.A > 0 && Math.Abs(left.B - left.R) < 30, left.ToString());
+            Assert.True(Diff(bmp, off, y, 20, 20) > 0 && Math.Abs(left.B - left.R) < 30, left.ToString());
         }
 
         [Fact]
@@ -252,32 +263,34 @@ namespace Indicator18.Tests
         {
             var (host, _) = FootprintHost(6002.50, BarLevels);
             using var __ = host;
-            host.Indicator.Settings = new[] { new SettingItem("Tape meter", true) };
-            using var bmp = Draw(host, "DrawTapeMeterBase");
+            using var bmp = Frame(host, new SettingItem("Tape meter", true));
             var rect = (Rectangle)F(host.Indicator, "_tmRect");
             Assert.True(rect.Width >= 120 && rect.Right <= 892, rect.ToString());
             var profile = F(((IList)F(host.Indicator, "_tmLayers"))[0], "Profile");
             Assert.Equal(24006L, F(profile, "dwq")); // POC 6001.50
             Assert.Equal(124.0, F(profile, "dwt"));
-            Assert.NotEqual(0, bmp.GetPixel(rect.X + rect.Width / 2, Y(host, 6001.50)).A);
+            using var off = Frame(host, new SettingItem("Tape meter", false));
+            Assert.True(Diff(bmp, off, Y(host, 6001.50), rect.X + rect.Width / 2, rect.X + rect.Width / 2) > 0);
         }
 
         [Fact]
         public void TapeSpeedGauge_SplitsTheLiveTapeIntoWavesOnItsCard()
         {
             using var host = new TestHost();
+            host.PassLicenceGate();
             host.Indicator.Settings = new[] { new SettingItem("Footprint tick engine (level source)", true), new SettingItem("Tape speed gauge", true) };
             // An 8-tick leg up, then 4 ticks back (the reversal that ends a wave), 10 lots a print.
             var prices = new[] { 6000.00, 6000.50, 6001.00, 6001.50, 6002.00, 6001.50, 6001.00 };
             for (int i = 0; i < prices.Length; i++) host.Trade(prices[i], 10, i < 5);
-            using var bmp = Draw(host, "DrawTapeSpeedGaugeIfEnabled");
+            using var bmp = host.Paint();
             Assert.Equal(8, F(host.Indicator, "_twUpNet"));
             Assert.Equal(50.0, F(host.Indicator, "_twUpVol"));
             Assert.Equal(0L, F(host.Indicator, "_twDnEndSec"));
             // The card (176 x 212) sits at the right edge, 8 px in, at the height the gauge keeps.
             int top = (int)F(host.Indicator, "_tapeGaugeYLast");
-            Assert.NotEqual(0, bmp.GetPixel(900 - 8 - 88, top + 106).A);
-            Assert.Equal(0, bmp.GetPixel(900 - 8 - 176 - 20, top + 106).A);
+            using var off = Frame(host, new SettingItem("Tape speed gauge", false));
+            Assert.True(Diff(bmp, off, top + 106, 900 - 8 - 88, 900 - 8 - 88) > 0);
+            Assert.Equal(0, Diff(bmp, off, top + 106, 900 - 8 - 176 - 20, 900 - 8 - 176 - 20));
         }
 
         [Fact]
@@ -287,17 +300,17 @@ namespace Indicator18.Tests
             var levels = Enumerable.Range(0, 10).Select(i => (6000.00 + 0.25 * i, i == 4 ? 120.0 : 6.0, i == 4 ? 80.0 : 4.0)).ToArray();
             var (host, barA) = FootprintHost(6002.50, levels);
             using var _ = host;
-            host.Indicator.Settings = new[] { new SettingItem("Volume shelves", true) };
-            Draw(host, "DrawVolumeShelvesIfEnabled").Dispose();
+            Frame(host, new SettingItem("Volume shelves", true)).Dispose();
             for (int i = 0; i < 100 && !(F(host.Indicator, "_vsJob") is object job && (bool)F(job, "IsDone")); i++) Thread.Sleep(20);
-            using var bmp = Draw(host, "DrawVolumeShelvesIfEnabled");
+            using var bmp = host.Paint();
             var life = (IDictionary)F(host.Indicator, "_vsLife");
             Assert.Equal(1, life.Count);
             var shelf = life.Values.Cast<object>().Single();
             Assert.Equal(6001.00, F(shelf, "Price"));
             Assert.Equal(120.0, F(shelf, "BuyVolume"));
             Assert.Equal(80.0, F(shelf, "SellVolume"));
-            Assert.NotEqual(0, Enumerable.Range(-1, 3).Max(d => bmp.GetPixel(890, Y(host, 6001.00) + d).A));
+            using var off = Frame(host, new SettingItem("Volume shelves", false));
+            Assert.True(Diff(bmp, off, Y(host, 6001.00), 890, 890) > 0);
         }
 
         [Fact]
@@ -317,7 +330,7 @@ namespace Indicator18.Tests
             Thread.Sleep(1200);
             ind.Update(UpdateReason.NewTick);
             ind.Settings = new[] { new SettingItem("Big trade list", true) };
-            Draw(host, "DrawBigTradeListIfEnabled").Dispose();
+            host.Paint().Dispose();
             var btn = (Rectangle)F(ind, "_btlBtnRect");
             Assert.True(host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left).Handled);
             for (int i = 0; i < 100 && !(bool)F(ind, "BtwOpen"); i++) Thread.Sleep(50);
@@ -328,7 +341,7 @@ namespace Indicator18.Tests
                 for (int i = 0; i < 40 && row == null; i++)
                 {
                     Thread.Sleep(50);
-                    Draw(host, "DrawBigTradeListIfEnabled").Dispose();
+                    host.Paint().Dispose();
                     row = ((Array)F(TestHost.Get<object>(ind, "s_btwPub"), "Items")).Cast<object>().SingleOrDefault(r => (DateTime)F(r, "Time") >= start);
                 }
                 if (row != null)
@@ -347,11 +360,12 @@ namespace Indicator18.Tests
         public void FootprintQuickPanel_OpensFromItsChartButtonAndItsRowsToggleSettings()
         {
             using var host = new TestHost();
+            host.PassLicenceGate();
             var ind = host.Indicator;
-            Draw(host, "DrawFpQuickPanelIfEnabled", (object)null).Dispose();
+            host.Paint().Dispose();
             var btn = (Rectangle)F(ind, "_fpqBtnRect");
             Assert.True(host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left).Handled);
-            Draw(host, "DrawFpQuickPanelIfEnabled", (object)null).Dispose();
+            host.Paint().Dispose();
             // Row 2 toggles the POC highlight and leaves the panel open.
             var row = ((System.Collections.Generic.List<(Rectangle, int, int)>)F(ind, "_fpqItems")).First(r => r.Item2 == 2).Item1;
             bool before = ind.ShowPocHighlight;
@@ -381,10 +395,10 @@ namespace Indicator18.Tests
         public void CandleCoverBarModes_ColourTheNativeBarsAndEachNewBarWithTheCoverColour()
         {
             using var host = new TestHost();
-            host.Indicator.Settings = new[] { new SettingItem("Footprint: cover mode", 2), new SettingItem("Current bar highlight", false) };
-            TestHost.Call(host.Indicator, "MaintainMainPriceRendererHide");
+            host.PassLicenceGate();
+            Frame(host, new SettingItem("Footprint: cover mode", 2), new SettingItem("Current bar highlight", false)).Dispose();
             host.Trade(6003.00, 1, true); // opens the next bar
-            TestHost.Call(host.Indicator, "MaintainMainPriceRendererHide");
+            host.Paint().Dispose(); // each frame colours the bars the next frame shows
             using var bmp = host.Paint();
             var w = host.Chart.MainWindow;
             foreach (int off in new[] { 0, 1, 3 })
@@ -398,41 +412,43 @@ namespace Indicator18.Tests
         public void UserBoxOverlay_OutlinesBoxesNearTheLastPriceAsActiveAndOthersAsIdle()
         {
             using var host = new TestHost();
+            host.PassLicenceGate();
             host.Indicator.Settings = new[] { new SettingItem("User boxes: extras", true) };
             host.Trade(6001.00, 1, true);
             var w = host.Chart.MainWindow;
             w.FitPrices();
-            var box = new TradingPlatform.BusinessLayer.Chart.RectangleDrawing();
+            var box = new TradingPlatform.BusinessLayer.Chart.RectangleDrawing { Line = { Enabled = false } }; // a box without a border of its own
             box.SetPoint(0, host.History.Time(20), 6002.00); box.SetPoint(1, host.History.Time(10), 6000.00);
             host.Chart.Drawings.Add(box);
-            int x0 = (int)w.GetChartX(host.History.Time(20)), x1 = (int)w.GetChartX(host.History.Time(10));
+            int x0 = (int)w.GetChartX(host.History.Time(20)), x1 = (int)w.GetChartX(host.History.Time(10)), y = Y(host, 6002.00);
+            bool Green(Bitmap b) => Enumerable.Range(x0 + 10, x1 - x0 - 20).Any(x => Enumerable.Range(y - 1, 3).Select(r => b.GetPixel(x, r)).Any(c => c.G > c.R + 100 && c.G > c.B + 50));
             // Centred within 20 % of the last price: a solid green outline.
-            using (var bmp = Draw(host, "DrawUserBoxOverlay"))
-                Assert.True(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(220, 0, 255, 100)));
+            using (var bmp = host.Paint()) Assert.True(Green(bmp));
             // With the last price far away the same box is outlined dashed grey.
             host.Symbol.Last = 8000;
-            using (var bmp = Draw(host, "DrawUserBoxOverlay"))
-            {
-                Assert.False(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(220, 0, 255, 100)));
-                Assert.True(RowHas(bmp, Y(host, 6002.00), x0 + 10, x1 - 10, Color.FromArgb(120, 128, 128, 128)));
-            }
+            using var idle = host.Paint();
+            using var off = Frame(host, new SettingItem("User boxes: extras", false));
+            Assert.False(Green(idle));
+            Assert.True(Diff(idle, off, y, x0 + 10, x1 - 10) > 0);
         }
 
         [Fact]
         public void OverlayLegend_ItsHeaderClickCollapsesTheEntryList()
         {
             using var host = new TestHost();
-            host.Indicator.Settings = new[] { new SettingItem("Overlay legend (level types)", true) };
-            using var open = Draw(host, "DrawOverlayLegendIfEnabled");
+            host.PassLicenceGate();
+            Frame(host, new SettingItem("Overlay legend (level types)", true)).Dispose();
+            host.Paint().Dispose(); // from the second frame the legend sits level with the panels the first one drew
             var r = (Rectangle)F(host.Indicator, "_olToggleRect");
             int openBottom = (int)F(host.Indicator, "_olBottomY");
             Assert.True(host.Chart.RaiseMouseClick(r.X + r.Width / 2, r.Y + r.Height / 2, Left).Handled);
-            using var collapsed = Draw(host, "DrawOverlayLegendIfEnabled");
+            using var collapsed = host.Paint();
             // Collapsed to its header pill: the one entry row (16 px) and the padding (10 px) are gone.
             Assert.Equal(openBottom - 26, (int)F(host.Indicator, "_olBottomY"));
             var pill = (Rectangle)F(host.Indicator, "_olToggleRect");
-            Assert.NotEqual(0, collapsed.GetPixel(pill.X + 3, pill.Y + 8).A);
-            Assert.Equal(0, collapsed.GetPixel(pill.X + 3, openBottom - 8).A);
+            using var off = Frame(host, new SettingItem("Overlay legend (level types)", false));
+            Assert.True(Diff(collapsed, off, pill.Y + 8, pill.X + 3, pill.X + 3) > 0);
+            Assert.Equal(0, Diff(collapsed, off, openBottom - 8, pill.X + 3, pill.X + 3));
         }
     }
 }

@@ -24,21 +24,18 @@ namespace Indicator18.Tests
             return (Model.StrategyContext)render.GetType().GetMethod("BuildPanel").Invoke(render, new object[] { true });
         }
 
-        static Bitmap Draw(TestHost host, string painter, params object[] more)
-        {
-            host.Chart.MainWindow.FitPrices();
-            var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp))
-                TestHost.Call(host.Indicator, painter, new object[] { g, host.Chart.MainWindow }.Concat(more).ToArray());
-            return bmp;
-        }
-
         static bool Is(Color p, int a, int r, int g, int b) => Math.Abs(p.A - a) <= 3 && Math.Abs(p.R - r) <= 3 && Math.Abs(p.G - g) <= 3 && Math.Abs(p.B - b) <= 3;
 
-        static bool RowHas(Bitmap bmp, int y, int x0, int x1, int a, int r, int g, int b) =>
-            Enumerable.Range(x0, x1 - x0 + 1).Any(x => Is(bmp.GetPixel(x, y), a, r, g, b));
-
         static int Y(TestHost host, double price) => (int)Math.Round(host.Chart.MainWindow.GetChartY(price));
+
+        // A host of 200 bars past the licence wall, with the settings switched as a user would.
+        static TestHost Licensed(params SettingItem[] settings)
+        {
+            var host = new TestHost(200);
+            host.PassLicenceGate();
+            if (settings.Length > 0) host.Indicator.Settings = settings;
+            return host;
+        }
 
         // Entry at the bar's close, stop 2 below, targets 3 and 5 above, stored on the bar as the
         // closed-bar trade-price step stores a fired rule.
@@ -52,93 +49,92 @@ namespace Indicator18.Tests
         [Fact]
         public void TopCenterPanel_PaintsThePanelTextOfTheLatestClosedBarAtTheTopCentre()
         {
-            using var host = new TestHost(200);
+            using var host = Licensed();
+            using var frame = host.Paint();
+            // The panel speaks for the newest closed bar (198; 199 is forming).
             var render = TestHost.Get<object>(host.Indicator, "renderEngine");
             var panel = (Model.StrategyConfig)render.GetType().GetMethod("RenderPanel").Invoke(render, new object[] { RenderSnapshot(host) });
-            // The panel speaks for the newest closed bar (198; 199 is forming).
             Assert.Same(Engine(host).OrdersById[198], panel.gdw);
-            Assert.NotEmpty(panel.Lines);
-
-            var bmp = Draw(host, "DrawTopCenterPanel", panel);
-            // A rounded dark card 12 px below the top, centred: the fill shows above the text.
-            Assert.True(Is(bmp.GetPixel(450, 15), 170, 20, 20, 20));
-            Assert.Equal(0, bmp.GetPixel(450, 5).A);
-            Assert.Equal(0, bmp.GetPixel(450, 300).A);
+            // A rounded dark card (alpha 170 over the black chart) 12 px below the top, centred: the fill shows above the text.
+            using var bare = PaintTests.Frame(host, new SettingItem("Show panel", false));
+            Assert.True(Is(frame.GetPixel(450, 15), 255, 13, 13, 13), frame.GetPixel(450, 15).ToString());
+            Assert.Equal(0, PaintTests.Diff(frame, bare, 5, 450, 450));
+            Assert.Equal(0, PaintTests.Diff(frame, bare, 300, 450, 450));
         }
 
         [Fact]
         public void JudgmentLines_ProfileTheCompositeLevelsInAStripAtTheRightWithTheirPocInGold()
         {
-            using var host = new TestHost(200);
+            using var host = Licensed(new SettingItem("Show judgment lines", true));
+            // The composite stays empty on these bars through the start, so its profile is put in.
             var composite = TestHost.Get<Trading.StrategyState>(host.Indicator, "compositeEngine");
             composite.Last = new Model.PositionState();
             composite.Last.PriceVolume[6005] = 10;
             composite.Last.PriceVolume[6006] = 40;
             composite.Last.PriceVolume[6007] = 20;
 
-            var bmp = Draw(host, "DrawJudgmentLevelLines");
-            // Strip: an eighth of 900 px (112) ending 4 px from the right edge, on a dark backdrop.
-            Assert.True(Is(bmp.GetPixel(785, 2), 120, 4, 4, 8));
-            Assert.Equal(0, bmp.GetPixel(700, 2).A);
+            using var bmp = host.Paint();
+            using var bare = PaintTests.Frame(host, new SettingItem("Show judgment lines", false));
+            // Strip: an eighth of 900 px (112) ending 4 px from the right edge, on a dark backdrop (4, 4, 8 at alpha 120).
+            bool Backdrop(int x, int y) { Color b = bare.GetPixel(x, y); return Is(bmp.GetPixel(x, y), 255, (b.R * 135 + 480) / 255, (b.G * 135 + 480) / 255, (b.B * 135 + 960) / 255); }
+            Assert.True(Backdrop(785, 2) && PaintTests.Diff(bmp, bare, 2, 785, 785) > 0);
+            Assert.Equal(0, PaintTests.Diff(bmp, bare, 2, 700, 700));
             // Over the backdrop the POC bar is gold and 90% of the strip long (100 px); the lowest
             // level, a quarter of the POC volume, is 25 px long and green or blue, not gold.
             int yPoc = Y(host, 6006) + 1, yLow = Y(host, 6005) + 1;
             var poc = bmp.GetPixel(784 + 99, yPoc);
-            Assert.True(poc.R > 200 && poc.G > 170 && poc.B < 30);
+            Assert.True(poc.R > 150 && poc.G > 130 && poc.B < 40, poc.ToString());
             var low = bmp.GetPixel(784 + 20, yLow);
-            Assert.True(low.A > 150 && low.R < 100 && Math.Max(low.G, low.B) > 100);
-            Assert.True(Is(bmp.GetPixel(784 + 30, yLow), 120, 4, 4, 8));
+            Assert.True(low.R < 100 && Math.Max(low.G, low.B) > 80, low.ToString());
+            Assert.True(Backdrop(784 + 30, yLow));
         }
 
         [Fact]
         public void StateBadgeAndTrajectory_ShowTheLatestSignalBarsStateAndItsTradePath()
         {
-            using var host = new TestHost(200);
-            var snapshot = RenderSnapshot(host);
-            var latest = snapshot.Signals.Last();
+            using var host = Licensed(new SettingItem("Show judgment lines", true));
+            var latest = RenderSnapshot(host).Signals.Last();
             Assert.Equal(1, latest.gpb);
 
             // Without trade prices there is no trajectory; the badge still shows the state.
-            var plain = Draw(host, "DrawExpectedTrajectory", snapshot);
-            Assert.Equal(0, Enumerable.Range(0, 900).Count(x => plain.GetPixel(x, Y(host, latest.b)).A != 0));
-            var badge = Draw(host, "DrawCurrentStateBadge", snapshot);
-            Assert.True(Is(badge.GetPixel(880, 482), 210, 8, 8, 14));
-            Assert.Equal(0, badge.GetPixel(880, 100).A);
+            using var plain = host.Paint();
+            using var bare = PaintTests.Frame(host, new SettingItem("Show judgment lines", false));
+            Assert.True(PaintTests.Diff(plain, bare, 482, 880, 880) > 0);
+            Assert.Equal(0, PaintTests.Diff(plain, bare, 100, 880, 880));
+            Assert.Equal(0, PaintTests.Diff(plain, bare, Y(host, latest.b), 0, 899));
 
+            // No rule fires on this data, so the prices a fired rule stores are put on the bar.
             WithTradePrices(latest);
-            var path = Draw(host, "DrawExpectedTrajectory", snapshot);
+            using var path = PaintTests.Frame(host, new SettingItem("Show judgment lines", true));
             // Dots three quarters across: the entry (white label colour) and the stop 30 px left (red).
-            Assert.True(Is(path.GetPixel(676, Y(host, latest.b) + 1), 220, 255, 255, 255));
-            Assert.True(Is(path.GetPixel(646, Y(host, latest.b - 2) + 1), 200, 220, 70, 70));
+            Color entry = path.GetPixel(676, Y(host, latest.b) + 1), stop = path.GetPixel(646, Y(host, latest.b - 2) + 1);
+            Assert.True(entry.R > 150 && Math.Abs(entry.R - entry.B) < 30, entry.ToString());
+            Assert.True(stop.R > stop.G + 80, stop.ToString());
         }
 
         [Fact]
         public void TradePriceLines_RunFromTheEntryBarToTheRightEdgeWhileTheTradeIsOpen()
         {
-            using var host = new TestHost(200);
-            var snapshot = RenderSnapshot(host);
-            var entry = WithTradePrices(snapshot.Signals.Last());
-
-            // As the paint path does: lifecycle markers first, then each signal's lines.
-            TestHost.Call(host.Indicator, "BuildTradeLifecycleMarkers");
-            host.Chart.MainWindow.FitPrices();
-            var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp))
-                foreach (var s in snapshot.Signals) TestHost.Call(host.Indicator, "DrawTradePriceLines", g, host.Chart.MainWindow, s, 1.0f);
+            using var host = Licensed();
+            // No rule fires on this data, so the prices a fired rule stores are put on the bar.
+            var entry = WithTradePrices(RenderSnapshot(host).Signals.Last());
+            using var bmp = host.Paint();
+            using var bare = PaintTests.Frame(host, new SettingItem("Show trade history", false));
             // Bar 198 is the second newest (8 px bars): the red dashed stop line runs from its
             // centre at 888 to 898, and nothing else is on its row.
-            Assert.True(RowHas(bmp, Y(host, entry.b - 2), 885, 897, 200, 220, 50, 50));
-            Assert.Equal(0, Enumerable.Range(0, 880).Count(x => bmp.GetPixel(x, Y(host, entry.b - 2)).A != 0));
+            int y = Y(host, entry.b - 2);
+            Assert.True(Enumerable.Range(885, 13).Any(x => bmp.GetPixel(x, y) is var c && c.R > c.G + 100));
+            Assert.Equal(0, PaintTests.Diff(bmp, bare, y, 0, 879));
         }
 
         [Fact]
         public void VisualSignalLine_IsRegisteredFromTheSavedBarAndTurnsHistoricalAfterItsExpiry()
         {
-            using var host = new TestHost(200);
+            using var host = Licensed(new SettingItem("Use visual state split for signal lines", true), new SettingItem("Show signal lines", true));
             var ind = host.Indicator;
-            ind.UseVisualStateSplit = ind.ShowSignalLines = true;
             var engine = Engine(host);
-            // The pipeline hands each saved closed-bar snapshot on; this one carries a signal.
+            // The pipeline hands each saved closed-bar snapshot on; the evaluator sets no signal
+            // fields on it, so this one is given a signal.
             var onSaved = (Action<App.Planning.IndicatorState>)F(F(F(TestHost.Get<object>(ind, "signalEvaluationEngine"), "evaluator"), "dependencies"), "OnBarSaved");
             var s = engine.OrdersById[198];
             s.HasSignal = true; s.AbsIndex = 198; s.ExpiryAbsIndex = 198; s.SignalPrice = s.b;
@@ -153,11 +149,11 @@ namespace Indicator18.Tests
             Assert.Equal(Model.LineState.Historical, line.State);
             Assert.Equal(199, line.StateAbsIndex);
             Assert.Empty(engine.Positions);
+            Assert.Same(line, Assert.Single(RenderSnapshot(host).HistoricalLines));
 
-            var snapshot = RenderSnapshot(host);
-            Assert.Same(line, Assert.Single(snapshot.HistoricalLines));
-            var bmp = Draw(host, "DrawVisualSignalLines", snapshot);
-            Assert.True(Enumerable.Range(860, 40).Any(x => bmp.GetPixel(x, Y(host, s.b)).A != 0));
+            using var bmp = host.Paint();
+            using var bare = PaintTests.Frame(host, new SettingItem("Show signal lines", false));
+            Assert.True(PaintTests.Diff(bmp, bare, Y(host, s.b), 860, 899) > 0);
         }
 
         [Fact]
