@@ -60,7 +60,7 @@ namespace Indicator18
                 try
                 {
                     // Falls back to the Bbj text when there is no symbol or it has no name.
-                    Owner.SendEmailSmtp(Message, Owner.Symbol?.Name ?? Resources.TextResources.Bbj(), Owner.AlertHubScreenshotEnabled);
+                    Owner.SendEmailSmtp(Message, Owner.Symbol?.Name ?? Resources.TextResources.Bbj(), Owner.AlertHubScreenshot());
                 }
                 catch (Exception)
                 {

@@ -31,6 +31,31 @@ namespace Indicator18
             return stateMachine.Builder.Task;
         }
 
+        // The Alert Hub senders, each started as SendTelegramMessageAsync starts its state machine;
+        // they keep their channel's backoff and minimum interval.
+        private System.Threading.Tasks.Task SendDiscordCardAsync(AlertCard card, byte[] screenshot) =>
+            StartAlertHubSender(new DiscordCardWebhookState { Owner = this, Alert = card, Screenshot = screenshot, State = -1 }, s => s.Builder.Task);
+
+        private System.Threading.Tasks.Task SendDiscordTextAsync(string message, byte[] screenshot) =>
+            StartAlertHubSender(new DiscordContentWebhookState { Owner = this, Message = message, Screenshot = screenshot, State = -1 }, s => s.Builder.Task);
+
+        private System.Threading.Tasks.Task SendSlackCardAsync(AlertCard card) =>
+            StartAlertHubSender(new SlackBlocksStateMachine { Owner = this, Alert = card, State = -1 }, s => s.Builder.Task);
+
+        private System.Threading.Tasks.Task SendSlackTextAsync(string message) =>
+            StartAlertHubSender(new SlackContentWebhookState { Owner = this, Message = message, State = -1 }, s => s.Builder.Task);
+
+        private System.Threading.Tasks.Task SendSmsAsync(string message) =>
+            StartAlertHubSender(new TwilioSmsState { Owner = this, Message = message, State = -1 }, s => s.Builder.Task);
+
+        // Runs the machine to its first await; the task is read from the machine's own builder.
+        private static System.Threading.Tasks.Task StartAlertHubSender<T>(T stateMachine, Func<T, System.Threading.Tasks.Task> task)
+            where T : IAsyncStateMachine
+        {
+            AsyncTaskMethodBuilder.Create().Start(ref stateMachine);
+            return task(stateMachine);
+        }
+
         private sealed partial class SltpAlertContext
         {
             private sealed partial class PendingKeyState : IAsyncStateMachine
@@ -126,7 +151,7 @@ namespace Indicator18
                     // The screenshot flag is read from the owner at send time, not captured
                     // earlier.
                     Closure.owner.SendEmailSmtp(Message, Closure.pendingKey.Item1 ?? TextResources.BCu(),
-                        Closure.owner.AlertHubScreenshotEnabled);
+                        Closure.owner.AlertHubScreenshot());
                 }
                 catch (Exception)
                 {
@@ -147,7 +172,7 @@ namespace Indicator18
 
             public AlertCard Alert;
 
-            public bool IncludeScreenshot;
+            public byte[] Screenshot;
 
             public Indicator18 Owner;
 
@@ -201,20 +226,9 @@ namespace Indicator18
                             // The send time is stamped before the request goes out. A send that
                             // later fails or is rejected still uses up the interval.
                             Owner.lastAlertHubDiscordSendTime = now;
-                            screenshotBytes = null;
-                            if (IncludeScreenshot)
-                                try
-                                {
-                                    // Rendering is synchronous and runs on the calling thread
-                                    // before any await.
-                                    screenshotBytes = CandleChartRenderer.RenderIndicatorChart(Owner);
-                                }
-                                catch (Exception ex)
-                                {
-                                    // A render failure is recorded but not rethrown. The card is
-                                    // still sent, just without an image.
-                                    captureError = ex;
-                                }
+                            // The chart is rendered once per alert by the caller, which hands
+                            // the same bytes to every channel; null sends the card without one.
+                            screenshotBytes = Screenshot;
 
                             content = new MultipartFormDataContent();
                         }
@@ -325,7 +339,7 @@ namespace Indicator18
 
             public string Message;
 
-            public bool IncludeScreenshot;
+            public byte[] Screenshot;
 
             public Indicator18 Owner;
 
@@ -370,16 +384,7 @@ namespace Indicator18
                         if (proceed)
                         {
                             Owner.lastAlertHubDiscordSendTime = now;
-                            screenshotBytes = null;
-                            if (IncludeScreenshot)
-                                try
-                                {
-                                    screenshotBytes = CandleChartRenderer.RenderIndicatorChart(Owner);
-                                }
-                                catch (Exception ex)
-                                {
-                                    captureError = ex;
-                                }
+                            screenshotBytes = Screenshot;
 
                             content = new MultipartFormDataContent();
                         }
@@ -726,10 +731,9 @@ namespace Indicator18
                                 // The bot token is part of the request URL, so the URL itself
                                 // holds a secret.
                                 url = TextResources.BCw() + Owner.telegramBotToken + TextResources.BCX();
-                                // The two replacements run in this order, so the second one also
-                                // sees any text the first one inserted.
-                                escapedMessage = Message.Replace(TextResources.hf(), TextResources.hG())
-                                    .Replace(TextResources.hF(), TextResources.hg());
+                                // The message is built line by line, so its line breaks are
+                                // escaped with the rest for the JSON body.
+                                escapedMessage = Owner.EscapeJsonString(Message);
                                 body = $"{TextResources.BCx()}{Owner.telegramChatId}{TextResources.BCY()}{escapedMessage}{TextResources.BCy()}";
                                 content = new StringContent(body, Encoding.UTF8, TextResources.e());
                             }

@@ -1060,7 +1060,7 @@ namespace Indicator18
         private bool SendAlertHubText(string message, string subject)
         {
             if (!IsModuleActive(AlertHubEnabled, Trading.ComponentRegistry.ComponentRule.Level14) || !LoadAlertHubConfig()) return false;
-            var sender = new AlertSender { owner = this, message = message, subject = subject };
+            var sender = new AlertSender { owner = this, message = message, subject = subject, screenshot = AlertHubScreenshot() };
             bool discord = IsValid(alertHubDiscordWebhookUrl), slack = IsValid(alertHubSlackWebhookUrl);
             bool mail = IsValid(alertHubEmailSmtpServer) && IsValid(alertHubEmailUsername) && IsValid(alertHubEmailToAddress);
             bool sms = IsValid(alertHubTwilioSid) && IsValid(alertHubTwilioAuthToken) && IsValid(alertHubTwilioToNumber);

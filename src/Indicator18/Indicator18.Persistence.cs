@@ -245,7 +245,7 @@ namespace Indicator18
         }
 
         // fire Discord/Slack if configured
-        private void FireAlertHubDiscordSlack(AlertCard card, bool screenshot = false)
+        private void FireAlertHubDiscordSlack(AlertCard card, byte[] screenshot = null)
         {
             // Each channel is sent on its own thread-pool task and nobody awaits it. Failures
             // inside the send methods are not seen here. Both tasks share the same card instance.
@@ -293,14 +293,15 @@ namespace Indicator18
             card.AddPair(TextResources.Il(),     $"{Math.Max(1, AlertHubThrottleSec)}{TextResources.IM()}");
             card.AddPair(TextResources.Im(),      AlertHubScreenshotEnabled ? TextResources.In() : TextResources.IN());
 
-            FireAlertHubDiscordSlack(card, screenshot: AlertHubScreenshotEnabled);
+            byte[] screenshot = AlertHubScreenshot();
+            FireAlertHubDiscordSlack(card, screenshot);
 
             // call only configured channels
             if (IsValid(alertHubEmailSmtpServer) && IsValid(alertHubEmailUsername) && IsValid(alertHubEmailToAddress)) {
                 // The report HTML is built on the calling thread before the task starts, so the
                 // task does not read the card while it is being built.
                 string htmlBody = card.BuildReport(TextResources.HH());
-                _ = System.Threading.Tasks.Task.Run(() => AlertHubSendEmail(htmlBody));
+                _ = System.Threading.Tasks.Task.Run(() => AlertHubSendEmail(htmlBody, screenshot));
             }
             if (IsValid(alertHubTwilioSid) && IsValid(alertHubTwilioAuthToken) && IsValid(alertHubTwilioToNumber)) {
                 _ = System.Threading.Tasks.Task.Run(async () => await AlertHubSendSmsAsync(alertHubTwilioSid,

@@ -63,7 +63,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             card.AddPair(Resources.TextResources.gS(),
                 string.IsNullOrEmpty(_klLastTouchZoneTags) ? Resources.TextResources.bk() : _klLastTouchZoneTags);
 
-            FireAlertHubDiscordSlack(card, false);   // high-frequency - no screenshot
+            FireAlertHubDiscordSlack(card, null);   // high-frequency - no screenshot
         }
         catch (Exception)
         {
@@ -324,15 +324,18 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
     // Alert Hub event cards go out through the channel senders below; each sender reads its own
     // configured URL or credentials, which are the values the callers pass.
-    private Task AlertHubSendDiscordAsync(string url, AlertCard card, string avatarUrl, bool screenshot, string messageText)
-        => SendDiscordWebhookAsync(card, screenshot);
+    private Task AlertHubSendDiscordAsync(string url, AlertCard card, string avatarUrl, byte[] screenshot, string messageText)
+        => SendDiscordCardAsync(card, screenshot);
 
-    private Task AlertHubSendSlackAsync(string url, AlertCard card) => SendSlackWebhookAsync(card);
+    private Task AlertHubSendSlackAsync(string url, AlertCard card) => SendSlackCardAsync(card);
 
-    private void AlertHubSendEmail(string body) => SendEmailSmtp(body, Symbol?.Name ?? string.Empty, AlertHubScreenshotEnabled);
+    private void AlertHubSendEmail(string body, byte[] screenshot) => SendEmailSmtp(body, Symbol?.Name ?? string.Empty, screenshot);
 
     private Task AlertHubSendSmsAsync(string sid, string authToken, string fromNumber, string toNumber, string message)
-        => SendTwilioSmsAsync(message);
+        => SendSmsAsync(message);
+
+    // The chart for one alert, rendered once and handed to every channel that takes it.
+    private byte[] AlertHubScreenshot() => AlertHubScreenshotEnabled ? CandleChartRenderer.RenderIndicatorChart(this) : null;
 
     /// <summary>
     /// Posts a JSON body (or, for a body that is not JSON, a form body) to a configured URL, one
@@ -662,7 +665,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
     //  SMTP Email Delivery
     // ---------------------------------------------------------------------------
 
-    private void SendEmailSmtp(string content, string symbol, bool captureScreenshot)
+    private void SendEmailSmtp(string content, string symbol, byte[] screenshotBytes)
     {
         DateTime now = DateTime.UtcNow;
         // The interval is stamped before the configuration is checked, so a call with incomplete
@@ -680,11 +683,10 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             mail.Subject = Resources.TextResources.hd() + symbol;
             mail.Body = content.Replace(Resources.TextResources.hB(), Resources.TextResources.GR());
             mail.IsBodyHtml = false;
-            if (captureScreenshot)
+            if (screenshotBytes != null)
             {
                 try
                 {
-                    byte[] screenshotBytes = CandleChartRenderer.RenderIndicatorChart(this);
                     if (screenshotBytes != null && screenshotBytes.Length > 0)
                     {
                         // The stream is owned by the attachment and disposed with the MailMessage
@@ -731,14 +733,13 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         // characters become 155.
         if (sms.Length > 155) sms = sms.Substring(0, 152) + "...";
 
-        string safeSms = EscapeDiscordContent(sms);
         string twilioUrl = "https://api.twilio.com/2010-04-01/Accounts/" + alertHubTwilioSid + "/Messages.json";
 
         // The body is form-encoded and each value is URL-escaped. Authentication uses the account
         // SID and auth token as basic-auth credentials.
         string postContent = $"From={Uri.EscapeDataString(alertHubTwilioFromNumber)}"
                             + $"&To={Uri.EscapeDataString(alertHubTwilioToNumber)}"
-                            + $"&Body={Uri.EscapeDataString(safeSms)}";
+                            + $"&Body={Uri.EscapeDataString(sms)}";
 
         await DispatchViaRequestAsync<ulong>(
             url: twilioUrl,
@@ -890,7 +891,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
                 latestScore.ToString(Resources.TextResources.bQ()) + Resources.TextResources.hl() + latestDir + Resources.TextResources.eI());
             card.AddPair(Resources.TextResources.hM(), latestCount.ToString());
 
-            FireAlertHubDiscordSlack(card, false);   // low-frequency - no screenshot
+            FireAlertHubDiscordSlack(card, null);   // low-frequency - no screenshot
         }
         catch (Exception)
         {
@@ -929,18 +930,19 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             card.AddPair(Resources.TextResources.hO(),
                 total + Resources.TextResources.hK() + newCount + Resources.TextResources.hk());
 
-            FireAlertHubDiscordSlack(card, AlertHubScreenshotEnabled);
+            byte[] screenshot = AlertHubScreenshot();
+            FireAlertHubDiscordSlack(card, screenshot);
 
             // Also fire Email/SMS (high-priority trade safety alert)
             if (IsValid(alertHubEmailSmtpServer) && IsValid(alertHubEmailUsername) && IsValid(alertHubEmailToAddress))
             {
                 string plain = card.BuildReport(Resources.TextResources.HH());
-                _ = Task.Run(() => SendEmailSmtp(plain, Symbol?.Name, AlertHubScreenshotEnabled));
+                _ = Task.Run(() => SendEmailSmtp(plain, Symbol?.Name, screenshot));
             }
             if (IsValid(alertHubTwilioSid) && IsValid(alertHubTwilioAuthToken) && IsValid(alertHubTwilioToNumber))
             {
                 // SMS carries only the position text, or a fixed fallback, not the full card.
-                _ = Task.Run(() => SendTwilioSmsAsync(latest.Item1 ?? Resources.TextResources.Vg()));
+                _ = Task.Run(() => SendSmsAsync(latest.Item1 ?? Resources.TextResources.Vg()));
             }
         }
         catch (Exception)
@@ -978,7 +980,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             card.AddPair(Resources.TextResources.hQ(),
                 total + Resources.TextResources.hK() + newCount + Resources.TextResources.hk());
 
-            FireAlertHubDiscordSlack(card, false);
+            FireAlertHubDiscordSlack(card, null);
         }
         catch (Exception)
         {

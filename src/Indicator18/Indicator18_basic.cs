@@ -695,13 +695,15 @@ namespace Indicator18
 
 			public string subject;
 
+			public byte[] screenshot;
+
 			internal async Task SendDiscordAlertAsync()
 			{
 				try
 				{
-					// Only Discord and e-mail take the screenshot flag. Each send swallows its own
-					// exceptions, so a failure never reaches the caller.
-					await owner.SendDiscordWebhookAsync(message, owner.AlertHubScreenshotEnabled);
+					// Only Discord and e-mail take the screenshot, rendered once for the alert. Each
+					// send swallows its own exceptions, so a failure never reaches the caller.
+					await owner.SendDiscordTextAsync(message, screenshot);
 				}
 				catch (Exception)
 				{
@@ -712,7 +714,7 @@ namespace Indicator18
 			{
 				try
 				{
-					await owner.SendSlackWebhookAsync(message);
+					await owner.SendSlackTextAsync(message);
 				}
 				catch (Exception)
 				{
@@ -723,7 +725,7 @@ namespace Indicator18
 			{
 				try
 				{
-					owner.SendEmailSmtp(message, subject, owner.AlertHubScreenshotEnabled);
+					owner.SendEmailSmtp(message, subject, screenshot);
 				}
 				catch (Exception)
 				{
@@ -734,7 +736,7 @@ namespace Indicator18
 			{
 				try
 				{
-					await owner.SendTwilioSmsAsync(message);
+					await owner.SendSmsAsync(message);
 				}
 				catch (Exception)
 				{
