@@ -831,8 +831,10 @@ namespace Indicator18
                     // built from them.
                     dependencies.Cache.RefreshFrames(barTime, plan);
                     global::App.Planning.MtfDecision decision = dependencies.Cache.BuildMtfState(barTime, plan);
-                    EvaluateBar(barIndex, plan, transform, decision, false, out global::App.Planning.IndicatorState snapshot, out global::App.Planning.Transform nextTransform);
-                    // A null snapshot means the bar could not be read, so nothing is recorded.
+                    // A bar that cannot be read is not recorded. The closed bar takes the frames'
+                    // prepared-bar path, which builds its microstructure context before evaluating.
+                    if (!snapshotBuilder.TryReadBar(barIndex, plan, out global::App.Planning.PlanRecord record)) return;
+                    dependencies.Cache.EvaluatePrepared(record, plan, transform, recorder.CreateSnapshot(), decision, false, out global::App.Planning.IndicatorState snapshot, out global::App.Planning.Transform nextTransform);
                     if (snapshot == null) return;
                     recorder.RecordSignal(barIndex, snapshot, nextTransform, plan);
                 }

@@ -736,6 +736,8 @@ namespace Indicator18
                 if (footprintRenderAllowed)
                     { try { DrawAggressionBucketsIfEnabled(paintGraphics, paintWindow); } catch { } }
                 if (footprintRenderAllowed)
+                    { try { DrawBigTradeMarkersIfEnabled(paintGraphics, paintWindow); } catch { } }
+                if (footprintRenderAllowed)
                     { try { DrawAbsorptionMarksIfEnabled(paintGraphics, paintWindow); } catch { } }
                 if (footprintRenderAllowed)
                     { try { DrawReloadMarkersIfEnabled(paintGraphics, paintWindow); } catch { } }

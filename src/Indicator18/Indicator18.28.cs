@@ -100,7 +100,14 @@ namespace Indicator18
             }
         }
 
-        private void MicroLogWrite(string message) { }
+        private void MicroLogWrite(string message)
+        {
+            lock (_microLogLock)
+            {
+                MicroLogEnsureOpen();
+                try { _microLogWriter?.WriteLine(message); } catch { }
+            }
+        }
 
         private DateTime _microLogLastHeartbeat = DateTime.MinValue;
 

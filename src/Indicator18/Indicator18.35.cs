@@ -708,10 +708,11 @@ namespace Indicator18
         private void EvaluatePreparedBarCore(PlanRecord input, PlanState rt, Transform committedState, IndicatorInputs storage, MtfDecision mtf, bool isLivePreview, out IndicatorState snapshot, out Transform resultingState)
         {
             // The micro context is built only when it is not already available and the micro
-            // runtime is ready.
+            // runtime is ready. A chart bar (one with an offset) is read at its close, a frame bar
+            // at its time.
             if (MicroRuntime != null && MicroSubscriptionsReady && !input.MicroContext.IsAvailable)
             {
-                input.MicroContext = BuildMicroModulationContext(input.Evaluation.BarIndex, 0, false, input.Evaluation, storage.Levels());
+                input.MicroContext = BuildMicroModulationContext(input.Evaluation.a >= 0 ? ResolvePrimaryBarCloseTime(input.Evaluation.A) : input.Evaluation.BarIndex, 0, false, input.Evaluation, storage.Levels());
                 // Only positive values overwrite the stored limit and slippage, so zero or
                 // negative leaves the previous ones in place.
                 if (input.MicroContext.DynamicDailyLossLimit > 0) _dynamicDailyLossLimit = input.MicroContext.DynamicDailyLossLimit;

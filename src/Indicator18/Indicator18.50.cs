@@ -721,6 +721,45 @@ namespace Indicator18
             g.SmoothingMode = smp;
         }
 
+        /// <summary>
+        /// Big-trade markers: each event of the marker threshold or more inside the loaded bars
+        /// (and the bars-shown window), as a disc at its time and mid price in the buy or sell
+        /// colour, split by share when split bubbles are on. The diameter grows with the square
+        /// root of the volume over the threshold: 8 px at the threshold, 16 px at four times it,
+        /// at most 40 px.
+        /// </summary>
+        private void DrawBigTradeMarkersIfEnabled(Graphics g, IChartWindow chartWindow)
+        {
+            if (g == null || chartWindow?.CoordinatesConverter == null || !PowerTradeEnabled
+                || !IsModuleActive(PowerTradeShowMarkers, ComponentRegistry.ComponentRule.Level0)) return;
+            PowerTradeEvent[] arr = SnapshotPowerTradeEventsSorted(Symbol?.Name);
+            if (arr == null || arr.Length == 0) return;
+            IChartWindowCoordinatesConverter cc = chartWindow.CoordinatesConverter;
+            Rectangle cr = chartWindow.ClientRectangle;
+            int minClu = EffectiveMarkerThreshold();
+            GetPtRenderTimeBounds(out DateTime t0, out DateTime t1);
+            DateTime cutoff = OvMarkerDisplayCutoffUtc();
+            if (cutoff > t0) t0 = cutoff;
+            EnsurePtBarPriceLookup();
+            EnsureMarkerColorPens();
+            double td = Symbol != null && Symbol.TickSize > 0 ? Symbol.TickSize : 0.01;
+            foreach (PowerTradeEvent e in arr)
+            {
+                if (e == null || e.Maximum < minClu || !BtDeltaPass(e) || e.Time < t0 || e.Time > t1) continue;
+                double mp = (e.Total + e.Minimum) * 0.5;
+                if (!PtMarkerInBar(e.Time.Ticks, mp, td * 2, out long barTk)) continue;
+                float x = PowerTradeMarkerXAtBarCenter && barTk > 0
+                    ? (float)cc.GetChartX(new DateTime(barTk, DateTimeKind.Utc)) + Math.Max(1, CurrentChart?.BarsWidth ?? 6) / 2f
+                    : (float)cc.GetChartX(e.Time);
+                float y = (float)cc.GetChartY(mp), d = (float)Math.Min(40.0, 8.0 * Math.Sqrt(e.Maximum / minClu));
+                if (x < cr.Left - d || x > cr.Right + d || y < cr.Top - d || y > cr.Bottom + d) continue;
+                bool buy = e.Count != 0 ? e.Count > 0 : e.Ratio >= e.Bias;
+                g.FillEllipse(buy ? _mFillBuyDyn : _mFillSellDyn, x - d / 2f, y - d / 2f, d, d);
+                if (BigTradeBubbleSplit) BtDrawSplit(g, x - d / 2f, y - d / 2f, d, e);
+                g.DrawEllipse(buy ? _mPenBuyDyn : _mPenSellDyn, x - d / 2f, y - d / 2f, d, d);
+            }
+        }
+
         private List<BigTradeRow> BtlCollectRows()
         {
             var rows = new List<BigTradeRow>(64);

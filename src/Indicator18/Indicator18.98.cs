@@ -200,6 +200,8 @@ namespace Indicator18
                 return decision;
             }
 
+            public Indicator18.IDomState EvaluatePrepared => this.context.DomState;
+
             public void ResetFrames()
             {
                 Indicator18.ResetMtfFrame(this.context.Frames.Primary);

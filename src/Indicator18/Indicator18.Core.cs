@@ -1223,6 +1223,10 @@ namespace Indicator18
 
         private void MicroLogEnsureOpen()
         {
+            // Opened on the first line, appending and flushed per line; a failed open is tried
+            // again on the next line.
+            if (_microLogWriter == null)
+                try { _microLogWriter = new System.IO.StreamWriter(MicroLogPath, true) { AutoFlush = true }; } catch { }
         }
     }
 }

@@ -566,6 +566,7 @@ namespace Indicator18
         private void DomWinPaint(Graphics g, Rectangle rect, DomWindowForm f)
         {
             DomWindowConfig cfg = DomWinCfgForPaint(_domWinCfg);
+            if (cfg != null) f.SetTopMost(cfg.AlwaysOnTop);
             Palette pal = DomWinPalette(DomWindowTheme);
             long now = DateTime.UtcNow.Ticks;
             f.rowHitAreas.Clear(); f.levelTexts.Clear(); f.labelRects.Clear(); f.labelRectsWithIndex.Clear(); f.ladderHitAreas.Clear();
