@@ -429,7 +429,7 @@ namespace Indicator18
             if (!string.IsNullOrEmpty(futRoll)) nm += " · " + futRoll;
             // v1.0.24: license status as a short tag while the confirmation is fresh.
             if (DateTime.UtcNow < _licenseConfirmUntilUtc && !string.IsNullOrEmpty(LicenseStatusDisplay))
-                nm += "  [" + LicenseStatusDisplay;
+                nm += "  [" + LicenseStatusDisplay + "]";
             OvMaybeCheckForUpdate();
             if (_ovUpdAvailable) nm += "  [UPDATE AVAILABLE]";
             OvMaybeClaimTrial();

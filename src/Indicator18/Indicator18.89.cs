@@ -14,8 +14,8 @@ namespace Indicator18
 	public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, IIndicatorHost
 	{
 		// Looks up one of the indicator's own hidden strings by key; like Resources.TextResources it
-		// gives the neutral value, the key itself.
-		private static string E(string key) => key;
+		// gives the neutral value, the key itself, or for a format key the format of the same name.
+		private static string E(string key) => key == "NumberFormat" ? Resources.TextResources.NumberFormat() : key == "ScoreFormat" ? Resources.TextResources.ScoreFormat() : key;
 
 		// Sound files (labelled with the keys MaybeSoundFilePicker matches; default: the tones EnsureDefaultSoundFiles writes), summary decay, configured suite tier.
 		[InputParameter("PowerTradesSoundBuyFile", 2590)] public string BigTradeSoundBuyFile = Resources.TextResources.gX();

@@ -342,7 +342,7 @@ namespace Resources
         public static string aEz() => nameof(aEz);
         public static string aeZ() => nameof(aeZ);
         public static string aez() => nameof(aez);
-        public static string aF() => nameof(aF);
+        public static string aF() => "0";
         public static string af() => "0.##";
         public static string aFA() => nameof(aFA);
         public static string aFa() => nameof(aFa);
@@ -1335,7 +1335,7 @@ namespace Resources
         public static string aRc() => nameof(aRc);
         public static string arC() => nameof(arC);
         public static string arc() => nameof(arc);
-        public static string ArchiveFilePattern() => nameof(ArchiveFilePattern);
+        public static string ArchiveFilePattern() => "*";
         public static string ArchiveFolder() => nameof(ArchiveFolder);
         public static string ArchiveSuffix() => nameof(ArchiveSuffix);
         public static string aRD() => nameof(aRD);
@@ -2445,7 +2445,7 @@ namespace Resources
         public static string Bbp() => nameof(Bbp);
         public static string BBQ() => nameof(BBQ);
         public static string BBq() => nameof(BBq);
-        public static string BbQ() => nameof(BbQ);
+        public static string BbQ() => BbR() + "," + BbS();
         public static string Bbq() => nameof(Bbq);
         public static string BBR() => nameof(BBR);
         public static string BBr() => nameof(BBr);
@@ -2626,7 +2626,7 @@ namespace Resources
         public static string Bp() => nameof(Bp);
         public static string BQ() => nameof(BQ);
         public static string Bq() => nameof(Bq);
-        public static string bQ() => "0.##";
+        public static string bQ() => "G";
         public static string BR() => nameof(BR);
         public static string Br() => nameof(Br);
         public static string bR() => nameof(bR);
@@ -2713,7 +2713,7 @@ namespace Resources
         public static string ca() => "0.##";
         public static string CacheFileExtension() => nameof(CacheFileExtension);
         public static string CacheFileKeySeparator() => nameof(CacheFileKeySeparator);
-        public static string CacheFileSearchSuffix() => nameof(CacheFileSearchSuffix);
+        public static string CacheFileSearchSuffix() => "*.json";
         public static string CacheKeySalt() => nameof(CacheKeySalt);
         public static string CacheSourceName() => nameof(CacheSourceName);
         public static string CannotConfirmTag() => nameof(CannotConfirmTag);
@@ -2814,7 +2814,7 @@ namespace Resources
         public static string DateRangeCountPrefix() => nameof(DateRangeCountPrefix);
         public static string DateRangeCountSuffix() => nameof(DateRangeCountSuffix);
         public static string DateRangeSeparator() => nameof(DateRangeSeparator);
-        public static string DateTimeFormat() => "yyyy-MM-dd HH:mm:ss";
+        public static string DateTimeFormat() => "G";
         public static string DateTimeSeparator() => nameof(DateTimeSeparator);
         public static string DayFileFormat() => "yyyyMMdd";
         public static string DayFilePattern() => "_*.csv";
@@ -4440,7 +4440,7 @@ namespace Resources
         public static string tO() => "tO_LU";
         public static string to() => "to_LL";
         public static string TokenFieldSeparator() => nameof(TokenFieldSeparator);
-        public static string TokenSeparator() => nameof(TokenSeparator);
+        public static string TokenSeparator() => "+";
         public static string TooManyBinsPrefix() => nameof(TooManyBinsPrefix);
         public static string TotalPnlLabel() => nameof(TotalPnlLabel);
         public static string TradesLabel() => nameof(TradesLabel);

@@ -49,7 +49,7 @@ namespace App.Licensing
         public static string DescribeStatus(LicenseValidationResult r)
         {
             if (r == null) return "라이선스 미확인";
-            if (!r.IsActive) return "✔ " + (r.Message ?? "APP_FEATURE 라이선스 없음 또는 만료됨");
+            if (!r.IsActive) return "✕ " + (r.Message ?? "APP_FEATURE 라이선스 없음 또는 만료됨");
 
             if (!r.ExpirationDate.HasValue) return "✔ " + (r.Type ?? "라이선스") + " 사용 가능 (만료 없음)";
 
