@@ -12,27 +12,22 @@ using Xunit;
 
 namespace Indicator18.Tests
 {
-    // The DOM is behind rule L17 (Custom tier) and the build is Pro, so DomEnsure leaves it off:
-    // each test gives the instance the book DomEnsure would have made and sets _domActive itself.
+    // The DOM is rule L17, which only the Custom tier holds, and the build is Pro: each test lets
+    // the tier hold it and switches the ladder on as a user would (on the chart panel; OpenWindow
+    // moves it to its window); the chart updates (each pushed trade, or a tick) build the book,
+    // publish it and drive the DOM window.
     public class DomTests
     {
         const double Tick = 0.25;
 
-        // DomEnsure's book for the default window (200 ticks) and pull window (10 s).
-        static void Dom(Indicator18 ind)
+        static TestHost DomHost()
         {
-            TestHost.Set(ind, "_domBook", new Indicator18.DomBook(200, 10) { tickSize = Tick });
-            TestHost.Set(ind, "_domSym", ind.Symbol.Name);
-            On(ind);
-        }
-
-        static TestHost DomHost() { var h = new TestHost(); Dom(h.Indicator); return h; }
-
-        // OnUpdate's DomEnsure turns the DOM off again after every pushed trade.
-        static void On(Indicator18 ind)
-        {
-            TestHost.Set(ind, "_domActive", true);
-            TestHost.Set(ind, "_domRenderActive", true);
+            var h = new TestHost();
+            h.AllowModules(Trading.ComponentRegistry.ComponentRule.Level17);
+            h.Indicator.DomLadderEnabled = true;
+            h.Indicator.DomSurface = 1;
+            h.Indicator.Update(UpdateReason.NewTick);
+            return h;
         }
 
         static void Book(TestHost h, double bid, double ask, params double[] sizes)
@@ -44,12 +39,18 @@ namespace Indicator18.Tests
             }
         }
 
-        static void Trade(TestHost h, double price, double size, bool buy) { On(h.Indicator); h.Trade(price, size, buy); On(h.Indicator); }
-
         static T Wait<T>(Func<T> get) where T : class
         {
             for (int i = 0; i < 200; i++) { var v = get(); if (v != null) return v; Thread.Sleep(50); }
             return null;
+        }
+
+        // The snapshot of the next chart tick (a publish is at most every 33 ms, the MBO poll 250 ms).
+        static Indicator18.DomSnapshot Snap(TestHost h, int ms = 40)
+        {
+            Thread.Sleep(ms);
+            h.Indicator.Update(UpdateReason.NewTick);
+            return TestHost.Get<Indicator18.DomSnapshot>(h.Indicator, "_domSnap");
         }
 
         static int Row(Indicator18.DomSnapshot s, double price) => (int)(Math.Round(price / Tick) - s.wLo);
@@ -59,10 +60,10 @@ namespace Indicator18.Tests
         {
             using var h = DomHost();
             Book(h, 5999.75, 6000.00, 10, 15, 20, 5, 30, 8);
-            Trade(h, 6000.00, 3, true);
-            Trade(h, 6000.00, 4, true);
-            Trade(h, 5999.75, 2, false);
-            var s = h.Indicator.DomPublishIfDirty();
+            h.Trade(6000.00, 3, true);
+            h.Trade(6000.00, 4, true);
+            h.Trade(5999.75, 2, false);
+            var s = Snap(h);
             Assert.Equal(10, s.sums[Row(s, 5999.75)]);
             Assert.Equal(30, s.sums[Row(s, 5999.25)]);
             Assert.Equal(15, s.cumBid[Row(s, 6000.00)]);
@@ -88,10 +89,9 @@ namespace Indicator18.Tests
             Order(h, "101", QuotePriceType.Bid, 5999.75, 4);
             Order(h, "102", QuotePriceType.Bid, 5999.75, 6);
             Order(h, "201", QuotePriceType.Ask, 6000.00, 15);
-            var s = ind.DomPublishIfDirty();
+            var s = Snap(h, 300);
             int b = Row(s, 5999.75), a = Row(s, 6000.00);
             Assert.Equal((2, 1), (s.cumCovCntBid[b], s.cumCovCntAsk[a]));
-            ind.DomMboPoll(s.wLo, s.levelCount, Tick, false, s);
             var k = ind.DomMboPublished;
             Assert.Equal(new[] { 4.0, 6.0 }, k.bSize.Skip(k.bsIdx[b]).Take(k.bsCnt[b]));
             Assert.Equal(new[] { 15.0 }, k.aSize.Skip(k.asIdx[a]).Take(k.asCnt[a]));
@@ -99,63 +99,90 @@ namespace Indicator18.Tests
 
             // A closed order leaves both the level count and the queue.
             Order(h, "101", QuotePriceType.Bid, 5999.75, 0);
-            Thread.Sleep(300);
-            s = ind.DomPublishIfDirty();
+            s = Snap(h, 300);
             Assert.Equal(1, s.cumCovCntBid[b]);
-            ind.DomMboPoll(s.wLo, s.levelCount, Tick, false, s);
             k = ind.DomMboPublished;
             Assert.Equal(new[] { 6.0 }, k.bSize.Skip(k.bsIdx[b]).Take(k.bsCnt[b]));
+        }
+
+        // On the window surface a chart tick opens the DOM window on its own thread (DomWinChartTick),
+        // after it has published the book (at most every 33 ms).
+        static Form OpenWindow(TestHost h) => OpenWindow(h.Indicator);
+        static Form OpenWindow(Indicator18 ind)
+        {
+            ind.DomSurface = 0;
+            Thread.Sleep(40);
+            ind.Update(UpdateReason.NewTick);
+            var f = Wait(() => TestHost.Get<Form>(ind, "_domWinForm") is var x && x != null && x.IsHandleCreated ? x : null);
+            Assert.NotNull(f);
+            return f;
+        }
+
+        // Chart ticks until the window's own paints (every 250 ms) show what the test waits for.
+        static bool Shown(TestHost h, Func<bool> done) =>
+            Wait(() => { h.Indicator.Update(UpdateReason.NewTick); return done() ? "" : null; }) != null;
+
+        // The window's session-volume column at a price, as its last paint built the rows.
+        static double Vol(Form f, double price)
+        {
+            var r = TestHost.Get<Indicator18.DomLadderRows>(f, "rowCache");
+            long i = r.step > 0 ? ((long)Math.Round(price / Tick) - r.firstTk) / r.step : -1;
+            return i >= 0 && i < r.nRows && i < r.attrVolume.Length ? r.attrVolume[i] : -1;
         }
 
         [Fact]
         public void SessionVolume_LoadsAFinishedSessionFromHistoryAndKeepsItOnDisk()
         {
-            using var h = DomHost();
-            var ind = h.Indicator;
-            // A custom session that closed an hour ago, with the prints in it.
+            // A custom session that closed an hour ago, with the prints in it, and the window's
+            // session-volume column on.
             DateTime now = DateTime.UtcNow;
-            ind.DomSessionScope = 2;
-            ind.DomSessionOpen = now.AddHours(-3).ToString("HH:mm");
-            ind.DomSessionClose = now.AddHours(-1).ToString("HH:mm");
-            ind.DomColVolume = true;
-            string path = (string)TestHost.Call(ind, "DomSvaDiskPath", TestHost.Call(ind, "DomSvaDiskKey", "ES", Tick));
+            TestHost Host()
+            {
+                var h = DomHost();
+                h.Indicator.DomSessionScope = 2;
+                h.Indicator.DomSessionOpen = now.AddHours(-3).ToString("HH:mm");
+                h.Indicator.DomSessionClose = now.AddHours(-1).ToString("HH:mm");
+                h.Indicator.DomColVolume = true;
+                Book(h, 5999.75, 6000.00, 10, 15);
+                return h;
+            }
+            var h1 = Host();
+            string path = (string)TestHost.Call(h1.Indicator, "DomSvaDiskPath", TestHost.Call(h1.Indicator, "DomSvaDiskKey", "ES", Tick));
             System.IO.File.Delete(path);
-            h.Next = now.AddHours(-2);
-            Book(h, 5999.75, 6000.00, 10, 15);
-            Trade(h, 6000.00, 3, true);
-            Trade(h, 6000.00, 4, false);
-            Trade(h, 5999.75, 2, false);
-            var s = ind.DomPublishIfDirty();
-            // The first calls start the loader thread (GetHistory MIN1 + volume analysis).
-            var vol = Wait(() => TestHost.Call(ind, "DlSessionVolume", Tick, s));
-            Assert.NotNull(vol);
-            var rows = new Indicator18.DomLadderRows();
-            TestHost.Call(ind, "DomBuildRows", s, s.wLo, 1, s.levelCount, vol, false, 1.0, rows);
-            Assert.Equal(7, rows.attrVolume[Row(s, 6000.00)]);
-            Assert.Equal(2, rows.attrVolume[Row(s, 5999.75)]);
-            Assert.Equal(0, rows.attrVolume[Row(s, 6000.25)]);
-
-            // The finished session is written to the disk cache and read back from the file.
             try
             {
-                Assert.NotNull(Wait(() => System.IO.File.Exists(path) ? path : null));
-                TestHost.Get<System.Collections.IDictionary>(ind, "s_svaDisk").Clear();
-                Assert.True(ind.DomSessionWindowUtc(DateTime.UtcNow, 0, out var o, out var c, out _));
-                var d = Wait(() => TestHost.Call(ind, "DomSvaDiskGet", "ES", Tick, o.Ticks, c.Ticks));
-                Assert.Equal(9, TestHost.Get<double>(d, "Volume"));
-                var b = TestHost.Get<Dictionary<long, double[]>>(d, "Buckets");
-                Assert.Equal(7, b[(long)Math.Round(6000.00 / Tick)].Sum());
+                using (h1)
+                {
+                    h1.Next = now.AddHours(-2);
+                    h1.Trade(6000.00, 3, true);
+                    h1.Trade(6000.00, 4, false);
+                    h1.Trade(5999.75, 2, false);
+                    // The loader thread reads the session from the MIN1 history and its volume analysis.
+                    var f = OpenWindow(h1);
+                    Assert.True(Shown(h1, () => Vol(f, 6000.00) > 0));
+                    Assert.Equal((7.0, 2.0, 0.0), (Vol(f, 6000.00), Vol(f, 5999.75), Vol(f, 6000.25)));
+                    Assert.NotNull(Wait(() => System.IO.File.Exists(path) ? path : null));
+                }
+                // The finished session was written to the disk cache: a new chart, whose symbol has
+                // no prints of that session, shows it from the file.
+                TestHost.Get<System.Collections.IDictionary>(typeof(Indicator18), "s_svaDisk").Clear();
+                using var h2 = Host();
+                var f2 = OpenWindow(h2);
+                Assert.True(Shown(h2, () => Vol(f2, 6000.00) > 0));
+                Assert.Equal((7.0, 2.0), (Vol(f2, 6000.00), Vol(f2, 5999.75)));
             }
             finally { System.IO.File.Delete(path); }
         }
 
-        // Publishes (which advances the flow clock and settles its restore) until the copy the
-        // window's flow panel takes (DomFlowSync) holds trades.
-        static Indicator18.BufferSet Flow(TestHost h)
+        // The copy of the flow that the window's flow panel painted from, once it holds what the test waits for.
+        static Indicator18.BufferSet Flow(TestHost h, Form f, Func<Indicator18.BufferSet, bool> done)
         {
-            var m = new Indicator18.BufferSet();
-            return Wait(() => { h.Indicator.DomPublishIfDirty(); h.Indicator.DomFlowSync(m); return m.tradeTotal > 0 ? m : null; });
+            var m = TestHost.Get<Indicator18.BufferSet>(TestHost.Get<object>(f, "levelCache"), "options");
+            return Shown(h, () => done(m)) ? m : null;
         }
+
+        static List<(long T, long Tk, float Buy, float Sell)> Dots(Indicator18.BufferSet m) =>
+            Enumerable.Range(0, (int)m.tradeTotal).Select(i => (m.tradeTimes[i], m.tradePriceTicks[i], m.tradeBuySizes[i], m.tradeSellSizes[i])).ToList();
 
         [Fact]
         public void FlowHeat_RecordsTradesAndDepthPerInterval_AndSurvivesARestartThroughItsFile()
@@ -167,18 +194,20 @@ namespace Indicator18.Tests
                 var h = DomHost();
                 h.Indicator.DomWindowFlowPanel = true;
                 Book(h, 5999.75, 6000.00, 10, 15);
-                h.Indicator.DomPublishIfDirty();
-                Trade(h, 6000.00, 3, true);
-                Trade(h, 6000.00, 4, false);
-                Trade(h, 5999.75, 2, false);
-                var m = Flow(h);
-                // One dot per price and interval: 6000.00 with 3 bought and 4 sold, 5999.75 with 2 sold.
-                Assert.Equal(2, m.tradeTotal);
-                Assert.Equal(new[] { (long)Math.Round(6000.00 / Tick), (long)Math.Round(5999.75 / Tick) }, m.tradePriceTicks.Take(2));
-                Assert.Equal(new[] { 3f, 0f }, m.tradeBuySizes.Take(2));
-                Assert.Equal(new[] { 4f, 2f }, m.tradeSellSizes.Take(2));
-                // Closed intervals carry the averaged resting depth: 10 bid, 15 ask somewhere.
-                Assert.NotNull(Wait(() => { h.Indicator.DomPublishIfDirty(); h.Indicator.DomFlowSync(m); return m.buyCells.Contains(10f) && m.sellCells.Contains(15f) ? m : null; }));
+                var f = OpenWindow(h);
+                h.Trade(6000.00, 3, true);
+                h.Trade(6000.00, 4, false);
+                h.Trade(5999.75, 2, false);
+                // One dot per price and interval (the prints may straddle an interval's end):
+                // 6000.00 with 3 bought and 4 sold, 5999.75 with 2 sold.
+                var m = Flow(h, f, x => x.tradeSellSizes.Take((int)x.tradeTotal).Sum() == 6);
+                var dots = Dots(m);
+                Assert.Equal(dots.Count, dots.Select(d => (d.T, d.Tk)).Distinct().Count());
+                float Sum(double px, bool buy) => dots.Where(d => d.Tk == (long)Math.Round(px / Tick)).Sum(d => buy ? d.Buy : d.Sell);
+                Assert.Equal((3f, 4f, 0f, 2f), (Sum(6000.00, true), Sum(6000.00, false), Sum(5999.75, true), Sum(5999.75, false)));
+                // Closed intervals, up to the trades' last one (which the file keeps), carry the
+                // averaged resting depth: 10 bid, 15 ask somewhere.
+                Assert.NotNull(Flow(h, f, x => x.slotStartTicks.Contains(dots.Last().T) && x.buyCells.Contains(10f) && x.sellCells.Contains(15f)));
 
                 // OnClear saves the flow; a new instance on the symbol restores it from the file.
                 h.Dispose();
@@ -186,9 +215,7 @@ namespace Indicator18.Tests
                 using var h2 = DomHost();
                 h2.Indicator.DomWindowFlowPanel = true;
                 Book(h2, 5999.75, 6000.00, 10, 15);
-                var r = Flow(h2);
-                Assert.Equal(2, r.tradeTotal);
-                Assert.Equal(new[] { 4f, 2f }, r.tradeSellSizes.Take(2));
+                Assert.Equal(dots, Dots(Flow(h2, OpenWindow(h2), x => x.tradeTotal > 0)));
             }
             finally { System.IO.File.Delete(path); }
         }
@@ -231,19 +258,14 @@ namespace Indicator18.Tests
         public void ChartLadder_AndTapePaintTheBookAndPrints_PopOutMovesTheDomToTheWindow()
         {
             using var h = DomHost();
-            Book(h, 5999.75, 6000.00, 10, 15, 20, 5);
-            Trade(h, 6000.00, 3, true);
-            Trade(h, 5999.75, 2, false);
-            h.Indicator.DomSurface = 1;
+            h.PassLicenceGate();
             h.Indicator.DomTapePanel = true;
-            h.Chart.MainWindow.FitPrices();
+            Book(h, 5999.75, 6000.00, 10, 15, 20, 5);
+            h.Trade(6000.00, 3, true);
+            h.Trade(5999.75, 2, false);
+            Snap(h);
+            using var bmp = h.Paint();
             var w = h.Chart.MainWindow;
-            using var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp))
-            {
-                TestHost.Call(h.Indicator, "DrawDomLadderBaseIfEnabled", g, w);
-                TestHost.Call(h.Indicator, "DrawDomTapeIfEnabled", g, w);
-            }
             // Ladder: bid sizes as bars left of the centre, ask sizes right of it.
             var dl = TestHost.Get<Rectangle>(h.Indicator, "_dlRect");
             Assert.True(dl.Width > 0);
@@ -262,8 +284,9 @@ namespace Indicator18.Tests
             Assert.True(Any(dt.Top + 18, dt.Top + 34, Red));
             Assert.True(Any(dt.Top + 34, dt.Top + 50, Green));
 
+            // A click on the ladder's pop-out button moves the DOM to its window.
             var pop = TestHost.Get<Rectangle>(h.Indicator, "_dlPopRect");
-            Assert.True(h.Indicator.DqHandleClick(new ChartMouseNativeEventArgs(w, pop.X + 5, pop.Y + 5, NativeMouseButtons.Left, 0)));
+            h.Chart.RaiseMouseClick(pop.X + 5, pop.Y + 5, NativeMouseButtons.Left);
             Assert.Equal(0, h.Indicator.DomSurface);
         }
 
@@ -271,14 +294,13 @@ namespace Indicator18.Tests
         public void Walls_MarkAnOutsizedLevelOfThePlatformBook()
         {
             using var h = new TestHost();
+            h.PassLicenceGate();
             h.Indicator.BidAskWallsEnabled = true;
             h.Indicator.WallMinAgeSec = 0;
             // Mean of the ten levels 29, so the floor is 43.5; on the ask side 3 x its mean of 48
             // is the bar, which only the 200 lot at 6001.00 clears.
             Book(h, 5999.75, 6000.00, 10, 10, 10, 10, 10, 10, 10, 10, 10, 200);
-            h.Chart.MainWindow.FitPrices();
-            using var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp)) TestHost.Call(h.Indicator, "DrawBidAskWallsIfEnabled", g, h.Chart.MainWindow);
+            using var bmp = h.Paint();
             // The wall line starts at its first-seen time (now, right of these older bars); its size
             // label sits at the right edge on the wall's price, in the ask colour.
             bool Label(double p)
@@ -292,22 +314,12 @@ namespace Indicator18.Tests
             Assert.False(Label(5999.75));
         }
 
-        // DomWinChartTick (OnUpdate's DOM-window step) and the form its STA thread brings up.
-        static Form OpenWindow(TestHost h) => OpenWindow(h.Indicator);
-        static Form OpenWindow(Indicator18 ind)
-        {
-            Assert.True(ind.DomWinChartTick());
-            var f = Wait(() => TestHost.Get<Form>(ind, "_domWinForm") is var x && x != null && x.IsHandleCreated ? x : null);
-            Assert.NotNull(f);
-            return f;
-        }
-
-        // One frame through the form's PaintDom (title strip, then DomWinPaint) into a bitmap, on
-        // the window's thread; then the ladder row of a price as the mouse handlers see it.
+        // A frame through the form's own paint, into a bitmap, on the window's thread; then the
+        // ladder row of a price as the mouse handlers see it.
         static Bitmap Frame(Form f)
         {
             var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height);
-            f.Invoke(new Action(() => { using var g = Graphics.FromImage(bmp); TestHost.Call(f, "PaintDom", g); }));
+            f.Invoke(new Action(() => f.DrawToBitmap(bmp, new Rectangle(Point.Empty, f.ClientSize))));
             return bmp;
         }
 
@@ -326,14 +338,14 @@ namespace Indicator18.Tests
         {
             var h = DomHost();
             Book(h, 5999.75, 6000.00, 10, 15, 20, 5);
-            Trade(h, 6000.00, 3, true);
+            h.Trade(6000.00, 3, true);
             var f = OpenWindow(h);
             var t = TestHost.Get<Thread>(h.Indicator, "_domWinThread");
+            Assert.True(Shown(h, () => !LadderRow(f, 6003.00).IsEmpty));
             using (var bmp = Frame(f))
             {
                 // The best bid row is tinted; a row far from the book is plain background.
                 Rectangle bid = LadderRow(f, 5999.75), empty = LadderRow(f, 6003.00);
-                Assert.False(bid.IsEmpty || empty.IsEmpty);
                 Assert.NotEqual(bmp.GetPixel(empty.X + 1, empty.Y + 1), bmp.GetPixel(bid.X + 1, bid.Y + 1));
             }
             // OnClear parks a shown window, which closes itself when nobody adopts it; a window the
@@ -341,7 +353,7 @@ namespace Indicator18.Tests
             if (hiddenByChartSurface)
             {
                 h.Indicator.DomSurface = 1;
-                Assert.False(h.Indicator.DomWinChartTick());
+                h.Indicator.Update(UpdateReason.NewTick);
                 Assert.NotNull(Wait(() => f.Visible ? null : f));
             }
             h.Dispose();
@@ -355,16 +367,15 @@ namespace Indicator18.Tests
             var f = OpenWindow(h);
             var t = TestHost.Get<Thread>(h.Indicator, "_domWinThread");
             h.Indicator.Dispose();
-            var next = new Indicator18();
+            var next = new Indicator18 { DomLadderEnabled = true };
             next.Start(h.Symbol, h.History, h.Chart);
-            Dom(next);
             Assert.Same(f, OpenWindow(next));
             // Adopted, it paints the new instance and outlives the parked window's close deadline.
             Assert.NotNull(Wait(() => TestHost.Get<Indicator18>(f, "owner") == next ? f : null));
             Thread.Sleep(4000);
             Assert.False(f.IsDisposed);
             next.Dispose();
-            h.Licence.Dispose();
+            h.Dispose();
             Assert.True(t.Join(10000));
         }
 
@@ -390,12 +401,13 @@ namespace Indicator18.Tests
                 // Own resting bid of 3 inside the 20 at 5999.50; another symbol's order is not shown.
                 Core.Instance.Orders = new[] { Own("o1", h.Symbol, Side.Buy, 5999.50, 3), Own("o2", new Symbol("NQ", 0.25), Side.Sell, 6000.25, 1) };
                 var f = OpenWindow(h);
-                Frame(f).Dispose();
+                var mine = TestHost.Get<List<Indicator18.LevelState>>(ind, "_domMyList");
+                Assert.True(Shown(h, () => TestHost.Get<List<double>>(f, "targetPrices").Count > 0 && mine.Count > 0));
                 Assert.Equal((3.0, 6000.25), (TestHost.Get<double>(f, "netPosition"), TestHost.Get<double>(f, "averagePrice")));
                 Assert.Equal(new[] { 5998.00 }, TestHost.Get<List<double>>(f, "stopPrices"));
                 Assert.Equal(new[] { 6003.00 }, TestHost.Get<List<double>>(f, "targetPrices"));
-                var mine = Assert.Single(ind.DomPollMyOrders(ind.DomPublishIfDirty()));
-                Assert.Equal(((long)Math.Round(5999.50 / Tick), 3.0, 17.0), (mine.tk, mine.rem, mine.placedAheadShown));
+                var mo = Assert.Single(mine);
+                Assert.Equal(((long)Math.Round(5999.50 / Tick), 3.0, 17.0), (mo.tk, mo.rem, mo.placedAheadShown));
             }
             finally { (Core.Instance.Orders, Core.Instance.Positions) = (orders, positions); }
         }
@@ -404,13 +416,16 @@ namespace Indicator18.Tests
         public void Window_MarkKeyTogglesAChartLineAndHoverDrivesTheChartCrosshair()
         {
             using var h = DomHost();
+            h.PassLicenceGate();
             Book(h, 5999.75, 6000.00, 10, 15, 20, 5);
             h.Indicator.DomChartCrosshairLink = true;
-            // The chart's UI thread: the first chart mouse move captures its context for the marks.
+            // Past the wall the painters hook the chart's mouse; the first chart mouse move, on the
+            // chart's UI thread, captures its context for the marks.
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-            h.Indicator.DqHoverUpdate(new ChartMouseNativeEventArgs(h.Chart.MainWindow, 10, 10, NativeMouseButtons.None, 0));
+            h.Paint().Dispose();
+            h.Chart.RaiseMouseMove(10, 10, NativeMouseButtons.None);
             var f = OpenWindow(h);
-            Frame(f).Dispose();
+            Assert.True(Shown(h, () => !LadderRow(f, 6000.25).IsEmpty));
             var row = LadderRow(f, 6000.25);
             void Key(Keys k) => f.Invoke(new Action(() => TestHost.Call(f, "OnKeyDown", new KeyEventArgs(k))));
             f.Invoke(new Action(() => TestHost.Call(f, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, row.X + row.Width / 2, row.Y + row.Height / 2, 0))));
@@ -419,22 +434,20 @@ namespace Indicator18.Tests
             Assert.NotNull(line);
             Assert.Equal(6000.25, line.GetPoint(0).Price);
 
-            // The chart's lines come back as DOM marks; M on a marked row removes the line.
-            h.Indicator.DomMarksTick();
+            // The next chart tick reads the chart's lines back as DOM marks; M on a marked row
+            // removes the line.
+            h.Indicator.Update(UpdateReason.NewTick);
             var marks = TestHost.Get<object>(h.Indicator, "_domMarkPub");
             Assert.Equal(new[] { (long)Math.Round(6000.25 / Tick) }, TestHost.Get<long[]>(marks, "Ticks"));
             Key(Keys.M);
             Assert.NotNull(Wait(() => h.Chart.Drawings.GetAll(h.Symbol).Count == 0 ? "" : null));
 
             // The hovered ladder row is drawn as a line across the chart at its price.
-            h.Chart.MainWindow.FitPrices();
-            using var bmp = new Bitmap(900, 500);
-            using (var g = Graphics.FromImage(bmp)) h.Indicator.XhDrawOnChart(g, h.Chart.MainWindow);
+            using var bmp = h.Paint();
             int y = (int)Math.Round(h.Chart.MainWindow.CoordinatesConverter.GetChartY(6000.25));
-            Assert.NotEqual(0, bmp.GetPixel(300, y).A);
-            Assert.Equal(0, bmp.GetPixel(300, y - 20).A);
+            Assert.NotEqual(bmp.GetPixel(300, y - 20), bmp.GetPixel(300, y));
             // And back: the chart's mouse price becomes the DOM window's crosshair row.
-            h.Indicator.DqHoverUpdate(new ChartMouseNativeEventArgs(h.Chart.MainWindow, 300, y, NativeMouseButtons.None, 0));
+            h.Chart.RaiseMouseMove(300, y, NativeMouseButtons.None);
             Assert.True(h.Indicator.XhGet(out long tk, out int src));
             Assert.Equal(((long)Math.Round(6000.25 / Tick), 1), (tk, src));
         }

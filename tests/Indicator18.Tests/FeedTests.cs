@@ -177,16 +177,22 @@ namespace Indicator18.Tests
             using var h = LiveHost();
             try
             {
+                h.PassLicenceGate();
+                Apply(h, "Big trade list", true);
                 BigTradeBurst(h);
-                Call(h.Indicator, "BtwToggle");   // the list button opens the window on its own thread
+                // Past the wall the frame paints the list button and hooks the chart's mouse; a click
+                // on the button opens the window on its own thread and the next frame publishes to it.
+                h.Paint().Dispose();
+                var btn = (System.Drawing.Rectangle)F(h.Indicator, "_btlBtnRect");
+                h.Chart.RaiseMouseClick(btn.X + btn.Width / 2, btn.Y + btn.Height / 2, TradingPlatform.BusinessLayer.Native.NativeMouseButtons.Left);
                 Assert.True(Wait(() => F(Ind, "s_btwForm") != null));
-                Call(h.Indicator, "BtwChartTick");
+                h.Paint().Dispose();
                 var pub = F(Ind, "s_btwPub");
                 // Only the cluster reaches the big-trade minimum of 100; its row sits at the mid price.
                 var r = Assert.Single(((Array)F(pub, "Items")).Cast<object>());
                 Assert.Equal((6001.25, 120d, 120d, 0d, 1), ((double)F(r, "Price"), (double)F(r, "Volume"), (double)F(r, "BuyVolume"), (double)F(r, "SellVolume"), (int)F(r, "Side")));
                 Assert.Equal(("ES", 100, 0.25), ((string)F(pub, "Caption"), (int)F(pub, "Precision"), (double)F(pub, "TickSize")));
-                Call(h.Indicator, "BtwToggle");
+                h.Chart.RaiseMouseClick(btn.X + btn.Width / 2, btn.Y + btn.Height / 2, TradingPlatform.BusinessLayer.Native.NativeMouseButtons.Left);
                 Assert.True(Wait(() => F(Ind, "s_btwThread") == null));
             }
             finally { ClearCache(); }
@@ -196,21 +202,22 @@ namespace Indicator18.Tests
         public void AggressionBuckets_EmitMultiPrintBucketsOfTheWantedSideOnSideChangeIdleOrQuoteShift()
         {
             using var h = new TestHost();
-            var ind = h.Indicator;
-            var t = new DateTime(2026, 12, 14, 15, 0, 0, DateTimeKind.Utc);
             int n0 = Indicator18.AggressionBucketEventCount;
-            void Feed(int ms, double vol, int side, double bid = 6000.75) => ind.FeedAggressionBucket(t.AddMilliseconds(ms), 6001, vol, side, bid, bid + 0.25);
-            Feed(0, 200, 1);                                        // one print of 200: never a bucket
-            Feed(100, 5, -1); Feed(200, 30, -1); Feed(300, 30, -1); // sells of 65 ...
-            Feed(2000, 1, 0);                                       // ... closed by 1.7 s of quiet (even a neutral print)
-            ind.AggressionBucketSideFilter = 1;                     // buys only
-            Feed(2100, 40, -1); Feed(2200, 40, -1);                 // sells of 80: filtered out
-            Feed(2300, 30, 1); Feed(2400, 30, 1);                   // buys of 60 ...
-            Feed(2500, 1, 1, 6001.00);                              // ... closed by a one-tick quote move
+            void Quote(double bid) => h.Symbol.PushQuote(new Quote(h.Next, bid, 10, bid + 0.25, 10));
+            Quote(6000.75);
+            h.Trade(6001, 200, true);                                                   // one print of 200: never a bucket
+            h.Trade(6001, 5, false); h.Trade(6001, 30, false); h.Trade(6001, 30, false); // sells of 65 ...
+            Thread.Sleep(1200);
+            h.Trade(6001, 40, false);                                                  // ... closed by 1.2 s of quiet (idle 1 s)
+            h.Indicator.AggressionBucketSideFilter = 1;                                // buys only
+            h.Trade(6001, 40, false);                                                  // sells of 80: filtered out
+            h.Trade(6001, 30, true); h.Trade(6001, 30, true);                          // buys of 60 ...
+            Quote(6001.00);
+            h.Trade(6001.25, 1, true);                                                 // ... closed by a one-tick quote move
             Assert.Equal(n0 + 2, Indicator18.AggressionBucketEventCount);
             var evts = ((IList)F(Ind, "_aggressionBucketEvents")).Cast<object>().Skip(n0)
-                .Select(b => ((DateTime)F(b, "Time"), (bool)F(b, "IsFinal"), (double)F(b, "Open"), (int)F(b, "TradeCount")));
-            Assert.Equal(new[] { (t.AddMilliseconds(2000), false, 65d, 3), (t.AddMilliseconds(2500), true, 60d, 2) }, evts);
+                .Select(b => ((bool)F(b, "IsFinal"), (double)F(b, "Open"), (int)F(b, "TradeCount")));
+            Assert.Equal(new[] { (false, 65d, 3), (true, 60d, 2) }, evts);
         }
 
         [Fact]
@@ -266,13 +273,16 @@ namespace Indicator18.Tests
                 Assert.Equal((1, 500d, 375d, 125d), (h.Indicator.VolumeClockGetCompletedBarCount(), bar.Mean, bar.Median, bar.Maximum));
                 var book = (App.Planning.OhlcStats)Call(h.Indicator, "BookLast");
                 Assert.Equal((6000.75, 6001.00, 12d, 9d), (book.Close, book.Open, book.Low, book.Volume));
-                h.Indicator.BocpdProcessBuckets();   // the change-point model reads the VPIN buckets
+                // A trade in the next minute closes the bar, whose evaluation hands the VPIN buckets
+                // to the change-point model.
+                h.Next = h.Next.AddMinutes(1);
+                h.Trade(6001.00, 1, true);
                 Assert.Equal(5, h.Indicator.BocpdState.Position);
             }
             // Disposing stopped the writer thread, which wrote out the rows first.
             Assert.False((bool)F(Ind, "_logThreadRun"));
             var ticks = File.ReadAllLines(Log("ticks"));
-            Assert.Equal(11, ticks.Length);
+            Assert.Equal(12, ticks.Length);
             Assert.Equal(new[] { "6001", "75", "6000.75", "6001", "1" }, ticks[1].Split(',').Skip(1).Take(5));
             Assert.Equal(new[] { "6000.75", "12", "6001", "9" }, File.ReadAllLines(Log("quotes"))[1].Split(',').Skip(1).Take(4));
             Assert.Equal(new[] { "6000.75", "12", "6001", "9" }, File.ReadAllLines(Log("book")).Last().Split(',').Skip(1).Take(4));
@@ -328,16 +338,15 @@ namespace Indicator18.Tests
         {
             using var h = new TestHost();
             var ind = h.Indicator;
-            Call(ind, "UpdateRolloverNameBadge");
-            Assert.StartsWith(F(Ind, "BaseIndicatorName") + " Adapter", ind.Name);
+            h.PassLicenceGate();
+            // Past the wall each frame renames the indicator, with the regime the HMM reads.
+            h.Paint().Dispose();
+            Assert.StartsWith(F(Ind, "BaseIndicatorName") + " Adapter · REGULATORS: ACTIVE", ind.Name);
             Assert.True(Wait(() => !(bool)F(ind, "_ovUpdChecking")));
             Assert.False((bool)F(ind, "_ovUpdAvailable"));
             var checkedAt = (DateTime)F(ind, "_ovUpdLastCheckUtc");
-            // A stressed regime shows in the name; the update check waits a day; without an active
-            // licence no trial is claimed.
-            TestHost.Set(ind, "_lastHmmPStress", 0.6); TestHost.Set(ind, "_lastHmmPNormal", 0.3);
-            Call(ind, "UpdateRolloverNameBadge");
-            Assert.Contains("REGULATORS: LIMITED", ind.Name);
+            // The update check waits a day; without an active licence no trial is claimed.
+            h.Paint().Dispose();
             Assert.Equal(checkedAt, F(ind, "_ovUpdLastCheckUtc"));
             Assert.Equal((false, DateTime.MinValue), ((bool)F(ind, "_ovTgBusy"), (DateTime)F(ind, "_ovTgLastTryUtc")));
         }

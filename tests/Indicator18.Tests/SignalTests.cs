@@ -241,26 +241,28 @@ namespace Indicator18.Tests
         public void FluxJson_TemplateIsWrittenOnFirstUseParsedToOnePatternAndReparsedAfterAnEdit()
         {
             using var host = new TestHost(30);
+            host.AllowModules(Trading.ComponentRegistry.ComponentRule.Level9);   // flux patterns belong to no tier
             var ind = host.Indicator;
             string root = Path.Combine(Path.GetTempPath(), "i18flux" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable(Resources.TextResources.r(), root);
+            // Each closed bar evaluates the built-in presets and the patterns of the JSON file.
+            void CloseBar() { host.Next = host.Next.AddMinutes(1); host.Trade(6001, 1, true); }
+            IList Patterns() => TestHost.Get<IList>(ind, "_fluxJsonPatterns");
             try
             {
-                ind.FluxJsonConfigEnabled = true;
-                var patterns = (IList)TestHost.Call(ind, "BuildFluxPresets");
+                ind.FluxEngineEnabled = ind.FluxJsonConfigEnabled = true;
+                CloseBar();
                 string path = Path.Combine(root, Resources.TextResources.DataFolderName(), Resources.TextResources.HR(), Resources.TextResources.qy());
                 Assert.Equal(Resources.TextResources.Ro(), File.ReadAllText(path));
-                // Three built-in presets, then the template's single pattern.
-                Assert.Equal(4, patterns.Count);
-                Assert.Equal(Resources.TextResources.gm(), G(patterns[3], "Name"));
+                Assert.Equal(Resources.TextResources.gm(), G(Assert.Single(Patterns().Cast<object>()), "Name"));
 
                 // An edit with two entries, one without its required first block, yields one pattern.
                 File.WriteAllText(path, "{\"qz\":[{\"gm\":\"p1\",\"RB\":{\"RD_UU\":\"and\",\"RE\":[{\"Re\":\"RF\"},{\"Re\":\"Rf\"}]}},{\"gm\":\"p2\",\"Rb\":{\"Re\":\"RF\"}},]}");
                 File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
-                patterns = (IList)TestHost.Call(ind, "BuildFluxPresets");
-                Assert.Equal(4, patterns.Count);
-                Assert.Equal("p1", G(patterns[3], "Name"));
-                Assert.Equal(2, ((IList)G(G(patterns[3], "Root"), "Children")).Count);
+                CloseBar();
+                var p1 = Assert.Single(Patterns().Cast<object>());
+                Assert.Equal("p1", G(p1, "Name"));
+                Assert.Equal(2, ((IList)G(G(p1, "Root"), "Children")).Count);
             }
             finally
             {
