@@ -518,8 +518,8 @@ namespace Indicator18
                 // Clearing the interval disables the bar-coverage check until it is set again.
                 _ptBarIntervalTicks = 0;
             }
-            // A re-added indicator reads the day's cache again.
-            lock (_ptCacheLock) _ptEventCacheLoaded.Clear();
+            // A re-added indicator reads the day's cache and the VAD files again.
+            lock (_ptCacheLock) { _ptEventCacheLoaded.Clear(); _ptVadDiskLoaded.Clear(); }
             _ptLastVadHeuristicUtc = DateTime.MinValue;
         }
 

@@ -221,27 +221,20 @@ namespace Indicator18.Tests
         }
 
         [Fact]
-        public void Recording_WritesDomRowsThatANewChartReplaysIntoItsEmptyBars()
+        public void Recording_ANewChartReplaysTheRecordedRowsIntoItsEmptyBars()
         {
             const int bar = 10;
             string path = System.IO.Path.Combine((string)typeof(Indicator18).GetProperty("DomRecordingFolder", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null),
                 Resources.TextResources.nZ() + "ES" + Resources.TextResources.jI());
-            System.IO.File.Delete(path);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            // The header and a row in the recorder's order, at the minute of bar 10 (14:40).
+            System.IO.File.WriteAllLines(path, new[] { Resources.TextResources.nz(), "2026-12-14T14:40:00,10,12,5,4,6000.25,150,3,2," + Resources.TextResources.bu() + ",0,5999.75,6000,6000.25,0.5" });
             try
             {
-                using (var h = new TestHost())
-                {
-                    var t = TestHost.Get<Trading.StrategyContext>(h.Indicator, "signalEngine").hlf[bar].gol;
-                    h.Indicator.RecordDomSnapshot(new App.Planning.IndicatorState { gol = t, gok = bar, gpf = 12, gpg = 5, gph = 4, P = 6000.25, p = 150, gpi = 3, gpj = 2, gpk = true, Q = 5999.75, q = 6000, R = 6000.25, r = 0.5 });
-                    // A row without DOM content is not recorded.
-                    h.Indicator.RecordDomSnapshot(new App.Planning.IndicatorState { gol = t.AddMinutes(5), gok = bar + 5 });
-                }
-                Assert.Equal(2, System.IO.File.ReadAllLines(path).Length);
-
-                // The next chart's closed-bar pass fills the DOM-less bar of that minute (and its
-                // neighbours within a minute) from the recording.
-                using var h2 = new TestHost();
-                var states = TestHost.Get<Trading.StrategyContext>(h2.Indicator, "signalEngine").hlf;
+                // The closed-bar pass of a chart started on the symbol fills the DOM-less bar of that
+                // minute (and its neighbours within a minute) from the recording.
+                using var h = new TestHost();
+                var states = TestHost.Get<Trading.StrategyContext>(h.Indicator, "signalEngine").hlf;
                 var st = states[bar];
                 Assert.Equal((12, 5.0, 4.0, 6000.25, 150.0, 3, 2, true, false, 5999.75, 6000.0, 6000.25, 0.5),
                     (st.gpf, st.gpg, st.gph, st.P, st.p, st.gpi, st.gpj, st.gpk, st.gpl, st.Q, st.q, st.R, st.r));

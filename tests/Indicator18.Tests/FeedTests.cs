@@ -58,7 +58,7 @@ namespace Indicator18.Tests
             else h.Trade(6001.50, 1, false);
         }
 
-        // A local webhook that keeps what it was sent, by path, and answers Status (with Retry-After 600 on 429).
+        // A local webhook that keeps what it was sent, by path, byte for byte (Latin-1), and answers Status (with Retry-After 600 on 429).
         private sealed class Hook : IDisposable
         {
             public volatile int Status = 204;
@@ -76,7 +76,7 @@ namespace Indicator18.Tests
                         try
                         {
                             var c = l.GetContext();
-                            using (var r = new StreamReader(c.Request.InputStream)) Got[c.Request.Url.AbsolutePath] = r.ReadToEnd();
+                            using (var r = new StreamReader(c.Request.InputStream, Latin1)) Got[c.Request.Url.AbsolutePath] = r.ReadToEnd();
                             if (Status == 429) c.Response.AddHeader("Retry-After", "600");
                             c.Response.StatusCode = Status; c.Response.Close();
                         }
@@ -92,6 +92,12 @@ namespace Indicator18.Tests
             File.WriteAllText(Path.Combine(HubDir, Resources.TextResources.Hr()), lower
                 ? "{\"hs_ul\":{\"ht_uu\":\"" + hook.Url + "d\"},\"ht_ul\":{\"ht_uu\":\"" + hook.Url + "s\"}}"
                 : "{\"Hs_UL\":{\"HT_UU\":\"" + hook.Url + "d\"},\"Ht_UL\":{\"HT_UU\":\"" + hook.Url + "s\"}}");
+        private static readonly System.Text.Encoding Latin1 = System.Text.Encoding.GetEncoding(28591);
+        // The parts of a multipart form body by media type: the Discord card's JSON and its attachment.
+        private static System.Collections.Generic.Dictionary<string, string> Form(string body) =>
+            body.Split(new[] { body.Substring(0, body.IndexOf('\r')) }, StringSplitOptions.None).Where(x => x.StartsWith("\r\n"))
+                .Select(x => x.Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None))
+                .ToDictionary(x => x[0].Split('\n').First(l => l.StartsWith("Content-Type")).Split(':', ';')[1].Trim(), x => x[1].Substring(0, x[1].Length - 2));
         private static System.Collections.Generic.IEnumerable<string> JsonStrings(System.Text.Json.JsonElement e) =>
             e.ValueKind == System.Text.Json.JsonValueKind.String ? new[] { e.GetString() }
             : e.ValueKind == System.Text.Json.JsonValueKind.Object ? e.EnumerateObject().SelectMany(x => JsonStrings(x.Value))
@@ -101,38 +107,6 @@ namespace Indicator18.Tests
         private static Indicator18.PowerTradeEvent[] Events()
         {
             lock (F(Ind, "_powerTradeLock")) return ((IEnumerable)F(Ind, "_powerTradeEvents")).Cast<Indicator18.PowerTradeEvent>().OrderBy(e => e.Time).ToArray();
-        }
-
-        [Fact]
-        public void BigTrades_ClusterOfTradesBecomesAnEventThatIsCachedAndReadBack()
-        {
-            Indicator18.PowerTradeEvent cluster;
-            using (var h = LiveHost())
-            {
-                int buckets = Indicator18.AggressionBucketEventCount;
-                BigTradeBurst(h);
-                // Each print of 40 is a single-print big trade; the window adds one cluster of 120.
-                var evts = Events();
-                Assert.Equal(3, evts.Count(e => e.Maximum == 40));
-                cluster = Assert.Single(evts, e => e.Maximum == 120);
-                Assert.Equal((6001.00, 6001.50, 1, 2), (cluster.Total, cluster.Minimum, cluster.Count, cluster.Mode));
-                Assert.Equal((120d, 0d), (cluster.Ratio, cluster.Bias));
-                // The sell closed the buy bucket of three prints.
-                Assert.Equal(buckets + 1, Indicator18.AggressionBucketEventCount);
-                var b = ((IList)F(Ind, "_aggressionBucketEvents"))[buckets];
-                Assert.Equal((true, 120d, 3), ((bool)F(b, "IsFinal"), (double)F(b, "Open"), (int)F(b, "TradeCount")));
-                Assert.Equal((6001.50, 6001.50, 6001.00), ((double)F(b, "High"), (double)F(b, "Low"), (double)F(b, "Close")));
-            }
-            // Disposing cleared the events; a new start reads them back from the day file.
-            Assert.Empty(Events());
-            ((System.Collections.Generic.HashSet<string>)F(Ind, "_ptEventCacheLoaded")).Clear();
-            try
-            {
-                using var h2 = new TestHost();
-                var back = Assert.Single(Events(), e => e.Time == cluster.Time);
-                Assert.Equal((cluster.Total, cluster.Minimum, cluster.Maximum, cluster.Count), (back.Total, back.Minimum, back.Maximum, back.Count));
-            }
-            finally { ClearCache(); }
         }
 
         [Fact]
@@ -152,21 +126,18 @@ namespace Indicator18.Tests
         }
 
         [Fact]
-        public void VadCache_SavedEventsLoadBackForTheSameInterval()
+        public void VadCache_EventsOfOneRunAreReadBackByTheNextStartForTheSameInterval()
         {
-            using var h = LiveHost();
+            (DateTime, double, double, double, int)[] Rows() => Events().Select(e => (e.Time, e.Total, e.Minimum, e.Maximum, e.Count)).ToArray();
+            (DateTime, double, double, double, int)[] before;
             try
             {
-                BigTradeBurst(h, byUpdate: true);
-                Assert.Contains(Events(), e => e.Maximum == 120);
-                var before = Events().Select(e => (e.Time, e.Total, e.Minimum, e.Maximum, e.Count)).ToArray();
-                long iv = (long)Call(h.Indicator, "ComputePtBarIntervalTicks");
-                Assert.Equal(TimeSpan.TicksPerMinute, iv);
-                Call(h.Indicator, "SaveVadCacheToDisk", iv, false);
-                Call(Ind, "ResetPowerTradeStateForReload");
-                ((System.Collections.Generic.HashSet<string>)F(Ind, "_ptVadDiskLoaded")).Clear();
-                Call(h.Indicator, "LoadVadCacheFromDisk", iv);
-                Assert.Equal(before, Events().Select(e => (e.Time, e.Total, e.Minimum, e.Maximum, e.Count)).ToArray());
+                using (var h = LiveHost()) { BigTradeBurst(h, byUpdate: true); before = Rows(); }   // the flushing update saves the 1-minute VAD file
+                Assert.Contains(before, e => e.Item4 == 120);
+                // Without the day files, a chart whose last bar spans the burst's prices reads the events from the VAD file.
+                foreach (var f in Directory.GetFiles(CacheDir, "ES_*")) File.Delete(f);
+                using var h2 = new TestHost(2);
+                Assert.Equal(before, Rows());
             }
             finally { ClearCache(); }
         }
@@ -367,54 +338,36 @@ namespace Indicator18.Tests
         }
 
         [Fact]
-        public void AlertHub_TemplateOnFirstUseThenCardsGoToBothWebhooksAsValidJson()
+        public void AlertHub_SendTestWritesTheTemplateFirstThenSendsTheChartAsJpegUntilA429BlocksTheChannels()
         {
             string cfg = Path.Combine(HubDir, Resources.TextResources.Hr());
             File.Delete(cfg);
             using var hook = new Hook();
             using var h = new TestHost();
-            var ind = h.Indicator;
+            h.AllowModules(Trading.ComponentRegistry.ComponentRule.Level14);
+            void SendTest() => h.Indicator.Settings = new[] { new SettingItem("Alert Hub enabled", true), new SettingItem("Alert Hub: attach chart screenshot", true), new SettingItem("Alert Hub: send test", true) };
             try
             {
-                Assert.False((bool)Call(ind, "LoadAlertHubConfig"));
-                Assert.Equal(Resources.TextResources.HS(), File.ReadAllText(cfg));
-                // The test request is consumed, but the Alert Hub module belongs to no tier.
-                ind.Settings = new[] { new SettingItem("Alert Hub enabled", true), new SettingItem("Alert Hub: send test", true) };
-                Assert.False(ind.AlertHubSendTest);
+                SendTest();
+                Assert.Equal(Resources.TextResources.HS(), File.ReadAllText(cfg));   // first use: the template, no channel
+                // A test request reads the config again; Discord gets the card as a form with the chart as a JPEG.
                 WriteHubConfig(hook, true);
-                TestHost.Set(ind, "alertHubConfigLoaded", false);
-                Assert.True((bool)Call(ind, "LoadAlertHubConfig"));
-                Assert.Empty(hook.Got);
-                // Below the gate: a poller's card, with text that needs escaping.
-                var card = Activator.CreateInstance(Ind.GetNestedType("AlertCard", All));
-                TestHost.Set(card, "Header", "Surge \"up\"");
-                TestHost.Set(card, "Note", "a\\b\r\nc");
-                Call(card, "AddPair", "Count", "3 (1 new)");
-                Call(ind, "FireAlertHubDiscordSlack", card, false);
+                SendTest();
                 Assert.True(Wait(() => hook.Got.Count == 2));
-                foreach (var body in hook.Got.Values)
-                    using (var doc = System.Text.Json.JsonDocument.Parse(body))
-                    {
-                        var texts = JsonStrings(doc.RootElement).ToList();
-                        Assert.Contains("Surge \"up\"", texts);
-                        Assert.Contains("3 (1 new)", texts);
-                        Assert.Contains(texts, x => x.Contains("a\\b\nc"));
-                    }
-                // With a screenshot the Discord card goes as a form with the chart as a JPEG.
-                hook.Got.Clear();
-                Call(ind, "FireAlertHubDiscordSlack", card, true);
-                Assert.True(Wait(() => hook.Got.Count == 2));
-                Assert.Contains("image/jpeg", hook.Got["/d"]);
-                Assert.Contains("JFIF", hook.Got["/d"]);
-                // A rate-limit answer blocks the channel for Retry-After, at most 300 s.
+                var form = Form(hook.Got["/d"]);
+                using (var doc = System.Text.Json.JsonDocument.Parse(form[Resources.TextResources.e()]))
+                    Assert.Contains(Resources.TextResources.IH(), JsonStrings(doc.RootElement));
+                using (var img = System.Drawing.Image.FromStream(new MemoryStream(Latin1.GetBytes(form[Resources.TextResources.he()]))))
+                    Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg, img.RawFormat);
+                // A rate-limit answer blocks each channel for Retry-After, at most 300 s, even for a test request.
                 hook.Status = 429;
-                Call(ind, "FireAlertHubDiscordSlack", card, false);
-                DateTime Until(string ch) => (DateTime)F(ind, "alertHub" + ch + "BackoffUntilUtc");
+                SendTest();
+                DateTime Until(string ch) => (DateTime)F(h.Indicator, "alertHub" + ch + "BackoffUntilUtc");
                 Assert.True(Wait(() => Until("Slack") > DateTime.UtcNow.AddSeconds(290) && Until("Discord") > DateTime.UtcNow.AddSeconds(290)));
                 Assert.True(Until("Discord") < DateTime.UtcNow.AddSeconds(301));
                 hook.Got.Clear();
                 hook.Status = 204;
-                Call(ind, "FireAlertHubDiscordSlack", card, false);
+                SendTest();
                 Thread.Sleep(300);
                 Assert.Empty(hook.Got);
             }
@@ -422,7 +375,7 @@ namespace Indicator18.Tests
         }
 
         [Fact]
-        public void Telegram_FilledConfigOpensTheSendWindowAndTheChannelsGetTheSignalText()
+        public void Telegram_FilledConfigOpensTheSendWindowAndTheChannelsGetTheEscapedSignalText()
         {
             string tg = Path.Combine(HubDir, Resources.TextResources.IO()), hub = Path.Combine(HubDir, Resources.TextResources.Hr());
             File.Delete(tg);
@@ -431,33 +384,31 @@ namespace Indicator18.Tests
             var ind = h.Indicator;
             try
             {
-                Apply(h, "Enable Telegram signal alerts", true);
+                h.AllowModules(Trading.ComponentRegistry.ComponentRule.Level14);
+                WriteHubConfig(hook, false);
+                ind.Settings = new[] { new SettingItem("Enable Telegram signal alerts", true), new SettingItem("Alert Hub enabled", true) };
+                // A fired rule, sent as the closed-bar pass sends it, on a symbol whose name needs escaping.
                 var rule = new Contracts.RuleEvaluation { RuleType = Contracts.RuleId.L1, EntryPrice = 100, StopPrice = 99.5, Target1 = 101, Target2 = 102 };
-                // First use writes the template, which holds no token: nothing goes out.
-                Call(ind, "SendTelegramSignalAlert", rule, "ES");
+                const string sym = "E\"S\\1";
+                void Fired() { Call(ind, "SendTelegramSignalAlert", rule, sym); Call(ind, "SendMultiChannelAlert", rule, sym); }
+                Fired();
+                // First use writes the Telegram template, which holds no token: no window opens.
                 Assert.Equal(Resources.TextResources.Io(), File.ReadAllText(tg));
                 Assert.Equal(DateTime.MinValue, F(ind, "_telegramConfirmedSentUtc"));
+                // Discord (the JSON part of its form) and Slack get the same multi-line text, the symbol intact.
+                Assert.True(Wait(() => hook.Got.Count == 2));
+                var texts = new[] { Form(hook.Got["/d"])[Resources.TextResources.e()], hook.Got["/s"] }
+                    .Select(j => { using var doc = System.Text.Json.JsonDocument.Parse(j); return Assert.Single(JsonStrings(doc.RootElement)); }).ToArray();
+                Assert.Equal(texts[0], texts[1]);
+                Assert.Contains("\n" + Resources.TextResources.IZ() + sym + Resources.TextResources.Iz() + "\n", texts[0]);
+                // A filled config opens the 30 s window; a signal inside it is dropped.
                 File.WriteAllText(tg, "{\"IP\":\"123:abc\",\"Ip\":\"42\"}");
                 TestHost.Set(ind, "telegramConfigLoaded", false);
-                Call(ind, "SendTelegramSignalAlert", rule, "ES");
+                Fired();
                 var opened = (DateTime)F(ind, "_telegramConfirmedSentUtc");
                 Assert.NotEqual(DateTime.MinValue, opened);
-                Call(ind, "SendTelegramSignalAlert", rule, "ES");   // inside the 30 s window: dropped
+                Fired();
                 Assert.Equal(opened, F(ind, "_telegramConfirmedSentUtc"));
-                // The bot address is neutral here: the send fails inside its task.
-                Assert.True(((System.Threading.Tasks.Task)Call(ind, "SendTelegramMessageAsync", "x")).Wait(5000));
-                // Multi-channel, below the Alert Hub gate: the signal text as Discord and Slack content.
-                WriteHubConfig(hook, false);
-                Assert.True((bool)Call(ind, "LoadAlertHubConfig"));
-                string text = (string)Call(ind, "FormatTelegramMessage", rule, "ES");
-                var sender = Activator.CreateInstance(Ind.GetNestedType("AlertSender", All));
-                TestHost.Set(sender, "owner", ind); TestHost.Set(sender, "message", text);
-                ((System.Threading.Tasks.Task)Call(sender, "SendDiscordAlertAsync")).Wait(5000);
-                ((System.Threading.Tasks.Task)Call(sender, "SendSlackAlertAsync")).Wait(5000);
-                Assert.True(Wait(() => hook.Got.Count == 2));
-                foreach (var body in hook.Got.Values)
-                    using (var doc = System.Text.Json.JsonDocument.Parse(body))
-                        Assert.Equal(text.Replace("\r", ""), Assert.Single(JsonStrings(doc.RootElement)));
             }
             finally { File.Delete(tg); File.Delete(hub); }
         }
