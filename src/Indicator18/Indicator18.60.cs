@@ -190,7 +190,7 @@ namespace Indicator18
             data.Vlo = cells[loIdx].Price;
             data.Vhi = cells[hiIdx].Price;
         }
-        private static float LerpBarWidth(float targetBarWidthF)
+        private float LerpBarWidth(float targetBarWidthF)
         {
             // A negative stored width means there is none yet, so the first call snaps straight to
             // the target.

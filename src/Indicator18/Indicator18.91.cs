@@ -537,7 +537,7 @@ namespace Indicator18
         /// -1 cannot be a real width, so the first comparison against an actual bar width always
         /// differs.
         /// </summary>
-        private static float _lerpBarWidthF = -1f;
+        private float _lerpBarWidthF = -1f;
         private static readonly System.Drawing.Pen _mPenNeutral = new(System.Drawing.Color.FromArgb(225, 240, 240, 255), 1.25f);
         private static readonly System.Drawing.SolidBrush _mMarkerHalo = new(System.Drawing.Color.FromArgb(235, 0, 0, 0));
         private static readonly System.Drawing.SolidBrush _mMarkerText = new(System.Drawing.Color.White);

@@ -108,6 +108,7 @@ namespace Indicator18.Tests
         [Fact]
         public void ClosedFootprintBar_FeedsNakedPocZeroPrintAuctionAndStackedZoneUntilPriceTradesThrough()
         {
+            using (var other = new TestHost()) { other.PassLicenceGate(); other.Paint().Dispose(); } // a chart of 8 px bars painted first keeps its own cluster width
             var (host, barA) = FootprintHost(6002.50, BarLevels);
             using var _ = host;
             // Each line at its row to the right edge and not at the other row: the auction is one-sided
@@ -397,7 +398,7 @@ namespace Indicator18.Tests
             using var host = new TestHost();
             host.PassLicenceGate();
             Frame(host, new SettingItem("Footprint: cover mode", 2), new SettingItem("Current bar highlight", false)).Dispose();
-            host.Trade(6003.00, 1, true); // opens the next bar
+            host.Trade(6003.00, 0, true); // an empty print opens the next bar: no volume, so no footprint cell over it
             host.Paint().Dispose(); // each frame colours the bars the next frame shows
             using var bmp = host.Paint();
             var w = host.Chart.MainWindow;
