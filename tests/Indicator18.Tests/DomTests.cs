@@ -429,8 +429,8 @@ namespace Indicator18.Tests
 
             // The next chart tick reads the chart's lines back as DOM marks; M on a marked row
             // removes the line.
-            h.Indicator.Update(UpdateReason.NewTick);
-            var marks = TestHost.Get<object>(h.Indicator, "_domMarkPub");
+            // (The read is throttled to one each ~300 ms, so ticks follow until it has run.)
+            var marks = Wait(() => { h.Indicator.Update(UpdateReason.NewTick); var m = TestHost.Get<object>(h.Indicator, "_domMarkPub"); return m != null && TestHost.Get<long[]>(m, "Ticks").Length > 0 ? m : null; });
             Assert.Equal(new[] { (long)Math.Round(6000.25 / Tick) }, TestHost.Get<long[]>(marks, "Ticks"));
             Key(Keys.M);
             Assert.NotNull(Wait(() => h.Chart.Drawings.GetAll(h.Symbol).Count == 0 ? "" : null));

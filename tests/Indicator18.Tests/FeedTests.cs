@@ -86,7 +86,7 @@ namespace Indicator18.Tests
             public void Dispose() { try { l.Stop(); l.Close(); } catch { } }
         }
 
-        private static readonly string HubDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Resources.TextResources.HR());
+        private static readonly string HubDir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Resources.TextResources.HR())).FullName;
         // The Alert Hub config with a Discord and a Slack webhook; keys in any case.
         private static void WriteHubConfig(Hook hook, bool lower) =>
             File.WriteAllText(Path.Combine(HubDir, Resources.TextResources.Hr()), lower

@@ -39,8 +39,15 @@ namespace Indicator18.Tests
             Form f = null;
             for (int i = 0; i < 200 && !(f != null && f.IsHandleCreated); i++) { Thread.Sleep(50); f = TestHost.Get<Form>(host.Indicator, "_domWinForm"); }
             // One frame lays out the ladder rows; then M over the 6001 row marks it.
-            f.Invoke(new Action(() => { using var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height); using var g = Graphics.FromImage(bmp); TestHost.Call(f, "PaintDom", g); }));
-            var row = TestHost.Get<List<(Rectangle R, long Tk)>>(f, "ladderHitAreas").Find(x => x.Tk == 6001).R;
+            // (Ticks follow until the book has reached the window.)
+            var row = Rectangle.Empty;
+            for (int i = 0; i < 100 && row.IsEmpty; i++)
+            {
+                host.Indicator.Update(UpdateReason.NewTick);
+                f.Invoke(new Action(() => { using var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height); using var g = Graphics.FromImage(bmp); TestHost.Call(f, "PaintDom", g); }));
+                row = TestHost.Get<List<(Rectangle R, long Tk)>>(f, "ladderHitAreas").Find(x => x.Tk == 6001).R;
+                if (row.IsEmpty) Thread.Sleep(50);
+            }
             int y = row.Y + (int)TestHost.Call(f, "TitleBarOffset") + row.Height / 2;
             f.Invoke(new Action(() => TestHost.Call(f, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, row.X + row.Width / 2, y, 0))));
             f.Invoke(new Action(() => TestHost.Call(f, "OnKeyDown", new KeyEventArgs(Keys.M))));
