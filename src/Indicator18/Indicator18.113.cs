@@ -33,10 +33,10 @@ namespace Indicator18
 
         // The Alert Hub senders, each started as SendTelegramMessageAsync starts its state machine;
         // they keep their channel's backoff and minimum interval.
-        private System.Threading.Tasks.Task SendDiscordCardAsync(AlertCard card, byte[] screenshot) =>
+        private System.Threading.Tasks.Task SendDiscordCardAsync(AlertCard card, Lazy<byte[]> screenshot) =>
             StartAlertHubSender(new DiscordCardWebhookState { Owner = this, Alert = card, Screenshot = screenshot, State = -1 }, s => s.Builder.Task);
 
-        private System.Threading.Tasks.Task SendDiscordTextAsync(string message, byte[] screenshot) =>
+        private System.Threading.Tasks.Task SendDiscordTextAsync(string message, Lazy<byte[]> screenshot) =>
             StartAlertHubSender(new DiscordContentWebhookState { Owner = this, Message = message, Screenshot = screenshot, State = -1 }, s => s.Builder.Task);
 
         private System.Threading.Tasks.Task SendSlackCardAsync(AlertCard card) =>
@@ -172,7 +172,7 @@ namespace Indicator18
 
             public AlertCard Alert;
 
-            public byte[] Screenshot;
+            public Lazy<byte[]> Screenshot;
 
             public Indicator18 Owner;
 
@@ -226,9 +226,20 @@ namespace Indicator18
                             // The send time is stamped before the request goes out. A send that
                             // later fails or is rejected still uses up the interval.
                             Owner.lastAlertHubDiscordSendTime = now;
-                            // The chart is rendered once per alert by the caller, which hands
-                            // the same bytes to every channel; null sends the card without one.
-                            screenshotBytes = Screenshot;
+                            screenshotBytes = null;
+                            if (Screenshot != null)
+                                try
+                                {
+                                    // The alert's one rendering, shared with its other channels;
+                                    // it runs on this thread before any await when it is the first.
+                                    screenshotBytes = Screenshot.Value;
+                                }
+                                catch (Exception ex)
+                                {
+                                    // A render failure is recorded but not rethrown. The card is
+                                    // still sent, just without an image.
+                                    captureError = ex;
+                                }
 
                             content = new MultipartFormDataContent();
                         }
@@ -339,7 +350,7 @@ namespace Indicator18
 
             public string Message;
 
-            public byte[] Screenshot;
+            public Lazy<byte[]> Screenshot;
 
             public Indicator18 Owner;
 
@@ -384,7 +395,16 @@ namespace Indicator18
                         if (proceed)
                         {
                             Owner.lastAlertHubDiscordSendTime = now;
-                            screenshotBytes = Screenshot;
+                            screenshotBytes = null;
+                            if (Screenshot != null)
+                                try
+                                {
+                                    screenshotBytes = Screenshot.Value;
+                                }
+                                catch (Exception ex)
+                                {
+                                    captureError = ex;
+                                }
 
                             content = new MultipartFormDataContent();
                         }

@@ -245,7 +245,7 @@ namespace Indicator18
         }
 
         // fire Discord/Slack if configured
-        private void FireAlertHubDiscordSlack(AlertCard card, byte[] screenshot = null)
+        private void FireAlertHubDiscordSlack(AlertCard card, Lazy<byte[]> screenshot = null)
         {
             // Each channel is sent on its own thread-pool task and nobody awaits it. Failures
             // inside the send methods are not seen here. Both tasks share the same card instance.
@@ -293,7 +293,7 @@ namespace Indicator18
             card.AddPair(TextResources.Il(),     $"{Math.Max(1, AlertHubThrottleSec)}{TextResources.IM()}");
             card.AddPair(TextResources.Im(),      AlertHubScreenshotEnabled ? TextResources.In() : TextResources.IN());
 
-            byte[] screenshot = AlertHubScreenshot();
+            var screenshot = AlertHubScreenshot();
             FireAlertHubDiscordSlack(card, screenshot);
 
             // call only configured channels

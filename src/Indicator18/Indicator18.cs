@@ -324,18 +324,19 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
     // Alert Hub event cards go out through the channel senders below; each sender reads its own
     // configured URL or credentials, which are the values the callers pass.
-    private Task AlertHubSendDiscordAsync(string url, AlertCard card, string avatarUrl, byte[] screenshot, string messageText)
+    private Task AlertHubSendDiscordAsync(string url, AlertCard card, string avatarUrl, Lazy<byte[]> screenshot, string messageText)
         => SendDiscordCardAsync(card, screenshot);
 
     private Task AlertHubSendSlackAsync(string url, AlertCard card) => SendSlackCardAsync(card);
 
-    private void AlertHubSendEmail(string body, byte[] screenshot) => SendEmailSmtp(body, Symbol?.Name ?? string.Empty, screenshot);
+    private void AlertHubSendEmail(string body, Lazy<byte[]> screenshot) => SendEmailSmtp(body, Symbol?.Name ?? string.Empty, screenshot);
 
     private Task AlertHubSendSmsAsync(string sid, string authToken, string fromNumber, string toNumber, string message)
         => SendSmsAsync(message);
 
-    // The chart for one alert, rendered once and handed to every channel that takes it.
-    private byte[] AlertHubScreenshot() => AlertHubScreenshotEnabled ? CandleChartRenderer.RenderIndicatorChart(this) : null;
+    // The chart for one alert, handed to every channel that takes it: rendered once, by the first
+    // channel that sends, after its own interval check.
+    private Lazy<byte[]> AlertHubScreenshot() => AlertHubScreenshotEnabled ? new Lazy<byte[]>(() => CandleChartRenderer.RenderIndicatorChart(this)) : null;
 
     /// <summary>
     /// Posts a JSON body (or, for a body that is not JSON, a form body) to a configured URL, one
@@ -665,7 +666,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
     //  SMTP Email Delivery
     // ---------------------------------------------------------------------------
 
-    private void SendEmailSmtp(string content, string symbol, byte[] screenshotBytes)
+    private void SendEmailSmtp(string content, string symbol, Lazy<byte[]> screenshot)
     {
         DateTime now = DateTime.UtcNow;
         // The interval is stamped before the configuration is checked, so a call with incomplete
@@ -683,10 +684,11 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             mail.Subject = Resources.TextResources.hd() + symbol;
             mail.Body = content.Replace(Resources.TextResources.hB(), Resources.TextResources.GR());
             mail.IsBodyHtml = false;
-            if (screenshotBytes != null)
+            if (screenshot != null)
             {
                 try
                 {
+                    byte[] screenshotBytes = screenshot.Value;
                     if (screenshotBytes != null && screenshotBytes.Length > 0)
                     {
                         // The stream is owned by the attachment and disposed with the MailMessage
@@ -930,7 +932,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
             card.AddPair(Resources.TextResources.hO(),
                 total + Resources.TextResources.hK() + newCount + Resources.TextResources.hk());
 
-            byte[] screenshot = AlertHubScreenshot();
+            var screenshot = AlertHubScreenshot();
             FireAlertHubDiscordSlack(card, screenshot);
 
             // Also fire Email/SMS (high-priority trade safety alert)

@@ -695,7 +695,7 @@ namespace Indicator18
 
 			public string subject;
 
-			public byte[] screenshot;
+			public Lazy<byte[]> screenshot;
 
 			internal async Task SendDiscordAlertAsync()
 			{
