@@ -22,7 +22,7 @@ namespace Indicator18
 
         private static class VelnoLiaStudioDataLicense
         {
-            internal const string CloudStudioHostTag = nameof(CloudStudioHostTag), StudioOnlyStatusLabel = nameof(StudioOnlyStatusLabel);
+            internal const string CloudStudioHostTag = "cloudstudiohosttag", StudioOnlyStatusLabel = nameof(StudioOnlyStatusLabel);
         }
 
         private static class OvServerPublicApi

@@ -1,6 +1,7 @@
 // Stand-in for the licence server, which is not available here: it listens on this machine and
 // refuses every request (HTTP 403 with an empty JSON object, which the licence client reads as an
-// inactive licence). It counts the requests so a host can see that the check reached it.
+// inactive licence). It counts the requests and keeps the last body, so a host can see that the
+// check reached it and what it asked.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +18,7 @@ namespace LicenseServerStandIn
         public string Url { get; }
         public int RequestCount => Volatile.Read(ref requestCount);
         public string LastPath { get; private set; }
+        public string LastBody { get; private set; }
 
         public RefusingLicenseServer()
         {
@@ -38,6 +40,7 @@ namespace LicenseServerStandIn
                 try { context = listener.GetContext(); }
                 catch { return; }
                 LastPath = context.Request.Url.AbsolutePath;
+                using (var reader = new System.IO.StreamReader(context.Request.InputStream)) LastBody = reader.ReadToEnd();
                 Interlocked.Increment(ref requestCount);
                 byte[] body = Encoding.UTF8.GetBytes("{}");
                 context.Response.StatusCode = 403;

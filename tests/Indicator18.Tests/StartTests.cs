@@ -40,6 +40,38 @@ namespace Indicator18.Tests
         }
 
         [Fact]
+        public void StoredLicence_OfThisProductIsPrefilledAtStartAndAskedOfTheServer()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i18-lic-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("USERPROFILE", folder);
+            try
+            {
+                var tag = (string)typeof(Indicator18).GetNestedType("VelnoLiaStudioDataLicense", System.Reflection.BindingFlags.NonPublic).GetField("CloudStudioHostTag", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+                var mixed = "Suite-" + string.Concat(System.Linq.Enumerable.Select(tag, (c, i) => i % 2 == 0 ? char.ToUpperInvariant(c) : c));
+                // Stored as the manager stores an active licence, but validated too long ago to
+                // pass offline: the stand-in has to be asked.
+                void Store(string key, string product) => App.Licensing.LicenseStorage.SaveLicense(new TelvaVia.LicenseValidationResult
+                { Key = key, ProductCode = product, IsActive = true, LastValidatedUtc = DateTime.UtcNow.AddDays(-30) }, Resources.TextResources.LicenseStorageKey());
+
+                Store("KEY-OTHER-PRODUCT", "Another product");
+                using (var other = new TestHost())
+                    Assert.Equal("", other.Indicator.LicenseKey);
+
+                Store("KEY-STORED-1", mixed);
+                using var host = new TestHost();
+                Assert.Equal("KEY-STORED-1", host.Indicator.LicenseKey);
+                for (int i = 0; i < 300 && host.Licence.RequestCount == 0; i++) Thread.Sleep(50);
+                Assert.Contains("KEY-STORED-1", host.Licence.LastBody);
+                Assert.False(host.Indicator.IsLicenseValid());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("USERPROFILE", null);
+                try { System.IO.Directory.Delete(folder, true); } catch { }
+            }
+        }
+
+        [Fact]
         public void LicensedFrame_PaintsThePanelsPastTheLicenceWall()
         {
             using var host = new TestHost();
