@@ -51,7 +51,7 @@ public static class ClusterBuilder
         if (state.tradeCount >= state.minTrades && state.totalVolume >= state.minVolume)
         {
             bool isBuy = state.side > 0;
-            bool accepted = state.mode == 0 || (state.mode == 1 && isBuy) || (state.mode == ModeSellOnly && !isBuy);
+            bool accepted = state.mode == 0 || state.mode == ModeBoth || (state.mode == 1 && isBuy) || (state.mode == ModeSellOnly && !isBuy);
             if (accepted)
                 state.output.Add(new AbsorptionCluster
                 {
