@@ -34,10 +34,10 @@ namespace App.Planning
             double corBinPointsInc = 30.0, double corBinMinutes = 60.0,
             int windowMs = 1000)
         {
-            // priceTol and windowMs are not part of the key. windowMs only sets how long, in
+            // windowMs is not part of the key. windowMs only sets how long, in
             // milliseconds, a cached report is returned. A hit returns the same AnalysisReport
             // instance to every caller, so it must not be modified.
-            var key = $"{instrument}|{iSell}|{iBuy}|{minutesBack}|{minClusterCount}|{timeBinMinutes}|{spreadMax}|{atrPeriodM}|{wickMinTicks}|{corBinPointsInc}|{corBinMinutes}";
+            var key = $"{instrument}|{iSell}|{iBuy}|{minutesBack}|{priceTol}|{minClusterCount}|{timeBinMinutes}|{spreadMax}|{atrPeriodM}|{wickMinTicks}|{corBinPointsInc}|{corBinMinutes}";
             var now = DateTime.UtcNow;
 
             // CACHE HIT: zwróć od razu
