@@ -73,10 +73,12 @@ namespace Contracts
             if (start + period > count) return result;   // never accumulated `period` samples
 
             double sum = 0;
-            for (int index = start; index < start + period; index++) sum += values[index];
+            int valid = 0;
+            for (int index = start; index < start + period; index++)
+                if (!double.IsNaN(values[index])) { sum += values[index]; valid++; }
             // Example, period 3 and alpha 0.5 over 2,4,6,8: the seed is 4 at index 2, and index 3
             // gives 0.5*8 + 0.5*4 = 6.
-            double previous = sum / period;
+            double previous = sum / valid;
             result[start + period - 1] = previous;
 
             for (int index = start + period; index < count; index++)
