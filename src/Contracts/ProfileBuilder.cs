@@ -14,9 +14,8 @@ namespace Contracts
             // "22:00-02:00" falls back to the full session.
             if (ParseSessionRange(range, out fromMin, out toMin) && toMin > fromMin)
             {
-                // Both ends are shifted 60 minutes later before being applied from the session's
-                // ET midnight. For example, "09:30-16:00" becomes 10:30-17:00 ET.
-                SessionClock.GetSessionBounds(session, fromMin + 60, toMin + 60, out fromUtc, out toUtc);
+                // Both ends are applied as given from the session's ET midnight.
+                SessionClock.GetSessionBounds(session, fromMin, toMin, out fromUtc, out toUtc);
             }
             else
             {
