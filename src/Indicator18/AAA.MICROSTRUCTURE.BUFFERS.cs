@@ -119,7 +119,7 @@ namespace Indicator18
                         {
                             AggregateMethod = global::TradingPlatform.BusinessLayer.AggregateMethod.None,
                             GetMBOItems = true,
-                            LevelsCount = 10,
+                            LevelsCount = System.Math.Max(10, System.Math.Min(50, BigTradeL2Levels)),
                             CalculateCumulative = false,
                             CustomTickSize = symbol.TickSize
                         });
