@@ -481,9 +481,9 @@ namespace Indicator18
                     if (bar.a < 0 || bar.a >= context.CountProvider())
                         return false;
                     bar.hbs = context.TimeProvider(bar.a);
-                    bar.hbt = Safe(context.LowProvider(bar.a));
+                    bar.hbt = Safe(context.OpenProvider(bar.a));
                     bar.hbu = Safe(context.HighProvider(bar.a));
-                    bar.B = Safe(context.OpenProvider(bar.a));
+                    bar.B = Safe(context.LowProvider(bar.a));
                     bar.b = Safe(context.CloseProvider(bar.a));
                     bar.C = Safe(context.VolumeProvider(bar.a));
                     // After this swap hbu is never below B, which the band metrics rely on for a

@@ -30,12 +30,15 @@ namespace Indicator18.Tests
         {
             using var host = new TestHost(200);
             var engine = Engine(host);
-            // Bars 0..198 are closed (199 is forming): one state each, carrying the bar's prices.
+            // Bars 0..198 are closed (199 is forming): one state each, carrying the bar's prices
+            // (the test bars' low is never their open).
             Assert.Equal(Enumerable.Range(0, 199), engine.OrdersById.Keys.OrderBy(k => k));
             foreach (int i in new[] { 0, 77, 198 })
             {
                 var s = engine.OrdersById[i];
                 Assert.Equal(Bar(host, i).Close, s.b);
+                Assert.Equal(Bar(host, i).Open, s.gom);
+                Assert.Equal(Bar(host, i).Low, s.B);
             }
 
             // The 15-minute frame is built from the symbol's history: 14:30 .. 17:49 gives 14 buckets,
