@@ -322,7 +322,7 @@ namespace Indicator18
             r.Eligible = true;
 
             // Unified impossible setup blocker
-            if (f.IdealL1 || f.ImpossibleSetup)
+            if (f.ImpossibleSetup)
             {
                 r.Summary = "L1 wrong trigger";
                 return FinalizeRuleResult(r, true, false, "L1 evaluated", r.ConstraintsSummary);
