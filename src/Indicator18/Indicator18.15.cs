@@ -877,8 +877,8 @@ namespace Indicator18
             double tickSize = f.TickSize > 0 ? f.TickSize : 0.01;
             double stop = f.Close - riskTicks * tickSize;
             double independentT2 = f.Close - riskTicks * 2.0 * tickSize;
-            double candidateT1 = t1AtPoc ? f.Poc : stop;
-            double candidateT2 = t2AtVal ? f.Val : independentT2;
+            double candidateT1 = t1AtPoc && f.Poc > 0 ? f.Poc : stop;
+            double candidateT2 = t2AtVal && f.Val > 0 ? f.Val : independentT2;
 
             r.EntryPrice = f.Close;
             r.StopPrice = f.Close + riskTicks * tickSize;
