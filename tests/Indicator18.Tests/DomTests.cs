@@ -220,12 +220,13 @@ namespace Indicator18.Tests
             finally { System.IO.File.Delete(path); }
         }
 
-        [Fact]
-        public void Recording_ANewChartReplaysTheRecordedRowsIntoItsEmptyBars()
+        // A symbol name with a path separator, as currency pairs have, is recorded under a file name.
+        [Theory, InlineData("ES", "ES"), InlineData("EUR/USD", "EUR_USD")]
+        public void Recording_ANewChartReplaysTheRecordedRowsIntoItsEmptyBars(string symbol, string fileName)
         {
             const int bar = 10;
             string path = System.IO.Path.Combine((string)typeof(Indicator18).GetProperty("DomRecordingFolder", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null),
-                Resources.TextResources.nZ() + "ES" + Resources.TextResources.jI());
+                Resources.TextResources.nZ() + fileName + Resources.TextResources.jI());
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             // The header and a row in the recorder's order, at the minute of bar 10 (14:40).
             System.IO.File.WriteAllLines(path, new[] { Resources.TextResources.nz(), "2026-12-14T14:40:00,10,12,5,4,6000.25,150,3,2," + Resources.TextResources.bu() + ",0,5999.75,6000,6000.25,0.5" });
@@ -233,7 +234,7 @@ namespace Indicator18.Tests
             {
                 // The closed-bar pass of a chart started on the symbol fills the DOM-less bar of that
                 // minute (and its neighbours within a minute) from the recording.
-                using var h = new TestHost();
+                using var h = new TestHost(symbol: symbol);
                 var states = TestHost.Get<Trading.StrategyContext>(h.Indicator, "signalEngine").hlf;
                 var st = states[bar];
                 Assert.Equal((12, 5.0, 4.0, 6000.25, 150.0, 3, 2, true, false, 5999.75, 6000.0, 6000.25, 0.5),

@@ -18,14 +18,15 @@ namespace Indicator18.Tests
     internal sealed class TestHost : IDisposable
     {
         public readonly RefusingLicenseServer Licence = new RefusingLicenseServer();
-        public readonly Symbol Symbol = new Symbol("ES", 0.25);
+        public readonly Symbol Symbol;
         public readonly HistoricalData History;
         public readonly ChartView Chart = new ChartView(900, 500);
         public readonly Indicator18 Indicator = new Indicator18();
         public DateTime Next;
 
-        public TestHost(int bars = 60)
+        public TestHost(int bars = 60, string symbol = "ES")
         {
+            Symbol = new Symbol(symbol, 0.25);
             Environment.SetEnvironmentVariable("INDICATOR18_LICENSE_URL", Licence.Url);
             var t = new DateTime(2026, 12, 14, 14, 30, 0, DateTimeKind.Utc);
             double p = 6000;
