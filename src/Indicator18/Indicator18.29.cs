@@ -472,7 +472,7 @@ namespace Indicator18
                 {
                     double structDelta = price - structSnap.b;
                     if (structDelta > 0.03) decay2 = 1;
-                    else if (structDelta < CascadePenaltyElevated) decay2 = -1;
+                    else if (structDelta < -0.03) decay2 = -1;
                 }
 
                 // Decay factor 3: direction over the last 2 bars
