@@ -635,6 +635,8 @@ namespace Indicator18
 
             StoreBestTradePricesOnCurrentSnapshot(rows, BacktestExportPreferLivePreview);
             MergeProfitabilityVetoAuditRows(rows);
+            if (BacktestExportTriggeredTradeLog)
+                MergeTriggeredRowsForTradeArtifacts(FilterBacktestAutoExportRows(rows, 1));
 
             List<RuleEvaluation> primaryRows =
                 FilterBacktestAutoExportRows(rows, BacktestExportRecordMode);
