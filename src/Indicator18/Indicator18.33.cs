@@ -39,7 +39,7 @@ namespace Indicator18
                 {
                     string path = BigTradeCacheDir();
                     Directory.CreateDirectory(path);
-                    string file = System.IO.Path.Combine(path, symbol + Strings.DayFileSeparator() + dayTag + Strings.CsvExtension());
+                    string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.DayFileSeparator() + dayTag + Strings.CsvExtension());
                     bool newFile = !File.Exists(file);
                     using (StreamWriter sw = new StreamWriter(file, true, System.Text.Encoding.UTF8))
                     {
@@ -109,7 +109,7 @@ namespace Indicator18
             {
                 // Day-partitioned cache: scan the per-symbol day files and
                 // skip files whose last write is before the chart window's start.
-                string pat = symbol + Strings.DayFilePattern();
+                string pat = CacheFileStem(symbol) + Strings.DayFilePattern();
                 foreach (string day in Directory.GetFiles(path, pat))
                 {
                     try
@@ -202,7 +202,7 @@ namespace Indicator18
                 {
                     string path = BigTradeCacheDir();
                     Directory.CreateDirectory(path);
-                    string file = System.IO.Path.Combine(path, symbol + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
+                    string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
                     // Rows go to a temporary file first, and the old cache is replaced only after
                     // the whole file has been written.
                     string tmp = file + Strings.TempFileExtension();
@@ -258,14 +258,19 @@ namespace Indicator18
 
             lock (_ptCacheLock)
             {
-                // Add returns false for a key that is already present, so each symbol and interval
-                // pair is tried once. The key stays set even when a return below skips the read.
-                if (!_ptVadDiskLoaded.Add(symbol + Strings.KeySeparator() + intervalTicks.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                // Each symbol and interval pair is tried once. The key is set once history exists,
+                // and stays set even when a later return skips the read.
+                if (_ptVadDiskLoaded.Contains(symbol + Strings.KeySeparator() + intervalTicks.ToString(System.Globalization.CultureInfo.InvariantCulture)))
                     return;
             }
 
             // Intentionally deferred; do not read Count/[] in the synchronous lifecycle.
             if (HistoricalData == null || HistoricalData.Count == 0) return;
+            lock (_ptCacheLock)
+            {
+                if (!_ptVadDiskLoaded.Add(symbol + Strings.KeySeparator() + intervalTicks.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                    return;
+            }
             DateTime historyStart;
             try
             {
@@ -310,7 +315,7 @@ namespace Indicator18
 
             string path = BigTradeCacheDir();
             // Each bar interval has its own VAD disk cache file; load only the active one.
-            string file = System.IO.Path.Combine(path, symbol + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
+            string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
             if (!File.Exists(file)) return;
             _ptCurrentDiagSource = 4;
             try
@@ -381,6 +386,12 @@ namespace Indicator18
             // Per-event flush (AppendBigTradeEventToCache) needs no closing.
         }
 
+        private static string CacheFileStem(string symbol)
+        {
+            foreach (char c in System.IO.Path.GetInvalidFileNameChars()) symbol = symbol.Replace(c, '_');
+            return symbol;
+        }
+
         /// <summary>
         /// Deletes this symbol's big-trade day files older than the retention window.
         /// Files without a date segment are left alone.
@@ -397,7 +408,7 @@ namespace Indicator18
                 // The file for that exact day stays.
                 DateTime cutoffDate = DateTime.UtcNow.Date.AddDays(-retentionDays);
                 CultureInfo inv = CultureInfo.InvariantCulture;
-                foreach (string file in Directory.GetFiles(path, symbol + Strings.DayFilePattern()))
+                foreach (string file in Directory.GetFiles(path, CacheFileStem(symbol) + Strings.DayFilePattern()))
                 {
                     try
                     {

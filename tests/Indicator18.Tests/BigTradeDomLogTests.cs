@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -14,7 +15,7 @@ namespace Indicator18.Tests
         private static bool Wait(Func<bool> done) { for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50); return done(); }
 
         private static readonly string CacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Resources.TextResources.DataFolderName(), "BigTradesCache");
-        private static void ClearCache() { if (Directory.Exists(CacheDir)) foreach (var f in Directory.GetFiles(CacheDir, "ES*")) File.Delete(f); }
+        private static void ClearCache() { if (Directory.Exists(CacheDir)) foreach (var f in Directory.GetFiles(CacheDir, "ES*").Concat(Directory.GetFiles(CacheDir, "EUR*"))) File.Delete(f); }
 
         // A buy disc in the marker colour around the point.
         private static bool Disc(Bitmap b, int x, int y)
@@ -25,9 +26,9 @@ namespace Indicator18.Tests
         }
 
         // Licensed, with the buy colour in magenta; trades from start on.
-        private static TestHost MarkerHost(DateTime start)
+        private static TestHost MarkerHost(DateTime start, string symbol)
         {
-            var h = new TestHost();
+            var h = new TestHost(symbol: symbol);
             h.PassLicenceGate();
             h.Indicator.BigTradeBuyColor = Color.Magenta;
             h.Next = start;
@@ -40,8 +41,9 @@ namespace Indicator18.Tests
             return Disc(bmp, (int)h.Chart.MainWindow.GetChartX(DateTime.UtcNow), (int)h.Chart.MainWindow.GetChartY(6001.00));
         }
 
-        [Fact]
-        public void BigTradeMarkers_PaintTheEventAtItsTimeAndPrice_AndAReaddedIndicatorReadsThemFromTheCache()
+        // A symbol name with a path separator, as currency pairs have, is cached under a file name.
+        [Theory, InlineData("ES"), InlineData("EUR/USD")]
+        public void BigTradeMarkers_PaintTheEventAtItsTimeAndPrice_AndAReaddedIndicatorReadsThemFromTheCache(string symbol)
         {
             ClearCache();
             // Events carry the wall clock, so the trades fall in the current minute's bar.
@@ -49,7 +51,7 @@ namespace Indicator18.Tests
             var start = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
             try
             {
-                using (var h = MarkerHost(start))
+                using (var h = MarkerHost(start, symbol))
                 {
                     // Two prints of 80 in one 0.8 s window (the windows lie on its multiples) are a
                     // cluster of 160, past the marker threshold of 100; once the window has gone
@@ -64,7 +66,7 @@ namespace Indicator18.Tests
                     Assert.False(MarkerPainted(h));
                 }
                 // Removing the indicator emptied the events; the next one on the chart reloads the day's cache.
-                using var h2 = MarkerHost(start);
+                using var h2 = MarkerHost(start, symbol);
                 h2.Trade(6001.00, 1, true);
                 Assert.True(MarkerPainted(h2));
             }
