@@ -716,7 +716,7 @@ namespace Indicator18
                 // Only positive values overwrite the stored limit and slippage, so zero or
                 // negative leaves the previous ones in place.
                 if (input.MicroContext.DynamicDailyLossLimit > 0) _dynamicDailyLossLimit = input.MicroContext.DynamicDailyLossLimit;
-                if (input.MicroContext.SlippageEstimateTicks > 0) _expectedSlippageTicks = input.MicroContext.SlippageEstimateTicks * 100;
+                if (input.MicroContext.SlippageEstimateTicks > 0) _expectedSlippageTicks = input.MicroContext.SlippageEstimateTicks;
             }
 
             signalEvaluationEngine.ProcessClosedBar2(
