@@ -773,7 +773,7 @@ namespace Indicator18
             // contains both digits. The label is only used when the two times are equal.
             var normalized = String.IsNullOrWhiteSpace(label) ? String.Empty : label.Trim().ToUpperInvariant();
             if (normalized.Contains("15")) return 15.0;
-            if (normalized.Contains("5")) return 3.0;
+            if (normalized.Contains("5")) return 5.0;
             if (normalized.Contains("1")) return 1.0;
             return 0.0;
         }
