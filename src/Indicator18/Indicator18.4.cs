@@ -476,7 +476,7 @@ namespace Indicator18
 
             Directory.CreateDirectory(BacktestExportDir);
             string runStamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string proofPath = Path.Combine(BacktestExportDir, $"{symbolName}_replay_proof_{runStamp}.txt");
+            string proofPath = Path.Combine(BacktestExportDir, $"{SanitizeBacktestFileToken(symbolName)}_replay_proof_{runStamp}.txt");
 
             var sb = new StringBuilder();
             sb.AppendLine("DOM replay-harness proof");
