@@ -659,6 +659,7 @@ namespace Indicator18
                 frameRuntime.PromotionPersistenceCount = Math.Max(1, frameRuntime.PromotionPersistenceCount);
 
             bool promotedActive = false;
+            bool heldByTtl = false;
             // An overlay that is already active is held on a looser test (0.42, no lower-frame
             // conflict). Even when that test fails, it stays active while its TTL is above zero,
             // regardless of confidence or conflict.
@@ -666,7 +667,7 @@ namespace Indicator18
             {
                 promotedActive = !lowerFrameConflict && promotedConfidence >= 0.42d;
                 if (!promotedActive && frameRuntime.PromotedContextOverlayTTL > 0)
-                    promotedActive = true;
+                    promotedActive = heldByTtl = true;
             }
             else
             {
@@ -680,9 +681,10 @@ namespace Indicator18
             if (promotedActive)
             {
                 frameRuntime.PromotedContextOverlayActive = true;
-                // Every active bar sets the TTL to at least 4, including bars held only by the
+                // Every active bar sets the TTL to at least 4, except bars held only by the
                 // TTL.
-                frameRuntime.PromotedContextOverlayTTL = Math.Max(frameRuntime.PromotedContextOverlayTTL, 4);
+                if (!heldByTtl)
+                    frameRuntime.PromotedContextOverlayTTL = Math.Max(frameRuntime.PromotedContextOverlayTTL, 4);
                 frameRuntime.RegimeFlipCooldownRemaining = 0;
             }
             else
