@@ -444,9 +444,10 @@ namespace Indicator18
                 bool withinProximity = false;
                 if (rt.CompositeNodeVpGapProximityEnabled)
                 {
-                    // Depends only on the composite bin size, so in one call every node gets the
-                    // boost or none does.
-                    double gapTicks = compositeBinSize * 100d;
+                    // Depends only on the composite bin size and tick size, so in one call every
+                    // node gets the boost or none does.
+                    double gapTickSize = GetTickSize();
+                    double gapTicks = gapTickSize > 0 ? compositeBinSize / gapTickSize : compositeBinSize * 100d;
                     if (gapTicks >= rt.CompositeNodeVpGapProximityTicksLow && gapTicks <= rt.CompositeNodeVpGapProximityTicksHigh)
                     {
                         proximityBoost = rt.CompositeNodeVpGapProximityScoreBoost;
