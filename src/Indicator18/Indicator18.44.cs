@@ -121,8 +121,6 @@ namespace Indicator18
                 context.ClosePrice,
                 result.PocketLow,
                 result.PocketHigh);
-            result.PocketStateScore = ResolveCompositePocketStateScore(result);
-            result.TransitAcceptanceScore = ResolveCompositeTraverseAcceptanceScore(result);
             result.PocketStateSummary = BuildCompositePocketStateSummary(result);
             result.PocketConfluenceSummary = BuildCompositePocketConfluenceSummary(result);
             result.EventConfidence = Clamp01(ComputeCompositeLvnEventConfidence(
@@ -134,6 +132,8 @@ namespace Indicator18
                                       result.EventRecency)
                                   * transitPenalty);
             PopulateCompositeHierarchyContext(ref result, fastCandidate, slowCandidate, anchoredCandidate, selectedCandidate, context.ClosePrice, transitPenalty);
+            result.PocketStateScore = ResolveCompositePocketStateScore(result);
+            result.TransitAcceptanceScore = ResolveCompositeTraverseAcceptanceScore(result);
             result.BreakthroughBias = ResolveCompositeLvnBreakthroughBias(result, selectedCandidate.SelectedPocket, context);
             result.Summary = BuildCompositeLvnSummary(result);
             return result;
@@ -415,8 +415,8 @@ namespace Indicator18
                 ? tickSize * Math.Max(1, runtime.LvnRelativePocketMinimumOverlapTicks)
                 : Math.Max(1e-7d, Math.Max(1, runtime.LvnRelativePocketMinimumOverlapTicks));
             // The single-pass sweep depends on this Low-then-High order. A pocket joins the open
-            // group when its Low lies within tolerance of the High of the last pocket added to the
-            // group.
+            // group when its Low lies within tolerance of the highest High of the pockets already
+            // in the group.
             List<LvnPocket> ordered = candidates
                 .OrderBy(candidate => candidate.Low)
                 .ThenBy(candidate => candidate.High)
@@ -432,8 +432,7 @@ namespace Indicator18
                     continue;
                 }
 
-                LvnPocket previous = currentGroup[currentGroup.Count - 1];
-                if (candidate.Low <= previous.High + tolerance)
+                if (candidate.Low <= currentGroup.Max(member => member.High) + tolerance)
                 {
                     currentGroup.Add(candidate);
                     continue;
