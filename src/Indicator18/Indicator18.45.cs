@@ -65,7 +65,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
     /// Peaks must reach the given fraction of the maximum and be at least two indexes apart. On a
     /// flat top of equal values, only the first index counts. The end points are never peaks.
     /// </summary>
-    private static int CountLocalPeaks(List<double> values, double thresholdFraction) { if (values == null || values.Count < 3) return 0; var maxValue = values.Max(); if (maxValue <= 0) return 0; var peaks = 0; var lastPeak = -10; var threshold = maxValue * Clamp01(thresholdFraction); for (var i = 1; i < values.Count - 1; i++) { var value = values[i]; if (value < threshold) continue; if (!(value >= values[i - 1] && value >= values[i + 1])) continue; if (i - lastPeak < 2) continue; peaks++; lastPeak = i; } return peaks; }
+    private static int CountLocalPeaks(List<double> values, double thresholdFraction) { if (values == null || values.Count < 3) return 0; var maxValue = values.Max(); if (maxValue <= 0) return 0; var peaks = 0; var lastPeak = -10; var threshold = maxValue * Clamp01(thresholdFraction); for (var i = 1; i < values.Count - 1; i++) { var value = values[i]; if (value < threshold) continue; if (!(value >= values[i - 1] && value >= values[i + 1])) continue; if (i - lastPeak < 2) { if (value == values[i - 1]) lastPeak = i; continue; } peaks++; lastPeak = i; } return peaks; }
     /// <summary>
     /// Both band limits are inclusive. Negative volumes add nothing, and the share is relative to
     /// the caller's total, clamped to 1.
