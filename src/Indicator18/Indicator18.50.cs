@@ -626,11 +626,11 @@ namespace Indicator18
         internal bool BtDeltaPass(PowerTradeEvent e)
         {
             double pp = Math.Max(0.0, Math.Min(1.0, PowerTradeMinDeltaPct)) * 100.0;
-            // A zero threshold, a null event or a non-positive total returns here; the basis
-            // filter runs only after the delta check passes.
-            if (pp <= 0 || e == null) return true;
+            // A zero threshold, a null event or a non-positive total skips the delta check; the
+            // basis filter still runs whenever the delta check passes or is skipped.
+            if (pp <= 0 || e == null) return BtBasisPass(e);
             double tot = e.Ratio + e.Bias;
-            if (!(tot > 0)) return true;
+            if (!(tot > 0)) return BtBasisPass(e);
             // Passes only when |Ratio - Bias| / (Ratio + Bias) reaches the threshold; at 0.3,
             // Ratio 60 and Bias 40 give 0.2 and fail.
             if (Math.Abs(e.Ratio - e.Bias) * 100.0 < pp * tot) return false;
