@@ -391,7 +391,7 @@ namespace Indicator18
             DateTime lastDate = DateTime.MinValue;
             for (int k = 0; k < n; k++)
             {
-                int idx = n - 1 - k;
+                int idx = k;
                 HistoryItemBar bar = null;
                 try { bar = HistoricalData[idx, SeekOriginHistory.Begin] as HistoryItemBar; } catch { }
                 // A missing bar carries the running total and the previous timestamp forward. Its
