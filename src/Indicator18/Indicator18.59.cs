@@ -261,7 +261,7 @@ namespace Indicator18
             if (f.dqSegSz.Length < ln) { f.dqSegSz = new double[Math.Max(ln, 64)]; f.dqSegAh = new float[Math.Max(ln, 64)]; }
             for (int t = 0; t < ln; t++) f.dqSegSz[t] = aSl[o + t];
             return DomWinSegDraw(g, f, pal, x, y, w, h,
-                f.dqSegSz, null, ln, sc, !bidSide, 0f, 0.0, Math.Max(0, DomMboHighlightSize),
+                f.dqSegSz, null, ln, sc, bidSide, 0f, 0.0, Math.Max(0, DomMboHighlightSize),
                 null, lblAdv, lblH, reserve, 0f, 0f);
         }
 
