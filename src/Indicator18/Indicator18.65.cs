@@ -478,6 +478,7 @@ namespace Indicator18
             // A timeframe change drops history and gaps; the -1 count forces a rebuild.
             if (tfMinutes != _fvgMTFLastTimeframeMin)
             {
+                _fvgMTFHistoricalData?.Dispose();
                 _fvgMTFHistoricalData = null;
                 _fvgCacheMTF.Clear();
                 _fvgMTFLastTotalBars = -1;
@@ -492,6 +493,7 @@ namespace Indicator18
                 try
                 {
                     if (base.Symbol == null) return;
+                    _fvgMTFHistoricalData?.Dispose();
                     var period = new Period(BasePeriod.Minute, tfMinutes);
                     // Seven days back from now.
                     var from = nowUtcMTF.AddDays(-7);
