@@ -374,6 +374,15 @@ namespace Indicator18
             result.Target2LossSensitivity = aggregateScore * 0.3;
             result.ExpectedTarget1Points = aggregateScore * 0.2;
             result.IvbTriggerPrice = entry;
+            result.IvbEntryPrice = entry;
+            result.EntryPrice = entry;
+            result.StopLoss = stop;
+            result.Target1 = target1;
+            result.Target2 = target2;
+            result.RiskPoints = Math.Abs(entry - stop);
+            result.BoxTicks = boxTicks;
+            result.BrkDistTicks = breakDistTicks;
+            result.IvbAggregateScore = aggregateScore;
             result.IvbStopPrice = stop;
             result.IvbT1Price = target1;
             result.IvbT2Price = target2;
