@@ -598,7 +598,7 @@ namespace Indicator18
                     if (hi == null) continue;
                     long htk = hi.TimeLeft.Ticks;
                     if (htk > c.a) continue;
-                    if (htk < c.A) break;
+                    if (htk < c.A && hi.TimeRight.Ticks <= c.A) break;
                     scanned++;
                     // Each bar counts at least one second, so a zero-length bar still adds time. A
                     // bar adds its full duration to every group between its low and its high.
