@@ -476,11 +476,10 @@ namespace Indicator18
 			        // On an opposite-direction entry, the open trade is closed and a new one opens
 			        // at this bar. An exit price already set by an earlier step is kept. This path
 			        // never starts a cooldown.
-			        e.gqa = 3;
+			        e.gqa = 1;
 			if (activeStart != null)
 			{
 				activeStart.gqb = e.gok;
-				e.gqb = activeStart.gok;
 				resolutions.Add((activeStart.gok, e.gok, activeDir));
 				if (activeStart.aR <= 0)
 				{

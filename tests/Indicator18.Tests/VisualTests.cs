@@ -125,6 +125,16 @@ namespace Indicator18.Tests
             int y = Y(host, entry.b - 2);
             Assert.True(Enumerable.Range(885, 13).Any(x => bmp.GetPixel(x, y) is var c && c.R > c.G + 100));
             Assert.Equal(0, PaintTests.Diff(bmp, bare, y, 0, 879));
+
+            // An earlier short trade, its stop far above, is reversed by this long entry: the new
+            // trade's lines are drawn all the same.
+            var signals = RenderSnapshot(host).Signals;
+            var shortEntry = signals[signals.Count - 2];
+            shortEntry.gpb = -1;
+            var rule = new Contracts.RuleEvaluation { EntryPrice = shortEntry.b, StopPrice = shortEntry.b + 20, TargetPrice = shortEntry.b - 30, Target2Price = shortEntry.b - 40 };
+            typeof(Indicator18).GetMethod("StoreTradePricesOnSnapshot", All).Invoke(null, new object[] { shortEntry, rule });
+            using var reversed = PaintTests.Frame(host, new SettingItem("Show trade history", true));
+            Assert.True(Enumerable.Range(885, 13).Any(x => reversed.GetPixel(x, y) is var c && c.R > c.G + 100));
         }
 
         [Fact]
