@@ -568,7 +568,7 @@ namespace Indicator18
         {
             return a.Enabled() == b.Enabled() && a.AutoProfile() == b.AutoProfile() && a.DaysBack() == b.DaysBack()
                 && a.ExtendLines() == b.ExtendLines() && a.ShowBand() == b.ShowBand() && a.BoxRth() == b.BoxRth()
-                && a.TouchVerdict() == b.TouchVerdict() && a.VaPct() == b.VaPct()
+                && a.TouchVerdict() == b.TouchVerdict() && a.VaPct() == b.VaPct() && a.BandTicks() == b.BandTicks()
                 && a.ManualOverride() == b.ManualOverride() && a.ManualOpen() == b.ManualOpen() && a.ManualClose() == b.ManualClose();
         }
 
