@@ -776,8 +776,8 @@ namespace Indicator18
         {
             if (exhaustion == null || exhaustion.Profile == FillMode.None) return 0.0;
 
-            // A confirmed exhaustion contributes no boost; only unconfirmed ones score.
-            if (exhaustion.IsConfirmed) return 0.0;
+            // An unconfirmed exhaustion contributes no boost; only confirmed ones score.
+            if (!exhaustion.IsConfirmed) return 0.0;
 
             double boost = exhaustion.Profile == FillMode.A ? 6.0
                 : exhaustion.Profile == FillMode.B ? 4.0
