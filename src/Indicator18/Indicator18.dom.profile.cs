@@ -223,11 +223,10 @@ namespace Indicator18
                     // Total width uses MaxVolume when it is positive and falls back to
                     // TotalVolume. The 1e-9 floor keeps an empty model from dividing by zero.
                     double totalWidthDenom = model.MaxVolume > 0 ? model.MaxVolume : Math.Max(1e-9, model.TotalVolume);
-                    double deltaWidthDenom = Math.Max(1e-9, model.MaxDelta);
                     double totalWidthRatio = Math.Max(0, Math.Min(1.0, level.TotalVolume / totalWidthDenom));
-                    // Buy width is scaled against model.MaxDelta, not against volume. The ratio is
-                    // clamped to 0..1, so buy volume above MaxDelta fills the whole buy allowance.
-                    double buyWidthRatio = Math.Max(0, Math.Min(1.0, level.BuyVolume / deltaWidthDenom));
+                    // Buy width is scaled against the same volume denominator as the total. The
+                    // ratio is clamped to 0..1.
+                    double buyWidthRatio = Math.Max(0, Math.Min(1.0, level.BuyVolume / totalWidthDenom));
 
                     if (!colHeaders)
                     {
