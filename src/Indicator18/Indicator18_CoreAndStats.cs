@@ -351,7 +351,7 @@ private void ComputeLiveMicroFeatures(TradeFeatureSnapshot snapshot, IndicatorSt
             double maxLevelVol = 0;
             foreach (var kv in priceVolMap)
                 if (kv.Value > maxLevelVol) maxLevelVol = kv.Value;
-            double avgLevelVol = priceVolMap.Count > 0 ? recentVol / priceVolMap.Count : 0;
+            double avgLevelVol = priceVolMap.Count > 0 ? priceVolMap.Values.Sum() / priceVolMap.Count : 0;
             if (avgLevelVol > 0 && maxLevelVol >= avgLevelVol * PreciseAbsorptionVolumeMultiplier)
             {
                 if (snapshot.GetIsRedCandle()) snapshot.SetFpEffortVsResultBull(true);
@@ -440,8 +440,8 @@ private void ComputeLiveMicroFeatures(TradeFeatureSnapshot snapshot, IndicatorSt
         int newestSlot = Math.Min(3, Math.Max(1, numBuckets / 2));
         int oldestEnd = numBuckets - newestSlot;
         double recentInterval = 0, olderInterval = 0;
-        for (int i = 0; i < oldestEnd; i++) recentInterval += bucketDelta[i];
-        for (int i = oldestEnd; i < numBuckets; i++) olderInterval += bucketDelta[i];
+        for (int i = 0; i < oldestEnd; i++) olderInterval += bucketDelta[i];
+        for (int i = oldestEnd; i < numBuckets; i++) recentInterval += bucketDelta[i];
 
         snapshot.SetFpVpImprovingDown(recentInterval < 0 && olderInterval > 0);
         snapshot.SetFpVpImprovingUp(recentInterval > 0 && olderInterval < 0);
