@@ -282,9 +282,9 @@ namespace Indicator18
 				}
 				num14++;
 			}
-			// Sessions are visited in ascending opening time, so the first one that yields volume
+			// Sessions are visited in descending opening time, so the first one that yields volume
 			// (num6 == 0) publishes the levels, the snapshots and the header texts.
-			list.Sort((a, b) => DateTime.Compare(a.OpenUtc, b.OpenUtc));
+			list.Sort((a, b) => DateTime.Compare(b.OpenUtc, a.OpenUtc));
 			for (int num16 = 0; num16 < list.Count && num6 < num4; num16++)
 			{
 				var (dateTime3, dateTime4) = list[num16];

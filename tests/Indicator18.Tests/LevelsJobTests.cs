@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using App.Planning;
+using TradingPlatform.BusinessLayer;
 using Xunit;
 using Rule = Trading.ComponentRegistry.ComponentRule;
 
@@ -84,6 +85,37 @@ namespace Indicator18.Tests
             var report = QualityMonitor.GetReport(Resources.TextResources.OM());
             Assert.Equal(30, report.Samples);
             Assert.Equal(3.3, report.Percent);
+        }
+
+        [Fact]
+        public void SessionLevels_PublishTheNewestFinishedSession_AndFollowABandTicksChange()
+        {
+            using var host = Licensed();
+            var ind = host.Indicator;
+            // One platform session a day, 15:00-16:00 UTC; the auto profile runs from the range-profile pass.
+            host.Chart.CurrentSessionContainer = new SessionsContainer(TimeZoneInfo.Utc, new TradingSession("RTH", TimeSpan.FromHours(15), TimeSpan.FromHours(16)));
+            ind.Settings = new[] { new SettingItem("Range profile on rectangles", true), new SettingItem("Session levels", true),
+                new SettingItem("Session levels: auto profile", true), new SettingItem("Session levels: days back", 1) };
+            // Sessions on 15, 16 and 17 Dec, 20 points apart, each heaviest 0.25 above its open;
+            // the newest bar (17 Dec 16:30) is after the 17th's close, so all three are finished.
+            for (int d = 15; d <= 17; d++)
+            {
+                host.Next = new DateTime(2026, 12, d, 15, 0, 0, DateTimeKind.Utc);
+                double p = 6000 + 20 * (d - 14);
+                host.Trade(p, 5, true); host.Trade(p + 0.25, 50, true); host.Trade(p + 0.5, 5, false);
+            }
+            host.Next = new DateTime(2026, 12, 17, 16, 30, 0, DateTimeKind.Utc);
+            host.Trade(6070, 1, true);
+            host.Paint().Dispose();
+
+            // (a) With days back 1 the published levels are the newest finished session's (17 Dec), not the oldest's.
+            Assert.Equal("17.12", ind.VtLevels.ProfileLabel);
+            Assert.Equal(6060.25, ind.VtLevels.PocTicks * ind.VtLevels.ratio);
+            // (b) Only the band ticks change; once the 1 s config poll is due, the job's band follows.
+            ind.Settings = new[] { new SettingItem("Session levels: band ticks", 5) };
+            TestHost.Set(ind, "_vtCfgPollUtc", DateTime.MinValue);
+            host.Paint().Dispose();
+            Assert.Equal(5, ind.VtQpBandTicks);
         }
     }
 }
