@@ -443,7 +443,7 @@ namespace Indicator18
             // Bar range used for touch detection. Skipped if the range cannot be read.
             double barLow = 0, barHigh = 0; bool haveRange = false;
             try {
-                if (base.HistoricalData?[1, SeekOriginHistory.Begin] is HistoryItemBar lb) {
+                if (base.HistoricalData?[1, SeekOriginHistory.End] is HistoryItemBar lb) {
                     barLow = lb.Low; barHigh = lb.High; haveRange = true;
                 }
             } catch {}
