@@ -11,21 +11,21 @@ namespace Indicator18 {
 
     internal static void ApplyClosedBarStrengthAssessment( global::App.Planning.PlanState rt, ref global::App.Planning.Document state ) {
 
-      state.hdm.hco =
+      state.decision.marketConditionTag =
         ResolveClosedBarSignalStrength(
           rt,
-          state.hdm.B,
-          state.hdm.c,
-          state.hdm.C,
-          state.A.hby.C );
+          state.decision.score,
+          state.decision.c,
+          state.decision.C,
+          state.evaluation.hby.C );
 
       // A bar rated A never keeps a side. The side and both flags are cleared and a note is
       // appended.
-      if ( state.hdm.hcp != 0 && state.hdm.hco == global::Model.SignalStrength.A ) {
-        state.hdm.hcp = 0;
-        state.hdq.a = false;
-        state.hdq.A = false;
-        state.hdl += Resources.TextResources.qQ( );
+      if ( state.decision.direction != 0 && state.decision.marketConditionTag == global::Model.SignalStrength.A ) {
+        state.decision.direction = 0;
+        state.structure.a = false;
+        state.structure.A = false;
+        state.notes += Resources.TextResources.qQ( );
       }
     }
 
@@ -53,30 +53,30 @@ namespace Indicator18 {
 
       // gka neutralises the bar and returns, so the demotion and promotion below never apply to
       // it.
-      if ( state.hdo.hcy.gka ) {
-        state.hdm.hcp = 0;
-        state.hdm.hco = global::Model.SignalStrength.A;
-        state.hdq.a = false;
-        state.hdq.A = false;
-        state.hdl += Resources.TextResources.qq( ) + state.hdo.hcy.A + Resources.TextResources.eI( );
+      if ( state.quality.TransitionGate.gka ) {
+        state.decision.direction = 0;
+        state.decision.marketConditionTag = global::Model.SignalStrength.A;
+        state.structure.a = false;
+        state.structure.A = false;
+        state.notes += Resources.TextResources.qq( ) + state.quality.TransitionGate.A + Resources.TextResources.eI( );
         return;
       }
 
-      // If both hcy.a and hcy.B are set, a B signal is demoted here and then promoted back by the
+      // If both TransitionGate.a and TransitionGate.B are set, a B signal is demoted here and then promoted back by the
       // next block, so it ends as B.
-      if ( state.hdo.hcy.a && state.hdm.hco == global::Model.SignalStrength.B ) {
-        state.hdm.hco = global::Model.SignalStrength.a;
-        state.hdq.a = false;
-        state.hdl += Resources.TextResources.qR( ) + state.hdo.hcy.A + Resources.TextResources.eI( );
+      if ( state.quality.TransitionGate.a && state.decision.marketConditionTag == global::Model.SignalStrength.B ) {
+        state.decision.marketConditionTag = global::Model.SignalStrength.a;
+        state.structure.a = false;
+        state.notes += Resources.TextResources.qR( ) + state.quality.TransitionGate.A + Resources.TextResources.eI( );
       }
 
-      if ( state.hdo.hcy.B && state.hdm.hco == global::Model.SignalStrength.a ) {
-        state.hdm.hco = global::Model.SignalStrength.B;
-        // Promotion re-arms hdq.a only for a bar that still has a side and is outside a failure
+      if ( state.quality.TransitionGate.B && state.decision.marketConditionTag == global::Model.SignalStrength.a ) {
+        state.decision.marketConditionTag = global::Model.SignalStrength.B;
+        // Promotion re-arms structure.a only for a bar that still has a side and is outside a failure
         // regime.
-        if ( state.hdm.hcp != 0 && !IsFailureRegime( state.hdm.hcn ) )
-          state.hdq.a = true;
-        state.hdl += Resources.TextResources.qr( ) + state.hdo.hcy.A + Resources.TextResources.eI( );
+        if ( state.decision.direction != 0 && !IsFailureRegime( state.decision.regimeState ) )
+          state.structure.a = true;
+        state.notes += Resources.TextResources.qr( ) + state.quality.TransitionGate.A + Resources.TextResources.eI( );
       }
     }
 
@@ -87,22 +87,22 @@ namespace Indicator18 {
 
       // The pass runs only when both mtf.A and mtf.a hold and the bar still has a side and a
       // strength other than A.
-      if ( !mtf.A || !mtf.a || state.hdm.hcp == 0 ||
-        state.hdm.hco == global::Model.SignalStrength.A )
+      if ( !mtf.enabled || !mtf.isReady || state.decision.direction == 0 ||
+        state.decision.marketConditionTag == global::Model.SignalStrength.A )
         return;
 
-      int signalSide = state.hdm.hcp;
-      int mtfDirection = ResolveMtfFrameDirection( mtf.gmg );
-      int higherTimeframeDirection = ResolveMtfFrameDirection( mtf.gmj );
-      int optionalContextDirection = ResolveMtfFrameDirection( mtf.gmk );
-      double mtfConfidence = ResolveMtfFrameConfidence( mtf.gmg );
-      double higherTimeframeConfidence = ResolveMtfFrameConfidence( mtf.gmj );
-      double optionalContextConfidence = ResolveMtfFrameConfidence( mtf.gmk );
+      int signalSide = state.decision.direction;
+      int mtfDirection = ResolveMtfFrameDirection( mtf.context );
+      int higherTimeframeDirection = ResolveMtfFrameDirection( mtf.transition );
+      int optionalContextDirection = ResolveMtfFrameDirection( mtf.execution );
+      double mtfConfidence = ResolveMtfFrameConfidence( mtf.context );
+      double higherTimeframeConfidence = ResolveMtfFrameConfidence( mtf.transition );
+      double optionalContextConfidence = ResolveMtfFrameConfidence( mtf.execution );
       double higherTimeframeConsensusConfidenceFloor =
         ResolveMtfHigherTimeframeConsensusFloor( rt );
       bool higherTimeframeSessionSeedAllowed =
-        string.Equals( mtf.gmj.glj, Resources.TextResources.iT( ), StringComparison.Ordinal ) ||
-        string.Equals( mtf.gmj.glj, Resources.TextResources.@is( ), StringComparison.Ordinal );
+        string.Equals( mtf.transition.glj, Resources.TextResources.iT( ), StringComparison.Ordinal ) ||
+        string.Equals( mtf.transition.glj, Resources.TextResources.@is( ), StringComparison.Ordinal );
       // The higher-timeframe confidence floor is the larger of 0.35 and 82% of the consensus
       // floor. A floor of 0.6 needs 0.492, while a floor of 0.4 gives 0.328, which is raised to
       // 0.35.
@@ -154,16 +154,16 @@ namespace Indicator18 {
         optionalContextDirection == -signalSide &&
         optionalContextConfidence >= 0.55;
       bool shouldApplyHardContextFilter =
-        state.A.hce.A &&
+        state.evaluation.compositeLvn.A &&
         Indicator18.CompositeLvnScorer.IsDirectionalFlip(
-          state.A.hce,
+          state.evaluation.compositeLvn,
           signalSide );
 
       // This is reached only when higher-timeframe support holds, so the opposing optional frame
       // is dropped. Full-stack alignment was already false here and stays false, while refinement
       // alignment is recomputed without the optional-frame condition.
       if ( shouldNeutralizeOptionalContext ) {
-        state.hdl += Resources.TextResources.qS( );
+        state.notes += Resources.TextResources.qS( );
         optionalContextDirection = 0;
         optionalContextConfidence = 0d;
         refinementConflict = false;
@@ -178,11 +178,11 @@ namespace Indicator18 {
       // next block and is cleared entirely. The returns stop later blocks from promoting either
       // again.
       if ( higherTimeframeConflict &&
-        state.hdm.hco == global::Model.SignalStrength.B ) {
-        state.hdo.Mtf.b = true;
-        state.hdm.hco = global::Model.SignalStrength.a;
-        state.hdq.a = false;
-        state.hdl += Resources.TextResources.qs( );
+        state.decision.marketConditionTag == global::Model.SignalStrength.B ) {
+        state.quality.Mtf.b = true;
+        state.decision.marketConditionTag = global::Model.SignalStrength.a;
+        state.structure.a = false;
+        state.notes += Resources.TextResources.qs( );
         return;
       }
 
@@ -190,49 +190,49 @@ namespace Indicator18 {
       // reaches the snapshot.
       if ( higherTimeframeConflict ||
         ( refinementConflict &&
-          state.hdm.hco == global::Model.SignalStrength.a ) ) {
-        state.hdo.Mtf.gmo = true;
-        state.hdm.hcp = 0;
-        state.hdm.hco = global::Model.SignalStrength.A;
-        state.hdq.a = false;
-        state.hdq.A = false;
-        state.hdq.B = false;
-        state.hdq.b = false;
-        state.hdq.hdg = string.Empty;
-        state.hdq.hdh = string.Empty;
-        state.hdl += Resources.TextResources.qT( );
+          state.decision.marketConditionTag == global::Model.SignalStrength.a ) ) {
+        state.quality.Mtf.gmo = true;
+        state.decision.direction = 0;
+        state.decision.marketConditionTag = global::Model.SignalStrength.A;
+        state.structure.a = false;
+        state.structure.A = false;
+        state.structure.B = false;
+        state.structure.b = false;
+        state.structure.hdg = string.Empty;
+        state.structure.hdh = string.Empty;
+        state.notes += Resources.TextResources.qT( );
         return;
       }
 
       // Refinement alignment without full-stack agreement caps a B signal at a, while the
-      // session's hce.A is set and no directional flip applies.
+      // session's compositeLvn.A is set and no directional flip applies.
       if ( hasRefinementAlignment &&
         !hasFullStackAlignment &&
-        state.A.hce.A &&
+        state.evaluation.compositeLvn.A &&
         !shouldApplyHardContextFilter &&
-        state.hdm.hco == global::Model.SignalStrength.B ) {
-        state.hdo.Mtf.b = true;
-        state.hdm.hco = global::Model.SignalStrength.a;
-        state.hdq.a = false;
-        state.hdl += Resources.TextResources.qt( );
+        state.decision.marketConditionTag == global::Model.SignalStrength.B ) {
+        state.quality.Mtf.b = true;
+        state.decision.marketConditionTag = global::Model.SignalStrength.a;
+        state.structure.a = false;
+        state.notes += Resources.TextResources.qt( );
         return;
       }
 
       if ( ( hasFullStackAlignment || hasRefinementAlignment ) &&
-        state.hdm.hco == global::Model.SignalStrength.a ) {
+        state.decision.marketConditionTag == global::Model.SignalStrength.a ) {
         // The same refinement-only case that caps B above leaves an a signal as it is and only
         // adds a note. Any other alignment promotes it to B.
         if ( hasRefinementAlignment &&
           !hasFullStackAlignment &&
-          state.A.hce.A &&
+          state.evaluation.compositeLvn.A &&
           !shouldApplyHardContextFilter ) {
-          state.hdl += Resources.TextResources.qU( );
+          state.notes += Resources.TextResources.qU( );
         } else {
-          state.hdo.Mtf.C = true;
-          state.hdm.hco = global::Model.SignalStrength.B;
-          if ( state.hdm.hcp != 0 && !IsFailureRegime( state.hdm.hcn ) )
-            state.hdq.a = true;
-          state.hdl += Resources.TextResources.qu( );
+          state.quality.Mtf.C = true;
+          state.decision.marketConditionTag = global::Model.SignalStrength.B;
+          if ( state.decision.direction != 0 && !IsFailureRegime( state.decision.regimeState ) )
+            state.structure.a = true;
+          state.notes += Resources.TextResources.qu( );
         }
       }
     }
@@ -250,8 +250,8 @@ namespace Indicator18 {
     private static void AppendClosedBarSurfaceNotes(
       ref global::App.Planning.Document state ) {
 
-      if ( state.A.hcd )
-        state.hdl += Resources.TextResources.qV( );
+      if ( state.evaluation.isSyntheticProfile )
+        state.notes += Resources.TextResources.qV( );
     }
 
     /// <summary>
@@ -272,46 +272,46 @@ namespace Indicator18 {
       global::App.Planning.PlanState rt,
       ref global::App.Planning.Document state ) {
 
-      if ( state.hdm.hcp != 0 &&
-        state.hdm.hco == global::Model.SignalStrength.a &&
+      if ( state.decision.direction != 0 &&
+        state.decision.marketConditionTag == global::Model.SignalStrength.a &&
         ShouldShowWeakOnChart( rt.gwn ) &&
         rt.gwo ) {
-        // Both labels get the same weak text. hdq.A is cleared only outside failure regimes, so a
+        // Both labels get the same weak text. structure.A is cleared only outside failure regimes, so a
         // failure-regime bar keeps it.
-        state.hdq.b = true;
-        state.hdq.B = true;
-        state.hdq.hdg =
+        state.structure.b = true;
+        state.structure.B = true;
+        state.structure.hdg =
           BuildWeakLabelText(
-            state.hdm.hcn,
-            state.hdm.hcp,
-            state.hdm.hcr,
-            state.A.hcd );
-        state.hdq.hdh = state.hdq.hdg;
-        state.hdq.a = false;
-        if ( !IsFailureRegime( state.hdm.hcn ) )
-          state.hdq.A = false;
+            state.decision.regimeState,
+            state.decision.direction,
+            state.decision.signalBand,
+            state.evaluation.isSyntheticProfile );
+        state.structure.hdh = state.structure.hdg;
+        state.structure.a = false;
+        if ( !IsFailureRegime( state.decision.regimeState ) )
+          state.structure.A = false;
       }
     }
 
     internal static void ApplyClosedBarStrongFailureLabelSurface(
       ref global::App.Planning.Document state ) {
 
-      if ( state.hdm.hcp != 0 &&
-        state.hdm.hco == global::Model.SignalStrength.B &&
-        IsFailureRegime( state.hdm.hcn ) ) {
+      if ( state.decision.direction != 0 &&
+        state.decision.marketConditionTag == global::Model.SignalStrength.B &&
+        IsFailureRegime( state.decision.regimeState ) ) {
 
-        // Only failure classes B and b get a label, and only B also clears hdq.A.
-        if ( state.hdp.hdd == global::Model.FailureClass.B ||
-          state.hdp.hdd == global::Model.FailureClass.b ) {
-          state.hdq.b = true;
-          state.hdq.hdh =
+        // Only failure classes B and b get a label, and only B also clears structure.A.
+        if ( state.execution.hdd == global::Model.FailureClass.B ||
+          state.execution.hdd == global::Model.FailureClass.b ) {
+          state.structure.b = true;
+          state.structure.hdh =
             BuildStrongFailureLabelText(
-              state.hdm.hcn,
-              state.hdm.hcp,
-              state.hdm.hcr,
-              state.A.hcd );
-          if ( state.hdp.hdd == global::Model.FailureClass.B )
-            state.hdq.A = false;
+              state.decision.regimeState,
+              state.decision.direction,
+              state.decision.signalBand,
+              state.evaluation.isSyntheticProfile );
+          if ( state.execution.hdd == global::Model.FailureClass.B )
+            state.structure.A = false;
         }
       }
     }
@@ -321,173 +321,173 @@ namespace Indicator18 {
 
       // The side, every flag and both labels are cleared, but the strength rating is left as it
       // was. hdf is set so the snapshot records the cooldown.
-      state.hdp.hdf = true;
-      state.hdm.hcp = 0;
-      state.hdq.a = false;
-      state.hdq.A = false;
-      state.hdq.B = false;
-      state.hdq.b = false;
-      state.hdq.hdh = string.Empty;
-      state.hdq.hdg = string.Empty;
-      state.hdl += Resources.TextResources.qv( );
+      state.execution.hdf = true;
+      state.decision.direction = 0;
+      state.structure.a = false;
+      state.structure.A = false;
+      state.structure.B = false;
+      state.structure.b = false;
+      state.structure.hdh = string.Empty;
+      state.structure.hdg = string.Empty;
+      state.notes += Resources.TextResources.qv( );
     }
 
     private static global::App.Planning.IndicatorState BuildClosedBarSnapshotCore(
       global::App.Planning.Document state,
       global::App.Planning.PlanState rt ) {
 
-      global::App.Planning.Session session = state.A;
-      global::App.Planning.Segment segment = state.hdm;
+      global::App.Planning.Session session = state.evaluation;
+      global::App.Planning.Segment segment = state.decision;
 
       // A missing cdp or cdq gives 0, except cdp.B, which gives -1. gqm is always false.
       return
         new global::App.Planning.IndicatorState {
-          gok = session.A,
-          gol = session.hbs,
-          gom = session.hbt,
-          a = session.hbu,
-          B = session.B,
-          b = session.b,
-          C = session.C,
-          gon = session.hbv,
+          gok = session.absoluteIndex,
+          gol = session.time,
+          Open = session.open,
+          a = session.high,
+          B = session.low,
+          b = session.close,
+          Volume = session.volume,
+          gon = session.upperBand,
           goo = session.hbw,
-          gop = session.hbx,
+          gop = session.lowerBand,
           goq = session.hby,
-          gor = session.hbz,
-          gos = segment.hcr,
+          gor = session.priceBinSignal,
+          gos = segment.signalBand,
           got = session.hca,
           gou = session.hcb,
           gov = session.hcc,
           gow = segment.hcm,
-          gox = segment.hcn,
-          goy = segment.hco,
-          c = segment.hck.A,
-          D = segment.hck.a,
-          d = segment.hck.B,
-          E = segment.hck.b,
-          e = segment.hck.C,
-          F = segment.hck.c,
-          f = segment.hcl,
-          G = segment.a,
+          RegimeState = segment.regimeState,
+          goy = segment.marketConditionTag,
+          c = segment.scores.A,
+          D = segment.scores.a,
+          d = segment.scores.B,
+          E = segment.scores.b,
+          e = segment.scores.C,
+          F = segment.scores.c,
+          f = segment.bullPressure,
+          G = segment.strength,
           g = segment.b,
-          H = segment.B,
-          h = state.hdo.A.a,
-          I = state.hdo.A.B,
-          i = state.hdo.A.b,
-          J = state.hdo.A.C,
-          j = state.hdo.A.c,
-          goz = state.hdo.A.gkc,
-          K = state.hdo.hcv.a,
-          k = state.hdo.hcv.B,
-          L = state.hdo.hcv.b,
-          l = state.hdo.hcv.C,
-          M = state.hdo.hcv.c,
-          gpa = state.hdo.hcv.gkd,
-          gpb = segment.hcp,
-          gpc = state.hdq.hdi,
-          gpd = state.hdq.hdj,
+          H = segment.score,
+          h = state.quality.ScoreModulation.a,
+          I = state.quality.ScoreModulation.B,
+          i = state.quality.ScoreModulation.b,
+          J = state.quality.ScoreModulation.C,
+          j = state.quality.ScoreModulation.c,
+          goz = state.quality.ScoreModulation.gkc,
+          K = state.quality.ScoreBlend.a,
+          k = state.quality.ScoreBlend.B,
+          L = state.quality.ScoreBlend.b,
+          l = state.quality.ScoreBlend.C,
+          M = state.quality.ScoreBlend.c,
+          gpa = state.quality.ScoreBlend.gkd,
+          gpb = segment.direction,
+          gpc = state.structure.hdi,
+          gpd = state.structure.hdj,
           gpe = segment.hcq,
-          gqg = state.hdq.a,
-          gqh = state.hdq.A,
-          gqi = state.hdq.B,
-          gqj = state.hdq.b,
-          gqk = state.hdq.hdg,
-          gql = state.hdq.hdh,
+          gqg = state.structure.a,
+          gqh = state.structure.A,
+          gqi = state.structure.B,
+          gqj = state.structure.b,
+          gqk = state.structure.hdg,
+          gql = state.structure.hdh,
           gqm = false,
-          gqn = state.hdl,
+          gqn = state.notes,
           gqo = rt.A,
           gqp = rt.gws,
           gqq = rt.gwn,
-          gqr = state.hdp.hde,
-          grh = session.hci.giw,
-          aY = session.hci.giu,
-          ay = session.hci.giv,
-          aZ = session.hci.D,
-          az = session.hci.d,
-          BA = session.hci.E,
-          gpf = state.hdo.hcw.cdp != null ? ( int )state.hdo.hcw.cdp.Settings6 : 0,
-          gpg = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.RunLength : 0,
+          gqr = state.execution.hde,
+          grh = session.priceBinFeatures.giw,
+          aY = session.priceBinFeatures.giu,
+          ay = session.priceBinFeatures.giv,
+          aZ = session.priceBinFeatures.D,
+          az = session.priceBinFeatures.d,
+          BA = session.priceBinFeatures.E,
+          gpf = state.quality.MicroContext.cdp != null ? ( int )state.quality.MicroContext.cdp.Settings6 : 0,
+          gpg = state.quality.MicroContext.cdp != null ? state.quality.MicroContext.cdp.RunLength : 0,
           gph =
-            state.hdo.hcw.cdp != null
-              ? ( int )state.hdo.hcw.cdp.WindowSettings
+            state.quality.MicroContext.cdp != null
+              ? ( int )state.quality.MicroContext.cdp.WindowSettings
               : 0,
-          P = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.Threshold : 0d,
-          p = state.hdo.hcw.cdp != null ? state.hdo.hcw.cdp.Weight : -1d,
-          gpi = state.hdo.hcw.cdq != null ? ( int )state.hdo.hcw.cdq.Profile : 0,
-          gpj = state.hdo.hcw.cdq != null ? state.hdo.hcw.cdq.Bars : 0,
+          P = state.quality.MicroContext.cdp != null ? state.quality.MicroContext.cdp.Threshold : 0d,
+          p = state.quality.MicroContext.cdp != null ? state.quality.MicroContext.cdp.Weight : -1d,
+          gpi = state.quality.MicroContext.cdq != null ? ( int )state.quality.MicroContext.cdq.Profile : 0,
+          gpj = state.quality.MicroContext.cdq != null ? state.quality.MicroContext.cdq.Bars : 0,
           gpk =
-            state.hdo.hcw.cdq != null &&
-            state.hdo.hcw.cdq.IsConfirmed,
+            state.quality.MicroContext.cdq != null &&
+            state.quality.MicroContext.cdq.IsConfirmed,
           gpl =
-            state.hdo.hcw.cdq != null &&
-            state.hdo.hcw.cdq.IsActive,
-          Q = state.hdo.hcw.cef,
-          q = state.hdo.hcw.ceg,
-          R = state.hdo.hcw.B,
-          r = state.hdo.hcw.b,
-          S = state.hdo.hcw.C,
-          s = state.hdo.hcw.c,
-          T = state.hdo.hcw.D,
-          t = state.hdo.hcw.d,
-          gpm = state.hdo.hcw.ceh,
-          U = state.hdo.hcw.E,
-          gpn = state.hdo.hcw.cei,
-          u = state.hdo.hcw.e,
-          V = state.hdo.hcw.F,
-          v = state.hdo.hcw.f,
-          W = state.hdo.hcw.cej,
-          w = state.hdo.hcw.g,
-          X = state.hdo.hcw.H,
-          x = state.hdo.hcw.h,
-          Y = state.hdo.hcw.I,
-          gpo = state.hdo.hcw.cek,
-          y = state.hdo.hcw.i,
-          gpp = state.hdo.hcw.cel,
-          Z = state.hdo.hcw.J,
-          z = state.hdo.hcw.j,
-          gpq = state.hdo.hcw.cem,
-          aA = state.hdo.hcw.K,
-          gpr = state.hdo.hcw.cen,
-          gps = state.hdo.hcw.ceo,
-          gpt = state.hdo.hcw.cep,
-          gpu = state.hdo.hcw.ceq,
-          aa = state.hdo.hcw.k,
-          aB = state.hdo.hcw.L,
-          ab = state.hdo.hcx.a,
-          aC = state.hdo.hcx.B,
-          ac = state.hdo.hcx.b,
-          aD = state.hdo.hcx.C,
-          ad = state.hdo.hcx.c,
-          aE = state.hdo.hcx.D,
-          ae = state.hdo.hcx.d,
-          aF = state.hdo.hcx.E,
-          af = state.hdo.hcx.F,
-          aG = state.hdo.hcx.e,
-          ag = state.hdo.hcx.g,
-          aH = state.hdo.hcx.G,
-          gpv = state.hdo.hcw.cdz.isPhaseTransition,
-          ah = state.hdo.hcw.cdr.Width,
-          aI = state.hdo.hcw.cdy.Value,
-          gpw = state.hdo.hcw.cdv.Source.Genotype.ToString( ),
-          gpx = state.hdo.hcw.cdv.Entry.Kind.ToString( ),
-          gpy = state.hdo.hcw.cea.Mode.ToString( ),
-          ai = state.hdo.hcw.cea.SizeMultiplier,
-          aJ = state.hdo.hcw.cea.tScore,
-          aM = state.hdo.hcw.cea.cScore,
-          aj = state.hdo.hcw.ceb.TargetPrice,
-          aK = state.hdo.hcw.ceb.SecondTargetPrice,
-          ak = state.hdo.hcw.ceb.StopPrice,
-          aL = state.hdo.hcw.ceb.StopTicks,
-          al = state.hdo.hcw.ceb.TargetTicks,
-          am = state.hdo.hcw.l,
-          aN = state.hdo.hcw.M,
-          an = state.hdo.hcw.m,
-          aO = state.hdo.hcw.n,
-          ao = state.hdo.hcx.h,
-          aP = state.hdo.hcx.I,
-          ap = state.hdo.hcx.i,
-          aQ = state.hdo.hcx.J,
-          aq = state.hdo.hcx.j
+            state.quality.MicroContext.cdq != null &&
+            state.quality.MicroContext.cdq.IsActive,
+          Q = state.quality.MicroContext.cef,
+          q = state.quality.MicroContext.ceg,
+          R = state.quality.MicroContext.B,
+          r = state.quality.MicroContext.b,
+          S = state.quality.MicroContext.C,
+          s = state.quality.MicroContext.c,
+          T = state.quality.MicroContext.D,
+          t = state.quality.MicroContext.d,
+          gpm = state.quality.MicroContext.ceh,
+          U = state.quality.MicroContext.E,
+          gpn = state.quality.MicroContext.cei,
+          u = state.quality.MicroContext.e,
+          V = state.quality.MicroContext.F,
+          v = state.quality.MicroContext.f,
+          W = state.quality.MicroContext.cej,
+          w = state.quality.MicroContext.g,
+          X = state.quality.MicroContext.H,
+          x = state.quality.MicroContext.h,
+          Y = state.quality.MicroContext.I,
+          gpo = state.quality.MicroContext.cek,
+          y = state.quality.MicroContext.i,
+          gpp = state.quality.MicroContext.cel,
+          Z = state.quality.MicroContext.J,
+          z = state.quality.MicroContext.j,
+          gpq = state.quality.MicroContext.cem,
+          aA = state.quality.MicroContext.K,
+          gpr = state.quality.MicroContext.cen,
+          gps = state.quality.MicroContext.ceo,
+          gpt = state.quality.MicroContext.cep,
+          gpu = state.quality.MicroContext.ceq,
+          aa = state.quality.MicroContext.k,
+          aB = state.quality.MicroContext.L,
+          ab = state.quality.MicrostructureModulation.a,
+          aC = state.quality.MicrostructureModulation.B,
+          ac = state.quality.MicrostructureModulation.b,
+          aD = state.quality.MicrostructureModulation.C,
+          ad = state.quality.MicrostructureModulation.c,
+          aE = state.quality.MicrostructureModulation.D,
+          ae = state.quality.MicrostructureModulation.d,
+          aF = state.quality.MicrostructureModulation.E,
+          af = state.quality.MicrostructureModulation.F,
+          aG = state.quality.MicrostructureModulation.e,
+          ag = state.quality.MicrostructureModulation.g,
+          aH = state.quality.MicrostructureModulation.G,
+          gpv = state.quality.MicroContext.cdz.isPhaseTransition,
+          ah = state.quality.MicroContext.cdr.Width,
+          aI = state.quality.MicroContext.cdy.Value,
+          gpw = state.quality.MicroContext.cdv.Source.Genotype.ToString( ),
+          gpx = state.quality.MicroContext.cdv.Entry.Kind.ToString( ),
+          gpy = state.quality.MicroContext.cea.Mode.ToString( ),
+          ai = state.quality.MicroContext.cea.SizeMultiplier,
+          aJ = state.quality.MicroContext.cea.tScore,
+          aM = state.quality.MicroContext.cea.cScore,
+          aj = state.quality.MicroContext.ceb.TargetPrice,
+          aK = state.quality.MicroContext.ceb.SecondTargetPrice,
+          ak = state.quality.MicroContext.ceb.StopPrice,
+          aL = state.quality.MicroContext.ceb.StopTicks,
+          al = state.quality.MicroContext.ceb.TargetTicks,
+          am = state.quality.MicroContext.l,
+          aN = state.quality.MicroContext.M,
+          an = state.quality.MicroContext.m,
+          aO = state.quality.MicroContext.n,
+          ao = state.quality.MicrostructureModulation.h,
+          aP = state.quality.MicrostructureModulation.I,
+          ap = state.quality.MicrostructureModulation.i,
+          aQ = state.quality.MicrostructureModulation.J,
+          aq = state.quality.MicrostructureModulation.j
         };
     }
 
@@ -525,27 +525,27 @@ namespace Indicator18 {
       global::App.Planning.PlanState rt,
       bool isLivePreview ) {
 
-      snapshot.gri = state.hdm.A;
-      snapshot.grj = state.hdn.hct.A;
-      snapshot.grk = state.hdn.hct.gjs;
-      snapshot.Bf = state.hdn.hct.gjr;
-      snapshot.BG = state.hdn.hct.a;
-      snapshot.grl = state.hdn.hct.gjx;
-      snapshot.grm = state.hdn.hct.gju.gjm;
-      snapshot.Bg = state.hdn.hct.gjt;
-      snapshot.grn = state.hdn.hct.gju.gjn;
-      snapshot.gro = state.hdn.hct.gjv.gjo;
-      snapshot.grp = state.hdn.hct.gjw.gjq;
-      snapshot.grq = state.hdn.hcu.A;
-      snapshot.BH = state.hdn.hcu.gjy;
-      snapshot.grr = state.hdn.hcu.a;
-      snapshot.grs = state.hdo.hcy.A;
-      snapshot.Bh = state.hdo.hcy.gjz;
-      snapshot.grt = state.hdo.hcy.gkb;
-      snapshot.gru = state.hdo.hcy.gka;
-      snapshot.grv = state.hdo.hcy.a;
-      snapshot.grw = state.hdo.hcy.B;
-      snapshot.grx = state.hdp.hdf;
+      snapshot.gri = state.decision.priceOnlyDominantSide;
+      snapshot.grj = state.RouteInfo.hct.A;
+      snapshot.grk = state.RouteInfo.hct.gjs;
+      snapshot.Bf = state.RouteInfo.hct.gjr;
+      snapshot.BG = state.RouteInfo.hct.a;
+      snapshot.grl = state.RouteInfo.hct.gjx;
+      snapshot.grm = state.RouteInfo.hct.gju.gjm;
+      snapshot.Bg = state.RouteInfo.hct.gjt;
+      snapshot.grn = state.RouteInfo.hct.gju.gjn;
+      snapshot.gro = state.RouteInfo.hct.gjv.gjo;
+      snapshot.grp = state.RouteInfo.hct.gjw.gjq;
+      snapshot.grq = state.RouteInfo.hcu.A;
+      snapshot.BH = state.RouteInfo.hcu.gjy;
+      snapshot.grr = state.RouteInfo.hcu.a;
+      snapshot.grs = state.quality.TransitionGate.A;
+      snapshot.Bh = state.quality.TransitionGate.gjz;
+      snapshot.grt = state.quality.TransitionGate.gkb;
+      snapshot.gru = state.quality.TransitionGate.gka;
+      snapshot.grv = state.quality.TransitionGate.a;
+      snapshot.grw = state.quality.TransitionGate.B;
+      snapshot.grx = state.execution.hdf;
       snapshot.gry = rt.gxa;
       snapshot.grz = rt.gxb;
       snapshot.BI = rt.j;
@@ -576,70 +576,70 @@ namespace Indicator18 {
       // A stored tag wins when it is not blank. Otherwise the tag is derived from the frames, and
       // the two tags below follow the same rule.
       string mtfContextStateTag =
-        !string.IsNullOrWhiteSpace( state.hdo.hcz.gmy )
-          ? state.hdo.hcz.gmy
-          : ResolveMtfContextStateTag( state.hdo.hcz.gmg );
+        !string.IsNullOrWhiteSpace( state.quality.hcz.gmy )
+          ? state.quality.hcz.gmy
+          : ResolveMtfContextStateTag( state.quality.hcz.context );
       string mtfTransitionStateTag =
-        !string.IsNullOrWhiteSpace( state.hdo.hcz.gmz )
-          ? state.hdo.hcz.gmz
+        !string.IsNullOrWhiteSpace( state.quality.hcz.gmz )
+          ? state.quality.hcz.gmz
           : ResolveMtfTransitionStateTag(
-              state.hdo.hcz.gmg,
-              state.hdo.hcz.gmj );
+              state.quality.hcz.context,
+              state.quality.hcz.transition );
       string mtfExecutionStateTag =
-        !string.IsNullOrWhiteSpace( state.hdo.hcz.gna )
-          ? state.hdo.hcz.gna
+        !string.IsNullOrWhiteSpace( state.quality.hcz.gna )
+          ? state.quality.hcz.gna
           : ResolveMtfExecutionStateTag(
-              state.hdo.hcz.gmg,
-              state.hdo.hcz.gmj,
-              state.hdo.hcz.gmk );
+              state.quality.hcz.context,
+              state.quality.hcz.transition,
+              state.quality.hcz.execution );
 
-      snapshot.gsu = state.hdo.hcz.gmg.gln;
-      snapshot.gsv = state.hdo.hcz.gmj.gln;
-      snapshot.gsw = state.hdo.hcz.gmk.gln;
+      snapshot.gsu = state.quality.hcz.context.gln;
+      snapshot.gsv = state.quality.hcz.transition.gln;
+      snapshot.gsw = state.quality.hcz.execution.gln;
       snapshot.gsx = mtfContextStateTag;
       snapshot.gsy = mtfTransitionStateTag;
       snapshot.gsz = mtfExecutionStateTag;
-      snapshot.gta = state.hdo.hcz.gmx;
-      snapshot.gtb = state.hdo.hcz.gmw;
-      snapshot.gtc = state.hdo.hcz.gmv;
-      snapshot.gtd = state.hdo.hcz.gmp;
-      snapshot.gte = state.hdo.hcz.gmq;
-      snapshot.gtf = state.hdo.hcz.gmr;
-      snapshot.gtg = state.hdo.hcz.gms;
-      snapshot.gth = state.hdo.hcz.gmt;
-      snapshot.gti = state.hdo.hcz.c;
-      snapshot.gtj = state.hdo.hcz.D;
-      snapshot.gtk = state.hdo.hcz.gmu;
-      snapshot.Bj = state.hdo.hcz.gml;
-      snapshot.BK = state.hdo.hcz.gmm;
-      snapshot.Bk = state.hdo.hcz.gmn;
-      snapshot.gtr = state.hdo.hcz.gmo;
-      snapshot.gts = state.hdo.hcz.b;
-      snapshot.gtt = state.hdo.hcz.C;
-      snapshot.gtu = state.hdo.hcz.gmh.gmf;
-      snapshot.gtv = state.hdo.hcz.gmi.gmf;
-      snapshot.gtw = state.hdo.hcz.B.gmf;
-      snapshot.gtx = state.hdo.hcz.gmh.glr;
-      snapshot.gty = state.hdo.hcz.gmi.glr;
-      snapshot.gtz = state.hdo.hcz.B.glr;
-      snapshot.BL = state.hdo.hcz.gmh.gls;
-      snapshot.Bl = state.hdo.hcz.gmi.gls;
-      snapshot.BM = state.hdo.hcz.B.gls;
-      snapshot.Bm = state.hdo.hcz.gmi.glw;
-      // c is taken from frame B when B.glo is set, and from gmi otherwise.
+      snapshot.gta = state.quality.hcz.gmx;
+      snapshot.gtb = state.quality.hcz.gmw;
+      snapshot.gtc = state.quality.hcz.gmv;
+      snapshot.gtd = state.quality.hcz.gmp;
+      snapshot.gte = state.quality.hcz.gmq;
+      snapshot.gtf = state.quality.hcz.gmr;
+      snapshot.gtg = state.quality.hcz.gms;
+      snapshot.gth = state.quality.hcz.gmt;
+      snapshot.gti = state.quality.hcz.c;
+      snapshot.gtj = state.quality.hcz.D;
+      snapshot.gtk = state.quality.hcz.gmu;
+      snapshot.Bj = state.quality.hcz.gml;
+      snapshot.BK = state.quality.hcz.gmm;
+      snapshot.Bk = state.quality.hcz.gmn;
+      snapshot.gtr = state.quality.hcz.gmo;
+      snapshot.gts = state.quality.hcz.b;
+      snapshot.gtt = state.quality.hcz.C;
+      snapshot.gtu = state.quality.hcz.gmh.gmf;
+      snapshot.gtv = state.quality.hcz.liveDeveloping15m.gmf;
+      snapshot.gtw = state.quality.hcz.livePromoted15m.gmf;
+      snapshot.gtx = state.quality.hcz.gmh.glr;
+      snapshot.gty = state.quality.hcz.liveDeveloping15m.glr;
+      snapshot.gtz = state.quality.hcz.livePromoted15m.glr;
+      snapshot.BL = state.quality.hcz.gmh.gls;
+      snapshot.Bl = state.quality.hcz.liveDeveloping15m.gls;
+      snapshot.BM = state.quality.hcz.livePromoted15m.gls;
+      snapshot.Bm = state.quality.hcz.liveDeveloping15m.glw;
+      // c is taken from frame B when B.glo is set, and from liveDeveloping15m otherwise.
       snapshot.BN =
-        state.hdo.hcz.B.glo
-          ? state.hdo.hcz.B.c
-          : state.hdo.hcz.gmi.c;
-      snapshot.gua = state.hdo.hcz.B.gmb || state.hdo.hcz.gmi.gmb;
+        state.quality.hcz.livePromoted15m.glo
+          ? state.quality.hcz.livePromoted15m.c
+          : state.quality.hcz.liveDeveloping15m.c;
+      snapshot.gua = state.quality.hcz.livePromoted15m.gmb || state.quality.hcz.liveDeveloping15m.gmb;
       snapshot.gub =
-        state.hdo.hcz.B.glo && state.hdo.hcz.B.b;
-      snapshot.guc = state.hdo.hcz.B.gmc || state.hdo.hcz.gmi.gmc;
-      snapshot.gud = state.hdo.hcz.B.gmd;
+        state.quality.hcz.livePromoted15m.glo && state.quality.hcz.livePromoted15m.b;
+      snapshot.guc = state.quality.hcz.livePromoted15m.gmc || state.quality.hcz.liveDeveloping15m.gmc;
+      snapshot.gud = state.quality.hcz.livePromoted15m.gmd;
       snapshot.gue =
         Math.Max(
-          state.hdo.hcz.B.gme,
-          state.hdo.hcz.gmi.gme );
+          state.quality.hcz.livePromoted15m.gme,
+          state.quality.hcz.liveDeveloping15m.gme );
     }
 
     internal static global::Model.MarketRegime ResolveNextCommittedDirectionalRegime(

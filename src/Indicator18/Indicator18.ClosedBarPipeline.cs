@@ -361,8 +361,8 @@ namespace Indicator18
                     // gpb of 0 means no signal, and every history step below is skipped for it.
                     if (state.gpb != 0)
                         this.dependencies.OnBarUpdated(barIndex, state.gos, state.gpb);
-                    // Removal needs all three: a signal, a failure regime in gox, and gqh.
-                    if (state.gpb != 0 && IsFailureRegime(state.gox) && state.gqh)
+                    // Removal needs all three: a signal, a failure regime in RegimeState, and gqh.
+                    if (state.gpb != 0 && IsFailureRegime(state.RegimeState) && state.gqh)
                         this.dependencies.OnBarRemoved(state.gpb, barIndex);
                     // The cap is never below 10. For example, a provider returning 3 still keeps
                     // 10 entries, and 25 keeps 25.
@@ -396,7 +396,7 @@ namespace Indicator18
                     // null, and the bar index is mapped before painting.
                     if (this.dependencies.IsEnabled())
                     {
-                        Color? barColor = GetBarColorForRegime(state.gqo, state.gox, state.goy);
+                        Color? barColor = GetBarColorForRegime(state.gqo, state.RegimeState, state.goy);
                         this.dependencies.PaintBar(barColor, this.dependencies.IndexMapper(barIndex));
                     }
                 }
@@ -412,48 +412,48 @@ namespace Indicator18
 
                 /// <summary>
                 /// Builds buy and sell impulse seeds from three sources (bands, price bin,
-                /// composite LVN), then merges them into doc.hdk. Drives need the matching band,
+                /// composite LVN), then merges them into doc.impulses. Drives need the matching band,
                 /// the aggressor bias, band strength beyond plan.a and both balance thresholds.
                 /// </summary>
                 public void SeedImpulses(PlanState plan, PlanRecord record, ref Document doc)
                 {
-                    App.Planning.Session session = record.A;
-                    Balance balance = record.hbq;
+                    App.Planning.Session session = record.evaluation;
+                    Balance balance = record.BandMetrics;
 
-                    bool bullishDrive = session.hbz == SignalBand.bullish &&
+                    bool bullishDrive = session.priceBinSignal == SignalBand.bullish &&
                         session.hca == SignalBias.aggBuy &&
-                        session.hbv.C >= plan.a &&
+                        session.upperBand.C >= plan.a &&
                         balance.c >= plan.b &&
                         balance.a >= plan.C;
                     // The bearish drive keys on the band being none, not on a bearish band value.
-                    bool bearishDrive = session.hbz == SignalBand.none &&
+                    bool bearishDrive = session.priceBinSignal == SignalBand.none &&
                         session.hcc == SignalBias.aggSell &&
-                        session.hbx.C <= -plan.a &&
+                        session.lowerBand.C <= -plan.a &&
                         balance.D >= plan.b &&
                         balance.a >= plan.C;
 
-                    bool bullishHold = (balance.hbo || balance.b >= plan.c || session.hbz != SignalBand.bullish) &&
+                    bool bullishHold = (balance.hbo || balance.b >= plan.c || session.priceBinSignal != SignalBand.bullish) &&
                         balance.b >= plan.c &&
                         balance.B <= 0.6 &&
                         (session.hca == SignalBias.aggSell ||
                          session.hby.C <= -plan.a * 0.5 ||
-                         session.b < session.hbt);
-                    bool bearishHold = (balance.hbp || balance.C >= plan.c || session.hbz != SignalBand.none) &&
+                         session.close < session.open);
+                    bool bearishHold = (balance.hbp || balance.C >= plan.c || session.priceBinSignal != SignalBand.none) &&
                         balance.C >= plan.c &&
                         balance.B >= IcebergIntervalCvThreshold &&
                         (session.hcc == SignalBias.aggBuy ||
                          session.hby.C >= plan.a * 0.5 ||
-                         session.b > session.hbt);
+                         session.close > session.open);
                     // Reversals need opposite band strength beyond plan.D, balance.B on the
                     // correct side of 0.5, and only half the hold threshold. For example, plan.c =
                     // 0.4 requires 0.2.
-                    bool bearishReversal = session.hbx.C <= -plan.D &&
+                    bool bearishReversal = session.lowerBand.C <= -plan.D &&
                         balance.B >= 0.5 &&
-                        session.b >= session.hbt &&
+                        session.close >= session.open &&
                         balance.C >= plan.c * 0.5;
-                    bool bullishReversal = session.hbv.C >= plan.D &&
+                    bool bullishReversal = session.upperBand.C >= plan.D &&
                         balance.B <= 0.5 &&
-                        session.b <= session.hbt &&
+                        session.close <= session.open &&
                         balance.b >= plan.c * 0.5;
 
                     Extent bandSeed = BuildImpulseSeedFromBands(
@@ -480,18 +480,18 @@ namespace Indicator18
                         priceBinSeed,
                         lvnSeed);
 
-                    // The combined seed's gjd component lands in hdk.b; the other names match one
+                    // The combined seed's gjd component lands in impulses.b; the other names match one
                     // to one.
-                    doc.hdk.A = combinedSeed.A;
-                    doc.hdk.a = combinedSeed.a;
-                    doc.hdk.B = combinedSeed.B;
-                    doc.hdk.b = combinedSeed.gjd;
-                    doc.hdk.C = combinedSeed.C;
-                    doc.hdk.c = combinedSeed.c;
+                    doc.impulses.A = combinedSeed.A;
+                    doc.impulses.a = combinedSeed.a;
+                    doc.impulses.B = combinedSeed.B;
+                    doc.impulses.b = combinedSeed.gjd;
+                    doc.impulses.C = combinedSeed.C;
+                    doc.impulses.c = combinedSeed.c;
                     // The note is never left blank; it falls back to the cI resource text.
-                    doc.hdl = ResolveDominantImpulseSeedNote(combinedSeed);
-                    if (string.IsNullOrWhiteSpace(doc.hdl))
-                        doc.hdl = TextResources.cI();
+                    doc.notes = ResolveDominantImpulseSeedNote(combinedSeed);
+                    if (string.IsNullOrWhiteSpace(doc.notes))
+                        doc.notes = TextResources.cI();
                     // A suffix is appended when any price-bin component is positive. The LVN
                     // suffix below follows the same rule, so both can appear, price-bin first.
                     if ((priceBinSeed.A > 0.0 ||
@@ -501,7 +501,7 @@ namespace Indicator18
                          priceBinSeed.C > 0.0) ||
                         priceBinSeed.c > 0.0)
                     {
-                        doc.hdl += TextResources.BcG();
+                        doc.notes += TextResources.BcG();
                     }
                     if ((lvnSeed.A > 0.0 ||
                          lvnSeed.a > 0.0 ||
@@ -510,44 +510,44 @@ namespace Indicator18
                          lvnSeed.C > 0.0) ||
                         lvnSeed.c > 0.0)
                     {
-                        doc.hdl += TextResources.Bcg();
+                        doc.notes += TextResources.Bcg();
                     }
                 }
 
                 /// <summary>
-                /// The incoming transform is copied into segment.hck and decayed in place with this
+                /// The incoming transform is copied into segment.scores and decayed in place with this
                 /// bar's seeds. Bullish sides are A, b and C; bearish sides are a, B and c. For
                 /// example, A=0.2, b=0.7, C=0.1 gives 0.7.
                 /// </summary>
                 public void ApplyDecay(PlanState plan, Transform transform, ref Document doc)
                 {
-                    ref Segment segment = ref doc.hdm;
-                    segment.hck = transform;
+                    ref Segment segment = ref doc.decision;
+                    segment.scores = transform;
                     ApplyDecayAndImpulses(
-                        ref segment.hck,
+                        ref segment.scores,
                         plan,
-                        doc.hdk.A,
-                        doc.hdk.a,
-                        doc.hdk.B,
-                        doc.hdk.b,
-                        doc.hdk.C,
-                        doc.hdk.c);
-                    segment.hcl = Math.Max(
-                        segment.hck.A,
-                        Math.Max(segment.hck.b, segment.hck.C));
-                    segment.a = Math.Max(
-                        segment.hck.a,
-                        Math.Max(segment.hck.B, segment.hck.c));
-                    segment.hcm = ToCompositeBias(segment.hcl, segment.a);
+                        doc.impulses.A,
+                        doc.impulses.a,
+                        doc.impulses.B,
+                        doc.impulses.b,
+                        doc.impulses.C,
+                        doc.impulses.c);
+                    segment.bullPressure = Math.Max(
+                        segment.scores.A,
+                        Math.Max(segment.scores.b, segment.scores.C));
+                    segment.strength = Math.Max(
+                        segment.scores.a,
+                        Math.Max(segment.scores.B, segment.scores.c));
+                    segment.hcm = ToCompositeBias(segment.bullPressure, segment.strength);
                     InitializeClosedBarDecision(plan, ref doc);
                     // The failure check uses the raw seeds of this bar, not the decayed values
                     // computed above.
                     double bullishImpulse = Math.Max(
-                        doc.hdk.A,
-                        Math.Max(doc.hdk.b, doc.hdk.C));
+                        doc.impulses.A,
+                        Math.Max(doc.impulses.b, doc.impulses.C));
                     double bearishImpulse = Math.Max(
-                        doc.hdk.a,
-                        Math.Max(doc.hdk.B, doc.hdk.c));
+                        doc.impulses.a,
+                        Math.Max(doc.impulses.B, doc.impulses.c));
                     bool resolvedFailure = TryResolveClosedBarFailureRegime(
                         plan,
                         bullishImpulse,
@@ -580,30 +580,30 @@ namespace Indicator18
                 /// </summary>
                 public void UpdateFailureState(PlanState plan, IReadOnlyDictionary<int, IndicatorState> history, ref Document doc)
                 {
-                    ref Segment segment = ref doc.hdm;
-                    ref RouteInfo routeInfo = ref doc.hdn;
+                    ref Segment segment = ref doc.decision;
+                    ref RouteInfo routeInfo = ref doc.RouteInfo;
 
                     routeInfo.A = ComputeFailureClusterConditionState(
-                        segment.hck.A,
-                        segment.hck.a,
-                        segment.hck.B,
-                        segment.hck.b,
-                        segment.hck.C,
-                        segment.hck.c,
-                        segment.hcn,
-                        segment.B);
+                        segment.scores.A,
+                        segment.scores.a,
+                        segment.scores.B,
+                        segment.scores.b,
+                        segment.scores.C,
+                        segment.scores.c,
+                        segment.regimeState,
+                        segment.score);
                     routeInfo.hcs = ComputeFailureReferenceClusterCondition(
-                        segment.hcp,
+                        segment.direction,
                         routeInfo.A);
                     routeInfo.hct = BuildRecentSnapshotMemoryState(
                         history,
-                        doc.A.A,
+                        doc.evaluation.absoluteIndex,
                         plan);
                     routeInfo.hcu = ComputeRecentSnapshotTransitionState(
-                        segment.A,
-                        segment.hcn,
-                        segment.hcp,
-                        segment.B,
+                        segment.priceOnlyDominantSide,
+                        segment.regimeState,
+                        segment.direction,
+                        segment.score,
                         routeInfo.hct,
                         plan);
                 }
@@ -635,45 +635,45 @@ namespace Indicator18
                 /// </summary>
                 public void ApplyScoreModulation(PlanState plan, ref Document doc)
                 {
-                    ref Segment segment = ref doc.hdm;
-                    ref RouteInfo routeInfo = ref doc.hdn;
-                    ref Workspace workspace = ref doc.hdo;
+                    ref Segment segment = ref doc.decision;
+                    ref RouteInfo routeInfo = ref doc.RouteInfo;
+                    ref Workspace workspace = ref doc.quality;
 
-                    workspace.A = EvaluateRecentSnapshotScoreModulation(
-                        segment.A,
-                        segment.hcn,
-                        segment.hcp,
-                        segment.B,
+                    workspace.ScoreModulation = EvaluateRecentSnapshotScoreModulation(
+                        segment.priceOnlyDominantSide,
+                        segment.regimeState,
+                        segment.direction,
+                        segment.score,
                         routeInfo.hct,
                         routeInfo.hcu,
                         plan);
-                    segment.b = segment.B;
-                    segment.B = workspace.A.D;
+                    segment.b = segment.score;
+                    segment.score = workspace.ScoreModulation.D;
 
-                    workspace.hcv = EvaluateModeConditionedScoreBlend(
-                        segment.A,
-                        segment.hcn,
-                        segment.hcr,
-                        segment.hcp,
-                        segment.B,
+                    workspace.ScoreBlend = EvaluateModeConditionedScoreBlend(
+                        segment.priceOnlyDominantSide,
+                        segment.regimeState,
+                        segment.signalBand,
+                        segment.direction,
+                        segment.score,
                         routeInfo.hct,
                         routeInfo.hcu,
                         routeInfo.A,
                         routeInfo.hcs,
                         plan);
-                    segment.B = workspace.hcv.D;
+                    segment.score = workspace.ScoreBlend.D;
 
-                    // Dual-mode evaluation only runs when plan.hbh is set and hcw.A holds.
-                    // Otherwise hcw.cea is left as it was.
-                    if (plan.hbh && workspace.hcw.A)
+                    // Dual-mode evaluation only runs when plan.hbh is set and MicroContext.A holds.
+                    // Otherwise MicroContext.cea is left as it was.
+                    if (plan.hbh && workspace.MicroContext.A)
                     {
-                        bool isDynamicExit = doc.A.hce.A &&
-                            (doc.A.hce.ghm == EventKind.dynamicStop ||
-                             doc.A.hce.ghm == EventKind.dynamicRollover);
+                        bool isDynamicExit = doc.evaluation.compositeLvn.A &&
+                            (doc.evaluation.compositeLvn.ghm == EventKind.dynamicStop ||
+                             doc.evaluation.compositeLvn.ghm == EventKind.dynamicRollover);
                         // With no event present, the pocket is 0, and none of the three pocket
                         // flags match unless a PocketKind equals 0.
-                        PocketKind pocket = (PocketKind)(doc.A.hce.A
-                            ? doc.A.hce.ghh
+                        PocketKind pocket = (PocketKind)(doc.evaluation.compositeLvn.A
+                            ? doc.evaluation.compositeLvn.ghh
                             : 0);
                         bool isCorePocket = pocket == PocketKind.Inner ||
                             pocket == PocketKind.Outer;
@@ -681,24 +681,24 @@ namespace Indicator18
                         bool isLowerPocket = pocket == PocketKind.Lower;
                         ModeInput modeInput = new ModeInput
                         {
-                            MtfBias = segment.hcp,
+                            MtfBias = segment.direction,
                             HasStructure = isDynamicExit,
-                            Side = workspace.hcw.cdv.Exit.Kind,
-                            HasMomentum = workspace.hcw.cdp != null &&
-                                workspace.hcw.cdp.Settings6 >= AbsorptionSide.fusion,
-                            Level = workspace.hcw.cdv.Entry,
-                            Absorption = workspace.hcw.cdp != null
-                                ? workspace.hcw.cdp.Settings6
+                            Side = workspace.MicroContext.cdv.Exit.Kind,
+                            HasMomentum = workspace.MicroContext.cdp != null &&
+                                workspace.MicroContext.cdp.Settings6 >= AbsorptionSide.fusion,
+                            Level = workspace.MicroContext.cdv.Entry,
+                            Absorption = workspace.MicroContext.cdp != null
+                                ? workspace.MicroContext.cdp.Settings6
                                 : AbsorptionSide.None2,
-                            PriceActionLevel = workspace.hcw.cdq != null
-                                ? workspace.hcw.cdq.Profile
+                            PriceActionLevel = workspace.MicroContext.cdq != null
+                                ? workspace.MicroContext.cdq.Profile
                                 : FillMode.none,
-                            HasPriceActionConfirm = workspace.hcw.cdq != null &&
-                                workspace.hcw.cdq.Profile >= FillMode.fusion,
-                            HasAbsorptionConfirm = workspace.hcw.cdw != null &&
-                                workspace.hcw.cdw.IsLong,
-                            HasCounterSignal = workspace.hcw.cdx != null &&
-                                workspace.hcw.cdx.IsTriggered,
+                            HasPriceActionConfirm = workspace.MicroContext.cdq != null &&
+                                workspace.MicroContext.cdq.Profile >= FillMode.fusion,
+                            HasAbsorptionConfirm = workspace.MicroContext.cdw != null &&
+                                workspace.MicroContext.cdw.IsLong,
+                            HasCounterSignal = workspace.MicroContext.cdx != null &&
+                                workspace.MicroContext.cdx.IsTriggered,
                             HasStrongAbsorption = isCorePocket,
                             HasModerateAbsorption = isUpperPocket,
                             HasWeakAbsorption = isLowerPocket,
@@ -706,7 +706,7 @@ namespace Indicator18
                             maxC = 0.0,
                             activeThreshold = plan.Ba
                         };
-                        workspace.hcw.cea = EvaluateDualMode(modeInput);
+                        workspace.MicroContext.cea = EvaluateDualMode(modeInput);
                     }
 
                     if (plan.hbh)
@@ -714,41 +714,41 @@ namespace Indicator18
                         // When hbk is off, cdt.Quality is forced to 1.0 before the microstructure
                         // modulation reads it.
                         if (!plan.hbk)
-                            workspace.hcw.cdt.Quality = 1.0;
+                            workspace.MicroContext.cdt.Quality = 1.0;
 
-                        workspace.hcx = EvaluateMicrostructureModulation(
-                            segment.hcp,
-                            segment.B,
-                            workspace.hcw);
+                        workspace.MicrostructureModulation = EvaluateMicrostructureModulation(
+                            segment.direction,
+                            segment.score,
+                            workspace.MicroContext);
                         // The weight scales only the excess above 1, floored at 1.0. For example,
                         // g=1.4 with weight 0.5 gives 1.2, and gkf is recomputed as segment.B ×
                         // 1.2. A weight of 1.0 or g ≤ 1.0 keeps the returned gkf.
                         double boostWeight = plan.az;
-                        if (boostWeight != 1.0 && workspace.hcx.g > 1.0)
+                        if (boostWeight != 1.0 && workspace.MicrostructureModulation.g > 1.0)
                         {
-                            double scaledBoost = 1.0 + (workspace.hcx.g - 1.0) * boostWeight;
-                            workspace.hcx.g = Math.Max(1.0, scaledBoost);
-                            workspace.hcx.gkf = segment.B * workspace.hcx.g;
+                            double scaledBoost = 1.0 + (workspace.MicrostructureModulation.g - 1.0) * boostWeight;
+                            workspace.MicrostructureModulation.g = Math.Max(1.0, scaledBoost);
+                            workspace.MicrostructureModulation.gkf = segment.score * workspace.MicrostructureModulation.g;
                         }
-                        segment.B = workspace.hcx.gkf;
+                        segment.score = workspace.MicrostructureModulation.gkf;
                     }
                 }
 
                 /// <summary>
-                /// The gate result is stored in hdo.hcy before its outcome is applied, because the
+                /// The gate result is stored in quality.TransitionGate before its outcome is applied, because the
                 /// outcome step reads it from the document.
                 /// </summary>
                 public void ApplyTransitionGate(PlanState plan, ref Document doc)
                 {
-                    ref Segment segment = ref doc.hdm;
-                    ref RouteInfo routeInfo = ref doc.hdn;
-                    doc.hdo.hcy = EvaluateRecentSnapshotTransitionGate(
-                        segment.A,
-                        segment.hcn,
-                        segment.hcr,
-                        segment.hcp,
-                        segment.B,
-                        segment.hco,
+                    ref Segment segment = ref doc.decision;
+                    ref RouteInfo routeInfo = ref doc.RouteInfo;
+                    doc.quality.TransitionGate = EvaluateRecentSnapshotTransitionGate(
+                        segment.priceOnlyDominantSide,
+                        segment.regimeState,
+                        segment.signalBand,
+                        segment.direction,
+                        segment.score,
+                        segment.marketConditionTag,
                         routeInfo.hct,
                         routeInfo.hcu,
                         plan);
@@ -761,30 +761,30 @@ namespace Indicator18
                 /// </summary>
                 public void ResolveFailurePolicy(PlanState plan, ref Document doc)
                 {
-                    ref App.Planning.Session session = ref doc.A;
-                    ref Segment segment = ref doc.hdm;
-                    ref RouteInfo routeInfo = ref doc.hdn;
-                    ref Route route = ref doc.hdp;
+                    ref App.Planning.Session session = ref doc.evaluation;
+                    ref Segment segment = ref doc.decision;
+                    ref RouteInfo routeInfo = ref doc.RouteInfo;
+                    ref Route route = ref doc.execution;
                     route.A = BuildFailureReferenceComponentProfileFromBands(
-                        session.hbv,
+                        session.upperBand,
                         session.hbw,
-                        session.hbx,
-                        session.hcd);
+                        session.lowerBand,
+                        session.isSyntheticProfile);
                     route.hda = ComputeFailureClusterConditionState(
-                        segment.hck.A,
-                        segment.hck.a,
-                        segment.hck.B,
-                        segment.hck.b,
-                        segment.hck.C,
-                        segment.hck.c,
-                        segment.hcn,
-                        segment.B);
+                        segment.scores.A,
+                        segment.scores.a,
+                        segment.scores.B,
+                        segment.scores.b,
+                        segment.scores.C,
+                        segment.scores.c,
+                        segment.regimeState,
+                        segment.score);
                     route.hdb = ComputeFailureReferenceClusterCondition(
-                        segment.hcp,
+                        segment.direction,
                         route.hda);
                     route.hdd = ResolveEffectiveStrongFailureConflictPolicy(
-                        segment.hcn,
-                        segment.hco,
+                        segment.regimeState,
+                        segment.marketConditionTag,
                         route.hda,
                         route.hdb,
                         routeInfo.hct,
@@ -797,7 +797,7 @@ namespace Indicator18
 
                 /// <summary>
                 /// Cooldown suppression runs after the labels so it can override them. It only
-                /// applies when inputs are ready and the direction hcp is nonzero.
+                /// applies when inputs are ready and the direction is nonzero.
                 /// </summary>
                 public void ApplySurfaceNotes(PlanState plan, IndicatorInputs inputs, ref Document doc)
                 {
@@ -805,11 +805,11 @@ namespace Indicator18
                     this.ResolveReferencePrice2(ref doc);
                     ApplyClosedBarSignalLabels(plan, ref doc);
                     if (inputs.IsReady() &&
-                        doc.hdm.hcp != 0 &&
+                        doc.decision.direction != 0 &&
                         !IsAllowedByBandSignalCooldown(
-                            doc.A.A,
-                            doc.hdm.hcr,
-                            doc.hdm.hcp,
+                            doc.evaluation.absoluteIndex,
+                            doc.decision.signalBand,
+                            doc.decision.direction,
                             plan,
                             inputs.Bars()))
                     {
@@ -819,26 +819,26 @@ namespace Indicator18
 
                 public void ResolveReferencePrice2(ref Document doc)
                 {
-                    // Session and segment are read as copies; only doc.hdq is written.
-                    App.Planning.Session session = doc.A;
-                    Segment segment = doc.hdm;
+                    // Session and segment are read as copies; only doc.structure is written.
+                    App.Planning.Session session = doc.evaluation;
+                    Segment segment = doc.decision;
                     string referenceNote;
-                    doc.hdq.hdi = ResolveReferencePrice(
-                        segment.hcn,
-                        session.hbt,
-                        session.hbu,
-                        session.B,
-                        session.b,
+                    doc.structure.hdi = ResolveReferencePrice(
+                        segment.regimeState,
+                        session.open,
+                        session.high,
+                        session.low,
+                        session.close,
                         session.hby.d,
-                        session.hbv.d,
+                        session.upperBand.d,
                         session.hbw.d,
-                        session.hbx.d,
+                        session.lowerBand.d,
                         out referenceNote);
-                    doc.hdq.hdj = referenceNote;
+                    doc.structure.hdj = referenceNote;
 
-                    // The blender runs after the raw price is resolved, using the direction hcp.
+                    // The blender runs after the raw price is resolved, using the direction.
                     // The note describes the price before blending.
-                    doc.hdq.hdi = this.blender(doc.hdq.hdi, segment.hcp);
+                    doc.structure.hdi = this.blender(doc.structure.hdi, segment.direction);
                 }
             }
 
@@ -927,27 +927,27 @@ namespace Indicator18
                     else
                     {
                         // The next bar's high and open are used when one exists. Otherwise the
-                        // bar's own hbu and B are used. For example, with a count of 100 and
-                        // session.a = 99, the fallback applies.
-                        double nextHigh = session.a + 1 < this.context.CountProvider()
-                            ? Safe(this.context.HighProvider(session.a + 1))
-                            : session.hbu;
-                        double nextOpen = session.a + 1 < this.context.CountProvider()
-                            ? Safe(this.context.OpenProvider(session.a + 1))
-                            : session.B;
+                        // bar's own high and low are used. For example, with a count of 100 and
+                        // session.providerIndex = 99, the fallback applies.
+                        double nextHigh = session.providerIndex + 1 < this.context.CountProvider()
+                            ? Safe(this.context.HighProvider(session.providerIndex + 1))
+                            : session.high;
+                        double nextOpen = session.providerIndex + 1 < this.context.CountProvider()
+                            ? Safe(this.context.OpenProvider(session.providerIndex + 1))
+                            : session.low;
                         Balance balance = this.BuildBandMetrics2(
                             session,
                             plan,
                             nextHigh,
                             nextOpen);
                         // The close band is set after the balance is built, because it derives
-                        // from balance.B. The balance build therefore sees the earlier hbz value.
-                        session.hbz = ResolveCloseBand(balance.B);
+                        // from balance.B. The balance build therefore sees the earlier priceBinSignal value.
+                        session.priceBinSignal = ResolveCloseBand(balance.B);
 
                         PlanRecord result;
                         result = default(PlanRecord);
-                        result.A = session;
-                        result.hbq = balance;
+                        result.evaluation = session;
+                        result.BandMetrics = balance;
                         record = result;
                         return true;
                     }

@@ -115,28 +115,28 @@ namespace Indicator18
 
             internal static void ApplyExecutionPenalty(global::App.Planning.PlanState plan, ref global::App.Planning.Document document)
             {
-                if (!plan.gye || !document.A.hce.A || document.hdm.hcp == 0)
+                if (!plan.gye || !document.evaluation.compositeLvn.A || document.decision.direction == 0)
                     return;
 
-                global::Model.CompositeLvn composite = document.A.hce;
+                global::Model.CompositeLvn composite = document.evaluation.compositeLvn;
                 // Example: C = 0.4, ab = 0.5 and ghn = 0 give 1 + 0.1 = 1.1.
                 double factor = 1d + composite.C * plan.ab * 0.5 + composite.ghn * plan.aC * 0.5;
-                int direction = ResolveDirectionSign(composite, document.A);
+                int direction = ResolveDirectionSign(composite, document.evaluation);
                 // With no direction, the deviation is damped. When the direction opposes the
                 // position, the deviation is mirrored below 1 and floored at 0.7: 1.25 becomes
                 // 0.8, and 1.5 becomes 0.7 rather than 0.6.
                 if (direction == 0) factor = 1d + (factor - 1d) * GenotypeSwingSizeCvLow;
-                else if (direction != document.hdm.hcp) factor = System.Math.Max(0.7, 1d - (factor - 1d) * 0.8);
+                else if (direction != document.decision.direction) factor = System.Math.Max(0.7, 1d - (factor - 1d) * 0.8);
 
-                double boost = ResolveDirectionalBoost(plan, composite, document.hdm.hcp);
+                double boost = ResolveDirectionalBoost(plan, composite, document.decision.direction);
                 factor *= boost;
-                factor *= ResolveFlipWeight(composite, document.hdm.hcp);
+                factor *= ResolveFlipWeight(composite, document.decision.direction);
                 factor *= ResolveCompositePocketExecutionSuppression(composite);
                 // Fallback halves the combined deviation after all factors are multiplied in, so
                 // it damps the boost, flip and suppression terms too.
-                if (document.A.hcd) factor = 1d + (factor - 1d) * 0.5;
-                document.hdm.B *= factor;
-                ref string note = ref document.hdl;
+                if (document.evaluation.isSyntheticProfile) factor = 1d + (factor - 1d) * 0.5;
+                document.decision.score *= factor;
+                ref string note = ref document.notes;
                 note += "[BP8-Adaptive×" + factor.ToString("F2");
             }
 
@@ -158,7 +158,7 @@ namespace Indicator18
                     case global::Model.EventKind.a:
                         // Kind a has no fixed sign. Its sign comes from b relative to the
                         // composite's a, and a tie gives 0.
-                        return bar.b > composite.a ? 1 : bar.b < composite.a ? -1 : 0;
+                        return bar.close > composite.a ? 1 : bar.close < composite.a ? -1 : 0;
                     default:
                         return 0;
                 }
@@ -204,25 +204,25 @@ namespace Indicator18
             {
                 // The method runs only for an active composite, a nonzero position direction, a
                 // positive size and both decision flags set. Otherwise the size is left as is.
-                if (!plan.gye || !decision.A || !decision.a || !document.A.hce.A || document.hdm.hcp == 0 || document.hdm.B <= 0d)
+                if (!plan.gye || !decision.enabled || !decision.isReady || !document.evaluation.compositeLvn.A || document.decision.direction == 0 || document.decision.score <= 0d)
                     return;
-                global::Model.CompositeLvn composite = document.A.hce;
+                global::Model.CompositeLvn composite = document.evaluation.compositeLvn;
                 double stageWeight = ResolveStrengthWeight(composite.gho);
-                bool usedFallback = document.A.hcd;
-                bool fastAligned = IsAlignedMtfFrame(decision.gmg, composite.gid, composite.m, 0.44);
-                bool midAligned = IsAlignedMtfFrame(decision.gmj, composite.gie, composite.N, 0.38);
-                bool slowAligned = IsAlignedMtfFrame(decision.gmk, composite.gif, composite.n, 0.32);
-                bool fastOpposed = IsOpposedMtfFrame(decision.gmg, composite.gid, composite.m, 0.52);
-                bool midOpposed = IsOpposedMtfFrame(decision.gmj, composite.gie, composite.N, 0.46);
-                bool slowOpposed = IsOpposedMtfFrame(decision.gmk, composite.gif, composite.n, 0.36);
-                bool flipAligned = document.hdm.hcp != 0 && IsDirectionalFlip(composite, document.hdm.hcp);
+                bool usedFallback = document.evaluation.isSyntheticProfile;
+                bool fastAligned = IsAlignedMtfFrame(decision.context, composite.gid, composite.m, 0.44);
+                bool midAligned = IsAlignedMtfFrame(decision.transition, composite.gie, composite.N, 0.38);
+                bool slowAligned = IsAlignedMtfFrame(decision.execution, composite.gif, composite.n, 0.32);
+                bool fastOpposed = IsOpposedMtfFrame(decision.context, composite.gid, composite.m, 0.52);
+                bool midOpposed = IsOpposedMtfFrame(decision.transition, composite.gie, composite.N, 0.46);
+                bool slowOpposed = IsOpposedMtfFrame(decision.execution, composite.gif, composite.n, 0.36);
+                bool flipAligned = document.decision.direction != 0 && IsDirectionalFlip(composite, document.decision.direction);
                 // Full alignment needs fast, mid and a directional flip. The slow frame is not
                 // part of it.
                 bool fullAlignment = fastAligned && midAligned && flipAligned;
                 // Slow opposition here is tested against the position direction, not the composite
                 // direction. The strength is floored at GenotypeSwingSizeCvLow and the threshold
                 // is 0.3.
-                bool slowOpposedToPosition = document.hdm.hcp != 0 && IsOpposedMtfFrame(decision.gmk, document.hdm.hcp, System.Math.Max(GenotypeSwingSizeCvLow, composite.n), 0.3);
+                bool slowOpposedToPosition = document.decision.direction != 0 && IsOpposedMtfFrame(decision.execution, document.decision.direction, System.Math.Max(GenotypeSwingSizeCvLow, composite.n), 0.3);
                 global::Model.CompositeHierarchyCase hierarchyCase = ResolveEventType(composite, composite.gho, fastAligned, midAligned, slowAligned, fastOpposed, midOpposed, slowOpposed);
                 double ratioThreshold = ResolveRatioThreshold(usedFallback, composite.gho, hierarchyCase);
                 double weightedSum = 0d, weightTotal = 0d;
@@ -246,9 +246,9 @@ namespace Indicator18
                 else if (hierarchyCase == global::Model.CompositeHierarchyCase.F) slowWeight = System.Math.Min(slowWeight, 0.1);
                 else if (hierarchyCase == global::Model.CompositeHierarchyCase.f || hierarchyCase == global::Model.CompositeHierarchyCase.G) slowWeight = System.Math.Min(slowWeight, 0.12);
 
-                AccumulateMtfFrame(decision.gmg, composite.gid, composite.m, 0.48, ref weightedSum, ref weightTotal);
-                AccumulateMtfFrame(decision.gmj, composite.gie, composite.N, 0.34, ref weightedSum, ref weightTotal);
-                AccumulateMtfFrame(decision.gmk, composite.gif, composite.n, slowWeight, ref weightedSum, ref weightTotal);
+                AccumulateMtfFrame(decision.context, composite.gid, composite.m, 0.48, ref weightedSum, ref weightTotal);
+                AccumulateMtfFrame(decision.transition, composite.gie, composite.N, 0.34, ref weightedSum, ref weightTotal);
+                AccumulateMtfFrame(decision.execution, composite.gif, composite.n, slowWeight, ref weightedSum, ref weightTotal);
 
                 // If no frame contributed, the size and the note are left untouched.
                 if (weightTotal <= 0d) return;
@@ -263,7 +263,7 @@ namespace Indicator18
                 double floor = 0.72;
                 double ceiling = 1.24;
                 bool hasFastVolatility = decision.gmu;
-                bool hasSessionVolatility = document.A.hch;
+                bool hasSessionVolatility = document.evaluation.hch;
 
                 switch (hierarchyCase)
                 {
@@ -362,7 +362,7 @@ namespace Indicator18
                 if (fastOpposed && midOpposed) multiplier = System.Math.Min(multiplier, 0.82 - 0.12 * stageWeight);
                 else if (fastOpposed && hierarchyCase != global::Model.CompositeHierarchyCase.B) multiplier = System.Math.Min(multiplier, 0.88 - 0.1 * stageWeight);
 
-                double riskScale = ComputeRiskScale(plan, document.A, decision, hierarchyCase, stageWeight, usedFallback);
+                double riskScale = ComputeRiskScale(plan, document.evaluation, decision, hierarchyCase, stageWeight, usedFallback);
                 // The risk scale is used only when a volatility flag is set. The ceiling is only
                 // ever lowered toward the target ratio, never raised. The deviation from 1 is
                 // scaled afterwards, so it acts on the already-capped score.
@@ -397,8 +397,8 @@ namespace Indicator18
                     else if (hierarchyCase == global::Model.CompositeHierarchyCase.f || hierarchyCase == global::Model.CompositeHierarchyCase.E || hierarchyCase == global::Model.CompositeHierarchyCase.F || hierarchyCase == global::Model.CompositeHierarchyCase.D || hierarchyCase == global::Model.CompositeHierarchyCase.d) multiplier = System.Math.Min(multiplier, 1.02);
                 }
 
-                document.hdm.B *= multiplier;
-                ref string note = ref document.hdl;
+                document.decision.score *= multiplier;
+                ref string note = ref document.notes;
                 // The align field records the stage weight, not the alignment ratio. The vol field
                 // appears only when a volatility flag was set.
                 note += "[MTF×" + multiplier.ToString("F2") + " align=" + stageWeight.ToString("F2") + " regime=" + hierarchyCase.ToString() + (hasFastVolatility || hasSessionVolatility ? " vol=" + riskScale.ToString("F2") : string.Empty);
@@ -454,74 +454,74 @@ namespace Indicator18
                     // The range is floored at the provider's threshold, or at the epsilon when
                     // that is not positive, so the percentage divisions below never divide by
                     // zero.
-                    metrics.A = Math.Max(bar.hbu - bar.B, minRange > 0d ? minRange : AbQuoteEqualityEpsilon);
-                    double body = Math.Abs(bar.b - bar.hbt);
-                    // Example: hbu 105, B 100, hbt 101 and b 104 give range 5, body 60%, B value
+                    metrics.A = Math.Max(bar.high - bar.low, minRange > 0d ? minRange : AbQuoteEqualityEpsilon);
+                    double body = Math.Abs(bar.close - bar.open);
+                    // Example: high 105, low 100, open 101 and close 104 give range 5, body 60%, B value
                     // 0.8, upper wick 20% and lower wick 20%.
                     metrics.a = body / metrics.A * 100d;
-                    metrics.B = Clamp01((bar.b - bar.B) / metrics.A);
+                    metrics.B = Clamp01((bar.close - bar.low) / metrics.A);
                     // Wicks are clamped at 0, so prices outside the range never yield negative
                     // percentages.
-                    double upperWick = Math.Max(bar.hbu - Math.Max(bar.hbt, bar.b), 0d);
-                    double lowerWick = Math.Max(Math.Min(bar.hbt, bar.b) - bar.B, 0d);
+                    double upperWick = Math.Max(bar.high - Math.Max(bar.open, bar.close), 0d);
+                    double lowerWick = Math.Max(Math.Min(bar.open, bar.close) - bar.low, 0d);
                     metrics.b = upperWick / metrics.A * 100d;
                     metrics.C = lowerWick / metrics.A * 100d;
-                    metrics.hbo = bar.hbu > upperReference;
-                    metrics.hbp = bar.B < lowerReference;
-                    metrics.c = Math.Max(bar.hbv.c, bar.hbv.D);
-                    metrics.D = Math.Max(bar.hbx.c, bar.hbx.D);
+                    metrics.hbo = bar.high > upperReference;
+                    metrics.hbp = bar.low < lowerReference;
+                    metrics.c = Math.Max(bar.upperBand.c, bar.upperBand.D);
+                    metrics.D = Math.Max(bar.lowerBand.c, bar.lowerBand.D);
                     return metrics;
                 }
 
                 public bool TryBuildBinSnapshot(int barIndex, global::App.Planning.PlanState plan, out global::App.Planning.Session bar)
                 {
-                    bar = new() { A = barIndex };
-                    bar.a = context.IndexMapper(barIndex);
+                    bar = new() { absoluteIndex = barIndex };
+                    bar.providerIndex = context.IndexMapper(barIndex);
                     // On an out-of-range index the bar is returned with only A and a filled.
-                    if (bar.a < 0 || bar.a >= context.CountProvider())
+                    if (bar.providerIndex < 0 || bar.providerIndex >= context.CountProvider())
                         return false;
-                    bar.hbs = context.TimeProvider(bar.a);
-                    bar.hbt = Safe(context.OpenProvider(bar.a));
-                    bar.hbu = Safe(context.HighProvider(bar.a));
-                    bar.B = Safe(context.LowProvider(bar.a));
-                    bar.b = Safe(context.CloseProvider(bar.a));
-                    bar.C = Safe(context.VolumeProvider(bar.a));
-                    // After this swap hbu is never below B, which the band metrics rely on for a
+                    bar.time = context.TimeProvider(bar.providerIndex);
+                    bar.open = Safe(context.OpenProvider(bar.providerIndex));
+                    bar.high = Safe(context.HighProvider(bar.providerIndex));
+                    bar.low = Safe(context.LowProvider(bar.providerIndex));
+                    bar.close = Safe(context.CloseProvider(bar.providerIndex));
+                    bar.volume = Safe(context.VolumeProvider(bar.providerIndex));
+                    // After this swap high is never below low, which the band metrics rely on for a
                     // non-negative range.
-                    if (bar.hbu < bar.B)
+                    if (bar.high < bar.low)
                     {
-                        double swap = bar.hbu;
-                        bar.hbu = bar.B;
-                        bar.B = swap;
+                        double swap = bar.high;
+                        bar.high = bar.low;
+                        bar.low = swap;
                     }
 
-                    global::Model.ExecutionBatch batch = context.Calculator(plan, bar.a, bar.B, bar.hbu, bar.hbt, bar.b, bar.C, out bar.hcd);
+                    global::Model.ExecutionBatch batch = context.Calculator(plan, bar.providerIndex, bar.low, bar.high, bar.open, bar.close, bar.volume, out bar.isSyntheticProfile);
                     bool hasBins = batch != null && batch.gio != null && batch.gio.Count > 0;
                     // Without bins, the bar is rebuilt from the updater and resolver and marked as
-                    // fallback. That hcd flag later damps the size multipliers.
+                    // fallback. That isSyntheticProfile flag later damps the size multipliers.
                     if (!hasBins)
                     {
-                        context.Updater(plan, bar.B, bar.hbu, bar.hbt, bar.b, bar.C, out bar.hbv, out bar.hbw, out bar.hbx, out bar.hby);
-                        batch = context.Resolver(plan, bar.B, bar.hbu, bar.hbt, bar.b, bar.C);
-                        bar.hcd = true;
+                        context.Updater(plan, bar.low, bar.high, bar.open, bar.close, bar.volume, out bar.upperBand, out bar.hbw, out bar.lowerBand, out bar.hby);
+                        batch = context.Resolver(plan, bar.low, bar.high, bar.open, bar.close, bar.volume);
+                        bar.isSyntheticProfile = true;
                     }
                     else
                     {
-                        BuildBandMetricsFromPriceBinProfile(batch, bar.B, bar.hbu, bar.b, out bar.hbv, out bar.hbw, out bar.hbx, out bar.hby, out bar.hcj);
+                        BuildBandMetricsFromPriceBinProfile(batch, bar.low, bar.high, bar.close, out bar.upperBand, out bar.hbw, out bar.lowerBand, out bar.hby, out bar.bandFeatures);
                     }
 
                     // The extended feature set is built here whenever the bin profile did not
                     // produce one, which always happens on the fallback path.
-                    if (!bar.hcj.A)
-                        bar.hcj = BuildExtendedBandFeatureSetFromPriceBinProfile(batch, bar.B, bar.hbu, bar.b);
-                    bar.hca = ToBias(bar.hbv.C, plan.gwh);
+                    if (!bar.bandFeatures.A)
+                        bar.bandFeatures = BuildExtendedBandFeatureSetFromPriceBinProfile(batch, bar.low, bar.high, bar.close);
+                    bar.hca = ToBias(bar.upperBand.C, plan.gwh);
                     bar.hcb = ToBias(bar.hbw.C, plan.gwh);
-                    bar.hcc = ToBias(bar.hbx.C, plan.gwh);
-                    bar.hci = BuildPriceBinFeatureProfile(batch, bar.B, bar.hbu, bar.hbt, bar.b);
+                    bar.hcc = ToBias(bar.lowerBand.C, plan.gwh);
+                    bar.priceBinFeatures = BuildPriceBinFeatureProfile(batch, bar.low, bar.high, bar.open, bar.close);
                     // The composite is evaluated only after every other bar field it receives is
                     // filled in.
-                    bar.hce = context.Clock.Evaluate(bar, plan);
-                    bar.hcf = context.Clock.BuildSummary(bar.hbs, out int recentCount, out bool hasRecent);
+                    bar.compositeLvn = context.Clock.Evaluate(bar, plan);
+                    bar.hcf = context.Clock.BuildSummary(bar.time, out int recentCount, out bool hasRecent);
                     bar.hcg = recentCount;
                     bar.hch = hasRecent;
                     return true;
@@ -552,30 +552,30 @@ namespace Indicator18
 
                 public void ApplyBarMetadata(global::App.Planning.IndicatorState snapshot, global::App.Planning.Document document)
                 {
-                    snapshot.aw = document.hdp.A.A;
-                    snapshot.aX = document.hdp.A.a;
-                    snapshot.ax = document.hdp.A.B;
-                    snapshot.grb = document.hdp.A.gjm;
-                    snapshot.grc = document.hdp.A.gjn;
-                    snapshot.grd = document.hdp.hda.gjo;
-                    snapshot.gre = document.hdp.hdb.gjq;
-                    snapshot.grf = FormatFailureDirectionBias(document.hdm.hcp);
-                    snapshot.grg = document.A.hcd;
-                    snapshot.Ba = document.hdp.hda.A;
-                    snapshot.BB = document.hdp.hda.a;
-                    snapshot.Bb = document.hdp.hda.B;
-                    snapshot.BC = document.hdp.hdb.A;
-                    snapshot.Bc = document.hdp.hdb.a;
-                    snapshot.BD = document.hdp.hdb.B;
-                    snapshot.Bd = document.hdp.hdb.b;
-                    snapshot.BE = document.hdp.hdb.C;
-                    snapshot.Be = document.hdp.hdb.c;
-                    snapshot.BF = document.hdp.hdb.D;
+                    snapshot.aw = document.execution.A.A;
+                    snapshot.aX = document.execution.A.a;
+                    snapshot.ax = document.execution.A.B;
+                    snapshot.grb = document.execution.A.gjm;
+                    snapshot.grc = document.execution.A.gjn;
+                    snapshot.grd = document.execution.hda.gjo;
+                    snapshot.gre = document.execution.hdb.gjq;
+                    snapshot.grf = FormatFailureDirectionBias(document.decision.direction);
+                    snapshot.grg = document.evaluation.isSyntheticProfile;
+                    snapshot.Ba = document.execution.hda.A;
+                    snapshot.BB = document.execution.hda.a;
+                    snapshot.Bb = document.execution.hda.B;
+                    snapshot.BC = document.execution.hdb.A;
+                    snapshot.Bc = document.execution.hdb.a;
+                    snapshot.BD = document.execution.hdb.B;
+                    snapshot.Bd = document.execution.hdb.b;
+                    snapshot.BE = document.execution.hdb.C;
+                    snapshot.Be = document.execution.hdb.c;
+                    snapshot.BF = document.execution.hdb.D;
                 }
 
                 public void ApplyCompositeMetadata(global::App.Planning.IndicatorState snapshot, global::App.Planning.Document document)
                 {
-                    global::Model.CompositeLvn composite = document.A.hce;
+                    global::Model.CompositeLvn composite = document.evaluation.compositeLvn;
                     snapshot.guf = BuildFailureDirectionLabel();
                     snapshot.gug = composite.gik;
                     snapshot.Bn = composite.a;
@@ -614,13 +614,13 @@ namespace Indicator18
                     snapshot.gvt = BuildCompositeLvnDiagnosticSummary(composite);
                     snapshot.gvu = BuildCompositeLvnMapSummary(composite);
                     snapshot.gvv = BuildCompositeLvnCompactSummary(composite);
-                    snapshot.gvx = state.Clock.BuildSummary(document.A.hbs, out int recentCount, out bool hasRecent);
+                    snapshot.gvx = state.Clock.BuildSummary(document.evaluation.time, out int recentCount, out bool hasRecent);
                     snapshot.gvy = state.Chart.hlx;
                     snapshot.gvz = state.Chart.c;
                     snapshot.gwa = state.Chart.D;
                     snapshot.gwb = recentCount;
                     snapshot.gwc = hasRecent;
-                    snapshot.gvw = state.Clock.BuildText(composite, document.A.hbs);
+                    snapshot.gvw = state.Clock.BuildText(composite, document.evaluation.time);
                     snapshot.gwd = composite.gig;
                     snapshot.gwe = composite.gho.ToString();
                     snapshot.gwf = composite.ghp;
@@ -770,8 +770,8 @@ namespace Indicator18
 
                 public global::App.Planning.Transform ResolveDirectionalRegime(global::App.Planning.Document document)
                 {
-                    global::App.Planning.Transform regime = document.hdm.hck;
-                    regime.gkh = ResolveNextCommittedDirectionalRegime(document.hdm.A, document.hdm.hcn, document.hdo.hcy.gka);
+                    global::App.Planning.Transform regime = document.decision.scores;
+                    regime.gkh = ResolveNextCommittedDirectionalRegime(document.decision.priceOnlyDominantSide, document.decision.regimeState, document.quality.TransitionGate.gka);
                     return regime;
                 }
             }
@@ -848,7 +848,7 @@ namespace Indicator18
                     if (!snapshotBuilder.TryReadBar(barIndex, plan, out global::App.Planning.PlanRecord record)) return;
                     // Live preview downgrades the composite before evaluation, so closed-bar
                     // scoring sees the reduced event.
-                    if (isLivePreview) DowngradeLivePreviewCompositeLvn(ref record.A.hce, dependencies.ThresholdProvider(), dependencies.ScaleProvider());
+                    if (isLivePreview) DowngradeLivePreviewCompositeLvn(ref record.evaluation.compositeLvn, dependencies.ThresholdProvider(), dependencies.ScaleProvider());
                     stateBuilder.EvaluateClosedBar(record, plan, transform, recorder.CreateSnapshot(), decision, isLivePreview, out snapshot, out nextTransform);
                 }
             }
@@ -868,9 +868,9 @@ namespace Indicator18
                 {
                     snapshot = null;
                     nextTransform = transform;
-                    global::App.Planning.Document document = CreateClosedBarEvaluationState(record.A.A, transform);
-                    document.A = record.A;
-                    document.hdo.hcw = record.hbr;
+                    global::App.Planning.Document document = CreateClosedBarEvaluationState(record.evaluation.absoluteIndex, transform);
+                    document.evaluation = record.evaluation;
+                    document.quality.MicroContext = record.microContext;
                     // Impulses are seeded before decay, and both before the pipeline, which reads
                     // the decayed document.
                     stages.SeedImpulses(plan, record, ref document);

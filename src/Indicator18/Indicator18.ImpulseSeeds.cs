@@ -591,14 +591,14 @@ namespace Indicator18
             if (bullishAcceptance) {
                 double overlay = Math.Min(0.55, ComputeDirectionalPriceBinOverlay(features, bullish: true) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.MigrationUp += overlay;
+                    state.impulses.MigrationUp += overlay;
                     appliedNote = true;
                 }
             }
             if (bearishAcceptance) {
                 double overlay = Math.Min(0.55, ComputeDirectionalPriceBinOverlay(features, bullish: false) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.MigrationDown += overlay;
+                    state.impulses.MigrationDown += overlay;
                     appliedNote = true;
                 }
             }
@@ -607,28 +607,28 @@ namespace Indicator18
             if (rejectionFromBottom) {
                 double overlay = Math.Min(0.48, ComputeReversalPriceBinOverlay(features, bullish: true) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.RejectDownTest += overlay;
+                    state.impulses.RejectDownTest += overlay;
                     appliedNote = true;
                 }
             }
             if (rejectionFromTop) {
                 double overlay = Math.Min(0.48, ComputeReversalPriceBinOverlay(features, bullish: false) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.RejectUpTest += overlay;
+                    state.impulses.RejectUpTest += overlay;
                     appliedNote = true;
                 }
             }
             if (absorptionFromBottom) {
                 double overlay = Math.Min(0.42, ComputeAbsorptionPriceBinOverlay(features, bullish: true) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.AbsorbUpTest += overlay;
+                    state.impulses.AbsorbUpTest += overlay;
                     appliedNote = true;
                 }
             }
             if (absorptionFromTop) {
                 double overlay = Math.Min(0.42, ComputeAbsorptionPriceBinOverlay(features, bullish: false) * synthScale);
                 if (overlay > 0d) {
-                    state.hdk.AbsorbDownTest += overlay;
+                    state.impulses.AbsorbDownTest += overlay;
                     appliedNote = true;
                 }
             }
@@ -707,36 +707,36 @@ namespace Indicator18
 
             switch (context.CompositeLvn.Event) {
                 case global::Model.EventKind.Up:
-                    state.hdk.MigrationUp += overlay;
+                    state.impulses.MigrationUp += overlay;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_UP";
                     break;
                 case global::Model.EventKind.Down:
-                    state.hdk.MigrationDown += overlay;
+                    state.impulses.MigrationDown += overlay;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_DOWN";
                     break;
                 case global::Model.EventKind.UpTest:
-                    state.hdk.RejectUpTest += overlay;
+                    state.impulses.RejectUpTest += overlay;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_UP_TEST";
                     break;
                 case global::Model.EventKind.DownTest:
-                    state.hdk.RejectDownTest += overlay;
+                    state.impulses.RejectDownTest += overlay;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_DOWN_TEST";
                     break;
                 case global::Model.EventKind.UpIrregular:
-                    state.hdk.RejectUpTest += overlay * 0.85;
-                    state.hdk.MigrationDown += overlay * 0.25;
+                    state.impulses.RejectUpTest += overlay * 0.85;
+                    state.impulses.MigrationDown += overlay * 0.25;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_UP_IRREG";
                     break;
                 case global::Model.EventKind.DownIrregular:
-                    state.hdk.RejectDownTest += overlay * 0.85;
-                    state.hdk.MigrationUp += overlay * 0.25;
+                    state.impulses.RejectDownTest += overlay * 0.85;
+                    state.impulses.MigrationUp += overlay * 0.25;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_DOWN_IRREG";
                     break;
                 case global::Model.EventKind.Shelf:
                     if (context.LastPrice >= context.CompositeLvn.Price)
-                        state.hdk.MigrationUp += overlay * 0.15;
+                        state.impulses.MigrationUp += overlay * 0.15;
                     else
-                        state.hdk.MigrationDown += overlay * 0.15;
+                        state.impulses.MigrationDown += overlay * 0.15;
                     state.Notes += "; PROF=HDS_COMPOSITE_LVN_SHELF";
                     break;
             }
@@ -746,7 +746,7 @@ namespace Indicator18
         /// The decision is copied into quality state first, so the early returns still record it.
         /// </summary>
         internal static void ApplyClosedBarMtfScoreAdjustment(global::App.Planning.PlanState rt, global::App.Planning.MtfDecision mtf, ref global::App.Planning.Document state) {
-            ref global::App.Planning.Workspace qualityState = ref state.hdo;
+            ref global::App.Planning.Workspace qualityState = ref state.quality;
             qualityState.Mtf = mtf;
 
             if (!mtf.HasAnchors) {
@@ -791,7 +791,7 @@ namespace Indicator18
             qualityState.Mtf.Agreement = agreement;
             qualityState.Mtf.ScoreMultiplier = scoreMultiplier;
             // The score is multiplied in place, so a second call on the same state compounds.
-            state.hdm.Score *= scoreMultiplier;
+            state.decision.Score *= scoreMultiplier;
 
             string classificationSummary = string.IsNullOrWhiteSpace(mtf.Summary) ? "mtfScoreBiasApplied" : mtf.Summary;
             // "F2" formats with the current culture, so the decimal separator can vary.

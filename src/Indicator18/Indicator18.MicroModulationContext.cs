@@ -64,9 +64,9 @@ namespace Indicator18
             // Cached values change only when the new value is positive, so a zero-volume or
             // zero-range bar keeps the previous one. The impact ratio and scaledSigma below read
             // these cached fields, not barContext.
-            if (barContext.C > 0.0) _lastVolume15min = barContext.C;
+            if (barContext.volume > 0.0) _lastVolume15min = barContext.volume;
 
-            var sigma15m = barContext.hbu - barContext.B;
+            var sigma15m = barContext.high - barContext.low;
             if (sigma15m > 0.0) _lastSigma15min = sigma15m;
 
             int windowSec = 10;
@@ -76,11 +76,11 @@ namespace Indicator18
 
             // Bar-level features from barContext + snapshot store
             double rangeRatio = 0.0;
-            double rangeSpan = barContext.hbu - barContext.B;
+            double rangeSpan = barContext.high - barContext.low;
             if (rangeSpan > 0.0)
-                rangeRatio = Math.Abs(barContext.b - barContext.hbt) / rangeSpan;
+                rangeRatio = Math.Abs(barContext.close - barContext.open) / rangeSpan;
 
-            double barVolume = barContext.C;
+            double barVolume = barContext.volume;
 
             double barMa20Vol = 0.0;
             double barMa5Vol = 0.0;
@@ -90,7 +90,7 @@ namespace Indicator18
             double squeezeRatio = 0.0;
             double barBollingerWidth = 0.0;
             bool barBollingerSqueeze = false;
-            if (snapshotStore != null && barContext.A > 1)
+            if (snapshotStore != null && barContext.absoluteIndex > 1)
             {
                 double vol20Sum = 0.0;
                 int vol20Count = 0;
@@ -100,14 +100,14 @@ namespace Indicator18
                 {
                     // Bars are probed, and missing or null snapshots are skipped. The
                     // averages divide by the number found, not by 20 or 5.
-                    int absIdx = barContext.A - i;
+                    int absIdx = barContext.absoluteIndex - i;
                     if (snapshotStore.TryGetValue(absIdx, out var snap) && snap != null)
                     {
-                        vol20Sum += snap.C;
+                        vol20Sum += snap.Volume;
                         vol20Count++;
                         if (i <= 5)
                         {
-                            vol5Sum += snap.C;
+                            vol5Sum += snap.Volume;
                             vol5Count++;
                         }
                     }
@@ -115,22 +115,22 @@ namespace Indicator18
                 if (vol20Count > 0) barMa20Vol = vol20Sum / vol20Count;
                 if (vol5Count > 0) barMa5Vol = vol5Sum / vol5Count;
 
-                if (snapshotStore.TryGetValue(barContext.A - 1, out var prevSnap) && prevSnap != null)
+                if (snapshotStore.TryGetValue(barContext.absoluteIndex - 1, out var prevSnap) && prevSnap != null)
                     prevBarClose = prevSnap.B;
 
                 // Zone data proxy from snapshot store
-                double zone6RangeH = barContext.hbu;
-                // The near zone starts from the current bar's own hbu/B and only widens. The far
+                double zone6RangeH = barContext.high;
+                // The near zone starts from the current bar's own high/low and only widens. The far
                 // zone starts from sentinels (0 and MaxValue) that the check below uses to tell
                 // whether any of bars 6..10 were found.
-                double zone6RangeL = barContext.B;
+                double zone6RangeL = barContext.low;
                 double zone16RangeH = 0.0;
                 double zone16RangeL = double.MaxValue;
 
                 // Last 10 bars: first 5 extend the near zone, the rest the far zone
                 for (int i = 1; i <= 10; i++)
                 {
-                    int absIdx = barContext.A - i;
+                    int absIdx = barContext.absoluteIndex - i;
                     if (snapshotStore.TryGetValue(absIdx, out var snap) && snap != null)
                     {
                         if (i <= 5)
@@ -182,7 +182,7 @@ namespace Indicator18
             }
 
             // HMM observation for this bar
-            double barAlpha = sigma15m > 0.0 ? sigma15m / (barContext.b > 0.0 ? barContext.b : 1.0) * 10000.0 : 40.0;
+            double barAlpha = sigma15m > 0.0 ? sigma15m / (barContext.close > 0.0 ? barContext.close : 1.0) * 10000.0 : 40.0;
 
             // Get imbalance from book snapshot if available
             double imbalanceVal = 0.0;
@@ -227,27 +227,27 @@ namespace Indicator18
             ctx.cdt = EvaluateTimeQuality(signalTimeUtc);
 
             // LVN proximity from sweep levels and profile sources
-            if (hasTape && barContext.hce.A)
+            if (hasTape && barContext.compositeLvn.A)
             {
                 var sweepLevels = new List<double>();
                 var levelSources = new List<double>();
 
                 // Level a is used only when both B and b are positive.
-                if (barContext.hce.B > 0.0 && barContext.hce.b > 0.0)
-                    sweepLevels.Add(barContext.hce.a);
-                if (barContext.hce.ghs)
-                    sweepLevels.Add((barContext.hce.F + barContext.hce.f) * 0.5);
-                if (barContext.hce.ghu)
-                    sweepLevels.Add((barContext.hce.g + barContext.hce.H) * 0.5);
+                if (barContext.compositeLvn.B > 0.0 && barContext.compositeLvn.b > 0.0)
+                    sweepLevels.Add(barContext.compositeLvn.a);
+                if (barContext.compositeLvn.ghs)
+                    sweepLevels.Add((barContext.compositeLvn.F + barContext.compositeLvn.f) * 0.5);
+                if (barContext.compositeLvn.ghu)
+                    sweepLevels.Add((barContext.compositeLvn.g + barContext.compositeLvn.H) * 0.5);
 
-                if (barContext.hce.ghw)
+                if (barContext.compositeLvn.ghw)
                 {
-                    levelSources.Add(barContext.hce.I);
-                    levelSources.Add(barContext.hce.i);
+                    levelSources.Add(barContext.compositeLvn.I);
+                    levelSources.Add(barContext.compositeLvn.i);
                 }
 
-                double currentPrice = barContext.hce.b;
-                double currentThreshold = barContext.hce.B;
+                double currentPrice = barContext.compositeLvn.b;
+                double currentThreshold = barContext.compositeLvn.B;
 
                 // When no level source is present, ScoreLvnProximity is not called and cdu keeps
                 // its default.
@@ -268,7 +268,7 @@ namespace Indicator18
             {
                 ctx.cdw = DetectSpring(
                     signalTimeUtc, windowSec,
-                    prevBarClose, barContext.B, barContext.b,
+                    prevBarClose, barContext.low, barContext.close,
                     tickSize, barMa5Vol);
                 ctx.cdx = DetectFlip(signalTimeUtc, windowSec);
             }
@@ -286,7 +286,7 @@ namespace Indicator18
             {
                 // This needs at least 6 stored snapshots and at least 3 extracted legs before the
                 // trend is evaluated.
-                var swingLegs = ExtractSwingLegs(snapshotStore, barContext.A, SwingLegLookback);
+                var swingLegs = ExtractSwingLegs(snapshotStore, barContext.absoluteIndex, SwingLegLookback);
                 if (swingLegs.Count >= 3)
                     ctx.cdv = EvaluateTrend(
                         swingLegs,
@@ -304,17 +304,17 @@ namespace Indicator18
             }
 
             // Dynamic target/stop from liquidity levels
-            if (barContext.hce.A && signalDirection != 0)
+            if (barContext.compositeLvn.A && signalDirection != 0)
             {
-                double entryBar  = barContext.b;
+                double entryBar  = barContext.close;
 
                 var levels   = new List<double>();
 
-                if (barContext.hce.ghw)  { levels.Add(barContext.hce.I); levels.Add(barContext.hce.i); }
-                if (barContext.hce.B > 0.0) levels.Add(barContext.hce.B);
-                if (barContext.hce.b > 0.0) levels.Add(barContext.hce.b);
-                if (barContext.hce.ghs)  { levels.Add(barContext.hce.F); levels.Add(barContext.hce.f); }
-                if (barContext.hce.ghu)  { levels.Add(barContext.hce.g); levels.Add(barContext.hce.H); }
+                if (barContext.compositeLvn.ghw)  { levels.Add(barContext.compositeLvn.I); levels.Add(barContext.compositeLvn.i); }
+                if (barContext.compositeLvn.B > 0.0) levels.Add(barContext.compositeLvn.B);
+                if (barContext.compositeLvn.b > 0.0) levels.Add(barContext.compositeLvn.b);
+                if (barContext.compositeLvn.ghs)  { levels.Add(barContext.compositeLvn.F); levels.Add(barContext.compositeLvn.f); }
+                if (barContext.compositeLvn.ghu)  { levels.Add(barContext.compositeLvn.g); levels.Add(barContext.compositeLvn.H); }
 
                 // A target/stop needs at least two candidate levels.
                 if (levels.Count >= 2)
@@ -446,21 +446,21 @@ namespace Indicator18
             }
 
             // Direction flips from the recent snapshot store
-            if (snapshotStore != null && barContext.A > 0)
+            if (snapshotStore != null && barContext.absoluteIndex > 0)
             {
                 // The thresholds 0.05, 0.03 and 0.01 are absolute price units and are not scaled
                 // by tickSize. A missing snapshot contributes 0.
                 int decayLookback = 96;
                 int decayLookback2 = 16;
                 int decayLookback3 = 2;
-                double price = barContext.b;
+                double price = barContext.close;
 
                 int decay1 = 0;
                 int decay2 = 0;
                 int decay3 = 0;
 
                 // Decay factor 1: direction over the last 96 bars
-                if (snapshotStore.TryGetValue(barContext.A - decayLookback, out var macroSnap) && macroSnap != null)
+                if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback, out var macroSnap) && macroSnap != null)
                 {
                     double macroDelta = price - macroSnap.b;
                     if (macroDelta > 0.05) decay1 = 1;
@@ -468,7 +468,7 @@ namespace Indicator18
                 }
 
                 // Decay factor 2: direction over the last 16 bars
-                if (snapshotStore.TryGetValue(barContext.A - decayLookback2, out var structSnap) && structSnap != null)
+                if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback2, out var structSnap) && structSnap != null)
                 {
                     double structDelta = price - structSnap.b;
                     if (structDelta > 0.03) decay2 = 1;
@@ -476,7 +476,7 @@ namespace Indicator18
                 }
 
                 // Decay factor 3: direction over the last 2 bars
-                if (snapshotStore.TryGetValue(barContext.A - decayLookback3, out var intraSnap) && intraSnap != null)
+                if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback3, out var intraSnap) && intraSnap != null)
                 {
                     double intraDelta = price - intraSnap.b;
                     if (intraDelta > 0.01) decay3 = 1;
@@ -631,8 +631,8 @@ namespace Indicator18
                 {
                     // Each true range needs both the bar and the bar before it. The store-size
                     // check does not guarantee these exact indices exist.
-                    if (snapshotStore.TryGetValue(barContext.A - i, out var barSnap) && barSnap != null
-                        && snapshotStore.TryGetValue(barContext.A - i - 1, out var priorSnap) && priorSnap != null)
+                    if (snapshotStore.TryGetValue(barContext.absoluteIndex - i, out var barSnap) && barSnap != null
+                        && snapshotStore.TryGetValue(barContext.absoluteIndex - i - 1, out var priorSnap) && priorSnap != null)
                     {
                         double trueRange = Math.Max(barSnap.a - barSnap.B,
                             Math.Max(Math.Abs(barSnap.a - priorSnap.b), Math.Abs(barSnap.B - priorSnap.b)));
@@ -790,7 +790,7 @@ namespace Indicator18
 
             // prevBarClose is 0 when the previous snapshot was missing, which floors the depth at
             // 0. For example, 100.05 against B 100.00 at a 0.01 tick gives 5 ticks.
-            double springDepthTicks = tickSize > 0.0 ? Math.Max(0.0, prevBarClose - barContext.B) / tickSize : 0.0;
+            double springDepthTicks = tickSize > 0.0 ? Math.Max(0.0, prevBarClose - barContext.low) / tickSize : 0.0;
             double springSigma = _lastSigma15min > 0.0 ? _lastSigma15min : 1.0;
             double springBarVolume = barVolume > 0.0 ? barVolume : 1.0;
             ctx.z = ComputeNormalizedSpringDepth(springDepthTicks, springSigma, springBarVolume, volumeOrOne);
@@ -851,7 +851,7 @@ namespace Indicator18
             bool isRising = closes[1].a > closes[0].a;
             double legStart = isRising ? closes[0].B : closes[0].a;
             double legEnd = isRising ? closes[0].a : closes[0].B;
-            double legMass = closes[0].C;
+            double legMass = closes[0].Volume;
             int legTicks = 1;
 
             for (int i = 1; i < closes.Count; i++)
@@ -875,7 +875,7 @@ namespace Indicator18
                         isRising = false;
                         legStart = legEnd;
                         legEnd = c.B;
-                        legMass = c.C;
+                        legMass = c.Volume;
                         legTicks = 1;
                         continue;
                     }
@@ -894,13 +894,13 @@ namespace Indicator18
                         isRising = true;
                         legStart = legEnd;
                         legEnd = c.a;
-                        legMass = c.C;
+                        legMass = c.Volume;
                         legTicks = 1;
                         continue;
                     }
                 }
 
-                legMass += c.C;
+                legMass += c.Volume;
                 legTicks++;
             }
 

@@ -137,35 +137,35 @@ namespace Indicator18
             public global::App.Planning.MtfDecision BuildMtfState(DateTime time, global::App.Planning.PlanState plan)
             {
                 global::App.Planning.MtfDecision decision = new global::App.Planning.MtfDecision();
-                decision.A = plan.gxw;
-                decision.gmg = BuildFrameStatus(this.context.Frames.Tertiary, time, plan);
-                decision.gmh = Indicator18.BuildConfirmed15mLayerState(decision.gmg);
-                decision.gmi = this.BuildFrameSummary(this.context.Frames.Tertiary, time, plan);
-                decision.gmj = BuildFrameStatus(this.context.Frames.Secondary, time, plan);
-                decision.gmk = BuildFrameStatus(this.context.Frames.Primary, time, plan);
-                decision.B = Indicator18.UpdatePromoted15mLayerState(this.context.Frames.Tertiary, decision.gmh, decision.gmi, decision.gmj, decision.gmk, time);
+                decision.enabled = plan.gxw;
+                decision.context = BuildFrameStatus(this.context.Frames.Tertiary, time, plan);
+                decision.gmh = Indicator18.BuildConfirmed15mLayerState(decision.context);
+                decision.liveDeveloping15m = this.BuildFrameSummary(this.context.Frames.Tertiary, time, plan);
+                decision.transition = BuildFrameStatus(this.context.Frames.Secondary, time, plan);
+                decision.execution = BuildFrameStatus(this.context.Frames.Primary, time, plan);
+                decision.livePromoted15m = Indicator18.UpdatePromoted15mLayerState(this.context.Frames.Tertiary, decision.gmh, decision.liveDeveloping15m, decision.transition, decision.execution, time);
                 
                 // When the 15-minute summary exists, its fields are overwritten from the promoted
                 // layer B, and gly takes the larger of the two values.
-                if (decision.gmi.glo)
+                if (decision.liveDeveloping15m.glo)
                 {
-                    decision.gmi.c = decision.B.c;
-                    decision.gmi.gmb = decision.B.gmb;
-                    decision.gmi.gme = decision.B.gme;
-                    decision.gmi.gmd = decision.B.gmd;
-                    decision.gmi.gmc = decision.B.gmc;
-                    decision.gmi.gly = Math.Max(decision.gmi.gly, decision.B.gly);
+                    decision.liveDeveloping15m.c = decision.livePromoted15m.c;
+                    decision.liveDeveloping15m.gmb = decision.livePromoted15m.gmb;
+                    decision.liveDeveloping15m.gme = decision.livePromoted15m.gme;
+                    decision.liveDeveloping15m.gmd = decision.livePromoted15m.gmd;
+                    decision.liveDeveloping15m.gmc = decision.livePromoted15m.gmc;
+                    decision.liveDeveloping15m.gly = Math.Max(decision.liveDeveloping15m.gly, decision.livePromoted15m.gly);
                 }
                 
-                // The effective 15-minute context replaces gmg only when B is both glo and b.
-                if (decision.B.glo && decision.B.b) decision.gmg = Indicator18.BuildEffectiveContext15mState(decision.gmg, decision.B);
+                // The effective 15-minute context replaces context only when B is both glo and b.
+                if (decision.livePromoted15m.glo && decision.livePromoted15m.b) decision.context = Indicator18.BuildEffectiveContext15mState(decision.context, decision.livePromoted15m);
                 // a is true when at least one frame produced a snapshot.
-                decision.a = decision.gmg.gla || decision.gmj.gla || decision.gmk.gla;
-                decision.gmp = Indicator18.CountAvailableMtfFrames(decision.gmg, decision.gmj, decision.gmk);
+                decision.isReady = decision.context.gla || decision.transition.gla || decision.execution.gla;
+                decision.gmp = Indicator18.CountAvailableMtfFrames(decision.context, decision.transition, decision.execution);
 
                 // With gxw off, the result carries only the frame statuses and the available
                 // count. Alignment, freshness and diagnostics stay at their defaults.
-                if (!decision.A)
+                if (!decision.enabled)
                 {
                     decision.gmx = Resources.TextResources.ip();
                     decision.gmw = Resources.TextResources.rs();
@@ -173,17 +173,17 @@ namespace Indicator18
                 }
 
                 // With no usable frame, alignment and freshness counts stay at their defaults.
-                if (!decision.a)
+                if (!decision.isReady)
                 {
                     decision.gmx = Resources.TextResources.qm();
                     decision.gmw = Indicator18.BuildMtfOperationalSummary(decision);
                     return decision;
                 }
 
-                decision.gml = Indicator18.ComputeMtfDirectionalAlignment(decision.gmg, decision.gmj, decision.gmk);
-                decision.gmq = Indicator18.CountFreshMtfFrames(decision.gmg, decision.gmj, decision.gmk);
-                decision.gmr = Indicator18.CountLaggedMtfFrames(decision.gmg, decision.gmj, decision.gmk);
-                decision.gms = Indicator18.CountSyntheticMtfFrames(decision.gmg, decision.gmj, decision.gmk);
+                decision.gml = Indicator18.ComputeMtfDirectionalAlignment(decision.context, decision.transition, decision.execution);
+                decision.gmq = Indicator18.CountFreshMtfFrames(decision.context, decision.transition, decision.execution);
+                decision.gmr = Indicator18.CountLaggedMtfFrames(decision.context, decision.transition, decision.execution);
+                decision.gms = Indicator18.CountSyntheticMtfFrames(decision.context, decision.transition, decision.execution);
                 Indicator18.PopulateMtfRewindDiagnostics(this.context.Frames.Tertiary, this.context.Frames.Secondary, this.context.Frames.Primary, time, plan, ref decision);
                 Indicator18.PopulateMtfFiniteStateDiagnostics(plan, ref decision);
 
@@ -191,10 +191,10 @@ namespace Indicator18
                 // 0, and gnb is appended only when it is not blank.
                 decision.gmx = Resources.TextResources.ayU() + Indicator18.FormatSigned(decision.gml) + Resources.TextResources.ayu() + decision.gmq.ToString() + Resources.TextResources.adC() + (decision.gmr > 0 ? Resources.TextResources.ayV() + decision.gmr.ToString() : String.Empty) +
                          Resources.TextResources.ayv() + (decision.gmh.glo ? Indicator18.FormatFailureDirectionBias(decision.gmh.glr) : Resources.TextResources.rv()) +
-                         (decision.gmi.glo ? Resources.TextResources.ayW() + Indicator18.FormatFailureDirectionBias(decision.gmi.glr) + Resources.TextResources.aiZ() + decision.gmi.glw.ToString(Resources.TextResources.bQ()) : String.Empty) +
-                         (decision.B.glo ? Resources.TextResources.ayw() + Indicator18.FormatFailureDirectionBias(decision.B.glr) + Resources.TextResources.aiZ() + decision.B.c.ToString(Resources.TextResources.bQ()) : String.Empty) +
-                         Resources.TextResources.ayX() + (decision.gmj.gla ? Indicator18.FormatFailureDirectionBias(Indicator18.ResolveMtfFrameDirection(decision.gmj)) : Resources.TextResources.rv()) +
-                         Resources.TextResources.ayx() + (decision.gmk.gla ? Indicator18.FormatFailureDirectionBias(Indicator18.ResolveMtfFrameDirection(decision.gmk)) : Resources.TextResources.rv()) +
+                         (decision.liveDeveloping15m.glo ? Resources.TextResources.ayW() + Indicator18.FormatFailureDirectionBias(decision.liveDeveloping15m.glr) + Resources.TextResources.aiZ() + decision.liveDeveloping15m.glw.ToString(Resources.TextResources.bQ()) : String.Empty) +
+                         (decision.livePromoted15m.glo ? Resources.TextResources.ayw() + Indicator18.FormatFailureDirectionBias(decision.livePromoted15m.glr) + Resources.TextResources.aiZ() + decision.livePromoted15m.c.ToString(Resources.TextResources.bQ()) : String.Empty) +
+                         Resources.TextResources.ayX() + (decision.transition.gla ? Indicator18.FormatFailureDirectionBias(Indicator18.ResolveMtfFrameDirection(decision.transition)) : Resources.TextResources.rv()) +
+                         Resources.TextResources.ayx() + (decision.execution.gla ? Indicator18.FormatFailureDirectionBias(Indicator18.ResolveMtfFrameDirection(decision.execution)) : Resources.TextResources.rv()) +
                          (String.IsNullOrWhiteSpace(decision.gnb) ? String.Empty : Resources.TextResources.ayY() + decision.gnb);
                 decision.gmw = Indicator18.BuildMtfOperationalSummary(decision);
                 return decision;
@@ -363,7 +363,7 @@ namespace Indicator18
 
                     // A bar later than cutoff stops the loop without advancing gnv, so it is
                     // retried on a later call. Passing DateTime.MaxValue disables the cutoff.
-                    if (cutoff < DateTime.MaxValue && bar.a > cutoff) return;
+                    if (cutoff < DateTime.MaxValue && bar.timeRight > cutoff) return;
                     this.ProcessBar(frame, bar, plan);
                     frame.gnv++;
                 }
@@ -371,7 +371,7 @@ namespace Indicator18
 
             private void ProcessBar(global::App.Planning.IndicatorInstance frame, global::App.Planning.Timing bar, global::App.Planning.PlanState plan)
             {
-                global::App.Planning.Timing? previous = frame != null && bar.A > 0 && bar.A - 1 < frame.gns.Count ? frame.gns[bar.A - 1] : (global::App.Planning.Timing?)null;
+                global::App.Planning.Timing? previous = frame != null && bar.index > 0 && bar.index - 1 < frame.gns.Count ? frame.gns[bar.index - 1] : (global::App.Planning.Timing?)null;
                 if (frame == null || this.BuildBarSnapshot(frame, bar, previous, plan, out global::App.Planning.PlanRecord record) == false) return;
 
                 // The transform from the previous evaluated bar is passed in and replaced
@@ -382,52 +382,52 @@ namespace Indicator18
                 // times.
                 if (state == null) return;
 
-                frame.gnt[bar.A] = state;
+                frame.gnt[bar.index] = state;
                 // Snapshots are keyed by bar index and trimmed to plan.gxa entries after each
                 // insert.
                 Indicator18.TrimSnapshotHistory(frame.gnt, plan.gxa);
                 frame.gnz = transform;
                 frame.goa = state;
-                frame.gnx = bar.gkx;
-                frame.B = bar.a;
+                frame.gnx = bar.time;
+                frame.B = bar.timeRight;
             }
 
             private Boolean BuildBarSnapshot(global::App.Planning.IndicatorInstance frame, global::App.Planning.Timing bar, global::App.Planning.Timing? previous, global::App.Planning.PlanState plan, out global::App.Planning.PlanRecord record)
             {
                 global::App.Planning.Session session = new global::App.Planning.Session();
-                session.A = bar.A;
-                session.a = -1;
-                session.hbs = bar.gkx;
-                session.hbt = Indicator18.Safe(bar.gky);
-                session.hbu = Indicator18.Safe(bar.gkz);
-                session.B = Indicator18.Safe(bar.B);
-                session.b = Indicator18.Safe(bar.b);
-                session.C = Indicator18.Safe(bar.C);
+                session.absoluteIndex = bar.index;
+                session.providerIndex = -1;
+                session.time = bar.time;
+                session.open = Indicator18.Safe(bar.open);
+                session.high = Indicator18.Safe(bar.high);
+                session.low = Indicator18.Safe(bar.low);
+                session.close = Indicator18.Safe(bar.close);
+                session.volume = Indicator18.Safe(bar.volume);
                 
                 // High and low are swapped when inverted, so volume analysis and the band always
                 // see high >= low.
-                if (session.hbu < session.B)
+                if (session.high < session.low)
                 {
-                    Double swap = session.hbu;
-                    session.hbu = session.B;
-                    session.B = swap;
+                    Double swap = session.high;
+                    session.high = session.low;
+                    session.low = swap;
                 }
 
-                this.ApplyVolumeAnalysis(plan, frame, bar, session.B, session.hbu, session.hbt, session.b, session.C, out session.hbv, out session.hbw, out session.hbx, out session.hby, out session.hcd);
-                session.hca = Indicator18.ToBias(session.hbv.C, plan.gwh);
+                this.ApplyVolumeAnalysis(plan, frame, bar, session.low, session.high, session.open, session.close, session.volume, out session.upperBand, out session.hbw, out session.lowerBand, out session.hby, out session.isSyntheticProfile);
+                session.hca = Indicator18.ToBias(session.upperBand.C, plan.gwh);
                 session.hcb = Indicator18.ToBias(session.hbw.C, plan.gwh);
-                session.hcc = Indicator18.ToBias(session.hbx.C, plan.gwh);
+                session.hcc = Indicator18.ToBias(session.lowerBand.C, plan.gwh);
 
                 // The first bar has no predecessor, so its own high and low stand in as the
                 // previous ones.
-                Double previousHigh = previous.HasValue ? Indicator18.Safe(previous.Value.gkz) : session.hbu;
-                Double previousLow = previous.HasValue ? Indicator18.Safe(previous.Value.B) : session.B;
+                Double previousHigh = previous.HasValue ? Indicator18.Safe(previous.Value.high) : session.high;
+                Double previousLow = previous.HasValue ? Indicator18.Safe(previous.Value.low) : session.low;
                 global::App.Planning.Balance band = this.context.ComputeBand.Invoke(session, plan, previousHigh, previousLow);
 
-                session.hbz = Indicator18.ResolveCloseBand(band.B);
+                session.priceBinSignal = Indicator18.ResolveCloseBand(band.B);
                 record = new global::App.Planning.PlanRecord();
-                record.A = session;
-                record.hbq = band;
+                record.evaluation = session;
+                record.BandMetrics = band;
                 return true;
             }
 
@@ -436,7 +436,7 @@ namespace Indicator18
                 TradingPlatform.BusinessLayer.VolumeAnalysisData analysis;
                 // Real price-level data is preferred. If it is missing, disabled or unreadable,
                 // levels are estimated from OHLCV and flagged as estimated.
-                if (this.TryGetVolumeAnalysis(frame, bar.A, out analysis) && this.context.ReadVolumeLevels.Invoke(analysis, low, high, close, plan, out first, out second, out third, out fourth))
+                if (this.TryGetVolumeAnalysis(frame, bar.index, out analysis) && this.context.ReadVolumeLevels.Invoke(analysis, low, high, close, plan, out first, out second, out third, out fourth))
                 {
                     estimated = false;
                     return;
@@ -487,13 +487,13 @@ namespace Indicator18
                 }
 
                 global::App.Planning.Timing lastBar = frame.gns[frame.gns.Count - 1];
-                Double barMinutes = Indicator18.ResolveKnownMtfBarMinutes(frame.Name(), lastBar.gkx, lastBar.a);
+                Double barMinutes = Indicator18.ResolveKnownMtfBarMinutes(frame.Name(), lastBar.time, lastBar.timeRight);
                 // Unknown bar lengths fall back to 15 minutes.
                 if (barMinutes <= 0d) barMinutes = 15d;
 
                 // Elapsed time is clamped to one bar. For a 15-minute bar 6 minutes old, progress
                 // is 6 / 15 = 0.4.
-                Double elapsed = Math.Max(0d, Math.Min(barMinutes, (time - lastBar.gkx).TotalMinutes));
+                Double elapsed = Math.Max(0d, Math.Min(barMinutes, (time - lastBar.time).TotalMinutes));
                 Double progress = Indicator18.Clamp01(barMinutes > 0d ? elapsed / barMinutes : 0d);
                 
                 // At 1% progress or less, nothing is reported, and gog, goh and c are left
@@ -504,16 +504,16 @@ namespace Indicator18
                     return summary;
                 }
 
-                this.context.FillVolumeLevels.Invoke(plan, lastBar.B, lastBar.gkz, lastBar.gky, lastBar.b, lastBar.C, out global::App.Planning.VolumeBucket first, out global::App.Planning.VolumeBucket second, out global::App.Planning.VolumeBucket third, out global::App.Planning.VolumeBucket fourth);
+                this.context.FillVolumeLevels.Invoke(plan, lastBar.low, lastBar.high, lastBar.open, lastBar.close, lastBar.volume, out global::App.Planning.VolumeBucket first, out global::App.Planning.VolumeBucket second, out global::App.Planning.VolumeBucket third, out global::App.Planning.VolumeBucket fourth);
 
-                Double range = Math.Max(lastBar.gkz - lastBar.B, 0d);
-                Double body = Math.Abs(lastBar.b - lastBar.gky);
+                Double range = Math.Max(lastBar.high - lastBar.low, 0d);
+                Double body = Math.Abs(lastBar.close - lastBar.open);
                 Double bodyRatio = range > 0d ? body / range : 0d;
                 
                 // The close is mapped onto -1..+1 across the range: at the low it is -1 and at the
                 // high it is +1. A close 7 above the low of a 10-point range gives 0.4.
-                Double closeLocation = range > 0d ? (lastBar.b - lastBar.B) / range * 2d - 1d : 0d;
-                Int32 direction = lastBar.b > lastBar.gky ? 1 : lastBar.b < lastBar.gky ? -1 : 0;
+                Double closeLocation = range > 0d ? (lastBar.close - lastBar.low) / range * 2d - 1d : 0d;
+                Int32 direction = lastBar.close > lastBar.open ? 1 : lastBar.close < lastBar.open ? -1 : 0;
                 
                 // A bar with no body takes its direction from the close location, but only beyond
                 // ±0.2.
@@ -539,7 +539,7 @@ namespace Indicator18
                 // previous bar. A NaN or non-positive previous value gives 0.
                 if (!Double.IsNaN(frame.gog) && frame.gog > 0d) levelShift = Math.Abs(fourth.d - frame.gog);
                 
-                Double currentRange = Math.Max(lastBar.gkz - lastBar.B, 0d);
+                Double currentRange = Math.Max(lastBar.high - lastBar.low, 0d);
                 Double rangeChange = 0d;
                 // This is the relative change against the previous call's range: 8 then 10 gives
                 // 0.25.
@@ -558,8 +558,8 @@ namespace Indicator18
                 
                 summary.glo = true;
                 summary.B = true;
-                summary.glp = lastBar.gkx;
-                summary.glq = lastBar.a;
+                summary.glp = lastBar.time;
+                summary.glq = lastBar.timeRight;
                 summary.glr = direction;
                 summary.gls = confidence;
                 summary.glt = intensity;
@@ -624,7 +624,7 @@ namespace Indicator18
                 status.glb = snapshot.gok;
                 status.glc = snapshot.gol;
                 status.a = frame.B;
-                status.glg = snapshot.gox;
+                status.glg = snapshot.RegimeState;
                 status.glh = snapshot.goy;
                 status.gli = Indicator18.ResolveSnapshotDirection(snapshot);
                 status.C = snapshot.H;

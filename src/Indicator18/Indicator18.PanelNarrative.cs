@@ -90,7 +90,7 @@ namespace Indicator18
 
             // Regimes f and G share one text, and H and h share another. Every other regime is
             // described by the sign of its resolved direction.
-            switch (snapshot.gox)
+            switch (snapshot.RegimeState)
             {
                 case MarketRegime.f:
                 case MarketRegime.G:
@@ -115,7 +115,7 @@ namespace Indicator18
         {
             if (snapshot == null) { return TextResources.aEJ(); }
 
-            switch (snapshot.gox)
+            switch (snapshot.RegimeState)
             {
                 case MarketRegime.A:
                     return TextResources.aeM();
@@ -155,7 +155,7 @@ namespace Indicator18
         {
             if (snapshot == null) { return TextResources.aEO(); }
 
-            switch (snapshot.gox)
+            switch (snapshot.RegimeState)
             {
                 case MarketRegime.A:
                     return TextResources.aes();
@@ -846,7 +846,7 @@ namespace Indicator18
 
         /// <summary>
         /// Flags collect from grx, gru and gtr. C is returned only when none of them is set, the
-        /// regime has a direction, gpb is 0 and goy (not gox) is not A. C is never combined with
+        /// regime has a direction, gpb is 0 and goy (not RegimeState) is not A. C is never combined with
         /// other flags.
         /// </summary>
         internal static PanelSuppressionState BuildPanelSuppressionState(IndicatorState snapshot)

@@ -38,7 +38,7 @@ namespace Indicator18 {
                 // The key joins the fields that define the caption, so an unchanged state leaves
                 // the stored caption alone.
                 string captionKey = state.gok.ToString() + Resources.TextResources.v() +
-                    state.gox.ToString() + Resources.TextResources.v() +
+                    state.RegimeState.ToString() + Resources.TextResources.v() +
                     state.gpb.ToString() + Resources.TextResources.v() +
                     state.gos.ToString() + Resources.TextResources.v() +
                     state.gst;
@@ -216,9 +216,9 @@ namespace Indicator18 {
                 lock (dependencies.host.A) {
                     context.gdl.AddRange(
                         dependencies.host.hlf.Values
-                            .OrderByDescending(bar => bar.gox)
+                            .OrderByDescending(bar => bar.RegimeState)
                             .Take(dependencies.sessionCountFunc.Invoke())
-                            .OrderBy(bar => bar.gox));
+                            .OrderBy(bar => bar.RegimeState));
                     context.gdm.AddRange(GetOrdersForSession(global::Model.LineState.a));
                     context.gdn.AddRange(GetOrdersForSession(global::Model.LineState.B));
                     context.gdo.AddRange(GetOrdersForSession(global::Model.LineState.A));

@@ -106,7 +106,7 @@ namespace Indicator18
         {
             if (snapshot == null) return Strs.rv();
             return (snapshot.gst ?? Strs.qw())
-                + Strs.agP() + FormatRegime(snapshot.gox) + Strs.agp()
+                + Strs.agP() + FormatRegime(snapshot.RegimeState) + Strs.agp()
                 + BuildPanelRegimeDirectionText(snapshot)
                 + Strs.agQ()
                 + BuildPanelExecDirectionText(snapshot)

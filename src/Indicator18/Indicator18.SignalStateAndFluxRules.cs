@@ -88,19 +88,19 @@ namespace Indicator18
             internal static void UpdateSignalState(PlanState plan, MtfDecision mtf, ref global::App.Planning.Document doc)
             {
                 // Does nothing unless the plan and both MTF flags are on, the event flag is set, a
-                // direction hcp is held and the strength is not A.
-                if (!(plan.gye && mtf.A && mtf.a && doc.A.hce.A && doc.hdm.hcp != 0) || doc.hdm.hco == SignalStrength.A)
+                // direction is held and the strength is not A.
+                if (!(plan.gye && mtf.enabled && mtf.isReady && doc.evaluation.compositeLvn.A && doc.decision.direction != 0) || doc.decision.marketConditionTag == SignalStrength.A)
                     return;
 
-                CompositeLvn lvn = doc.A.hce;
+                CompositeLvn lvn = doc.evaluation.compositeLvn;
                 double strengthWeight = ResolveStrengthWeight(lvn.gho);
-                bool isLate = doc.A.hcd;
-                bool fastAligned = IsAlignedMtfFrame(mtf.gmg, lvn.gid, lvn.m, 0.48);
-                bool midAligned = IsAlignedMtfFrame(mtf.gmj, lvn.gie, lvn.N, 0.42);
-                bool slowAligned = IsAlignedMtfFrame(mtf.gmk, lvn.gif, lvn.n, 0.36);
-                bool fastOpposed = IsOpposedMtfFrame(mtf.gmg, lvn.gid, lvn.m, 0.58);
-                bool midOpposed = IsOpposedMtfFrame(mtf.gmj, lvn.gie, lvn.N, 0.48);
-                bool slowOpposed = IsOpposedMtfFrame(mtf.gmk, lvn.gif, lvn.n, 0.42);
+                bool isLate = doc.evaluation.isSyntheticProfile;
+                bool fastAligned = IsAlignedMtfFrame(mtf.context, lvn.gid, lvn.m, 0.48);
+                bool midAligned = IsAlignedMtfFrame(mtf.transition, lvn.gie, lvn.N, 0.42);
+                bool slowAligned = IsAlignedMtfFrame(mtf.execution, lvn.gif, lvn.n, 0.36);
+                bool fastOpposed = IsOpposedMtfFrame(mtf.context, lvn.gid, lvn.m, 0.58);
+                bool midOpposed = IsOpposedMtfFrame(mtf.transition, lvn.gie, lvn.N, 0.48);
+                bool slowOpposed = IsOpposedMtfFrame(mtf.execution, lvn.gif, lvn.n, 0.42);
                 CompositeHierarchyCase hierarchy = ResolveEventType(lvn, lvn.gho, fastAligned, midAligned, slowAligned, fastOpposed, midOpposed, slowOpposed);
                 // Stage A exits before anything is written, so doc is left untouched.
                 if (lvn.gho == CompositeStage.A)
@@ -113,8 +113,8 @@ namespace Indicator18
                     lvn.ghq = hierarchy.ToString();
                     lvn.ghr = (string.IsNullOrWhiteSpace(lvn.ghr) ? TextResources.iR() : lvn.ghr) + TextResources.Bat();
                     lvn.gik = BuildStateSummary(lvn);
-                    doc.A.hce = lvn;
-                    doc.hdl += TextResources.BaU();
+                    doc.evaluation.compositeLvn = lvn;
+                    doc.notes += TextResources.BaU();
                     return;
                 }
 
@@ -122,9 +122,9 @@ namespace Indicator18
                 bool reclaimEvent = lvn.c || lvn.ghm == EventKind.D || lvn.ghm == EventKind.d;
                 double planWeight = Indicator18.Clamp01(plan.w);
                 double sessionStress = Indicator18.Clamp01(plan.aq);
-                double pressure = Math.Max(mtf.gmu ? planWeight : 0d, doc.A.hch ? sessionStress : 0d);
+                double pressure = Math.Max(mtf.gmu ? planWeight : 0d, doc.evaluation.hch ? sessionStress : 0d);
                 bool mtfStressed = mtf.gmu;
-                bool sessionStressed = doc.A.hch;
+                bool sessionStressed = doc.evaluation.hch;
                 // Pressure only counts when one of the two stress flags raised it. A flag whose
                 // clamped weight is zero leaves the step unpressured.
                 bool pressured = pressure > 0d && (mtfStressed || sessionStressed);
@@ -134,7 +134,7 @@ namespace Indicator18
                 bool severe = pressure >= 0.45
                     && ((mtfStressed && sessionStressed)
                         || (mtf.c > 0 && mtf.D >= 2)
-                        || (sessionStressed && doc.A.hcg >= 5)
+                        || (sessionStressed && doc.evaluation.hcg >= 5)
                         || (pressured && pressure >= 0.6 && IsReversalType(hierarchy)));
                 bool lateConfirmed = isLate && lvn.gho == CompositeStage.b && hierarchy == CompositeHierarchyCase.B && lvn.e >= 0.82 && lvn.ghn >= 0.62;
                 // Late events raise both thresholds to floors of 0.7 and 0.68. These thresholds
@@ -153,7 +153,7 @@ namespace Indicator18
                 switch (hierarchy)
                 {
                     case CompositeHierarchyCase.B:
-                        doc.hdl += TextResources.Bau();
+                        doc.notes += TextResources.Bau();
                         if (lvn.gho == CompositeStage.b)
                         {
                             // Severe pressure blocks escalation unless the event is early with e ≥
@@ -161,12 +161,12 @@ namespace Indicator18
                             bool canEscalate = (!severe || (!isLate && lvn.e >= 0.9 && lvn.ghn >= 0.7)) && (!isLate || lateConfirmed);
                             if (canEscalate)
                                 EscalateRegime(TextResources.BaV(), ref doc);
-                            else if (doc.hdm.hco == SignalStrength.B)
+                            else if (doc.decision.marketConditionTag == SignalStrength.B)
                                 DeescalateRegime(pressured ? TextResources.BaW() : TextResources.Bav(), ref doc);
                             if (pressured)
-                                doc.hdm.B *= isLate ? 1d : 1.01 + 0.02 * strengthWeight;
+                                doc.decision.score *= isLate ? 1d : 1.01 + 0.02 * strengthWeight;
                             else
-                                doc.hdm.B *= isLate ? 1d + 0.01 * strengthWeight : 1.05 + 0.05 * strengthWeight;
+                                doc.decision.score *= isLate ? 1d + 0.01 * strengthWeight : 1.05 + 0.05 * strengthWeight;
                         }
                         else if (lvn.gho == CompositeStage.B && !isLate)
                         {
@@ -174,126 +174,126 @@ namespace Indicator18
                             // strengths of at least 0.5 and 0.48.
                             if (!pressured && lvn.ghn >= 0.55 && lvn.N >= 0.5 && lvn.n >= 0.48)
                                 EscalateRegime(TextResources.Baw(), ref doc);
-                            doc.hdm.B *= pressured ? 1d + 0.01 * strengthWeight : 1.02 + 0.03 * strengthWeight;
+                            doc.decision.score *= pressured ? 1d + 0.01 * strengthWeight : 1.02 + 0.03 * strengthWeight;
                         }
                         else if (lvn.gho == CompositeStage.B && isLate)
                         {
-                            if (doc.hdm.hco == SignalStrength.B)
+                            if (doc.decision.marketConditionTag == SignalStrength.B)
                                 DeescalateRegime(TextResources.BaX(), ref doc);
-                            doc.hdm.B *= 1d + 0.01 * strengthWeight;
+                            doc.decision.score *= 1d + 0.01 * strengthWeight;
                         }
                         break;
 
                     case CompositeHierarchyCase.b:
-                        doc.hdl += TextResources.Bax();
-                        if (doc.hdm.hco == SignalStrength.B)
+                        doc.notes += TextResources.Bax();
+                        if (doc.decision.marketConditionTag == SignalStrength.B)
                             DeescalateRegime(TextResources.BaY(), ref doc);
-                        doc.hdm.B *= isLate ? 0.92 - 0.01 * strengthWeight : 0.96 - 0.02 * strengthWeight;
+                        doc.decision.score *= isLate ? 0.92 - 0.01 * strengthWeight : 0.96 - 0.02 * strengthWeight;
                         break;
 
                     case CompositeHierarchyCase.C:
-                        doc.hdl += TextResources.Bay();
+                        doc.notes += TextResources.Bay();
                         if (lvn.gho == CompositeStage.b && !isLate && !severe && !midOpposed && lvn.e >= 0.76)
                         {
-                            if (doc.hdm.hco == SignalStrength.a && lvn.ghn >= 0.58)
+                            if (doc.decision.marketConditionTag == SignalStrength.a && lvn.ghn >= 0.58)
                                 EscalateRegime(TextResources.BaZ(), ref doc);
-                            doc.hdm.B *= 1.01 + 0.03 * strengthWeight;
+                            doc.decision.score *= 1.01 + 0.03 * strengthWeight;
                         }
                         else
                         {
-                            if (doc.hdm.hco == SignalStrength.B && (isLate || midOpposed))
+                            if (doc.decision.marketConditionTag == SignalStrength.B && (isLate || midOpposed))
                                 DeescalateRegime(TextResources.Baz(), ref doc);
-                            doc.hdm.B *= (midOpposed || isLate) ? 0.95 + 0.01 * strengthWeight : 0.99 + 0.02 * strengthWeight;
+                            doc.decision.score *= (midOpposed || isLate) ? 0.95 + 0.01 * strengthWeight : 0.99 + 0.02 * strengthWeight;
                         }
                         break;
 
                     case CompositeHierarchyCase.c:
-                        doc.hdl += TextResources.BBA();
+                        doc.notes += TextResources.BBA();
                         if (lvn.gho == CompositeStage.b && !isLate && !severe && !midOpposed && !slowOpposed)
                         {
-                            doc.hdm.B *= 1.02 + 0.03 * strengthWeight;
+                            doc.decision.score *= 1.02 + 0.03 * strengthWeight;
                         }
-                        else if (doc.hdm.hco == SignalStrength.B && (isLate || midOpposed || slowOpposed))
+                        else if (doc.decision.marketConditionTag == SignalStrength.B && (isLate || midOpposed || slowOpposed))
                         {
                             DeescalateRegime(TextResources.BBa(), ref doc);
-                            doc.hdm.B *= Indicator18.VS_SHOW_PCT;
+                            doc.decision.score *= Indicator18.VS_SHOW_PCT;
                         }
                         break;
 
                     case CompositeHierarchyCase.D:
-                        doc.hdl += TextResources.BBB();
+                        doc.notes += TextResources.BBB();
                         if (lvn.gho == CompositeStage.b && !isLate && !severe && !fastOpposed && lvn.e >= 0.8)
                         {
-                            doc.hdm.B *= 1d + 0.02 * strengthWeight;
+                            doc.decision.score *= 1d + 0.02 * strengthWeight;
                         }
                         else
                         {
                             // An early stage-b event that only misses e ≥ 0.8 or trips fastOpposed
                             // keeps strength B and is only scaled down.
-                            if (doc.hdm.hco == SignalStrength.B && (isLate || lvn.gho != CompositeStage.b))
+                            if (doc.decision.marketConditionTag == SignalStrength.B && (isLate || lvn.gho != CompositeStage.b))
                                 DeescalateRegime(TextResources.BBb(), ref doc);
-                            doc.hdm.B *= isLate ? 0.9 + 0.02 * strengthWeight : 0.96 + 0.02 * strengthWeight;
+                            doc.decision.score *= isLate ? 0.9 + 0.02 * strengthWeight : 0.96 + 0.02 * strengthWeight;
                         }
                         break;
 
                     case CompositeHierarchyCase.d:
-                        doc.hdl += TextResources.BBC();
-                        if (doc.hdm.hco == SignalStrength.B)
+                        doc.notes += TextResources.BBC();
+                        if (doc.decision.marketConditionTag == SignalStrength.B)
                             DeescalateRegime(TextResources.BBc(), ref doc);
-                        doc.hdm.B *= isLate ? 0.9 + 0.01 * strengthWeight : 0.94 + 0.02 * strengthWeight;
+                        doc.decision.score *= isLate ? 0.9 + 0.01 * strengthWeight : 0.94 + 0.02 * strengthWeight;
                         break;
 
                     case CompositeHierarchyCase.E:
-                        doc.hdl += TextResources.BBD();
+                        doc.notes += TextResources.BBD();
                         // Only case that reads corridorThreshold. Both D and ghn must clear it,
                         // with ghn held to a floor of 0.52.
                         if (lvn.gho == CompositeStage.b && !isLate && !severe && (midAligned || slowAligned) && !fastOpposed
                             && lvn.D >= corridorThreshold && lvn.ghn >= Math.Max(0.52, corridorThreshold - Indicator18.BocpdDualScaleBoost))
                         {
-                            if (doc.hdm.hco == SignalStrength.a && lvn.J >= Math.Max(0.48, corridorThreshold - Indicator18.BocpdDualScaleBoost))
+                            if (doc.decision.marketConditionTag == SignalStrength.a && lvn.J >= Math.Max(0.48, corridorThreshold - Indicator18.BocpdDualScaleBoost))
                                 EscalateRegime(TextResources.BBd(), ref doc);
-                            doc.hdm.B *= 1.01 + 0.03 * strengthWeight;
+                            doc.decision.score *= 1.01 + 0.03 * strengthWeight;
                         }
                         else
                         {
-                            if (doc.hdm.hco == SignalStrength.B && (isLate || slowOpposed))
+                            if (doc.decision.marketConditionTag == SignalStrength.B && (isLate || slowOpposed))
                                 DeescalateRegime(TextResources.BBE(), ref doc);
-                            doc.hdm.B *= isLate ? 0.94 + 0.01 * strengthWeight : 0.99 + 0.02 * strengthWeight;
+                            doc.decision.score *= isLate ? 0.94 + 0.01 * strengthWeight : 0.99 + 0.02 * strengthWeight;
                         }
                         break;
 
                     case CompositeHierarchyCase.e:
-                        doc.hdl += TextResources.BBe();
+                        doc.notes += TextResources.BBe();
                         // Accepts stage b or B, unlike most cases, but needs a reclaim or counter
                         // event and d at or above reclaimThreshold.
                         if ((lvn.gho == CompositeStage.b || lvn.gho == CompositeStage.B)
                             && !isLate && !severe && !fastOpposed && (reclaimEvent || counterEvent) && lvn.d >= reclaimThreshold
                             && lvn.ghn >= Math.Max(0.5, reclaimThreshold - Indicator18.BocpdDualScaleBoost))
                         {
-                            if (doc.hdm.hco == SignalStrength.a && (fastAligned || midAligned))
+                            if (doc.decision.marketConditionTag == SignalStrength.a && (fastAligned || midAligned))
                                 EscalateRegime(TextResources.BBF(), ref doc);
-                            doc.hdm.B *= 1.02 + 0.03 * strengthWeight;
+                            doc.decision.score *= 1.02 + 0.03 * strengthWeight;
                         }
                         else
                         {
-                            if (doc.hdm.hco == SignalStrength.B && isLate && lvn.gho != CompositeStage.b)
+                            if (doc.decision.marketConditionTag == SignalStrength.B && isLate && lvn.gho != CompositeStage.b)
                                 DeescalateRegime(TextResources.BBf(), ref doc);
-                            doc.hdm.B *= isLate ? Indicator18.VS_SHOW_PCT + 0.01 * strengthWeight : 1d + 0.01 * strengthWeight;
+                            doc.decision.score *= isLate ? Indicator18.VS_SHOW_PCT + 0.01 * strengthWeight : 1d + 0.01 * strengthWeight;
                         }
                         break;
 
                     case CompositeHierarchyCase.F:
-                        doc.hdl += TextResources.BBG();
-                        if (doc.hdm.hco == SignalStrength.B)
+                        doc.notes += TextResources.BBG();
+                        if (doc.decision.marketConditionTag == SignalStrength.B)
                             DeescalateRegime(TextResources.BBg(), ref doc);
-                        doc.hdm.B *= isLate ? 0.88 + 0.01 * strengthWeight : 0.93 + 0.02 * strengthWeight;
+                        doc.decision.score *= isLate ? 0.88 + 0.01 * strengthWeight : 0.93 + 0.02 * strengthWeight;
                         break;
 
                     case CompositeHierarchyCase.f:
-                        doc.hdl += TextResources.BBH();
-                        if (doc.hdm.hco == SignalStrength.B || isLate)
+                        doc.notes += TextResources.BBH();
+                        if (doc.decision.marketConditionTag == SignalStrength.B || isLate)
                             DeescalateRegime(TextResources.BBh(), ref doc);
-                        doc.hdm.B *= isLate ? 0.88 + 0.01 * strengthWeight : 0.92 + 0.02 * strengthWeight;
+                        doc.decision.score *= isLate ? 0.88 + 0.01 * strengthWeight : 0.92 + 0.02 * strengthWeight;
                         break;
 
                     case CompositeHierarchyCase.G:
@@ -304,36 +304,36 @@ namespace Indicator18
                             if (!counterEvent)
                                 ResetRegime(TextResources.BBI(), ref doc);
                             else
-                                doc.hdm.B *= 0.9 - 0.03 * strengthWeight;
+                                doc.decision.score *= 0.9 - 0.03 * strengthWeight;
                         }
-                        else if (doc.hdm.hco == SignalStrength.B)
+                        else if (doc.decision.marketConditionTag == SignalStrength.B)
                         {
                             DeescalateRegime(TextResources.BBi(), ref doc);
-                            doc.hdm.B *= 0.94;
+                            doc.decision.score *= 0.94;
                         }
                         else
                         {
-                            doc.hdm.B *= 0.92 - Indicator18.BocpdDefaultHazardRateFast * strengthWeight;
+                            doc.decision.score *= 0.92 - Indicator18.BocpdDefaultHazardRateFast * strengthWeight;
                         }
                         break;
                 }
 
                 // Runs after the switch, so its factor compounds with the case multiplier and it
-                // can de-escalate a second time. After a G reset hcp is 0 and hco is A, so it
+                // can de-escalate a second time. After a G reset direction is 0 and marketConditionTag is A, so it
                 // returns without changes.
                 ApplyPositionSizing(hierarchy, lvn.gho, pressured, severe, pressure, ref doc);
                 string pressureNote = pressured ? TextResources.qO() + (severe ? TextResources.BBK() : TextResources.BBj()) : string.Empty;
                 lvn.ghr = (string.IsNullOrWhiteSpace(lvn.ghr) ? string.Empty : lvn.ghr + TextResources.OD()) + TextResources.BBJ() + hierarchy.ToString() + pressureNote;
                 lvn.ghq = hierarchy.ToString();
                 lvn.gik = BuildStateSummary(lvn);
-                doc.A.hce = lvn;
+                doc.evaluation.compositeLvn = lvn;
             }
 
             internal static void ApplyPositionSizing(CompositeHierarchyCase hierarchy, CompositeStage stage, bool pressured, bool severe, double pressure, ref global::App.Planning.Document doc)
             {
                 // Acts only under pressure and only while a direction is held and the strength is
                 // not A.
-                if (!(pressured && doc.hdm.hcp != 0) || doc.hdm.hco == SignalStrength.A)
+                if (!(pressured && doc.decision.direction != 0) || doc.decision.marketConditionTag == SignalStrength.A)
                     return;
 
                 bool reversal = IsReversalType(hierarchy);
@@ -344,18 +344,18 @@ namespace Indicator18
                 {
                     // Severe pressure drops B to a unless the case is the non-reversal B at stage
                     // b. Non-severe pressure on a non-reversal case changes nothing here.
-                    if (doc.hdm.hco == SignalStrength.B && (reversal || stage != CompositeStage.b || hierarchy != CompositeHierarchyCase.B))
+                    if (doc.decision.marketConditionTag == SignalStrength.B && (reversal || stage != CompositeStage.b || hierarchy != CompositeHierarchyCase.B))
                         DeescalateRegime(TextResources.BBk(), ref doc);
                     double factor = reversal
                         ? 0.94 + relief * Indicator18.BocpdDefaultHazardRateFast
                         : Indicator18.VS_SHOW_PCT + relief * 0.02;
-                    doc.hdm.B *= factor;
+                    doc.decision.score *= factor;
                 }
                 else if (reversal)
                 {
-                    if (doc.hdm.hco == SignalStrength.B && stage != CompositeStage.b)
+                    if (doc.decision.marketConditionTag == SignalStrength.B && stage != CompositeStage.b)
                         DeescalateRegime(TextResources.BBL(), ref doc);
-                    doc.hdm.B *= Indicator18.VS_SHOW_PCT + relief * 0.02;
+                    doc.decision.score *= Indicator18.VS_SHOW_PCT + relief * 0.02;
                 }
             }
 
@@ -413,18 +413,18 @@ namespace Indicator18
             }
 
             /// <summary>
-            /// Only a moves to B. The note is appended even when nothing changed. hdq.a is set only
-            /// while a direction is held and hcn is not a failure regime.
+            /// Only a moves to B. The note is appended even when nothing changed. structure.a is set only
+            /// while a direction is held and regimeState is not a failure regime.
             /// </summary>
             internal static void EscalateRegime(string note, ref global::App.Planning.Document doc)
             {
-                if (doc.hdm.hco == SignalStrength.a)
+                if (doc.decision.marketConditionTag == SignalStrength.a)
                 {
-                    doc.hdm.hco = SignalStrength.B;
-                    if (doc.hdm.hcp != 0 && !Indicator18.IsFailureRegime(doc.hdm.hcn))
-                        doc.hdq.a = true;
+                    doc.decision.marketConditionTag = SignalStrength.B;
+                    if (doc.decision.direction != 0 && !Indicator18.IsFailureRegime(doc.decision.regimeState))
+                        doc.structure.a = true;
                 }
-                doc.hdl += note;
+                doc.notes += note;
             }
 
             /// <summary>
@@ -432,33 +432,33 @@ namespace Indicator18
             /// </summary>
             internal static void DeescalateRegime(string note, ref global::App.Planning.Document doc)
             {
-                if (doc.hdm.hco != SignalStrength.B)
+                if (doc.decision.marketConditionTag != SignalStrength.B)
                     return;
-                doc.hdm.hco = SignalStrength.a;
-                doc.hdq.a = false;
-                doc.hdl += note;
+                doc.decision.marketConditionTag = SignalStrength.a;
+                doc.structure.a = false;
+                doc.notes += note;
             }
 
             /// <summary>
-            /// Clears the direction and all hdq flags. With hcp at 0 the guards in
+            /// Clears the direction and all structure flags. With direction at 0 the guards in
             /// UpdateSignalState and ApplyPositionSizing skip later calls.
             /// </summary>
             internal static void ResetRegime(string note, ref global::App.Planning.Document doc)
             {
-                doc.hdm.hcp = 0;
-                doc.hdm.hco = SignalStrength.A;
-                doc.hdq.a = false;
-                doc.hdq.A = false;
-                doc.hdq.B = false;
-                doc.hdq.b = false;
-                doc.hdq.hdg = string.Empty;
-                doc.hdq.hdh = string.Empty;
-                doc.hdl += note;
+                doc.decision.direction = 0;
+                doc.decision.marketConditionTag = SignalStrength.A;
+                doc.structure.a = false;
+                doc.structure.A = false;
+                doc.structure.B = false;
+                doc.structure.b = false;
+                doc.structure.hdg = string.Empty;
+                doc.structure.hdh = string.Empty;
+                doc.notes += note;
             }
 
             internal static void RefreshEventState(PlanState plan, MtfDecision mtf, ref global::App.Planning.Document doc)
             {
-                CompositeLvn lvn = doc.A.hce;
+                CompositeLvn lvn = doc.evaluation.compositeLvn;
                 // Without the event flag, stage, direction, confidence and notes are cleared. gik
                 // is not rebuilt here.
                 if (!lvn.A)
@@ -468,7 +468,7 @@ namespace Indicator18
                     lvn.e = 0d;
                     lvn.ghq = string.Empty;
                     lvn.ghr = string.Empty;
-                    doc.A.hce = lvn;
+                    doc.evaluation.compositeLvn = lvn;
                     return;
                 }
 
@@ -476,7 +476,7 @@ namespace Indicator18
                 lvn.ghp = Indicator18.ResolveCompositeEventDirection(lvn.ghm);
                 // Falls back to the second resolver only when the event kind gives no direction.
                 if (lvn.ghp == 0)
-                    lvn.ghp = ResolveDirectionSign(lvn, doc.A);
+                    lvn.ghp = ResolveDirectionSign(lvn, doc.evaluation);
                 // The larger of ghn and 65% of C. For example, ghn 0.4 and C 0.8 give 0.52.
                 lvn.e = lvn.gho == CompositeStage.A ? 0d : Indicator18.Clamp01(Math.Max(lvn.ghn, lvn.C * 0.65));
 
@@ -485,17 +485,17 @@ namespace Indicator18
                 bool slowAligned = false;
                 bool fastAligned = false;
                 // Promotion from stage B to b only happens when the event direction matches the
-                // held direction hcp. These gates are stricter than the ones UpdateSignalState
+                // held direction. These gates are stricter than the ones UpdateSignalState
                 // uses later: mid 0.5 instead of 0.42, fast opposition 0.52 instead of 0.58.
-                if (plan.gye && lvn.gho == CompositeStage.B && mtf.A && mtf.a && doc.hdm.hcp != 0 && doc.hdm.hcp == lvn.ghp && doc.hdm.hco != SignalStrength.A)
+                if (plan.gye && lvn.gho == CompositeStage.B && mtf.enabled && mtf.isReady && doc.decision.direction != 0 && doc.decision.direction == lvn.ghp && doc.decision.marketConditionTag != SignalStrength.A)
                 {
-                    int side = doc.hdm.hcp;
-                    midLabelMatch = IsPlaceholderLabel(mtf.gmj.glj);
+                    int side = doc.decision.direction;
+                    midLabelMatch = IsPlaceholderLabel(mtf.transition.glj);
                     bool flip = IsDirectionalFlip(lvn, side);
-                    midAligned = lvn.gie == side && IsAlignedMtfFrame(mtf.gmj, lvn.gie, lvn.N, 0.5);
-                    slowAligned = lvn.gif == side && IsAlignedMtfFrame(mtf.gmk, lvn.gif, lvn.n, 0.36);
-                    bool fastOpposed = IsOpposedMtfFrame(mtf.gmg, lvn.gid, lvn.m, 0.52);
-                    fastAligned = IsAlignedMtfFrame(mtf.gmg, lvn.gid, lvn.m, 0.46);
+                    midAligned = lvn.gie == side && IsAlignedMtfFrame(mtf.transition, lvn.gie, lvn.N, 0.5);
+                    slowAligned = lvn.gif == side && IsAlignedMtfFrame(mtf.execution, lvn.gif, lvn.n, 0.36);
+                    bool fastOpposed = IsOpposedMtfFrame(mtf.context, lvn.gid, lvn.m, 0.52);
+                    fastAligned = IsAlignedMtfFrame(mtf.context, lvn.gid, lvn.m, 0.46);
                     bool fastCompatible = lvn.gid == 0 || lvn.gid == side;
                     bool fastWeak = lvn.gid == 0 || lvn.m < 0.28;
                     // Every condition must hold. A fast frame that is neither aligned nor opposed
@@ -503,9 +503,9 @@ namespace Indicator18
                     if (midLabelMatch && flip && midAligned && slowAligned && fastCompatible && !fastOpposed && (fastAligned || fastWeak))
                     {
                         lvn.gho = CompositeStage.b;
-                        double midConfidence = Indicator18.ResolveMtfFrameConfidence(mtf.gmj);
+                        double midConfidence = Indicator18.ResolveMtfFrameConfidence(mtf.transition);
                         double fastConfidence = fastAligned
-                            ? Indicator18.ResolveMtfFrameConfidence(mtf.gmg) * Math.Max(0.35, lvn.m)
+                            ? Indicator18.ResolveMtfFrameConfidence(mtf.context) * Math.Max(0.35, lvn.m)
                             : Math.Max(0d, lvn.m * 0.35);
                         // The weights sum to 1.0, so with inputs in [0, 1] the blend stays in
                         // range before clamping. When the fast frame is only weak, its term is at
@@ -516,7 +516,7 @@ namespace Indicator18
 
                 lvn.ghr = BuildEventNote(lvn.gho, lvn.ghp, lvn.e, midLabelMatch, midAligned, slowAligned, fastAligned);
                 lvn.gik = BuildStateSummary(lvn);
-                doc.A.hce = lvn;
+                doc.evaluation.compositeLvn = lvn;
             }
 
             /// <summary>

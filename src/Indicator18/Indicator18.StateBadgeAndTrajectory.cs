@@ -32,7 +32,7 @@ namespace Indicator18
             var clientRect = chartWindow.ClientRectangle;
             string currentTradingState;
             Color currentTradingStateColor;
-            switch (latestLabeledAgreement.gox)
+            switch (latestLabeledAgreement.RegimeState)
             {
                 case global::Model.MarketRegime.a:
                 case global::Model.MarketRegime.d:

@@ -712,7 +712,7 @@ namespace Indicator18
             // at its time.
             if (MicroRuntime != null && MicroSubscriptionsReady && !input.MicroContext.IsAvailable)
             {
-                input.MicroContext = BuildMicroModulationContext(input.Evaluation.a >= 0 ? ResolvePrimaryBarCloseTime(input.Evaluation.A) : input.Evaluation.BarIndex, 0, false, input.Evaluation, storage.Levels());
+                input.MicroContext = BuildMicroModulationContext(input.Evaluation.providerIndex >= 0 ? ResolvePrimaryBarCloseTime(input.Evaluation.absoluteIndex) : input.Evaluation.BarIndex, 0, false, input.Evaluation, storage.Levels());
                 // Only positive values overwrite the stored limit and slippage, so zero or
                 // negative leaves the previous ones in place.
                 if (input.MicroContext.DynamicDailyLossLimit > 0) _dynamicDailyLossLimit = input.MicroContext.DynamicDailyLossLimit;
@@ -845,18 +845,18 @@ namespace Indicator18
 
         private static void InitializeClosedBarDecision(PlanState rt, ref Document state)
         {
-            state.hdm.RegimeState = MarketRegime.Balanced;
-            state.hdm.MarketConditionTag = SignalStrength.Undefined;
-            state.hdm.ConfidenceOnChosenSide = 0;
-            state.hdm.Direction = 0;
+            state.decision.RegimeState = MarketRegime.Balanced;
+            state.decision.MarketConditionTag = SignalStrength.Undefined;
+            state.decision.ConfidenceOnChosenSide = 0;
+            state.decision.Direction = 0;
             // The revision is the bar index plus the runtime modulation delay.
-            state.hdm.ModulationRevision = state.Evaluation.AbsoluteIndex + rt.ModulationDelay;
-            state.hdq.OpposingImpulseKilledAcceptance = false;
-            state.hdq.SetupFamilyOverride = false;
-            state.hdq.LegacyBlockingCohort = false;
-            state.hdq.StructuralContradictionOverride = false;
-            state.hdq.FailedBreakoutDirection = string.Empty;
-            state.hdq.FailedAuctionDirection = string.Empty;
+            state.decision.ModulationRevision = state.Evaluation.AbsoluteIndex + rt.ModulationDelay;
+            state.structure.OpposingImpulseKilledAcceptance = false;
+            state.structure.SetupFamilyOverride = false;
+            state.structure.LegacyBlockingCohort = false;
+            state.structure.StructuralContradictionOverride = false;
+            state.structure.FailedBreakoutDirection = string.Empty;
+            state.structure.FailedAuctionDirection = string.Empty;
         }
 
         private static bool TryResolveClosedBarFailureRegime(
@@ -865,7 +865,7 @@ namespace Indicator18
             double bearishCounterImpulse,
             ref Document state)
         {
-            ref Segment evaluation = ref state.hdm;
+            ref Segment evaluation = ref state.decision;
             bool isBullFamily = IsBullFamily(evaluation.PriceOnlyDominantSide);
             bool isBearFamily = IsBearFamily(evaluation.PriceOnlyDominantSide);
             // The failure floor is the larger of the two runtime floors.
@@ -876,7 +876,7 @@ namespace Indicator18
             if (isBullFamily && bearishCounterImpulse > 0.0 && evaluation.Strength >= evaluation.BullPressure * rt.ContinuationConflictCeiling && evaluation.Strength >= failureFloor)
             {
                 evaluation.RegimeState = MarketRegime.ContinuationFailure;
-                state.hdq.OpposingImpulseKilledAcceptance = true;
+                state.structure.OpposingImpulseKilledAcceptance = true;
                 evaluation.Direction = -1;
                 evaluation.ConfidenceOnChosenSide = Math.Max(evaluation.BullPressure, evaluation.Strength);
                 return true;
@@ -885,7 +885,7 @@ namespace Indicator18
             if (isBearFamily && bullishCounterImpulse > 0.0 && evaluation.BullPressure >= evaluation.Strength * rt.ContinuationConflictCeiling && evaluation.BullPressure >= failureFloor)
             {
                 evaluation.RegimeState = MarketRegime.BearContinuationFailure;
-                state.hdq.OpposingImpulseKilledAcceptance = true;
+                state.structure.OpposingImpulseKilledAcceptance = true;
                 evaluation.Direction = 1;
                 evaluation.ConfidenceOnChosenSide = Math.Max(evaluation.BullPressure, evaluation.Strength);
                 return true;
@@ -896,7 +896,7 @@ namespace Indicator18
 
         private static bool TryResolveClosedBarPrimaryRegime(PlanState rt, ref Document state)
         {
-            ref Segment evaluation = ref state.hdm;
+            ref Segment evaluation = ref state.decision;
             // The checks run in priority order and the first match wins. On ties, failed breakout
             // down beats up and failed auction up beats down, because each is tested first.
             if (evaluation.Scores.AcceptanceScore >= rt.ImmediateAcceptanceFloor && evaluation.Scores.AcceptanceScore >= evaluation.Strength)
@@ -908,7 +908,7 @@ namespace Indicator18
                     ? MarketRegime.MixedAcceptance
                     : state.Impulses.Bull > 0.0 ? MarketRegime.WeakMixedAcceptance : MarketRegime.Acceptance;
                 evaluation.Direction = 1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.AcceptanceScore;
                 return true;
             }
@@ -919,7 +919,7 @@ namespace Indicator18
                     ? MarketRegime.MixedRejection
                     : state.Impulses.Bear > 0.0 ? MarketRegime.WeakMixedRejection : MarketRegime.Rejection;
                 evaluation.Direction = -1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.RejectionScore;
                 return true;
             }
@@ -928,7 +928,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.BreakoutFailDown;
                 evaluation.Direction = -1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedBreakoutDownRev;
                 return true;
             }
@@ -937,7 +937,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.BreakoutFailUp;
                 evaluation.Direction = 1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedBreakoutUpRev;
                 return true;
             }
@@ -946,7 +946,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.AuctionFailUp;
                 evaluation.Direction = 1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedAuctionUpRev;
                 return true;
             }
@@ -955,7 +955,7 @@ namespace Indicator18
             {
                 evaluation.RegimeState = MarketRegime.AuctionFailDown;
                 evaluation.Direction = -1;
-                state.hdq.SetupFamilyOverride = true;
+                state.structure.SetupFamilyOverride = true;
                 evaluation.ConfidenceOnChosenSide = evaluation.Scores.FailedAuctionDownRev;
                 return true;
             }
@@ -966,8 +966,8 @@ namespace Indicator18
         private static void ApplyClosedBarDecisionThresholds(PlanState rt, ref Document state)
         {
             // The band is derived from RegimeState, so this must run after the regime is resolved.
-            state.hdm.SignalBand = ResolveSignalBand(state.Decision.RegimeState);
-            state.hdm.ThresholdUsed = GetActiveThresholdForBand(rt, state.Decision.SignalBand); state.hdm.StrongThresholdUsed = GetStrongThresholdForBand(rt, state.Decision.SignalBand);
+            state.decision.SignalBand = ResolveSignalBand(state.Decision.RegimeState);
+            state.decision.ThresholdUsed = GetActiveThresholdForBand(rt, state.Decision.SignalBand); state.decision.StrongThresholdUsed = GetStrongThresholdForBand(rt, state.Decision.SignalBand);
         }
     }
 }

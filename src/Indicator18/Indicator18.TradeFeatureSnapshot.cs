@@ -49,10 +49,10 @@ namespace Indicator18
             bool inVa = s.b >= backtestVal && s.b <= backtestVah;
             bool reentersVaFromBelow = s.B < backtestVal && s.b >= backtestVal;
             bool reentersVaFromAbove = s.a > backtestVah && s.b <= backtestVah;
-            bool bullishBias = s.gox == MarketRegime.C;
-            bool bearishBias = s.gox == MarketRegime.b;
-            bool bullishBeat = s.gox == MarketRegime.c;
-            bool bearishBeat = s.gox == MarketRegime.D;
+            bool bullishBias = s.RegimeState == MarketRegime.C;
+            bool bearishBias = s.RegimeState == MarketRegime.b;
+            bool bullishBeat = s.RegimeState == MarketRegime.c;
+            bool bearishBeat = s.RegimeState == MarketRegime.D;
             double normalized15mProgress = ResolveBacktestDev15mProgress01(s, out bool hasFallback);
             // Progress in [0,1] maps to six 15-minute steps. AwayFromZero turns 0.75 × 6 = 4.5
             // into 5 (ToEven would give 4). The clamp keeps out-of-range progress within 0..6.
@@ -102,7 +102,7 @@ namespace Indicator18
             snapshot.A(s.b);
             snapshot.a(s.a);
             snapshot.B(s.B);
-            snapshot.aK(s.b - s.gom);
+            snapshot.aK(s.b - s.Open);
 
             snapshot.b(backtestPoc);
             snapshot.C(backtestVah);
@@ -128,15 +128,15 @@ namespace Indicator18
 
             snapshot.G(bullishBias || bearishBias);
             snapshot.g(bullishBeat || bearishBeat);
-            snapshot.H((s.gox == MarketRegime.a || s.gox == MarketRegime.B || s.gox == MarketRegime.d || s.gox == MarketRegime.F || s.gox == MarketRegime.E) ||
-                       s.gox == MarketRegime.f);
+            snapshot.H((s.RegimeState == MarketRegime.a || s.RegimeState == MarketRegime.B || s.RegimeState == MarketRegime.d || s.RegimeState == MarketRegime.F || s.RegimeState == MarketRegime.E) ||
+                       s.RegimeState == MarketRegime.f);
             snapshot.g(ComputeWickRatio(s.a, s.B, s.b, true));
             snapshot.H(ComputeWickRatio(s.a, s.B, s.b, false));
-            snapshot.h(ComputeBodyRatio(s.gom, s.b, s.a, s.B));
+            snapshot.h(ComputeBodyRatio(s.Open, s.b, s.a, s.B));
             snapshot.h(ComputeWickRatio(s.a, s.B, s.b, true) >= StrongRejectionWickRatio);
             snapshot.I(ComputeWickRatio(s.a, s.B, s.b, false) >= StrongRejectionWickRatio);
-            snapshot.J(s.gox == MarketRegime.a || s.gox == MarketRegime.d || s.gox == MarketRegime.E);
-            snapshot.j(s.gox == MarketRegime.B || s.gox == MarketRegime.F || s.gox == MarketRegime.f);
+            snapshot.J(s.RegimeState == MarketRegime.a || s.RegimeState == MarketRegime.d || s.RegimeState == MarketRegime.E);
+            snapshot.j(s.RegimeState == MarketRegime.B || s.RegimeState == MarketRegime.F || s.RegimeState == MarketRegime.f);
 
             // Alignment must be at least 0.6 in either sign, and at least three of the six steps
             // must have passed.
@@ -386,7 +386,7 @@ namespace Indicator18
             bool inLunchSession = EnableLunchSessionFilter && sessionHour >= LunchSessionStartHourUtc && sessionHour < LunchSessionEndHourUtc;
             snapshot.aB(inLunchSession);
 
-            double barVolume = s.C;
+            double barVolume = s.Volume;
             // Volume is recorded once per bar index and only when positive, and the current bar is
             // inside its own average. With fewer than 5 samples the average is 0. That makes
             // volumeRatio 0 and turns off the spike, initiative and sweep checks. Example: average
@@ -537,7 +537,7 @@ namespace Indicator18
                 snapshot.ag(pocPosition < 1.0 - VpShapeThreshold);
             }
 
-            UpdateSessionOpenState(s.gok, s.gom, s.gol);
+            UpdateSessionOpenState(s.gok, s.Open, s.gol);
             snapshot.ai(_sessionOpen);
             if (_sessionOpen > 0.0)
             {
@@ -576,7 +576,7 @@ namespace Indicator18
             UpdateSessionPocVaHistory(s.gol, backtestPoc, backtestVah, backtestVal);
             ComputePocVaShiftAndBalance(snapshot, tickSize);
             // VWAP is updated before the getter, so it includes s.C from this bar.
-            UpdateVwapState(s.gok, s.a, s.B, s.b, s.C, s.gol);
+            UpdateVwapState(s.gok, s.a, s.B, s.b, s.Volume, s.gol);
             snapshot.aL(GetSessionVwap());
             if (snapshot.cG() > 0.0)
             {
@@ -586,7 +586,7 @@ namespace Indicator18
                 snapshot.BL(s.b < snapshot.cG() - tickSize);
             }
 
-            int barDirection = s.b > s.gom ? 1 : s.b < s.gom ? -1 : 0;
+            int barDirection = s.b > s.Open ? 1 : s.b < s.Open ? -1 : 0;
             _recentBarVolDir.Enqueue(new BarVolumeEntry { A = barVolume, cdd = barDirection });
             while (_recentBarVolDir.Count > 6) _recentBarVolDir.Dequeue();
             // _recentBarVolDir is capped at 6 entries, so a VolumeDeclineLookbackBars above 6
@@ -624,18 +624,18 @@ namespace Indicator18
                 if (allUp && volumeDeclining) snapshot.BD(true);
             }
 
-            // A bar with s.b equal to s.gom sets neither direction.
+            // A bar with s.b equal to s.Open sets neither direction.
             if (avgVolume > 0.0 && volumeRatio >= InitiativeCandleVolumeMultiplier && snapshot.fuv() >= InitiativeCandleMinBodyRatio)
             {
-                snapshot.Bd(s.b > s.gom);
-                snapshot.BE(s.b < s.gom);
+                snapshot.Bd(s.b > s.Open);
+                snapshot.BE(s.b < s.Open);
             }
             // A sweep needs a volume ratio above zero but no more than the cap, together with a
             // large body, which is the opposite of the initiative test.
             if (avgVolume > 0.0 && volumeRatio > 0.0 && volumeRatio <= BookSweepMaxVolumeRatio && snapshot.fuv() >= BookSweepMinBodyRatio)
             {
-                snapshot.Be(s.b > s.gom);
-                snapshot.BF(s.b < s.gom);
+                snapshot.Be(s.b > s.Open);
+                snapshot.BF(s.b < s.Open);
             }
 
             ComputeBigTradeLevelRejection(snapshot, s, tickSize);

@@ -48,11 +48,11 @@ namespace Indicator18
             if (renderSignal.N <= 0 && renderSignal.n <= 0 && renderSignal.O <= 0) return;
 
             // Entry bars whose trade already has a resolver are hidden
-            if (renderSignal.gqa == 1 && renderSignal.gqb >= 0) return;
+            if (renderSignal.TradeRole == 1 && renderSignal.LinkedBarIndex >= 0) return;
 
-            // gqa 2 and 3 are assigned by BuildTradeLifecycleMarkers. Bars marked with them get no
+            // TradeRole 2 and 3 are assigned by BuildTradeLifecycleMarkers. Bars marked with them get no
             // lines of their own.
-            if (renderSignal.gqa == 2 || renderSignal.gqa == 3) return;
+            if (renderSignal.TradeRole == 2 || renderSignal.TradeRole == 3) return;
 
             // ── Resolved trades (TP/SL hit by a later bar) get no lines ──
             if (IsTradeResolved(renderSignal)) return;
@@ -65,7 +65,7 @@ namespace Indicator18
             // An entry at or right of the chart edge leaves no room for a line.
             if (entryX >= chartRight) return;
 
-            Color signalColor = GetSignalColor(renderSignal.gqo, renderSignal.gox, renderSignal.goy);
+            Color signalColor = GetSignalColor(renderSignal.gqo, renderSignal.RegimeState, renderSignal.goy);
 
             // Entry line (solid semi-transparent)
             if (renderSignal.N > 0)
@@ -311,10 +311,10 @@ namespace Indicator18
             foreach (var e in entries)
             {
                 // ── Reset per-bar mode so stale state doesn't propagate ──
-                e.gqa = 0;
-                // gqb -1 means no linked bar. Both fields are rewritten on every run, so a rebuild
+                e.TradeRole = 0;
+                // LinkedBarIndex -1 means no linked bar. Both fields are rewritten on every run, so a rebuild
                 // starts from a clean state.
-                e.gqb = -1;
+                e.LinkedBarIndex = -1;
 
                 // ── STEP 1: Resolve active trade on bars before the current entry ──
                 if (activeDir != 0 && activeStart != null)
@@ -337,13 +337,13 @@ namespace Indicator18
                             bool slHit = activeDir > 0 ? check.B <= activeSL : check.a >= activeSL;
                             if (slHit)
                             {
-                                // Entry and resolver point at each other through gqb. The resolver
-                                // gets gqa 3, which hides its own lines in DrawTradePriceLines.
+                                // Entry and resolver point at each other through LinkedBarIndex. The resolver
+                                // gets TradeRole 3, which hides its own lines in DrawTradePriceLines.
                                 activeStart.aR = activeSL;
                                 activeStart.gpz = TextResources.aJq();
-                                activeStart.gqb = check.gok;
-                                check.gqa = 3;
-                                check.gqb = activeStart.gok;
+                                activeStart.LinkedBarIndex = check.gok;
+                                check.TradeRole = 3;
+                                check.LinkedBarIndex = activeStart.gok;
                                 check.aR = activeSL;
                                 resolutions.Add((activeStart.gok, check.gok, activeDir));
                                 resolved = true;
@@ -364,9 +364,9 @@ namespace Indicator18
                                 {
                                     activeStart.aR = stepT2;
                                     activeStart.gpz = TextResources.aJR();
-                                    activeStart.gqb = check.gok;
-                                    check.gqa = 3;
-                                    check.gqb = activeStart.gok;
+                                    activeStart.LinkedBarIndex = check.gok;
+                                    check.TradeRole = 3;
+                                    check.LinkedBarIndex = activeStart.gok;
                                     check.aR = stepT2;
                                     resolutions.Add((activeStart.gok, check.gok, activeDir));
                                     resolved = true;
@@ -389,9 +389,9 @@ namespace Indicator18
                                     {
                                         activeStart.aR = stepT1;
                                         activeStart.gpz = TextResources.aJr();
-                                        activeStart.gqb = check.gok;
-                                        check.gqa = 3;
-                                        check.gqb = activeStart.gok;
+                                        activeStart.LinkedBarIndex = check.gok;
+                                        check.TradeRole = 3;
+                                        check.LinkedBarIndex = activeStart.gok;
                                         check.aR = stepT1;
                                         resolutions.Add((activeStart.gok, check.gok, activeDir));
                                         resolved = true;
@@ -408,9 +408,9 @@ namespace Indicator18
                                 {
                                     activeStart.aR = check.b;
                                     activeStart.gpz = TextResources.aJS();
-                                    activeStart.gqb = check.gok;
-                                    check.gqa = 3;
-                                    check.gqb = activeStart.gok;
+                                    activeStart.LinkedBarIndex = check.gok;
+                                    check.TradeRole = 3;
+                                    check.LinkedBarIndex = activeStart.gok;
                                     check.aR = check.b;
                                     resolutions.Add((activeStart.gok, check.gok, activeDir));
                                     resolved = true;
@@ -444,14 +444,14 @@ namespace Indicator18
 		    if (cd > 0 && e.gpb == muteAfterDir && e.gok - muteAfterOrder <= cd)
 		    {
                 // The cooldown window is inclusive. With a stop resolver at gok 50 and cd 3,
-                // same-direction entries at 51, 52 and 53 get gqa 2 and open no trade, while 54
+                // same-direction entries at 51, 52 and 53 get TradeRole 2 and open no trade, while 54
                 // opens normally. Opposite-direction entries are never blocked, and cd 0 turns the
                 // check off.
-                e.gqa = 2;
+                e.TradeRole = 2;
 			}
 			else
 			{
-                e.gqa = 1;
+                e.TradeRole = 1;
 				activeDir = e.gpb;
 				activeStart = e;
 				activeSL = e.n;
@@ -467,19 +467,19 @@ namespace Indicator18
 		}
 		else if (e.gpb == activeDir)
 		{
-			        // A same-direction entry while a trade is open only gets gqa 2. The stop,
+			        // A same-direction entry while a trade is open only gets TradeRole 2. The stop,
 			        // targets and start of the first entry stay in force.
-			        e.gqa = 2;
+			        e.TradeRole = 2;
 		}
 		else
 		{
 			        // On an opposite-direction entry, the open trade is closed and a new one opens
 			        // at this bar. An exit price already set by an earlier step is kept. This path
 			        // never starts a cooldown.
-			        e.gqa = 1;
+			        e.TradeRole = 1;
 			if (activeStart != null)
 			{
-				activeStart.gqb = e.gok;
+				activeStart.LinkedBarIndex = e.gok;
 				resolutions.Add((activeStart.gok, e.gok, activeDir));
 				if (activeStart.aR <= 0)
 				{
@@ -517,9 +517,9 @@ namespace Indicator18
                         {
                             activeStart.aR = activeSL;
                             activeStart.gpz = TextResources.aJq();
-                            activeStart.gqb = check.gok;
-                            check.gqa = 3;
-                            check.gqb = activeStart.gok;
+                            activeStart.LinkedBarIndex = check.gok;
+                            check.TradeRole = 3;
+                            check.LinkedBarIndex = activeStart.gok;
                             resolutions.Add((activeStart.gok, check.gok, activeDir));
                             muteAfterOrder = check.gok;
                             muteAfterDir = activeDir;
@@ -538,9 +538,9 @@ namespace Indicator18
                             {
                                 activeStart.aR = stepT2;
                                 activeStart.gpz = TextResources.aJR();
-                                activeStart.gqb = check.gok;
-                                check.gqa = 3;
-                                check.gqb = activeStart.gok;
+                                activeStart.LinkedBarIndex = check.gok;
+                                check.TradeRole = 3;
+                                check.LinkedBarIndex = activeStart.gok;
                                 resolutions.Add((activeStart.gok, check.gok, activeDir));
                                 activeDir = 0;
                                 activeStart = null;
@@ -558,9 +558,9 @@ namespace Indicator18
                                 {
                                     activeStart.aR = stepT1;
                                     activeStart.gpz = TextResources.aJr();
-                                    activeStart.gqb = check.gok;
-                                    check.gqa = 3;
-                                    check.gqb = activeStart.gok;
+                                    activeStart.LinkedBarIndex = check.gok;
+                                    check.TradeRole = 3;
+                                    check.LinkedBarIndex = activeStart.gok;
                                     resolutions.Add((activeStart.gok, check.gok, activeDir));
                                     activeDir = 0;
                                     activeStart = null;
@@ -575,9 +575,9 @@ namespace Indicator18
                             {
                                 activeStart.aR = check.b;
                                 activeStart.gpz = TextResources.aJS();
-                                activeStart.gqb = check.gok;
-                                check.gqa = 3;
-                                check.gqb = activeStart.gok;
+                                activeStart.LinkedBarIndex = check.gok;
+                                check.TradeRole = 3;
+                                check.LinkedBarIndex = activeStart.gok;
                                 resolutions.Add((activeStart.gok, check.gok, activeDir));
                                 activeDir = 0;
                                 activeStart = null;
@@ -593,25 +593,25 @@ namespace Indicator18
             foreach (var s in sorted)
             {
                 if (s.gpb == 0) continue;
-                if (s.gqa != 0) continue;
+                if (s.TradeRole != 0) continue;
 
                 foreach (var (ao, ro, adir) in resolutions)
                 {
                     // Bounds are exclusive. Bars strictly between an entry and its resolver, in
-                    // the same direction and still at gqa 0, take gqa 2.
+                    // the same direction and still at TradeRole 0, take TradeRole 2.
                     if (s.gok > ao && s.gok < ro && s.gpb == adir)
                     {
-                        s.gqa = 2;
+                        s.TradeRole = 2;
                         break;
                     }
                 }
 
-                // A trade still open at the end of data extends gqa 2 to every later
+                // A trade still open at the end of data extends TradeRole 2 to every later
                 // same-direction bar.
-                if (s.gqa == 0 && activeStart != null && activeDir != 0)
+                if (s.TradeRole == 0 && activeStart != null && activeDir != 0)
                 {
                     if (s.gok > activeStart.gok && s.gpb == activeDir)
-                        s.gqa = 2;
+                        s.TradeRole = 2;
                 }
             }
         }

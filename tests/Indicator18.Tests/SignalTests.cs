@@ -37,7 +37,7 @@ namespace Indicator18.Tests
             {
                 var s = engine.OrdersById[i];
                 Assert.Equal(Bar(host, i).Close, s.b);
-                Assert.Equal(Bar(host, i).Open, s.gom);
+                Assert.Equal(Bar(host, i).Open, s.Open);
                 Assert.Equal(Bar(host, i).Low, s.B);
             }
 

@@ -22,57 +22,57 @@ namespace App.Planning
     }
 
     /// <summary>
-    /// hbs defaults to DateTime.MinValue and hcf to null. Copying a Session copies its four
+    /// time defaults to DateTime.MinValue and hcf to null. Copying a Session copies its four
     /// buckets and its band and bias values along with it.
     /// </summary>
     internal struct Session
     {
-        public int A,
-            a;
-        public DateTime hbs;
-        public double hbt,
-            hbu,
-            B,
-            b,
-            C;
-        public VolumeBucket hbv,
+        public int absoluteIndex,
+            providerIndex;
+        public DateTime time;
+        public double open,
+            high,
+            low,
+            close,
+            volume;
+        public VolumeBucket upperBand,
             hbw,
-            hbx,
+            lowerBand,
             hby;
-        public SignalBand hbz;
+        public SignalBand priceBinSignal;
         public SignalBias hca,
             hcb,
             hcc;
-        public bool hcd;
-        public CompositeLvn hce;
+        public bool isSyntheticProfile;
+        public CompositeLvn compositeLvn;
         public string hcf;
         public int hcg;
         public bool hch;
-        public PriceBinFeatureProfile hci;
-        public BandFeatureSet hcj;
+        public PriceBinFeatureProfile priceBinFeatures;
+        public BandFeatureSet bandFeatures;
 
         // The bar as other stages name it: index, open, high, low, close, the upper and lower
         // bands, the synthetic-profile flag and the composite.
-        public int AbsoluteIndex { get => A; set => A = value; }
-        public DateTime BarIndex => hbs;
-        public double Open => hbt;
-        public double High => hbu;
-        public double HighPrice => hbu;
-        public double RangeHigh => hbu;
-        public double Low => B;
-        public double LowPrice => B;
-        public double RangeLow => B;
-        public double Close => b;
-        public double ClosePrice => b;
-        public double LastPrice => b;
-        public VolumeBucket UpperBand => hbv;
-        public VolumeBucket LowerBand => hbx;
-        public SignalBand PriceBinSignal => hbz;
-        public bool IsSyntheticProfile => hcd;
-        public CompositeLvn CompositeLvn => hce;
-        public PriceBinFeatureProfile PriceBinFeatures => hci;
-        public BandFeatureSet BandFeatures => hcj;
-        public BandFeatureSet Features => hcj;
+        public int AbsoluteIndex { get => absoluteIndex; set => absoluteIndex = value; }
+        public DateTime BarIndex => time;
+        public double Open => open;
+        public double High => high;
+        public double HighPrice => high;
+        public double RangeHigh => high;
+        public double Low => low;
+        public double LowPrice => low;
+        public double RangeLow => low;
+        public double Close => close;
+        public double ClosePrice => close;
+        public double LastPrice => close;
+        public VolumeBucket UpperBand => upperBand;
+        public VolumeBucket LowerBand => lowerBand;
+        public SignalBand PriceBinSignal => priceBinSignal;
+        public bool IsSyntheticProfile => isSyntheticProfile;
+        public CompositeLvn CompositeLvn => compositeLvn;
+        public PriceBinFeatureProfile PriceBinFeatures => priceBinFeatures;
+        public BandFeatureSet BandFeatures => bandFeatures;
+        public BandFeatureSet Features => bandFeatures;
         public double ArmPrice, PreviousClosePrice;
         public bool IsPhaseTransitionWindow;
     }
@@ -94,16 +94,16 @@ namespace App.Planning
     }
 
     /// <summary>
-    /// hcw has the same type as PlanRecord.hbr, but each struct holds its own field.
+    /// MicroContext has the same type as PlanRecord.microContext, but each struct holds its own field.
     /// Setting one does not set the other.
     /// </summary>
     internal struct Workspace
     {
-        public ScoreModulation A;
-        public Dimensions hcv;
-        public global::Indicator18.Indicator18.IndicatorSettingsState hcw;
-        public ModulationResult hcx;
-        public Notice hcy;
+        public ScoreModulation ScoreModulation;
+        public Dimensions ScoreBlend;
+        public global::Indicator18.Indicator18.IndicatorSettingsState MicroContext;
+        public ModulationResult MicrostructureModulation;
+        public Notice TransitionGate;
         public MtfDecision Mtf;
         public MtfDecision hcz => Mtf;
         public ModulationResult AnchorRetention, GroupMemory;

@@ -4,26 +4,26 @@ namespace App.Planning
     using Model;
 
     /// <summary>
-    /// Unset gkx and a are DateTime.MinValue, so a span taken between an unset and a set time
+    /// Unset time and timeRight are DateTime.MinValue, so a span taken between an unset and a set time
     /// is huge rather than zero.
     /// </summary>
     internal struct Timing
     {
-        public int A;
-        public DateTime gkx, a;
-        public double gky, gkz, B, b, C;
+        public int index;
+        public DateTime time, timeRight;
+        public double open, high, low, close, volume;
 
         // The bar as the feeders name it: index, open and close time, open, high, low, close and
         // volume.
-        public int Index { get => A; set => A = value; }
-        public DateTime BarTime { get => gkx; set => gkx = value; }
-        public DateTime TimeLeft { get => gkx; set => gkx = value; }
-        public DateTime TimeRight { get => a; set => a = value; }
-        public double Open { get => gky; set => gky = value; }
-        public double High { get => gkz; set => gkz = value; }
-        public double Low { get => B; set => B = value; }
-        public double Close { get => b; set => b = value; }
-        public double Volume { get => C; set => C = value; }
+        public int Index { get => index; set => index = value; }
+        public DateTime BarTime { get => time; set => time = value; }
+        public DateTime TimeLeft { get => time; set => time = value; }
+        public DateTime TimeRight { get => timeRight; set => timeRight = value; }
+        public double Open { get => open; set => open = value; }
+        public double High { get => high; set => high = value; }
+        public double Low { get => low; set => low = value; }
+        public double Close { get => close; set => close = value; }
+        public double Volume { get => volume; set => volume = value; }
     }
 
     /// <summary>

@@ -4,18 +4,17 @@ namespace App.Planning
     using Model;
 
     /// <summary>
-    /// The multi-timeframe result: gmg, gmj and gmk are the 15-, 5- and 1-minute frames (context,
-    /// transition, execution), gmh, gmi and B the confirmed, developing and promoted 15-minute
-    /// layers.
+    /// The multi-timeframe result: context, transition and execution are the 15-, 5- and 1-minute frames; gmh,
+    /// liveDeveloping15m and livePromoted15m the confirmed, developing and promoted 15-minute layers.
     /// </summary>
     internal struct MtfDecision
     {
-        public bool A, a, b, C;
+        public bool enabled, isReady, b, C;
         public int c, D;
-        public Schedule B;
-        public MtfFrameState gmg;
-        public Schedule gmh, gmi;
-        public MtfFrameState gmj, gmk;
+        public Schedule livePromoted15m;
+        public MtfFrameState context;
+        public Schedule gmh, liveDeveloping15m;
+        public MtfFrameState transition, execution;
         public double gml, gmm, gmn;
         public bool gmo;
         public int gmp, gmq, gmr, gms, gmt;
@@ -23,23 +22,23 @@ namespace App.Planning
         public int gmv;
         public string gmw, gmx, gmy, gmz, gna, gnb;
 
-        public bool Enabled => A;
-        public bool IsReady => a;
-        public MtfFrameState Context => gmg;
-        public MtfFrameState Context15m => gmg;
-        public MtfFrameState Tf4Direction => gmg;
-        public MtfFrameState Tertiary => gmg;
-        public MtfFrameState Transition => gmj;
-        public MtfFrameState Transition5m => gmj;
-        public MtfFrameState Tf3Direction => gmj;
-        public MtfFrameState Secondary => gmj;
-        public MtfFrameState Execution => gmk;
-        public MtfFrameState Execution1m => gmk;
-        public MtfFrameState Tf2Direction => gmk;
-        public MtfFrameState Primary => gmk;
+        public bool Enabled => enabled;
+        public bool IsReady => isReady;
+        public MtfFrameState Context => context;
+        public MtfFrameState Context15m => context;
+        public MtfFrameState Tf4Direction => context;
+        public MtfFrameState Tertiary => context;
+        public MtfFrameState Transition => transition;
+        public MtfFrameState Transition5m => transition;
+        public MtfFrameState Tf3Direction => transition;
+        public MtfFrameState Secondary => transition;
+        public MtfFrameState Execution => execution;
+        public MtfFrameState Execution1m => execution;
+        public MtfFrameState Tf2Direction => execution;
+        public MtfFrameState Primary => execution;
         public Schedule LiveConfirmed15m => gmh;
-        public Schedule LiveDeveloping15m => gmi;
-        public Schedule LivePromoted15m => B;
+        public Schedule LiveDeveloping15m => liveDeveloping15m;
+        public Schedule LivePromoted15m => livePromoted15m;
         public double Alignment { get => gml; set => gml = value; }
         public int FreshFrameCount => gmq;
         public int StaleFrameCount => gmr;

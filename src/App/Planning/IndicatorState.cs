@@ -11,11 +11,11 @@ namespace App.Planning
     {
         public int gok { get => BarIndex; set => BarIndex = value; }
         public DateTime gol { get => Time; set => Time = value; }
-        public double gom { get => Value1; set => Value1 = value; }
+        public double Open { get => Value1; set => Value1 = value; }
         public double a { get => High; set => High = value; }
         public double B { get => Low; set => Low = value; }
         public double b { get => Value2; set => Value2 = value; }
-        public double C { get => Value3; set => Value3 = value; }
+        public double Volume { get => Value3; set => Value3 = value; }
         public VolumeBucket gon { get => Bucket1; set => Bucket1 = value; }
         public VolumeBucket goo { get => Bucket2; set => Bucket2 = value; }
         public VolumeBucket gop { get => Bucket3; set => Bucket3 = value; }
@@ -26,7 +26,7 @@ namespace App.Planning
         public SignalBias gou { get => Bias2; set => Bias2 = value; }
         public SignalBias gov { get => Bias3; set => Bias3 = value; }
         public SignalBias gow { get => Bias4; set => Bias4 = value; }
-        public MarketRegime gox { get => Regime1; set => Regime1 = value; }
+        public MarketRegime RegimeState { get => Regime1; set => Regime1 = value; }
         public SignalStrength goy { get => Strength; set => Strength = value; }
         public double c { get => Value4; set => Value4 = value; }
         public double D { get => Value5; set => Value5 = value; }
@@ -135,7 +135,7 @@ namespace App.Planning
         public double ak { get => Value72; set => Value72 = value; }
         public double aL { get => Value73; set => Value73 = value; }
         public double al { get => Value74; set => Value74 = value; }
-        public double gqa { get => Value75; set => Value75 = value; }
+        public double TradeRole { get => Value75; set => Value75 = value; }
         public double am { get => Value76; set => Value76 = value; }
         public double aN { get => Value77; set => Value77 = value; }
         public double an { get => Value78; set => Value78 = value; }
@@ -146,7 +146,7 @@ namespace App.Planning
         public double aQ { get => Value83; set => Value83 = value; }
         public double aq { get => Value84; set => Value84 = value; }
         public double aR { get => Value85; set => Value85 = value; }
-        public int gqb { get => Count17; set => Count17 = value; }
+        public int LinkedBarIndex { get => Count17; set => Count17 = value; }
         public string gqd { get => Text9; set => Text9 = value; }
         public bool gqe { get => Flag4; set => Flag4 = value; }
         public bool gqg { get => Flag5; set => Flag5 = value; }

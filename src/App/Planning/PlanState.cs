@@ -447,50 +447,50 @@ namespace App.Planning
     /// </summary>
     internal struct PlanRecord
     {
-        public Session A;
-        public Balance hbq;
-        public global::Indicator18.Indicator18.IndicatorSettingsState hbr;
-        public Session Evaluation { get => A; set => A = value; }
-        public global::Indicator18.Indicator18.IndicatorSettingsState MicroContext { get => hbr; set => hbr = value; }
+        public Session evaluation;
+        public Balance BandMetrics;
+        public global::Indicator18.Indicator18.IndicatorSettingsState microContext;
+        public Session Evaluation { get => evaluation; set => evaluation = value; }
+        public global::Indicator18.Indicator18.IndicatorSettingsState MicroContext { get => microContext; set => microContext = value; }
     }
     /// <summary>
-    /// Transform is nested by value, so copying a Segment copies its transform too. A and hcn
-    /// are separate fields with no link between them.
+    /// Transform is nested by value, so copying a Segment copies its transform too.
+    /// priceOnlyDominantSide and regimeState are separate fields with no link between them.
     /// </summary>
     internal struct Segment
     {
-        public MarketRegime A;
-        public Transform hck;
+        public MarketRegime priceOnlyDominantSide;
+        public Transform scores;
 
-        public double hcl,
-                         a;
+        public double bullPressure,
+                         strength;
 
         public SignalBias hcm;
-        public MarketRegime hcn;
-        public SignalStrength hco;
+        public MarketRegime regimeState;
+        public SignalStrength marketConditionTag;
 
-        public double B,
+        public double score,
                          b;
 
-        public int hcp,
+        public int direction,
                     hcq;
-        public SignalBand hcr;
+        public SignalBand signalBand;
 
         public double C,
                          c;
 
         // The names the decision stage uses for the same fields.
-        public MarketRegime PriceOnlyDominantSide { get => A; set => A = value; }
-        public Transform Scores { get => hck; set => hck = value; }
-        public double BullPressure { get => hcl; set => hcl = value; }
-        public double Strength { get => a; set => a = value; }
-        public MarketRegime RegimeState { get => hcn; set => hcn = value; }
-        public SignalStrength MarketConditionTag { get => hco; set => hco = value; }
-        public double ConfidenceOnChosenSide { get => B; set => B = value; }
-        public double Score { get => B; set => B = value; }
-        public int Direction { get => hcp; set => hcp = value; }
+        public MarketRegime PriceOnlyDominantSide { get => priceOnlyDominantSide; set => priceOnlyDominantSide = value; }
+        public Transform Scores { get => scores; set => scores = value; }
+        public double BullPressure { get => bullPressure; set => bullPressure = value; }
+        public double Strength { get => strength; set => strength = value; }
+        public MarketRegime RegimeState { get => regimeState; set => regimeState = value; }
+        public SignalStrength MarketConditionTag { get => marketConditionTag; set => marketConditionTag = value; }
+        public double ConfidenceOnChosenSide { get => score; set => score = value; }
+        public double Score { get => score; set => score = value; }
+        public int Direction { get => direction; set => direction = value; }
         public int ModulationRevision { get => hcq; set => hcq = value; }
-        public SignalBand SignalBand { get => hcr; set => hcr = value; }
+        public SignalBand SignalBand { get => signalBand; set => signalBand = value; }
         public double ThresholdUsed { get => C; set => C = value; }
         public double StrongThresholdUsed { get => c; set => c = value; }
     }
@@ -525,24 +525,24 @@ namespace App.Planning
     /// </summary>
     internal struct Document
     {
-        public Session A;
-        public Vector hdk;
-        public string hdl;
-        public Segment hdm;
-        public RouteInfo hdn;
-        public Workspace hdo;
-        public Route hdp;
-        public ExportOptions hdq;
+        public Session evaluation;
+        public Vector impulses;
+        public string notes;
+        public Segment decision;
+        public RouteInfo RouteInfo;
+        public Workspace quality;
+        public Route execution;
+        public ExportOptions structure;
 
         // The names the decision stage uses for the same fields.
-        public Session Evaluation { get => A; set => A = value; }
-        public Vector Impulses { get => hdk; set => hdk = value; }
-        public string Notes { get => hdl; set => hdl = value; }
-        public string Outcome { get => hdl; set => hdl = value; }
-        public Segment Decision { get => hdm; set => hdm = value; }
-        public Segment Signal { get => hdm; set => hdm = value; }
-        public Workspace Quality { get => hdo; set => hdo = value; }
-        public Route Execution { get => hdp; set => hdp = value; }
-        public ExportOptions Structure { get => hdq; set => hdq = value; }
+        public Session Evaluation { get => evaluation; set => evaluation = value; }
+        public Vector Impulses { get => impulses; set => impulses = value; }
+        public string Notes { get => notes; set => notes = value; }
+        public string Outcome { get => notes; set => notes = value; }
+        public Segment Decision { get => decision; set => decision = value; }
+        public Segment Signal { get => decision; set => decision = value; }
+        public Workspace Quality { get => quality; set => quality = value; }
+        public Route Execution { get => execution; set => execution = value; }
+        public ExportOptions Structure { get => structure; set => structure = value; }
     }
 }
