@@ -133,12 +133,12 @@ namespace Indicator18
             /// Command 52 is sent only while DomWindowAutoRecenter is false, and the window is
             /// recentered in the same step.
             /// </summary>
-            void OnAutoRecenterOff(object s,EventArgs da){if(!owner.DomWindowAutoRecenter){owner.DomWinApply(52);RecenterWindow();ShowStatus(TextResources.aXR());}Invalidate();}
+            void OnAutoRecenterOnClicked(object s,EventArgs da){if(!owner.DomWindowAutoRecenter){owner.DomWinApply(52);RecenterWindow();ShowStatus(TextResources.aXR());}Invalidate();}
             /// <summary>
             /// Command 52 is sent only while DomWindowAutoRecenter is true. The repaint happens in
             /// both cases.
             /// </summary>
-            void OnAutoRecenterOn(object s,EventArgs da){if(owner.DomWindowAutoRecenter){owner.DomWinApply(52);ShowStatus(TextResources.aXq());}Invalidate();}
+            void OnAutoRecenterOffClicked(object s,EventArgs da){if(owner.DomWindowAutoRecenter){owner.DomWinApply(52);ShowStatus(TextResources.aXq());}Invalidate();}
             // Action: reset view.
             void OnResetClicked(object s,EventArgs da){RecenterWindow();ShowStatus(TextResources.aXA());Invalidate();}
 

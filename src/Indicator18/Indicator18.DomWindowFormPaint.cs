@@ -224,13 +224,13 @@ namespace Indicator18
                         Checked = dc,
                         ForeColor = db.b
                     };
-                    dd.Click += this.OnAutoRecenterOff;
+                    dd.Click += this.OnAutoRecenterOnClicked;
                     ToolStripMenuItem de = new ToolStripMenuItem(TextResources.xj())
                     {
                         Checked = !dc,
                         ForeColor = db.b
                     };
-                    de.Click += this.OnAutoRecenterOn;
+                    de.Click += this.OnAutoRecenterOffClicked;
                     ToolStripMenuItem df = new ToolStripMenuItem(TextResources.ayb())
                     {
                         ShortcutKeyDisplayString = TextResources.aXX(),
