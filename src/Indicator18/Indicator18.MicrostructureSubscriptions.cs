@@ -624,11 +624,11 @@ namespace Indicator18
             int vcCurIdx = VolumeClockGetTradeTimeIndex() - 1;
             MetaorderIngestTrade(price, size, aggressor, nowUtc, vcCurIdx, _lastSigma15min, _lastVolume15min);
             VpinIngestTrade(size, aggressor, nowUtc);
+            PricePoint tpLast;
             PricePoint tpPrev;
-            PricePoint tp;
-            if (TapeLast2(out tpPrev, out tp))
+            if (TapeLast2(out tpLast, out tpPrev))
             {
-                double dP = price - tp.Value;
+                double dP = price - tpPrev.Value;
                 EntropyIngestPriceChange(dP);
                 BounceIngestPriceChange(dP);
                 LambdaIngestTrade(dP, size, aggressor);
