@@ -142,7 +142,7 @@ namespace Indicator18
                     int n = _powerTradeEvents.Count;
                     scan.EventTicks = new long[n];
                     scan.EventPrices = new double[n];
-                    scan.EventVolumes = new double[n];
+                    scan.EventHighPrices = new double[n];
                     int k = 0;
                     foreach (var pe in _powerTradeEvents)
                     {
@@ -151,21 +151,21 @@ namespace Indicator18
                         scan.SeenDedupKeys.Add(PtTickDedupKey(pe.Time, pe.Total, pe.Maximum));
                         scan.EventTicks[k] = pe.Time.Ticks;
                         scan.EventPrices[k] = pe.Total;
-                        scan.EventVolumes[k] = pe.Minimum;
+                        scan.EventHighPrices[k] = pe.Minimum;
                         k++;
                     }
-                    // Sorts the event times and reorders prices and volumes through the same index
+                    // Sorts the event times and reorders low and high prices through the same index
                     // permutation, so the three arrays stay aligned.
                     var idx = new int[n]; for (int i = 0; i < n; i++) idx[i] = i;
                     var ticksSorted = (long[])scan.EventTicks.Clone();
                     Array.Sort(ticksSorted, idx);
-                    var priceSorted = new double[n]; var volSorted = new double[n];
+                    var priceSorted = new double[n]; var highSorted = new double[n];
                     for (int i = 0; i < n; i++)
                     {
                         priceSorted[i] = scan.EventPrices[idx[i]];
-                        volSorted[i] = scan.EventVolumes[idx[i]];
+                        highSorted[i] = scan.EventHighPrices[idx[i]];
                     }
-                    scan.EventTicks = ticksSorted; scan.EventPrices = priceSorted; scan.EventVolumes = volSorted;
+                    scan.EventTicks = ticksSorted; scan.EventPrices = priceSorted; scan.EventHighPrices = highSorted;
                 }
 
                 long iv = 0; double tk = 0;

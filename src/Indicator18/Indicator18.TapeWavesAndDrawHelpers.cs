@@ -113,7 +113,7 @@ namespace Indicator18
             // bounds drops this event.
             for (int i = lo; i < state.EventTicks.Length && !(state.EventTicks[i] > eventTicks + window); i++)
             {
-                if (state.EventVolumes[i] >= low && state.EventPrices[i] <= high) return;
+                if (state.EventHighPrices[i] >= low && state.EventPrices[i] <= high) return;
             }
 
             PowerTradeEvent ev = new PowerTradeEvent

@@ -99,7 +99,7 @@ namespace Indicator18
             public double ZoneBasePrice, TickSize, TotalVolume, BuyTotalVolume, SellTotalVolume, LowPrice, HighPrice, WeightedTimeSum;
             public HashSet<long> SeenDedupKeys;
             public long[] EventTicks;
-            public double[] EventPrices, EventVolumes;
+            public double[] EventPrices, EventHighPrices;
         }
     }
 }
