@@ -193,19 +193,19 @@ namespace Indicator18
                                 // Disk values only fill fields that are still all zero, so data
                                 // already in memory wins. A bar whose real high, low and open are
                                 // all zero counts as empty and gets overwritten.
-                                if (bar.highPrice == 0d && bar.lowPrice == 0d && bar.openPrice == 0d)
+                                if (bar.buyTrades == 0d && bar.sellTrades == 0d && bar.otherTrades == 0d)
                                 {
-                                    bar.highPrice = firstValues[i];
-                                    bar.lowPrice = secondValues[i];
-                                    bar.openPrice = thirdValues[i];
+                                    bar.buyTrades = firstValues[i];
+                                    bar.sellTrades = secondValues[i];
+                                    bar.otherTrades = thirdValues[i];
                                 }
                             }
                             else if (rowKey == long.MinValue + 1)
                             {
-                                if (bar.volumeTotal == 0d && bar.volumeDelta == 0d)
+                                if (bar.maxDelta == 0d && bar.minDelta == 0d)
                                 {
-                                    bar.volumeTotal = firstValues[i];
-                                    bar.volumeDelta = secondValues[i];
+                                    bar.maxDelta = firstValues[i];
+                                    bar.minDelta = secondValues[i];
                                 }
                             }
                             else if (rowKey == long.MinValue + 2)

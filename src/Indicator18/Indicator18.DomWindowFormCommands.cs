@@ -303,12 +303,12 @@ namespace Indicator18
         /// lastBarTime starts at long.MinValue, so any real time compares as later.
         /// </summary>
         private sealed class FootprintBar{
-            public double openPrice;
-            public double highPrice;
-            public double lowPrice;
-            public double closePrice;
-            public double volumeTotal;
-            public double volumeDelta;
+            public double otherTrades;
+            public double buyTrades;
+            public double sellTrades;
+            public double runningDelta;
+            public double maxDelta;
+            public double minDelta;
             public readonly Dictionary<long,double[]> barValues=new Dictionary<long,double[]>();
             public long lastBarTime=long.MinValue;
         }

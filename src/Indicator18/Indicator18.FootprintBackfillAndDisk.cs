@@ -377,8 +377,8 @@ namespace Indicator18
                     // Bar-level fields are stored as extra rows under reserved level keys.
                     // long.MinValue holds high, low and open; MinValue + 1 holds total and delta;
                     // MinValue + 2 holds lastBarTime.
-                    if (kv.Value.highPrice > 0.0 || kv.Value.lowPrice > 0.0) { tks.Add(kv.Key); lvKs.Add(long.MinValue); vols.Add(kv.Value.highPrice); fAgg.Add(kv.Value.lowPrice); polS.Add(kv.Value.openPrice); }
-                    if (kv.Value.volumeTotal != 0.0 || kv.Value.volumeDelta != 0.0) { tks.Add(kv.Key); lvKs.Add(long.MinValue + 1L); vols.Add(kv.Value.volumeTotal); fAgg.Add(kv.Value.volumeDelta); polS.Add(0.0); }
+                    if (kv.Value.buyTrades > 0.0 || kv.Value.sellTrades > 0.0) { tks.Add(kv.Key); lvKs.Add(long.MinValue); vols.Add(kv.Value.buyTrades); fAgg.Add(kv.Value.sellTrades); polS.Add(kv.Value.otherTrades); }
+                    if (kv.Value.maxDelta != 0.0 || kv.Value.minDelta != 0.0) { tks.Add(kv.Key); lvKs.Add(long.MinValue + 1L); vols.Add(kv.Value.maxDelta); fAgg.Add(kv.Value.minDelta); polS.Add(0.0); }
                     if (kv.Value.lastBarTime != long.MinValue) { tks.Add(kv.Key); lvKs.Add(long.MinValue + 2L); vols.Add((double)kv.Value.lastBarTime); fAgg.Add(0.0); polS.Add(0.0); }
                     // Each price level is one row with the level's first two values, plus the
                     // third value or 0 when the array is shorter.

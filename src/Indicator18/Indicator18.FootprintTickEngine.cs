@@ -79,8 +79,7 @@ namespace Indicator18
         }
 
         // Adds one print to the tape of its interval and to the five-minute base tape: level volume by
-        // side, trade counts (highPrice/lowPrice/openPrice = buy/sell/other trades) and the bar's
-        // running delta (closePrice) and its extremes (volumeTotal/volumeDelta = max/min), as the readers expect.
+        // side, trade counts by side and the bar's running delta and its extremes, as the readers expect.
         internal void FpIngestTick(DateTime time, double price, double vol, int agg, long intervalTicks, double tickSize)
         {
             if (intervalTicks <= 0 || tickSize <= 0 || price <= 0 || vol <= 0) return;
@@ -105,12 +104,12 @@ namespace Indicator18
             }
             bar.lastBarTime = pt;
             if (!bar.barValues.TryGetValue(pt, out double[] cell)) { cell = new double[3]; bar.barValues[pt] = cell; }
-            if (agg > 0) { cell[0] += vol; bar.highPrice++; }
-            else if (agg < 0) { cell[1] += vol; bar.lowPrice++; }
-            else { cell[2] += vol; bar.openPrice++; }
-            bar.closePrice += agg > 0 ? vol : agg < 0 ? -vol : 0;
-            if (bar.closePrice > bar.volumeTotal) bar.volumeTotal = bar.closePrice;
-            if (bar.closePrice < bar.volumeDelta) bar.volumeDelta = bar.closePrice;
+            if (agg > 0) { cell[0] += vol; bar.buyTrades++; }
+            else if (agg < 0) { cell[1] += vol; bar.sellTrades++; }
+            else { cell[2] += vol; bar.otherTrades++; }
+            bar.runningDelta += agg > 0 ? vol : agg < 0 ? -vol : 0;
+            if (bar.runningDelta > bar.maxDelta) bar.maxDelta = bar.runningDelta;
+            if (bar.runningDelta < bar.minDelta) bar.minDelta = bar.runningDelta;
         }
 
         internal DateTime FpCoverEndUtc(long intervalTicks)
@@ -214,10 +213,10 @@ namespace Indicator18
                     double b = 0, s = 0, o = 0;
                     foreach (var ch in kv.Value.barValues) { b += ch.Value[0]; s += ch.Value[1]; if (ch.Value.Length > 2) o += ch.Value[2]; }
                     double[] v = _fpTotPool.Count > 0 ? _fpTotPool.Pop() : new double[8];
-                    // Slot layout: buy, sell, high, low, volumeTotal, volumeDelta, other, open;
+                    // Slot layout: buy and sell volume, buy and sell trades, max and min delta, other volume, other trades;
                     // the single-argument overload uses the same order.
-                    v[0] = b; v[1] = s; v[2] = kv.Value.highPrice; v[3] = kv.Value.lowPrice;
-                    v[4] = kv.Value.volumeTotal; v[5] = kv.Value.volumeDelta; v[6] = o; v[7] = kv.Value.openPrice;
+                    v[0] = b; v[1] = s; v[2] = kv.Value.buyTrades; v[3] = kv.Value.sellTrades;
+                    v[4] = kv.Value.maxDelta; v[5] = kv.Value.minDelta; v[6] = o; v[7] = kv.Value.otherTrades;
                     reuse[kv.Key] = v;
                 }
                 _fpTotPool.Clear();
@@ -235,7 +234,7 @@ namespace Indicator18
                 {
                     double b = 0, s = 0, oe = 0;
                     foreach (var ch in kv.Value.barValues) { b += ch.Value[0]; s += ch.Value[1]; if (ch.Value.Length > 2) oe += ch.Value[2]; }
-                    o[kv.Key] = new[] { b, s, kv.Value.highPrice, kv.Value.lowPrice, kv.Value.volumeTotal, kv.Value.volumeDelta, oe, (double)kv.Value.openPrice };
+                    o[kv.Key] = new[] { b, s, kv.Value.buyTrades, kv.Value.sellTrades, kv.Value.maxDelta, kv.Value.minDelta, oe, kv.Value.otherTrades };
                 }
                 return o;
             }
@@ -530,10 +529,10 @@ namespace Indicator18
                     {
                         if (va.Total != null)
                         {
-                            bar.highPrice = va.Total.BuyTrades;
-                            bar.lowPrice = va.Total.SellTrades;
-                            bar.volumeTotal = va.Total.MaxDelta;
-                            bar.volumeDelta = va.Total.MinDelta;
+                            bar.buyTrades = va.Total.BuyTrades;
+                            bar.sellTrades = va.Total.SellTrades;
+                            bar.maxDelta = va.Total.MaxDelta;
+                            bar.minDelta = va.Total.MinDelta;
                         }
                     }
                     catch { }
