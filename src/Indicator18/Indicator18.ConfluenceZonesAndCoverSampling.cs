@@ -69,10 +69,10 @@ namespace Indicator18
                 double minScore = ConfluenceClamp01(ConfluenceMinScore);
                 int mode = ConfluenceRankingMode;
 
-                // Width holds the level's price. Both phases need ascending order: phase 1
+                // Both phases need ascending price order: phase 1
                 // compares each price with the one before it, and phase 2 takes a cluster's last
                 // element as its maximum and the next cluster's first as its minimum.
-                features.Sort((a, b) => a.Width.CompareTo(b.Width));
+                features.Sort((a, b) => a.Price.CompareTo(b.Price));
 
                 // Phase 1: split the sorted prices at gaps.
                 var clusters = new List<List<global::Trading.AlertSettings>>();
@@ -83,13 +83,13 @@ namespace Indicator18
                     // The gap is measured from the previous member, not the cluster start, so a
                     // cluster can span far more than distTicks. With a distance of 20 ticks,
                     // levels at 0, 15, 30 and 45 ticks form one cluster.
-                    if (current == null || (f.Width - prevPrice) > distTicks)
+                    if (current == null || (f.Price - prevPrice) > distTicks)
                     {
                         current = new List<global::Trading.AlertSettings>();
                         clusters.Add(current);
                     }
                     current.Add(f);
-                    prevPrice = f.Width;
+                    prevPrice = f.Price;
                 }
 
                 // Phase 2: merge adjacent sub-clusters whose gap is within mergeThreshold.
@@ -99,8 +99,8 @@ namespace Indicator18
                     var iter = clusters[0];
                     for (int i = 1; i < clusters.Count; i++)
                     {
-                        double curMax = iter[iter.Count - 1].Width;
-                        double nextMin = clusters[i][0].Width;
+                        double curMax = iter[iter.Count - 1].Price;
+                        double nextMin = clusters[i][0].Price;
                         if (nextMin - curMax <= mergeTicks)
                             iter.AddRange(clusters[i]);
                         else
@@ -200,7 +200,7 @@ namespace Indicator18
             foreach (var m in members)
             {
                 kinds.Add(m.Title ?? string.Empty);
-                avgW += m.Height;
+                avgW += m.Weight;
             }
             // Counts distinct Title values, case-insensitive, normalized to four, and a null title
             // counts as the empty kind. Example in balanced mode: 3 members, 2 kinds and a mean
@@ -214,11 +214,11 @@ namespace Indicator18
             double score = ConfluenceClamp01(wAlign * align + wDiv * div + wTf * tf);
 
             // Every cluster is created with a first member, so members[0] always exists.
-            double high = members[0].Width, low = members[0].Width;
+            double high = members[0].Price, low = members[0].Price;
             foreach (var m in members)
             {
-                if (m.Width < low) low = m.Width;
-                if (m.Width > high) high = m.Width;
+                if (m.Price < low) low = m.Price;
+                if (m.Price > high) high = m.Price;
             }
             var topLabels = members.Select(m => m.Message).Where(l => !string.IsNullOrEmpty(l))
                                    .Distinct().Take(6).ToArray();

@@ -340,9 +340,9 @@ namespace Indicator18
             internal int CompareByPrice4(KeyValuePair<double, global::TradingPlatform.BusinessLayer.VolumeAnalysisItem> left, KeyValuePair<double, global::TradingPlatform.BusinessLayer.VolumeAnalysisItem> right) => left.Key.CompareTo(right.Key);
 
             /// <summary>
-            /// Narrowest width first.
+            /// Lowest price first.
             /// </summary>
-            internal int CompareByWidth(global::Trading.AlertSettings left, global::Trading.AlertSettings right) => left.Width.CompareTo(right.Width);
+            internal int CompareByPrice(global::Trading.AlertSettings left, global::Trading.AlertSettings right) => left.Price.CompareTo(right.Price);
 
             /// <summary>
             /// Largest Right first; the arguments are swapped to reverse the order.

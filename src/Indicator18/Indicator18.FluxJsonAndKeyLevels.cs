@@ -405,9 +405,9 @@ namespace Indicator18
         private void AddProfileKeyLevels(List<AlertSettings> list)
         {
             if (!TryGetSessionProfileLevels(out double poc, out double vah, out double val)) return;
-            list.Add(new AlertSettings { Source = KeyLevelKind.A, Title = TextResources.RP(), Width = poc, Message = TextResources.bM(), Height = 0.63 });
-            list.Add(new AlertSettings { Source = KeyLevelKind.a, Title = TextResources.RP(), Width = vah, Message = TextResources.bm(), Height = 0.60 });
-            list.Add(new AlertSettings { Source = KeyLevelKind.B, Title = TextResources.RP(), Width = val, Message = TextResources.bN(), Height = 0.60 });
+            list.Add(new AlertSettings { Source = KeyLevelKind.A, Title = TextResources.RP(), Price = poc, Message = TextResources.bM(), Weight = 0.63 });
+            list.Add(new AlertSettings { Source = KeyLevelKind.a, Title = TextResources.RP(), Price = vah, Message = TextResources.bm(), Weight = 0.60 });
+            list.Add(new AlertSettings { Source = KeyLevelKind.B, Title = TextResources.RP(), Price = val, Message = TextResources.bN(), Weight = 0.60 });
         }
 
         // ---------------- Key VWAP (+ standard-deviation bands) -----
@@ -419,18 +419,18 @@ namespace Indicator18
             double vwap = _vwapBandsValue;
             double sd = _vwapBandsStdDev;
             double m1 = VwapBandsSd1Mult, m2 = VwapBandsSd2Mult, m3 = VwapBandsSd3Mult;
-            list.Add(new AlertSettings { Source = KeyLevelKind.b, Title = TextResources.RH(), Width = vwap, Message = TextResources.RH(), Height = 0.62 });
+            list.Add(new AlertSettings { Source = KeyLevelKind.b, Title = TextResources.RH(), Price = vwap, Message = TextResources.RH(), Weight = 0.62 });
             // The VWAP line is added whenever data exists, but the bands only when the deviation
             // is positive. Example: vwap 100, sd 2 and multipliers 1, 2, 3 give 102/98, 104/96 and
             // 106/94.
             if (sd > 0)
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.C, Title = TextResources.RH(), Width = vwap + sd * m1, Message = TextResources.Rp(), Height = 0.59 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.c, Title = TextResources.RH(), Width = vwap - sd * m1, Message = TextResources.RQ(), Height = 0.59 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.D, Title = TextResources.RH(), Width = vwap + sd * m2, Message = TextResources.Rq(), Height = 0.59 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.d, Title = TextResources.RH(), Width = vwap - sd * m2, Message = TextResources.RR(), Height = 0.59 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.E, Title = TextResources.RH(), Width = vwap + sd * m3, Message = TextResources.Rr(), Height = 0.59 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.e, Title = TextResources.RH(), Width = vwap - sd * m3, Message = TextResources.RS(), Height = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.C, Title = TextResources.RH(), Price = vwap + sd * m1, Message = TextResources.Rp(), Weight = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.c, Title = TextResources.RH(), Price = vwap - sd * m1, Message = TextResources.RQ(), Weight = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.D, Title = TextResources.RH(), Price = vwap + sd * m2, Message = TextResources.Rq(), Weight = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.d, Title = TextResources.RH(), Price = vwap - sd * m2, Message = TextResources.RR(), Weight = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.E, Title = TextResources.RH(), Price = vwap + sd * m3, Message = TextResources.Rr(), Weight = 0.59 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.e, Title = TextResources.RH(), Price = vwap - sd * m3, Message = TextResources.RS(), Weight = 0.59 });
             }
         }
 

@@ -44,24 +44,24 @@ namespace Indicator18
             // exists, and they share one group title and height.
             if (KeyLevelPrevDayEnabled && _kpHasPrevDay)
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayHigh, Title = TextResources.PrevDayGroup(), Width = _kpPrevDayH, Message = KeyLevelLabels.PrevDayHigh, Height = 0.92 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayLow, Title = TextResources.PrevDayGroup(), Width = _kpPrevDayL, Message = KeyLevelLabels.PrevDayLow, Height = 0.92 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayClose, Title = TextResources.PrevDayGroup(), Width = _kpPrevDayC, Message = KeyLevelLabels.PrevDayClose, Height = 0.92 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayOpen, Title = TextResources.PrevDayGroup(), Width = _kpPrevDayO, Message = KeyLevelLabels.PrevDayOpen, Height = 0.92 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayHigh, Title = TextResources.PrevDayGroup(), Price = _kpPrevDayH, Message = KeyLevelLabels.PrevDayHigh, Weight = 0.92 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayLow, Title = TextResources.PrevDayGroup(), Price = _kpPrevDayL, Message = KeyLevelLabels.PrevDayLow, Weight = 0.92 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayClose, Title = TextResources.PrevDayGroup(), Price = _kpPrevDayC, Message = KeyLevelLabels.PrevDayClose, Weight = 0.92 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevDayOpen, Title = TextResources.PrevDayGroup(), Price = _kpPrevDayO, Message = KeyLevelLabels.PrevDayOpen, Weight = 0.92 });
             }
             if (KeyLevelPrevWeekEnabled && _kpHasPrevWeek)
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekHigh, Title = TextResources.PrevWeekGroup(), Width = _kpPrevWeekH, Message = KeyLevelLabels.PrevWeekHigh, Height = 0.82 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekLow, Title = TextResources.PrevWeekGroup(), Width = _kpPrevWeekL, Message = KeyLevelLabels.PrevWeekLow, Height = 0.82 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekClose, Title = TextResources.PrevWeekGroup(), Width = _kpPrevWeekC, Message = KeyLevelLabels.PrevWeekClose, Height = 0.82 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekOpen, Title = TextResources.PrevWeekGroup(), Width = _kpPrevWeekO, Message = KeyLevelLabels.PrevWeekOpen, Height = 0.82 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekHigh, Title = TextResources.PrevWeekGroup(), Price = _kpPrevWeekH, Message = KeyLevelLabels.PrevWeekHigh, Weight = 0.82 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekLow, Title = TextResources.PrevWeekGroup(), Price = _kpPrevWeekL, Message = KeyLevelLabels.PrevWeekLow, Weight = 0.82 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekClose, Title = TextResources.PrevWeekGroup(), Price = _kpPrevWeekC, Message = KeyLevelLabels.PrevWeekClose, Weight = 0.82 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevWeekOpen, Title = TextResources.PrevWeekGroup(), Price = _kpPrevWeekO, Message = KeyLevelLabels.PrevWeekOpen, Weight = 0.82 });
             }
             if (KeyLevelPrevMonthEnabled && _kpHasPrevMonth)
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthHigh, Title = TextResources.PrevMonthGroup(), Width = _kpPrevMonthH, Message = KeyLevelLabels.PrevMonthHigh, Height = 0.8 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthLow, Title = TextResources.PrevMonthGroup(), Width = _kpPrevMonthL, Message = KeyLevelLabels.PrevMonthLow, Height = 0.8 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthClose, Title = TextResources.PrevMonthGroup(), Width = _kpPrevMonthC, Message = KeyLevelLabels.PrevMonthClose, Height = 0.8 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthOpen, Title = TextResources.PrevMonthGroup(), Width = _kpPrevMonthO, Message = KeyLevelLabels.PrevMonthOpen, Height = 0.8 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthHigh, Title = TextResources.PrevMonthGroup(), Price = _kpPrevMonthH, Message = KeyLevelLabels.PrevMonthHigh, Weight = 0.8 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthLow, Title = TextResources.PrevMonthGroup(), Price = _kpPrevMonthL, Message = KeyLevelLabels.PrevMonthLow, Weight = 0.8 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthClose, Title = TextResources.PrevMonthGroup(), Price = _kpPrevMonthC, Message = KeyLevelLabels.PrevMonthClose, Weight = 0.8 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.PrevMonthOpen, Title = TextResources.PrevMonthGroup(), Price = _kpPrevMonthO, Message = KeyLevelLabels.PrevMonthOpen, Weight = 0.8 });
             }
         }
 
@@ -138,16 +138,16 @@ namespace Indicator18
                 // The mid is the simple average of high and low. For example, high 4510 and low
                 // 4490 give 4500.
                 var mid = (_klOrHigh + _klOrLow) * 0.5;
-                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeHigh, Title = TextResources.SessionRangeGroup(), Width = _klOrHigh, Message = KeyLevelLabels.OpeningRangeHigh, Height = 0.72 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeLow, Title = TextResources.SessionRangeGroup(), Width = _klOrLow, Message = KeyLevelLabels.OpeningRangeLow, Height = 0.72 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeMid, Title = TextResources.SessionRangeGroup(), Width = mid, Message = KeyLevelLabels.OpeningRangeMid, Height = 0.72 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeHigh, Title = TextResources.SessionRangeGroup(), Price = _klOrHigh, Message = KeyLevelLabels.OpeningRangeHigh, Weight = 0.72 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeLow, Title = TextResources.SessionRangeGroup(), Price = _klOrLow, Message = KeyLevelLabels.OpeningRangeLow, Weight = 0.72 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.OpeningRangeMid, Title = TextResources.SessionRangeGroup(), Price = mid, Message = KeyLevelLabels.OpeningRangeMid, Weight = 0.72 });
             }
             if (KeyLevelInitialBalanceEnabled)
             {
                 var mid = (_klIbHigh + _klIbLow) * 0.5;
-                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceHigh, Title = TextResources.SessionRangeGroup(), Width = _klIbHigh, Message = KeyLevelLabels.InitialBalanceHigh, Height = 0.66 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceLow, Title = TextResources.SessionRangeGroup(), Width = _klIbLow, Message = KeyLevelLabels.InitialBalanceLow, Height = 0.66 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceMid, Title = TextResources.SessionRangeGroup(), Width = mid, Message = KeyLevelLabels.InitialBalanceMid, Height = 0.66 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceHigh, Title = TextResources.SessionRangeGroup(), Price = _klIbHigh, Message = KeyLevelLabels.InitialBalanceHigh, Weight = 0.66 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceLow, Title = TextResources.SessionRangeGroup(), Price = _klIbLow, Message = KeyLevelLabels.InitialBalanceLow, Weight = 0.66 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.InitialBalanceMid, Title = TextResources.SessionRangeGroup(), Price = mid, Message = KeyLevelLabels.InitialBalanceMid, Weight = 0.66 });
             }
         }
 
@@ -157,13 +157,13 @@ namespace Indicator18
             // Each session's pair is added only once both its high and low have been set.
             if (!double.IsNaN(_klAsiaHigh) && !double.IsNaN(_klAsiaLow))
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.AsiaHigh, Title = TextResources.GlobexGroup(), Width = _klAsiaHigh, Message = KeyLevelLabels.AsiaHigh, Height = 0.63 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.AsiaLow, Title = TextResources.GlobexGroup(), Width = _klAsiaLow, Message = KeyLevelLabels.AsiaLow, Height = 0.63 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.AsiaHigh, Title = TextResources.GlobexGroup(), Price = _klAsiaHigh, Message = KeyLevelLabels.AsiaHigh, Weight = 0.63 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.AsiaLow, Title = TextResources.GlobexGroup(), Price = _klAsiaLow, Message = KeyLevelLabels.AsiaLow, Weight = 0.63 });
             }
             if (!double.IsNaN(_klLondonHigh) && !double.IsNaN(_klLondonLow))
             {
-                list.Add(new AlertSettings { Source = KeyLevelKind.LondonHigh, Title = TextResources.GlobexGroup(), Width = _klLondonHigh, Message = KeyLevelLabels.LondonHigh, Height = 0.63 });
-                list.Add(new AlertSettings { Source = KeyLevelKind.LondonLow, Title = TextResources.GlobexGroup(), Width = _klLondonLow, Message = KeyLevelLabels.LondonLow, Height = 0.63 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.LondonHigh, Title = TextResources.GlobexGroup(), Price = _klLondonHigh, Message = KeyLevelLabels.LondonHigh, Weight = 0.63 });
+                list.Add(new AlertSettings { Source = KeyLevelKind.LondonLow, Title = TextResources.GlobexGroup(), Price = _klLondonLow, Message = KeyLevelLabels.LondonLow, Weight = 0.63 });
             }
         }
 

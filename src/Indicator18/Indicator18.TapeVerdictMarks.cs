@@ -233,7 +233,7 @@ namespace Indicator18
             if ((_tvNow - keyLevelsUpdatedUtc).TotalSeconds > 2)            // key-level prices, 2s cache
             {
                 keyLevelsUpdatedUtc = _tvNow;
-                try { var kl = CollectKeyLevels(); double[] arr = new double[kl.Count]; for (int i = 0; i < kl.Count; i++) arr[i] = kl[i].Width; keyLevelPrices = arr; }
+                try { var kl = CollectKeyLevels(); double[] arr = new double[kl.Count]; for (int i = 0; i < kl.Count; i++) arr[i] = kl[i].Price; keyLevelPrices = arr; }
                 catch { keyLevelPrices = null; }
             }
             var _tvDet = new List<(sbyte A, double Pts, DateTime At)>(16);

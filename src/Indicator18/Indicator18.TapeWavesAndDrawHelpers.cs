@@ -306,9 +306,9 @@ namespace Indicator18
             {
                 Source = k,
                 Title = Strings.awH(),
-                Width = price,
+                Price = price,
                 Message = batch.Title + Strings.t() + tag,
-                Height = batch.Scale
+                Weight = batch.Scale
             });
         }
 

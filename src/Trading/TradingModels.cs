@@ -251,8 +251,8 @@ namespace Trading
     internal sealed class AlertSettings
     {
         public KeyLevelKind Source;
-        public double Width;
-        public double Height;
+        public double Price;
+        public double Weight;
         /// <summary>
         /// Title and Message share one default text.
         /// </summary>
