@@ -342,12 +342,12 @@ namespace Indicator18 {
       // A missing cdp or cdq gives 0, except cdp.B, which gives -1. gqm is always false.
       return
         new global::App.Planning.IndicatorState {
-          gok = session.absoluteIndex,
-          gol = session.time,
+          BarIndex = session.absoluteIndex,
+          Time = session.time,
           Open = session.open,
-          a = session.high,
-          B = session.low,
-          b = session.close,
+          High = session.high,
+          Low = session.low,
+          Close = session.close,
           Volume = session.volume,
           gon = session.upperBand,
           goo = session.hbw,
@@ -360,7 +360,7 @@ namespace Indicator18 {
           gov = session.hcc,
           gow = segment.hcm,
           RegimeState = segment.regimeState,
-          goy = segment.marketConditionTag,
+          Strength = segment.marketConditionTag,
           c = segment.scores.A,
           D = segment.scores.a,
           d = segment.scores.B,

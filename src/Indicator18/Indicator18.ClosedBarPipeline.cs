@@ -366,13 +366,13 @@ namespace Indicator18
                         this.dependencies.OnBarRemoved(state.gpb, barIndex);
                     // The cap is never below 10. For example, a provider returning 3 still keeps
                     // 10 entries, and 25 keeps 25.
-                    if (plan.gwp && state.gpb != 0 && state.goy == SignalStrength.bullish)
+                    if (plan.gwp && state.gpb != 0 && state.Strength == SignalStrength.bullish)
                         AddSignalHistory(this.dependencies.Feed.OpenOrders, state, Math.Max(10, this.dependencies.CountProvider()));
-                    if (plan.gwq && state.gpb != 0 && state.goy == SignalStrength.bearish)
+                    if (plan.gwq && state.gpb != 0 && state.Strength == SignalStrength.bearish)
                         AddSignalHistory(this.dependencies.Feed.ClosedOrders, state, Math.Max(10, this.dependencies.WindowProvider()));
                     // gqm is only rewritten when ShouldNotify passes; otherwise it keeps its prior
                     // value. OnSignal fires only when the closed check set gqm true.
-                    if (plan.gwr && state.gpb != 0 && state.goy == SignalStrength.bearish &&
+                    if (plan.gwr && state.gpb != 0 && state.Strength == SignalStrength.bearish &&
                         this.dependencies.ShouldNotify(barIndex, state.gos, state.gpb, plan))
                     {
                         state.gqm = this.dependencies.IsClosedCheck(state);
@@ -396,7 +396,7 @@ namespace Indicator18
                     // null, and the bar index is mapped before painting.
                     if (this.dependencies.IsEnabled())
                     {
-                        Color? barColor = GetBarColorForRegime(state.gqo, state.RegimeState, state.goy);
+                        Color? barColor = GetBarColorForRegime(state.gqo, state.RegimeState, state.Strength);
                         this.dependencies.PaintBar(barColor, this.dependencies.IndexMapper(barIndex));
                     }
                 }

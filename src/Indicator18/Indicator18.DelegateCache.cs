@@ -526,19 +526,19 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
         internal bool RecordHasTradeData(RuleEvaluation item) => item != null && item.fwx() != null;
 
         /// <summary>
-        /// Reads the gok field directly, so the item must not be null; apply this after
+        /// Reads the BarIndex field directly, so the item must not be null; apply this after
         /// OrderCountNotNull or OrderCountNotNull2. OrderCountValue2 through OrderCountValue5
         /// return the same field.
         /// </summary>
-        internal int OrderCountValue(global::App.Planning.IndicatorState item) => item.gok;
+        internal int OrderCountValue(global::App.Planning.IndicatorState item) => item.BarIndex;
 
-        internal int OrderCountValue2(global::App.Planning.IndicatorState item) => item.gok;
+        internal int OrderCountValue2(global::App.Planning.IndicatorState item) => item.BarIndex;
 
-        internal int OrderCountValue3(global::App.Planning.IndicatorState item) => item.gok;
+        internal int OrderCountValue3(global::App.Planning.IndicatorState item) => item.BarIndex;
 
         internal bool OrderCountNotNull(global::App.Planning.IndicatorState item) => item != null;
 
-        internal int OrderCountValue4(global::App.Planning.IndicatorState item) => item.gok;
+        internal int OrderCountValue4(global::App.Planning.IndicatorState item) => item.BarIndex;
 
         /// <summary>
         /// This is the same test as HasRecordWithTrade, with the same null short-circuit before
@@ -563,7 +563,7 @@ public sealed partial class Indicator18 : Indicator, IVolumeAnalysisIndicator, I
 
         internal bool OrderCountNotNull2(global::App.Planning.IndicatorState item) => item != null;
 
-        internal int OrderCountValue5(global::App.Planning.IndicatorState item) => item.gok;
+        internal int OrderCountValue5(global::App.Planning.IndicatorState item) => item.BarIndex;
 
         /// <summary>
         /// The order of the &amp;&amp; terms matters. The null test runs first, so B() and fwx()

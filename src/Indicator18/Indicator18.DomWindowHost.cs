@@ -782,8 +782,8 @@ namespace Indicator18
                 var sb = new StringBuilder(256);
                 // Fields 0 to 14 must keep this order, because LoadDomReplayCache reads them by
                 // index. Invariant culture keeps decimal commas out of the comma-separated fields.
-                sb.Append(snapshot.gol.ToString(global::Resources.TextResources.nY(), CultureInfo.InvariantCulture)).Append(',');
-                sb.Append(snapshot.gok.ToString(CultureInfo.InvariantCulture)).Append(',');
+                sb.Append(snapshot.Time.ToString(global::Resources.TextResources.nY(), CultureInfo.InvariantCulture)).Append(',');
+                sb.Append(snapshot.BarIndex.ToString(CultureInfo.InvariantCulture)).Append(',');
                 sb.Append(snapshot.gpf.ToString(CultureInfo.InvariantCulture)).Append(',');
                 sb.Append(snapshot.gpg.ToString(CultureInfo.InvariantCulture)).Append(',');
                 sb.Append(snapshot.gph.ToString(CultureInfo.InvariantCulture)).Append(',');

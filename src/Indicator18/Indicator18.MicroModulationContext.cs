@@ -116,7 +116,7 @@ namespace Indicator18
                 if (vol5Count > 0) barMa5Vol = vol5Sum / vol5Count;
 
                 if (snapshotStore.TryGetValue(barContext.absoluteIndex - 1, out var prevSnap) && prevSnap != null)
-                    prevBarClose = prevSnap.B;
+                    prevBarClose = prevSnap.Low;
 
                 // Zone data proxy from snapshot store
                 double zone6RangeH = barContext.high;
@@ -135,13 +135,13 @@ namespace Indicator18
                     {
                         if (i <= 5)
                         {
-                            if (snap.a > zone6RangeH) zone6RangeH = snap.a;
-                            if (snap.B < zone6RangeL) zone6RangeL = snap.B;
+                            if (snap.High > zone6RangeH) zone6RangeH = snap.High;
+                            if (snap.Low < zone6RangeL) zone6RangeL = snap.Low;
                         }
                         else
                         {
-                            if (snap.a > zone16RangeH) zone16RangeH = snap.a;
-                            if (snap.B < zone16RangeL) zone16RangeL = snap.B;
+                            if (snap.High > zone16RangeH) zone16RangeH = snap.High;
+                            if (snap.Low < zone16RangeL) zone16RangeL = snap.Low;
                         }
                     }
                 }
@@ -462,7 +462,7 @@ namespace Indicator18
                 // Decay factor 1: direction over the last 96 bars
                 if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback, out var macroSnap) && macroSnap != null)
                 {
-                    double macroDelta = price - macroSnap.b;
+                    double macroDelta = price - macroSnap.Close;
                     if (macroDelta > 0.05) decay1 = 1;
                     else if (macroDelta < -0.05) decay1 = -1;
                 }
@@ -470,7 +470,7 @@ namespace Indicator18
                 // Decay factor 2: direction over the last 16 bars
                 if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback2, out var structSnap) && structSnap != null)
                 {
-                    double structDelta = price - structSnap.b;
+                    double structDelta = price - structSnap.Close;
                     if (structDelta > 0.03) decay2 = 1;
                     else if (structDelta < -0.03) decay2 = -1;
                 }
@@ -478,7 +478,7 @@ namespace Indicator18
                 // Decay factor 3: direction over the last 2 bars
                 if (snapshotStore.TryGetValue(barContext.absoluteIndex - decayLookback3, out var intraSnap) && intraSnap != null)
                 {
-                    double intraDelta = price - intraSnap.b;
+                    double intraDelta = price - intraSnap.Close;
                     if (intraDelta > 0.01) decay3 = 1;
                     else if (intraDelta < -0.01) decay3 = -1;
                 }
@@ -634,8 +634,8 @@ namespace Indicator18
                     if (snapshotStore.TryGetValue(barContext.absoluteIndex - i, out var barSnap) && barSnap != null
                         && snapshotStore.TryGetValue(barContext.absoluteIndex - i - 1, out var priorSnap) && priorSnap != null)
                     {
-                        double trueRange = Math.Max(barSnap.a - barSnap.B,
-                            Math.Max(Math.Abs(barSnap.a - priorSnap.b), Math.Abs(barSnap.B - priorSnap.b)));
+                        double trueRange = Math.Max(barSnap.High - barSnap.Low,
+                            Math.Max(Math.Abs(barSnap.High - priorSnap.Close), Math.Abs(barSnap.Low - priorSnap.Close)));
                         trueRanges.Add(trueRange);
                         atr20Sum += trueRange;
                         atr20Count++;
@@ -848,9 +848,9 @@ namespace Indicator18
             if (closes.Count < 4) return legs;
 
             // Simple swing detection: find direction reversals
-            bool isRising = closes[1].a > closes[0].a;
-            double legStart = isRising ? closes[0].B : closes[0].a;
-            double legEnd = isRising ? closes[0].a : closes[0].B;
+            bool isRising = closes[1].High > closes[0].High;
+            double legStart = isRising ? closes[0].Low : closes[0].High;
+            double legEnd = isRising ? closes[0].High : closes[0].Low;
             double legMass = closes[0].Volume;
             int legTicks = 1;
 
@@ -861,10 +861,10 @@ namespace Indicator18
 
                 if (isRising)
                 {
-                    if (c.a > legEnd) { legEnd = c.a; extended = true; }
+                    if (c.High > legEnd) { legEnd = c.High; extended = true; }
                     // A reversal counts only on a bar that did not extend the leg. The new leg
                     // starts at the old extreme, and its mass restarts with this bar's C.
-                    if (legEnd - c.B >= reversalThreshold && !extended)
+                    if (legEnd - c.Low >= reversalThreshold && !extended)
                     {
                         legs.Add(new SwingLeg
                         {
@@ -874,7 +874,7 @@ namespace Indicator18
                         });
                         isRising = false;
                         legStart = legEnd;
-                        legEnd = c.B;
+                        legEnd = c.Low;
                         legMass = c.Volume;
                         legTicks = 1;
                         continue;
@@ -882,8 +882,8 @@ namespace Indicator18
                 }
                 else
                 {
-                    if (c.B < legEnd) { legEnd = c.B; extended = true; }
-                    if (c.a - legEnd >= reversalThreshold && !extended)
+                    if (c.Low < legEnd) { legEnd = c.Low; extended = true; }
+                    if (c.High - legEnd >= reversalThreshold && !extended)
                     {
                         legs.Add(new SwingLeg
                         {
@@ -893,7 +893,7 @@ namespace Indicator18
                         });
                         isRising = true;
                         legStart = legEnd;
-                        legEnd = c.a;
+                        legEnd = c.High;
                         legMass = c.Volume;
                         legTicks = 1;
                         continue;

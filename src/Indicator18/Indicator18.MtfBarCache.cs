@@ -621,11 +621,11 @@ namespace Indicator18
 
                 global::App.Planning.IndicatorState snapshot = frame.goa;
                 status.gla = true;
-                status.glb = snapshot.gok;
-                status.glc = snapshot.gol;
+                status.glb = snapshot.BarIndex;
+                status.glc = snapshot.Time;
                 status.a = frame.B;
                 status.glg = snapshot.RegimeState;
-                status.glh = snapshot.goy;
+                status.glh = snapshot.Strength;
                 status.gli = Indicator18.ResolveSnapshotDirection(snapshot);
                 status.C = snapshot.H;
                 status.glj = snapshot.grq ?? String.Empty;

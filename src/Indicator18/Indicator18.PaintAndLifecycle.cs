@@ -1186,7 +1186,7 @@ namespace Indicator18
                     emptyPs1.gpi == 0 &&
                     emptyPs1.p <= 0 &&
                     emptyPs1.q <= 0 &&
-                    TryGetDomReplayRecord(emptyPs1.gol, out var emptyReplayRecord))
+                    TryGetDomReplayRecord(emptyPs1.Time, out var emptyReplayRecord))
                     InjectDomRecord(emptyPs1, emptyReplayRecord);
 
                 // Trade prices are stored only for bars within MaxVisualSignalHistory of the

@@ -846,7 +846,7 @@ namespace Indicator18
 
         /// <summary>
         /// Flags collect from grx, gru and gtr. C is returned only when none of them is set, the
-        /// regime has a direction, gpb is 0 and goy (not RegimeState) is not A. C is never combined with
+        /// regime has a direction, gpb is 0 and Strength (not RegimeState) is not A. C is never combined with
         /// other flags.
         /// </summary>
         internal static PanelSuppressionState BuildPanelSuppressionState(IndicatorState snapshot)
@@ -863,7 +863,7 @@ namespace Indicator18
             if (suppression == PanelSuppressionState.A
                 && ResolveSnapshotRegimeDirection(snapshot) != 0
                 && snapshot.gpb == 0
-                && snapshot.goy != SignalStrength.A)
+                && snapshot.Strength != SignalStrength.A)
             {
                 return PanelSuppressionState.C;
             }

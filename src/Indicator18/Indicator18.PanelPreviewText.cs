@@ -27,8 +27,8 @@ namespace Indicator18
                 if (state != null)
                 {
                     parts.Add(TextResources.BaF());
-                    if (state.goy != SignalStrength.none)
-                        parts.Add(FormatSignalStrengthKorean(state.goy));
+                    if (state.Strength != SignalStrength.none)
+                        parts.Add(FormatSignalStrengthKorean(state.Strength));
                 }
                 else
                 {
@@ -50,7 +50,7 @@ namespace Indicator18
             }
             /// <summary>
             /// A non-null reference short-circuits and returns current unchanged. Otherwise this
-            /// finds the stored state with the largest key strictly below current.gok. It returns
+            /// finds the stored state with the largest key strictly below current.BarIndex. It returns
             /// null when there is no host, the map is empty, or no smaller key exists.
             /// </summary>
             private IndicatorState FindPreviousBar(IndicatorState current, IndicatorState reference)
@@ -67,7 +67,7 @@ namespace Indicator18
                     if (dependencies.host.OrdersById.Count == 0)
                         return null;
 
-                    int currentKey = current.gok;
+                    int currentKey = current.BarIndex;
                     // int.MinValue means nothing has been found yet, so a stored key equal to
                     // int.MinValue is never selected.
                     int previousKey = int.MinValue;

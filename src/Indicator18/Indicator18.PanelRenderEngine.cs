@@ -27,7 +27,7 @@ namespace Indicator18 {
             private void RefreshCaption(global::App.Planning.IndicatorState state) {
                 // The caption is cleared when there is no state, the feature is off, gpb is 0 or
                 // the strength is not B.
-                if (state == null || !Dependencies.Model.A.gxv || state.gpb == 0 || state.goy != global::Model.SignalStrength.B) {
+                if (state == null || !Dependencies.Model.A.gxv || state.gpb == 0 || state.Strength != global::Model.SignalStrength.B) {
                     Dependencies.Settings2.hnh = string.Empty;
                     return;
                 }
@@ -37,7 +37,7 @@ namespace Indicator18 {
                 }
                 // The key joins the fields that define the caption, so an unchanged state leaves
                 // the stored caption alone.
-                string captionKey = state.gok.ToString() + Resources.TextResources.v() +
+                string captionKey = state.BarIndex.ToString() + Resources.TextResources.v() +
                     state.RegimeState.ToString() + Resources.TextResources.v() +
                     state.gpb.ToString() + Resources.TextResources.v() +
                     state.gos.ToString() + Resources.TextResources.v() +
@@ -58,8 +58,8 @@ namespace Indicator18 {
                     return false;
                 }
                 // An unset event time falls back to the current UTC time.
-                global::System.DateTime stamp = state.gol > global::System.DateTime.MinValue
-                    ? state.gol
+                global::System.DateTime stamp = state.Time > global::System.DateTime.MinValue
+                    ? state.Time
                     : global::System.DateTime.UtcNow;
                 bool triggered = state.gtk || state.gwc;
                 if (triggered) {
@@ -384,7 +384,7 @@ namespace Indicator18 {
 
                 global::App.Planning.PlanState plan = context.A;
                 global::Trading.StrategyState state = dependencies.clock;
-                // The fallback order is the preferred snapshot's gol, then context.a's gol, then
+                // The fallback order is the preferred snapshot's Time, then context.a's Time, then
                 // snapshot.B. If all are unset the result is MinValue, which makes the elapsed
                 // time negative; it is clamped to 0 below.
                 global::System.DateTime snapshotTime = ResolveSnapshotTime(context, snapshot);
@@ -576,10 +576,10 @@ namespace Indicator18 {
                 state.Prefix = Resources.TextResources.ch();
             }
             private global::System.DateTime ResolveSnapshotTime(global::Model.StrategyContext context, global::Model.SessionSnapshot snapshot) {
-                if (context?.B != null && context.B.gol != global::System.DateTime.MinValue)
-                    return context.B.gol;
-                if (context?.a != null && context.a.gol != global::System.DateTime.MinValue)
-                    return context.a.gol;
+                if (context?.B != null && context.B.Time != global::System.DateTime.MinValue)
+                    return context.B.Time;
+                if (context?.a != null && context.a.Time != global::System.DateTime.MinValue)
+                    return context.a.Time;
                 if (snapshot != null && snapshot.B != global::System.DateTime.MinValue)
                     return snapshot.B;
                 return global::System.DateTime.MinValue;

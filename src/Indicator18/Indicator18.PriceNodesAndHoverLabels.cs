@@ -113,7 +113,7 @@ namespace Indicator18
                 + Strs.agq()
                 + BuildPanelSuppressionStateText(snapshot)
                 + Strs.agR()
-                + snapshot.goy.ToString();
+                + snapshot.Strength.ToString();
         }
         // Price nodes: volume-weighted price bands drawn across the chart, each with a price/touch label at the right edge.
         private void DrawPriceNodes(Graphics g, IChartWindow chartWindow)

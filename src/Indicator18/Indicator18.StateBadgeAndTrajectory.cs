@@ -58,7 +58,7 @@ namespace Indicator18
             double miniPocPrice = dossierForLensChart?.ggi ?? 0;
             double miniVaheadPrice = dossierForLensChart?.ggj ?? 0;
             double miniValadPrice = dossierForLensChart?.ggk ?? 0;
-            double latestLabeledPrice = latestLabeledAgreement.b;
+            double latestLabeledPrice = latestLabeledAgreement.Close;
 
             if (miniVaheadPrice > 0 && miniValadPrice > 0 && latestLabeledPrice > 0)
             {
@@ -432,10 +432,10 @@ namespace Indicator18
             if (renderSnapshot.gdl.Count > 0) latestLabeledAgreement = renderSnapshot.gdl[renderSnapshot.gdl.Count - 1];
             if (latestLabeledAgreement == null) return;
 
-            double targetPrice = latestLabeledAgreement.N;
-            double stopPrice = latestLabeledAgreement.n;
-            double target2Price = latestLabeledAgreement.O;
-            double stop2Price = latestLabeledAgreement.o;
+            double targetPrice = latestLabeledAgreement.EntryPrice;
+            double stopPrice = latestLabeledAgreement.StopPrice;
+            double target2Price = latestLabeledAgreement.TargetPrice;
+            double stop2Price = latestLabeledAgreement.SecondTargetPrice;
             int tradeDir = latestLabeledAgreement.gpb;
             string currentTradeStyle = latestLabeledAgreement.gqd ?? string.Empty;
 

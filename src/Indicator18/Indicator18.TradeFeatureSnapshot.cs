@@ -36,9 +36,9 @@ namespace Indicator18
             // The EIA window only adds a block and never clears one passed in. The weekday
             // compares as an int with Sunday as 0. Both hour bounds are inclusive, and hours are
             // fractional: 14:30 is 14.5.
-            if (!newsBlocked && s != null && EnableEiaNewsBlocking && (int)s.gol.DayOfWeek == EiaBlockDayOfWeek)
+            if (!newsBlocked && s != null && EnableEiaNewsBlocking && (int)s.Time.DayOfWeek == EiaBlockDayOfWeek)
             {
-                double eiaHour = s.gol.TimeOfDay.TotalHours;
+                double eiaHour = s.Time.TimeOfDay.TotalHours;
                 if (eiaHour >= EiaBlockStartHourUtc && eiaHour <= EiaBlockEndHourUtc)
                     newsBlocked = true;
             }
@@ -46,9 +46,9 @@ namespace Indicator18
             double backtestPoc = ResolveBacktestPoc(s);
             double backtestVah = ResolveBacktestVah(s, backtestPoc);
             double backtestVal = ResolveBacktestVal(s, backtestPoc);
-            bool inVa = s.b >= backtestVal && s.b <= backtestVah;
-            bool reentersVaFromBelow = s.B < backtestVal && s.b >= backtestVal;
-            bool reentersVaFromAbove = s.a > backtestVah && s.b <= backtestVah;
+            bool inVa = s.Close >= backtestVal && s.Close <= backtestVah;
+            bool reentersVaFromBelow = s.Low < backtestVal && s.Close >= backtestVal;
+            bool reentersVaFromAbove = s.High > backtestVah && s.Close <= backtestVah;
             bool bullishBias = s.RegimeState == MarketRegime.C;
             bool bearishBias = s.RegimeState == MarketRegime.b;
             bool bullishBeat = s.RegimeState == MarketRegime.c;
@@ -62,7 +62,7 @@ namespace Indicator18
             double swingPocValue = ResolveSwingPoc();
             double swingVahValue = ResolveSwingVah(swingPocValue);
             double swingValValue = ResolveSwingVal(swingPocValue);
-            double atrTicksHmm = ComputePriorBarAtrTicks(s.gok, tickSize);
+            double atrTicksHmm = ComputePriorBarAtrTicks(s.BarIndex, tickSize);
             int liquidityRegime = 0;
             // Regime 0 means no usable ATR. Buckets 1 to 3 are bounded by the Q thresholds, and
             // the top of bucket 3 is inclusive.
@@ -75,7 +75,7 @@ namespace Indicator18
             }
 
             var snapshot = new TradeFeatureSnapshot();
-            snapshot.A(s.gok);
+            snapshot.A(s.BarIndex);
             snapshot.F(atrTicksHmm);
             snapshot.b(liquidityRegime);
             snapshot.f(0.0);
@@ -84,7 +84,7 @@ namespace Indicator18
             snapshot.b(false);
             snapshot.G(-1.0);
 
-            snapshot.A(s.gol);
+            snapshot.A(s.Time);
             snapshot.A(symbol ?? string.Empty);
             snapshot.a(sourceDiagnostics?.Text ?? string.Empty);
             snapshot.B(sourceDiagnostics?.Reason ?? string.Empty);
@@ -99,21 +99,21 @@ namespace Indicator18
             snapshot.B(sourceDiagnostics?.RuntimeHasPreviewAnchor ?? false);
             snapshot.c(ResolveBacktestDev15mProgressFallbackReason(s));
 
-            snapshot.A(s.b);
-            snapshot.a(s.a);
-            snapshot.B(s.B);
-            snapshot.aK(s.b - s.Open);
+            snapshot.A(s.Close);
+            snapshot.a(s.High);
+            snapshot.B(s.Low);
+            snapshot.aK(s.Close - s.Open);
 
             snapshot.b(backtestPoc);
             snapshot.C(backtestVah);
             snapshot.c(backtestVal);
             snapshot.D(tickSize);
-            snapshot.D(ToTicks(s.b - backtestPoc, tickSize));
-            snapshot.d(ToTicks(s.b - backtestVah, tickSize));
-            snapshot.E(ToTicks(s.b - backtestVal, tickSize));
-            snapshot.C(Math.Abs(ToTicks(s.b - backtestPoc, tickSize)) <= 6);
-            snapshot.c(Math.Abs(ToTicks(s.b - backtestVah, tickSize)) <= 6);
-            snapshot.D(Math.Abs(ToTicks(s.b - backtestVal, tickSize)) <= 6);
+            snapshot.D(ToTicks(s.Close - backtestPoc, tickSize));
+            snapshot.d(ToTicks(s.Close - backtestVah, tickSize));
+            snapshot.E(ToTicks(s.Close - backtestVal, tickSize));
+            snapshot.C(Math.Abs(ToTicks(s.Close - backtestPoc, tickSize)) <= 6);
+            snapshot.c(Math.Abs(ToTicks(s.Close - backtestVah, tickSize)) <= 6);
+            snapshot.D(Math.Abs(ToTicks(s.Close - backtestVal, tickSize)) <= 6);
 
             snapshot.d(!inVa);
             snapshot.E(inVa && (reentersVaFromBelow || reentersVaFromAbove));
@@ -130,19 +130,19 @@ namespace Indicator18
             snapshot.g(bullishBeat || bearishBeat);
             snapshot.H((s.RegimeState == MarketRegime.a || s.RegimeState == MarketRegime.B || s.RegimeState == MarketRegime.d || s.RegimeState == MarketRegime.F || s.RegimeState == MarketRegime.E) ||
                        s.RegimeState == MarketRegime.f);
-            snapshot.g(ComputeWickRatio(s.a, s.B, s.b, true));
-            snapshot.H(ComputeWickRatio(s.a, s.B, s.b, false));
-            snapshot.h(ComputeBodyRatio(s.Open, s.b, s.a, s.B));
-            snapshot.h(ComputeWickRatio(s.a, s.B, s.b, true) >= StrongRejectionWickRatio);
-            snapshot.I(ComputeWickRatio(s.a, s.B, s.b, false) >= StrongRejectionWickRatio);
+            snapshot.g(ComputeWickRatio(s.High, s.Low, s.Close, true));
+            snapshot.H(ComputeWickRatio(s.High, s.Low, s.Close, false));
+            snapshot.h(ComputeBodyRatio(s.Open, s.Close, s.High, s.Low));
+            snapshot.h(ComputeWickRatio(s.High, s.Low, s.Close, true) >= StrongRejectionWickRatio);
+            snapshot.I(ComputeWickRatio(s.High, s.Low, s.Close, false) >= StrongRejectionWickRatio);
             snapshot.J(s.RegimeState == MarketRegime.a || s.RegimeState == MarketRegime.d || s.RegimeState == MarketRegime.E);
             snapshot.j(s.RegimeState == MarketRegime.B || s.RegimeState == MarketRegime.F || s.RegimeState == MarketRegime.f);
 
             // Alignment must be at least 0.6 in either sign, and at least three of the six steps
             // must have passed.
             snapshot.i(Math.Abs(s.Bj) >= 0.6 && fifteenMinPassed >= 3);
-            snapshot.K(s.b >= backtestPoc && s.B < backtestPoc);
-            snapshot.k(s.b <= backtestPoc && s.a > backtestPoc);
+            snapshot.K(s.Close >= backtestPoc && s.Low < backtestPoc);
+            snapshot.k(s.Close <= backtestPoc && s.High > backtestPoc);
             snapshot.L(bullishBias);
             snapshot.l(bearishBias);
             snapshot.M(bullishBeat);
@@ -194,7 +194,7 @@ namespace Indicator18
             bool secondPathActive = snapshot.ab() && snapshot.aF() && snapshot.U() != LvnType.A;
             snapshot.S(firstPathActive || secondPathActive);
             snapshot.s(snapshot.U() == LvnType.b && !snapshot.aB() && !snapshot.ab());
-            snapshot.T(swingPocValue > 0.0 && swingVahValue > 0.0 && swingValValue > 0.0 && (s.b > swingVahValue || s.b < swingValValue));
+            snapshot.T(swingPocValue > 0.0 && swingVahValue > 0.0 && swingValValue > 0.0 && (s.Close > swingVahValue || s.Close < swingValValue));
 
             snapshot.K(s.BW);
             snapshot.k(s.bC);
@@ -244,7 +244,7 @@ namespace Indicator18
             double snapshotTickSize = snapshot.j() > 0.0 ? snapshot.j() : 0.01;
             int icbRulePassed = 0;
             double nearestLevelTicks = double.NaN;
-            // The result is 3 when s.b's snapshot counterpart lies within 5 ticks of any positive
+            // The result is 3 when s.Close's snapshot counterpart lies within 5 ticks of any positive
             // level, 2 when none is that close, 1 for LvnType.B or b, and 0 otherwise. Levels of 0
             // or below are skipped.
             if (snapshot.U() == LvnType.a)
@@ -313,18 +313,18 @@ namespace Indicator18
             snapshot.aC(s.Bx);
             snapshot.ac(s.BY);
 
-            double barRange = s.a - s.B;
+            double barRange = s.High - s.Low;
             if (barRange < 0.0) barRange = 0.0;
             // The bar-index guard stops a second call for the same bar from pushing its range
             // twice. Until 20 bars have arrived, both queues hold the same values, so the ratio is
             // 1 and the regime stays 1 unless the tape test decides.
-            if (s.gok != _rangeHistLastUpdatedAbsIndex)
+            if (s.BarIndex != _rangeHistLastUpdatedAbsIndex)
             {
                 _rangeHist20.Enqueue(barRange);
                 while (_rangeHist20.Count > 20) _rangeHist20.Dequeue();
                 _rangeHist100.Enqueue(barRange);
                 while (_rangeHist100.Count > 100) _rangeHist100.Dequeue();
-                _rangeHistLastUpdatedAbsIndex = s.gok;
+                _rangeHistLastUpdatedAbsIndex = s.BarIndex;
             }
             double rangeAvg20 = _rangeHist20.Count > 0 ? _rangeHist20.Average() : 0.0;
             double rangeAvg100 = _rangeHist100.Count > 0 ? _rangeHist100.Average() : 0.0;
@@ -359,20 +359,20 @@ namespace Indicator18
             snapshot.W(snapshot.r() && snapshot.cV() > 0.0);
             snapshot.w(snapshot.R() && snapshot.cV() < 0.0);
             // These two checks read _prevBarClose before the once-per-bar update further down
-            // overwrites it, so they compare s.b with the value stored on an earlier bar. Moving
+            // overwrites it, so they compare s.Close with the value stored on an earlier bar. Moving
             // that update above this line would make both checks compare a bar with itself.
-            snapshot.X(_prevBarClose > 0.0 && backtestVal > 0.0 && _prevBarClose < backtestVal && s.b >= backtestVal);
-            snapshot.x(_prevBarClose > 0.0 && backtestVah > 0.0 && _prevBarClose > backtestVah && s.b <= backtestVah);
+            snapshot.X(_prevBarClose > 0.0 && backtestVal > 0.0 && _prevBarClose < backtestVal && s.Close >= backtestVal);
+            snapshot.x(_prevBarClose > 0.0 && backtestVah > 0.0 && _prevBarClose > backtestVah && s.Close <= backtestVah);
 
             // Naked POC state must be updated with this bar before the levels are read.
-            UpdateBarHurst(s.gok, s.b);
-            UpdateNakedPocState(s.gok, backtestPoc, s.b, tickSize, s.gol);
-            GetNakedPocLevels(s.b, out double nakedPocLevel1, out bool hasNakedPoc1, out double nakedPocLevel2, out bool hasNakedPoc2);
+            UpdateBarHurst(s.BarIndex, s.Close);
+            UpdateNakedPocState(s.BarIndex, backtestPoc, s.Close, tickSize, s.Time);
+            GetNakedPocLevels(s.Close, out double nakedPocLevel1, out bool hasNakedPoc1, out double nakedPocLevel2, out bool hasNakedPoc2);
             snapshot.ad(nakedPocLevel1);
             snapshot.Y(hasNakedPoc1);
             snapshot.aE(nakedPocLevel2);
             snapshot.y(hasNakedPoc2);
-            snapshot.ae(UpdateAndGetBollingerBandWidth(s.gok, s.b, tickSize, out double bbUpper, out double bbLower));
+            snapshot.ae(UpdateAndGetBollingerBandWidth(s.BarIndex, s.Close, tickSize, out double bbUpper, out double bbLower));
             snapshot.aM(bbUpper);
             snapshot.al(bbLower);
             snapshot.fuv(snapshot.bk() > 0.0 && snapshot.bk() < BollingerBandWidthThresholdTicks);
@@ -381,7 +381,7 @@ namespace Indicator18
             snapshot.z(backtestVah > 0.0 && backtestVal > 0.0 && MinVaWidthTicks > 0.0 && (backtestVah - backtestVal) / tickSize < MinVaWidthTicks);
             snapshot.aA(MinT1DistanceTicks > 0.0 && Math.Abs(snapshot.P()) < MinT1DistanceTicks);
 
-            double sessionHour = s.gol.TimeOfDay.TotalHours;
+            double sessionHour = s.Time.TimeOfDay.TotalHours;
             // The start hour is inclusive and the end hour exclusive.
             bool inLunchSession = EnableLunchSessionFilter && sessionHour >= LunchSessionStartHourUtc && sessionHour < LunchSessionEndHourUtc;
             snapshot.aB(inLunchSession);
@@ -391,11 +391,11 @@ namespace Indicator18
             // inside its own average. With fewer than 5 samples the average is 0. That makes
             // volumeRatio 0 and turns off the spike, initiative and sweep checks. Example: average
             // 1000 and bar 2500 give 2.5.
-            if (s.gok != _volumeLastUpdatedAbsIndex && barVolume > 0.0)
+            if (s.BarIndex != _volumeLastUpdatedAbsIndex && barVolume > 0.0)
             {
                 _volumeHistory.Enqueue(barVolume);
                 while (_volumeHistory.Count > VolumeSpikeAvgBars) _volumeHistory.Dequeue();
-                _volumeLastUpdatedAbsIndex = s.gok;
+                _volumeLastUpdatedAbsIndex = s.BarIndex;
             }
             double avgVolume = _volumeHistory.Count >= 5 ? _volumeHistory.Average() : 0.0;
             double volumeRatio = avgVolume > 0.0 ? barVolume / avgVolume : 0.0;
@@ -417,7 +417,7 @@ namespace Indicator18
             bool shortTail = snapshot.R() && snapshot.aA();
             // Tail history is updated before counting. Two or more tails in the window set the
             // repeat flags.
-            UpdateTailHistory(s.gok, longTail, shortTail);
+            UpdateTailHistory(s.BarIndex, longTail, shortTail);
             int longTailCount = CountTail(true);
             int shortTailCount = CountTail(false);
             snapshot.ac(longTailCount);
@@ -427,20 +427,20 @@ namespace Indicator18
 
             // This once-per-bar guard keeps repeat calls for the same bar from shifting the stored
             // previous values.
-            if (s.gok != _prevBarStateAbsIndex)
+            if (s.BarIndex != _prevBarStateAbsIndex)
             {
-                _prevBarClose = s.b;
-                _prevBarHigh = s.a;
-                _prevBarLow = s.B;
+                _prevBarClose = s.Close;
+                _prevBarHigh = s.High;
+                _prevBarLow = s.Low;
                 _bbPrevWidth = snapshot.bk();
-                _prevBarStateAbsIndex = s.gok;
+                _prevBarStateAbsIndex = s.BarIndex;
             }
             snapshot.BP(snapshot.bk() > 0.0 && _bbPrevWidth > 0.0 && snapshot.bk() > _bbPrevWidth * 1.05);
             if (bbUpper > 0.0 && bbLower > 0.0)
             {
                 double bandProximity = BBBandProximityTicks * tickSize;
-                snapshot.BQ(Math.Abs(s.b - bbUpper) <= bandProximity);
-                snapshot.Bp(Math.Abs(s.b - bbLower) <= bandProximity);
+                snapshot.BQ(Math.Abs(s.Close - bbUpper) <= bandProximity);
+                snapshot.Bp(Math.Abs(s.Close - bbLower) <= bandProximity);
             }
 
             bool hasPrevBarRange = _prevBarHigh > _prevBarLow && _prevBarHigh > 0.0;
@@ -454,26 +454,26 @@ namespace Indicator18
             snapshot.Bq(snapshot.r() && snapshot.Y() < LedgerWickRatioThreshold);
             snapshot.BR(snapshot.R() && snapshot.y() < LedgerWickRatioThreshold);
 
-            UpdatePdhPdlState(s.gok, s.a, s.B, s.gol);
+            UpdatePdhPdlState(s.BarIndex, s.High, s.Low, s.Time);
             snapshot.ag(previousDayHigh);
             snapshot.aH(previousDayLow);
             if (previousDayHigh > 0.0 && previousDayLow > 0.0)
             {
                 double previousDayProximity = PdhPdlProximityTicks * tickSize;
-                snapshot.ac(Math.Abs(s.b - previousDayHigh) <= previousDayProximity);
-                snapshot.aD(Math.Abs(s.b - previousDayLow) <= previousDayProximity);
+                snapshot.ac(Math.Abs(s.Close - previousDayHigh) <= previousDayProximity);
+                snapshot.aD(Math.Abs(s.Close - previousDayLow) <= previousDayProximity);
                 snapshot.ad(_sessionHigh >= previousDayHigh - tickSize);
                 snapshot.aE(_sessionLow <= previousDayLow + tickSize);
             }
 
-            UpdatePdcState(s.gok, s.b, s.gol);
+            UpdatePdcState(s.BarIndex, s.Close, s.Time);
             snapshot.ah(_pdc);
             if (_pdc > 0.0)
             {
                 double previousCloseProximity = PdcProximityTicks * tickSize;
-                snapshot.ae(Math.Abs(s.b - _pdc) <= previousCloseProximity);
-                snapshot.aF(s.b > _pdc + tickSize);
-                snapshot.af(s.b < _pdc - tickSize);
+                snapshot.ae(Math.Abs(s.Close - _pdc) <= previousCloseProximity);
+                snapshot.aF(s.Close > _pdc + tickSize);
+                snapshot.af(s.Close < _pdc - tickSize);
             }
             snapshot.BN(_prevBarNearVal && snapshot.r());
             snapshot.Bn(_prevBarNearVah && snapshot.R());
@@ -497,7 +497,7 @@ namespace Indicator18
                         break;
                     }
                 }
-                snapshot.BM(lowerHighs && s.a > highs[barCount - 1]);
+                snapshot.BM(lowerHighs && s.High > highs[barCount - 1]);
                 bool higherLows = true;
                 for (int lowIndex = barCount - higherHighLookback + 1; lowIndex < barCount; lowIndex++)
                 {
@@ -507,12 +507,12 @@ namespace Indicator18
                         break;
                     }
                 }
-                snapshot.Bm(higherLows && s.B < lows[barCount - 1]);
+                snapshot.Bm(higherLows && s.Low < lows[barCount - 1]);
             }
 
             // _bbWidthHistory is appended only at the end of this method, so the minimum is taken
             // over earlier widths. The previous width counts as compressed when it is within 5% of
-            // that minimum. Neither flag is set when s.b equals _prevBarClose.
+            // that minimum. Neither flag is set when s.Close equals _prevBarClose.
             if (snapshot.cM() && _bbPrevWidth > 0.0 && _bbWidthHistory.Count >= 3)
             {
                 double minWidth = double.MaxValue;
@@ -521,8 +521,8 @@ namespace Indicator18
                 bool wasCompressed = _bbPrevWidth <= minWidth * 1.05;
                 if (wasCompressed)
                 {
-                    snapshot.BO(s.b > _prevBarClose);
-                    snapshot.Bo(s.b < _prevBarClose);
+                    snapshot.BO(s.Close > _prevBarClose);
+                    snapshot.Bo(s.Close < _prevBarClose);
                 }
             }
 
@@ -537,21 +537,21 @@ namespace Indicator18
                 snapshot.ag(pocPosition < 1.0 - VpShapeThreshold);
             }
 
-            UpdateSessionOpenState(s.gok, s.Open, s.gol);
+            UpdateSessionOpenState(s.BarIndex, s.Open, s.Time);
             snapshot.ai(_sessionOpen);
             if (_sessionOpen > 0.0)
             {
                 double sessionOpenProximity = SessionOpenProximityTicks * tickSize;
-                snapshot.aH(Math.Abs(s.b - _sessionOpen) <= sessionOpenProximity);
-                snapshot.ah(s.b > _sessionOpen + tickSize);
-                snapshot.aI(s.b < _sessionOpen - tickSize);
+                snapshot.aH(Math.Abs(s.Close - _sessionOpen) <= sessionOpenProximity);
+                snapshot.ah(s.Close > _sessionOpen + tickSize);
+                snapshot.aI(s.Close < _sessionOpen - tickSize);
             }
 
-            Contracts.IndicatorSettings microstructure = BuildMicrostructureSnapshot(s.gol, s.b, default(PlanState));
+            Contracts.IndicatorSettings microstructure = BuildMicrostructureSnapshot(s.Time, s.Close, default(PlanState));
             CopyMicrostructureSnapshotToTradeSnapshot(snapshot, microstructure);
             ApplyMicrostructureScoreSnapshot(snapshot, microstructure);
             // Session CVD takes this bar's value before the running total is read.
-            UpdateSessionCvd(s.gok, snapshot.cV());
+            UpdateSessionCvd(s.BarIndex, snapshot.cV());
             snapshot.am(ComputeSessionCvdRunning());
             snapshot.Bs(snapshot.cq() > 0.0);
             snapshot.BT(snapshot.cq() < 0.0);
@@ -560,7 +560,7 @@ namespace Indicator18
             ComputeLiveMicroFeatures(snapshot, s);
             ComputeBigTradeLadder(snapshot, s, tickSize);
 
-            double closePrice = s.b;
+            double closePrice = s.Close;
             // Round numbers are the whole and half price units. Example: 4512.30 is 0.30 from a
             // whole and 0.20 from a half, so the distance is 0.20. That is within one tick of
             // 0.25.
@@ -573,20 +573,20 @@ namespace Indicator18
 
             // The session POC and VA history must include this bar before the shift and balance
             // computation.
-            UpdateSessionPocVaHistory(s.gol, backtestPoc, backtestVah, backtestVal);
+            UpdateSessionPocVaHistory(s.Time, backtestPoc, backtestVah, backtestVal);
             ComputePocVaShiftAndBalance(snapshot, tickSize);
             // VWAP is updated before the getter, so it includes s.C from this bar.
-            UpdateVwapState(s.gok, s.a, s.B, s.b, s.Volume, s.gol);
+            UpdateVwapState(s.BarIndex, s.High, s.Low, s.Close, s.Volume, s.Time);
             snapshot.aL(GetSessionVwap());
             if (snapshot.cG() > 0.0)
             {
                 double vwapProximity = VwapProximityTicks * tickSize;
-                snapshot.BK(Math.Abs(s.b - snapshot.cG()) <= vwapProximity);
-                snapshot.Bk(s.b > snapshot.cG() + tickSize);
-                snapshot.BL(s.b < snapshot.cG() - tickSize);
+                snapshot.BK(Math.Abs(s.Close - snapshot.cG()) <= vwapProximity);
+                snapshot.Bk(s.Close > snapshot.cG() + tickSize);
+                snapshot.BL(s.Close < snapshot.cG() - tickSize);
             }
 
-            int barDirection = s.b > s.Open ? 1 : s.b < s.Open ? -1 : 0;
+            int barDirection = s.Close > s.Open ? 1 : s.Close < s.Open ? -1 : 0;
             _recentBarVolDir.Enqueue(new BarVolumeEntry { A = barVolume, cdd = barDirection });
             while (_recentBarVolDir.Count > 6) _recentBarVolDir.Dequeue();
             // _recentBarVolDir is capped at 6 entries, so a VolumeDeclineLookbackBars above 6
@@ -624,18 +624,18 @@ namespace Indicator18
                 if (allUp && volumeDeclining) snapshot.BD(true);
             }
 
-            // A bar with s.b equal to s.Open sets neither direction.
+            // A bar with s.Close equal to s.Open sets neither direction.
             if (avgVolume > 0.0 && volumeRatio >= InitiativeCandleVolumeMultiplier && snapshot.fuv() >= InitiativeCandleMinBodyRatio)
             {
-                snapshot.Bd(s.b > s.Open);
-                snapshot.BE(s.b < s.Open);
+                snapshot.Bd(s.Close > s.Open);
+                snapshot.BE(s.Close < s.Open);
             }
             // A sweep needs a volume ratio above zero but no more than the cap, together with a
             // large body, which is the opposite of the initiative test.
             if (avgVolume > 0.0 && volumeRatio > 0.0 && volumeRatio <= BookSweepMaxVolumeRatio && snapshot.fuv() >= BookSweepMinBodyRatio)
             {
-                snapshot.Be(s.b > s.Open);
-                snapshot.BF(s.b < s.Open);
+                snapshot.Be(s.Close > s.Open);
+                snapshot.BF(s.Close < s.Open);
             }
 
             ComputeBigTradeLevelRejection(snapshot, s, tickSize);
@@ -646,9 +646,9 @@ namespace Indicator18
             // above.
             _prevBarNearVal = snapshot.r();
             _prevBarNearVah = snapshot.R();
-            _recentBarHighs.Enqueue(s.a);
+            _recentBarHighs.Enqueue(s.High);
             while (_recentBarHighs.Count > Math.Max(2, (int)HigherHighLookbackBars) + 1) _recentBarHighs.Dequeue();
-            _recentBarLows.Enqueue(s.B);
+            _recentBarLows.Enqueue(s.Low);
             while (_recentBarLows.Count > Math.Max(2, (int)HigherHighLookbackBars) + 1) _recentBarLows.Dequeue();
             // Widths of zero are not recorded, so they can't pull the compression minimum down.
             // The history keeps lookback + 1 entries, at least 4.

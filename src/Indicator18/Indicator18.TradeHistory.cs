@@ -43,9 +43,9 @@ namespace Indicator18
             App.Planning.IndicatorState renderSignal, float alphaMultiplier = 1.0f)
         {
             if (renderSignal == null || chartWindow == null || chartWindow.CoordinatesConverter == null) return;
-            // Lines are skipped only when N, n and O are all at 0 or below. A signal with only o
-            // set is still drawn.
-            if (renderSignal.N <= 0 && renderSignal.n <= 0 && renderSignal.O <= 0) return;
+            // Lines are skipped only when EntryPrice, StopPrice and TargetPrice are all at 0 or
+            // below. A signal with only SecondTargetPrice set is still drawn.
+            if (renderSignal.EntryPrice <= 0 && renderSignal.StopPrice <= 0 && renderSignal.TargetPrice <= 0) return;
 
             // Entry bars whose trade already has a resolver are hidden
             if (renderSignal.TradeRole == 1 && renderSignal.LinkedBarIndex >= 0) return;
@@ -65,12 +65,12 @@ namespace Indicator18
             // An entry at or right of the chart edge leaves no room for a line.
             if (entryX >= chartRight) return;
 
-            Color signalColor = GetSignalColor(renderSignal.gqo, renderSignal.RegimeState, renderSignal.goy);
+            Color signalColor = GetSignalColor(renderSignal.gqo, renderSignal.RegimeState, renderSignal.Strength);
 
             // Entry line (solid semi-transparent)
-            if (renderSignal.N > 0)
+            if (renderSignal.EntryPrice > 0)
             {
-                int entryChartY = (int)Math.Round(converter.GetChartY(renderSignal.N));
+                int entryChartY = (int)Math.Round(converter.GetChartY(renderSignal.EntryPrice));
                 // alphaMultiplier must keep each alpha within 0..255, or Color.FromArgb throws.
                 // With the largest base of 200 on the stop line, that means 0 to 1.275.
                 Color entryColor = Color.FromArgb((int)(180 * alphaMultiplier), signalColor.R, signalColor.G, signalColor.B);
@@ -83,60 +83,60 @@ namespace Indicator18
                 string entryLabel = renderSignal.gpb > 0 ? TextResources.aJN() : TextResources.aJm();
                 string styleTag = ResolveTradeStyleTag(renderSignal.gqd);
                 string rr = TextResources.DefaultSymbolName();
-                if (renderSignal.n > 0)
+                if (renderSignal.StopPrice > 0)
                 {
-                    double riskAmt = Math.Abs(renderSignal.N - renderSignal.n);
+                    double riskAmt = Math.Abs(renderSignal.EntryPrice - renderSignal.StopPrice);
                     if (riskAmt > 0)
                     {
                         // Ratio example: N 100, n 98, O 104, o 106 gives risk 2, rrT1 2 and rrT2
                         // 3. A target at 0 or below gives a ratio of 0 and is left out of the
                         // text.
-                        double rrT1 = renderSignal.O > 0 ? Math.Abs(renderSignal.O - renderSignal.N) / riskAmt : 0;
-                        double rrT2 = renderSignal.o > 0 ? Math.Abs(renderSignal.o - renderSignal.N) / riskAmt : 0;
+                        double rrT1 = renderSignal.TargetPrice > 0 ? Math.Abs(renderSignal.TargetPrice - renderSignal.EntryPrice) / riskAmt : 0;
+                        double rrT2 = renderSignal.SecondTargetPrice > 0 ? Math.Abs(renderSignal.SecondTargetPrice - renderSignal.EntryPrice) / riskAmt : 0;
                         if (rrT2 > 0) rr = TextResources.aJn() + rrT1.ToString(TextResources.DG()) + TextResources.CM() + rrT2.ToString(TextResources.DG());
                         else if (rrT1 > 0) rr = TextResources.aJn() + rrT1.ToString(TextResources.DG());
                     }
                 }
-                DrawTradePriceLabel(g, entryLabel + TextResources.cA() + styleTag + rr, renderSignal.N, entryColor, chartRight, entryChartY);
+                DrawTradePriceLabel(g, entryLabel + TextResources.cA() + styleTag + rr, renderSignal.EntryPrice, entryColor, chartRight, entryChartY);
             }
 
             // SL line (red dashed)
-            if (renderSignal.n > 0)
+            if (renderSignal.StopPrice > 0)
             {
-                int slY = (int)Math.Round(converter.GetChartY(renderSignal.n));
+                int slY = (int)Math.Round(converter.GetChartY(renderSignal.StopPrice));
                 Color slColor = Color.FromArgb((int)(200 * alphaMultiplier), 220, 50, 50);
                 using (var pen = new Pen(slColor, 1.2f))
                 {
                     pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
                     g.DrawLine(pen, entryX, slY, chartRight, slY);
                 }
-                DrawTradePriceLabel(g, TextResources.cQ(), renderSignal.n, slColor, chartRight, slY);
+                DrawTradePriceLabel(g, TextResources.cQ(), renderSignal.StopPrice, slColor, chartRight, slY);
             }
 
             // T1 line (green dotted thin)
-            if (renderSignal.O > 0)
+            if (renderSignal.TargetPrice > 0)
             {
-                int t1Y = (int)Math.Round(converter.GetChartY(renderSignal.O));
+                int t1Y = (int)Math.Round(converter.GetChartY(renderSignal.TargetPrice));
                 Color t1Color = Color.FromArgb((int)(120 * alphaMultiplier), 0, 200, 100);
                 using (var pen = new Pen(t1Color, 0.8f))
                 {
                     pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
                     g.DrawLine(pen, entryX, t1Y, chartRight, t1Y);
                 }
-                DrawTradePriceLabel(g, TextResources.aJO(), renderSignal.O, t1Color, chartRight, t1Y);
+                DrawTradePriceLabel(g, TextResources.aJO(), renderSignal.TargetPrice, t1Color, chartRight, t1Y);
             }
 
             // T2 line (green dotted) — single line
-            if (renderSignal.o > 0)
+            if (renderSignal.SecondTargetPrice > 0)
             {
-                int t2Y = (int)Math.Round(converter.GetChartY(renderSignal.o));
+                int t2Y = (int)Math.Round(converter.GetChartY(renderSignal.SecondTargetPrice));
                 Color t2Color = Color.FromArgb((int)(90 * alphaMultiplier), 0, 180, 80);
                 using (var pen = new Pen(t2Color, 0.8f))
                 {
                     pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
                     g.DrawLine(pen, entryX, t2Y, chartRight, t2Y);
                 }
-                DrawTradePriceLabel(g, TextResources.aJo(), renderSignal.o, t2Color, chartRight, t2Y);
+                DrawTradePriceLabel(g, TextResources.aJo(), renderSignal.SecondTargetPrice, t2Color, chartRight, t2Y);
             }
 
             // ── Exit X marker once an exit price is set ──
@@ -158,7 +158,7 @@ namespace Indicator18
             if (signal.aR > 0) return true;
 
             // With neither n nor O set, no later bar can resolve the trade.
-            if (signal.n <= 0 && signal.O <= 0) return false;
+            if (signal.StopPrice <= 0 && signal.TargetPrice <= 0) return false;
 
             bool isLong = signal.gpb > 0;
 
@@ -174,24 +174,24 @@ namespace Indicator18
                 {
                     var later = kvp.Value;
                     if (later == null) continue;
-                    // Only signals with a strictly greater gok are treated as later bars. Equal
-                    // gok values never resolve each other.
-                    if (later.gok <= signal.gok) continue; // not later
+                    // Only signals with a strictly greater BarIndex are treated as later bars. Equal
+                    // BarIndex values never resolve each other.
+                    if (later.BarIndex <= signal.BarIndex) continue; // not later
 
                     // Check if later signal's bar high/low reaches our SL or T1
-                    double bkHigh = later.a;
-                    double bkLow = later.B;
+                    double bkHigh = later.High;
+                    double bkLow = later.Low;
 
-                    if (CheckBarHitsLevel(isLong, bkHigh, bkLow, signal.n, signal.O)) return true;
+                    if (CheckBarHitsLevel(isLong, bkHigh, bkLow, signal.StopPrice, signal.TargetPrice)) return true;
                 }
             }
 
             // Check preview engine's current bar
             var previewSignal = previewEngine?.Order;
             // The preview bar is checked separately because it is not in OrdersById.
-            if (previewSignal != null && previewSignal.gok > signal.gok)
+            if (previewSignal != null && previewSignal.BarIndex > signal.BarIndex)
             {
-                if (CheckBarHitsLevel(isLong, previewSignal.a, previewSignal.B, signal.n, signal.O)) return true;
+                if (CheckBarHitsLevel(isLong, previewSignal.High, previewSignal.Low, signal.StopPrice, signal.TargetPrice)) return true;
             }
 
             return false;
@@ -238,9 +238,9 @@ namespace Indicator18
 
             // Compute P&L points
             double pnlPts = 0;
-            if (s.N > 0)
+            if (s.EntryPrice > 0)
             {
-                double rawPnl = s.aR - s.N;
+                double rawPnl = s.aR - s.EntryPrice;
                 if (s.gpb < 0) rawPnl = -rawPnl;
                 // The divisor is a fixed 0.01. A long with N 100.00 and aR 100.25 gives 25 points,
                 // and the same move on a short (gpb < 0) gives -25.
@@ -277,20 +277,20 @@ namespace Indicator18
 
             var sorted = new System.Collections.Generic.List<App.Planning.IndicatorState>();
             // The entries are copied under the lock and sorted outside it, so the lock is held
-            // only for the copy. Ascending gok makes every later scan chronological.
+            // only for the copy. Ascending BarIndex makes every later scan chronological.
             lock (signalEngine.SyncRoot)
             {
                 foreach (var kvp in signals)
                     if (kvp.Value != null) sorted.Add(kvp.Value);
             }
-            sorted.Sort((a, b) => a.gok.CompareTo(b.gok));
+            sorted.Sort((a, b) => a.BarIndex.CompareTo(b.BarIndex));
 
             var entries = new System.Collections.Generic.List<App.Planning.IndicatorState>();
             foreach (var s in sorted)
             {
-                // Only bars with N > 0 and a non-zero gpb can open, extend or reverse a trade.
+                // Only bars with EntryPrice > 0 and a non-zero gpb can open, extend or reverse a trade.
                 // Other bars only serve as resolvers.
-                if (s.N > 0 && s.gpb != 0) entries.Add(s);
+                if (s.EntryPrice > 0 && s.gpb != 0) entries.Add(s);
             }
             if (entries.Count == 0) return;
 
@@ -326,26 +326,26 @@ namespace Indicator18
                     // after it are left for later entries or the end-of-data pass. rp is not
                     // advanced in this loop, so these bars are scanned again for each entry until
                     // the trade resolves.
-                    for (int x = rp; x < sorted.Count && sorted[x].gok < e.gok; x++)
+                    for (int x = rp; x < sorted.Count && sorted[x].BarIndex < e.BarIndex; x++)
                     {
                         App.Planning.IndicatorState check = sorted[x];
-                        if (check.gok <= activeStart.gok) continue;
+                        if (check.BarIndex <= activeStart.BarIndex) continue;
 
                         // Plain stop-loss exit (non-stepped trades)
                         if (!activeStepped && activeSL > 0)
                         {
-                            bool slHit = activeDir > 0 ? check.B <= activeSL : check.a >= activeSL;
+                            bool slHit = activeDir > 0 ? check.Low <= activeSL : check.High >= activeSL;
                             if (slHit)
                             {
                                 // Entry and resolver point at each other through LinkedBarIndex. The resolver
                                 // gets TradeRole 3, which hides its own lines in DrawTradePriceLines.
                                 activeStart.aR = activeSL;
                                 activeStart.gpz = TextResources.aJq();
-                                activeStart.LinkedBarIndex = check.gok;
+                                activeStart.LinkedBarIndex = check.BarIndex;
                                 check.TradeRole = 3;
-                                check.LinkedBarIndex = activeStart.gok;
+                                check.LinkedBarIndex = activeStart.BarIndex;
                                 check.aR = activeSL;
-                                resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                 resolved = true;
                                 resolver = check;
                                 break;
@@ -359,16 +359,16 @@ namespace Indicator18
                             // T2 hit — target exit
                             if (stepT2 > 0)
                             {
-                                bool t2Hit = activeDir > 0 ? check.a >= stepT2 : check.B <= stepT2;
+                                bool t2Hit = activeDir > 0 ? check.High >= stepT2 : check.Low <= stepT2;
                                 if (t2Hit)
                                 {
                                     activeStart.aR = stepT2;
                                     activeStart.gpz = TextResources.aJR();
-                                    activeStart.LinkedBarIndex = check.gok;
+                                    activeStart.LinkedBarIndex = check.BarIndex;
                                     check.TradeRole = 3;
-                                    check.LinkedBarIndex = activeStart.gok;
+                                    check.LinkedBarIndex = activeStart.BarIndex;
                                     check.aR = stepT2;
-                                    resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                    resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                     resolved = true;
                                     break;
                                 }
@@ -377,7 +377,7 @@ namespace Indicator18
                             // T1 hit — exit unless holding for T2
                             if (!t1Hit && stepT1 > 0)
                             {
-                                bool t1Reached = activeDir > 0 ? check.a >= stepT1 : check.B <= stepT1;
+                                bool t1Reached = activeDir > 0 ? check.High >= stepT1 : check.Low <= stepT1;
                                 if (t1Reached)
                                 {
                                     // t1Hit is set even when holding, so later bars only run the
@@ -389,11 +389,11 @@ namespace Indicator18
                                     {
                                         activeStart.aR = stepT1;
                                         activeStart.gpz = TextResources.aJr();
-                                        activeStart.LinkedBarIndex = check.gok;
+                                        activeStart.LinkedBarIndex = check.BarIndex;
                                         check.TradeRole = 3;
-                                        check.LinkedBarIndex = activeStart.gok;
+                                        check.LinkedBarIndex = activeStart.BarIndex;
                                         check.aR = stepT1;
-                                        resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                        resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                         resolved = true;
                                         break;
                                     }
@@ -406,13 +406,13 @@ namespace Indicator18
                                 bool hold = ShouldHoldForT2(check, activeDir);
                                 if (!hold)
                                 {
-                                    activeStart.aR = check.b;
+                                    activeStart.aR = check.Close;
                                     activeStart.gpz = TextResources.aJS();
-                                    activeStart.LinkedBarIndex = check.gok;
+                                    activeStart.LinkedBarIndex = check.BarIndex;
                                     check.TradeRole = 3;
-                                    check.LinkedBarIndex = activeStart.gok;
-                                    check.aR = check.b;
-                                    resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                    check.LinkedBarIndex = activeStart.BarIndex;
+                                    check.aR = check.Close;
+                                    resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                     resolved = true;
                                     break;
                                 }
@@ -427,7 +427,7 @@ namespace Indicator18
                         // exits and reversals leave the mute state unchanged.
                         if (resolver != null && activeStart != null && activeStart.gpz == TextResources.aJq())
                         {
-                        muteAfterOrder = resolver.gok;
+                        muteAfterOrder = resolver.BarIndex;
                         muteAfterDir = activeDir;
                         }
 
@@ -441,9 +441,9 @@ namespace Indicator18
 		if (activeDir == 0)
 		{
 		    // Cooldown after SL hit — only block same direction
-		    if (cd > 0 && e.gpb == muteAfterDir && e.gok - muteAfterOrder <= cd)
+		    if (cd > 0 && e.gpb == muteAfterDir && e.BarIndex - muteAfterOrder <= cd)
 		    {
-                // The cooldown window is inclusive. With a stop resolver at gok 50 and cd 3,
+                // The cooldown window is inclusive. With a stop resolver at BarIndex 50 and cd 3,
                 // same-direction entries at 51, 52 and 53 get TradeRole 2 and open no trade, while 54
                 // opens normally. Opposite-direction entries are never blocked, and cd 0 turns the
                 // check off.
@@ -454,15 +454,15 @@ namespace Indicator18
                 e.TradeRole = 1;
 				activeDir = e.gpb;
 				activeStart = e;
-				activeSL = e.n;
+				activeSL = e.StopPrice;
 				string ruleId = e.gqd ?? TextResources.DefaultSymbolName();
 				activeStepped = ruleId == TextResources.DM() || ruleId == TextResources.iF();
-				stepT1 = activeStepped ? e.O : 0;
-				stepT2 = activeStepped ? e.o : 0;
+				stepT1 = activeStepped ? e.TargetPrice : 0;
+				stepT2 = activeStepped ? e.SecondTargetPrice : 0;
 				// rp is moved past every bar up to and including this entry, so resolution scans
 				// for the new trade start after its own bar.
 				t1Hit = false;
-				while (rp < sorted.Count && sorted[rp].gok <= e.gok) rp++;
+				while (rp < sorted.Count && sorted[rp].BarIndex <= e.BarIndex) rp++;
 			}
 		}
 		else if (e.gpb == activeDir)
@@ -479,23 +479,23 @@ namespace Indicator18
 			        e.TradeRole = 1;
 			if (activeStart != null)
 			{
-				activeStart.LinkedBarIndex = e.gok;
-				resolutions.Add((activeStart.gok, e.gok, activeDir));
+				activeStart.LinkedBarIndex = e.BarIndex;
+				resolutions.Add((activeStart.BarIndex, e.BarIndex, activeDir));
 				if (activeStart.aR <= 0)
 				{
-					activeStart.aR = e.N > 0 ? e.N : e.b;
+					activeStart.aR = e.EntryPrice > 0 ? e.EntryPrice : e.Close;
 					activeStart.gpz = TextResources.Kd();
 				}
 			}
 			activeDir = e.gpb;
 			activeStart = e;
-			activeSL = e.n;
+			activeSL = e.StopPrice;
 			string ruleId = e.gqd ?? TextResources.DefaultSymbolName();
 			activeStepped = ruleId == TextResources.DM() || ruleId == TextResources.iF();
-			stepT1 = activeStepped ? e.O : 0;
-			stepT2 = activeStepped ? e.o : 0;
+			stepT1 = activeStepped ? e.TargetPrice : 0;
+			stepT2 = activeStepped ? e.SecondTargetPrice : 0;
 			t1Hit = false;
-			while (rp < sorted.Count && sorted[rp].gok <= e.gok) rp++;
+			while (rp < sorted.Count && sorted[rp].BarIndex <= e.BarIndex) rp++;
 		}
             }
 
@@ -508,20 +508,20 @@ namespace Indicator18
                 for (int x = scanStart; x < sorted.Count; x++)
                 {
                     App.Planning.IndicatorState check = sorted[x];
-                    if (check.gok <= activeStart.gok) continue;
+                    if (check.BarIndex <= activeStart.BarIndex) continue;
                     // SL
                     if (!activeStepped && activeSL > 0)
                     {
-                        bool slHit = activeDir > 0 ? check.B <= activeSL : check.a >= activeSL;
+                        bool slHit = activeDir > 0 ? check.Low <= activeSL : check.High >= activeSL;
                         if (slHit)
                         {
                             activeStart.aR = activeSL;
                             activeStart.gpz = TextResources.aJq();
-                            activeStart.LinkedBarIndex = check.gok;
+                            activeStart.LinkedBarIndex = check.BarIndex;
                             check.TradeRole = 3;
-                            check.LinkedBarIndex = activeStart.gok;
-                            resolutions.Add((activeStart.gok, check.gok, activeDir));
-                            muteAfterOrder = check.gok;
+                            check.LinkedBarIndex = activeStart.BarIndex;
+                            resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
+                            muteAfterOrder = check.BarIndex;
                             muteAfterDir = activeDir;
                             activeDir = 0;
                             activeStart = null;
@@ -533,15 +533,15 @@ namespace Indicator18
                         // Stepped T2
                         if (stepT2 > 0)
                         {
-                            bool t2Hit = activeDir > 0 ? check.a >= stepT2 : check.B <= stepT2;
+                            bool t2Hit = activeDir > 0 ? check.High >= stepT2 : check.Low <= stepT2;
                             if (t2Hit)
                             {
                                 activeStart.aR = stepT2;
                                 activeStart.gpz = TextResources.aJR();
-                                activeStart.LinkedBarIndex = check.gok;
+                                activeStart.LinkedBarIndex = check.BarIndex;
                                 check.TradeRole = 3;
-                                check.LinkedBarIndex = activeStart.gok;
-                                resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                check.LinkedBarIndex = activeStart.BarIndex;
+                                resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                 activeDir = 0;
                                 activeStart = null;
                                 break;
@@ -550,7 +550,7 @@ namespace Indicator18
                         // Stepped T1
                         if (!t1Hit && stepT1 > 0)
                         {
-                            bool t1Reached = activeDir > 0 ? check.a >= stepT1 : check.B <= stepT1;
+                            bool t1Reached = activeDir > 0 ? check.High >= stepT1 : check.Low <= stepT1;
                             if (t1Reached)
                             {
                                 t1Hit = true;
@@ -558,10 +558,10 @@ namespace Indicator18
                                 {
                                     activeStart.aR = stepT1;
                                     activeStart.gpz = TextResources.aJr();
-                                    activeStart.LinkedBarIndex = check.gok;
+                                    activeStart.LinkedBarIndex = check.BarIndex;
                                     check.TradeRole = 3;
-                                    check.LinkedBarIndex = activeStart.gok;
-                                    resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                    check.LinkedBarIndex = activeStart.BarIndex;
+                                    resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                     activeDir = 0;
                                     activeStart = null;
                                     break;
@@ -573,12 +573,12 @@ namespace Indicator18
                         {
                             if (!ShouldHoldForT2(check, activeDir))
                             {
-                                activeStart.aR = check.b;
+                                activeStart.aR = check.Close;
                                 activeStart.gpz = TextResources.aJS();
-                                activeStart.LinkedBarIndex = check.gok;
+                                activeStart.LinkedBarIndex = check.BarIndex;
                                 check.TradeRole = 3;
-                                check.LinkedBarIndex = activeStart.gok;
-                                resolutions.Add((activeStart.gok, check.gok, activeDir));
+                                check.LinkedBarIndex = activeStart.BarIndex;
+                                resolutions.Add((activeStart.BarIndex, check.BarIndex, activeDir));
                                 activeDir = 0;
                                 activeStart = null;
                                 break;
@@ -599,7 +599,7 @@ namespace Indicator18
                 {
                     // Bounds are exclusive. Bars strictly between an entry and its resolver, in
                     // the same direction and still at TradeRole 0, take TradeRole 2.
-                    if (s.gok > ao && s.gok < ro && s.gpb == adir)
+                    if (s.BarIndex > ao && s.BarIndex < ro && s.gpb == adir)
                     {
                         s.TradeRole = 2;
                         break;
@@ -610,7 +610,7 @@ namespace Indicator18
                 // same-direction bar.
                 if (s.TradeRole == 0 && activeStart != null && activeDir != 0)
                 {
-                    if (s.gok > activeStart.gok && s.gpb == activeDir)
+                    if (s.BarIndex > activeStart.BarIndex && s.gpb == activeDir)
                         s.TradeRole = 2;
                 }
             }

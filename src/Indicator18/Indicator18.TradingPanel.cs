@@ -66,11 +66,11 @@ namespace Indicator18
             // same pixel visible as a line.
             int bandTop = Math.Min(pocketTopPixel, pocketBottomPixel);
             int bandHeight = Math.Max(1, Math.Abs(pocketBottomPixel - pocketTopPixel));
-            // A pocket with BQ <= 0 uses fixed light grey. A default goy is swapped for
+            // A pocket with BQ <= 0 uses fixed light grey. A default Strength is swapped for
             // SignalStrength.a before the colour lookup. Only the RGB is kept, and the alpha comes
             // from the next calculation.
             Color bandColor = snapshot.BQ > 0.0
-                ? GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.goy == default(SignalStrength) ? SignalStrength.a : snapshot.goy)
+                ? GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.Strength == default(SignalStrength) ? SignalStrength.a : snapshot.Strength)
                 : Color.FromArgb(200, 180, 180, 180);
             // Opacity scales with rt.hac as a percentage and with Clamp01(Bz), then is held
             // between 10 and 180. With hac 100 and a Clamp01 result of 0.5, 95 + 40 = 135. With
@@ -98,7 +98,7 @@ namespace Indicator18
             int pocketTopPixel = (int)Math.Round(chartWindow.CoordinatesConverter.GetChartY(snapshot.BO));
             int pocketBottomPixel = (int)Math.Round(chartWindow.CoordinatesConverter.GetChartY(snapshot.Bo));
             Color boundaryColor = snapshot.BQ > 0.0
-                ? GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.goy == default(SignalStrength) ? SignalStrength.a : snapshot.goy)
+                ? GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.Strength == default(SignalStrength) ? SignalStrength.a : snapshot.Strength)
                 : Color.FromArgb(200, 180, 180, 180);
             Color dashColor = Color.FromArgb(165, boundaryColor.R, boundaryColor.G, boundaryColor.B);
 
@@ -195,10 +195,10 @@ namespace Indicator18
                 int textY = panelY + (drawTradingPanel ? 9 : 8)
                     + (showStatusBadges ? statusBadgeHeight : 0);
 
-                // Here goy is passed unchanged, unlike the band and badge colours, which swap a
+                // Here Strength is passed unchanged, unlike the band and badge colours, which swap a
                 // default value for SignalStrength.a.
                 using (SolidBrush panelBrush = new SolidBrush(Color.FromArgb(panelAlpha, 20, 20, 20)))
-                using (Pen panelBorderPen = new Pen(Color.FromArgb(178, GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.goy)), 1f))
+                using (Pen panelBorderPen = new Pen(Color.FromArgb(178, GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.Strength)), 1f))
                 using (GraphicsPath panelPath = CreateRoundedRect(panelRect, 10))
                 {
                     // Order matters: fill, border, status badges, then a shadow offset by 1 px
@@ -561,7 +561,7 @@ namespace Indicator18
             {
                 // The four badges run left to right with 6 px gaps, each starting at the right
                 // edge returned by the previous one.
-                x = DrawPanelStatusBadge(g, badgeFont, x, y, maxRight, BuildPanelRegimeBadgeText(snapshot), GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.goy == default(SignalStrength) ? SignalStrength.a : snapshot.goy)) + 6f;
+                x = DrawPanelStatusBadge(g, badgeFont, x, y, maxRight, BuildPanelRegimeBadgeText(snapshot), GetSignalColor(snapshot.gqo, snapshot.RegimeState, snapshot.Strength == default(SignalStrength) ? SignalStrength.a : snapshot.Strength)) + 6f;
                 x = DrawPanelStatusBadge(g, badgeFont, x, y, maxRight, BuildPanelExecBadgeText(snapshot), ResolveExecBadgeColor(snapshot)) + 6f;
                 x = DrawPanelStatusBadge(g, badgeFont, x, y, maxRight, BuildPanelSuppressionBadgeText(snapshot), ResolveSuppressionBadgeColor(snapshot)) + 6f;
                 DrawPanelStatusBadge(g, badgeFont, x, y, maxRight, BuildPanelMtfBadgeText(snapshot), ResolveMtfBadgeColor(snapshot));
@@ -632,7 +632,7 @@ namespace Indicator18
                 + Resources.TextResources.OD()
                 + FormatSignalDirectionKorean(snapshot.gpb)
                 + Resources.TextResources.OD()
-                + FormatSignalStrengthKorean(snapshot.goy)
+                + FormatSignalStrengthKorean(snapshot.Strength)
                 + Resources.TextResources.OD()
                 + FormatZoneBandKorean(snapshot.gos);
         }

@@ -36,9 +36,9 @@ namespace Indicator18.Tests
             foreach (int i in new[] { 0, 77, 198 })
             {
                 var s = engine.OrdersById[i];
-                Assert.Equal(Bar(host, i).Close, s.b);
+                Assert.Equal(Bar(host, i).Close, s.Close);
                 Assert.Equal(Bar(host, i).Open, s.Open);
-                Assert.Equal(Bar(host, i).Low, s.B);
+                Assert.Equal(Bar(host, i).Low, s.Low);
             }
 
             // The 15-minute frame is built from the symbol's history: 14:30 .. 17:49 gives 14 buckets,
@@ -48,7 +48,7 @@ namespace Indicator18.Tests
             Assert.Equal(14, ((HistoricalData)G(m15, "History")).Count);
             var states = (IDictionary)G(m15, "States");
             Assert.Equal(13, states.Count);
-            Assert.Contains(states.Values.Cast<App.Planning.IndicatorState>(), st => st.b == Bar(host, 14).Close);
+            Assert.Contains(states.Values.Cast<App.Planning.IndicatorState>(), st => st.Close == Bar(host, 14).Close);
             Assert.Equal(Period.MIN5, G(G(frames, "Secondary"), "Period"));
 
             // Every closed bar is evaluated by L1, L2, S1 and S2 on its own snapshot.
@@ -60,13 +60,13 @@ namespace Indicator18.Tests
             // A trade in the next minute closes bar 199, which goes through the engine at once.
             host.Trade(6010, 3, true);
             Assert.Equal(200, engine.hlk);
-            Assert.Equal(Bar(host, 199).Close, engine.OrdersById[199].b);
+            Assert.Equal(Bar(host, 199).Close, engine.OrdersById[199].Close);
 
             // The panel snapshot the painters get lists the engine's signal bars.
             var render = TestHost.Get<object>(host.Indicator, "renderEngine");
             var snapshot = (Model.StrategyContext)render.GetType().GetMethod("BuildPanel").Invoke(render, new object[] { true });
             Assert.NotEmpty(snapshot.Signals);
-            Assert.All(snapshot.Signals, s => Assert.Same(engine.OrdersById[s.gok], s));
+            Assert.All(snapshot.Signals, s => Assert.Same(engine.OrdersById[s.BarIndex], s));
         }
 
         static TradeFeatureSnapshot ScoredL2Snapshot(TestHost host, int abs)

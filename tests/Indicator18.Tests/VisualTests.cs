@@ -41,7 +41,7 @@ namespace Indicator18.Tests
         // closed-bar trade-price step stores a fired rule.
         static App.Planning.IndicatorState WithTradePrices(App.Planning.IndicatorState s)
         {
-            var rule = new Contracts.RuleEvaluation { EntryPrice = s.b, StopPrice = s.b - 2, TargetPrice = s.b + 3, Target2Price = s.b + 5 };
+            var rule = new Contracts.RuleEvaluation { EntryPrice = s.Close, StopPrice = s.Close - 2, TargetPrice = s.Close + 3, Target2Price = s.Close + 5 };
             typeof(Indicator18).GetMethod("StoreTradePricesOnSnapshot", All).Invoke(null, new object[] { s, rule });
             return s;
         }
@@ -101,13 +101,13 @@ namespace Indicator18.Tests
             using var bare = PaintTests.Frame(host, new SettingItem("Show judgment lines", false));
             Assert.True(PaintTests.Diff(plain, bare, 482, 880, 880) > 0);
             Assert.Equal(0, PaintTests.Diff(plain, bare, 100, 880, 880));
-            Assert.Equal(0, PaintTests.Diff(plain, bare, Y(host, latest.b), 0, 899));
+            Assert.Equal(0, PaintTests.Diff(plain, bare, Y(host, latest.Close), 0, 899));
 
             // No rule fires on this data, so the prices a fired rule stores are put on the bar.
             WithTradePrices(latest);
             using var path = PaintTests.Frame(host, new SettingItem("Show judgment lines", true));
             // Dots three quarters across: the entry (white label colour) and the stop 30 px left (red).
-            Color entry = path.GetPixel(676, Y(host, latest.b) + 1), stop = path.GetPixel(646, Y(host, latest.b - 2) + 1);
+            Color entry = path.GetPixel(676, Y(host, latest.Close) + 1), stop = path.GetPixel(646, Y(host, latest.Close - 2) + 1);
             Assert.True(entry.R > 150 && Math.Abs(entry.R - entry.B) < 30, entry.ToString());
             Assert.True(stop.R > stop.G + 80, stop.ToString());
         }
@@ -122,7 +122,7 @@ namespace Indicator18.Tests
             using var bare = PaintTests.Frame(host, new SettingItem("Show trade history", false));
             // Bar 198 is the second newest (8 px bars): the red dashed stop line runs from its
             // centre at 888 to 898, and nothing else is on its row.
-            int y = Y(host, entry.b - 2);
+            int y = Y(host, entry.Close - 2);
             Assert.True(Enumerable.Range(885, 13).Any(x => bmp.GetPixel(x, y) is var c && c.R > c.G + 100));
             Assert.Equal(0, PaintTests.Diff(bmp, bare, y, 0, 879));
 
@@ -131,7 +131,7 @@ namespace Indicator18.Tests
             var signals = RenderSnapshot(host).Signals;
             var shortEntry = signals[signals.Count - 2];
             shortEntry.gpb = -1;
-            var rule = new Contracts.RuleEvaluation { EntryPrice = shortEntry.b, StopPrice = shortEntry.b + 20, TargetPrice = shortEntry.b - 30, Target2Price = shortEntry.b - 40 };
+            var rule = new Contracts.RuleEvaluation { EntryPrice = shortEntry.Close, StopPrice = shortEntry.Close + 20, TargetPrice = shortEntry.Close - 30, Target2Price = shortEntry.Close - 40 };
             typeof(Indicator18).GetMethod("StoreTradePricesOnSnapshot", All).Invoke(null, new object[] { shortEntry, rule });
             using var reversed = PaintTests.Frame(host, new SettingItem("Show trade history", true));
             Assert.True(Enumerable.Range(885, 13).Any(x => reversed.GetPixel(x, y) is var c && c.R > c.G + 100));
@@ -147,7 +147,7 @@ namespace Indicator18.Tests
             // fields on it, so this one is given a signal.
             var onSaved = (Action<App.Planning.IndicatorState>)F(F(F(TestHost.Get<object>(ind, "signalEvaluationEngine"), "evaluator"), "dependencies"), "OnBarSaved");
             var s = engine.OrdersById[198];
-            s.HasSignal = true; s.AbsIndex = 198; s.ExpiryAbsIndex = 198; s.SignalPrice = s.b;
+            s.HasSignal = true; s.AbsIndex = 198; s.ExpiryAbsIndex = 198; s.SignalPrice = s.Close;
             s.Strength = Model.SignalStrength.Strong;
             onSaved(s);
             var line = Assert.Single(engine.Fills);
@@ -163,7 +163,7 @@ namespace Indicator18.Tests
 
             using var bmp = host.Paint();
             using var bare = PaintTests.Frame(host, new SettingItem("Show signal lines", false));
-            Assert.True(PaintTests.Diff(bmp, bare, Y(host, s.b), 860, 899) > 0);
+            Assert.True(PaintTests.Diff(bmp, bare, Y(host, s.Close), 860, 899) > 0);
         }
 
         [Fact]

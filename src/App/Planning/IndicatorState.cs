@@ -9,12 +9,7 @@ namespace App.Planning
     /// </summary>
     internal sealed partial class IndicatorState
     {
-        public int gok { get => BarIndex; set => BarIndex = value; }
-        public DateTime gol { get => Time; set => Time = value; }
         public double Open { get => Value1; set => Value1 = value; }
-        public double a { get => High; set => High = value; }
-        public double B { get => Low; set => Low = value; }
-        public double b { get => Value2; set => Value2 = value; }
         public double Volume { get => Value3; set => Value3 = value; }
         public VolumeBucket gon { get => Bucket1; set => Bucket1 = value; }
         public VolumeBucket goo { get => Bucket2; set => Bucket2 = value; }
@@ -27,7 +22,6 @@ namespace App.Planning
         public SignalBias gov { get => Bias3; set => Bias3 = value; }
         public SignalBias gow { get => Bias4; set => Bias4 = value; }
         public MarketRegime RegimeState { get => Regime1; set => Regime1 = value; }
-        public SignalStrength goy { get => Strength; set => Strength = value; }
         public double c { get => Value4; set => Value4 = value; }
         public double D { get => Value5; set => Value5 = value; }
         public double d { get => Value6; set => Value6 = value; }
@@ -53,10 +47,7 @@ namespace App.Planning
         public int gpb { get => Count1; set => Count1 = value; }
         public double gpc { get => Value24; set => Value24 = value; }
         public string gpd { get => Text3; set => Text3 = value; }
-        public double N { get => Value25; set => Value25 = value; }
-        public double n { get => Value26; set => Value26 = value; }
-        public double o { get => Value28; set => Value28 = value; }
-        // The trade prices StoreTradePricesOnSnapshot writes, read by the trade painters as N, n, O and o.
+        // The trade prices StoreTradePricesOnSnapshot writes.
         public double EntryPrice { get => Value25; set => Value25 = value; }
         public double StopPrice { get => Value26; set => Value26 = value; }
         public double TargetPrice { get => Value27; set => Value27 = value; }
@@ -224,7 +215,6 @@ namespace App.Planning
         public bool grv { get => Flag13; set => Flag13 = value; }
         public bool grw { get => Flag14; set => Flag14 = value; }
         public bool grx { get => Flag15; set => Flag15 = value; }
-        public double O { get => Value27; set => Value27 = value; }
         public double BI { get => Value119; set => Value119 = value; }
         public double gry { get => Value120; set => Value120 = value; }
         public double grz { get => Value121; set => Value121 = value; }
