@@ -39,7 +39,7 @@ namespace Indicator18
                 {
                     string path = BigTradeCacheDir();
                     Directory.CreateDirectory(path);
-                    string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.DayFileSeparator() + dayTag + Strings.CsvExtension());
+                    string file = System.IO.Path.Combine(path, SafeFileName(symbol) + Strings.DayFileSeparator() + dayTag + Strings.CsvExtension());
                     bool newFile = !File.Exists(file);
                     using (StreamWriter sw = new StreamWriter(file, true, System.Text.Encoding.UTF8))
                     {
@@ -109,7 +109,7 @@ namespace Indicator18
             {
                 // Day-partitioned cache: scan the per-symbol day files and
                 // skip files whose last write is before the chart window's start.
-                string pat = CacheFileStem(symbol) + Strings.DayFilePattern();
+                string pat = SafeFileName(symbol) + Strings.DayFilePattern();
                 foreach (string day in Directory.GetFiles(path, pat))
                 {
                     try
@@ -202,7 +202,7 @@ namespace Indicator18
                 {
                     string path = BigTradeCacheDir();
                     Directory.CreateDirectory(path);
-                    string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
+                    string file = System.IO.Path.Combine(path, SafeFileName(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
                     // Rows go to a temporary file first, and the old cache is replaced only after
                     // the whole file has been written.
                     string tmp = file + Strings.TempFileExtension();
@@ -315,7 +315,7 @@ namespace Indicator18
 
             string path = BigTradeCacheDir();
             // Each bar interval has its own VAD disk cache file; load only the active one.
-            string file = System.IO.Path.Combine(path, CacheFileStem(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
+            string file = System.IO.Path.Combine(path, SafeFileName(symbol) + Strings.VadFileInfix() + intervalTicks.ToString(inv) + Strings.VadFileExtension());
             if (!File.Exists(file)) return;
             _ptCurrentDiagSource = 4;
             try
@@ -386,10 +386,11 @@ namespace Indicator18
             // Per-event flush (AppendBigTradeEventToCache) needs no closing.
         }
 
-        private static string CacheFileStem(string symbol)
+        // Characters that are invalid in file names become '_'.
+        private static string SafeFileName(string name)
         {
-            foreach (char c in System.IO.Path.GetInvalidFileNameChars()) symbol = symbol.Replace(c, '_');
-            return symbol;
+            foreach (char c in System.IO.Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
+            return name;
         }
 
         /// <summary>
@@ -408,7 +409,7 @@ namespace Indicator18
                 // The file for that exact day stays.
                 DateTime cutoffDate = DateTime.UtcNow.Date.AddDays(-retentionDays);
                 CultureInfo inv = CultureInfo.InvariantCulture;
-                foreach (string file in Directory.GetFiles(path, CacheFileStem(symbol) + Strings.DayFilePattern()))
+                foreach (string file in Directory.GetFiles(path, SafeFileName(symbol) + Strings.DayFilePattern()))
                 {
                     try
                     {

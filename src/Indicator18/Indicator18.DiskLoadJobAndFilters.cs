@@ -44,7 +44,7 @@ namespace Indicator18
                 {
                     CultureInfo inv = CultureInfo.InvariantCulture;
                     string dir = Indicator18.BigTradeCacheDir();
-                    string path = Path.Combine(dir, CacheFileStem(Symbol) + TextResources.OQ() + Interval.ToString(inv) + TextResources.jI());
+                    string path = Path.Combine(dir, SafeFileName(Symbol) + TextResources.OQ() + Interval.ToString(inv) + TextResources.jI());
 
                     if (!File.Exists(path))
                     {

@@ -154,8 +154,7 @@ namespace Indicator18
 
         private static string DomSvaDiskPath(string key)
         {
-            var name = key;
-            foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
+            string name = SafeFileName(key);
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), TextResources.DataFolderName(),
                 TextResources.SvaFilePrefix() + name + TextResources.SvaFileExtension());

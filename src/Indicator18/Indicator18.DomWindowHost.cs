@@ -815,7 +815,7 @@ namespace Indicator18
                 if (!Directory.Exists(DomRecordingFolder))
                     Directory.CreateDirectory(DomRecordingFolder);
                 string symName = Symbol?.Name ?? global::Resources.TextResources.ny();
-                symName = string.Join("_", symName.Split(Path.GetInvalidFileNameChars()));
+                symName = SafeFileName(symName);
                 _domRecordingFilePath = Path.Combine(DomRecordingFolder, global::Resources.TextResources.nZ() + symName + global::Resources.TextResources.jI());
                 // The header is written only to a new file; appending to an existing file keeps
                 // its header.
@@ -853,7 +853,7 @@ namespace Indicator18
             try
             {
                 string symName = Symbol?.Name ?? global::Resources.TextResources.ny();
-                symName = string.Join("_", symName.Split(Path.GetInvalidFileNameChars()));
+                symName = SafeFileName(symName);
                 string filePath = Path.Combine(DomRecordingFolder, global::Resources.TextResources.nZ() + symName + global::Resources.TextResources.jI());
                 if (!File.Exists(filePath)) return;
                 string[] lines = File.ReadAllLines(filePath, Encoding.UTF8);

@@ -279,7 +279,7 @@ namespace Indicator18
                 if (string.IsNullOrEmpty(sym)) return 0;
                 var inv = CultureInfo.InvariantCulture;
                 string fpDir = BigTradeCacheDir();
-                string path = Path.Combine(fpDir, CacheFileStem(sym) + Resources.TextResources.OQ() + intervalTicks.ToString(inv) + Resources.TextResources.jI());
+                string path = Path.Combine(fpDir, SafeFileName(sym) + Resources.TextResources.OQ() + intervalTicks.ToString(inv) + Resources.TextResources.jI());
                 if (!File.Exists(path)) return 0;
                 // A file holds several rows per bar, so distinct first-field keys are counted; any
                 // read error counts as no file.
@@ -427,7 +427,7 @@ namespace Indicator18
         private string FpGapTryPath(string symbol, long intervalTicks)
         {
             var inv = CultureInfo.InvariantCulture;
-            return Path.Combine(BigTradeCacheDir(),    CacheFileStem(symbol) + FpGapTryExt(intervalTicks.ToString(inv)));
+            return Path.Combine(BigTradeCacheDir(),    SafeFileName(symbol) + FpGapTryExt(intervalTicks.ToString(inv)));
         }
         internal void FpSaveGapTry(long intervalTicks, long gapKey, int tries)
         {
@@ -461,7 +461,7 @@ namespace Indicator18
         private string FpNoDataPath(string symbol, long intervalTicks)
         {
             var inv = CultureInfo.InvariantCulture;
-            return Path.Combine(BigTradeCacheDir(),    CacheFileStem(symbol) + FpNoDataExt(intervalTicks.ToString(inv)));
+            return Path.Combine(BigTradeCacheDir(),    SafeFileName(symbol) + FpNoDataExt(intervalTicks.ToString(inv)));
         }
         internal void FpSaveNoDataToDisk(long intervalTicks, HashSet<long> keys)
         {

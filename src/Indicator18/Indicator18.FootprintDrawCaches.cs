@@ -386,7 +386,7 @@ namespace Indicator18
         // ==================================================================
         private bool TvMarksActive => TapeVerdictMarksEnabled && !TvMarksRetired;
         private bool TvZonesActive => TapeCompressionZonesEnabled && !TvMarksRetired;
-        private string TvMarksFile(string sym) => Path.Combine(BigTradeCacheDir(), CacheFileStem(sym) + Resources.TextResources.aBX());
+        private string TvMarksFile(string sym) => Path.Combine(BigTradeCacheDir(), SafeFileName(sym) + Resources.TextResources.aBX());
         private void TvLoadMarks(string sym)
         {
             if (sym == null || _tvLoadedSym == sym) return;

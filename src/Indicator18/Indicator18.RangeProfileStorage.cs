@@ -49,9 +49,7 @@ namespace Indicator18
 			}
 			// Characters that are invalid in file names become '_', giving one cache file per
 			// symbol. An exception while reading Symbol keeps the fallback name.
-			foreach (char invalid in Path.GetInvalidFileNameChars())
-				sym = sym.Replace(invalid, '_');
-			return Path.Combine(BigTradeCacheDir(), Res.RangeProfileCachePrefix() + sym + Res.CacheFileExtension());
+			return Path.Combine(BigTradeCacheDir(), Res.RangeProfileCachePrefix() + SafeFileName(sym) + Res.CacheFileExtension());
 		}
 		private static void RpAppendCsvLong(StringBuilder sb, long[] a)
 		{

@@ -655,7 +655,7 @@ namespace Indicator18
                             Directory.CreateDirectory(dir);
                             // Invariant culture keeps '.' as the decimal separator, so the comma
                             // stays unambiguous as the column separator in any locale.
-                            string path = Path.Combine(dir, CacheFileStem(SymbolKey) + Resources.TextResources.OQ() + IntervalKey.ToString(culture) + Resources.TextResources.jI());
+                            string path = Path.Combine(dir, SafeFileName(SymbolKey) + Resources.TextResources.OQ() + IntervalKey.ToString(culture) + Resources.TextResources.jI());
                             string tempPath = path + Resources.TextResources.y();
                             using (StreamWriter writer = new StreamWriter(tempPath, false, Encoding.UTF8))
                             {
