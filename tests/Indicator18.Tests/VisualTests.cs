@@ -37,11 +37,11 @@ namespace Indicator18.Tests
             return host;
         }
 
-        // Entry at the bar's close, stop 2 below, targets 3 and 5 above, stored on the bar as the
-        // closed-bar trade-price step stores a fired rule.
-        static App.Planning.IndicatorState WithTradePrices(App.Planning.IndicatorState s)
+        // Entry at the bar's close, stop 2 below, targets 3 and 5 above (a short, side -1: mirrored),
+        // stored on the bar as the closed-bar trade-price step stores a fired rule.
+        static App.Planning.IndicatorState WithTradePrices(App.Planning.IndicatorState s, int side = 1)
         {
-            var rule = new Contracts.RuleEvaluation { EntryPrice = s.Close, StopPrice = s.Close - 2, TargetPrice = s.Close + 3, Target2Price = s.Close + 5 };
+            var rule = new Contracts.RuleEvaluation { EntryPrice = s.Close, StopPrice = s.Close - 2 * side, TargetPrice = s.Close + 3 * side, Target2Price = s.Close + 5 * side };
             typeof(Indicator18).GetMethod("StoreTradePricesOnSnapshot", All).Invoke(null, new object[] { s, rule });
             return s;
         }
@@ -126,13 +126,10 @@ namespace Indicator18.Tests
             Assert.True(Enumerable.Range(885, 13).Any(x => bmp.GetPixel(x, y) is var c && c.R > c.G + 100));
             Assert.Equal(0, PaintTests.Diff(bmp, bare, y, 0, 879));
 
-            // An earlier short trade, its stop far above, is reversed by this long entry: the new
-            // trade's lines are drawn all the same.
+            // A short trade opened on the bar before, its stop not reached, is reversed by this long
+            // entry: the new trade's lines are drawn all the same.
             var signals = RenderSnapshot(host).Signals;
-            var shortEntry = signals[signals.Count - 2];
-            shortEntry.gpb = -1;
-            var rule = new Contracts.RuleEvaluation { EntryPrice = shortEntry.Close, StopPrice = shortEntry.Close + 20, TargetPrice = shortEntry.Close - 30, Target2Price = shortEntry.Close - 40 };
-            typeof(Indicator18).GetMethod("StoreTradePricesOnSnapshot", All).Invoke(null, new object[] { shortEntry, rule });
+            WithTradePrices(signals[signals.Count - 2], -1).gpb = -1;
             using var reversed = PaintTests.Frame(host, new SettingItem("Show trade history", true));
             Assert.True(Enumerable.Range(885, 13).Any(x => reversed.GetPixel(x, y) is var c && c.R > c.G + 100));
         }
