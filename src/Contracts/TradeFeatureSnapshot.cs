@@ -106,7 +106,7 @@ namespace Contracts
         private bool _af, _aG_bool, _ag_bool, _ah_bool, _aI_bool, _B_bool, _b_bool, _ba, _Bc, _BD;
         private bool _BE_bool, _BF, _bj, _bK, _Bm, _BN;
         private bool _Bn_bool, _Bo, _Bp, _BQ, _Bq, _BR, _Br, _BS, _BT;
-        private bool _Bt, _BU, _Bu, _c, _cM, _d_bool, _E_bool, _e, _F, _f;
+        private bool _Bt, _BU, _Bu, _c, _d_bool, _E_bool, _e, _F, _f;
         private bool _fuv_bool, _G, _g_bool, _BullAcceptance, _DayIsTrendDay, _FpNegativeCandleDelta, _FpPositiveCandleDelta, _FpBearishCVD, _FpBigTradeDominanceBear, _FpBigTradeDominanceBull, _FpBullishCVD, _IsGreenCandle;
         private bool _IsRedCandle, _H_bool, _h_bool, _FpEffortVsResultBear, _FpEffortVsResultBull, _I_bool, _i_bool, _J_bool, _j_bool, _K, _k;
         private bool _L, _l, _M, _m, _N, _n, _O, _o, _P_bool, _p, _Q, _q;
@@ -281,7 +281,7 @@ namespace Contracts
         public void c(double value) => Val = value;
         public void c(string value) => _c_string = value;
         public double cG() => _aL;
-        public bool cM() => _cM;
+        public bool cM() => BollingerBandExpanding;
         public double cq() => _am;
         public double cV() => _cV;
         public void D(bool value) => NearVal = value;

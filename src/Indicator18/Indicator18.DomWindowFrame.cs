@@ -257,7 +257,7 @@ namespace Indicator18
             long now = DateTime.UtcNow.Ticks;
             // A title change clears the dial history and peak state, so peaks from the previous
             // title do not carry over.
-            if (!string.Equals(f.ctw, cfg.Symbol2, StringComparison.Ordinal))
+            if (!string.Equals(f.ctw, cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName(), StringComparison.Ordinal))
             {
                 f.ctw = cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName();
                 Array.Clear(f.volumeHistory, 0, f.volumeHistory.Length);

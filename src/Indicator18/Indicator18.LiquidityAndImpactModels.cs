@@ -1268,10 +1268,10 @@ namespace Indicator18
             for (int k = 0; k <= 20; k++)
             {
                 double hmmWeight = System.Math.Exp(-k / omega);
-                // At k = 0 the impact term is zero, so the score there is exactly 1. A later k
-                // wins only if the exp(-k/5) decay falls more slowly than the impact term grows.
+                // The impact still present after k bars decays as (k + 1)^-beta, so a later k
+                // wins when the impact has fallen by more than the exp(-k/5) signal weight.
                 // Ties keep the smaller k because the comparison is strict.
-                double impactAtK = propLifetime * (1.0 - System.Math.Pow(k + 1, -beta));
+                double impactAtK = propLifetime * System.Math.Pow(k + 1, -beta);
                 double eQ = hmmWeight - impactAtK;
 
                 if (eQ > bestEQ)

@@ -784,11 +784,11 @@ namespace Indicator18
         
             if (isLong)
             {
-                if ((targetPrice > 0 && bar.LowPrice <= targetPrice) || (stopPrice > 0 && bar.HighPrice >= stopPrice)) ClearActivePosition();
+                if ((targetPrice > 0 && bar.High >= targetPrice) || (stopPrice > 0 && bar.Low <= stopPrice)) ClearActivePosition();
             }
             else
             {
-                if ((targetPrice > 0 && bar.HighPrice >= targetPrice) || (stopPrice > 0 && bar.LowPrice <= stopPrice)) ClearActivePosition();
+                if ((targetPrice > 0 && bar.Low <= targetPrice) || (stopPrice > 0 && bar.High >= stopPrice)) ClearActivePosition();
             }
         }
         

@@ -382,13 +382,13 @@ namespace Indicator18
             double sign = expectedDirection == 0 ? 1.0 : expectedDirection;
             double alignedTapeScore = sign * f.MicroEscaladeMean;
             double alignedBookScore = sign * f.MicroObiMean;
-            // Momentum and stale pressure are not sign-adjusted, so they count the same for either
-            // direction. Example: tape 0.6 + book 0.5 + momentum 0.2 - stale 0.1 = 1.2, which is
-            // confirmed.
+            double alignedMomentum = sign * f.MicroMomentumMean;
+            // Stale pressure is not sign-adjusted, so it counts the same for either direction.
+            // Example: tape 0.6 + book 0.5 + momentum 0.2 - stale 0.1 = 1.2, which is confirmed.
             double alignedTotal =
                 alignedTapeScore +
                 alignedBookScore +
-                f.MicroMomentumMean -
+                alignedMomentum -
                 f.MicroStalePressure;
 
             // This check runs before the candidate-rule filter, so it vetoes any rule. It sets
@@ -409,7 +409,7 @@ namespace Indicator18
 
             r.MicroAlignedTapeScore = alignedTapeScore;
             r.MicroAlignedBookScore = alignedBookScore;
-            r.MicroAlignedMomentum = f.MicroMomentumMean;
+            r.MicroAlignedMomentum = alignedMomentum;
             r.MicroAlignedStale = f.MicroStalePressure;
             r.MicroAlignedTotal = alignedTotal;
             // Totals strictly between -0.8 and 1.0 are neither confirmed nor rejected. These

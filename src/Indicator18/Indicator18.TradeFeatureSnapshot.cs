@@ -15,7 +15,7 @@ namespace Indicator18
             _recentBarHighs = new Queue<double>(), _recentBarLows = new Queue<double>(), _bbWidthHistory = new Queue<double>();
         private readonly Queue<BarVolumeEntry> _recentBarVolDir = new Queue<BarVolumeEntry>();
         private int _rangeHistLastUpdatedAbsIndex = -1, _volumeLastUpdatedAbsIndex = -1, _prevBarStateAbsIndex = -1;
-        private double _prevBarClose, _prevBarHigh, _prevBarLow, _bbPrevWidth;
+        private double _prevBarClose, _prevBarHigh, _prevBarLow, _bbPrevWidth, _lastBarClose, _lastBarHigh, _lastBarLow, _bbLastWidth;
         private bool _prevBarNearVal, _prevBarNearVah;
         private int _consecLossCount, _consecLossPauseUntilAbsIndex = -1;
         // Absorption build diagnostics: -1 / NaN until a build has run.
@@ -358,11 +358,6 @@ namespace Indicator18
 
             snapshot.W(snapshot.r() && snapshot.cV() > 0.0);
             snapshot.w(snapshot.R() && snapshot.cV() < 0.0);
-            // These two checks read _prevBarClose before the once-per-bar update further down
-            // overwrites it, so they compare s.Close with the value stored on an earlier bar. Moving
-            // that update above this line would make both checks compare a bar with itself.
-            snapshot.X(_prevBarClose > 0.0 && backtestVal > 0.0 && _prevBarClose < backtestVal && s.Close >= backtestVal);
-            snapshot.x(_prevBarClose > 0.0 && backtestVah > 0.0 && _prevBarClose > backtestVah && s.Close <= backtestVah);
 
             // Naked POC state must be updated with this bar before the levels are read.
             UpdateBarHurst(s.BarIndex, s.Close);
@@ -425,16 +420,19 @@ namespace Indicator18
             snapshot.BU(longTailCount >= 2);
             snapshot.Bu(shortTailCount >= 2);
 
-            // This once-per-bar guard keeps repeat calls for the same bar from shifting the stored
-            // previous values.
+            // On a new bar the values last seen on the earlier bar become the previous values, so
+            // repeat calls for the same bar keep reading the bar before it.
             if (s.BarIndex != _prevBarStateAbsIndex)
             {
-                _prevBarClose = s.Close;
-                _prevBarHigh = s.High;
-                _prevBarLow = s.Low;
-                _bbPrevWidth = snapshot.bk();
+                _prevBarClose = _lastBarClose;
+                _prevBarHigh = _lastBarHigh;
+                _prevBarLow = _lastBarLow;
+                _bbPrevWidth = _bbLastWidth;
                 _prevBarStateAbsIndex = s.BarIndex;
             }
+            _lastBarClose = s.Close; _lastBarHigh = s.High; _lastBarLow = s.Low; _bbLastWidth = snapshot.bk();
+            snapshot.X(_prevBarClose > 0.0 && backtestVal > 0.0 && _prevBarClose < backtestVal && s.Close >= backtestVal);
+            snapshot.x(_prevBarClose > 0.0 && backtestVah > 0.0 && _prevBarClose > backtestVah && s.Close <= backtestVah);
             snapshot.BP(snapshot.bk() > 0.0 && _bbPrevWidth > 0.0 && snapshot.bk() > _bbPrevWidth * 1.05);
             if (bbUpper > 0.0 && bbLower > 0.0)
             {

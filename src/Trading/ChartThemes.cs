@@ -223,7 +223,7 @@ internal static class ChartThemes
             // so bar lengths stay the same while scrolling.
             for (int i = 0; i < total; i++) if (records[i].Volume > maxVolume) maxVolume = records[i].Volume;
             // The number of price decimals follows the price step. For example, a step of 0.25
-            // selects the one-decimal format.
+            // selects the two-decimal format.
             string priceFormat = FormatMagnitude(priceStep);
 
             int ty = trY + RowHeight;
@@ -404,14 +404,15 @@ internal static class ChartThemes
 
     /// <summary>
     /// Steps of 1 or more get no decimals, and each further factor of ten adds one, up to four for
-    /// steps below 0.001.
+    /// steps below 0.001. A step that needs more digits than its magnitude gets them, so 0.25
+    /// shows two decimals.
     /// </summary>
     internal static string FormatMagnitude(double v)
     {
-        if (v >= 1) return TextResources.ZeroDecimalsFormat();
-        if (v >= 0.1) return TextResources.OneDecimalFormat();
-        if (v >= 0.01) return TextResources.TwoDecimalsFormat();
-        if (v >= 0.001) return TextResources.ThreeDecimalsFormat();
+        if (v >= 1 && Math.Round(v) == v) return TextResources.ZeroDecimalsFormat();
+        if (v >= 0.1 && Math.Round(v, 1) == v) return TextResources.OneDecimalFormat();
+        if (v >= 0.01 && Math.Round(v, 2) == v) return TextResources.TwoDecimalsFormat();
+        if (v >= 0.001 && Math.Round(v, 3) == v) return TextResources.ThreeDecimalsFormat();
         return TextResources.FourDecimalsFormat();
     }
 

@@ -13,17 +13,21 @@ namespace App.Levels
         {
             if (subscriber == null) return;
 
-            // Read once, so the duplicate check and the copy see the same array.
-            ITouchSink[] current = subscribers;
-            foreach (var existing in current)
-                if (ReferenceEquals(existing, subscriber)) return;
+            // Subscribers take turns, so one that copies the array can't overwrite another's
+            // addition.
+            lock (subscribeGate)
+            {
+                ITouchSink[] current = subscribers;
+                foreach (var existing in current)
+                    if (ReferenceEquals(existing, subscriber)) return;
 
-            var next = new ITouchSink[current.Length + 1];
-            Array.Copy(current, next, current.Length);
-            next[current.Length] = subscriber;
-            // A new array is published and never mutated afterwards, so a running Notify is
-            // unaffected.
-            subscribers = next;
+                var next = new ITouchSink[current.Length + 1];
+                Array.Copy(current, next, current.Length);
+                next[current.Length] = subscriber;
+                // A new array is published and never mutated afterwards, so a running Notify is
+                // unaffected.
+                subscribers = next;
+            }
         }
 
         public void Notify(in PriceTouch touch)
@@ -33,6 +37,7 @@ namespace App.Levels
         }
 
         private ITouchSink[] subscribers = new ITouchSink[0];
+        private readonly object subscribeGate = new object();
 
         /// <summary>
         /// Lets a dispatcher be subscribed to another one and forward what it receives.

@@ -412,8 +412,8 @@ namespace App.Planning
         public double Decay, DecisionScore, Delta, Dev15mCycleStageProgress, DisbForce;
         public double EdgeLong;
         public double EdgeShort, EffForce, ExitPrice, FallbackMidPrice, FlowCumulative, FlowDelta, FlowMagnitude;
-        public double Freshness, FuelRatio, HeartScore, HighPrice, HvaLowerRange, HvaUpperRange, LocationScore, LongScore;
-        public double LowPrice, LowVolumeClusterPocPrice, LvnDepth, LvnScore, LvnScoreBaseline, Momentum, NetBigTrades, NetImbalance;
+        public double Freshness, FuelRatio, HeartScore, HvaLowerRange, HvaUpperRange, LocationScore, LongScore;
+        public double LowVolumeClusterPocPrice, LvnDepth, LvnScore, LvnScoreBaseline, Momentum, NetBigTrades, NetImbalance;
         public double NetScore, OmegaAlpha, PocketDepth, PocketWidth, Pressure, PreviousClose, PreviousCommittedSignedAggression, PreviousHazard;
         public double PreviousProcessedCompositeBuyAggression, PreviousResidualAbsorption, PreviousSignedMaintainScore, Price, PriceExtensionRatio, PulseScore, Quality, QualityScore;
         public double ReferencePrice, RegimeScore, RewardLong, RewardShort, RiskLong, RiskShort, Score;
