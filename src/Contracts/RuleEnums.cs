@@ -2,7 +2,7 @@ namespace Contracts
 {
     public enum RuleId
     {
-        None, A, a, B, b, C, c, D, d, L1, L2, S1, S2, IvbLong, IvbShort, L1S1Long, L1S1Short, S1Long, S1Short,
+        None, A, a, B, b, C, c, D, d, L1, L2, S1, S2, IvbLong, IvbShort,
         AbsorptionShort, DistributionShort, First, Second, Third, Fourth, PrimaryOne, PrimaryTwo, PrimaryThree, PrimaryFour,
         SecondaryOne, SecondaryTwo, SecondaryThree, Setup1, Setup2, Setup3, Setup4
     }

@@ -35,9 +35,9 @@ namespace Indicator18
             r.BaseTriggerThreshold = r.TriggerThreshold;
             var extraReserved = new List<string>();
 
-            bool shadowL1S1 = r.RuleId == RuleId.L1S1Long;
-            bool shadowS1 = r.RuleId == RuleId.S1Short;
-            // l1s1Disabled shadows both L1S1Long and S1Short. s1Disabled shadows S1Short alone.
+            bool shadowL1S1 = r.RuleId == RuleId.L1;
+            bool shadowS1 = r.RuleId == RuleId.S1;
+            // l1s1Disabled shadows both L1 and S1. s1Disabled shadows S1 alone.
             bool l1s1Shadowed = l1s1Disabled && (shadowL1S1 || shadowS1);
             bool s1Shadowed = s1Disabled && shadowS1;
             if (l1s1Shadowed || s1Shadowed)
@@ -51,15 +51,15 @@ namespace Indicator18
                     f.ExpectedAbsorptionNetGrade >= l1s1MinAbsorptionGrade
                 );
                 // The pocket-edge override only needs a negative bias, but the LVN location must
-                // match the rule's side: above-edge for L1S1Long, below-edge for S1Short.
+                // match the rule's side: above-edge for L1, below-edge for S1.
                 bool pocketEdgeOverride = (
                     l1s1PocketEdgeOverride &&
                     f.ExpectedLvnNetGrade >= l1s1LvnMinGrade &&
                     f.ExpectedLvnBias < 0.0 &&
                     f.ExpectedAbsorptionNetGrade >= l1s1MinAbsorptionGrade &&
                     (
-                        (r.RuleId == RuleId.L1S1Long && f.LvnRelativeLocation == TextResources.PocketCenterAboveEdge()) ||
-                        (r.RuleId == RuleId.S1Short && f.LvnRelativeLocation == TextResources.PocketCenterBelowEdge())
+                        (r.RuleId == RuleId.L1 && f.LvnRelativeLocation == TextResources.PocketCenterAboveEdge()) ||
+                        (r.RuleId == RuleId.S1 && f.LvnRelativeLocation == TextResources.PocketCenterBelowEdge())
                     )
                 );
 
@@ -172,7 +172,7 @@ namespace Indicator18
             {
                 // The paired rules are only tagged under contested absorption, and their
                 // thresholds stay as they are.
-                bool pairedRule = r.RuleId == RuleId.L1S1Short || r.RuleId == RuleId.S1Long;
+                bool pairedRule = r.RuleId == RuleId.L2 || r.RuleId == RuleId.S2;
                 if (pairedRule)
                 {
                     r.ThresholdProfile = AppendThresholdProfileToken(r.ThresholdProfile, TextResources.ContestedAbsorptionRuleToken());
@@ -300,7 +300,7 @@ namespace Indicator18
             // Ordinal match. A profile ending with the subtype-trigger suffix restricts triggering
             // to the paired rules. A null profile allows every rule.
             if (r.ThresholdProfile?.EndsWith(TextResources.SubtypeTriggerSuffix(), StringComparison.Ordinal) ?? false)
-                return r.RuleId == RuleId.L1S1Short || r.RuleId == RuleId.S1Long;
+                return r.RuleId == RuleId.L2 || r.RuleId == RuleId.S2;
 
             return true;
         }
@@ -335,10 +335,10 @@ namespace Indicator18
 
         private static bool IsMicrostructureCandidateRule(RuleId ruleId)
         {
-            return ruleId == RuleId.L1S1Long ||
-                ruleId == RuleId.S1Short ||
-                ruleId == RuleId.L1S1Short ||
-                ruleId == RuleId.S1Long;
+            return ruleId == RuleId.L1 ||
+                ruleId == RuleId.S1 ||
+                ruleId == RuleId.L2 ||
+                ruleId == RuleId.S2;
         }
 
         /// <summary>
