@@ -65,6 +65,28 @@ namespace Indicator18.Tests
             Assert.True(book.LongEnabled);
             Assert.Equal(100, book.LongValue);
             Assert.Equal(1, book.BarCount);
+
+            // Subscribers added by several threads at once all hear the next touch.
+            var crowd = new TouchDispatcher();
+            var heard = new int[1];
+            var start = new Barrier(4);
+            var threads = new Thread[4];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                threads[t] = new Thread(() => { start.SignalAndWait(); for (int i = 0; i < 300; i++) crowd.Subscribe(new TouchCounter(heard)); });
+                threads[t].Start();
+            }
+            foreach (var thread in threads) thread.Join();
+            crowd.Notify(new PriceTouch(T0, LevelKind.PointOfControl, 100, 100, 1, 1, ""));
+            Assert.Equal(4 * 300, heard[0]);
+        }
+
+        // Counts the touches it hears into a total it shares with other counters.
+        private sealed class TouchCounter : ITouchSink
+        {
+            private readonly int[] total;
+            public TouchCounter(int[] total) { this.total = total; }
+            public void OnTouch(in PriceTouch touch) => total[0]++;
         }
 
         [Fact]
