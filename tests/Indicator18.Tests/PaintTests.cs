@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using TradingPlatform.BusinessLayer;
 using Xunit;
 
@@ -349,6 +350,17 @@ namespace Indicator18.Tests
                 {
                     Assert.Equal(124.0, F(row, "Volume"));
                     Assert.Equal((6000.50 + 6002.00) / 2, F(row, "Price"));
+                    // The mouse over the row, on the window's thread, shows its price on the 0.25 grid.
+                    var f = TestHost.Get<Form>(typeof(Indicator18), "s_btwForm");
+                    string tip = (string)f.Invoke(new Func<string>(() =>
+                    {
+                        f.Refresh();
+                        int i = ((Array)F(f, "bars")).Cast<object>().ToList().FindIndex(r => (double)F(r, "Price") == 6001.25);
+                        var rect = ((System.Collections.Generic.List<Rectangle>)F(f, "barRects"))[i];
+                        TestHost.Call(f, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, rect.X + 20, rect.Y + rect.Height / 2, 0));
+                        return (string)F(F(F(f, "tooltip"), "tooltip_window"), "Text");
+                    }));
+                    Assert.Contains("6001.25", tip);
                 }
             }
             finally { btn = (Rectangle)F(ind, "_btlBtnRect"); host.Chart.RaiseMouseClick(btn.X + 5, btn.Y + 5, Left); }
