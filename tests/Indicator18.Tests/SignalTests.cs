@@ -56,6 +56,18 @@ namespace Indicator18.Tests
             Assert.Equal(40, rows.Count);
             Assert.Equal(new[] { RuleId.L1, RuleId.L2, RuleId.S1, RuleId.S2 }, rows.Take(4).Select(r => r.Rule).ToArray());
             Assert.Equal(Bar(host, 198).Close, rows.Last().Context.Close);
+            // Over 40 bars (the band's 20 closes all from the evaluation) a bar's band is expanding
+            // when its Bollinger width is over 5% above the bar before's. The newest bar widens from
+            // the narrowest width of its window and closes higher: a compression breakout, which a
+            // second evaluation of that bar keeps.
+            var bars = ((IReadOnlyList<RuleEvaluation>)TestHost.Call(host.Indicator, "EvaluateBacktestAllRulesForHistory", 40, false))
+                .Where(r => r.Rule == RuleId.L1).Select(r => r.Context).ToArray();
+            for (int i = 1; i < bars.Length; i++)
+                Assert.Equal(bars[i].bk() > bars[i - 1].bk() * 1.05, bars[i].BollingerBandExpanding);
+            Assert.True(bars.Last().BollingerBandExpanding);
+            Assert.True(bars.Last().CompressionBreakout);
+            var again = ((IReadOnlyList<RuleEvaluation>)TestHost.Call(host.Indicator, "EvaluateBacktestAllRulesForHistory", 1, false)).Last().Context;
+            Assert.True(again.BollingerBandExpanding && again.CompressionBreakout);
 
             // A trade in the next minute closes bar 199, which goes through the engine at once.
             host.Trade(6010, 3, true);
