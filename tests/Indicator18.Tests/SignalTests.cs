@@ -137,6 +137,15 @@ namespace Indicator18.Tests
             ind.GlobalScoreFloor = 9;
             Assert.False(Indicator18.TestEvaluateBacktestRule(ind, ScoredL2Snapshot(host, 52), RuleId.L2).Triggered);
             ind.GlobalScoreFloor = 0;
+            // "S1 disabled" shadows the S1 rule alone: its eligible threshold rises to the veto floor.
+            ind.S1Disabled = true;
+            var counter = ScoredL2Snapshot(host, 50);
+            counter.ReturningToExpectedValueZone = true;
+            var s1 = Indicator18.TestEvaluateBacktestRule(ind, counter, RuleId.S1);
+            Assert.Contains(Resources.TextResources.S1PipelineToken(), s1.ThresholdProfile);
+            Assert.True(s1.EligibleThreshold >= 92);
+            Assert.DoesNotContain(Resources.TextResources.S1PipelineToken(), Indicator18.TestEvaluateBacktestRule(ind, counter, RuleId.L1).ThresholdProfile ?? "");
+            ind.S1Disabled = false;
             ind.SessionGateEnabled = true; ind.SessionGateStartHour = 20;
             var gated = Indicator18.TestEvaluateBestBacktestRule(ind, ScoredL2Snapshot(host, 58));
             Assert.True(gated.GateBlocked);
