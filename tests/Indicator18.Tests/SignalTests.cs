@@ -188,6 +188,20 @@ namespace Indicator18.Tests
             TestHost.Call(ind, "ExecutePendingSignal");
             Assert.Null(TestHost.Get<RuleEvaluation>(ind, "_pendingRule"));
             Assert.False((bool)G(TestHost.Get<object>(ind, "previewEngine"), "IsMarket"));
+
+            // A registered position outlives a closed bar between its stop (5999.5) and target
+            // (6004.5) and is cleared by the closed bar that reaches the target: a long, then a short.
+            bool InPosition() => (bool)G(TestHost.Get<object>(ind, "previewEngine"), "IsMarket");
+            void CloseBarAt(double price) { host.Trade(price, 1, true); host.Next = host.Next.AddMinutes(1); host.Trade(6001, 1, true); }
+            var shortRule = new RuleEvaluation { Rule = RuleId.S2, EntryPrice = fired.EntryPrice, TargetPrice = fired.StopPrice, StopPrice = fired.TargetPrice };
+            foreach (var rule in new[] { fired, shortRule })
+            {
+                TestHost.Call(ind, "RegisterActivePosition", rule, Engine(host).OrdersById[40]);
+                CloseBarAt(6001);
+                Assert.True(InPosition());
+                CloseBarAt(rule.TargetPrice);
+                Assert.False(InPosition());
+            }
         }
 
         [Fact]
