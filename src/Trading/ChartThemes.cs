@@ -403,17 +403,19 @@ internal static class ChartThemes
     }
 
     /// <summary>
-    /// Steps of 1 or more get no decimals, and each further factor of ten adds one, up to four for
-    /// steps below 0.001. A step that needs more digits than its magnitude gets them, so 0.25
-    /// shows two decimals.
+    /// A step gets the decimals it is written with, up to four, so 0.25 shows two and 1 none. A
+    /// step of zero or less gets four.
     /// </summary>
     internal static string FormatMagnitude(double v)
     {
-        if (v >= 1 && Math.Round(v) == v) return TextResources.ZeroDecimalsFormat();
-        if (v >= 0.1 && Math.Round(v, 1) == v) return TextResources.OneDecimalFormat();
-        if (v >= 0.01 && Math.Round(v, 2) == v) return TextResources.TwoDecimalsFormat();
-        if (v >= 0.001 && Math.Round(v, 3) == v) return TextResources.ThreeDecimalsFormat();
-        return TextResources.FourDecimalsFormat();
+        switch (v > 0 ? Math.Min(4, App.Licensing.DecimalFormatter.CountDecimals(v)) : 4)
+        {
+            case 0: return TextResources.ZeroDecimalsFormat();
+            case 1: return TextResources.OneDecimalFormat();
+            case 2: return TextResources.TwoDecimalsFormat();
+            case 3: return TextResources.ThreeDecimalsFormat();
+            default: return TextResources.FourDecimalsFormat();
+        }
     }
 
     // Right-aligns a value so its right edge sits at rightX.
