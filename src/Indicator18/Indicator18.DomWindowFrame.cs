@@ -257,9 +257,10 @@ namespace Indicator18
             long now = DateTime.UtcNow.Ticks;
             // A title change clears the dial history and peak state, so peaks from the previous
             // title do not carry over.
-            if (!string.Equals(f.ctw, cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName(), StringComparison.Ordinal))
+            string title = cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName();
+            if (!string.Equals(f.ctw, title, StringComparison.Ordinal))
             {
-                f.ctw = cfg.Symbol2 ?? Resources.TextResources.DefaultSymbolName();
+                f.ctw = title;
                 Array.Clear(f.volumeHistory, 0, f.volumeHistory.Length);
                 Array.Clear(f.timeHistory, 0, f.timeHistory.Length);
                 f.elements.Reset();
